@@ -1,0 +1,463 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using ZwSoft.ZwCAD.Runtime;
+using ZwSoft.ZwCAD.ApplicationServices;
+using GalmeRen.VelbeLia.Core.Api;
+using GalmeRen.VelbeLia.Core.Formatos;
+using GalmeRen.VelbeLia.Core.Georef;
+using GalmeRen.VelbeLia.Core.Models;
+using GalmeRen.VelbeLia.ZWCAD.Ui;
+using GalmeRen.VelbeLia.ZWCAD.Entidades;
+using GalmeRen.VelbeLia.ZWCAD.Paleta;
+using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
+using ZwSoft.ZwCAD.EditorInput;
+using ZwSoft.ZwCAD.Geometry;
+using ZwSoft.ZwCAD.DatabaseServices;
+using Application = ZwSoft.ZwCAD.ApplicationServices.Application;
+using Exception = System.Exception;
+
+namespace GalmeRen.VelbeLia.ZWCAD
+{
+    public partial class Comandos
+    {
+        // ORTOFOTO: raster -> [Area/Inteira] AoI -> blocos -> capacidades (extensao WMS de cada
+        // raster) -> formulario com as escolhas -> fixa a imagem nas coordenadas do mundo
+        [CommandMethod("GMORTOFOTO")]
+        public async void Ortofoto()
+        {
+            if (!LicencaGuarda.Ok()) return;
+            if (!Conferir()) return;
+            var georef = Comandos.LerGeoref();
+            int epsg = georef.Epsg;
+
+            try
+            {
+                GarantirCatalogo();
+                // Only raster datasets are offered; a null catalogue is treated like an empty one,
+                // so the user sees the "no rasters" message instead of a null reference.
+                var disponiveis = (PluginApp.Datasets ?? new List<DatasetGeoNode>()).Where(d => d.EhRaster).ToList();
+                if (disponiveis.Count == 0)
+                {
+                    Ed.WriteMessage("\n✖ O município não tem rasters publicados (ou o catálogo ainda não foi lido — reconecte).\n");
+                    return;
+                }
+                DatasetGeoNode rasterEscolhido;
+                using (var fmCat = new RasterCatalogoForm(disponiveis, null, null, "orto", "Selecionar"))
+                {
+                    // The raster form also runs before any download, so cancelling here costs no
+                    // server traffic.
+                    if (Application.ShowModalDialog(fmCat) != DialogResult.OK) return; // cancelar nao gasta o baixar
+                    rasterEscolhido = fmCat.RasterEscolhido;
+                }
+                if (rasterEscolhido == null) return; // defesa: Selecionar so fecha com OK + item marcado
+                Ed.WriteMessage("\nraster: " + (rasterEscolhido.Titulo ?? rasterEscolhido.Alternate));
+                // req 54: mostrar o limite do raster no desenho e pedir ao usuario a area (AoI)
+                // ANTES do Baixar
+                MostrarLimiteRecurso(rasterEscolhido, georef, null, null);
+                Bbox area = null;
+                string descricao = null;
+                List<PacoteGm.PontoGm> poligono = null;
+                var opcoes = new PromptKeywordOptions("\nBaixar o raster de uma [Area/Inteira]: ", "Area Inteira") { AllowNone = true };
+                opcoes.Keywords.Default = "Area";
+                var resposta = Ed.GetKeywords(opcoes);
+                if (resposta.Status != PromptStatus.OK && resposta.Status != PromptStatus.None) return;
+                // Both an OK keyword and a bare Enter (Status None with the "Area" default) fall
+                // here; only an explicit "Inteira" skips the AoI and leaves area, descricao and
+                // poligono null, which the form reads as the whole raster.
+                if (resposta.StringResult != "Inteira")
+                {
+                    var aoi = AoiHelper.Pedir(Ed, georef, false);
+                    if (aoi == null) return;
+                    area = aoi.Bbox;
+                    // Area in km² assuming world units are metres. For example, a 500 × 400 box is
+                    // 0.2 km², shown as "20 ha"; a 2000 × 1500 box is 3 km², shown as "3.00 km²".
+                    double km2 = (area.MaxX - area.MinX) * (area.MaxY - area.MinY) / 1e6;
+                    descricao = km2 < 1
+                        ? $"Área definida no desenho · {km2 * 100:0.##} ha"
+                        : $"Área definida no desenho · {km2:0.00} km²";
+                    // Only a polygonal AoI passes its vertices to the form; a rectangular one is
+                    // described by the bbox alone.
+                    poligono = aoi.EhPoligono
+                        ? aoi.VerticesMundo.Select(v => new PacoteGm.PontoGm { X = v.X, Y = v.Y }).ToList()
+                        : null;
+                }
+                var rasters = new List<DatasetGeoNode> { rasterEscolhido };
+                Ed.WriteMessage("\n[2/4] lendo os blocos do servidor...");
+                // The WMTS and capabilities clients are created lazily and kept on PluginApp, so
+                // later commands reuse them.
+                if (PluginApp.Wmts == null) PluginApp.Wmts = new WmtsClient(PluginApp.Auth);
+                await PluginApp.Wmts.CarregarAsync();
+                Ed.WriteMessage(" ok");
+                Ed.WriteMessage("\n[3/4] lendo as extensões...");
+                // The capabilities step is optional. If it fails the command continues with " (sem
+                // extensões)" and the form gets null extents, whereas a failure loading the tiles
+                // aborts the whole command through the outer catch.
+                try
+                {
+                    if (PluginApp.Capabilities == null) PluginApp.Capabilities = new WmsCapabilitiesClient(PluginApp.Auth);
+                    await PluginApp.Capabilities.CarregarAsync();
+                    Ed.WriteMessage(" ok");
+                }
+                catch { Ed.WriteMessage(" (sem extensões)"); }
+                // Extent lookup never throws into the form: a missing capabilities client, an
+                // unknown layer or a parse failure all yield null, and the form has to cope with a
+                // raster that has no extent.
+                Func<string, Bbox> ext = alt => { try { return PluginApp.Capabilities?.Extensao(alt, epsg); } catch { return null; } };
+                Ed.WriteMessage("\n[4/4] abrindo o formulário...\n");
+                using (var f = new OrtofotoForm(PluginApp.Wmts, rasters, ext, epsg, area, descricao, poligono))
+                {
+                    if (Application.ShowModalDialog(f) != DialogResult.OK) return;
+                    var q = f.Qualidade;
+                    Ed.WriteMessage($"\nGerando a ortofoto ({(q?.Rotulo ?? "?")})...");
+                    var prog = Progresso("Gerando a ortofoto");
+                    // o Report do Progress roda no contexto de sincronizacao (UI): uma falha na
+                    // barra de progresso nao pode derrubar o comando
+                    var actProg = new Progress<int>(p => { try { prog.Report(p); } catch { /* barra de progresso nao fatal */ } });
+                    // f.CaminhoGm: o formulario ja terminou o baixar; o mesmo arquivo e fixado aqui
+                    await OrtofotoFixa.FixarJp2Async(f.CaminhoGm, rasterEscolhido.Alternate, georef, "OrtoImagem Georreferenciada", f.AreaFinal, f.Poligono, q?.ResSaida ?? 0.04, actProg);
+                    return;
+                }
+            }
+            catch (Exception ex) { Erro(ex); }
+        }
+
+        // Finalizacao independente: fixa nas coordenadas do mundo um .gm ja gerado, sem refazer o pipeline
+        [CommandMethod("GMORTOFIXAR")]
+        public void OrtofotoFixar()
+        {
+            try
+            {
+                OrtofotoFixa.InserirPendente();
+            }
+            catch (Exception ex) { Diag.M($"GMORTOFIXAR falhou: {ex}"); Erro(ex); }
+        }
+
+        // Progresso de uma operacao longa do servidor: usa a trilha da tarefa ja viva;
+        // senao, cria a tarefa agora e roda a trilha inteira dentro dela.
+        private static IProgress<int> Progresso(string rotulo = null)
+        {
+            // If a multi-step command already started a live task, the server operation becomes
+            // one more track inside it instead of opening a second progress window.
+            var tarefa = ProgressoTarefa.Atual;
+            if (tarefa != null && !tarefa.Terminou) return tarefa.Trilha(rotulo ?? "Servidor");
+            tarefa = ProgressoTarefa.Iniciar(rotulo ?? "Processando no servidor", "aguardando o servidor do GeoMunicípios", Ed.WriteMessage,
+                                             ("Servidor processando", 1));
+            tarefa.Etapa(0, null);
+            return new ProgressoAuto(tarefa, tarefa.Trilha(rotulo ?? "Servidor"));
+        }
+
+        // comandos que encadeiam varios passos criam UMA tarefa e marcam a etapa em cada passo;
+        // se ja ha uma tarefa viva, devolve null e Passo nao mexe nela
+        private static ProgressoTarefa Tarefa(string titulo, string subtitulo, params (string, int)[] etapas)
+        {
+            try
+            {
+                var tarefa = ProgressoTarefa.Atual;
+                // Returns null when another task is already running. Passo then sees that
+                // _escopoTarefa differs from the current task and leaves the foreign task
+                // untouched.
+                if (tarefa != null && !tarefa.Terminou) return null;
+                return _escopoTarefa = ProgressoTarefa.Iniciar(titulo, subtitulo, Ed.WriteMessage, etapas);
+            }
+            catch { return null; }
+        }
+
+        private static void Passo(int etapa, string detalhe = null)
+        {
+            try
+            {
+                var tarefa = ProgressoTarefa.Atual;
+                // Only the task this command started is advanced. A finished task or one owned by
+                // another command is ignored, and any progress failure is swallowed.
+                if (tarefa != null && tarefa == _escopoTarefa && !tarefa.Terminou) tarefa.Etapa(etapa, detalhe);
+            }
+            catch { /* progresso nao deve travar o comando */ }
+        }
+
+        // georef gravado no desenho (ou o padrao)
+        internal static GeorefTransform LerGeoref()
+            => XDataHelper.LerGeoref() ?? new GeorefTransform();
+
+        // Conversao de excecao em mensagem amigavel (o usuario nao ve excecao de .Net — a mensagem
+        // orienta o que fazer). 401/403 (sessao expirada ou sem permissao no recurso): pede para
+        // conectar de novo. Falha de rede (servidor fora do ar): sugere tentar de novo e conferir a conexao.
+        private static void Erro(Exception ex)
+        {
+            try {
+                Diag.M("Erro (mostrado ao usuario): " + ex);
+                var ed = Application.DocumentManager.MdiActiveDocument?.Editor;
+                // An AggregateException coming from a waited task is unwrapped to its first inner
+                // exception so the type checks below see the real cause.
+                var inner = ex is AggregateException ag && ag.InnerException != null ? ag.InnerException : ex;
+                if (inner is AoiForaDoLimiteException ar) { AoiGrande(ar); return; }
+                var titulo = "GeoMunicípios";
+                string msg;
+                var tipo = Mensagem.Tipo.Erro; // erro neutro; sessao/servidor = aviso
+                // The HTTP error may be the exception itself or wrapped one level down; both
+                // places are checked.
+                var api = inner as ApiHttpException ?? inner.InnerException as ApiHttpException;
+                var tudo = inner.Message + " " + inner.InnerException?.Message;
+                // When there is no typed status, a 401/403 is detected by searching the message
+                // text of an HttpRequestException. This check comes before the generic network
+                // branch so an expired session is not reported as the server being down.
+                if ((api != null && (api.Status == 401 || api.Status == 403))
+                    || ((inner is HttpRequestException || inner.InnerException is HttpRequestException) && (tudo.Contains("401") || tudo.Contains("403"))))
+                {
+                    titulo = "GeoMunicípios — sessão expirada";
+                    msg = "O servidor recusou o seu acesso (a sessão pode ter expirado ou você não tem permissão neste recurso).\n\n"
+                        + "Clique em \"Conectar\" e entre de novo. Se continuar, confira com o administrador as permissões do recurso.";
+                    tipo = Mensagem.Tipo.Aviso;
+                }
+                else if (inner is TrabalhoPerdidoException)
+                {
+                    msg = "O servidor parou de responder a este pedido e ele foi interrompido.\n\n"
+                        + "Tente de novo em alguns minutos.";
+                    tipo = Mensagem.Tipo.Aviso;
+                }
+                else if (inner is TaskCanceledException || inner is TimeoutException || inner.InnerException is TaskCanceledException) // operacao longa excedeu o tempo de espera
+                {
+                    msg = "O servidor não respondeu a tempo.\n\n"
+                        + "Confira a conexão com a internet e tente de novo em alguns minutos.";
+                    tipo = Mensagem.Tipo.Aviso;
+                }
+                else if (inner is HttpRequestException || inner.InnerException is HttpRequestException || (api != null && api.Status >= 500))
+                {
+                    titulo = "GeoMunicípios — servidor indisponível";
+                    msg = "Não consegui falar com o servidor do GeoMunicípios.\n\n"
+                        + "Confira a conexão com a internet. Se ela estiver ok, o servidor pode estar em manutenção: tente de novo em alguns minutos.";
+                    tipo = Mensagem.Tipo.Aviso;
+                }
+                else msg = inner.Message;
+                // The command line gets only the first line of the message; the dialog shows all
+                // of it.
+                ed?.WriteMessage("\n✖ " + msg.Split('\n')[0] + "\n");
+                Mensagem.Mostrar(null, msg, titulo, tipo);
+            } catch (Exception uiEx) { Diag.M("Erro: falhou ao mostrar: " + uiEx); }
+        }
+
+        // req 18: a AoI ultrapassa o teto operacional do servidor — explica o limite
+        // e pede para escolher uma area menor
+        private static void AoiGrande(AoiForaDoLimiteException ex)
+        {
+            Mensagem.Mostrar(null,
+                "A área selecionada excede o limite do servidor.\n\n" + ex.Message,
+                "GeoMunicípios — área muito grande", Mensagem.Tipo.Aviso);
+        }
+
+        // Garante o catalogo de datasets antes do formulario de rasters (espera ate 30 s pelo servidor)
+        private static void GarantirCatalogo()
+        {
+            var cat = PluginApp.Catalogo;
+            // Does nothing if datasets are already cached or no catalogue client exists, so an
+            // offline session falls through to the "no rasters" path.
+            if (PluginApp.Datasets != null || cat == null) return;
+            Ed.WriteMessage("\nlendo o catálogo do servidor...");
+            try
+            {
+                var t = System.Threading.Tasks.Task.Run(() => cat.ListarDatasetsAsync());
+                // A reply that arrives after 30 s is discarded and the datasets stay null; the
+                // command keeps going instead of blocking the CAD UI indefinitely.
+                if (t.Wait(TimeSpan.FromSeconds(30))) PluginApp.GuardarDatasets(cat, t.Result);
+            }
+            catch (Exception ex) { Diag.M("GarantirCatalogo: " + ex.Message); }
+            Ed.WriteMessage(PluginApp.Datasets != null ? " ok\n" : " sem resposta\n");
+        }
+
+        private static bool Conferir()
+        {
+            // conectado? entao segue. Senao: tenta a sessao em disco e, se nao der, oferece o login
+            if (PluginApp.Auth == null || !PluginApp.Auth.EstaConectado)
+            {
+                // A saved session on disk is tried silently before the user is asked to log in.
+                if (AutoConexao.TentarAgora()) return true; // conectou de novo com a sessao em disco: segue normal
+                var r = Mensagem.Mostrar(null, "Você ainda não está conectado ao GeoMunicípios.\n\nDeseja conectar agora?",
+                    "GeoMunicípios", Mensagem.Tipo.Pergunta, true);
+                if (r == DialogResult.OK || r == DialogResult.Yes) { using (var f = new LoginForm()) { Application.ShowModalDialog(f); } }
+            }
+            // The result is read again after the login form closes, so cancelling that form
+            // returns false.
+            return PluginApp.Auth != null && PluginApp.Auth.EstaConectado;
+        }
+
+        // Agrupa por camada as entidades etiquetadas (XData) do modelspace e retorna o bbox de cada
+        // camada em coordenadas do mundo.
+        private static Dictionary<string, (string descricao, Bbox bbox)> DetectarCamadasNoDesenho(GeorefTransform georef)
+        {
+            var resultado = new Dictionary<string, (string, Bbox)>();
+            var acumulador = new Dictionary<string, double[]>(); // layer -> [minX,minY,maxX,maxY] em coordenadas do desenho
+            var descricoes = new Dictionary<string, string>(); // layer -> descricao
+            var doc = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return resultado;
+
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
+                var msId = ((BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead));
+                foreach (ObjectId id in msId)
+                {
+                    if (!(tr.GetObject(id, OpenMode.ForRead) is Entity e)) continue;
+                    var lida = XDataHelper.LerEtiqueta(e);
+                    // Entities without the XData layer key or its third item are skipped. The
+                    // descricao recorded for a layer comes from the first entity found for it.
+                    if (lida.Item2 == null || lida.Item3 == null) continue;
+                    Extents3d ext;
+                    // Some entities have no computable extents and throw; they are left out of the
+                    // bbox instead of aborting the scan.
+                    try { ext = e.GeometricExtents; } catch { continue; }
+                    if (!acumulador.TryGetValue(lida.Item2, out var ac))
+                    {
+                        // The accumulator is seeded inverted (Max/Min), so the first entity's
+                        // extents overwrite it.
+                        ac = new[] { double.MaxValue, double.MaxValue, double.MinValue, double.MinValue };
+                        acumulador[lida.Item2] = ac;
+                        descricoes[lida.Item2] = lida.Item1;
+                    }
+                    ac[0] = Math.Min(ac[0], ext.MinPoint.X); ac[1] = Math.Min(ac[1], ext.MinPoint.Y);
+                    ac[2] = Math.Max(ac[2], ext.MaxPoint.X); ac[3] = Math.Max(ac[3], ext.MaxPoint.Y);
+                }
+                tr.Commit();
+            }
+
+            foreach (var kv in acumulador)
+            {
+                var (minX, minY, maxX, maxY) = (kv.Value[0], kv.Value[1], kv.Value[2], kv.Value[3]);
+                // All four drawing corners are transformed, not just two, because a rotated georef
+                // would otherwise produce an undersized world bbox.
+                var p1 = georef.DesenhoParaMundo(minX, minY, 0);
+                var p2 = georef.DesenhoParaMundo(maxX, minY, 0);
+                var p3 = georef.DesenhoParaMundo(maxX, maxY, 0);
+                var p4 = georef.DesenhoParaMundo(minX, maxY, 0);
+                var bb = new Bbox
+                {
+                    MinX = Math.Min(Math.Min(p1.Item1, p2.Item1), Math.Min(p3.Item1, p4.Item1)),
+                    MinY = Math.Min(Math.Min(p1.Item2, p2.Item2), Math.Min(p3.Item2, p4.Item2)),
+                    MaxX = Math.Max(Math.Max(p1.Item1, p2.Item1), Math.Max(p3.Item1, p4.Item1)),
+                    MaxY = Math.Max(Math.Max(p1.Item2, p2.Item2), Math.Max(p3.Item2, p4.Item2))
+                };
+                resultado[kv.Key] = (descricoes[kv.Key], bb);
+            }
+            return resultado;
+        }
+
+        [CommandMethod("GMPALETA")]
+        public void AbrirPaleta() { if (!LicencaGuarda.Ok()) return; PaletaVelbeLia.Mostrar(); }
+
+        // Abre os atributos por comando digitado na linha
+        [CommandMethod("GMMOSTRARTAB")]
+        public void MostrarTab() { if (!LicencaGuarda.Ok()) return; PaletaVelbeLia.MostrarAtributos(); }
+
+        [CommandMethod("GMGDALTESTE")]
+        public void GdalTeste()
+        {
+            if (!LicencaGuarda.Ok()) return;
+            try { int d = OgrExterno.ContarDrivers(); Ed.WriteMessage($"\nGDAL OK (processo externo) — {d} drivers OGR disponíveis."); Ed.WriteMessage("\n  ex.: " + OgrExterno.ListarAlgunsDrivers() + "\n"); }
+            catch (Exception ex)
+            {
+                Ed.WriteMessage("\n=== GDAL (externo) DIAGNÓSTICO ===");
+                Ed.WriteMessage("\nExe: " + (OgrExterno.CaminhoExe() ?? "NÃO ENCONTRADO ao lado do plugin"));
+                Ed.WriteMessage("\nDiag: " + OgrExterno.Diag);
+                for (var e = ex; e != null; e = e.InnerException) Ed.WriteMessage("\n> " + e.GetType().Name + ": " + e.Message);
+                Ed.WriteMessage("\n");
+            }
+        }
+
+        [CommandMethod("GMZOOMFEICAO")] // duplo clique numa linha da tabela
+        public void ZoomFeicaoTabela()
+        {
+            if (!LicencaGuarda.Ok()) return;
+            Ed.WriteMessage("\nGeoMunicípios: zoom à feição chega no próximo ajuste.\n");
+        }
+
+        // GMSALVARMED: salva no desenho as medicoes (linhas, areas, pontos) enfileiradas em
+        // FilaMedicoes, nas camadas "Bubbles E57".
+        [CommandMethod("GMSALVARMED")]
+        public void SalvarMedicoes()
+        {
+            if (!LicencaGuarda.Ok()) return;
+            var doc = Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return;
+            var db = doc.Database;
+            // Measurements arrive in metres and are scaled to drawing units with the same factor
+            // on X, Y and Z.
+            double esc = EscalaMetros(db);
+            int n = 0;
+            using (doc.LockDocument())
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                // The queue is drained completely inside one transaction. Items with no points are
+                // dropped and not counted in n.
+                while (FilaMedicoes.Count > 0)
+                {
+                    var item = FilaMedicoes.Dequeue();
+                    var tipo = item.Item1;
+                    var pts = item.Item2;
+                    if (pts == null || pts.Length == 0) continue;
+                    string camada; short aci;
+                    // Any type other than "ponto" or "area" is saved as an open line.
+                    if (tipo == "ponto") { camada = CamPontos; aci = 30; }
+                    else if (tipo == "area") { camada = CamAreas; aci = 3; }
+                    else { camada = CamLinhas; aci = 5; }
+                    GarantirCamadaMed(db, tr, camada, aci);
+                    if (tipo == "ponto")
+                    {
+                        // A point measurement keeps only its first coordinate.
+                        var p = pts[0];
+                        var db0 = new DBPoint(new Point3d(p.X * esc, p.Y * esc, p.Z * esc));
+                        ms.AppendEntity(db0);
+                        tr.AddNewlyCreatedDBObject(db0, true);
+                        // If the layer cannot be assigned, the entity stays on the current layer
+                        // rather than losing the measurement.
+                        try { db0.Layer = camada; } catch { }
+                    }
+                    else
+                    {
+                        var col = new Point3dCollection();
+                        foreach (var p in pts) col.Add(new Point3d(p.X * esc, p.Y * esc, p.Z * esc));
+                        // Only "area" produces a closed polyline.
+                        var poly = new Polyline3d(Poly3dType.SimplePoly, col, tipo == "area");
+                        ms.AppendEntity(poly);
+                        tr.AddNewlyCreatedDBObject(poly, true);
+                        try { poly.Layer = camada; } catch { }
+                    }
+                    n++;
+                }
+                tr.Commit();
+            }
+            doc.Editor.WriteMessage($"\n[Bubbles] {n} medição(ões) salva(s) no desenho.");
+        }
+
+        private static void GarantirCamadaMed(Database db, Transaction tr, string nome, short aci)
+        {
+            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite);
+            // An existing layer keeps its colour; the ACI value applies only when the layer is
+            // created.
+            if (lt.Has(nome)) return;
+            var ltr = new LayerTableRecord { Name = nome, Color = ZwSoft.ZwCAD.Colors.Color.FromColorIndex(ZwSoft.ZwCAD.Colors.ColorMethod.ByAci, aci) };
+            lt.Add(ltr);
+            tr.AddNewlyCreatedDBObject(ltr, true);
+        }
+
+        // ================ Fotos apos GMBUBBLES ================
+
+        [CommandMethod("GMFOTO")]
+        public void Foto()
+        {
+            if (!LicencaGuarda.Ok()) return;
+            var doc = Application.DocumentManager.MdiActiveDocument;
+            // Bubble data and the viewer are set by GMBUBBLES, and both must be present before the
+            // photo loop can start.
+            if (_dataAtual == null || _viewerAtual == null)
+            {
+                doc.Editor.WriteMessage("\nRode GMBUBBLES primeiro (para carregar as bolhas do E57).");
+                return;
+            }
+            AbrirFotoLoop(doc);
+        }
+    }
+}

@@ -1,0 +1,356 @@
+#nullable disable
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Forms;
+using ZwSoft.ZwCAD.DatabaseServices;
+using ZwSoft.ZwCAD.EditorInput;
+using ZwSoft.ZwCAD.Geometry;
+using ZwSoft.ZwCAD.Runtime;
+using GalmeRen.VelbeLia.Core.Api;
+using GalmeRen.VelbeLia.Core.Crs;
+using GalmeRen.VelbeLia.Core.Georef;
+using GalmeRen.VelbeLia.ZWCAD.Entidades;
+using GalmeRen.VelbeLia.ZWCAD.Ui;
+using GalmeRen.VelbeLia.ZWCAD.Xdata;
+
+namespace GalmeRen.VelbeLia.ZWCAD
+{
+    /// <summary>Comandos do plugin ZWCAD.</summary>
+    public partial class Comandos
+    {
+        // ────────────── árvores do levantamento (espécie × município) ──────────────
+
+        /// <summary>Catálogo da Vegetação 3D a partir do desenho: árvores do levantamento ou plantio livre, mudas (nativas e exóticas) ou árvores prontas do portal.</summary>
+        [CommandMethod("GMINVENTARIO")]
+        public void EspeciesInventarioOnlineApelido() => AbrirGerenciadorPlantas();
+
+        private void AbrirGerenciadorPlantas(int abaInicial = 4)
+        {
+            try
+            {
+                if (!Licenciamento.LicencaGuarda.Ok()) return;
+                if (!Conferir()) return;
+                var portal = (PluginApp.UrlAtual ?? "https://portal.example").TrimEnd('/');
+                var pasta = PastaVegPortal();
+                System.IO.Directory.CreateDirectory(pasta);
+                var arvores = new Core.Api.ArvoreFotoClient(PluginApp.Auth);
+                var aba = abaInicial;
+                string arquivoDoDesenho = null;
+                // o município de onde parte o catálogo: o do centro da vista (fica na caixa, para trocar)
+                var munCenario = MunicipioNoDesenho();
+                string munInicial = munCenario?.Slug, origemMun = munCenario != null ? "centro da vista" : null;
+                EspecieVeg esp; string dwg; double altura, largura, espac; ModoPlantio modo; bool giro;
+                Core.Vegetacao.FichaRs fc; Core.Vegetacao.CatalogoRs cat; string substituto, substitutoNome, munForm;
+                // The dialog is rebuilt on each pass. Retry with a selection request exports the
+                // drawing and reopens on tab 3; Retry with a point request reopens on tab 4 with
+                // the municipality found at the point. The loop ends only on OK, cancel or a
+                // queued command.
+                while (true)
+                {
+                    using (var dlg = new CatalogoVegetacaoForm(arvores, pasta, portal))
+                    {
+                        dlg.AbaInicial = aba; dlg.ArquivoDoDesenho = arquivoDoDesenho; dlg.ModoDesenho = aba == 3;
+                        dlg.MunicipioInicial = munInicial; dlg.MunicipioOrigem = origemMun;
+                        var r = ZwSoft.ZwCAD.ApplicationServices.Application.ShowModalDialog(dlg);
+                        if (r == DialogResult.Retry && dlg.PedeSelecao)
+                        {
+                            arquivoDoDesenho = ExportarPlantaDoDesenho(pasta);
+                            aba = 3;
+                            continue;
+                        }
+                        if (r == DialogResult.Retry && dlg.PedePonto)
+                        {
+                            // The municipality already chosen in the form is kept when the click
+                            // falls outside every municipality or the prompt is cancelled.
+                            munInicial = dlg.MunicipioEscolhido ?? munInicial;
+                            var pr = Ed.GetPoint(new PromptPointOptions("\nClique um ponto no município (Enter: o centro da vista): ") { AllowNone = true });
+                            // Enter (None) means the view centre, while a cancel leaves the
+                            // municipality unchanged and prints nothing.
+                            var mun = pr.Status == PromptStatus.OK ? MunicipioNoDesenho(pr.Value) : pr.Status == PromptStatus.None ? MunicipioNoDesenho(null) : null;
+                            if (mun != null) { munInicial = mun.Slug; origemMun = pr.Status == PromptStatus.OK ? "ponto clicado" : "centro da vista"; Ed.WriteMessage($"\n  Município: {mun.Nome}.\n"); }
+                            else if (pr.Status == PromptStatus.OK || pr.Status == PromptStatus.None) Ed.WriteMessage("\n  ⚠ O ponto não está em nenhum município do RS (confira o georreferenciamento do desenho, GMGEOREF).\n");
+                            aba = 4;
+                            continue;
+                        }
+                        if (r == DialogResult.Ignore && !string.IsNullOrEmpty(dlg.ComandoDepois))
+                        {
+                            // fechar e rodar o comando escolhido. O " " simula o Enter do usuário.
+                            ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(dlg.ComandoDepois + " ", true, false, true);
+                            return;
+                        }
+                        if (r != DialogResult.OK || dlg.Escolhida == null) return;
+                        esp = dlg.Escolhida; dwg = dlg.DwgEscolhido; altura = dlg.AlturaEscolhida; largura = dlg.LarguraEscolhida;
+                        modo = dlg.Modo; espac = dlg.Espacamento; giro = dlg.GiroAleatorio;
+                        fc = dlg.FichaEscolhida; cat = dlg.CatalogoRs; substituto = dlg.ModeloSubstituto; substitutoNome = dlg.ModeloSubstitutoNome;
+                        munForm = dlg.MunicipioEscolhido;
+                        break;
+                    }
+                }
+                // Without a RS sheet or catalogue, planting goes ahead with no warnings or
+                // municipality data.
+                if (fc == null || cat == null) { PlantarDoCatalogo(esp, dwg, altura, largura, modo, espac, giro); return; }
+                PlantarDoCatalogoRs(cat, fc, esp, dwg, altura, largura, modo, espac, giro, substituto, substitutoNome, munForm);
+            }
+            catch (System.Exception ex) { Erro(ex); }
+        }
+
+        /// <summary>O município do Inventário do Estado (IBGE) do desenho: do ponto (ou do centro da vista). Null = fora do Rio Grande do Sul.</summary>
+        private Core.Vegetacao.MunicipioIbge MunicipioNoDesenho(Point3d? ponto = null)
+        {
+            try
+            {
+                // Both the clicked point and VIEWCTR are in UCS, so they are taken to WCS before
+                // the drawing-to-world conversion.
+                var p = ponto.HasValue ? ponto.Value.TransformBy(Ed.CurrentUserCoordinateSystem)
+                    : ((Point3d)ZwSoft.ZwCAD.ApplicationServices.Application.GetSystemVariable("VIEWCTR")).TransformBy(Ed.CurrentUserCoordinateSystem);
+                var g = LerGeoref();
+                var (mx, my, _) = g.DesenhoParaMundo(p.X, p.Y, p.Z);
+                // With no EPSG in the georef, 31982 is assumed. A point that does not invert, or
+                // lies in no municipality, gives null.
+                return Core.Crs.ProjecaoUtm.TentarInverter(g.Epsg > 0 ? g.Epsg : 31982, mx, my, out var E, out var N)
+                    ? Core.Vegetacao.MunicipiosIbgeRs.NoPonto(E, N) : null;
+            }
+            catch (System.Exception ex) { Entidades.Diag.M("município do desenho: " + ex.Message); return null; }
+        }
+
+        /// <summary>Planta uma ficha do catálogo do RS, com os alertas da ficha e os avisos do município em cada ponto.</summary>
+        private void PlantarDoCatalogoRs(Core.Vegetacao.CatalogoRs cat, Core.Vegetacao.FichaRs f, EspecieVeg esp, string dwg, double altura, double largura,
+            ModoPlantio modo, double espac, bool giro, string substituto, string substitutoNome, string municipioForm)
+        {
+            var ficha = new FichaPlanta { Especie = f.IdArvore, NomeComum = f.NomeComum, NomeCientifico = f.Binomial,
+                Origem = f.OrigemPlugin, Familia = f.Familia, FichaRs = f.Slug, Modelo = substituto };
+            if (substituto != null)
+                Ed.WriteMessage($"\n{f.NomeComum}: ainda sem modelo 3D próprio; a árvore é gravada como {f.NomeComum} ({f.Binomial}), com a aparência provisória de \"{substitutoNome ?? substituto}\".");
+            var nomesAlerta = new System.Collections.Generic.List<string>();
+            // Only the sheet alerts marked as important are listed. The others are left out of the
+            // message.
+            foreach (var a in f.Alertas) { var (rotulo, importante) = Core.Vegetacao.CatalogoRs.Alerta(a); if (importante) nomesAlerta.Add(rotulo); }
+            if (nomesAlerta.Count > 0) Ed.WriteMessage("\n  Atenção (ficha): " + string.Join(", ", nomesAlerta) + ".");
+            // avisos do município do ponto (ou do escolhido no formulário) e da cota
+            var georef = LerGeoref();
+            var epsg = georef.Epsg > 0 ? georef.Epsg : 31982;
+            var munPadrao = cat.MunicipioDe(municipioForm);
+            PlantarDoCatalogo(esp, dwg, altura, largura, modo, espac, giro, ficha, p => {
+                var pm = p.TransformBy(Ed.CurrentUserCoordinateSystem); var (mx, my, mz) = georef.DesenhoParaMundo(pm.X, pm.Y, pm.Z);
+                Core.Vegetacao.MunicipioRs mun = null;
+                if (Core.Crs.ProjecaoUtm.TentarInverter(epsg, mx, my, out var E, out var N))
+                { var mi = Core.Vegetacao.MunicipiosIbgeRs.NoPonto(E, N); if (mi != null) mun = cat.MunicipioDe(mi.Slug); }
+                // An elevation within 1e-6 of zero counts as missing, so warnings tied to
+                // elevation are not raised for flat drawings.
+                double? cota = Math.Abs(mz) > 1e-6 ? (double?)mz : null;
+                return cat.Avisos(f, mun ?? munPadrao, cota).Avisos.Select(a => a.Texto).ToList();
+            });
+        }
+
+        // ────────────── árvores do PORTAL (municípios 3D) ──────────────
+
+        /// <summary>Planta as árvores do município do desenho (lidas ao vivo da API) no sistema do desenho.</summary>
+        [CommandMethod("GMVEGWEB")]
+        public async void ArvoresDoPortal()
+        {
+            try
+            {
+                if (!Licenciamento.LicencaGuarda.Ok()) return;
+                if (!Conferir()) return;
+                var georef = LerGeoref();
+                // Unlike the catalogue, this command does not fall back to 31982; a georef with no
+                // EPSG reaches the projection as it is.
+                var epsg = georef.Epsg;
+                var portal = (PluginApp.UrlAtual ?? "https://portal.example").TrimEnd('/');
+
+                Ed.WriteMessage("\nGeoMunicípios · árvores do portal: lendo o catálogo de espécies...");
+                var pasta = PastaVegPortal();
+                var cat = await BaixarCatalogoVegAsync(portal, pasta);
+
+                var api = new Core.Api.VegetacaoClient(PluginApp.Auth);
+                var muns = await api.MunicipiosAsync();
+                var mun = MunicipioDoDesenho(muns, georef, epsg);
+                if (mun == null)
+                {
+                    var lista = muns.OrderBy(m => m.Nome).ToList();
+                    if (lista.Count == 0) { Ed.WriteMessage("\n  O portal não tem municípios na Vegetação 3D.\n"); return; }
+                    var opt = new PromptKeywordOptions("\nO desenho não está em nenhum município da Vegetação 3D. Município");
+                    for (int i = 0; i < lista.Count; i++) { Ed.WriteMessage($"\n  {i + 1} - {lista[i].Nome}"); opt.Keywords.Add((i + 1).ToString()); }
+                    opt.Keywords.Default = "1";
+                    var sel = Ed.GetKeywords(opt);
+                    if (sel.Status != PromptStatus.OK) return;
+                    // The keywords are 1 to n in the same order as the sorted list, so the chosen
+                    // number minus one is the index.
+                    mun = lista[int.Parse(sel.StringResult) - 1];
+                }
+
+                Ed.WriteMessage("\n  baixando as árvores de " + mun.Nome + "...");
+                // The trees are read only after the municipality is settled, whether found by the
+                // drawing or picked by the user.
+                var fc = await api.ArvoresAsync(mun.Slug);
+                // lê os pontos primeiro, só depois os blocos das espécies
+                var feats = new System.Collections.Generic.List<ArvoreWeb>();
+                foreach (var f in (Newtonsoft.Json.Linq.JArray)(fc["features"]
+                    ?? new Newtonsoft.Json.Linq.JArray()))
+                {
+                    // Points without at least two coordinates are dropped, as are points that will
+                    // not project into the drawing's EPSG.
+                    if (!(f["geometry"]?["coordinates"] is Newtonsoft.Json.Linq.JArray c) || c.Count < 2) continue;  // ponto [E, N]
+                    if (!Core.Crs.ProjecaoUtm.TentarProjetar(epsg, (double)c[0], (double)c[1], out var ex, out var ny)) continue;
+                    var atr = (f["properties"] as Newtonsoft.Json.Linq.JObject ?? new Newtonsoft.Json.Linq.JObject())
+                        .Properties().ToDictionary(p => p.Name, p => (object)p.Value);
+                    feats.Add(new ArvoreWeb { Atributos = atr, E = ex, N = ny });
+                }
+                if (feats.Count == 0) { Ed.WriteMessage(" nenhuma árvore plantada em " + mun.Nome + ".\n"); return; }
+
+                // bloco por espécie, com o porte e a copa do catálogo do servidor
+                var especies = feats.Select(f => Texto(f.Atributos, "especie")).Where(s => !string.IsNullOrEmpty(s)).Distinct().ToList();
+                var blocos = new System.Collections.Generic.Dictionary<string, (string dwg, string nome, double porte, double copa)>();
+                foreach (var id in especies)
+                {
+                    var e = cat.FirstOrDefault(x => (string)x["id"] == id);
+                    if (e == null) { Ed.WriteMessage($"\n  ⚠ espécie \"{id}\" não está no catálogo do servidor"); continue; }
+                    try
+                    {
+                        var dwg = await GarantirBlocoVegAsync(portal, pasta, e);
+                        var porte = (double?)e["porte_m"] ?? 8.0;
+                        // The crown falls back from the model crown to the typical crown to 70% of
+                        // the height. Example: with only an 8 m size, the crown is 5.6 m.
+                        var copa = (double?)e["copa_modelo_m"] ?? (double?)e["copa_m"]?["tipica"] ?? porte * 0.7;
+                        blocos[id] = (dwg, VegBiblioteca.BlocoDe(new EspecieVeg { Id = id }), porte, copa);
+                    }
+                    catch (System.Exception ex) { Ed.WriteMessage($"\n  ⚠ {(string)e["nome_comum"]}: {ex.Message}"); }
+                }
+                // The local catalogue is written after the blocks are built, so it follows what
+                // this run downloaded.
+                EscreverCatalogoLocal(pasta, cat);
+
+                // apaga a importação anterior e guarda as árvores JÁ plantadas, para achar pelo id do portal (fid):
+                // árvore atualizada no portal troca de lugar/forma; sem fid, é árvore nova do desenho
+                var doc = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                // The previous import is erased before the existing trees are collected, so the
+                // fid lookup only sees trees that survived the erase.
+                var apagadas = ApagarImportacaoAnterior(doc);
+                // Several blocks may carry the same fid; only the first is updated in place and
+                // the others are left as they are.
+                var existentes = PlantasDoDesenho(doc.Database).Where(x => x.Ficha.Fid.HasValue)
+                    .GroupBy(x => x.Ficha.Fid.Value).ToDictionary(g => g.Key, g => g.First().Id);
+                int novas = 0, atualizadas = 0;
+
+                var nPorEspecie = new System.Collections.Generic.Dictionary<string, int>();
+                // por espécie: atualiza no lugar as que já estavam no desenho (mesmo fid) e planta as novas
+                foreach (var grupo in feats.GroupBy(f => Texto(f.Atributos, "especie")))
+                {
+                    // Trees with no species, or whose species has no block (not in the catalogue,
+                    // or its block failed), are skipped silently. Only the count per species
+                    // reports them.
+                    if (grupo.Key == null || !blocos.TryGetValue(grupo.Key, out var b)) continue;
+                    using var plantio = new PlantioArvore(b.dwg, b.nome);
+                    foreach (var f in grupo)
+                    {
+                        var fidNum = Numero(f.Atributos, "fid");
+                        long? fid = fidNum.HasValue ? (long?)fidNum.Value : null;
+                        plantio.Ficha = new FichaPlanta {
+                            Especie = grupo.Key, NomeComum = Texto(f.Atributos, "nome_comum"), NomeCientifico = Texto(f.Atributos, "nome_cientifico"),
+                            PorteBloco = b.porte, CopaBloco = b.copa, Fid = fid,
+                            Municipio = mun.Slug, Situacao = Texto(f.Atributos, "situacao") ?? "existente" };
+                        // escalas relativas ao porte/copa do bloco; sem copa medida, a copa acompanha a altura
+                        double escAlt = (Numero(f.Atributos, "altura") ?? b.porte) / Math.Max(0.1, b.porte);
+                        var copaMedida = Numero(f.Atributos, "copa");
+                        // A missing, zero or negative crown falls back to the height scale, so the
+                        // block keeps its proportions.
+                        double escCop = copaMedida.HasValue && copaMedida.Value > 0 ? copaMedida.Value / Math.Max(0.1, b.copa) : escAlt;
+                        // The model elevation is preferred to the surveyed one; with neither, the
+                        // tree sits at zero.
+                        var (mx, my, mz) = georef.MundoParaDesenho(f.E, f.N, Numero(f.Atributos, "cota_modelo") ?? Numero(f.Atributos, "cota") ?? 0);
+                        var situ = Texto(f.Atributos, "situacao") ?? "existente";
+                        // Every status other than "existente" gets its own layer, named after the
+                        // base layer with the status in upper case as a suffix.
+                        var layer = situ == "existente" ? LayerVegPortal : $"{LayerVegPortal}_{situ.ToUpperInvariant()}";
+                        // A fid already in the drawing moves and rescales that block and rewrites
+                        // its data, so repeated imports do not duplicate a tree. A tree without
+                        // fid is always planted as new.
+                        if (fid.HasValue && existentes.TryGetValue(fid.Value, out var idExistente))
+                        {
+                            using (doc.LockDocument())
+                            {
+                                using var tr = doc.Database.TransactionManager.StartTransaction();
+                                var br = (BlockReference)tr.GetObject(idExistente, OpenMode.ForWrite);
+                                br.Position = new Point3d(mx, my, mz); br.ScaleFactors = new Scale3d(escCop, escCop, escAlt);
+                                // The portal rotation is in degrees and negated, while the block
+                                // rotation is in radians. Example: 90 becomes -π/2.
+                                br.Rotation = -Numero(f.Atributos, "rotacao").GetValueOrDefault() * Math.PI / 180.0;
+                                plantio.Ficha.Gravar(br, tr);
+                                tr.Commit();
+                            }
+                            atualizadas++;
+                        }
+                        else
+                        {
+                            // Here the angle goes in degrees, still negated; the conversion to
+                            // radians is left to the planting routine.
+                            plantio.Plantar(doc, new Point3d(mx, my, mz), new Scale3d(escCop, escCop, escAlt),
+                                -Numero(f.Atributos, "rotacao").GetValueOrDefault(), layer);
+                            novas++;
+                        }
+                    }
+                    // `First` can throw only if the key is missing from the catalogue, and keys
+                    // here already passed the blocks check.
+                    var nomeComum = (string)cat.First(x => (string)x["id"] == grupo.Key)["nome_comum"];
+                    nPorEspecie[nomeComum] = grupo.Count();
+                }
+
+                Ed.WriteMessage($"\n✔ {novas} árvore(s) do portal no desenho (camadas {LayerVegPortal}*)" +
+                    (apagadas > 0 ? $"; {apagadas} da importação anterior trocada(s)" : "") +
+                    (atualizadas > 0 ? $"; {atualizadas} já estava(m) no desenho (mesmo fid) e foi(ram) atualizada(s) no lugar" : "") + ":");
+                foreach (var k in nPorEspecie.OrderByDescending(k => k.Value))
+                    Ed.WriteMessage($"\n    {k.Value,5}  {k.Key}");
+                Ed.WriteMessage($"\n  Biblioteca de blocos: {pasta} (a palheta GMVEG pode usar esta pasta: GMVEGPASTA).\n");
+                // The two escapes cancel any running command before the visual style is switched.
+                doc?.SendStringToExecute("\u001B\u001B._SHADEMODE\n_R\n", true, false, true); // estilo visual Realista
+            }
+            catch (System.Exception ex) { Erro(ex); }
+        }
+
+        // ────────────── Vegetação 3D: catálogo e blocos ──────────────
+
+        private static string PastaVegPortal() =>
+            System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "VelbeLia", "vegetacao-portal");
+
+        /// <summary>Catálogo da Vegetação 3D: baixa o catalogo.json do servidor, guarda uma cópia na pasta e devolve as espécies.</summary>
+        private static async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JArray> BaixarCatalogoVegAsync(string portal, string pasta)
+        {
+            System.IO.Directory.CreateDirectory(pasta);
+            var txt = await HttpVeg.GetStringAsync(portal + "/vegetacao/catalogo.json");
+            System.IO.File.WriteAllText(System.IO.Path.Combine(pasta, "catalogo-servidor.json"), txt);
+            var spp = (Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JObject.Parse(txt)["especies"];
+            return spp;
+        }
+
+        /// <summary>Baixa o glb CAD da espécie e, se ele mudou (ou falta o DWG), monta o DWG do bloco com ele.</summary>
+        private static async System.Threading.Tasks.Task<string> GarantirBlocoVegAsync(string portal, string pasta, Newtonsoft.Json.Linq.JToken e)
+        {
+            var id = (string)e["id"];
+            var glbUrl = (string)e["glb_cad"];
+            if (string.IsNullOrEmpty(glbUrl)) throw new System.InvalidOperationException("o catálogo não tem a versão CAD (glb_cad)");
+            // The trailing separator makes the prefix test match whole folder names, so a sibling
+            // folder whose name merely starts with the library folder's name does not pass.
+            var baseVeg = System.IO.Path.GetFullPath(pasta).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar)
+                + System.IO.Path.DirectorySeparatorChar;
+            var pEsp = System.IO.Path.GetFullPath(System.IO.Path.Combine(pasta, id));
+            // The id from the server becomes a folder name; an id with ".." or a rooted path would
+            // resolve outside the library folder, so it is refused before anything is created or
+            // written.
+            if (!pEsp.StartsWith(baseVeg, System.StringComparison.OrdinalIgnoreCase))
+                throw new System.InvalidOperationException($"id de espécie inválido no catálogo: \"{id}\"");
+            System.IO.Directory.CreateDirectory(pEsp);
+            var glb = System.IO.Path.Combine(pEsp, "modelo_cad.glb");
+            var dwg = System.IO.Path.Combine(pEsp, "bloco.dwg");
+            var png = System.IO.Path.Combine(pEsp, "thumb.png");
+            var novo = await HttpVeg.GetByteArrayAsync(portal + "/vegetacao/" + System.Uri.EscapeDataString(glbUrl));
+            // Only the byte length is compared, so a new model of exactly the same size as the
+            // cached one keeps the old glb and the old block.
+            var mudou = !System.IO.File.Exists(glb) || new System.IO.FileInfo(glb).Length != novo.Length;  // re-baixou diferente -> refaz o bloco
+            if (mudou) System.IO.File.WriteAllBytes(glb, novo);
+            if (mudou || !System.IO.File.Exists(dwg))
+                BlocoVegBuilder.Construir(ConversorVegetacao.Ler(glb, 'Y'), (double?)e["porte_m"] ?? 8.0, dwg, png);
+            return dwg;
+        }
+    }
+}
