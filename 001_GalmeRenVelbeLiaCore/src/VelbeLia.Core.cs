@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using System.Diagnostics;
-using OSGeo.OGR;
-using OSGeo.OSR;
-using OSGeo.GDAL;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 namespace GalmeRen.VelbeLia.Core

@@ -6,7 +6,6 @@ using System.Xml.Linq;
 using System.Collections.Generic;
 using System.Linq;
 using GalmeRen.VelbeLia.Core.Auth;
-using GalmeRen.VelbeLia.Core.Shp;
 
 namespace GalmeRen.VelbeLia.Core.Api
 {
