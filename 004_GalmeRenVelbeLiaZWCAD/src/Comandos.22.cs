@@ -15,7 +15,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
 {
     public partial class Comandos
     {
-        [CommandMethod("GMEXPORTAR")]
         public async Task Exportar()
         {
             if (!LicencaGuarda.Ok()) return;
@@ -158,80 +157,13 @@ namespace GalmeRen.VelbeLia.ZWCAD
         }
 
         #region Enviar ao portal
-        [CommandMethod("GMENVIAR")]
-        public async Task EnviarCamada()
-        {
-            if (!LicencaGuarda.Ok()) return;
-            if (!MotorFormatosOk("Enviar Camada")) return;
-            // The system is asked for first; a non-positive result means the user cancelled, and
-            // nothing is selected or written.
-            int epsg = SistemaParaEnviar("Enviar Camada");
-            if (epsg <= 0) return;
-
-            var escopo = Mensagem.Escolher(null,
-                "O que você quer enviar ao portal?",
-                "Enviar Camada", Mensagem.Tipo.Pergunta,
-                "Seleção na tela", "Uma camada", "Todo o desenho", "Cancelar");
-            List<ObjectId> ids;
-            string nome;
-            if (escopo == 0)
-            {
-                ids = PedirSelecao();
-                nome = NomeDesenho();
-            }
-            else if (escopo == 1)
-            {
-                ids = PedirCamada();
-                // A layer upload is named after the layer of its first entity; when the pick is
-                // empty the name stays null and the check below stops the command first.
-                nome = ids != null && ids.Count > 0 ? CamadaDe(ids[0]) : null;
-            }
-            else if (escopo == 2)
-            {
-                ids = PedirTudo();
-                nome = NomeDesenho();
-            }
-            else return;
-            if (ids == null || ids.Count == 0)
-            {
-                Mensagem.Mostrar(null, "Nada selecionado para enviar.", "Enviar Camada", Mensagem.Tipo.Aviso);
-                return;
-            }
-
-            var georef = LerGeoref();
-            string pasta = PastaTemporariaEnvio();
-            string gpkg = Path.Combine(pasta, ArquivoSeguro(nome) + ".gpkg");
-            string geojson = Path.Combine(pasta, "entidades.geojson");
-            int n = GerarGeoJson(ids, georef, geojson);
-            if (n == 0)
-            {
-                Mensagem.Mostrar(null, "Nenhuma geometria que o portal aceite na seleção (pontos, linhas, polilinhas, círculos, textos).",
-                    "Enviar Camada", Mensagem.Tipo.Aviso);
-                // On an empty result the temporary folder is removed here, because the upload that
-                // would otherwise clean it up is never started.
-                LimparPasta(pasta);
-                return;
-            }
-            var crs = CrsCatalog.Buscar(epsg);
-
-            await EnviarAoPortalAsync("Enviar Camada",
-                "camada", $"{n} feição(ões) · GeoPackage · EPSG:{epsg} {crs?.Nome}", nome, null,
-                ("Gerando o GeoPackage", async (pt, ct) =>
-                {
-                    // Source and target EPSG are the same, so this step only changes the format to
-                    // GeoPackage without reprojecting.
-                    await OgrExterno.ExportarAsync(geojson, "GPKG", gpkg, epsg, epsg, ct);
-                    return new List<ArquivoEnvio> { new ArquivoEnvio("base_file", gpkg) };
-                }), pasta, null);
-        }
-
         /// <summary>
         /// GMRASTER — manda uma imagem (ortofoto) ao portal. A imagem vem de um
         /// arquivo escolhido, ou da que já está inserida no desenho. O que não for
         /// um GeoTIFF pronto é convertido para GeoTIFF antes do envio.
         /// </summary>
         [CommandMethod("GMRASTER")]
-        public async Task EnviarOrtofoto()
+        public async Task EnviarRaster()
         {
             if (!LicencaGuarda.Ok()) return;
             if (!MotorFormatosOk("Enviar Ortofoto")) return;

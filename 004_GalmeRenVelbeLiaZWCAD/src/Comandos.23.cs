@@ -21,7 +21,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
 {
     public partial class Comandos
     {
-        [CommandMethod("GMIMPORTAR")]
         public async Task Importar()
         {
             if (!Licenciamento.LicencaGuarda.Ok()) return;

@@ -21,7 +21,6 @@ public partial class Comandos
     /// The method is async void, so an exception after the first await never returns to AutoCAD;
     /// each command therefore catches its own errors.
     /// </summary>
-    [CommandMethod("VELBELIA", "GMNUVEM", CommandFlags.Modal)]
     public async void GmNuvem()
     {
         if (!Licenciamento.LicencaGuarda.Ok()) return;

@@ -153,14 +153,6 @@ public partial class Comandos
     }
 
 
-    /// <summary>Abre o catálogo como paleta.</summary>
-    [CommandMethod("GMCATALOGO")]
-    public void Catalogo()
-    {
-        if (!GalmeRen.VelbeLia.ZWCAD.Licenciamento.LicencaGuarda.Ok()) return;
-        PaletaVelbeLia.Mostrar();
-    }
-
     /// <summary>Cria (ou recria) a aba do GeoMunicípios na faixa de opções.</summary>
     [CommandMethod("GMRIBBON")]
     public void Ribbon()
