@@ -22,7 +22,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         /// (separados por virgula). A senha vem so' da variavel de ambiente
         /// GM_TESTE_SENHA, nunca do arquivo.</summary>
         [CommandMethod("GM_TESTEMAPA", CommandFlags.Session)]
-        public async void TesteMapa()
+        public async void TesteMapaUsuario()
         {
             // The method is async void, so an exception that escaped would not return to any
             // caller. Every step sits inside this try, and T3Fim runs after it.

@@ -607,7 +607,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         }
 
         [CommandMethod("GMTESTEMAPA")]
-        public void TesteMapa()
+        public void TesteMapaCarga()
         {
             ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle += new EventHandler(TesteMapaIdle);
         }
