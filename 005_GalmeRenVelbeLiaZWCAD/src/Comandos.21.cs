@@ -399,28 +399,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
       public System.Drawing.Color Cor;
     }
 
-    private sealed class PlantaDesenho
-    {
-      public ObjectId Id;
-      public FichaPlanta Ficha;
-      public Point3d Ponto;
-      public double Altura;
-      public double Copa;
-      public double GiroGraus;
-      public string Camada;
-    }
-
-    private sealed class LinhaInventario
-    {
-      public string Especie;
-      public string NomeComum;
-      public string NomeCientifico;
-      public string Origem;
-      public int N;
-      public double AlturaMedia;
-      public double CopaMedia;
-    }
-
     private sealed class ArvoreWeb
     {
       public IDictionary<string, object> Atributos;

@@ -241,80 +241,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
             }
         }
 
-        private sealed class EnvioPortal
-        {
-            public Func<GeoNodeEnvioClient, CancellationToken, Task<string>> conferirAntes;
-            public GeoNodeEnvioClient cliente;
-            public ProgressoTarefa pt;
-            public CancellationToken ct;
-            public string execucao;
-            public EnviarForm form;
-            public UsuarioPortal usuario;
-
-            internal Task<UsuarioPortal> ObterUsuario(CancellationToken c)
-            {
-                return cliente.UsuarioAsync(c);
-            }
-
-            internal Task<string> Conferir(CancellationToken c)
-            {
-                return conferirAntes(cliente, c);
-            }
-
-            internal Task<RecursoCriado> Acompanhar()
-            {
-                return cliente.AcompanharAsync(execucao, new Progress<string>(MostrarDetalhe), ct);
-            }
-
-            internal void MostrarDetalhe(string s)
-            {
-                pt.Detalhe(s);
-            }
-        }
-
-        private sealed class EnvioArquivos
-        {
-            public long ultimoMostrado;
-            public Stopwatch sw;
-            public List<ArquivoEnvio> arquivos;
-            public Progress<(long, long)> prog;
-            public RecursoCriado recurso;
-            public List<string> palavras;
-            public EnvioPortal envio;
-
-            /// <summary>
-            /// Throttles the UI so it updates after at least 1 MiB (1,048,576 bytes) more has been
-            /// sent, or when the upload is complete.
-            /// </summary>
-            internal void MostrarProgresso((long enviados, long total) p)
-            {
-                // Atualiza a cada 1 MB enviado ou no fim
-                if (p.enviados - ultimoMostrado < 1024 * 1024 && p.enviados < p.total)
-                    return;
-                ultimoMostrado = p.enviados;
-                // Math.Max avoids dividing by zero on an empty upload. For example, 5 MiB of 20
-                // MiB shows 25.
-                envio.pt.Pct((int)(100d * p.enviados / Math.Max(1L, p.total)));
-                envio.pt.Detalhe(DetalheEnvio(p.enviados, p.total, sw.Elapsed));
-            }
-
-            internal Task<string> Enviar()
-            {
-                return envio.cliente.EnviarAsync(arquivos, prog, envio.ct);
-            }
-
-            internal Task GravarMetadados()
-            {
-                return envio.cliente.MetadadosAsync(recurso.Pk, envio.form.Titulo, envio.form.Resumo, palavras, envio.ct);
-            }
-
-            internal Task<AcessoPortal> DefinirVisibilidade()
-            {
-                // Group id 0 is sent when no group was chosen.
-                return envio.cliente.VisibilidadeAsync(recurso.Pk, envio.form.Quem, envio.usuario.Pk, envio.form.GrupoEscolhido?.GrupoId ?? 0, envio.ct);
-            }
-        }
-
         private sealed class Modelo3dFoto
         {
             public GeorefTransform georef;
@@ -418,8 +344,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
         private sealed partial class bu
         {
-            public List<(string, Bbox)> partes;
-            public PlanoBlocos.Bloco bloco;
             public Modelo3dFotoPoligono contexto;
         }
     }
