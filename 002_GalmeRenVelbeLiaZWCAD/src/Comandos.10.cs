@@ -13,17 +13,6 @@ namespace GalmeRen.VelbeLia.ZWCAD;
 
 public partial class Comandos
 {
-    [Teigha.Runtime.CommandMethod("GMFOTO")]
-    public void Foto()
-    {
-        if (!Licenciamento.LicencaGuarda.Ok()) return;
-        var doc = Bd.DocumentManager.MdiActiveDocument;
-        // The bubble data and viewer come from GMBUBBLES, so this command depends on it having run
-        // in this session.
-        if (_dataAtual == null || _viewerAtual == null) { doc.Editor.WriteMessage("\nRode GMBUBBLES primeiro (para carregar as bolhas do E57)."); return; }
-        AbrirFotoLoop(doc);
-    }
-
     /// <summary>Pede um clique numa bolha e abre a foto dela.</summary>
     void AbrirFotoLoop(Bricscad.ApplicationServices.Document doc)
     {
@@ -141,55 +130,6 @@ public partial class Comandos
         return criadas;
     }
 
-    /// <summary>Une a nuvem E57 ao desenho via _-POINTCLOUDATTACH, numa camada própria.</summary>
-    void AnexarNuvemE57(Bricscad.ApplicationServices.Document doc, string e57)
-    {
-        // Camada dedicada.
-        var db = doc.Database;
-        try
-        {
-            using (doc.LockDocument())
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var lt = (Teigha.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Teigha.DatabaseServices.OpenMode.ForWrite);
-                Teigha.DatabaseServices.ObjectId lid;
-                if (lt.Has(CamadaNuvemE57)) lid = lt[CamadaNuvemE57];
-                else { var l = new Teigha.DatabaseServices.LayerTableRecord { Name = CamadaNuvemE57 }; lid = lt.Add(l); tr.AddNewlyCreatedDBObject(l, true); }
-                // Making the cloud layer current is what puts the attached cloud on it, and the
-                // layer stays current afterwards. If this block throws, the cloud goes on whatever
-                // layer was current.
-                db.Clayer = lid;
-                tr.Commit();
-            }
-        }
-        catch { }
-
-        // The file path is quoted so that paths with spaces reach the prompt as one answer. The
-        // rest of the script answers the attach prompts, then sets realistic shading and zooms to
-        // extents.
-        var cmd = "._-POINTCLOUDATTACH\n\"" + e57 + "\"\n" + RespostasAnexoNuvem(e57)
-                + "._SHADEMODE\n_R\n"
-                + "._ZOOM\n_E\n";
-        // SendStringToExecute runs only after this command returns. The current layer must
-        // therefore already be set, so that the attached cloud lands on the dedicated layer.
-        doc.SendStringToExecute(cmd, true, false, true);
-    }
-
-    /// <summary>Respostas aos prompts do _-POINTCLOUDATTACH depois do caminho. Antes da V26 há uma resposta a mais,
-    /// exceto para .bpc/.rcs/.rcp.</summary>
-    internal static string RespostasAnexoNuvem(string? arquivo)
-    {
-        // Before V26 the answers start with an extra newline and use a different order, except for
-        // .bpc, .rcs and .rcp files. A null or empty path always gets the V26 answers.
-        if (BricscadAntesV26() && !string.IsNullOrEmpty(arquivo))
-        {
-            string ext = (Path.GetExtension(arquivo) ?? "").ToLowerInvariant();
-            if (ext != ".bpc" && ext != ".rcs" && ext != ".rcp")
-                return "\n0,0,0\n0\n1\n";
-        }
-        return "0,0,0\n1\n0\n";
-    }
-
     /// <summary>True se o BricsCAD em execução é anterior à V26.</summary>
     static bool BricscadAntesV26()
     {
@@ -202,80 +142,6 @@ public partial class Comandos
         }
         // A major version of 0, from a failed or missing read, is treated as V26 or later.
         return _bricscadMaior > 0 && _bricscadMaior < 26;
-    }
-
-    public static double EscalaMetros(Teigha.DatabaseServices.Database db)
-    {
-        try
-        {
-            // This gives drawing units per metre. For example, Millimeters gives 1000, Feet gives
-            // about 3.2808, and unknown or unset units give 1.
-            return db.Insunits switch
-            {
-                Teigha.DatabaseServices.UnitsValue.Millimeters => 1000,
-                Teigha.DatabaseServices.UnitsValue.Centimeters => 100,
-                Teigha.DatabaseServices.UnitsValue.Decimeters => 10,
-                Teigha.DatabaseServices.UnitsValue.Meters => 1,
-                Teigha.DatabaseServices.UnitsValue.Kilometers => 0.001,
-                Teigha.DatabaseServices.UnitsValue.Inches => 1 / 0.0254,
-                Teigha.DatabaseServices.UnitsValue.Feet => 1 / 0.3048,
-                _ => 1.0
-            };
-        }
-        catch { return 1.0; }
-    }
-
-    static string? EscolherE57()
-    {
-        using var dlg = new OpenFileDialog
-        {
-            Title = "Escolha o arquivo .e57 (fotos + nuvem)",
-            Filter = "Nuvem/panoramas E57 (*.e57)|*.e57|Todos (*.*)|*.*",
-            CheckFileExists = true
-        };
-        // The dialog opens in the first of these folders that exists.
-        foreach (var d in new[] { @"E:\Levantamentos\SLAM X120GOV2", @"E:\", @"C:\" })
-            if (Directory.Exists(d)) { dlg.InitialDirectory = d; break; }
-        return dlg.ShowDialog() == DialogResult.OK ? dlg.FileName : null;
-    }
-
-    /// <summary>
-    /// The cache folder is keyed by the sanitized file name plus the file size. For example, "scan
-    /// 1.e57" of 1234 bytes maps to ...\e57\scan 1_1234. Two files with the same name and size
-    /// share a folder, and an unreadable file gets size 0.
-    /// </summary>
-    static string PastaCache(string e57)
-    {
-        long tamanho = 0;
-        try { tamanho = new FileInfo(e57).Length; } catch { }
-        var nome = Path.GetFileNameWithoutExtension(e57);
-        foreach (var c in Path.GetInvalidFileNameChars()) nome = nome.Replace(c, '_');
-        var assin = tamanho.ToString(CultureInfo.InvariantCulture);
-        return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "GalmeRen", "VelbeLia", "e57", nome + "_" + assin);
-    }
-
-    /// <summary>Roda o trabalho pesado em segundo plano com a barra de progresso e o botão Cancelar (o editor segue livre).</summary>
-    static async Task ExecutarComEsperaAsync(string texto, Action<CancellationToken> trabalho)
-    {
-        // Only the first line becomes the title, with trailing dots and ellipses removed. For
-        // example, "Extraindo...\n(fotos)" gives the title "Extraindo" and the stage text "fotos".
-        var msg = (texto ?? "Processando").Split('\n')[0].TrimEnd('.', '…');
-        using var pt = ProgressoTarefa.Iniciar(msg, "pode levar alguns minutos na primeira vez",
-            m => { try { Bd.DocumentManager.MdiActiveDocument.Editor.WriteMessage(m); } catch { } },
-            (msg, 1));
-        var ct = pt.PermitirCancelar("parando a extração…");
-        try
-        {
-            pt.Etapa(0, texto?.Contains('\n') == true ? texto[(texto.IndexOf('\n') + 1)..].Trim('(', ')') : "");
-            // The work runs on the thread pool and receives the cancel token. Cancellation and
-            // errors mark the progress as failed and are then rethrown to the caller.
-            await Task.Run(() => trabalho(ct));
-            pt.Concluir();
-        }
-        catch (OperationCanceledException) { pt.Falhar("Cancelado."); throw; }
-        catch (Exception e) { pt.Falhar(e.Message); throw; }
     }
 
     /// <summary>Cadastro de árvores do portal no desenho: bloco 3D da espécie quando o catálogo a conhece, ponto nos
@@ -425,33 +291,5 @@ public partial class Comandos
             doc?.SendStringToExecute("\x1b\x1b" + "._SHADEMODE\n_R\n" + (aplicarPdSize ? "._PDMODE\n3\n" : ""), true, false, true);
         }
         catch (Exception e) { Erro(e); }
-    }
-
-    /// <summary>Apaga do desenho as entidades das camadas GEOM_CADASTRO_ARVORES* (a importação anterior é trocada
-    /// pela do estado atual). Retorna quantas foram apagadas.</summary>
-    static int ApagarCadastroAnterior(Bricscad.ApplicationServices.Document doc)
-    {
-        int n = 0;
-        using (doc.LockDocument())
-        using (var tr = doc.Database.TransactionManager.StartTransaction())
-        {
-            var mid = (Teigha.DatabaseServices.BlockTableRecord)tr.GetObject(Teigha.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), Teigha.DatabaseServices.OpenMode.ForRead);
-            foreach (Teigha.DatabaseServices.ObjectId id in mid)
-            {
-                var e = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead) as Teigha.DatabaseServices.Entity;
-                if (e is null) continue;
-                // Only block references and points are erased. Other entity types on these layers
-                // stay.
-                if (e is not Teigha.DatabaseServices.BlockReference && e is not Teigha.DatabaseServices.DBPoint) continue;
-                // The match is a case-insensitive prefix, so every per-estado layer and the point
-                // layer are all caught.
-                if (!e.Layer.StartsWith(LayerCadastro, StringComparison.OrdinalIgnoreCase)) continue;
-                ((Teigha.DatabaseServices.DBObject)e).UpgradeOpen();
-                ((Teigha.DatabaseServices.DBObject)e).Erase();
-                n++;
-            }
-            tr.Commit();
-        }
-        return n;
     }
 }
