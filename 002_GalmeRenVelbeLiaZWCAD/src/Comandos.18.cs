@@ -288,19 +288,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (espCat.Count > 0) VegBiblioteca.EscreverCatalogo(pasta, espCat);
         }
 
-        /// <summary>Subpasta da espécie dentro da biblioteca; null se o id sair da pasta da biblioteca.</summary>
-        private static string PastaDaEspecie(string pasta, string id)
-        {
-            // A null or empty id has no folder. Callers treat null as an invalid species.
-            if (string.IsNullOrEmpty(id)) return null;
-            string baseDir = Path.GetFullPath(pasta);
-            string dir = Path.GetFullPath(Path.Combine(baseDir, id));
-            string prefixo = baseDir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            // Ids such as "../x" or rooted paths resolve outside the library and are rejected. The
-            // comparison is case-insensitive, as Windows paths are.
-            return dir.StartsWith(prefixo, System.StringComparison.OrdinalIgnoreCase) ? dir : null;
-        }
-
         private static int ApagarImportacaoAnterior(Document doc)
         {
             int n = 0;

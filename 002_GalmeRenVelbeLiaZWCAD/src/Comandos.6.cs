@@ -445,36 +445,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
             return null;
         }
 
-        private async Task<string> MunicipioNuvemNoLocal(Bbox area, bool avisar = true, bool precisaCor = false)
-        {
-            if (area == null) return null;
-            var nuvens = await NuvensPublicadas();
-            NuvemPublicada melhor = null;
-            double melhorFrac = 0;
-            NuvemPublicada melhorSoGeo = null;
-            double melhorFracGeo = 0;
-            foreach (var n in nuvens)
-            {
-                if (n.Extent == null || !BoxsSobrepoem(area, n.Extent)) continue;
-                // Fraction is of the requested area, not of the cloud; the 1e-9 floor avoids
-                // dividing by zero for a degenerate box.
-                double frac = AreaSobreposta(area, n.Extent) / Math.Max(1e-9, AreaBbox(area));
-                // When colour is required, clouds without RGB are tracked separately only so the
-                // warning can name them; they are never returned.
-                if (precisaCor && !n.TemRgb) { if (Melhor(frac, n, melhorFracGeo, melhorSoGeo)) { melhorFracGeo = frac; melhorSoGeo = n; } continue; }
-                if (Melhor(frac, n, melhorFrac, melhor)) { melhorFrac = frac; melhor = n; }
-            }
-            if (avisar)
-            {
-                if (melhor != null) Ed.WriteMessage($"\n  [nuvem] nuvem de pontos no local: \"{melhor.Municipio}\" (cobre {melhorFrac:P0} da área{(melhor.TemRgb ? ", com cor RGB" : ", SEM cor RGB")}).");
-                else if (melhorSoGeo != null) Ed.WriteMessage($"\n  ⚠ [nuvem] a nuvem \"{melhorSoGeo.Municipio}\" cobre {melhorFracGeo:P0} deste local, mas NÃO TEM COR (formato de ponto {melhorSoGeo.Formato}, só geometria/intensidade — típico de SLAM). Não dá para colorir a malha com ela.");
-                else Ed.WriteMessage("\n  ⚠ [nuvem] nenhuma nuvem de pontos publicada cobre este local" + (nuvens.Count == 0 ? " (o servidor não listou nuvens)." : ". Use GMNUVENS para ver as publicadas."));
-            }
-            // Returns null when no coloured (or, if colour is not required, any) cloud overlaps
-            // the area.
-            return melhor?.Municipio;
-        }
-
         private static bool Melhor(double frac, NuvemPublicada n, double fracAtual, NuvemPublicada atual)
         {
             // First candidate is accepted only with positive overlap, so a box that merely touches

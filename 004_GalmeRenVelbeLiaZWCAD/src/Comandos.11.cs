@@ -476,4 +476,162 @@ public partial class Comandos
             return f.Selecionado?.Codigo ?? 0;
         }
     }
+
+    /// <summary>Camada vetorial: escolhe o que enviar, exporta pra GeoPackage e publica.</summary>
+    private async Task EnviarCamadaAsync()
+    {
+        if (!LicencaGuarda.Ok()) return;
+        if (!MotorFormatosOk("Enviar Camada")) return;
+        int epsg = SistemaParaEnviar("Enviar Camada");
+        // A value of zero or below means no coordinate system was chosen, which cancels the
+        // command.
+        if (epsg <= 0) return;
+
+        int qual = Mensagem.Escolher(null,
+            "O que você quer enviar ao portal?",
+            "Enviar Camada", Mensagem.Tipo.Pergunta,
+            "Seleção na tela", "Uma camada", "Todo o desenho", "Cancelar");
+        List<ObjectId> ids;
+        string nomeSugerido;
+        if (qual == 0) { ids = PedirSelecao(); nomeSugerido = NomeDesenho(); }
+        else if (qual == 1)
+        {
+            ids = PedirCamada();
+            // For a single layer, the suggested name comes from the first entity's layer. It
+            // stays null when that layer cannot be read.
+            nomeSugerido = ids != null && ids.Count > 0 ? CamadaDe(ids[0]) : null;
+        }
+        else if (qual == 2) { ids = PedirTudo(); nomeSugerido = NomeDesenho(); }
+        else return;
+
+        // A null result (prompt cancelled) and an empty selection get the same warning.
+        if (ids == null || ids.Count == 0)
+        {
+            Mensagem.Mostrar(null, "Nada selecionado para enviar.", "Enviar Camada", Mensagem.Tipo.Aviso);
+            return;
+        }
+
+        GeorefTransform gt = LerGeoref();
+        string pasta = PastaTemporariaEnvio();
+        string gpkg = Path.Combine(pasta, ArquivoSeguro(nomeSugerido) + ".gpkg");
+        string geojson = Path.Combine(pasta, "entidades.geojson");
+        // The returned count covers only geometries written to the GeoJSON. Unsupported entity
+        // types are left out without any message.
+        int qtd = GerarGeoJson(ids, gt, geojson);
+        if (qtd == 0)
+        {
+            Mensagem.Mostrar(null, "Nenhuma geometria que o portal aceite na seleção (pontos, linhas, polilinhas, círculos, textos).",
+                "Enviar Camada", Mensagem.Tipo.Aviso);
+            // The temporary folder is already created at this point, so it is removed on the
+            // early return.
+            LimparPasta(pasta);
+            return;
+        }
+        var crs = CrsCatalog.Buscar(epsg);
+
+        await EnviarAoPortalAsync("Enviar Camada", "camada",
+            $"{qtd} feição(ões) · GeoPackage · EPSG:{epsg} {crs?.Nome}",
+            nomeSugerido, null,
+            ("Gerando o GeoPackage", async (pt, ct) =>
+            {
+                // The same EPSG is passed as both source and target, so the export writes the
+                // coordinates in that system without reprojecting them.
+                await OgrExterno.ExportarAsync(geojson, "GPKG", gpkg, epsg, epsg, ct);
+                return new List<ArquivoEnvio> { new ArquivoEnvio("base_file", gpkg) };
+            }), pasta, null);
+    }
+
+    /// <summary>Ortofoto: GeoTIFF de um arquivo do disco (preferido) ou da imagem inserida no desenho.</summary>
+    private async Task EnviarOrtofotoAsync()
+    {
+        if (!LicencaGuarda.Ok()) return;
+        if (!MotorFormatosOk("Enviar Ortofoto")) return;
+
+        int origem = Mensagem.Escolher(null,
+            "De onde vem a imagem?\n\nAceita GeoTIFF/TIF, JP2 e outras imagens georreferenciadas.",
+            "Enviar Ortofoto", Mensagem.Tipo.Pergunta,
+            "Arquivo do disco", "Imagem inserida no desenho", "Cancelar");
+        string arquivo;
+        // Null means "no crop". It is filled only when the image is picked from the drawing.
+        double[] limites = null; // recorte em m, x1 y1 x2 y2
+        if (origem == 0)
+        {
+            arquivo = EscolherArquivo("Enviar Ortofoto",
+                "Imagens georreferenciadas (*.tif;*.tiff;*.jp2;*.j2k;*.png;*.jpg;*.jpeg;*.ecw;*.img)|*.tif;*.tiff;*.jp2;*.j2k;*.png;*.jpg;*.jpeg;*.ecw;*.img|Todos os arquivos (*.*)|*.*");
+            if (arquivo == null) return;
+        }
+        else if (origem == 1)
+        {
+            var img = PedirImagemDoDesenho();
+            if (img.arquivo == null) return;
+            arquivo = img.arquivo;
+            limites = img.limites;
+        }
+        else return;
+
+        // 1. lê a imagem no GDAL (com progresso; cancelar sai sem mensagem)
+        InfoRaster info;
+        try
+        {
+            info = await ComProgressoGdal("Enviar Ortofoto", "lendo " + Path.GetFileName(arquivo), "Lendo a imagem (GDAL)",
+                ct => OgrExterno.InfoRasterAsync(arquivo, ct));
+        }
+        catch (OperationCanceledException) { return; }
+        catch (Exception ex)
+        {
+            Mensagem.Mostrar(null, "Não consegui ler a imagem:\n" + ex.Message, "Enviar Ortofoto", Mensagem.Tipo.Erro);
+            return;
+        }
+
+        // 2. CRS
+        int epsg = info.Epsg;
+        // Imagem inserida no desenho sem georreferência própria: a posição vem do desenho e o sistema é pedido.
+        bool vemDoDesenho = limites != null && (!info.Georreferenciado || info.Epsg <= 0);
+        // The system prompt also runs for disk files whose EPSG is unknown (zero or below).
+        if (vemDoDesenho || epsg <= 0)
+        {
+            epsg = SistemaParaEnviar("Enviar Ortofoto");
+            if (epsg <= 0) return;
+        }
+
+        // 3. Sem georreferência e fora do desenho não há como posicionar a imagem.
+        if (!info.Georreferenciado && !vemDoDesenho)
+        {
+            Mensagem.Mostrar(null, "Esta imagem não tem posição no mapa (não é georreferenciada).\n\nInsira a imagem no desenho, posicione-a no lugar certo e escolha \"Imagem inserida no desenho\".",
+                "Enviar Ortofoto", Mensagem.Tipo.Aviso);
+            return;
+        }
+        // When the file carries its own georeference, the drawing extent is dropped and the
+        // file's geotransform wins.
+        if (!vemDoDesenho) limites = null;
+
+        // 4. Já é GeoTIFF certinho? Manda o arquivo como está, sem conversão.
+        bool jaPronto = info.Driver == "GTiff" && info.Epsg > 0 && limites == null
+            && (Path.GetExtension(arquivo).Equals(".tif", StringComparison.OrdinalIgnoreCase)
+                || Path.GetExtension(arquivo).Equals(".tiff", StringComparison.OrdinalIgnoreCase));
+
+        string pasta = PastaTemporariaEnvio();
+        string nome = Path.GetFileNameWithoutExtension(arquivo);
+
+        var crs = CrsCatalog.Buscar(epsg);
+        string sistemaInfo =
+            $"{Path.GetFileName(arquivo)} · {info.Largura} x {info.Altura} px · {Tamanho(new FileInfo(arquivo).Length)} · EPSG:{epsg} {crs?.Nome}";
+        string aviso = jaPronto ? null : "A imagem será convertida para GeoTIFF (formato que o portal publica) antes do envio.";
+
+        // A local copy of the extent is captured by the lambda, so it does not depend on later
+        // changes to limites.
+        double[] lim = limites;
+        await EnviarAoPortalAsync("Enviar Ortofoto", "ortofoto", sistemaInfo,
+            nome, aviso,
+            ("Convertendo para GeoTIFF", async (pt, ct) =>
+            {
+                // A file that is already ready is uploaded from its original path, and nothing
+                // is written to the temporary folder.
+                if (jaPronto) return new List<ArquivoEnvio> { new ArquivoEnvio("base_file", arquivo) };
+                string tif = Path.Combine(pasta, ArquivoSeguro(nome) + ".tif");
+                await OgrExterno.GeoTiffAsync(arquivo, tif, epsg, lim, new Progress<int>(p => pt.Pct(p)), ct);
+                return new List<ArquivoEnvio> { new ArquivoEnvio("base_file", tif) };
+            }),
+            pasta, null);
+    }
 }

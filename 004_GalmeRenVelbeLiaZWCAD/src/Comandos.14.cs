@@ -510,5 +510,178 @@ namespace GalmeRen.VelbeLia.ZWCAD
             }
             catch (System.Exception e) { try { prog.Falhar(e.Message); } catch { } ed.WriteMessage("\nErro ao mapear o tour: " + e.Message); return false; }
         }
+
+        /// <summary>
+        /// Extrai a planta vetorial escolhida NO DESENHO — um bloco (rede
+        /// instalada), uma malha (Revit → exportar FBX → Insert → escolher)
+        /// ou um sólido ACIS (ConvToMesh o converte)
+        /// — grava OBJ+MTL+JSON na biblioteca do Gerenciador e devolve o caminho
+        /// do ZIP (null se cancelou). Coordenadas: CAD Y+ = norte, o OBJ vem em
+        /// metros, Z 0 = base da peça.
+        /// </summary>
+        private string ExportarPlantaDoDesenho(string pastaBiblioteca)
+        {
+            var db = Application.DocumentManager.MdiActiveDocument.Database;
+            Ed.WriteMessage("\nEscolha a planta no desenho: um bloco, uma malha "
+                + "(MESH/SubDMesh ou PolyFaceMesh) ou um 3DSOLID. Enter encerra a escolha.");
+            var filtro = new SelectionFilter(new[] {
+                new TypedValue((int)DxfCode.Start, "INSERT,MESH,POLYLINE,3DSOLID")
+            });
+            PromptSelectionResult psr = Ed.GetSelection(
+                new PromptSelectionOptions { MessageForAdding = "\nPlanta (bloco, malha ou sólido): " },
+                filtro);
+            if (psr.Status != PromptStatus.OK || psr.Value.Count == 0)
+            { Ed.WriteMessage("\n  nada escolhido.\n"); return null; }
+
+            var tris = new List<TriCor>();
+            int solidos = 0;
+            Point3d? origemBloco = null;
+            double mpu = MetrosPorUnidade(db);
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var tabCamadas = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+
+                // A origem da planta para o piso: o PONTO DE INSERÇÃO do bloco,
+                // que na rede instalada é o do tronco da peça — ele fica perto
+                // do piso, enquanto o centro da base da planta pode estar
+                // diversos metros fora da bounding box da peça (malhas de baixa
+                // resolução ou desalinhadas) e deixar a planta flutuando.
+                // Malhas e sólidos soltos: o centro da base da escolha.
+                var escolhidos = psr.Value.GetObjectIds();
+                // The insertion point is used as the origin only when exactly one entity is chosen
+                // and it is a block reference. Any multi-selection falls back to the bounding-box
+                // centre and the lowest Z.
+                if (escolhidos.Length == 1
+                    && tr.GetObject(escolhidos[0], OpenMode.ForRead) is BlockReference brBase)
+                    origemBloco = brBase.Position;
+                // The identity matrix and null are passed as the starting transform and parent for
+                // the recursive collection of triangles from the selected top-level entities. The
+                // solid count comes back through ref.
+                foreach (ObjectId id in escolhidos)
+                    Coletar((Entity)tr.GetObject(id, OpenMode.ForRead),
+                        Matrix3d.Identity, null, tr, tabCamadas, tris, ref solidos);
+                tr.Commit();
+            }
+            if (tris.Count == 0)
+            {
+                Ed.WriteMessage("\n  ⚠ nada com faces na escolha"
+                    + (solidos > 0 ? $" ({solidos} sólido(s) que este CAD não converte em malha: rode "
+                        + "CONVTOMESH/MESHSMOOTH e escolha de novo)" : "") + ".\n");
+                return null;
+            }
+
+            var vertices = tris.SelectMany(t => new[] { t.A, t.B, t.C }).ToList();
+            // vertices is never empty here, because an empty tris returned above. Without that
+            // return, Min/Max would throw on an empty sequence.
+            double minZ = vertices.Min(p => p.Z), maxZ = vertices.Max(p => p.Z);
+
+            // Origem (X,Y)/base de Z para o OBJ: o ponto de inserção do bloco
+            // (piso da rede) quando há; senão o centro da bounding box X,Y e a
+            // base da altura das malhas.
+            Point3d origem = origemBloco ?? new Point3d(
+                (vertices.Min(p => p.X) + vertices.Max(p => p.X)) / 2,
+                (vertices.Min(p => p.Y) + vertices.Max(p => p.Y)) / 2,
+                minZ);
+            // A altura é o quanto a peça sobe acima da base: num bloco (rede
+            // instalada), do tronco até o ponto mais alto — o que o Revit exportou;
+            // numa malha solta, a bounding box.
+            double alturaM = (maxZ - origem.Z) * mpu;
+            string unidade = db.Insunits.ToString();
+            // Fallback: INSUNITS vazio/errado (desenho costuma sair assim do
+            // GeoMunicípios — veja "sem unidade no desenho"). Alturas reais de
+            // poste/transformador são 1–80 m; uma altura impossível é sinal de
+            // que as coordenadas do DXF estão em METROS: a peça veio em ~milha
+            // de altura. Reexporta assumindo 1 un = 1 m.
+            if ((alturaM < 0.1 || alturaM > 80) && mpu != 1
+                && maxZ - origem.Z >= 0.1 && maxZ - origem.Z <= 80)
+            {
+                Ed.WriteMessage($"\n  o INSUNITS diz {db.Insunits}, o que daria "
+                    + $"{alturaM:0.####} m; o desenho está em metros (coordenadas do "
+                    + $"GeoMunicípios): vale {maxZ - origem.Z:0.##} m.");
+                mpu = 1;
+                alturaM = maxZ - origem.Z;
+                unidade = "metros (INSUNITS " + db.Insunits + " ignorado: altura impossível)";
+            }
+            // This runs after the unit fallback, so it judges the final height. A flat or
+            // downward-lying selection produces no export.
+            if (alturaM <= 0.05)
+            {
+                Ed.WriteMessage($"\n  ⚠ a planta escolhida tem {alturaM:0.###} m de altura "
+                    + "acima do ponto de base: confira a unidade (INSUNITS) e o desenho.\n");
+                return null;
+            }
+
+            // OBJ (Y da peça = Z do mundo, é o que o viewer assume) + MTL com a
+            // cor verdadeira de cada entidade. Wavefront usa vértices indexados:
+            // os triângulos do CAD geram três entradas próprias cada.
+            var inv = CultureInfo.InvariantCulture;
+            var obj = new StringBuilder("# GeoMunicípios: planta exportada do desenho (Gerenciador de Plantas)\n");
+            obj.Append("mtllib modelo.mtl\n");
+            var mtl = new StringBuilder("# cores das entidades do desenho\n");
+            var cores = tris.Select(t => t.Cor).Distinct().ToList();
+            foreach (var cor in cores)
+                mtl.Append($"newmtl cor_{cor.R:X2}{cor.G:X2}{cor.B:X2}\n"
+                    + $"Kd {(cor.R / 255.0).ToString("0.###", inv)} "
+                    + $"{(cor.G / 255.0).ToString("0.###", inv)} "
+                    + $"{(cor.B / 255.0).ToString("0.###", inv)}\nd 1\nillum 1\n\n");
+            int vi = 1;
+            // The material names are built from the same R/G/B hex as in the MTL loop, so each
+            // usemtl matches a newmtl written above.
+            foreach (var grupo in tris.GroupBy(t => t.Cor))
+            {
+                obj.Append($"usemtl cor_{grupo.Key.R:X2}{grupo.Key.G:X2}{grupo.Key.B:X2}\n");
+                foreach (var tri in grupo)
+                {
+                    // The OBJ axes are remapped: X stays, drawing Z becomes OBJ Y (up) and OBJ Z
+                    // is minus drawing Y, so north points along −Z. All values are shifted to the
+                    // origin first and then scaled to metres.
+                    foreach (Point3d p in new[] { tri.A, tri.B, tri.C })
+                        obj.Append("v ").Append(((p.X - origem.X) * mpu).ToString("0.####", inv))
+                            .Append(' ').Append(((p.Z - origem.Z) * mpu).ToString("0.####", inv))
+                            .Append(' ').Append((-(p.Y - origem.Y) * mpu).ToString("0.####", inv)).Append('\n');
+                    // Every triangle writes its own three vertices, so the face indices are always
+                    // vi, vi+1, vi+2. OBJ indices start at 1, which is why vi begins at 1 and
+                    // rises by 3 per triangle across all colour groups.
+                    obj.Append($"f {vi} {vi + 1} {vi + 2}\n");
+                    vi += 3;
+                }
+            }
+
+            // The TrimEnd makes GetDirectoryName return the parent of the library folder, so the
+            // output folder sits beside the library and not inside it.
+            string raiz = Path.Combine(Path.GetDirectoryName(pastaBiblioteca.TrimEnd('\\')),
+                "plantas-do-desenho");
+            Directory.CreateDirectory(raiz);
+            string nome = "planta-" + DateTime.Now.ToString("yyyyMMdd-HHmmss");
+            string zip = Path.Combine(raiz, nome + ".zip");     // nunca sobrescreve: sempre nova
+            using (ZipArchive z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            {
+                // Only the local time, to the second, separates exports, so two exports in the
+                // same second would collide on this name and ZipFile.Open in Create mode would
+                // then fail rather than overwrite.
+                foreach (var (nomeArq, conteudo) in new[] {
+                    ("modelo.obj", obj.ToString()), ("modelo.mtl", mtl.ToString()) })
+                {
+                    // UTF-8 is written without a BOM, so the first bytes of each OBJ/MTL entry are
+                    // the header comment.
+                    using (var w = new StreamWriter(z.CreateEntry(nomeArq).Open(), new UTF8Encoding(false)))
+                        w.Write(conteudo);
+                }
+            }
+            // The metadata file shares the ZIP's name with a .json extension, next to it.
+            File.WriteAllText(Path.ChangeExtension(zip, ".json"), new JObject
+            {
+                ["altura_m"] = Math.Round(alturaM, 3),
+                ["triangulos"] = tris.Count,
+                ["cores"] = cores.Count,
+                ["unidade"] = unidade,
+                ["origem"] = origemBloco.HasValue ? "ponto de inserção do bloco" : "centro da base da escolha",
+                ["solidos_sem_malha"] = solidos,
+            }.ToString());
+
+            Ed.WriteMessage($"\n✔ planta exportada: {tris.Count} triângulos, {cores.Count} cor(es), "
+                + $"{alturaM:0.##} m de altura ({unidade}). Voltando ao Gerenciador de Plantas...\n");
+            return zip;
+        }
     }
 }

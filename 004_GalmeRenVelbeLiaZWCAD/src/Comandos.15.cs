@@ -436,4 +436,170 @@ public partial class Comandos
         }
         return dwg;
     }
+
+    static void Coletar(Entity e, Matrix3d m, Color? corBloco, Transaction tr, LayerTable camadas, List<TriCor> tris, ref int semMalha, int nivel)
+    {
+        // Recursion cap for nested block references; a nesting deeper than 12 levels adds no
+        // triangles, which also stops a block that ends up referencing itself.
+        if (nivel > 12) return;
+        // BYBLOCK dentro do bloco herda a cor do bloco.
+        Color cor = e.ColorIndex == 0 && corBloco.HasValue ? corBloco.Value
+                  : MaterialCores.CorEfetiva(e, camadas, tr) ?? corBloco ?? Color.FromArgb(90, 140, 70);
+
+        if (e is BlockReference br)
+        {
+            // Each nested level composes its transform as m * BlockTransform, so inner
+            // geometry lands in the outer block's space and then in the caller's space.
+            var def = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
+            foreach (ObjectId id in def)
+                if (tr.GetObject(id, OpenMode.ForRead) is Entity inner)
+                    Coletar(inner, m * br.BlockTransform, cor, tr, camadas, tris, ref semMalha, nivel + 1);
+            return;
+        }
+        if (e is SubDMesh sd)
+        {
+            var v = sd.Vertices;
+            var faces = sd.FaceArray;
+            for (int i = 0; i < faces.Count;)
+            {
+                // FaceArray is a flat list in which each face is its vertex count followed by
+                // that many indices; a face [4, 0, 1, 2, 3] becomes the fan (0,1,2) and
+                // (0,2,3).
+                int n = (int)faces[i++];
+                // Fan triangulation around the face's first vertex yields n-2 triangles and
+                // assumes the face is convex; a face with fewer than 3 vertices yields none.
+                for (int k = 1; k + 1 < n; k++)
+                    tris.Add(new TriCor { A = v[(int)faces[i]].TransformBy(m), B = v[(int)faces[i + k]].TransformBy(m), C = v[(int)faces[i + k + 1]].TransformBy(m), Cor = cor });
+                // Skips past the indices read above, so i lands on the next face's count.
+                i += n;
+            }
+            return;
+        }
+        if (e is PolyFaceMesh pm)
+        {
+            // Malha poliface: vértices e faces são registros à parte (PolyFaceMeshVertex e
+            // FaceRecord); índice negativo marca aresta invisível (o vértice é o valor
+            // absoluto) e zero é vértice ausente.
+            var vs = new List<Point3d>();
+            foreach (ObjectId id in pm)
+            {
+                var o = tr.GetObject(id, OpenMode.ForRead);
+                if (o is PolyFaceMeshVertex pv) vs.Add(pv.Position.TransformBy(m));
+                else if (o is FaceRecord fr)
+                {
+                    // Takes up to four indices; zeros are dropped, so a triangular FaceRecord
+                    // (fourth index 0) gives one triangle and a quad gives two.
+                    var idx = Enumerable.Range(0, 4).Select(i => Math.Abs((int)fr.GetVertexAt((short)i))).Where(i => i > 0).ToList();
+                    // Indices are 1-based into the vertices already read; a face naming a
+                    // vertex not yet seen is skipped, so vertex records must come before the
+                    // faces that use them.
+                    for (int k = 1; k + 1 < idx.Count; k++)
+                        if (idx[0] <= vs.Count && idx[k] <= vs.Count && idx[k + 1] <= vs.Count)
+                            tris.Add(new TriCor { A = vs[idx[0] - 1], B = vs[idx[k] - 1], C = vs[idx[k + 1] - 1], Cor = cor });
+                }
+            }
+            return;
+        }
+        // Entity types other than blocks, meshes, polyface meshes and solids add no triangles
+        // and are not counted in semMalha.
+        if (e is Solid3d so)
+        {
+            // Pela tesselação do próprio ZWCAD (a mesma que desenha o sólido).
+            var malha = MalhaDoSolido(so);
+            // A solid that cannot be tessellated is counted, not failed, so the caller can
+            // report how many were left out.
+            if (malha == null) { semMalha++; return; }
+            foreach (var (a, b, c) in malha)
+                tris.Add(new TriCor { A = a.TransformBy(m), B = b.TransformBy(m), C = c.TransformBy(m), Cor = cor });
+            return;
+        }
+    }
+
+    // SubDMesh.GetObjectMesh (procurado por reflexão, pode faltar na versão instalada)
+    // com um MeshFaceterData padrão; null quando não dá para tesselar.
+    static List<(Point3d, Point3d, Point3d)> MalhaDoSolido(Solid3d so)
+    {
+        try
+        {
+            // Matched by name and parameter count only, so any two-argument overload named
+            // GetObjectMesh is taken.
+            var gomId = typeof(SubDMesh).GetMethods().FirstOrDefault(x => x.Name == "GetObjectMesh" && x.GetParameters().Length == 2);
+            var mftId = typeof(SubDMesh).Assembly.GetTypes().FirstOrDefault(x => x.Name == "MeshFaceterData");
+            if (gomId == null || mftId == null) return null;
+            var data = Activator.CreateInstance(mftId);
+            // Invoked as a static method with a default-constructed MeshFaceterData; any
+            // exception here, or in the loop below, ends in the catch and returns null.
+            var resp = gomId.Invoke(null, new object[] { so, data });
+            var vertices = (resp.GetType().GetProperty("VertexArray")?.GetValue(resp)) as Point3dCollection;
+            var faces = (resp.GetType().GetProperty("FaceArray")?.GetValue(resp)) as Int32Collection;
+            if (vertices == null || faces == null) return null;
+            var tris = new List<(Point3d, Point3d, Point3d)>();
+            for (int i = 0; i < faces.Count;)
+            {
+                // Same face layout as SubDMesh.FaceArray: a count, then that many indices,
+                // fanned from the first.
+                int n = faces[i++];
+                for (int k = 1; k + 1 < n; k++) tris.Add((vertices[faces[i]], vertices[faces[i + k]], vertices[faces[i + k + 1]]));
+                i += n;
+            }
+            return tris;
+        }
+        catch { return null; }
+    }
+
+    /// <summary>Pontos de uma linha a cada "esp", incluindo o início; o fim só entra se
+    /// sobrar mais de meio espaçamento depois do último. A cota dos pontos do meio é
+    /// interpolada entre os dois extremos.</summary>
+    static List<Point3d> PontosNaLinha(Point3d a, Point3d b, double esp)
+    {
+        var pts = new List<Point3d> { a };
+        double comp = a.DistanceTo(b);
+        // Spacing is clamped to at least 0.1 so a zero or negative value cannot loop without
+        // end.
+        esp = Math.Max(0.1, esp);
+        // A zero-length line gives only the start point.
+        if (comp < 1e-9) return pts;
+        var dir = (b - a) / comp;
+        // The 1e-9 keeps a length that is an exact multiple from losing its last step to
+        // rounding; comp 10, esp 2.5 gives n 4, points at 0, 2.5, 5, 7.5, 10.
+        int n = (int)Math.Floor(comp / esp + 1e-9);
+        for (int i = 1; i <= n; i++) pts.Add(a + dir * (i * esp));
+        // With comp 10 and esp 3, points fall at 0, 3, 6, 9; the 1 m left over is not more
+        // than 1.5, so the end is not added. With comp 11 the 2 m left over adds the end at
+        // 11.
+        if (comp - n * esp > esp * 0.5) pts.Add(b);
+        return pts;
+    }
+
+    /// <summary>Pontos a cada "esp" dentro da polilinha (grade triangular: linhas
+    /// alternadas deslocadas de meio espaçamento), todos na cota z.</summary>
+    static List<Point3d> PontosNaArea(IList<Point2d> poli, double z, double esp)
+    {
+        var pts = new List<Point3d>();
+        double xmin = poli.Min(p => p.X), xmax = poli.Max(p => p.X);
+        double ymin = poli.Min(p => p.Y), ymax = poli.Max(p => p.Y);
+        // Row spacing is esp·√3/2, so each point is esp from its neighbours in the same row
+        // and in the next row (esp 2 gives rows about 1.732 apart). The first row and column
+        // start half a step in from the bounding box.
+        double alt = esp * Math.Sqrt(3) / 2, x0 = xmin + esp / 2, y0 = ymin + alt / 2;
+        int linha = 0;
+        // No guard on esp here: zero spacing would never advance y or x.
+        for (double y = y0; y <= ymax; y += alt, linha++)
+        {
+            // Odd rows shift by half a spacing, which makes the grid triangular.
+            double xs = x0 + (linha % 2 == 1 ? esp / 2 : 0);
+            for (double x = xs; x <= xmax; x += esp)
+                if (Dentro(poli, x, y)) pts.Add(new Point3d(x, y, z));
+        }
+        return pts;
+    }
+
+    static bool Dentro(IList<Point2d> p, double x, double y)
+    {
+        bool d = false;
+        for (int i = 0, j = p.Count - 1; i < p.Count; j = i++)
+            if ((p[i].Y > y) != (p[j].Y > y) && x < (p[j].X - p[i].X) * (y - p[i].Y) / (p[j].Y - p[i].Y) + p[i].X)
+                d = !d;
+        return d;
+    }
 }

@@ -1286,5 +1286,28 @@ namespace GalmeRen.VelbeLia.ZWCAD
             }
             return true;
         }
+
+        /// <summary>
+        /// Win32 GetClassNameW writes at most the given count of characters, including the
+        /// terminating null, into the buffer.
+        /// </summary>
+        [DllImport("user32.dll", CharSet = CharSet.Unicode, EntryPoint = "GetClassNameW")]
+        private static extern int TbGetClassName(IntPtr janela, StringBuilder nome, int tamanho);
+
+        [DllImport("user32.dll", EntryPoint = "UpdateWindow")]
+        private static extern bool TbRepintar(IntPtr janela);
+
+        /// <summary>
+        /// Returns the window class name of a native handle; a handle with no readable class yields
+        /// an empty string because the return count is ignored.
+        /// </summary>
+        private static string TbClasseJanela(IntPtr janela)
+        {
+            // A class name fits in 256 characters, so the buffer capacity is passed as the maximum
+            // length.
+            var nome = new StringBuilder(256);
+            TbGetClassName(janela, nome, nome.Capacity);
+            return nome.ToString();
+        }
     }
 }

@@ -404,5 +404,85 @@ namespace GalmeRen.VelbeLia.ZWCAD
             }
             catch (System.Exception ex) { Erro(ex); }
         }
+
+        /// <summary>
+        /// Creates the layer only when it is missing. The upgrade to write happens only on that
+        /// path, so an existing layer is left untouched and its properties are not reset.
+        /// </summary>
+        private static void GarantirCamadaSup(Database db, string nome)
+        {
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                LayerTable lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+                if (!lt.Has(nome)) { lt.UpgradeOpen(); LayerTableRecord ltr = new LayerTableRecord(); ltr.Name = nome; lt.Add(ltr); tr.AddNewlyCreatedDBObject(ltr, true); }
+                tr.Commit();
+            }
+        }
+
+        [CommandMethod("GMSUPAPAGAR")]
+        public void ApagarTriangulos()
+        {
+            try
+            {
+                if (!LicencaGuarda.Ok()) return;
+                Document doc = Application.DocumentManager.MdiActiveDocument;
+                if (doc == null) return;
+                if (!GarantirSuperficieAtual(doc)) { Ed.WriteMessage("\n⚠ Não achei superfície na camada GEOM_SUPERFICIE. Rode \"Nova Superfície\" primeiro.\n"); return; }
+                Ed.WriteMessage("\nClique DENTRO dos triângulos a remover (Enter/Esc encerra).\n");
+                SuperficieTin tin = SuperficieBuilder.Atual;
+                int removidos = 0;
+                while (true)
+                {
+                    PromptPointOptions ppo = new PromptPointOptions("\nPonto dentro do triângulo: "); ppo.AllowNone = true;
+                    PromptPointResult ppr = Ed.GetPoint(ppo);
+                    if (ppr.Status != PromptStatus.OK) break;
+                    int idx = TrianguloEm(tin, ppr.Value.X, ppr.Value.Y);
+                    if (idx < 0) { Ed.WriteMessage("\n  (nenhum triângulo aqui)"); continue; }
+                    // Only the triangle entry is removed. Its points stay in Pontos, so vertex
+                    // indices used by the other triangles remain valid.
+                    tin.Triangulos.RemoveAt(idx);
+                    SuperficieBuilder.Redesenhar(doc, "GEOM_SUPERFICIE");
+                    // Regen failures are ignored, because the surface has already been redrawn and
+                    // the removal still counts.
+                    try { VistaHelper.Regen(doc.Editor); } catch { }
+                    removidos++;
+                }
+                // The render refresh runs once at the end, and only if something changed, rather
+                // than after every click.
+                if (removidos > 0) { MaterialCores.ForcarRenderizacao(); Ed.WriteMessage($"\n✔ {removidos} triângulo(s) removido(s). Rode \"Curvas de Nível\" de novo para atualizar.\n"); }
+            }
+            catch (System.Exception ex) { Erro(ex); }
+        }
+
+        [CommandMethod("GMSUPLIMPAR")]
+        public void LimparSuperficie()
+        {
+            try
+            {
+                if (!LicencaGuarda.Ok()) return;
+                Document doc = Application.DocumentManager.MdiActiveDocument;
+                if (doc == null) return;
+                if (!GarantirSuperficieAtual(doc)) { Ed.WriteMessage("\n⚠ Não achei superfície na camada GEOM_SUPERFICIE. Rode \"Nova Superfície\" primeiro.\n"); return; }
+                double lim = PedirDouble("\nRemover triângulos com aresta maior que <20>: ", 20);
+                SuperficieTin tin = SuperficieBuilder.Atual;
+                int antes = tin.Triangulos.Count;
+                // This checks first whether every triangle would be removed, and if so refuses to
+                // change anything. Without it, a small limit would silently empty the whole
+                // surface. An empty triangle list counts as "all removed", so in that case the
+                // command also stops here.
+                if (tin.Triangulos.Count(t => MaxArestaTri(tin, t) > lim) == antes)
+                {
+                    Ed.WriteMessage($"\n⚠ Com {lim:0.##} m TODOS os {antes} triângulos sairiam (a superfície inteira). Nada foi removido: use um valor maior.\n"); return;
+                }
+                // MaxArestaTri is evaluated a second time here, against the same limit, so this
+                // removes exactly the set counted above.
+                tin.Triangulos.RemoveAll(t => MaxArestaTri(tin, t) > lim);
+                int removidos = antes - tin.Triangulos.Count;
+                SuperficieBuilder.Redesenhar(doc, "GEOM_SUPERFICIE");
+                MaterialCores.ForcarRenderizacao();
+                Ed.WriteMessage($"\n✔ {removidos} triângulo(s) com aresta > {lim:0.##} m removido(s). Rode \"Curvas de Nível\" para atualizar.\n");
+            }
+            catch (System.Exception ex) { Erro(ex); }
+        }
     }
 }

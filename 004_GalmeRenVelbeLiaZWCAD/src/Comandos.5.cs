@@ -484,5 +484,101 @@ namespace GalmeRen.VelbeLia.ZWCAD
             }
             catch (Exception e) { Ed.WriteMessage("\n  ⚠ [nuvens] " + e.Message); }
         }
+
+        /// <summary>Extrai os triângulos das malhas na camada indicada (PolyFaceMesh, SubDMesh ou Face).
+        /// Cada face quadrilateral é expandida em 2 triângulos.</summary>
+        private static List<double[][]> ExtrairTriangulos(Bricscad.ApplicationServices.Document doc, string camada)
+        {
+            var tris = new List<double[][]>();
+            var db = doc.Database;
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                foreach (ObjectId id in ms)
+                {
+                    var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
+                    if (ent == null || ent.Layer != camada) continue;
+
+                    // PolyFaceMesh
+                    if (ent is PolyFaceMesh pfm)
+                    {
+                        var verts = new List<Point3d>();
+                        // The same enumeration holds vertices and face records. The first loop
+                        // keeps only the vertices, so indices match their order.
+                        foreach (ObjectId vid in pfm)
+                        {
+                            var v = tr.GetObject(vid, OpenMode.ForRead) as PolyFaceMeshVertex;
+                            if (v != null) verts.Add(v.Position);
+                        }
+                        foreach (ObjectId fid in pfm)
+                        {
+                            var f = tr.GetObject(fid, OpenMode.ForRead) as FaceRecord;
+                            if (f == null) continue;
+                            // PolyFace indices are 1-based and negative for invisible edges, hence
+                            // Abs and minus 1. An unused fourth corner is 0, which makes d = -1
+                            // and skips the second triangle.
+                            int a = Math.Abs(f.GetVertexAt(0)) - 1;
+                            int b = Math.Abs(f.GetVertexAt(1)) - 1;
+                            int c = Math.Abs(f.GetVertexAt(2)) - 1;
+                            int d = Math.Abs(f.GetVertexAt(3)) - 1;
+                            if (a >= 0 && b >= 0 && c >= 0 && a < verts.Count && b < verts.Count && c < verts.Count)
+                                tris.Add(new[] { Pt3(verts[a]), Pt3(verts[b]), Pt3(verts[c]) });
+                            // A fourth index equal to the third marks a triangle stored as a quad,
+                            // so no second triangle is added.
+                            if (d >= 0 && d < verts.Count && d != c)
+                                tris.Add(new[] { Pt3(verts[a]), Pt3(verts[c]), Pt3(verts[d]) });
+                        }
+                        continue;
+                    }
+
+                    // SubDMesh — FaceArray: n, índices da face..., n, índices da face...
+                    if (ent is SubDMesh sd)
+                    {
+                        var y = sd.Vertices;
+                        var arr = sd.FaceArray;
+                        int iF = 0;
+                        while (iF < arr.Count)
+                        {
+                            int n = arr[iF++];
+                            // Faces with fewer than 3 vertices are skipped by jumping over their n
+                            // indices, which keeps the FaceArray cursor aligned.
+                            if (n < 3) { iF += n; continue; }
+                            var idx = new int[n];
+                            for (int k = 0; k < n; k++) idx[k] = arr[iF++];
+                            // A fan from the first vertex gives n - 2 triangles. For example, a
+                            // quad gives 2 and a pentagon gives 3. This is correct only for convex
+                            // faces.
+                            for (int k = 1; k < n - 1; k++)   // fan triangulation (face convexa)
+                                tris.Add(new[]
+                                {
+                                    Pt3(y[idx[0]]), Pt3(y[idx[k]]), Pt3(y[idx[k + 1]])
+                                });
+                        }
+                        continue;
+                    }
+
+                    // Face 3D avulsa.
+                    if (ent is Face f3)
+                    {
+                        var pa = f3.GetVertexAt(0);
+                        var pb = f3.GetVertexAt(1);
+                        var pc = f3.GetVertexAt(2);
+                        var pd = f3.GetVertexAt(3);
+                        tris.Add(new[] { Pt3(pa), Pt3(pb), Pt3(pc) });
+                        // A 3D face whose third and fourth corners are equal is a triangle, so
+                        // only one triangle is emitted.
+                        if (!pc.IsEqualTo(pd))
+                            tris.Add(new[] { Pt3(pa), Pt3(pc), Pt3(pd) });
+                    }
+                }
+                tr.Commit();
+            }
+            return tris;
+        }
+
+        private static double[] Pt3(Point3d p)
+        {
+            return new[] { p.X, p.Y, p.Z };
+        }
     }
 }

@@ -391,4 +391,330 @@ public partial class Comandos
     /// <summary>Lê o sistema de referência do desenho.</summary>
     internal static GeorefTransform LerGeoref() => XDataHelper.LerGeoref() ?? new GeorefTransform();
 
+
+    /// <summary>
+    /// Converte a nuvem baixada (.laz) no índice nativo do ZWCAD (.rcs), que é o que
+    /// se anexa. Sem conversor, ou se a conversão não concluir, devolve o arquivo original.
+    /// </summary>
+    private static async Task<string> PrepararNuvemAsync(string las)
+    {
+        // Empty paths and files that are already indexed (.rcs or .rcp) pass through
+        // unchanged.
+        if (string.IsNullOrEmpty(las) || EhRcs(las)) return las;
+        if (!ConversorRcs.Disponivel) return las;   // sem conversor: anexa o que tem
+
+        string pasta = Path.Combine(PluginApp.Cache.Raiz, "indice_nuvem");
+        string rcs = ConversorRcs.CaminhoRcs(las, pasta);
+        // A ready .rcs index is reused only if it is not older than the source file; a newer
+        // .laz forces a new conversion.
+        if (ConversorRcs.Pronto(rcs) && File.GetLastWriteTimeUtc(rcs) >= File.GetLastWriteTimeUtc(las))
+        {
+            Ed.WriteMessage("\n  [nuvem] índice .rcs já pronto — anexa sem converter.");
+            return rcs;
+        }
+        // Converter um LAZ grande demora: o andamento aparece numa janela com barra.
+        var prog = ZWCAD.Ui.ProgressoTarefa.Atual;
+        // Only a progress window opened here is concluded or failed here; one that belongs to
+        // a running task is left to its owner.
+        bool propria = prog == null || prog.Terminou;
+        if (propria)
+        {
+            // The single step is a track that moves smoothly, so the real percentage replaces
+            // a title that would sit at 0%.
+            prog = ZWCAD.Ui.ProgressoTarefa.Iniciar("Nuvem de pontos",
+                "convertendo para o formato do ZWCAD (.rcs)", Ed.WriteMessage, ("Convertendo para .rcs", 1));
+            prog.Etapa(0, null);
+        }
+        var ct = prog.PermitirCancelar("a nuvem não será anexada");
+        // 1 etapa que avança aos poucos: % real, no lugar do título parado em 0%.
+        var trilha = prog.Trilha("Conversão para .rcs");
+        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var reportar = new Progress<string>(linha =>
+        {
+            // Progress lines carry two numbers, done and total; only lines starting with "[P]"
+            // with a positive total move the bar.
+            var m = Regex.Match(linha ?? "", @"(\d+)\D+(\d+)");   // progresso "P"
+            if (linha != null && linha.StartsWith("[P]") && m.Success
+                && int.TryParse(m.Groups[2].Value, out var tot) && tot > 0
+                && int.TryParse(m.Groups[1].Value, out var feitos))
+            {
+                // Integer percentage clamped to 100; for example 37 of 120 gives 30.
+                int pct = Math.Min(100, feitos * 100 / tot);
+                trilha.Report(pct);
+                prog.Detalhe($"convertendo para .rcs — {pct}%");
+            }
+            else if (!string.IsNullOrEmpty(linha) && !linha.StartsWith("[P]"))
+                prog.Detalhe(linha);
+        });
+        Ed.WriteMessage("\n  [nuvem] convertendo para .rcs em segundo plano (andamento na janela da tarefa)...");
+        try
+        {
+            var convertido = await ConversorRcs.ConverterAsync(las, pasta, reportar, ct);
+            // The bar is set to 100 after the call even when conversion did not finish, so it
+            // never stays stuck partway.
+            trilha.Report(100);
+            if (convertido != null)
+            {
+                Ed.WriteMessage($"\n  [nuvem] convertida para .rcs em {sw.Elapsed.TotalSeconds:F0} s ({new FileInfo(convertido).Length / 1048576.0:N0} MB).");
+                if (propria) prog.Concluir();
+                return convertido;
+            }
+            // A null result with cancellation requested means the user cancelled; returning
+            // null stops the partial cloud from being attached.
+            if (ct.IsCancellationRequested)
+            {
+                Ed.WriteMessage("\n  [nuvem] conversão cancelada — a nuvem não foi anexada.");
+                if (propria) prog.Falhar("cancelado");
+                return null;
+            }
+            Ed.WriteMessage("\n  [nuvem] o conversor do ZWCAD não concluiu.");
+        }
+        catch (OperationCanceledException)
+        {
+            Ed.WriteMessage("\n  [nuvem] conversão cancelada — a nuvem não foi anexada.");
+            if (propria) prog.Falhar("cancelado");
+            return null;
+        }
+        catch (Exception e)
+        {
+            Ed.WriteMessage("\n  [nuvem] conversão .rcs falhou (" + Resumo1(e.Message) + ").");
+        }
+        if (propria) prog.Concluir("sem conversão");
+        // Any other failure falls back to the original file, because attaching the .laz
+        // directly still works.
+        return las;   // sem conversão não é erro: anexa o .laz como estava
+    }
+
+    // alguma camada-classe (criada por GMNUVEMCLASSIFICAR) com algum objeto
+    private static bool AlgumaCamadaComNuvem(Database db)
+    {
+        try
+        {
+            var nomes = new HashSet<string>(_camadasClasse.Values, StringComparer.OrdinalIgnoreCase);
+            using var tr = db.TransactionManager.StartTransaction();
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            foreach (ObjectId id in ms)
+            {
+                // Stops at the first entity on a class layer; the scan is only for information,
+                // and any error counts as "no cloud".
+                if (tr.GetObject(id, OpenMode.ForRead) is Teigha.DatabaseServices.Entity e && nomes.Contains(e.Layer))
+                {
+                    tr.Commit();
+                    return true;
+                }
+            }
+            tr.Commit();
+        }
+        catch { /* só informativo */ }
+        return false;
+    }
+
+    // estado ATUAL das camadas-classe deste desenho (ligada/desligada), para a
+    // janela de escolha abrir marcada como está AGORA
+    private static Dictionary<string, bool> EstadoClasses(Database db)
+    {
+        var r = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            using var tr = db.TransactionManager.StartTransaction();
+            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+            foreach (var kv in _camadasClasse)
+            {
+                if (lt.Has(kv.Value))
+                {
+                    var rec = (LayerTableRecord)tr.GetObject(lt[kv.Value], OpenMode.ForRead);
+                    // Only class layers that exist are listed; a drawing with none gives an empty
+                    // dictionary.
+                    r[kv.Key] = !rec.IsOff;
+                }
+            }
+            tr.Commit();
+        }
+        catch { /* sem camadas-classe ainda */ }
+        return r;
+    }
+
+    // liga SÓ as camadas-classe marcadas e desliga as demais
+    // — decisão é do usuário, visualizável antes de classificar de novo
+    private static void AplicarVisibilidade(Database db, List<string> visiveis)
+    {
+        var doc = Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+        if (doc is null)
+            return;
+        // alterar o BD do desenho exige o doc-lock; qualquer falha aqui é
+        // engolida
+        try
+        {
+            using (doc.LockDocument())
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite);
+            // uma camada-classe não pode ser a ATUAL (não dá para desligá-la)
+            // — volta o Clayer para a 0 antes de mexer
+            try { if (lt.Has("0")) db.Clayer = lt["0"]; } catch { }
+            foreach (var kv in _camadasClasse)
+            {
+                if (!lt.Has(kv.Value))
+                    continue;
+                var rec = (LayerTableRecord)tr.GetObject(lt[kv.Value], OpenMode.ForWrite);
+                // A class not in the list is switched off, so an empty list turns every class
+                // layer off.
+                rec.IsOff = !visiveis.Contains(kv.Key);
+            }
+            tr.Commit();
+            }
+        }
+        catch { /* visibilidade é cosmética — nunca derruba o plugin */ }
+    }
+
+    private async Task ClassificarNuvem(Entidades.AoiHelper.Aoi aoi,
+        List<string>? visiveis = null, string? munNuvem = null)
+    {
+        var camadas = _camadasClasse;
+        munNuvem ??= PluginApp.MunicipioAtual;
+        // cache da classificação (é cara no servidor): mesma área = mesma classificação por MUNICÍPIO
+        var paramClassif = "classif=v1|" + munNuvem;
+        // The classification cache is kept under the current municipality while the parameter
+        // carries the cloud folder, so the same area classified from two clouds gives two entries.
+        var zip = PluginApp.Cache.BuscarCobertura(PluginApp.MunicipioAtual, "classif", aoi.Bbox, paramClassif);
+        string baseNome;
+        string dir;
+        string[] arqs;
+        if (zip is null)
+        {
+            Ed.WriteMessage("\nClassificando a nuvem no servidor (solo, ruas, vegetação, edificações, ruído)...");
+            Passo(0, "solo, ruas, vegetação, edificações, ruído");
+            var job = await PluginApp.Api.RecorteNuvemAsync(munNuvem, aoi.Bbox, "laz", null, null, null, true);
+            job = await PluginApp.Api.AguardarJobAsync(job.JobId, Progresso("Classificação"), CancellationToken.None, 1500, VigiaJobMs);
+            zip = ComNuvem(PluginApp.Cache.CaminhoPara(PluginApp.MunicipioAtual, "classif", aoi.Bbox, ".zip"), munNuvem);
+            Passo(1);
+            await PluginApp.Api.BaixarAsync(job, zip);
+            PluginApp.Cache.Registrar(PluginApp.MunicipioAtual, zip, aoi.Bbox, "classif", paramClassif);
+        }
+        else
+        {
+            Entidades.Diag.M("NUVEM classificacao do cache (pasta pedida " + munNuvem + "): " + zip);
+            Ed.WriteMessage("\n♻ classificação reaproveitada do cache (mesma área).");
+        }
+        Passo(2);
+        baseNome = Path.GetFileNameWithoutExtension(zip);
+        dir = Path.Combine(Path.GetDirectoryName(zip)!, baseNome + "_classes");
+        // extrai só se ainda não foi extraído (recarrega da pasta, sem extrair de novo);
+        // exceção: a pasta do cache antigo NÃO tinha o __codigo nos nomes —
+        // migra renomeando (move = instantâneo) em vez de extrair outra vez
+        if (!Directory.Exists(dir) || Directory.GetFiles(dir, "*.laz").Length == 0)
+        {
+            Directory.CreateDirectory(dir);
+            try { ZipFile.ExtractToDirectory(zip, dir); }
+            catch (IOException) { /* cache antigo mal extraído: usa o que tem */ }
+        }
+        // pares (arquivo, camada): o nome do arquivo traz o CÓDIGO da classe
+        // antes do "__" e isso é o que separa CADA classe numa camada própria
+        foreach (var antigo in Directory.GetFiles(dir, "*.laz"))
+        {
+            var an = Path.GetFileNameWithoutExtension(antigo);
+            // Files that already have "__" are skipped; the code before "__" is the class code
+            // that later picks the layer.
+            if (an.IndexOf("__", StringComparison.Ordinal) >= 0)
+                continue;
+            var novo = Path.Combine(dir, an + "__" + baseNome + ".laz");
+            // If a file with the new name already exists the old one is left alone; a failed move
+            // is ignored and that file is later read with its whole name as the code.
+            try { if (!File.Exists(novo)) File.Move(antigo, novo); } catch { }
+        }
+        arqs = Directory.GetFiles(dir, "*.laz");
+        if (arqs.Length == 0)
+        {
+            Ed.WriteMessage("\n✖ a classificação não trouxe nenhuma classe.\n");
+            return;
+        }
+        // cria/garante uma camada por classe
+        var doc = Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+        if (doc is null)
+            return;
+        var db = doc.Database;
+        var pares = new List<KeyValuePair<string, string>>(); // (arquivo, camada)
+        using (doc.LockDocument()) // criar camada = alterar o BD do desenho
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForWrite);
+            foreach (var f in arqs)
+            {
+                var an = Path.GetFileNameWithoutExtension(f);
+                var ix = an.IndexOf("__", StringComparison.Ordinal);
+                var cod = ix >= 0 ? an.Substring(0, ix) : an;
+                // A code with no entry in _camadasClasse gets a generic layer named after the
+                // code, so unknown classes still get a layer of their own.
+                string nc = camadas.TryGetValue(cod, out var c1) ? c1 : "Nuvem de Pontos - " + cod;
+                if (!lt.Has(nc))
+                {
+                    var rec = new LayerTableRecord { Name = nc };
+                    var cor = CorDaClasse(cod);
+                    if (cor != null)
+                        rec.Color = cor;
+                    lt.Add(rec);
+                    tr.AddNewlyCreatedDBObject(rec, true);
+                }
+                else
+                {
+                    // camada reaproveitada: renova a cor
+                    var cor = CorDaClasse(cod);
+                    if (cor != null)
+                        ((LayerTableRecord)tr.GetObject(lt[nc], OpenMode.ForWrite)).Color = cor;
+                }
+                pares.Add(new KeyValuePair<string, string>(f, nc));
+            }
+            tr.Commit();
+        }
+        // Layers not found in _camadasClasse count as visible, just as VisivelPelaCamada decides.
+        var comVis = visiveis == null ? pares.Count : pares.Count(p => VisivelPelaCamada(p.Value, visiveis));
+        Ed.WriteMessage($"\n✔ Nuvem classificada em {pares.Count} camada(s) " +
+            $"({comVis} visível(is); as demais entram desligadas):");
+        foreach (var p in pares)
+            Ed.WriteMessage("\n  • " + p.Value);
+        Ed.WriteMessage("\n  Rode a Nuvem de Pontos de novo para ligar/desligar classes.\n");
+        // preparo por arquivo, serial; anexação em sequência
+        var prontas = new List<KeyValuePair<string, string>>();
+        foreach (var par in pares)
+        {
+            var copc = await PrepararNuvemAsync(par.Key);
+            // If one file cannot be prepared the whole attachment stops, and no class is attached.
+            if (copc == null)
+                return;
+            prontas.Add(new KeyValuePair<string, string>(copc, par.Value));
+        }
+        AnexarEmSequencia(doc, prontas, visiveis);
+    }
+
+    // visível pelo nome da camada: a camada da classe → código da classe
+    private static bool VisivelPelaCamada(string camada, List<string> visiveis)
+    {
+        foreach (var kv in _camadasClasse)
+            if (string.Equals(kv.Value, camada, StringComparison.OrdinalIgnoreCase))
+                return visiveis.Contains(kv.Key);
+        // A layer that is not a known class layer is treated as visible.
+        return true;
+    }
+
+    // anexa os arquivos da classificação em SEQUÊNCIA, uma classe por vez
+    // (a cadeia segue em NuvemCommandEnded)
+    private static void AnexarEmSequencia(Document doc, List<KeyValuePair<string, string>> pares,
+        List<string>? visiveis = null)
+    {
+        // The queue, document and visibility list are shared static state that NuvemCommandEnded
+        // reads to attach the next class; starting a new sequence replaces any queue still
+        // pending.
+        _filaNuvem = new Queue<KeyValuePair<string, string>>(pares);
+        _docNuvem = doc;
+        _visiveisNuvem = visiveis;
+        // All class layers are switched on before attaching, so each new attachment lands on a
+        // visible layer; the user's chosen visibility is kept in _visiveisNuvem for the chain to
+        // apply.
+        if (visiveis != null)
+            AplicarVisibilidade(doc.Database, _camadasClasse.Keys.ToList());
+        // Subscribing before ProximaNuvem makes sure the end of the first attach command is
+        // already seen by the handler that starts the next one.
+        doc.CommandEnded += NuvemCommandEnded;
+        ProximaNuvem();
+    }
 }

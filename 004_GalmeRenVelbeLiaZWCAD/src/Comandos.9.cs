@@ -514,5 +514,359 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (bytes < 1024L * 1048576) return (bytes / 1048576.0).ToString("0.0") + " MB";
             return (bytes / (1024.0 * 1048576)).ToString("0.00") + " GB";
         }
+
+        // Acha o caminho do arquivo da nuvem ligado à entidade: primeiro nas
+        // propriedades da própria entidade, depois na definição que ela referencia.
+        private static string CaminhoDaNuvem(ZwSoft.ZwCAD.DatabaseServices.Entity ent, ZwSoft.ZwCAD.DatabaseServices.Transaction tr)
+        {
+            string c = CaminhoEmPropriedades(ent);
+            if (c != null) return c;
+            // Refaz o caminho a partir da definição referenciada, se ela ainda responde.
+            try
+            {
+                // Scans only public instance ObjectId properties whose name contains "Def". Any
+                // getter, id or open that fails just skips that property, so a broken reference never
+                // aborts the search.
+                foreach (var pi in ent.GetType().GetProperties(
+                                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+                {
+                    if (pi.PropertyType != typeof(ZwSoft.ZwCAD.DatabaseServices.ObjectId)) continue;
+                    if (pi.GetIndexParameters().Length != 0) continue;
+                    if (pi.Name.IndexOf("Def", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    ZwSoft.ZwCAD.DatabaseServices.ObjectId id;
+                    try { id = (ZwSoft.ZwCAD.DatabaseServices.ObjectId)pi.GetValue(ent, null); }
+                    catch { continue; }
+                    // A null or erased id would make GetObject throw, so it is filtered out before
+                    // opening.
+                    if (id.IsNull || !id.IsValid) continue;
+                    ZwSoft.ZwCAD.DatabaseServices.DBObject def;
+                    try { def = tr.GetObject(id, OpenMode.ForRead); }
+                    catch { continue; }
+                    // The first referenced definition that yields a cloud path wins. Later "Def"
+                    // properties are not examined.
+                    c = CaminhoEmPropriedades(def);
+                    if (c != null) return c;
+                }
+            }
+            catch { }
+            return null;
+        }
+
+        // Localiza, por reflexão, uma propriedade string que aponte para o arquivo
+        // da nuvem (extensão .rcs/.las/.laz/.rcp/.ply/.xyz).
+        private static string CaminhoEmPropriedades(object o)
+        {
+            if (o == null) return null;
+            try
+            {
+                foreach (var pi in o.GetType().GetProperties(System.Reflection.BindingFlags.Public
+                                                           | System.Reflection.BindingFlags.Instance))
+                {
+                    // Only non-indexed string properties are read. Indexers would need arguments that
+                    // GetValue is not given here.
+                    if (pi.PropertyType != typeof(string)) continue;
+                    if (pi.GetIndexParameters().Length != 0) continue;
+                    string nome = pi.Name;
+                    // The name filter limits which getters are invoked. Only names containing File,
+                    // Path or Source are ever read.
+                    if (nome.IndexOf("File",   StringComparison.OrdinalIgnoreCase) < 0
+                     && nome.IndexOf("Path",   StringComparison.OrdinalIgnoreCase) < 0
+                     && nome.IndexOf("Source", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    string v;
+                    try { v = pi.GetValue(o, null) as string; }
+                    catch { continue; }
+                    if (string.IsNullOrWhiteSpace(v)) continue;
+                    // The extension test runs on a lowered copy, so "NUVEM.LAS" matches. The original
+                    // string v is returned unchanged.
+                    string e = v.ToLowerInvariant();
+                    if (e.EndsWith(".rcs") || e.EndsWith(".las") || e.EndsWith(".laz")
+                     || e.EndsWith(".rcp") || e.EndsWith(".ply") || e.EndsWith(".xyz")) return v;
+                }
+            }
+            catch { }
+            // Returns null when nothing matches, which is the same result as any swallowed failure.
+            return null;
+        }
+
+        // Cor RGB (0-255) com que desenhar uma classe, pela paleta unificada; null
+        // caso a classe não tenha cor conhecida.
+        static Color CorDaClasse(string slug)
+        {
+            int[] c;
+            // A null slug or a slug missing from the palette gives null, never an exception. Each
+            // palette entry must hold at least three values, read as R, G, B.
+            if (slug == null || !_coresClasse.TryGetValue(slug, out c)) return null;
+            return Color.FromRgb((byte)c[0], (byte)c[1], (byte)c[2]);
+        }
+
+        async Task BaixarCurvas(AoiHelper.Aoi aoi, string municipioNuvem = null)
+        {
+            var adistr = Ed.GetDouble("\nIntervalo entre curvas (m) <1.0>: ");
+            // Enter, Esc or any non-OK status falls back to 1.0 m, so the job is always started
+            // with some interval.
+            double intervalo = adistr.Status == PromptStatus.OK ? adistr.Value : 1.0;
+            // The step weights add up to 100 (75 + 10 + 15), and the server phase dominates the
+            // progress bar.
+            var esc = Tarefa("Curvas de nível", "MDT e curvas geradas no servidor",
+                new(string, int)[] { ("Servidor: gerando o MDT e as curvas", 75),
+                                     ("Baixando as curvas", 10),
+                                     ("Inserindo no desenho", 15) });
+            try
+            {
+                Passo(0, "intervalo " + intervalo.ToString("0.##") + " m");
+                // The cloud's municipality, when given, overrides the session one. The job must
+                // run where the point cloud actually is.
+                var job = await PluginApp.Api.DerivadoMdtAsync(
+                    municipioNuvem ?? PluginApp.MunicipioAtual, aoi.Bbox, 0.5, intervalo, "dxf_curvas");
+                job = await PluginApp.Api.AguardarJobAsync(job.JobId,
+                            Progresso("Curvas de nível"), CancellationToken.None, 1500, VigiaJobMs);
+
+                // The cache path is keyed by the session municipality and the area, even when the
+                // curves came from another municipality's cloud.
+                string destino = PluginApp.Cache.CaminhoPara(PluginApp.MunicipioAtual, "mdt", aoi.Bbox, ".dxf");
+                Passo(1, null);
+                await PluginApp.Api.BaixarAsync(job, destino, CancellationToken.None);
+                Passo(2, null);
+                // The georeference is read again at insertion time, after the long wait, rather
+                // than reusing an earlier copy.
+                EntityFactory.InserirDxf(destino, LerGeoref(), "GEOM_MDT_CURVAS_MESTRA", false);
+                Ed.WriteMessage($"\n✔ Curvas de nível ({intervalo} m) inseridas.\n");
+            }
+            catch (Exception ex) { esc?.Falhar(Resumo1(ex.Message)); throw; }
+            finally { esc?.Dispose(); }
+        }
+
+        [CommandMethod("GMMDT")]
+            public async void Mdt()
+            {
+                if (!GalmeRen.VelbeLia.ZWCAD.Licenciamento.LicencaGuarda.Ok()) return;
+                if (!Conferir()) return;
+
+                GeorefTransform georef = LerGeoref();
+                GarantirUnidade(georef);
+
+                // A área das curvas sempre sai do desenho, exatamente como nos outros
+                // produtos (GMORTO, GMVETORES…): nada de listar arquivos de nuvem ou
+                // indagar nome. O comando busca as nuvens no servidor e delimita.
+
+                // Mostra sobre o desenho o retângulo da nuvem publicada que mais cobre a
+                // vista atual, para o operador posicionar a área das curvas.
+                try
+                {
+                    var nuvens = await NuvensPublicadas();
+                    if (nuvens.Count == 0)
+                    {
+                        Ed.WriteMessage("\n⚠ Nenhuma nuvem de pontos publicada — o MDT precisa da nuvem densa. Veja GMNUVENS.\n");
+                        return;
+                    }
+                    // Em que retângulo o operador pôs a visão do desenho
+                    GalmeRen.VelbeLia.Core.Models.Bbox visao = null;
+                    // If the current view can't be read, visao stays null and every cloud scores zero
+                    // overlap.
+                    try { using (var v = Ed.GetCurrentView())
+                          { var c = v.CenterPoint;
+                            visao = new GalmeRen.VelbeLia.Core.Models.Bbox
+                                { MinX = c.X - v.Width / 2, MaxX = c.X + v.Width / 2, MinY = c.Y - v.Height / 2, MaxY = c.Y + v.Height / 2 }; } }
+                    catch { }
+
+                    // Qual nuvem cobre a área desejada: aquela cujo retângulo engloba mais
+                    // da visão. As coordenadas são as dos desenhos, em metros.
+                    var nuvem = (GalmeRen.VelbeLia.Core.Api.NuvemPublicada)null;
+                    // Starting at -1 means the first cloud with an extent is chosen even with zero
+                    // overlap. A later cloud replaces it only with strictly greater overlap, so ties
+                    // keep the earlier one.
+                    double melhor = -1;
+                    foreach (var n in nuvens)
+                    {
+                        // Clouds without an extent can't be compared or drawn and are ignored.
+                        if (n.Extent == null) continue;
+                        double ov = visao != null && BoxsSobrepoem(visao, n.Extent)
+                                  ? AreaSobreposta(visao, n.Extent) : 0;
+                        if (ov > melhor) { melhor = ov; nuvem = n; }
+                    }
+                    if (nuvem != null) MostrarLimiteMundo(nuvem.Extent, georef, $"da nuvem \"{nuvem.Municipio}\"");
+
+                    if (nuvens.Count > 1)
+                        Ed.WriteMessage($"\n  ({nuvens.Count} nuvens publicadas — a área que você desenhar escolhe a nuvem que a cobre)");
+                }
+                catch (Exception ex) { Ed.WriteMessage("\n  ⚠ [nuvem] " + ex.Message); }
+
+                // Segue para GMMDTAREA, que pede a área e gera as curvas.
+                var doc = ZwSoft.ZwCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+                // The trailing space acts as Enter. The string is queued and runs after this command
+                // returns, as a separate command.
+                doc?.SendStringToExecute("GMMDTAREA ", true, false, true);
+            }
+
+        /// <summary>
+        /// Drains the point-cloud attach queue one file at a time: each attach runs as a queued
+        /// command, and CommandEnded calls back here for the next, so attaches never overlap. When the
+        /// queue is empty it unhooks the event, sorts clouds into class layers, applies visibility and
+        /// zooms to extents, then clears the document so a later batch starts fresh.
+        /// </summary>
+        private static void ProximaNuvem()
+        {
+            if (_filaNuvem == null || _filaNuvem.Count == 0)
+            {
+                if (_docNuvem != null)
+                {
+                    // Unhook first, so the ZOOM sent below (or any later command) does not re-enter
+                    // this chain.
+                    _docNuvem.CommandEnded -= NuvemCommandEnded;
+                    // Layer fixing is best effort; a failure must not stop visibility and zoom from
+                    // running.
+                    try { NormalizarCamadasNuvem(_docNuvem.Database); } catch { }
+                    if (_visiveisNuvem != null) AplicarVisibilidade(_docNuvem.Database, _visiveisNuvem);
+                    _docNuvem.SendStringToExecute("._ZOOM\n_E\n", true, false, false);
+                    _docNuvem      = null;
+                    _visiveisNuvem = null;
+                }
+                return;
+            }
+            // Key is the cloud file path, Value is the target layer name for its class.
+            var par = _filaNuvem.Dequeue();
+
+            try
+            {
+                // Makes the class layer current before attaching, so the new cloud lands on it if the
+                // attach honours the current layer; FixarCamadaNovas corrects it afterwards in any
+                // case.
+                Bd.Database db = _docNuvem.Database;
+                using (var lk = _docNuvem.LockDocument())
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var lt = (Bd.LayerTable)tr.GetObject(db.LayerTableId, Bd.OpenMode.ForRead);
+                    // Unknown layer names are skipped and leave the current layer unchanged.
+                    if (lt.Has(par.Value)) db.Clayer = lt[par.Value];
+                    tr.Commit();
+                }
+            }
+            catch { }
+
+            // Snapshot of model-space handles taken before the attach; FixarCamadaNovas treats any
+            // handle missing from it as created by this attach.
+            _camadaNuvemAtual  = par.Value;
+            _handlesAntesNuvem = HandlesModelSpace(_docNuvem.Database);
+            // The path is quoted so that spaces survive the command line; the rest of the prompts come
+            // from RespostasAnexoNuvem.
+            _docNuvem.SendStringToExecute($"._-POINTCLOUDATTACH\n\"{par.Key}\"\n{RespostasAnexoNuvem(par.Key)}", true, false, false);
+        }
+
+        private static void NuvemCommandEnded(object sender, Gs.CommandEventArgs e)
+        {
+            // Matches by substring and ignores case, so both the dashed and undashed command forms
+            // count. Other commands ending while the queue runs are ignored.
+            if ((e.GlobalCommandName ?? "").IndexOf("POINTCLOUDATTACH", System.StringComparison.OrdinalIgnoreCase) >= 0)
+            {
+                // The layer must be fixed before ProximaNuvem, because that call takes a new handle
+                // snapshot and changes the target layer.
+                FixarCamadaNovas();
+                ProximaNuvem();
+            }
+        }
+
+        /// <summary>True se a entidade é do objeto de nuvem de pontos.</summary>
+        private static bool EhEntidadeNuvem(Bd.Entity ent, Bd.ObjectId id)
+        {
+            // Tests both the managed type name and the DXF class name, since a cloud can surface as a
+            // generic entity whose type name does not mention PointCloud.
+            if (ent == null) return false;
+            string classe = "";
+            try { classe = id.ObjectClass?.Name ?? ""; } catch { }
+            return ent.GetType().Name.IndexOf("PointCloud", System.StringComparison.OrdinalIgnoreCase) >= 0
+                || classe.IndexOf("PointCloud", System.StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        /// <summary>
+        /// Returns the handles of every model-space entity. On any failure it returns a partial or
+        /// empty set, which makes every entity count as new afterwards.
+        /// </summary>
+        private static HashSet<long> HandlesModelSpace(Bd.Database db)
+        {
+            var hs = new HashSet<long>();
+            try
+            {
+                using var tr = db.TransactionManager.StartTransaction();
+                var msp = (Bd.BlockTableRecord)tr.GetObject(Bd.SymbolUtilityServices.GetBlockModelSpaceId(db), Bd.OpenMode.ForRead);
+                foreach (Bd.ObjectId id in msp) hs.Add((long)id.Handle.Value);
+                tr.Commit();
+            }
+            catch { }
+            return hs;
+        }
+
+        /// <summary>Garante que cada nuvem anexada entre na camada da sua classe.</summary>
+        private static int NormalizarCamadasNuvem(Bd.Database db)
+        {
+            int n = 0;
+            // Locks the active document, which is assumed to be the one that owns db.
+            var doc = Gs.Application.DocumentManager.MdiActiveDocument;
+            if (doc == null) return 0;
+            try
+            {
+                using var lk = doc.LockDocument();
+                using var tr = db.TransactionManager.StartTransaction();
+                var lt  = (Bd.LayerTable)tr.GetObject(db.LayerTableId, Bd.OpenMode.ForRead);
+                var msp = (Bd.BlockTableRecord)tr.GetObject(Bd.SymbolUtilityServices.GetBlockModelSpaceId(db), Bd.OpenMode.ForRead);
+                foreach (Bd.ObjectId id in msp)
+                {
+                    var ent = tr.GetObject(id, Bd.OpenMode.ForRead) as Bd.Entity;
+                    if (!EhEntidadeNuvem(ent, id)) continue;
+
+                    string caminho = CaminhoDaNuvem(ent, tr);
+                    if (string.IsNullOrEmpty(caminho)) continue;
+                    string slug = System.IO.Path.GetFileNameWithoutExtension(caminho);
+                    int corte = slug.IndexOf("__", System.StringComparison.Ordinal);
+                    // A leading "__" (corte 0) or a missing separator means there is no class, so the
+                    // entity is left alone.
+                    if (corte <= 0 || !_camadasClasse.TryGetValue(slug.Substring(0, corte), out var camada)) continue;
+                    // Layers are never created here; a class whose layer is absent is skipped.
+                    if (!lt.Has(camada)) continue;
+                    if (string.Equals(ent.Layer, camada, System.StringComparison.OrdinalIgnoreCase)) continue;
+                    ent.UpgradeOpen();
+                    ent.Layer = camada;
+                    n++;
+                }
+                tr.Commit();
+            }
+            catch (System.Exception ex) { try { Ed.WriteMessage($"\n  [nuvem] normalizar camadas: {Resumo1(ex.Message)}"); } catch { } }
+            return n;
+        }
+
+        /// <summary>
+        /// Moves only entities created since the snapshot onto the layer of the cloud just attached.
+        /// The snapshot is cleared first, so a second CommandEnded for the same attach does nothing.
+        /// </summary>
+        private static void FixarCamadaNovas()
+        {
+            var antes  = _handlesAntesNuvem;
+            var camada = _camadaNuvemAtual;
+            _handlesAntesNuvem = null;
+            if (_docNuvem == null || antes == null || string.IsNullOrEmpty(camada)) return;
+            try
+            {
+                Bd.Database db = _docNuvem.Database;
+                using (var lk = _docNuvem.LockDocument())
+                using (var tr = db.TransactionManager.StartTransaction())
+                {
+                    var lt = (Bd.LayerTable)tr.GetObject(db.LayerTableId, Bd.OpenMode.ForRead);
+                    if (!lt.Has(camada)) { tr.Commit(); return; }   // camada não existe — não faz nada
+                    var msp = (Bd.BlockTableRecord)tr.GetObject(Bd.SymbolUtilityServices.GetBlockModelSpaceId(db), Bd.OpenMode.ForRead);
+                    foreach (Bd.ObjectId id in msp)
+                    {
+                        // Anything present before the attach stays untouched, including earlier
+                        // clouds.
+                        if (antes.Contains((long)id.Handle.Value)) continue;
+                        var ent = tr.GetObject(id, Bd.OpenMode.ForRead) as Bd.Entity;
+                        if (!EhEntidadeNuvem(ent, id)) continue;
+                        if (string.Equals(ent.Layer, camada, System.StringComparison.OrdinalIgnoreCase)) continue;
+                        ent.UpgradeOpen();
+                        ent.Layer = camada;
+                    }
+                    tr.Commit();
+                }
+            }
+            catch (System.Exception ex) { try { Ed.WriteMessage($"\n  [nuvem] fixar camada: {Resumo1(ex.Message)}"); } catch { } }
+        }
     }
 }

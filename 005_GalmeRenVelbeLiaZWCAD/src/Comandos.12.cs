@@ -408,49 +408,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
             finally { prog.Dispose(); try { File.Delete(temp); } catch { } }
         }
 
-        /// <summary>
-        /// Roda uma tarefa LONGA com barra de progresso — só aparece se estiver demorando
-        /// (execuções normais são rápidas: a barra só apareceria pisca-pisca). Cancelável.
-        /// </summary>
-        private static async Task<T> ComProgressoGdal<T>(string titulo, string subtitulo, string etapa,
-            Func<System.Threading.CancellationToken, Task<T>> passo)
-        {
-            using (var cts = new System.Threading.CancellationTokenSource())
-            {
-            Task<T> t = passo(cts.Token);
-            // The GDAL task starts before the progress window exists; if it finishes within 1.5 s,
-            // the result is returned and no progress window is ever created, so quick reads never
-            // flash a bar.
-            if (await Task.WhenAny(t, Task.Delay(TimeSpan.FromMilliseconds(1500))) == t) return await t;
-            var prog = ProgressoTarefa.Iniciar(titulo, subtitulo, m => Ed.WriteMessage(m),
-                (etapa, 1));
-            using System.Threading.CancellationTokenRegistration _ = prog.PermitirCancelar("parando o GDAL…").Register(() => { try { cts.Cancel(); } catch { } });
-            try
-            {
-                prog.Etapa(0, "processo externo (o CAD continua livre)");
-                T r = await t;
-                prog.Concluir();
-                // The window is closed and then given a short pause so its final state is painted
-                // before control returns to the caller, which may immediately open another dialog.
-                prog.FecharJa(); await Task.Delay(350);
-                return r;
-            }
-            catch (OperationCanceledException)
-            {
-                prog.Falhar("Cancelado.");
-                prog.FecharJa(); await Task.Delay(350);
-                throw;
-            }
-            catch (Exception ex)
-            {
-                prog.Falhar(ex.Message);
-                prog.FecharJa(); await Task.Delay(350);
-                throw;
-            }
-            finally { prog.Dispose(); }
-            }
-        }
-
         [CommandMethod("GMEXPORTAR")]
         public async void ExportarDados()
         {

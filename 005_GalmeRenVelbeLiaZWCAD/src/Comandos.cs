@@ -312,33 +312,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 ZwSoft.ZwCAD.ApplicationServices.Application.ShowModalDialog((System.Windows.Forms.Form)form);
         }
 
-        private async Task CarregarVetor(DatasetGeoNode ds, GeorefTransform georef, int epsg, bool comEstilos = true)
-        {
-            var bbox = PluginApp.Capabilities?.Extensao(ds.Alternate, epsg);
-            Ed.WriteMessage("\n  baixando " + (ds.Titulo ?? ds.Alternate) + " (WFS)...");
-            List<Feature> features = await PluginApp.Wfs.GetFeaturesAsync(PluginApp.MunicipioAtual, ds.Alternate, bbox, epsg, 20000);
-            // With no features, the method returns before fetching a style or recording a session
-            // snapshot.
-            if (features.Count == 0)
-            {
-                Ed.WriteMessage(" (sem feições)");
-                return;
-            }
-            EstiloCamada estilo = null;
-            if (comEstilos)
-            {
-                // The style client is created once and reused. Any failure to fetch the style is
-                // ignored and the features are drawn without server styling.
-                try { if (PluginApp.Sld == null) PluginApp.Sld = new SldClient(PluginApp.Auth, null); estilo = await PluginApp.Sld.ObterAsync(ds.Alternate); }
-                catch { }
-            }
-            // The snapshot is recorded before the entities are created, from the same feature
-            // list.
-            PluginApp.Sessao.AdicionarSnapshot(features);
-            int n = GeoJsonFactory.CriarVetores(features, georef, estilo);
-            Ed.WriteMessage($" {features.Count} feições, {n} entidades" + (estilo != null ? " (estilo do servidor)" : ""));
-        }
-
         [CommandMethod("GMCORES")]
         public void Cores()
         {
