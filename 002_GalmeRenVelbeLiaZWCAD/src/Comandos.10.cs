@@ -3,25 +3,23 @@ using System.Globalization;
 using Newtonsoft.Json.Linq;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Crs;
-using GalmeRen.VelbeLia.Core.Enriquecimento;
-using GalmeRen.VelbeLia.Core.Servicos;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using Bd = global::Bricscad.ApplicationServices.Application;
+using Bd = global::Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
 
 public partial class Comandos
 {
     /// <summary>Pede um clique numa bolha e abre a foto dela.</summary>
-    void AbrirFotoLoop(Bricscad.ApplicationServices.Document doc)
+    void AbrirFotoLoop(Autodesk.AutoCAD.ApplicationServices.Document doc)
     {
         var ed = doc.Editor;
-        var pso = new Bricscad.EditorInput.PromptEntityOptions("\nClique numa bolha para abrir a foto: ");
+        var pso = new Autodesk.AutoCAD.EditorInput.PromptEntityOptions("\nClique numa bolha para abrir a foto: ");
         pso.SetRejectMessage("\nSelecione um marcador de bolha.");
         pso.AllowNone = false;
         var r = ed.GetEntity(pso);
-        if (r.Status != Bricscad.EditorInput.PromptStatus.OK) return;
+        if (r.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
 
         int idx = LerIndiceBolha(doc, r.ObjectId);
         if (idx < 0) { ed.WriteMessage("\nEssa entidade não é uma bolha. Clique num marcador da camada \"Fotos (Bubbles E57)\"."); return; }
@@ -30,12 +28,12 @@ public partial class Comandos
         ed.WriteMessage($"\nAbrindo bolha #{idx}. (rode GMFOTO/\"Abrir Foto\" p/ abrir outra)");
     }
 
-    int LerIndiceBolha(Bricscad.ApplicationServices.Document doc, Teigha.DatabaseServices.ObjectId id)
+    int LerIndiceBolha(Autodesk.AutoCAD.ApplicationServices.Document doc, Autodesk.AutoCAD.DatabaseServices.ObjectId id)
     {
         try
         {
             using var tr = doc.Database.TransactionManager.StartTransaction();
-            var ent = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead) as Teigha.DatabaseServices.Entity;
+            var ent = tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
             var xd = ent?.GetXDataForApplication(AppFoto);
             if (xd != null)
             {
@@ -44,7 +42,7 @@ public partial class Comandos
                 {
                     var tv = re.Current;
                     // The first 32-bit integer in the app's xdata is taken as the bubble index.
-                    if (tv.TypeCode == (int)Teigha.DatabaseServices.DxfCode.ExtendedDataInteger32)
+                    if (tv.TypeCode == (int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataInteger32)
                         return Convert.ToInt32(tv.Value);
                 }
             }
@@ -55,7 +53,7 @@ public partial class Comandos
         return -1;
     }
 
-    int PlantarMarcadores(Bricscad.ApplicationServices.Document doc, string manifesto)
+    int PlantarMarcadores(Autodesk.AutoCAD.ApplicationServices.Document doc, string manifesto)
     {
         var man = System.IO.File.ReadAllText(manifesto);
         var arr = JObject.Parse(man)["bubbles"] as JArray;
@@ -66,22 +64,22 @@ public partial class Comandos
         using (doc.LockDocument())
         using (var tr = db.TransactionManager.StartTransaction())
         {
-            var lt = (Teigha.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Teigha.DatabaseServices.OpenMode.ForWrite);
+            var lt = (Autodesk.AutoCAD.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
             if (!lt.Has(CamadaFotos))
-            { var l = new Teigha.DatabaseServices.LayerTableRecord { Name = CamadaFotos, Color = CorFoto }; lt.Add(l); tr.AddNewlyCreatedDBObject(l, true); }
+            { var l = new Autodesk.AutoCAD.DatabaseServices.LayerTableRecord { Name = CamadaFotos, Color = CorFoto }; lt.Add(l); tr.AddNewlyCreatedDBObject(l, true); }
             // The app name has to be registered before any entity takes xdata under it.
-            var rat = (Teigha.DatabaseServices.RegAppTable)tr.GetObject(db.RegAppTableId, Teigha.DatabaseServices.OpenMode.ForWrite);
+            var rat = (Autodesk.AutoCAD.DatabaseServices.RegAppTable)tr.GetObject(db.RegAppTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
             if (!rat.Has(AppFoto))
-            { var a = new Teigha.DatabaseServices.RegAppTableRecord { Name = AppFoto }; rat.Add(a); tr.AddNewlyCreatedDBObject(a, true); }
+            { var a = new Autodesk.AutoCAD.DatabaseServices.RegAppTableRecord { Name = AppFoto }; rat.Add(a); tr.AddNewlyCreatedDBObject(a, true); }
 
-            var btr = (Teigha.DatabaseServices.BlockTableRecord)tr.GetObject(Teigha.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(db), Teigha.DatabaseServices.OpenMode.ForWrite);
+            var btr = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(db), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
 
             // Ids are collected first and erased afterwards, so nothing is erased while model
             // space is being enumerated. A failed erase skips only that entity.
-            var velhas = new List<Teigha.DatabaseServices.ObjectId>();
+            var velhas = new List<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
             foreach (var id in btr)
-            { var e = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead) as Teigha.DatabaseServices.Entity; if (e != null && e.Layer == CamadaFotos) velhas.Add(id); }
-            foreach (var id in velhas) { try { var e = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForWrite) as Teigha.DatabaseServices.Entity; e!.Erase(); } catch { } }
+            { var e = tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity; if (e != null && e.Layer == CamadaFotos) velhas.Add(id); }
+            foreach (var id in velhas) { try { var e = tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite) as Autodesk.AutoCAD.DatabaseServices.Entity; e!.Erase(); } catch { } }
 
             double s = EscalaMetros(db);
             // The marker radius is 0.30 m in drawing units, so a drawing in millimetres gets a
@@ -94,24 +92,24 @@ public partial class Comandos
                 var o = t["origem"];
                 if (o == null) continue;
                 // Manifest coordinates are in metres and are scaled to drawing units here.
-                var p = new Teigha.Geometry.Point3d((double)o["x"]! * s, (double)o["y"]! * s, (double)o["z"]! * s);
-                Teigha.DatabaseServices.Entity? ent = null;
+                var p = new Autodesk.AutoCAD.Geometry.Point3d((double)o["x"]! * s, (double)o["y"]! * s, (double)o["z"]! * s);
+                Autodesk.AutoCAD.DatabaseServices.Entity? ent = null;
                 try
                 {
-                    var sol = new Teigha.DatabaseServices.Solid3d();
+                    var sol = new Autodesk.AutoCAD.DatabaseServices.Solid3d();
                     sol.CreateSphere(raio);
                     btr.AppendEntity(sol); tr.AddNewlyCreatedDBObject(sol, true);
                     // The sphere is built at the origin and then moved to the bubble position
                     // after it is appended.
-                    sol.TransformBy(Teigha.Geometry.Matrix3d.Displacement(p - Teigha.Geometry.Point3d.Origin));
-                    try { ((Teigha.DatabaseServices.Entity)sol).Transparency = new Teigha.Colors.Transparency(140); } catch { }
+                    sol.TransformBy(Autodesk.AutoCAD.Geometry.Matrix3d.Displacement(p - Autodesk.AutoCAD.Geometry.Point3d.Origin));
+                    try { ((Autodesk.AutoCAD.DatabaseServices.Entity)sol).Transparency = new Autodesk.AutoCAD.Colors.Transparency(140); } catch { }
                     ent = sol;
                 }
                 catch
                 {
                     // If the solid cannot be made, a circle 1.2 times the radius stands in. It
                     // carries the same colour, layer and xdata as the sphere would.
-                    var c = new Teigha.DatabaseServices.Circle(p, Teigha.Geometry.Vector3d.ZAxis, 1.2 * raio);
+                    var c = new Autodesk.AutoCAD.DatabaseServices.Circle(p, Autodesk.AutoCAD.Geometry.Vector3d.ZAxis, 1.2 * raio);
                     btr.AppendEntity(c); tr.AddNewlyCreatedDBObject(c, true); ent = c;
                 }
                 ent.Color = CorFoto;
@@ -120,9 +118,9 @@ public partial class Comandos
                 try { ent.Layer = CamadaFotos; } catch { }
                 // Code 1001 names the registered app, and 1071 is the 32-bit integer that
                 // LerIndiceBolha looks for.
-                ent.XData = new Teigha.DatabaseServices.ResultBuffer(
-                    new Teigha.DatabaseServices.TypedValue(1001, AppFoto),
-                    new Teigha.DatabaseServices.TypedValue(1071, idx));
+                ent.XData = new Autodesk.AutoCAD.DatabaseServices.ResultBuffer(
+                    new Autodesk.AutoCAD.DatabaseServices.TypedValue(1001, AppFoto),
+                    new Autodesk.AutoCAD.DatabaseServices.TypedValue(1071, idx));
                 criadas++;
             }
             tr.Commit();
@@ -146,7 +144,7 @@ public partial class Comandos
 
     /// <summary>Cadastro de árvores do portal no desenho: bloco 3D da espécie quando o catálogo a conhece, ponto nos
     /// demais; o estado vai na ficha.</summary>
-    [Teigha.Runtime.CommandMethod("GMCADARVORES")]
+    [Autodesk.AutoCAD.Runtime.CommandMethod("GMCADARVORES")]
     public async void CadastroArvoresNoDesenho()
     {
         try
@@ -171,11 +169,11 @@ public partial class Comandos
                 cam = muni != null ? camadas.FirstOrDefault(c => c.Municipio == muni.Slug) : null;
                 if (cam == null)
                 {
-                    var po = new Bricscad.EditorInput.PromptKeywordOptions("\nCadastro de árvores de qual município");
+                    var po = new Autodesk.AutoCAD.EditorInput.PromptKeywordOptions("\nCadastro de árvores de qual município");
                     for (int i = 0; i < camadas.Count; i++) { Ed.WriteMessage($"\n  {i + 1} - {camadas[i].Titulo}"); po.Keywords.Add((i + 1).ToString()); }
                     po.Keywords.Default = "1";
                     var prok = Ed.GetKeywords(po);
-                    if (prok.Status != Bricscad.EditorInput.PromptStatus.OK) return;
+                    if (prok.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                     // The keywords are the 1-based list numbers, so the answer maps straight back
                     // to an index.
                     cam = camadas[int.Parse(prok.StringResult) - 1];
@@ -267,12 +265,12 @@ public partial class Comandos
                     arv.Ficha = ficha;
                     // The planting object is disposed at the end of each iteration.
                     using var _ = arv;
-                    arv.Plantar(doc, new Teigha.Geometry.Point3d(wx, wy, cotaW), new Teigha.Geometry.Scale3d(sHV, sHV, sZ), 0.0, "GEOM_CADASTRO_ARVORES_" + estado.ToUpperInvariant());
+                    arv.Plantar(doc, new Autodesk.AutoCAD.Geometry.Point3d(wx, wy, cotaW), new Autodesk.AutoCAD.Geometry.Scale3d(sHV, sHV, sZ), 0.0, "GEOM_CADASTRO_ARVORES_" + estado.ToUpperInvariant());
                     com3d++;
                 }
                 else
                 {
-                    PontoCadastro(doc, new Teigha.Geometry.Point3d(wx, wy, cotaW), ficha);
+                    PontoCadastro(doc, new Autodesk.AutoCAD.Geometry.Point3d(wx, wy, cotaW), ficha);
                     var nome = (ficha.NomeComum ?? "?") + (ehMorta ? " (morta)" : "");
                     soPonto[nome] = soPonto.TryGetValue(nome, out var c2) ? c2 + 1 : 1;
                     viraPonto++;

@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using Bricscad.ApplicationServices;
-using Bricscad.EditorInput;
-using Teigha.DatabaseServices;
-using Teigha.Geometry;
-using Teigha.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using SysApp = System.Windows.Forms.Application;
 

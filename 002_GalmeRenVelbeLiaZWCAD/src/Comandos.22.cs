@@ -4,14 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Bricscad.EditorInput;
-using Teigha.DatabaseServices;
-using Teigha.Geometry;
-using Teigha.Runtime;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using Application = Bricscad.ApplicationServices.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD
@@ -25,16 +25,16 @@ namespace GalmeRen.VelbeLia.ZWCAD
         [CommandMethod("GMVISTATESTE")]
         public async void VistaTeste()
         {
-            var doc = Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+            var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             var ed = doc.Editor;
             string versao = "";
             try
             {
                 // The version text is informational only; if a variable cannot be read the whole
                 // string stays empty and the test goes on.
-                versao = "BricsCAD " + Bricscad.ApplicationServices.Application.Version
-                    + " | ACADVER=" + Bricscad.ApplicationServices.Application.GetSystemVariable("ACADVER")
-                    + " | _VERNUM=" + Bricscad.ApplicationServices.Application.GetSystemVariable("_VERNUM")
+                versao = "BricsCAD " + Autodesk.AutoCAD.ApplicationServices.Application.Version
+                    + " | ACADVER=" + Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("ACADVER")
+                    + " | _VERNUM=" + Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable("_VERNUM")
                     + " | NET " + Environment.Version;
             }
             catch { }
@@ -79,8 +79,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         {
                             // Each value is saved before it is zeroed, so the restore below writes
                             // back only variables that were actually read.
-                            salvosValor[i] = Bricscad.ApplicationServices.Application.GetSystemVariable(salvasVar[i]);
-                            Bricscad.ApplicationServices.Application.SetSystemVariable(salvasVar[i], 0);
+                            salvosValor[i] = Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable(salvasVar[i]);
+                            Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable(salvasVar[i], 0);
                         }
                         catch { }
                     }
@@ -89,7 +89,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     {
                         // Restored even if the measured view change failed inside VtMedir, because
                         // null entries are skipped.
-                        try { if (salvosValor[i] != null) Bricscad.ApplicationServices.Application.SetSystemVariable(salvasVar[i], salvosValor[i]); }
+                        try { if (salvosValor[i] != null) Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable(salvasVar[i], salvosValor[i]); }
                         catch { }
                     }
                     break;
@@ -159,13 +159,13 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     VtVoltar(ed);
                     // INSUNITS is first set to 4 so the change to 6 inside the measurement is a
                     // real change.
-                    try { Bricscad.ApplicationServices.Application.SetSystemVariable("INSUNITS", (short)4); } catch { }
+                    try { Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("INSUNITS", (short)4); } catch { }
                     ms = VtMedir(ed, () =>
                     {
                         using (doc.LockDocument())
                         {
-                            try { Bricscad.ApplicationServices.Application.SetSystemVariable("INSUNITS", (short)6); } catch { }
-                            try { Bricscad.ApplicationServices.Application.SetSystemVariable("IMAGEFRAME", (short)0); } catch { }
+                            try { Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("INSUNITS", (short)6); } catch { }
+                            try { Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("IMAGEFRAME", (short)0); } catch { }
                         }
                         direto();
                     });
@@ -193,12 +193,12 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
                 case 10: // troca de unidade, espera e vista aplicada pela VistaHelper.
                     VtVoltar(ed);
-                    try { Bricscad.ApplicationServices.Application.SetSystemVariable("INSUNITS", (short)4); } catch { }
+                    try { Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("INSUNITS", (short)4); } catch { }
                     await Task.Delay(500).ConfigureAwait(true);
                     using (doc.LockDocument())
                     {
-                        try { Bricscad.ApplicationServices.Application.SetSystemVariable("INSUNITS", (short)6); } catch { }
-                        try { Bricscad.ApplicationServices.Application.SetSystemVariable("IMAGEFRAME", (short)0); } catch { }
+                        try { Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("INSUNITS", (short)6); } catch { }
+                        try { Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable("IMAGEFRAME", (short)0); } catch { }
                     }
                     ms = VtMedir(ed, () =>
                     {

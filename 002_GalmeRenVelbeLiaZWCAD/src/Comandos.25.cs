@@ -1,7 +1,6 @@
 using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Threading; using System.Threading.Tasks;
-using Bricscad.Runtime; using TD = Teigha.DatabaseServices; using Teigha.Geometry; using BD = Bricscad.ApplicationServices.Document;
-using GalmeRen.VelbeLia.Core.Api; using GalmeRen.VelbeLia.Core.Dados; using GalmeRen.VelbeLia.Core.Georef; using GalmeRen.VelbeLia.Core.Cache; using GalmeRen.VelbeLia.Core.Models;
-using GalmeRen.VelbeLia.Core.Processamento;
+using Autodesk.AutoCAD.Runtime; using TD = Autodesk.AutoCAD.DatabaseServices; using Autodesk.AutoCAD.Geometry; using BD = Autodesk.AutoCAD.ApplicationServices.Document;
+using GalmeRen.VelbeLia.Core.Api; using GalmeRen.VelbeLia.Core.Georef; using GalmeRen.VelbeLia.Core.Cache; using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades; using GalmeRen.VelbeLia.ZWCAD.Paleta; using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 
 namespace GalmeRen.VelbeLia.ZWCAD
@@ -30,7 +29,7 @@ public partial class Comandos {
    }
    Ed.WriteMessage($"\n✔ {total} feições vinculadas à tabela.\n");
    // abre a tabela (comando, fora do handler)
-   Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("GMMOSTRARTAB ",true,false,true);
+   Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("GMMOSTRARTAB ",true,false,true);
  }catch(Exception e){ Erro(e); } }
 
  // autoteste de ortofoto: "<raster> [qual] [lado_m] [r<outroRaster>]" — baixa o pacote, gera o JP2 e mede cada etapa
@@ -41,7 +40,7 @@ public partial class Comandos {
   await GarantirServidor();
   var ras=AcharRaster(p[0]); if(ras==null)throw new InvalidOperationException($"raster '{p[0]}' nao encontrado");
   int epsg=EpsgOrto(ras.Alternate);
-  var md=Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+  var md=Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
   var georef=LerGeoref();
   using(md.LockDocument()){
     // The georeference is rewritten only when none is stored or its EPSG differs from the
@@ -99,7 +98,7 @@ public partial class Comandos {
   long tVis=cron.ElapsedMilliseconds;
   cron.Restart(); await Task.Delay(50);
   // espera o comando em andamento terminar (ate 30 s)
-  while(!string.IsNullOrEmpty(Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument.CommandInProgress) && cron.ElapsedMilliseconds<30000) await Task.Delay(20);
+  while(!string.IsNullOrEmpty(Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.CommandInProgress) && cron.ElapsedMilliseconds<30000) await Task.Delay(20);
   long tOcioso=cron.ElapsedMilliseconds;
   var gmInfo=new FileInfo(jp2);
   Diag.M($"AUTOTESTE ORTO RESULTADO raster='{ras.Titulo}' qual={qual} download={(reaprov?"reaproveitado":$"{tDown}ms tiles={tiles}")} gm={F(gmMB,"0.0")}MB saida={F(q.ResSaida*100,"0.##")}cm jp2={F(gmInfo.Length/1048576.0,"0.0")}MB gerar={tGerar}ms (fora da UI) inserir={tVis}ms ateOcioso={tOcioso}ms caminho={jp2}");

@@ -1,9 +1,9 @@
-using Bricscad.ApplicationServices;
-using Bricscad.EditorInput;
-using Bricscad.Windows;
-using Teigha.DatabaseServices;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Windows;
+using Autodesk.AutoCAD.DatabaseServices;
 using Newtonsoft.Json.Linq;
-using Teigha.Geometry;
+using Autodesk.AutoCAD.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
@@ -17,7 +17,6 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using GalmeRen.VelbeLia;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
-using GalmeRen.VelbeLia.ZWCAD.UI;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -29,7 +28,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         /// with its start and its elapsed time. Session flag lets the command run across document
         /// switches the steps may cause.
         /// </summary>
-        [Teigha.Runtime.CommandMethod("GMAUTOTESTE", Teigha.Runtime.CommandFlags.Session)]
+        [Autodesk.AutoCAD.Runtime.CommandMethod("GMAUTOTESTE", Autodesk.AutoCAD.Runtime.CommandFlags.Session)]
         public async void CmdAutoteste()
         {
             string arq = Path.Combine(AtPasta, "autoteste.txt");
@@ -93,7 +92,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         case "comando": await AtComando(arg); break;
                         case "zoomcmd":
                         {
-                            var doc = Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+                            var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
                             // Invariant culture keeps a decimal point in the scale, e.g. 2.5
                             // becomes "_.ZOOM _S 2.5X ". The command is queued, not run at once.
                             doc.SendStringToExecute("_.ZOOM _S " + Num(arg).ToString(System.Globalization.CultureInfo.InvariantCulture) + "X ", true, false, false);
@@ -104,10 +103,10 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         }
                         case "origem": await AtOrigem(); break;
                         // A missing variable is not an error; it is logged with an empty value.
-                        case "lervar": { object v = null; try { v = Bricscad.ApplicationServices.Application.GetSystemVariable(arg); } catch { } GalmeRen.VelbeLia.ZWCAD.Entidades.Diag.M("AUTOTESTE " + arg + "=" + Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)); break; }
+                        case "lervar": { object v = null; try { v = Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable(arg); } catch { } GalmeRen.VelbeLia.ZWCAD.Entidades.Diag.M("AUTOTESTE " + arg + "=" + Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture)); break; }
                         case "entidades":
                         {
-                            var doc = Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+                            var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
                             var cont = new Dictionary<string, int>();
                             using (var tr = doc.Database.TransactionManager.StartTransaction())
                             {
@@ -131,7 +130,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             var p = arg.Split(new[] { ' ' }, 2);
                             // The value is cast to short, so a missing value or non-number throws
                             // and is logged as a step error.
-                            Bricscad.ApplicationServices.Application.SetSystemVariable(p[0], (short)int.Parse(p[1]));
+                            Autodesk.AutoCAD.ApplicationServices.Application.SetSystemVariable(p[0], (short)int.Parse(p[1]));
                             GalmeRen.VelbeLia.ZWCAD.Entidades.Diag.M("AUTOTESTE " + p[0] + "=" + p[1]);
                             break;
                         }

@@ -1,6 +1,6 @@
-using Bricscad.ApplicationServices;
-using Bricscad.EditorInput;
-using Teigha.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
 using System.Collections.Generic;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Formatos;
@@ -12,7 +12,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Application = Bricscad.ApplicationServices.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD;

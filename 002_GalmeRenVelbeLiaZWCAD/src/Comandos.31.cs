@@ -3,15 +3,15 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
-using Bricscad.Runtime;
-using OdDbObject = Teigha.DatabaseServices.Entity;
-using Bricscad.ApplicationServices;
+using Autodesk.AutoCAD.Runtime;
+using OdDbObject = Autodesk.AutoCAD.DatabaseServices.Entity;
+using Autodesk.AutoCAD.ApplicationServices;
 using GalmeRen.VelbeLia.Core.Georef;
-using Teigha.DatabaseServices;
-using Teigha.Geometry;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 
-using Document = Bricscad.ApplicationServices.Document;
+using Document = Autodesk.AutoCAD.ApplicationServices.Document;
 using GalmeRen.VelbeLia.ZWCAD;
 
 namespace GalmeRen.VelbeLia.ZWCAD

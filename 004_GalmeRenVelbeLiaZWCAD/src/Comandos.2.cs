@@ -21,7 +21,6 @@ using GalmeRen.VelbeLia.Core.Malha;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
-using GalmeRen.VelbeLia.ZWCAD.UI;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD;

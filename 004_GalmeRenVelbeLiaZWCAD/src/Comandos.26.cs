@@ -286,7 +286,7 @@ public partial class Comandos
             // through the command queue.
             _g3dDs = modelo;
             // Does nothing when there is no active document.
-            ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("GM3DAREA ", true, false, true);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("GM3DAREA ", true, false, true);
         }
         catch (Exception ex)
         {

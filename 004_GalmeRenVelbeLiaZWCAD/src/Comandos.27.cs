@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.GraphicsSystem;
 using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core;
 using GalmeRen.VelbeLia.Core.Api;
-using GalmeRen.VelbeLia.Core.Geo;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;

@@ -487,7 +487,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
         /// <summary>Extrai os triângulos das malhas na camada indicada (PolyFaceMesh, SubDMesh ou Face).
         /// Cada face quadrilateral é expandida em 2 triângulos.</summary>
-        private static List<double[][]> ExtrairTriangulos(Bricscad.ApplicationServices.Document doc, string camada)
+        private static List<double[][]> ExtrairTriangulos(Autodesk.AutoCAD.ApplicationServices.Document doc, string camada)
         {
             var tris = new List<double[][]>();
             var db = doc.Database;

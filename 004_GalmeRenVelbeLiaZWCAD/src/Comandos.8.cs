@@ -13,7 +13,6 @@ using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Auth;
 using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.Core.Edicao;
-using GalmeRen.VelbeLia.Core.Geo;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
@@ -497,7 +496,7 @@ public partial class Comandos
             {
                 // Stops at the first entity on a class layer; the scan is only for information,
                 // and any error counts as "no cloud".
-                if (tr.GetObject(id, OpenMode.ForRead) is Teigha.DatabaseServices.Entity e && nomes.Contains(e.Layer))
+                if (tr.GetObject(id, OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Entity e && nomes.Contains(e.Layer))
                 {
                     tr.Commit();
                     return true;
@@ -538,7 +537,7 @@ public partial class Comandos
     // — decisão é do usuário, visualizável antes de classificar de novo
     private static void AplicarVisibilidade(Database db, List<string> visiveis)
     {
-        var doc = Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+        var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
         if (doc is null)
             return;
         // alterar o BD do desenho exige o doc-lock; qualquer falha aqui é
@@ -629,7 +628,7 @@ public partial class Comandos
             return;
         }
         // cria/garante uma camada por classe
-        var doc = Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+        var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
         if (doc is null)
             return;
         var db = doc.Database;

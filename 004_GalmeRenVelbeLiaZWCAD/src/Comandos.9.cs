@@ -517,7 +517,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
         // Acha o caminho do arquivo da nuvem ligado à entidade: primeiro nas
         // propriedades da própria entidade, depois na definição que ela referencia.
-        private static string CaminhoDaNuvem(ZwSoft.ZwCAD.DatabaseServices.Entity ent, ZwSoft.ZwCAD.DatabaseServices.Transaction tr)
+        private static string CaminhoDaNuvem(Autodesk.AutoCAD.DatabaseServices.Entity ent, Autodesk.AutoCAD.DatabaseServices.Transaction tr)
         {
             string c = CaminhoEmPropriedades(ent);
             if (c != null) return c;
@@ -530,16 +530,16 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 foreach (var pi in ent.GetType().GetProperties(
                                      System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
                 {
-                    if (pi.PropertyType != typeof(ZwSoft.ZwCAD.DatabaseServices.ObjectId)) continue;
+                    if (pi.PropertyType != typeof(Autodesk.AutoCAD.DatabaseServices.ObjectId)) continue;
                     if (pi.GetIndexParameters().Length != 0) continue;
                     if (pi.Name.IndexOf("Def", StringComparison.OrdinalIgnoreCase) < 0) continue;
-                    ZwSoft.ZwCAD.DatabaseServices.ObjectId id;
-                    try { id = (ZwSoft.ZwCAD.DatabaseServices.ObjectId)pi.GetValue(ent, null); }
+                    Autodesk.AutoCAD.DatabaseServices.ObjectId id;
+                    try { id = (Autodesk.AutoCAD.DatabaseServices.ObjectId)pi.GetValue(ent, null); }
                     catch { continue; }
                     // A null or erased id would make GetObject throw, so it is filtered out before
                     // opening.
                     if (id.IsNull || !id.IsValid) continue;
-                    ZwSoft.ZwCAD.DatabaseServices.DBObject def;
+                    Autodesk.AutoCAD.DatabaseServices.DBObject def;
                     try { def = tr.GetObject(id, OpenMode.ForRead); }
                     catch { continue; }
                     // The first referenced definition that yields a cloud path wins. Later "Def"
@@ -692,7 +692,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 catch (Exception ex) { Ed.WriteMessage("\n  ⚠ [nuvem] " + ex.Message); }
 
                 // Segue para GMMDTAREA, que pede a área e gera as curvas.
-                var doc = ZwSoft.ZwCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+                var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
                 // The trailing space acts as Enter. The string is queued and runs after this command
                 // returns, as a separate command.
                 doc?.SendStringToExecute("GMMDTAREA ", true, false, true);

@@ -4,8 +4,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ZwSoft.ZwCAD.Runtime;
-using ZwSoft.ZwCAD.ApplicationServices;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Formatos;
 using GalmeRen.VelbeLia.Core.Georef;
@@ -14,10 +14,10 @@ using GalmeRen.VelbeLia.ZWCAD.Ui;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Paleta;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
-using ZwSoft.ZwCAD.DatabaseServices;
-using Application = ZwSoft.ZwCAD.ApplicationServices.Application;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.DatabaseServices;
+using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD
@@ -132,7 +132,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             var resultado = new Dictionary<string, (string, Bbox)>();
             var acumulador = new Dictionary<string, double[]>(); // layer -> [minX,minY,maxX,maxY] em coordenadas do desenho
             var descricoes = new Dictionary<string, string>(); // layer -> descricao
-            var doc = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return resultado;
 
             using (doc.LockDocument())
@@ -280,7 +280,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // An existing layer keeps its colour; the ACI value applies only when the layer is
             // created.
             if (lt.Has(nome)) return;
-            var ltr = new LayerTableRecord { Name = nome, Color = ZwSoft.ZwCAD.Colors.Color.FromColorIndex(ZwSoft.ZwCAD.Colors.ColorMethod.ByAci, aci) };
+            var ltr = new LayerTableRecord { Name = nome, Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, aci) };
             lt.Add(ltr);
             tr.AddNewlyCreatedDBObject(ltr, true);
         }

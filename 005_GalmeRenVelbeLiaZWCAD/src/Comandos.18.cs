@@ -3,16 +3,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
-using ZwSoft.ZwCAD.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using GalmeRen.VelbeLia.ZWCAD.Xdata;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -101,7 +100,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
                 // apaga a importação anterior e guarda as árvores JÁ plantadas, para achar pelo id do portal (fid):
                 // árvore atualizada no portal troca de lugar/forma; sem fid, é árvore nova do desenho
-                var doc = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 // The previous import is erased before the existing trees are collected, so the
                 // fid lookup only sees trees that survived the erase.
                 var apagadas = ApagarImportacaoAnterior(doc);

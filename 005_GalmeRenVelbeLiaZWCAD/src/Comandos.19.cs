@@ -11,10 +11,10 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZwSoft.ZwCAD.ApplicationServices;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.Geometry;
-using ZwSoft.ZwCAD.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.Core.Georef;
@@ -148,7 +148,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
         private static Point2d? CentroDoDesenho()
         {
-            Database db = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
+            Database db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
             double minX = double.MaxValue;
             double minY = double.MaxValue;
             double maxX = double.MinValue;
@@ -205,7 +205,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         public void TesteBotoes()
         {
             // The test starts from the Idle event so that it runs after the command has returned.
-            ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle += new EventHandler(TesteBotoesIdle);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += new EventHandler(TesteBotoesIdle);
         }
 
         public static void AgendarTesteBotoes()
@@ -223,7 +223,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     int prontos = 0;
                     tm.Tick += (s, e) =>
                     {
-                        if (ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null)
+                        if (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null)
                         {
                             return;
                         }
@@ -249,27 +249,27 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 }
                 Environment.SetEnvironmentVariable("GM_TESTEBOTOES", null);
                 // The handler stays subscribed on every idle until an active document exists.
-                ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle += new EventHandler(TesteBotoesQuandoPronto);
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += new EventHandler(TesteBotoesQuandoPronto);
             }
             catch { }
         }
 
         private static void TesteBotoesQuandoPronto(object s, EventArgs e)
         {
-            if (ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null)
+            if (Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument == null)
             {
                 return;
             }
             // It unsubscribes before running, so the test starts only once even though Idle keeps
             // firing.
-            ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(TesteBotoesQuandoPronto);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(TesteBotoesQuandoPronto);
             Tb("inicio pelo GM_TESTEBOTOES=1 (sem script de abertura)");
             TesteBotoesIdle(s, e);
         }
 
         private static void TesteBotoesIdle(object s, EventArgs e)
         {
-            ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(TesteBotoesIdle);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(TesteBotoesIdle);
             Comandos.T3Vigia.Iniciar();
             Comandos.TbVigiaForms.Iniciar();
             new Comandos().TesteBotoesRodar();
@@ -300,7 +300,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 {
                     // Only the first word after "desenho" is used as the drawing argument.
                     await T3PrepararDesenho(prim.Substring(8).Split(new[] { ' ' }, 2)[0], new GeorefTransform { Epsg = 31982 });
-                    Tb("desenho " + ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Name);
+                    Tb("desenho " + Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Name);
                     // Removes every line equal to prim after trimming, not only the first one.
                     linhas = linhas.Where(x => x.Trim() != prim).ToArray();
                 }
@@ -309,9 +309,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 _tbContexto = SynchronizationContext.Current;
                 _tbThread = Thread.CurrentThread.ManagedThreadId;
                 SynchronizationContext.SetSynchronizationContext(Comandos.TbContexto.Instalar());
-                try { ZwSoft.ZwCAD.ApplicationServices.Core.Application.SetSystemVariable("LOGFILEPATH", _tbPasta + "\\"); } catch { }
+                try { Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("LOGFILEPATH", _tbPasta + "\\"); } catch { }
                 await TbCmd("._LOGFILEON\n");
-                try { Tb("LOGFILE " + ZwSoft.ZwCAD.ApplicationServices.Core.Application.GetSystemVariable("LOGFILENAME")?.ToString()); } catch (System.Exception e3) { Tb("LOGFILE ? " + e3.Message); }
+                try { Tb("LOGFILE " + Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("LOGFILENAME")?.ToString()); } catch (System.Exception e3) { Tb("LOGFILE ? " + e3.Message); }
                 foreach (string linha in linhas)
                 {
                     string l = linha.Trim();
@@ -354,7 +354,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
         private static async Task TbCmd(string s)
         {
-            Document doc = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             doc.SendStringToExecute(s, true, false, false);
             Stopwatch sw = Stopwatch.StartNew();
             // The first delay gives the command time to start before CommandInProgress is polled.
@@ -609,12 +609,12 @@ namespace GalmeRen.VelbeLia.ZWCAD
         [CommandMethod("GMTESTEMAPA")]
         public void TesteMapaCarga()
         {
-            ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle += new EventHandler(TesteMapaIdle);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += new EventHandler(TesteMapaIdle);
         }
 
         private static void TesteMapaIdle(object s, EventArgs e)
         {
-            ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(TesteMapaIdle);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(TesteMapaIdle);
             Comandos.T3Vigia.Iniciar();
             new Comandos().TesteMapaRodar();
         }
@@ -626,7 +626,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
         private static async Task TmRoda(int n)
         {
-            IntPtr principal = ZwSoft.ZwCAD.ApplicationServices.Core.Application.MainWindow.Handle;
+            IntPtr principal = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
             NvTrazerParaFrente(principal);
             await T3Esperar(300);
             TeoRet r = new TeoRet();
@@ -653,7 +653,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         {
             try
             {
-                using (Bitmap fp = FotoJanela(ZwSoft.ZwCAD.ApplicationServices.Core.Application.MainWindow.Handle))
+                using (Bitmap fp = FotoJanela(Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle))
                 {
                     if (png != null)
                     {
@@ -693,12 +693,12 @@ namespace GalmeRen.VelbeLia.ZWCAD
         [CommandMethod("GMTESTE3D")]
         public void Teste3D()
         {
-            ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle += new EventHandler(Teste3DIdle);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle += new EventHandler(Teste3DIdle);
         }
 
         private static void Teste3DIdle(object s, EventArgs e)
         {
-            ZwSoft.ZwCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(Teste3DIdle);
+            Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(Teste3DIdle);
             Comandos.T3Vigia.Iniciar();
             new Comandos().Teste3DRodar();
         }

@@ -1,11 +1,11 @@
 using System.Linq;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
-using OemcadApp = ZwSoft.ZwCAD.ApplicationServices.Core.Application;
+using OemcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -96,7 +96,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     // vertex is about (96.19, 69.13).
                     var polT = Cfg("poligonal", "0") == "1"
                         ? Enumerable.Range(0, 8)
-                              .Select(i => new ZwSoft.ZwCAD.Geometry.Point2d(
+                              .Select(i => new Autodesk.AutoCAD.Geometry.Point2d(
                                   (areaT.MinX + areaT.MaxX) / 2
                                       + (areaT.MaxX - areaT.MinX) / 2
                                           * System.Math.Cos(System.Math.PI * 0.125 + i * System.Math.PI / 4),
@@ -245,7 +245,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     for (int i = 0; i < 8; i++)
                     {
                         double ang = System.Math.PI * 0.125 + i * System.Math.PI / 4;
-                        aoi.VerticesMundo.Add(new ZwSoft.ZwCAD.Geometry.Point2d(
+                        aoi.VerticesMundo.Add(new Autodesk.AutoCAD.Geometry.Point2d(
                             ccx + r * System.Math.Cos(ang), ccy + r * System.Math.Sin(ang)));
                     }
                 }
@@ -253,7 +253,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     foreach (var p in new (double x, double y)[] {
                         (area.MinX, area.MinY), (area.MaxX, area.MinY),
                         (area.MaxX, area.MaxY), (area.MinX, area.MaxY) })
-                        aoi.VerticesMundo.Add(new ZwSoft.ZwCAD.Geometry.Point2d(p.x, p.y));
+                        aoi.VerticesMundo.Add(new Autodesk.AutoCAD.Geometry.Point2d(p.x, p.y));
                 // modelonp = caso da nuvem de pontos.
                 if (modo == "modelonp")
                 {
@@ -362,7 +362,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 // later steps work on the run's own .dwg.
                 using (var lk = docSalvar.LockDocument())
                     docSalvar.Database.SaveAs(dwg,
-                        ZwSoft.ZwCAD.DatabaseServices.DwgVersion.AC1027);
+                        Autodesk.AutoCAD.DatabaseServices.DwgVersion.AC1027);
                 var docAberto = OemcadApp.DocumentManager.Open(dwg, false);
                 OemcadApp.DocumentManager.MdiActiveDocument = docAberto;
                 await T3Esperar(1500);

@@ -11,8 +11,8 @@ using GalmeRen.VelbeLia.Core.Malha;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using ZwSoft.ZwCAD.ApplicationServices;
-using ZwSoft.ZwCAD.Geometry;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Geometry;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {

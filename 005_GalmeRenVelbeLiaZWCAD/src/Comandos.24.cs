@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using ZwSoft.ZwCAD.Runtime;
-using ZwSoft.ZwCAD.ApplicationServices;
-using ZwSoft.ZwCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.Core.Edicao;
@@ -90,7 +90,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
                 // The table opens through a separate command queued after this one ends. The
                 // trailing space submits it, and nothing is queued when no document is active.
-                ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(
                     "GMMOSTRARTAB ", true, false, true);
             }
             catch (Exception ex) { Erro(ex); }

@@ -5,14 +5,14 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using ZwSoft.ZwCAD.ApplicationServices;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
-using Application = ZwSoft.ZwCAD.ApplicationServices.Core.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -22,7 +22,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         /// Session flag runs the command in application context, so it can await across steps and
         /// must lock the document itself before writing to it.
         /// </summary>
-        [ZwSoft.ZwCAD.Runtime.CommandMethod("GEOMUN", ZwSoft.ZwCAD.Runtime.CommandFlags.Session)]
+        [Autodesk.AutoCAD.Runtime.CommandMethod("GEOMUN", Autodesk.AutoCAD.Runtime.CommandFlags.Session)]
         public async Task VelbeLia()
         {
             try

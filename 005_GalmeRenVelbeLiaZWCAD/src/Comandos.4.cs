@@ -12,11 +12,11 @@ using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using ZwSoft.ZwCAD.ApplicationServices;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
-using ZwSoft.ZwCAD.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
