@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
+using System.Threading.Tasks;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.Core.Edicao;
@@ -8,6 +10,8 @@ using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
+using GalmeRen.VelbeLia.Core.Formatos;
+using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using GeoFeature = GalmeRen.VelbeLia.Core.Models.Feature;
 
 using Autodesk.AutoCAD.DatabaseServices;

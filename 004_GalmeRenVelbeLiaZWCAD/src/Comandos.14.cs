@@ -10,6 +10,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Windows.Forms;
+using System.Globalization;
+using System.IO.Compression;
+using System.Text;
 using Autodesk.AutoCAD.ApplicationServices;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
@@ -521,7 +524,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         /// </summary>
         private string ExportarPlantaDoDesenho(string pastaBiblioteca)
         {
-            var db = Application.DocumentManager.MdiActiveDocument.Database;
+            var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
             Ed.WriteMessage("\nEscolha a planta no desenho: um bloco, uma malha "
                 + "(MESH/SubDMesh ou PolyFaceMesh) ou um 3DSOLID. Enter encerra a escolha.");
             var filtro = new SelectionFilter(new[] {

@@ -19,6 +19,7 @@ using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 using Diag = GalmeRen.VelbeLia.ZWCAD.Entidades.Diag;
+using Color = System.Drawing.Color;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
 

@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -151,7 +155,7 @@ public partial class Comandos
     internal static bool EhBlocoLeve(string arq) =>
         string.Equals(Path.GetFileName(arq ?? ""), "bloco-leve.dwg", StringComparison.OrdinalIgnoreCase);
 
-    static void SugerirLeve(int nPlantas, ref EstadoPlantio estado)
+    static void SugerirLeve(int nPlantas, ref cf estado)
     {
         // The offer applies only above 30 plants and only when the light block is not already
         // in use.
@@ -181,7 +185,7 @@ public partial class Comandos
         Ed.WriteMessage("\n  Qualidade Leve.");
     }
 
-    static void PlantarEm(Point3d p, ref EstadoPlantio estado)
+    static void PlantarEm(Point3d p, ref cf estado)
     {
         try
         {

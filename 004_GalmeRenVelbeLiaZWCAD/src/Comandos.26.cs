@@ -8,6 +8,7 @@ using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
+using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace GalmeRen.VelbeLia.ZWCAD;
 

@@ -10,11 +10,17 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.Windows;
 using System.Windows.Forms;
+using System.Diagnostics;
+using System.Threading.Tasks;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
+using GalmeRen.VelbeLia.Core;
+using GalmeRen.VelbeLia.ZWCAD.Entidades;
+using GalmeRen.VelbeLia.ZWCAD.Ui;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Bloco = GalmeRen.VelbeLia.Core.Malha.PlanoBlocos.Bloco;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {

@@ -7,6 +7,7 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.ApplicationServices;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
+using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD

@@ -521,8 +521,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 // If PICKSTYLE cannot be read, the default of 1 still switches group selection on.
                 // The OR keeps any other bits, such as associative hatch selection.
                 short pick = 1;
-                try { pick = Convert.ToInt16(Application.GetSystemVariable("PICKSTYLE")); } catch { }
-                Application.SetSystemVariable("PICKSTYLE", (short)(pick | 1));
+                try { pick = Convert.ToInt16(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("PICKSTYLE")); } catch { }
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("PICKSTYLE", (short)(pick | 1));
             }
             catch { }
         }

@@ -20,6 +20,8 @@ using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using Ms = GalmeRen.VelbeLia.ZWCAD.Ui.Mensagem;
+using Bd = Autodesk.AutoCAD.DatabaseServices;
+using Gs = Autodesk.AutoCAD.ApplicationServices;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {

@@ -12,6 +12,7 @@ using Microsoft.Web.WebView2.Core;
 using System.Drawing.Imaging;
 using System.Drawing;
 using System.IO;
+using System.Threading.Tasks;
 using IOPath = System.IO.Path;
 using CadColor = Autodesk.AutoCAD.Colors.Color;
 using CadPoint2d = Autodesk.AutoCAD.Geometry.Point2d;
