@@ -1,6 +1,6 @@
-using Bricscad.ApplicationServices;
-using Bricscad.EditorInput;
-using Teigha.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
 using System.Collections.Generic;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Formatos;
@@ -12,7 +12,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Application = Bricscad.ApplicationServices.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
@@ -105,99 +105,6 @@ public partial class Comandos
             // The command is async void, so an exception escaping here would not reach the CAD;
             // everything ends in Erro.
             Erro(ex);
-        }
-    }
-
-    [CommandMethod("GMBUBBLES")]
-    public async void Bubbles()
-    {
-        if (!LicencaGuarda.Ok()) return;
-        Document doc = Application.DocumentManager.MdiActiveDocument;
-        Editor ed = doc.Editor;
-        try
-        {
-            string e57 = EscolherE57();
-            if (string.IsNullOrEmpty(e57))
-            {
-                ed.WriteMessage("\nCancelado.");
-                return;
-            }
-
-            string viewer = E57Externo.PastaViewer();
-            if (viewer == null)
-            {
-                ed.WriteMessage("\nNão achei os arquivos do visualizador (viewer\\bubble.html) ao lado do plugin. Rode o build/deploy.");
-                return;
-            }
-
-            // Extracted data is cached per E57 file; an existing manifest.json skips extraction on
-            // later runs.
-            string data = PastaCache(e57);
-            Directory.CreateDirectory(data);
-            string manifest = Path.Combine(data, "manifest.json");
-
-            if (!File.Exists(manifest))
-            {
-                string motivo = null;
-                if (!E57Externo.Disponivel(ref motivo))
-                {
-                    Diag.M("GMBUBBLES: leitor de E57 indisponivel: " + E57Externo.Diag);
-                    ed.WriteMessage("\n" + motivo);
-                    return;
-                }
-                Diag.M("GMBUBBLES: leitor de E57 " + E57Externo.Diag);
-                ed.WriteMessage("\nExtraindo bubbles do E57 (só na primeira vez)…");
-
-                try
-                {
-                    await ExecutarComEsperaAsync(
-                        "Extraindo bubbles do E57…\n(pode levar alguns minutos na primeira vez; o CAD continua livre)",
-                        ct => ExtrairBubbles(e57, data, ct));
-                }
-                catch (OperationCanceledException)
-                {
-                    // A cancelled extraction deletes the cache folder so a partial output is never
-                    // taken as a finished cache.
-                    try { Directory.Delete(data, true); } catch { }
-                    ed.WriteMessage("\nExtração cancelada (nada foi inserido).\n");
-                    return;
-                }
-                catch (Exception ex)
-                {
-                    Diag.M("GMBUBBLES: falha no e57host: " + E57Externo.Diag);
-                    ed.WriteMessage("\nFalha ao ler o E57: " + ex.Message);
-                    return;
-                }
-
-                Diag.M("GMBUBBLES: e57host index ok: " + E57Externo.Diag);
-                // The wait can take minutes while the CAD stays usable, so the active document is
-                // read again and the command stops if none is open.
-                doc = Application.DocumentManager.MdiActiveDocument;
-                if (doc == null) return;
-                ed = doc.Editor;
-            }
-
-            // Extraction can finish without writing a manifest, which is checked again before
-            // placing markers.
-            if (!File.Exists(manifest))
-            {
-                ed.WriteMessage("\nO E57 não produziu bubbles (sem imagens panorâmicas embutidas?).");
-                return;
-            }
-
-            // These fields record the current E57, cache folder and viewer for the later
-            // photo-opening step.
-            _e57Atual = e57;
-            _dataAtual = data;
-            _viewerAtual = viewer;
-            int plantadas = PlantarMarcadores(doc, manifest);
-            ed.WriteMessage($"\n{plantadas} bolha(s) plantada(s) na camada \"{CamadaFotos}\".");
-            AnexarNuvemE57(doc, e57);
-            ed.WriteMessage("\nPronto. Clique no botão \"Abrir Foto\" (ou comando GMFOTO) e clique numa bolha para abrir o panorama e medir.");
-        }
-        catch (Exception ex)
-        {
-            ed.WriteMessage("\nErro no GMBUBBLES: " + ex.Message);
         }
     }
 }

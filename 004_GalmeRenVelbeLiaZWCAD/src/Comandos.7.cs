@@ -8,10 +8,8 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.EditorInput;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Georef;
-using GalmeRen.VelbeLia.Core.Georeferencing;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
-using GalmeRen.VelbeLia.ZWCAD.Geometria;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 using Entities = Autodesk.AutoCAD.DatabaseServices;
@@ -514,5 +512,19 @@ namespace GalmeRen.VelbeLia.ZWCAD
             finally { esc?.Dispose(); }
         }
 
+
+        // Liga o bit de seleção por grupo em PICKSTYLE, preservando os demais.
+        private static void LigarSelecaoPorGrupo()
+        {
+            try
+            {
+                // If PICKSTYLE cannot be read, the default of 1 still switches group selection on.
+                // The OR keeps any other bits, such as associative hatch selection.
+                short pick = 1;
+                try { pick = Convert.ToInt16(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("PICKSTYLE")); } catch { }
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("PICKSTYLE", (short)(pick | 1));
+            }
+            catch { }
+        }
     }
 }

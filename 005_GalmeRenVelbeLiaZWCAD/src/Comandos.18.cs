@@ -3,16 +3,15 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
-using ZwSoft.ZwCAD.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using GalmeRen.VelbeLia.ZWCAD.Xdata;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -20,128 +19,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
     public partial class Comandos
     {
         // ────────────── árvores do levantamento (espécie × município) ──────────────
-
-        /// <summary>Catálogo da Vegetação 3D a partir do desenho: árvores do levantamento ou plantio livre, mudas (nativas e exóticas) ou árvores prontas do portal.</summary>
-        [CommandMethod("GMINVENTARIO")]
-        public void EspeciesInventarioOnlineApelido() => AbrirGerenciadorPlantas();
-
-        private void AbrirGerenciadorPlantas(int abaInicial = 4)
-        {
-            try
-            {
-                if (!Licenciamento.LicencaGuarda.Ok()) return;
-                if (!Conferir()) return;
-                var portal = (PluginApp.UrlAtual ?? "https://portal.example").TrimEnd('/');
-                var pasta = PastaVegPortal();
-                System.IO.Directory.CreateDirectory(pasta);
-                var arvores = new Core.Api.ArvoreFotoClient(PluginApp.Auth);
-                var aba = abaInicial;
-                string arquivoDoDesenho = null;
-                // o município de onde parte o catálogo: o do centro da vista (fica na caixa, para trocar)
-                var munCenario = MunicipioNoDesenho();
-                string munInicial = munCenario?.Slug, origemMun = munCenario != null ? "centro da vista" : null;
-                EspecieVeg esp; string dwg; double altura, largura, espac; ModoPlantio modo; bool giro;
-                Core.Vegetacao.FichaRs fc; Core.Vegetacao.CatalogoRs cat; string substituto, substitutoNome, munForm;
-                // The dialog is rebuilt on each pass. Retry with a selection request exports the
-                // drawing and reopens on tab 3; Retry with a point request reopens on tab 4 with
-                // the municipality found at the point. The loop ends only on OK, cancel or a
-                // queued command.
-                while (true)
-                {
-                    using (var dlg = new CatalogoVegetacaoForm(arvores, pasta, portal))
-                    {
-                        dlg.AbaInicial = aba; dlg.ArquivoDoDesenho = arquivoDoDesenho; dlg.ModoDesenho = aba == 3;
-                        dlg.MunicipioInicial = munInicial; dlg.MunicipioOrigem = origemMun;
-                        var r = ZwSoft.ZwCAD.ApplicationServices.Application.ShowModalDialog(dlg);
-                        if (r == DialogResult.Retry && dlg.PedeSelecao)
-                        {
-                            arquivoDoDesenho = ExportarPlantaDoDesenho(pasta);
-                            aba = 3;
-                            continue;
-                        }
-                        if (r == DialogResult.Retry && dlg.PedePonto)
-                        {
-                            // The municipality already chosen in the form is kept when the click
-                            // falls outside every municipality or the prompt is cancelled.
-                            munInicial = dlg.MunicipioEscolhido ?? munInicial;
-                            var pr = Ed.GetPoint(new PromptPointOptions("\nClique um ponto no município (Enter: o centro da vista): ") { AllowNone = true });
-                            // Enter (None) means the view centre, while a cancel leaves the
-                            // municipality unchanged and prints nothing.
-                            var mun = pr.Status == PromptStatus.OK ? MunicipioNoDesenho(pr.Value) : pr.Status == PromptStatus.None ? MunicipioNoDesenho(null) : null;
-                            if (mun != null) { munInicial = mun.Slug; origemMun = pr.Status == PromptStatus.OK ? "ponto clicado" : "centro da vista"; Ed.WriteMessage($"\n  Município: {mun.Nome}.\n"); }
-                            else if (pr.Status == PromptStatus.OK || pr.Status == PromptStatus.None) Ed.WriteMessage("\n  ⚠ O ponto não está em nenhum município do RS (confira o georreferenciamento do desenho, GMGEOREF).\n");
-                            aba = 4;
-                            continue;
-                        }
-                        if (r == DialogResult.Ignore && !string.IsNullOrEmpty(dlg.ComandoDepois))
-                        {
-                            // fechar e rodar o comando escolhido. O " " simula o Enter do usuário.
-                            ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute(dlg.ComandoDepois + " ", true, false, true);
-                            return;
-                        }
-                        if (r != DialogResult.OK || dlg.Escolhida == null) return;
-                        esp = dlg.Escolhida; dwg = dlg.DwgEscolhido; altura = dlg.AlturaEscolhida; largura = dlg.LarguraEscolhida;
-                        modo = dlg.Modo; espac = dlg.Espacamento; giro = dlg.GiroAleatorio;
-                        fc = dlg.FichaEscolhida; cat = dlg.CatalogoRs; substituto = dlg.ModeloSubstituto; substitutoNome = dlg.ModeloSubstitutoNome;
-                        munForm = dlg.MunicipioEscolhido;
-                        break;
-                    }
-                }
-                // Without a RS sheet or catalogue, planting goes ahead with no warnings or
-                // municipality data.
-                if (fc == null || cat == null) { PlantarDoCatalogo(esp, dwg, altura, largura, modo, espac, giro); return; }
-                PlantarDoCatalogoRs(cat, fc, esp, dwg, altura, largura, modo, espac, giro, substituto, substitutoNome, munForm);
-            }
-            catch (System.Exception ex) { Erro(ex); }
-        }
-
-        /// <summary>O município do Inventário do Estado (IBGE) do desenho: do ponto (ou do centro da vista). Null = fora do Rio Grande do Sul.</summary>
-        private Core.Vegetacao.MunicipioIbge MunicipioNoDesenho(Point3d? ponto = null)
-        {
-            try
-            {
-                // Both the clicked point and VIEWCTR are in UCS, so they are taken to WCS before
-                // the drawing-to-world conversion.
-                var p = ponto.HasValue ? ponto.Value.TransformBy(Ed.CurrentUserCoordinateSystem)
-                    : ((Point3d)ZwSoft.ZwCAD.ApplicationServices.Application.GetSystemVariable("VIEWCTR")).TransformBy(Ed.CurrentUserCoordinateSystem);
-                var g = LerGeoref();
-                var (mx, my, _) = g.DesenhoParaMundo(p.X, p.Y, p.Z);
-                // With no EPSG in the georef, 31982 is assumed. A point that does not invert, or
-                // lies in no municipality, gives null.
-                return Core.Crs.ProjecaoUtm.TentarInverter(g.Epsg > 0 ? g.Epsg : 31982, mx, my, out var E, out var N)
-                    ? Core.Vegetacao.MunicipiosIbgeRs.NoPonto(E, N) : null;
-            }
-            catch (System.Exception ex) { Entidades.Diag.M("município do desenho: " + ex.Message); return null; }
-        }
-
-        /// <summary>Planta uma ficha do catálogo do RS, com os alertas da ficha e os avisos do município em cada ponto.</summary>
-        private void PlantarDoCatalogoRs(Core.Vegetacao.CatalogoRs cat, Core.Vegetacao.FichaRs f, EspecieVeg esp, string dwg, double altura, double largura,
-            ModoPlantio modo, double espac, bool giro, string substituto, string substitutoNome, string municipioForm)
-        {
-            var ficha = new FichaPlanta { Especie = f.IdArvore, NomeComum = f.NomeComum, NomeCientifico = f.Binomial,
-                Origem = f.OrigemPlugin, Familia = f.Familia, FichaRs = f.Slug, Modelo = substituto };
-            if (substituto != null)
-                Ed.WriteMessage($"\n{f.NomeComum}: ainda sem modelo 3D próprio; a árvore é gravada como {f.NomeComum} ({f.Binomial}), com a aparência provisória de \"{substitutoNome ?? substituto}\".");
-            var nomesAlerta = new System.Collections.Generic.List<string>();
-            // Only the sheet alerts marked as important are listed. The others are left out of the
-            // message.
-            foreach (var a in f.Alertas) { var (rotulo, importante) = Core.Vegetacao.CatalogoRs.Alerta(a); if (importante) nomesAlerta.Add(rotulo); }
-            if (nomesAlerta.Count > 0) Ed.WriteMessage("\n  Atenção (ficha): " + string.Join(", ", nomesAlerta) + ".");
-            // avisos do município do ponto (ou do escolhido no formulário) e da cota
-            var georef = LerGeoref();
-            var epsg = georef.Epsg > 0 ? georef.Epsg : 31982;
-            var munPadrao = cat.MunicipioDe(municipioForm);
-            PlantarDoCatalogo(esp, dwg, altura, largura, modo, espac, giro, ficha, p => {
-                var pm = p.TransformBy(Ed.CurrentUserCoordinateSystem); var (mx, my, mz) = georef.DesenhoParaMundo(pm.X, pm.Y, pm.Z);
-                Core.Vegetacao.MunicipioRs mun = null;
-                if (Core.Crs.ProjecaoUtm.TentarInverter(epsg, mx, my, out var E, out var N))
-                { var mi = Core.Vegetacao.MunicipiosIbgeRs.NoPonto(E, N); if (mi != null) mun = cat.MunicipioDe(mi.Slug); }
-                // An elevation within 1e-6 of zero counts as missing, so warnings tied to
-                // elevation are not raised for flat drawings.
-                double? cota = Math.Abs(mz) > 1e-6 ? (double?)mz : null;
-                return cat.Avisos(f, mun ?? munPadrao, cota).Avisos.Select(a => a.Texto).ToList();
-            });
-        }
 
         // ────────────── árvores do PORTAL (municípios 3D) ──────────────
 
@@ -223,7 +100,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
                 // apaga a importação anterior e guarda as árvores JÁ plantadas, para achar pelo id do portal (fid):
                 // árvore atualizada no portal troca de lugar/forma; sem fid, é árvore nova do desenho
-                var doc = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 // The previous import is erased before the existing trees are collected, so the
                 // fid lookup only sees trees that survived the erase.
                 var apagadas = ApagarImportacaoAnterior(doc);
@@ -309,48 +186,5 @@ namespace GalmeRen.VelbeLia.ZWCAD
         }
 
         // ────────────── Vegetação 3D: catálogo e blocos ──────────────
-
-        private static string PastaVegPortal() =>
-            System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "VelbeLia", "vegetacao-portal");
-
-        /// <summary>Catálogo da Vegetação 3D: baixa o catalogo.json do servidor, guarda uma cópia na pasta e devolve as espécies.</summary>
-        private static async System.Threading.Tasks.Task<Newtonsoft.Json.Linq.JArray> BaixarCatalogoVegAsync(string portal, string pasta)
-        {
-            System.IO.Directory.CreateDirectory(pasta);
-            var txt = await HttpVeg.GetStringAsync(portal + "/vegetacao/catalogo.json");
-            System.IO.File.WriteAllText(System.IO.Path.Combine(pasta, "catalogo-servidor.json"), txt);
-            var spp = (Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JObject.Parse(txt)["especies"];
-            return spp;
-        }
-
-        /// <summary>Baixa o glb CAD da espécie e, se ele mudou (ou falta o DWG), monta o DWG do bloco com ele.</summary>
-        private static async System.Threading.Tasks.Task<string> GarantirBlocoVegAsync(string portal, string pasta, Newtonsoft.Json.Linq.JToken e)
-        {
-            var id = (string)e["id"];
-            var glbUrl = (string)e["glb_cad"];
-            if (string.IsNullOrEmpty(glbUrl)) throw new System.InvalidOperationException("o catálogo não tem a versão CAD (glb_cad)");
-            // The trailing separator makes the prefix test match whole folder names, so a sibling
-            // folder whose name merely starts with the library folder's name does not pass.
-            var baseVeg = System.IO.Path.GetFullPath(pasta).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar)
-                + System.IO.Path.DirectorySeparatorChar;
-            var pEsp = System.IO.Path.GetFullPath(System.IO.Path.Combine(pasta, id));
-            // The id from the server becomes a folder name; an id with ".." or a rooted path would
-            // resolve outside the library folder, so it is refused before anything is created or
-            // written.
-            if (!pEsp.StartsWith(baseVeg, System.StringComparison.OrdinalIgnoreCase))
-                throw new System.InvalidOperationException($"id de espécie inválido no catálogo: \"{id}\"");
-            System.IO.Directory.CreateDirectory(pEsp);
-            var glb = System.IO.Path.Combine(pEsp, "modelo_cad.glb");
-            var dwg = System.IO.Path.Combine(pEsp, "bloco.dwg");
-            var png = System.IO.Path.Combine(pEsp, "thumb.png");
-            var novo = await HttpVeg.GetByteArrayAsync(portal + "/vegetacao/" + System.Uri.EscapeDataString(glbUrl));
-            // Only the byte length is compared, so a new model of exactly the same size as the
-            // cached one keeps the old glb and the old block.
-            var mudou = !System.IO.File.Exists(glb) || new System.IO.FileInfo(glb).Length != novo.Length;  // re-baixou diferente -> refaz o bloco
-            if (mudou) System.IO.File.WriteAllBytes(glb, novo);
-            if (mudou || !System.IO.File.Exists(dwg))
-                BlocoVegBuilder.Construir(ConversorVegetacao.Ler(glb, 'Y'), (double?)e["porte_m"] ?? 8.0, dwg, png);
-            return dwg;
-        }
     }
 }

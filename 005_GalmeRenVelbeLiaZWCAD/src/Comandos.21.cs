@@ -18,11 +18,11 @@ using GalmeRen.VelbeLia.Core.Malha;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using ZwSoft.ZwCAD.Colors;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
-using ZwA = ZwSoft.ZwCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using ZwA = Autodesk.AutoCAD.ApplicationServices;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -397,28 +397,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
       public Point3d B;
       public Point3d C;
       public System.Drawing.Color Cor;
-    }
-
-    private sealed class PlantaDesenho
-    {
-      public ObjectId Id;
-      public FichaPlanta Ficha;
-      public Point3d Ponto;
-      public double Altura;
-      public double Copa;
-      public double GiroGraus;
-      public string Camada;
-    }
-
-    private sealed class LinhaInventario
-    {
-      public string Especie;
-      public string NomeComum;
-      public string NomeCientifico;
-      public string Origem;
-      public int N;
-      public double AlturaMedia;
-      public double CopaMedia;
     }
 
     private sealed class ArvoreWeb
