@@ -1,5 +1,6 @@
-// Stands in for the native layer of AssimpNet: the few functions of assimp's C API (cimport.h,
-// material.h, version.h) that the managed types call, in Debian's libassimp.so.5 (assimp 5.2).
+// Stands in for AssimpNet's Assimp.Unmanaged layer: AssimpLibrary (the version of the loaded
+// library) and the few functions of assimp's C API (cimport.h, material.h, version.h) that the
+// managed types call, in Debian's libassimp.so.5 (assimp 5.2).
 using System;
 using System.Runtime.InteropServices;
 using System.Text;
