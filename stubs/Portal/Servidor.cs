@@ -225,6 +225,8 @@ namespace GalmeRen.VelbeLia.Stubs.Portal
                 return p.Metodo == "POST" ? _geonode.Token(p) : Resposta.Detalhe(405, "método não permitido");
             if (c.StartsWith("/vegetacao/"))
                 return _vegetacao.Arquivo(p, c.Substring("/vegetacao/".Length));
+            if (c == "/" && (p.Metodo == "GET" || p.Metodo == "HEAD"))
+                return PaginaInicial();
 
             p.Usuario = Autenticar(p, c.StartsWith("/geoserver/") || c.StartsWith("/gwc/"));
             if (p.Usuario == null)
@@ -247,6 +249,20 @@ namespace GalmeRen.VelbeLia.Stubs.Portal
             if (c.StartsWith("/geoserver/") && !string.IsNullOrEmpty(p.Usuario.Sessao))
                 r.Cabecalhos["Set-Cookie"] = "JSESSIONID=" + p.Usuario.Sessao + "; Path=/geoserver; HttpOnly";
             return r;
+        }
+
+        /// <summary>Página inicial do portal (o plug-in a abre no navegador embutido): as camadas publicadas.</summary>
+        private Resposta PaginaInicial()
+        {
+            var sb = new StringBuilder("<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>")
+                .Append(Resposta.SecurityElementEscape(_dados.Municipio.Nome)).Append("</title></head><body><h1>")
+                .Append(Resposta.SecurityElementEscape(_dados.Municipio.Nome)).Append("</h1><ul>");
+            foreach (var c in _dados.Camadas)
+                sb.Append("<li>").Append(Resposta.SecurityElementEscape(c.Titulo)).Append(" (").Append(_dados.Alternate(c)).Append(")</li>");
+            foreach (var n in _dados.Nuvens)
+                sb.Append("<li>").Append(Resposta.SecurityElementEscape(n.Nome)).Append(" (nuvem de pontos)</li>");
+            sb.Append("</ul></body></html>");
+            return Resposta.Binario(Encoding.UTF8.GetBytes(sb.ToString()), "text/html; charset=utf-8");
         }
 
         /// <summary>Bearer válido, ou — só no GeoServer — o cookie JSESSIONID que ele deu a um Bearer.</summary>
