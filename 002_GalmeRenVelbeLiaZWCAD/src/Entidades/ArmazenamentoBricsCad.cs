@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
-using Bricscad.ApplicationServices;
+using Autodesk.AutoCAD.ApplicationServices;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {

@@ -1,11 +1,11 @@
 using System;
 using System.Globalization;
 using System.IO;
-using Bricscad.ApplicationServices;
-using Teigha.Colors;
-using Teigha.DatabaseServices;
-using Teigha.GraphicsInterface;
-using Teigha.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.GraphicsInterface;
+using Autodesk.AutoCAD.Runtime;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {
@@ -105,15 +105,15 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         [CommandMethod("GMBRILHO")]
         public void Brilho()
         {
-            var ed = Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
-            var opt = new Bricscad.EditorInput.PromptDoubleOptions("\nBrilho da malha colorida (0.2 a 1; 1 = cor da foto pura, menor = mais escuro) <" + BrilhoMateriais.Padrao.ToString("0.00") + ">: ");
+            var ed = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Editor;
+            var opt = new Autodesk.AutoCAD.EditorInput.PromptDoubleOptions("\nBrilho da malha colorida (0.2 a 1; 1 = cor da foto pura, menor = mais escuro) <" + BrilhoMateriais.Padrao.ToString("0.00") + ">: ");
             opt.AllowNone = true; opt.AllowNegative = false;
             var r = ed.GetDouble(opt);
             var novo = BrilhoMateriais.Padrao;
             // Typed values are clamped to 0.2..1; Enter (None) keeps the current value, and cancel
             // exits without saving.
-            if (r.Status == Bricscad.EditorInput.PromptStatus.OK) novo = Math.Max(0.2, Math.Min(1.0, r.Value));
-            else if (r.Status != Bricscad.EditorInput.PromptStatus.None) return;
+            if (r.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK) novo = Math.Max(0.2, Math.Min(1.0, r.Value));
+            else if (r.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.None) return;
             // The value is saved before applying, so it becomes the default even if no open
             // material matches.
             BrilhoMateriais.Gravar(novo);

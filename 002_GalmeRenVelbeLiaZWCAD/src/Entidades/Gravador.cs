@@ -1,9 +1,9 @@
-using Bricscad.ApplicationServices;
+using Autodesk.AutoCAD.ApplicationServices;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Teigha.DatabaseServices;
-using Teigha.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Runtime;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {
@@ -21,14 +21,14 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             try
             {
                 // BricsCAD nao tem SystemVariableChanging: usa o Changed e filtra as voláteis que dão spam.
-                Bricscad.ApplicationServices.Application.SystemVariableChanged += (s, e) =>
+                Autodesk.AutoCAD.ApplicationServices.Application.SystemVariableChanged += (s, e) =>
                 {
                     try
                     {
                         if (Ignorar.Contains(e.Name)) return;
                         // The value read may fail or be null; the log line then shows an empty
                         // value rather than dropping the change.
-                        var v = ""; try { v = Convert.ToString(Bricscad.ApplicationServices.Application.GetSystemVariable(e.Name), System.Globalization.CultureInfo.InvariantCulture); } catch { }
+                        var v = ""; try { v = Convert.ToString(Autodesk.AutoCAD.ApplicationServices.Application.GetSystemVariable(e.Name), System.Globalization.CultureInfo.InvariantCulture); } catch { }
                         // Values are cut to 80 characters so long paths or lists don't flood the
                         // log.
                         if (v.Length > 80) v = v.Substring(0, 80);
@@ -36,11 +36,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                     }
                     catch { }
                 };
-                Bricscad.ApplicationServices.Application.DocumentManager.DocumentCreated += (s, e) => Ligar(e.Document);
-                Bricscad.ApplicationServices.Application.DocumentManager.DocumentActivated += (s, e) => Ligar(e.Document);
+                Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.DocumentCreated += (s, e) => Ligar(e.Document);
+                Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.DocumentActivated += (s, e) => Ligar(e.Document);
                 // Documents already open before this call raise no Created or Activated event, so
                 // they are hooked here.
-                foreach (Document d in Bricscad.ApplicationServices.Application.DocumentManager) Ligar(d);
+                foreach (Document d in Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager) Ligar(d);
                 Diag.M("Gravador: ligado");
             }
             catch (Exception ex) { Diag.M("Gravador: falhou ao ligar: " + ex.Message); }

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
-using Bricscad.ApplicationServices;
-using Teigha.DatabaseServices;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {

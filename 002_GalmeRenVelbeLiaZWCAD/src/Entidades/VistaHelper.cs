@@ -1,8 +1,8 @@
 using System;
-using Bricscad.ApplicationServices;
-using Bricscad.EditorInput;
-using Teigha.DatabaseServices;
-using Teigha.Geometry;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {
@@ -93,7 +93,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 var doc = ed.Document;
                 diagDoc = " cmd='" + doc.CommandInProgress + "' lock=" + doc.LockMode().ToString()
                         + " quiescente=" + doc.Editor.IsQuiescent.ToString();
-                diagDoc += " appCtx=" + Bricscad.ApplicationServices.Application.DocumentManager.IsApplicationContext.ToString();
+                diagDoc += " appCtx=" + Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.IsApplicationContext.ToString();
             }
             catch (Exception ex) { diagDoc = " estado?" + ex.Message; }
             Diag.M("SetCurrentView: inicio" + (EmVista ? " [REENTRANTE]" : "") + diagDoc);

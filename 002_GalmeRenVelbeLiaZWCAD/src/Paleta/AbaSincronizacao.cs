@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Drawing;
+using System.Windows.Forms;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 

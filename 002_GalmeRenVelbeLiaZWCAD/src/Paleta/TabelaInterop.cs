@@ -1,5 +1,5 @@
-using Teigha.DatabaseServices;
-using Teigha.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Runtime;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Paleta;
 
@@ -9,8 +9,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Paleta;
 /// </summary>
 internal static class TabelaInterop
 {
-    private static Bricscad.ApplicationServices.Document? Doc =>
-        Bricscad.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+    private static Autodesk.AutoCAD.ApplicationServices.Document? Doc =>
+        Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
 
     /// <summary>
     /// Assinatura barata do estado do desenho: handles das entidades
@@ -27,7 +27,7 @@ internal static class TabelaInterop
             var ed = Doc?.Editor;
             if (ed == null) return "";
             var selecao = ed.SelectImplied();
-            if (selecao.Status != Bricscad.EditorInput.PromptStatus.OK || selecao.Value == null) return "";
+            if (selecao.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK || selecao.Value == null) return "";
             // Handles are joined in selection-set order, so the same entities selected in a
             // different order give a different string.
             return string.Join(",", selecao.Value.GetObjectIds().Select(i => i.Handle.Value));
@@ -48,7 +48,7 @@ internal static class TabelaInterop
             var ed = doc?.Editor;
             if (ed == null) return ids;
             var selecao = ed.SelectImplied();
-            if (selecao.Status != Bricscad.EditorInput.PromptStatus.OK || selecao.Value == null) return ids;
+            if (selecao.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK || selecao.Value == null) return ids;
             // The selection is read before locking; entities are opened only inside the lock and a
             // read transaction.
             using (doc.LockDocument())
@@ -56,7 +56,7 @@ internal static class TabelaInterop
             {
                 foreach (var oid in selecao.Value.GetObjectIds())
                 {
-                    if (tr.GetObject(oid, OpenMode.ForRead) is Teigha.DatabaseServices.Entity e)
+                    if (tr.GetObject(oid, OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Entity e)
                     {
                         var g = Entidades.XDataHelper.LerGmlId(e);
                         // Entities without a GMLID are skipped, and duplicates collapse in the
@@ -82,19 +82,19 @@ internal static class TabelaInterop
             var ed = Doc?.Editor;
             if (ed == null || alvo.Count == 0) return;
 
-            var oids = new List<Teigha.DatabaseServices.ObjectId>();
+            var oids = new List<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
             using (Doc.LockDocument())
             using (var tr = Doc.Database.TransactionManager.StartTransaction())
             {
-                var bt = (Teigha.DatabaseServices.BlockTable)tr.GetObject(
+                var bt = (Autodesk.AutoCAD.DatabaseServices.BlockTable)tr.GetObject(
                     Doc.Database.BlockTableId, OpenMode.ForRead);
-                var ms = (Teigha.DatabaseServices.BlockTableRecord)tr.GetObject(
-                    bt[Teigha.DatabaseServices.BlockTableRecord.ModelSpace], OpenMode.ForRead);
+                var ms = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(
+                    bt[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace], OpenMode.ForRead);
                 // Every model-space entity is opened, so cost grows with drawing size, not with
                 // the number of IDs asked for.
                 foreach (var oid in ms)
                 {
-                    if (tr.GetObject(oid, OpenMode.ForRead) is Teigha.DatabaseServices.Entity e)
+                    if (tr.GetObject(oid, OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Entity e)
                     {
                         var g = Entidades.XDataHelper.LerGmlId(e);
                         if (g != null && alvo.Contains(g)) oids.Add(oid);
@@ -118,16 +118,16 @@ internal static class TabelaInterop
             var conjunto = new HashSet<string>(gmlIds);
             if (doc?.Editor == null || conjunto.Count == 0) return;
 
-            Teigha.DatabaseServices.Extents3d? ext = null;
+            Autodesk.AutoCAD.DatabaseServices.Extents3d? ext = null;
             using (doc.LockDocument())
             using (var tr = doc.Database.TransactionManager.StartTransaction())
             {
-                var bt = (Teigha.DatabaseServices.BlockTable)tr.GetObject(
+                var bt = (Autodesk.AutoCAD.DatabaseServices.BlockTable)tr.GetObject(
                     doc.Database.BlockTableId, OpenMode.ForRead);
-                foreach (var oid in (Teigha.DatabaseServices.BlockTableRecord)tr.GetObject(
-                             bt[Teigha.DatabaseServices.BlockTableRecord.ModelSpace], OpenMode.ForRead))
+                foreach (var oid in (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(
+                             bt[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace], OpenMode.ForRead))
                 {
-                    if (tr.GetObject(oid, OpenMode.ForRead) is not Teigha.DatabaseServices.Entity e) continue;
+                    if (tr.GetObject(oid, OpenMode.ForRead) is not Autodesk.AutoCAD.DatabaseServices.Entity e) continue;
                     var gmlId = Entidades.XDataHelper.LerGmlId(e);
                     if (gmlId == null || !conjunto.Contains(gmlId)) continue;
                     // Entities whose extents cannot be computed are skipped instead of aborting
@@ -154,7 +154,7 @@ internal static class TabelaInterop
         catch { }
     }
 
-    private static void ZoomExtents(Teigha.DatabaseServices.Extents3d ext)
+    private static void ZoomExtents(Autodesk.AutoCAD.DatabaseServices.Extents3d ext)
     {
         var ed = Doc!.Editor;
         var min = ext.MinPoint;
@@ -167,7 +167,7 @@ internal static class TabelaInterop
         if (h < 0.000001) h = 1;
 
         using var novaView = Entidades.VistaHelper.Nova();
-        novaView.CenterPoint = new Teigha.Geometry.Point2d((min.X + max.X) / 2.0, (min.Y + max.Y) / 2.0);
+        novaView.CenterPoint = new Autodesk.AutoCAD.Geometry.Point2d((min.X + max.X) / 2.0, (min.Y + max.Y) / 2.0);
         // Example: extents 100 wide by 40 high give a view 125 by 50 centered on the same
         // midpoint.
         novaView.Width = w * 1.25;   // margem de 25%
@@ -176,9 +176,9 @@ internal static class TabelaInterop
     }
 
     /// <summary>Exclui do desenho as entidades com os GMLIDs informados.</summary>
-    public static List<Teigha.DatabaseServices.ObjectId> ExcluirNoDesenho(IEnumerable<string> gmlIds)
+    public static List<Autodesk.AutoCAD.DatabaseServices.ObjectId> ExcluirNoDesenho(IEnumerable<string> gmlIds)
     {
-        var removidos = new List<Teigha.DatabaseServices.ObjectId>();
+        var removidos = new List<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
         try
         {
             var alvo = new HashSet<string>(gmlIds);
@@ -186,13 +186,13 @@ internal static class TabelaInterop
             using (Doc.LockDocument())
             using (var tr = Doc.Database.TransactionManager.StartTransaction())
             {
-                var bt = (Teigha.DatabaseServices.BlockTable)tr.GetObject(
+                var bt = (Autodesk.AutoCAD.DatabaseServices.BlockTable)tr.GetObject(
                     Doc.Database.BlockTableId, OpenMode.ForRead);
-                var ms = (Teigha.DatabaseServices.BlockTableRecord)tr.GetObject(
-                    bt[Teigha.DatabaseServices.BlockTableRecord.ModelSpace], OpenMode.ForRead);
+                var ms = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(
+                    bt[Autodesk.AutoCAD.DatabaseServices.BlockTableRecord.ModelSpace], OpenMode.ForRead);
                 foreach (var oid in ms)
                 {
-                    if (tr.GetObject(oid, OpenMode.ForRead) is Teigha.DatabaseServices.Entity e)
+                    if (tr.GetObject(oid, OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Entity e)
                     {
                         var g = Entidades.XDataHelper.LerGmlId(e);
                         if (g != null && alvo.Contains(g))
@@ -216,7 +216,7 @@ internal static class TabelaInterop
 
     /// <summary>Desfaz uma exclusão: reativa as entidades apagadas pelos ids reais.
     /// Idempotente por id (se não está apagada, não mexe).</summary>
-    public static void RestaurarNoDesenho(IEnumerable<Teigha.DatabaseServices.ObjectId> ids)
+    public static void RestaurarNoDesenho(IEnumerable<Autodesk.AutoCAD.DatabaseServices.ObjectId> ids)
     {
         try
         {
@@ -229,7 +229,7 @@ internal static class TabelaInterop
                     if (oid.IsNull) continue;
                     // The third argument lets GetObject open erased objects; without it erased ids
                     // could not be revived.
-                    if (tr.GetObject(oid, OpenMode.ForWrite, true) is Teigha.DatabaseServices.Entity e
+                    if (tr.GetObject(oid, OpenMode.ForWrite, true) is Autodesk.AutoCAD.DatabaseServices.Entity e
                         && e.IsErased)
                         // Revive o próprio objeto apagado (não um clone).
                         e.Erase(false);
@@ -244,7 +244,7 @@ internal static class TabelaInterop
 
     /// <summary>Reaplica a exclusão: apaga de novo as entidades pelos ids reais.
     /// Idempotente por id (se já apagada, não chama Erase).</summary>
-    public static void ReApagarNoDesenho(IEnumerable<Teigha.DatabaseServices.ObjectId> ids)
+    public static void ReApagarNoDesenho(IEnumerable<Autodesk.AutoCAD.DatabaseServices.ObjectId> ids)
     {
         try
         {
@@ -257,7 +257,7 @@ internal static class TabelaInterop
                     if (oid.IsNull) continue;
                     // Opening with erased objects allowed keeps already-erased ids from throwing,
                     // and the IsErased check skips them.
-                    if (tr.GetObject(oid, OpenMode.ForWrite, true) is Teigha.DatabaseServices.Entity e
+                    if (tr.GetObject(oid, OpenMode.ForWrite, true) is Autodesk.AutoCAD.DatabaseServices.Entity e
                         && !e.IsErased)
                         e.Erase();
                 }
