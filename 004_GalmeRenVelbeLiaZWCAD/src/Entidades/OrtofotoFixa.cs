@@ -10,7 +10,6 @@ using Autodesk.AutoCAD.Geometry;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
-using GalmeRen.VelbeLia.AutoCAD;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {

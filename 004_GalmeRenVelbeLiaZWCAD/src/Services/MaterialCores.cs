@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.GraphicsInterface;
 using GalmeRen.VelbeLia.Core;
 using Color = System.Drawing.Color;
 
-namespace GalmeRen.VelbeLia.ZWCAD.Services
+namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {
     /// <summary>
     /// Materiais por cor para o modo realista.

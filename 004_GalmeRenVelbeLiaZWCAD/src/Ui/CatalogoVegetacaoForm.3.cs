@@ -5,9 +5,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using GalmeRen.VelbeLia.Core.Api;
-using GalmeRen.VelbeLia.Core.Normas;
 using GalmeRen.VelbeLia.Core.Vegetacao;
-using GalmeRen.VelbeLia.ZWCAD.Comandos;
+using static GalmeRen.VelbeLia.ZWCAD.Comandos;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Ui;

@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json.Linq;
-using GalmeRen.VelbeLia.ZWCAD.Diag;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Ui
 {

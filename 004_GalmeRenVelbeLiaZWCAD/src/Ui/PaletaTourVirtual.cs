@@ -7,7 +7,6 @@ using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using GalmeRen.VelbeLia.Core.Crs;
-using GalmeRen.VelbeLia.ZWCAD.Diag;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Ui
 {

@@ -5,7 +5,6 @@ using System.Drawing.Drawing2D;
 using System.IO;
 using System.Windows.Forms;
 using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using GalmeRen.VelbeLia.ZWCAD.Diag;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Ui
