@@ -229,7 +229,7 @@ public class AtualizacaoForm : FormularioMetalico
             {
                 AtualizacaoClient.LimparPonteiro(); // volta para a de fábrica
                 _status.Text = $"Versão {l.Versao} (de fábrica) selecionada.";
-                Mensagem.Mostrar(this, $"A versão {l.Versao} está selecionada.\n\nFeche e abra o AutoCAD para usá-la.", "Atualizações", Mensagem.Tipo.Sucesso, voltarDoCentro: false);
+                Mensagem.Mostrar(this, $"A versão {l.Versao} está selecionada.\n\nFeche e abra o AutoCAD para usá-la.", "Atualizações", Mensagem.Tipo.Sucesso);
                 return;
             }
             if (!l.Local)
@@ -253,14 +253,14 @@ public class AtualizacaoForm : FormularioMetalico
             Mensagem.Mostrar(this,
                 $"A versão {l.Versao} está pronta.\n\n" +
                 "Feche e abra o AutoCAD para usá-la. Se não gostar, volte aqui e escolha outra versão — a troca é imediata.",
-                "Atualizações", Mensagem.Tipo.Sucesso, voltarDoCentro: false);
+                "Atualizações", Mensagem.Tipo.Sucesso);
         }
         catch (OperationCanceledException) { _status.Text = "Cancelado."; }
         catch (Exception ex)
         {
             _progresso.Visible = false;
             _status.Text = "Falhou: " + ex.Message;
-            Mensagem.Mostrar(this, $"Não consegui preparar a versão {l.Versao}.\n\n" + ex.Message, "Atualizações", Mensagem.Tipo.Erro, voltarDoCentro: false);
+            Mensagem.Mostrar(this, $"Não consegui preparar a versão {l.Versao}.\n\n" + ex.Message, "Atualizações", Mensagem.Tipo.Erro);
         }
         finally
         {

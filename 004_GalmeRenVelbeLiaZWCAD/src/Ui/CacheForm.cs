@@ -117,7 +117,7 @@ public class CacheForm : FormularioMetalico
                 "Os desenhos já montados não são afetados.",
                 "Limpar cache",
                 Mensagem.Tipo.Aviso,
-                sim: true) != DialogResult.Yes)
+                pergunta: true) != DialogResult.Yes)
             return;
 
         long liberado = 0;

@@ -246,8 +246,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                     if (esp.Modelo == null)
                         det.Append("\n\n• ").Append(Path.GetFileName(esp.Caminho)).Append(": ")
                            .Append(string.IsNullOrEmpty(esp.Erro) ? "não foi possível ler o modelo" : esp.Erro);
-                GalmeRen.VelbeLia.ZWCAD.Mensagem.Mostrar(this, det.ToString(), "Vegetação",
-                    GalmeRen.VelbeLia.ZWCAD.Mensagem.Tipo.Aviso, false);
+                Mensagem.Mostrar(this, det.ToString(), "Vegetação",
+                    Mensagem.Tipo.Aviso, false);
                 return;
             }
             DialogResult = DialogResult.OK; Close();
