@@ -202,7 +202,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             Ocupado(true, "Ativando…");
             try
             {
-                var r = await GestorLicenca.AtivarAsync(chave);
+                var r = await GestorLicenca.AtivarAsync(chave, false);
 
                 // a chave já está ativada em outra máquina: pergunta se a licença passa para
                 // este computador, avisando qual computador perderá o acesso.

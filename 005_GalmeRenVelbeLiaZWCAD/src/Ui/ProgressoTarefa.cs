@@ -208,6 +208,35 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             LogJanela(msg);
         }
 
+        /// <summary>Percentual (0–100) na barra da etapa atual, como <see cref="Pct"/>.</summary>
+        public void Barra(int p) => Pct(p);
+
+        /// <summary>Espera sem tamanho conhecido (a vez na fila do servidor): barra da etapa indeterminada e o
+        /// texto no detalhe.</summary>
+        public void Aguardar(string texto)
+        {
+            lock (_est) { _sub = -1; _detalhe = texto ?? ""; }
+            Empurrar();
+        }
+
+        /// <summary>Aviso que não para a tarefa: linha marcada no log da janela e no console.</summary>
+        public void Aviso(string msg) => Log("⚠ " + msg);
+
+        private long _fatia = -1;
+
+        /// <summary>Andamento de um download em bytes: <paramref name="inicio"/> quando ainda não chegou nada,
+        /// <paramref name="andamento"/> uma vez a cada MB recebido (não a cada pedaço).</summary>
+        public void Fatia(long recebidos, Action andamento, Action inicio)
+        {
+            long f = recebidos / 1048576;
+            lock (_est)
+            {
+                if (recebidos > 0 && f == _fatia) return;
+                _fatia = recebidos > 0 ? f : -1;
+            }
+            (recebidos > 0 ? andamento : inicio)?.Invoke();
+        }
+
         // ---- trilhas simultâneas ----
         // Trabalhos rodando ao mesmo tempo, cada um com o próprio percentual. O log recebe uma linha
         // por marco (10/20/…) por trilha, não uma por arquivo.
