@@ -101,10 +101,10 @@ public partial class CatalogoVegetacaoForm : FormularioMetalico
         var dwg = Path.Combine(_pasta, esp.Arquivo.Replace('/', '\\'));
         if (!File.Exists(dwg)) { _stLocal.Text = "O bloco desta espécie não está na pasta: baixe de novo."; return; }
         Modo = (ModoPlantio)_modo.SelectedIndex;
-        if (Modo != ModoPlantio.Isolada)
+        if (Modo != ModoPlantio.Pontos)
         {
             var esp2 = Ler(_esp);
-            // Spacing is required only for modes other than Isolada, with a minimum of 0.2 m.
+            // Spacing is required only for modes other than Pontos, with a minimum of 0.2 m.
             if (esp2 == null || esp2 < 0.2) { _stLocal.Text = "Escreva o espaçamento entre as plantas (em metros, a partir de 0,2)."; return; }
             Espacamento = esp2.Value;
         }
@@ -213,7 +213,7 @@ public partial class CatalogoVegetacaoForm : FormularioMetalico
         // The limits are in binary MB: 20 × 1024 × 1024 = 20,971,520 bytes for a photo.
         var limite = foto ? 20L : 100L; // foto 20 MB; modelo 100 MB
         if (new FileInfo(_arquivo).Length > limite * 1024 * 1024) { _stEnv.Text = foto ? "A foto passa de 20 MB. Envie uma menor." : "O arquivo passa de 100 MB. Simplifique o modelo ou diminua as texturas."; return; }
-        if (!foto && !Comandos_Ext3D(_arquivo)) { _stEnv.Text = "Formato não aceito: GLB, glTF, OBJ (com MTL e texturas num .zip), FBX, 3DS, DAE, PLY ou STL, ou um .zip."; return; }
+        if (!foto && !Ext3D(_arquivo)) { _stEnv.Text = "Formato não aceito: GLB, glTF, OBJ (com MTL e texturas num .zip), FBX, 3DS, DAE, PLY ou STL, ou um .zip."; return; }
         if (!_dir.Checked) { _stEnv.Text = foto ? "Marque \"a foto é minha ou de uso livre\"." : "Marque \"o modelo é meu ou de uso livre\"."; return; }
         if (!foto && _terc.Checked && _lic.Caixa.Text.Trim().Length < 3) { _stEnv.Text = "Modelo de terceiros: escreva o autor e a licença (ex.: Fulano, CC BY 4.0)."; return; }
         _bEnviar.Enabled = false; _stEnv.Text = "Enviando…";

@@ -50,7 +50,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             // this event would disturb the commit.
             _rsMun.SelectionChangeCommitted += (s, e) => BeginInvoke((Action)(() => MudarMunicipio(_rsMun.SelectedItem as MunicipioRs)));
             _rsMun.KeyDown += RsMunTecla;
-            _rsMun.Leave += RsMunSaiu;
+            _rsMun.Leave += RsMunMudou;
 
             var desenho = Bot(p, new BotaoMetalico { Text = "Pelo desenho…" }, 910, 4, 150, true, AnchorStyles.Top | AnchorStyles.Left);
             // Retry tells the caller to ask for a point in the drawing and reopen the window.

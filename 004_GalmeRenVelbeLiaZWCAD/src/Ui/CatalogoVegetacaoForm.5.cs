@@ -169,7 +169,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             if (m.Especie == null) { _stRs.Text = f.NomeComum + ": o portal ainda não tem modelo 3D para ela (nem o provisório genérico). Clique em Atualizar."; return; }
             var modo = (Comandos.ModoPlantio)_rsModo.SelectedIndex;
             double esp = 5.0;
-            if (modo != Comandos.ModoPlantio.Arvore)
+            if (modo != Comandos.ModoPlantio.Pontos)
             {
                 // Spacing is read only for the row or area modes; single-tree planting keeps the 5
                 // m default. Values below 0.2 m are refused.
@@ -219,7 +219,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
 
         /// <summary>Baixa o Catálogo do RS do portal (fichas, municípios e modelos publicados) e repinta a aba;
         /// sem conexão, segue com a cópia do PC. Com <paramref name="calado"/>, sem os avisos de progresso.</summary>
-        private async Task CatalogoRs(bool fotos, bool calado = false)
+        private async Task AtualizarRs(bool fotos, bool calado = false)
         {
             // This guard drops a second refresh while one is running instead of queueing it; the
             // finally block always clears it.

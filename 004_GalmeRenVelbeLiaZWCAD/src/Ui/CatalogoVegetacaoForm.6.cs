@@ -17,7 +17,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         /// "Editar ficha": lê a ficha no servidor e abre para ajuste; ao salvar, o 3D
         /// pode ser gerado de novo (as plantadas mantêm o tamanho).
         /// </summary>
-        private async Task EditarSelecionada(string id)
+        private async Task EditarFicha(string id)
         {
             _stMeus.Text = "Lendo a ficha…";
             JObject ficha;

@@ -181,7 +181,7 @@ public partial class CatalogoVegetacaoForm : FormularioMetalico
     private readonly CaixaMarcar _rsGeada = new CaixaMarcar { Text = "Tolera geada" };
     private readonly CaixaMarcar _rsAmeaca = new CaixaMarcar { Text = "Ameaçada" };
     private readonly CaixaMarcar _rsGiro = new CaixaMarcar { Text = "Rotação aleatória", Checked = true };
-    private readonly System.Collections.Generic.List<(CaixaMarcar caixa, string chave)> _rsUsos
+    private readonly System.Collections.Generic.List<(CaixaMarcar cb, string uso)> _rsUsos
         = CatalogoRs.UsosFiltro.Select(u => (new CaixaMarcar { Text = u.Nome }, u.Chave)).ToList();
     private readonly Label _stRs = Nota0(), _rsAvisos = Nota0();
     private string _sugestao;              // a espécie que o programa sugere
