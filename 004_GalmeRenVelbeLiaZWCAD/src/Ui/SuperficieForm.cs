@@ -12,7 +12,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
     /// </summary>
     public class SuperficieForm : FormularioMetalico
     {
-        public enum Fonte { Pontos, NuvemSolo, Modelo3D }
+        /// <summary>PontosDesenho é o mesmo cartão "Pontos no desenho" (Pontos).</summary>
+        public enum Fonte { Pontos, NuvemSolo, Modelo3D, PontosDesenho = Pontos }
         /// <summary>Como os pontos sao pegos quando quem manda e a fonte "Pontos":
         /// selecionando na hora, ou pegando todos os pontos de levantamento do desenho de uma vez.</summary>
         public enum ModoPontos { Selecionar, Todos }
