@@ -211,6 +211,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         /// <summary>Percentual (0–100) na barra da etapa atual, como <see cref="Pct"/>.</summary>
         public void Barra(int p) => Pct(p);
 
+        /// <summary>Fração (0–1) da etapa atual; 0,98 vira 98 %.</summary>
+        public void Progresso(double fracao) => Pct((int)Math.Round(fracao * 100));
+
         /// <summary>Espera sem tamanho conhecido (a vez na fila do servidor): barra da etapa indeterminada e o
         /// texto no detalhe.</summary>
         public void Aguardar(string texto)
