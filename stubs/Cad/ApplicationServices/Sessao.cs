@@ -4,6 +4,9 @@ using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
 
+// The host program drives the stand-in: it opens drawings, types on the command line and runs the idle loop.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CadHost")]
+
 namespace Autodesk.AutoCAD.ApplicationServices
 {
     internal static class Sessao

@@ -69,7 +69,7 @@ namespace Autodesk.AutoCAD.EditorInput
         // The prompt as printed: the message, then the keywords and the default in brackets.
         internal string Texto(string padrao = null)
         {
-            string m = Message.TrimEnd();
+            string m = Message.Trim();
             bool doisPontos = m.EndsWith(":");
             if (doisPontos) m = m.Substring(0, m.Length - 1).TrimEnd();
             if (AppendKeywordsToMessage && Keywords.Count > 0) m += " [" + Keywords.Lista + "]";
