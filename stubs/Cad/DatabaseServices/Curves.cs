@@ -138,6 +138,27 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal double GetBulgeAt(int index) => _vertices[index].Bulge;
 
+        internal void Larguras(int index, out double inicio, out double fim)
+        {
+            inicio = _vertices[index].LarguraInicio;
+            fim = _vertices[index].LarguraFim;
+        }
+
+        internal void DefinirLargura(int index, double? inicio, double? fim)
+        {
+            Vertice v = _vertices[index];
+            if (inicio.HasValue) v.LarguraInicio = inicio.Value;
+            if (fim.HasValue) v.LarguraFim = fim.Value;
+            _vertices[index] = v;
+        }
+
+        internal void DefinirBulge(int index, double bulge)
+        {
+            Vertice v = _vertices[index];
+            v.Bulge = bulge;
+            _vertices[index] = v;
+        }
+
         internal Point3d GetPoint3dAt(int index) => Geo.OcsToWorld(_normal, new Point3d(_vertices[index].Ponto.X, _vertices[index].Ponto.Y, Elevation));
 
         // The outline in world points: vertices, with arc segments sampled (their extreme points included).

@@ -152,6 +152,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return copia;
         }
 
+        // Called on a copy made by CloneForCopy, for objects that own other objects.
+        internal virtual void AposCopiar() { }
+
         internal IEnumerable<string> XDataApplications()
         {
             if (_xdata != null)

@@ -101,6 +101,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         public ObjectId BlockTableRecord { get; private set; }
+
+        internal void TrocarBloco(ObjectId bloco) => BlockTableRecord = bloco;
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
@@ -153,6 +155,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _vertices = new[] { pt0, pt1, pt2, pt3 };
             _arestas = new[] { edge0visible, edge1visible, edge2visible, edge3visible };
         }
+
+        // Bit k set: edge k hidden.
+        internal int ArestasInvisiveis =>
+            (_arestas[0] ? 0 : 1) | (_arestas[1] ? 0 : 2) | (_arestas[2] ? 0 : 4) | (_arestas[3] ? 0 : 8);
 
         public Point3d GetVertexAt(short vertexIndex)
         {

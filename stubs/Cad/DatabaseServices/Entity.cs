@@ -128,6 +128,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _layer = sourceDatabase?.Clayer.Resolve() is LayerTableRecord r ? r.Name : "0";
         }
 
+        // Used where a file or another drawing brings names the tables have just received.
+        internal void DefinirCamadaSemVerificar(string camada) => _layer = camada;
+        internal void DefinirLinetypeSemVerificar(string linetype) => _linetype = linetype;
+        internal void DefinirMaterialSemVerificar(string nome, ObjectId id)
+        {
+            _material = nome;
+            _materialId = id;
+        }
+
         private static int IndiceMaisProximo(System.Drawing.Color c)
         {
             int melhor = 7;

@@ -49,6 +49,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Point3dCollection Vertices => _vertices.Copy();
 
+        internal Point3dCollection VerticesInternos => _vertices;
+
         public Int32Collection FaceArray => _faces.Copy();
 
         public int NumberOfVertices => _vertices.Count;
@@ -142,10 +144,27 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (f is PolyFaceMeshVertex v) v.Mover(m);
         }
 
+        internal void Partes(List<Point3d> vertices, List<short[]> faces)
+        {
+            foreach (DBObject f in _filhos)
+            {
+                if (f is PolyFaceMeshVertex v) vertices.Add(v.Position);
+                else if (f is FaceRecord r) faces.Add(new[] { r.GetVertexAt(0), r.GetVertexAt(1), r.GetVertexAt(2), r.GetVertexAt(3) });
+            }
+        }
+
         internal override void CopyMutableState()
         {
             base.CopyMutableState();
             _filhos = new List<DBObject>(_filhos);
+        }
+
+        // A copy gets copies of the vertices and face records, not the originals.
+        internal override void AposCopiar()
+        {
+            var copias = new List<DBObject>();
+            foreach (DBObject f in _filhos) copias.Add(f.CloneForCopy());
+            _filhos = copias;
         }
     }
 

@@ -115,6 +115,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         // Positive lengths are dashes, negative are gaps, zero is a dot.
+        internal IReadOnlyList<double> Tracos => _tracos;
+
         public void SetDashLengthAt(int index, double value)
         {
             if (index < 0 || index >= _tracos.Length)
