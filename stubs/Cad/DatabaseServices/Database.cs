@@ -18,11 +18,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             TransactionManager = new TransactionManager(this);
             CriarEstrutura();
             if (!buildDefaultDrawing) Insunits = UnitsValue.Undefined;
+            if (!noDocument) Working = this;
         }
 
         public TransactionManager TransactionManager { get; }
 
-        // The drawing entities take their defaults from when they are not in one yet (the active document's).
+        // The drawing entities take their defaults from when they are not in one yet: the last one made for a document.
         internal static Database? Working { get; set; }
 
         public string Filename { get; internal set; } = "";

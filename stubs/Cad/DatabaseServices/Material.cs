@@ -7,7 +7,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class Material : DBObject
     {
         public string Name { internal get; set; } = "";
-        public MaterialDiffuseComponent Diffuse { get; set; } = null!;
+        public MaterialDiffuseComponent Diffuse { get; set; } =
+            new MaterialDiffuseComponent(new MaterialColor(Method.UseDefault, 1.0, new Autodesk.AutoCAD.Colors.EntityColor(255, 255, 255)), new MaterialMap());
         public MaterialSpecularComponent Specular { internal get; set; } = null!;
         public MaterialOpacityComponent Opacity { internal get; set; } = null!;
         public MaterialRefractionComponent Refraction { internal get; set; } = null!;
