@@ -9,5 +9,9 @@ namespace GalmeRen.VelbeLia.Core.Api
         SoEu = 0,
         Grupo = 1,
         PedirPublicacao = 2,
+        /// <summary>Pede a publicação: fica só com quem enviou até o administrador publicar.</summary>
+        SoFilhas = 3,
+        /// <summary>Como <see cref="SoFilhas"/>: só a autoridade do portal decide a publicação.</summary>
+        ApenasAutoridade = 4,
     }
 }
