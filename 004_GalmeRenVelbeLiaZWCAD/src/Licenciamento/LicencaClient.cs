@@ -88,7 +88,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Licenciamento {
                         };
                         // A 429 without a code of its own gets one, so callers can recognise rate
                         // limiting.
-                        if (resp.StatusCode == System.Net.HttpStatusCode.TooManyRequests && string.IsNullOrEmpty(r.Codigo)) {
+                        if (resp.StatusCode == (System.Net.HttpStatusCode)429 && string.IsNullOrEmpty(r.Codigo)) {
                             r.Codigo = "muitas_tentativas";
                         }
                         return r;

@@ -379,7 +379,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             {
                 // dono: a janela principal do ZWCAD, lida aqui na thread do comando; a janela de progresso
                 // roda numa thread STA própria.
-                IntPtr dono = IntPtr.Zero; try { dono = ZwSoft.ZwCAD.ApplicationServices.Core.Application.MainWindow.Handle; } catch { /* nada */ }
+                IntPtr dono = IntPtr.Zero; try { dono = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle; } catch { /* nada */ }
 
                 var pronto = new ManualResetEventSlim(false);
                 _thread = new Thread(() =>
