@@ -97,6 +97,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _writeEnabled = true;
         }
 
+        // Called when the outermost transaction that had the object open commits.
+        internal virtual void AoFechar() { }
+
         // Called once the object has joined a drawing.
         internal virtual void AoEntrarNoBanco() { }
 

@@ -46,6 +46,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Position = new Point3d(AlignmentPoint.X + dx * c - dy * s, AlignmentPoint.Y + dx * s + dy * c, AlignmentPoint.Z);
         }
 
+        // A text in a drawing is placed from its alignment point when it is closed.
+        internal override void AoFechar()
+        {
+            if (_database != null) AdjustAlignment(_database);
+        }
+
         internal override IEnumerable<Point3d> ExtentPoints()
         {
             double c = Math.Cos(Rotation), s = Math.Sin(Rotation), w = Largura, h = Height;

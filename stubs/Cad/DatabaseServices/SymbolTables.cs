@@ -24,6 +24,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 throw CadErro.Status("eNoDatabase", "The table is not in a drawing.");
             if (string.IsNullOrEmpty(value.Name))
                 throw CadErro.Status("eInvalidInput", "A record needs a name.");
+            if (!NomeValido(value.Name))
+                throw CadErro.Status("eInvalidSymbolTableName", "'" + value.Name + "' is not a valid record name.");
             if (Has(value.Name))
                 throw CadErro.Status("eDuplicateRecordName", "A record named '" + value.Name + "' already exists.");
             if (!AceitaRegistro(value))
@@ -36,6 +38,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal abstract bool AceitaRegistro(SymbolTableRecord registro);
+
+        // Names hold none of < > / \ " : ; ? * | , = ` (blocks may start with *), at most 255 characters.
+        private bool NomeValido(string nome)
+        {
+            if (nome.Length > 255 || nome.Trim().Length == 0) return false;
+            for (int i = 0; i < nome.Length; i++)
+            {
+                if (i == 0 && nome[0] == '*' && this is BlockTable) continue;
+                if ("<>/\\\":;?*|,=`".IndexOf(nome[i]) >= 0) return false;
+            }
+            return true;
+        }
 
         private SymbolTableRecord? Procurar(string nome)
         {

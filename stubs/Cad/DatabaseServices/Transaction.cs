@@ -82,10 +82,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (DBObject o in _abertos)
                 {
                     bool modificado = o.IsWriteEnabled && !_novosSet.Contains(o);
+                    if (o.IsWriteEnabled) o.AoFechar();
                     o.Close();
                     if (modificado) o._database?.RaiseModified(o);
                 }
-                foreach (DBObject o in _novos) o.Close();
+                foreach (DBObject o in _novos)
+                {
+                    if (!_abertos.Contains(o)) o.AoFechar();
+                    o.Close();
+                }
             }
         }
 
