@@ -15,6 +15,9 @@ namespace CadHost
         [STAThread]
         private static int Main(string[] args)
         {
+            // The command line speaks UTF-8 whatever the locale says.
+            Console.InputEncoding = new System.Text.UTF8Encoding(false);
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             string dll = args.Length > 0 ? args[0] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DllPadrao);
             if (!File.Exists(dll))
             {
