@@ -59,6 +59,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Commit()
         {
             VerificarAtiva();
+            _manager.AbortarAcimaDe(this);
             _terminada = true;
             Transaction? pai = _manager.Remove(this);
             if (pai != null)
@@ -97,6 +98,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public virtual void Abort()
         {
             if (_terminada) return;
+            _manager.AbortarAcimaDe(this);
             _terminada = true;
             _manager.Remove(this);
             for (int i = _ordemCopias.Count - 1; i >= 0; i--)
@@ -172,6 +174,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal Transaction? TopTransaction => _pilha.Count == 0 ? null : _pilha[_pilha.Count - 1];
 
         internal int NumberOfActiveTransactions => _pilha.Count;
+
+        // Transactions started inside `t` and still running end with it, undone.
+        internal void AbortarAcimaDe(Transaction t)
+        {
+            int i = _pilha.LastIndexOf(t);
+            if (i < 0) return;
+            while (_pilha.Count > i + 1) _pilha[_pilha.Count - 1].Abort();
+        }
 
         // Takes the transaction off the stack and returns the one it was nested in.
         internal Transaction? Remove(Transaction t)
