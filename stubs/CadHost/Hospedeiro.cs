@@ -59,11 +59,17 @@ namespace CadHost
             }) { IsBackground = true, Name = "entrada" };
             leitor.Start();
 
-            var relogio = new System.Windows.Forms.Timer { Interval = 20 };
-            relogio.Tick += (s, e) => Passo();
-            relogio.Start();
+            // The loop turns on the UI thread, posted from a clock thread; posted calls also run inside
+            // the message loop of a modal dialog.
+            int postado = 0;
+            var relogio = new System.Threading.Timer(_ =>
+            {
+                if (Interlocked.Exchange(ref postado, 1) == 1 || !_janela.IsHandleCreated) return;
+                try { _janela.BeginInvoke(new Action(() => { Volatile.Write(ref postado, 0); Passo(); })); }
+                catch (InvalidOperationException) { }
+            }, null, 20, 20);
             System.Windows.Forms.Application.Run(_janela);
-            relogio.Stop();
+            relogio.Dispose();
             return 0;
         }
 
