@@ -141,7 +141,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public int Add(ObjectId value) { _ids.Add(value); return _ids.Count - 1; }
         public int Count => _ids.Count;
-        public ObjectId this[int index] => _ids[index];
 
         public IEnumerator<ObjectId> GetEnumerator() => _ids.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _ids.GetEnumerator();

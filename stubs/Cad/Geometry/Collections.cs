@@ -27,7 +27,6 @@ namespace Autodesk.AutoCAD.Geometry
 
         public int Add(Point2d value) { _items.Add(value); return _items.Count - 1; }
         public int Count => _items.Count;
-        public Point2d this[int index] { get => _items[index]; set => _items[index] = value; }
 
         public IEnumerator<Point2d> GetEnumerator() => _items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
@@ -56,14 +55,7 @@ namespace Autodesk.AutoCAD.Geometry
     }
 
     // Viewport numbers for transient graphics; empty means every viewport.
-    public partial class IntegerCollection : IEnumerable<int>
+    public partial class IntegerCollection
     {
-        private readonly List<int> _items = new List<int>();
-
-        public int Add(int value) { _items.Add(value); return _items.Count - 1; }
-        public int Count => _items.Count;
-
-        public IEnumerator<int> GetEnumerator() => _items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => _items.GetEnumerator();
     }
 }

@@ -90,7 +90,7 @@ namespace Autodesk.AutoCAD.Geometry
             return new Matrix3d(r);
         }
 
-        public Matrix3d Inverse()
+        internal Matrix3d Inverse()
         {
             double[] a = M;
             var inv = new double[16];
