@@ -29,6 +29,7 @@ namespace CadHost
         private Form _janela;
         private bool _rodando;
         private bool _idleFinal;
+        private bool _fim;
         private string _pendente;
 
         public Hospedeiro(string dll)
@@ -108,7 +109,7 @@ namespace CadHost
         // is running, fires Idle when nothing waits, and ends the session once input is over.
         private void Passo()
         {
-            if (LinhaDeComando.EsperandoResposta) return;
+            if (_fim || LinhaDeComando.EsperandoResposta) return;
             Form modal;
             lock (Sessao.Modais) modal = Sessao.Modais.LastOrDefault();
             if (modal != null)
@@ -234,6 +235,7 @@ namespace CadHost
         // Prints model space one entity a line (type, layer, handle, main geometry), calls Terminate and leaves the loop.
         private void Encerrar()
         {
+            _fim = true;
             Database db = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument.Database;
             var linhas = new List<string>();
             using (Transaction tr = db.TransactionManager.StartTransaction())

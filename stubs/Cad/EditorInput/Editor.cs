@@ -74,7 +74,7 @@ namespace Autodesk.AutoCAD.EditorInput
             return linha.Trim();
         }
 
-        private static void Avisar(string texto) => LinhaDeComando.Escrever("\n" + texto);
+        private static void Avisar(string texto) => LinhaDeComando.Escrever("\n" + (texto ?? "").TrimStart('\n'));
 
         private static bool Numero(string s, out double v)
             => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out v);
