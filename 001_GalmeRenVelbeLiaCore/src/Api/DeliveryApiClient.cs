@@ -193,6 +193,117 @@ namespace GalmeRen.VelbeLia.Core.Api
             return ParseJob(JObject.Parse(json));
         }
 
+        /// <summary>
+        /// Espera o job terminar, consultando a cada <paramref name="intervaloMs"/> e avisando o
+        /// progresso. Consulta que falha por rede ou erro transitório é repetida; o job é dado
+        /// como perdido quando as consultas falham por mais de <paramref name="vigiaInatividadeMs"/>
+        /// ou o progresso não anda nesse tempo. Job com erro ou cancelado no servidor lança.
+        /// </summary>
+        public async Task<Job> AguardarJobAsync(string jobId, IProgress<int> progresso,
+            CancellationToken ct = default, int intervaloMs = 1500, int vigiaInatividadeMs = 300000)
+        {
+            var ultimaMudanca = System.Diagnostics.Stopwatch.StartNew();
+            int ultimoPct = -1;
+            EstadoJob? ultimoEstado = null;
+            Exception ultimaFalha = null;
+            while (true)
+            {
+                ct.ThrowIfCancellationRequested();
+                Job job = null;
+                try { job = await ConsultarJobAsync(jobId).ConfigureAwait(false); ultimaFalha = null; }
+                catch (Exception ex) when (ConsultaTransitoria(ex)) { ultimaFalha = ex; }
+                if (job != null)
+                {
+                    if (job.ProgressoPct != ultimoPct || job.Estado != ultimoEstado)
+                    {
+                        ultimoPct = job.ProgressoPct; ultimoEstado = job.Estado;
+                        ultimaMudanca.Restart();
+                        progresso?.Report(Math.Max(0, Math.Min(100, job.ProgressoPct)));
+                    }
+                    switch (job.Estado)
+                    {
+                        case EstadoJob.Concluido:
+                            progresso?.Report(100);
+                            return job;
+                        case EstadoJob.Cancelado:
+                            throw new OperationCanceledException("o job " + jobId + " foi cancelado no servidor");
+                        case EstadoJob.Erro:
+                            throw new InvalidOperationException(string.IsNullOrWhiteSpace(job.MensagemErro)
+                                ? "o servidor não conseguiu processar o pedido" : job.MensagemErro);
+                    }
+                }
+                if (vigiaInatividadeMs > 0 && ultimaMudanca.ElapsedMilliseconds > vigiaInatividadeMs)
+                    throw new TrabalhoPerdidoException(ultimaFalha != null
+                        ? "o servidor não responde sobre o job " + jobId + " há " + vigiaInatividadeMs / 1000 + " s (" + ultimaFalha.Message + ")"
+                        : "o job " + jobId + " não avança há " + vigiaInatividadeMs / 1000 + " s", ultimaFalha);
+                await Task.Delay(Math.Max(100, intervaloMs), ct).ConfigureAwait(false);
+            }
+        }
+
+        private List<NuvemPublicada> _nuvensPublicadas;
+
+        /// <summary>
+        /// As nuvens publicadas do portal (pasta GMNUVENS), guardadas depois da primeira consulta;
+        /// <paramref name="forcar"/> consulta de novo.
+        /// </summary>
+        public async Task<List<NuvemPublicada>> NuvensPublicadasAsync(bool forcar = false)
+        {
+            var lista = _nuvensPublicadas;
+            if (lista != null && !forcar) return lista;
+            lista = await NuvensAsync(UrlHelper.NomeMunicipio(PortalUrl)).ConfigureAwait(false);
+            _nuvensPublicadas = lista;
+            return lista;
+        }
+
+        /// <summary>
+        /// Malha (DXF) de uma área do dataset: pede o recorte, espera e baixa. <paramref name="aoEnviar"/>
+        /// recebe o id do job quando o pedido é aceito; <paramref name="aoReceber"/>, os bytes baixados.
+        /// Devolve o DXF (extraído quando vem em .zip), num temporário.
+        /// </summary>
+        public async Task<string> ObterMalhaAsync(DatasetGeoNode ds, Bbox bbox, string detalhe, double alvoM,
+            Action<string> aoEnviar, Action<long, long> aoReceber)
+        {
+            var job = await RecorteMeshAsync(UrlHelper.NomeMunicipio(PortalUrl), bbox, "dxf", detalhe: detalhe,
+                detalheM: alvoM, datasetPk: ds?.Pk).ConfigureAwait(false);
+            aoEnviar?.Invoke(job.JobId);
+            job = await AguardarJobAsync(job.JobId, null).ConfigureAwait(false);
+            string tmp = Path.Combine(Path.GetTempPath(), "velbelia_malha_" + Guid.NewGuid().ToString("N"));
+            string baixado = await BaixarAsync(job, tmp + ".dat", CancellationToken.None, aoReceber).ConfigureAwait(false);
+            return ExtrairSeZip(baixado, tmp, ".dxf");
+        }
+
+        /// <summary>
+        /// Pontos coloridos da nuvem do município <paramref name="municipioNuvem"/> na área: pede o
+        /// recorte no formato <paramref name="tipo"/>, espera e baixa o .zip, avisando os bytes.
+        /// </summary>
+        public async Task<string> ObterNuvemCorAsync(DatasetGeoNode ds, Bbox bbox, string tipo, string municipioNuvem,
+            Action<long, long> progresso)
+        {
+            var job = await RecorteNuvemAsync(municipioNuvem ?? UrlHelper.NomeMunicipio(PortalUrl), bbox, tipo,
+                datasetPk: ds?.Pk).ConfigureAwait(false);
+            job = await AguardarJobAsync(job.JobId, null).ConfigureAwait(false);
+            string zip = Path.Combine(Path.GetTempPath(), "velbelia_nuvem_" + Guid.NewGuid().ToString("N") + ".zip");
+            return await BaixarAsync(job, zip, CancellationToken.None, progresso).ConfigureAwait(false);
+        }
+
+        /// <summary>O arquivo com a extensão dentro do zip baixado, extraído ao lado; sem zip, o próprio arquivo renomeado.</summary>
+        private static string ExtrairSeZip(string baixado, string baseTmp, string extensao)
+        {
+            string destino = baseTmp + extensao;
+            bool ehZip;
+            using (var fs = File.OpenRead(baixado))
+                ehZip = fs.Length >= 4 && fs.ReadByte() == 'P' && fs.ReadByte() == 'K';
+            if (!ehZip) { File.Move(baixado, destino); return destino; }
+            using (var z = System.IO.Compression.ZipFile.OpenRead(baixado))
+            {
+                var e = System.Linq.Enumerable.FirstOrDefault(z.Entries, x => x.Name.EndsWith(extensao, StringComparison.OrdinalIgnoreCase));
+                if (e == null) throw new InvalidOperationException("o servidor mandou um zip sem " + extensao);
+                System.IO.Compression.ZipFileExtensions.ExtractToFile(e, destino, true);
+            }
+            File.Delete(baixado);
+            return destino;
+        }
+
         /// <summary>Consulta falha que vale a pena retentar: queda/latência de
         /// rede, resposta vazia/truncada ou erro transitório do servidor
         /// (404, 408, 429, 5xx).</summary>
@@ -239,7 +350,8 @@ namespace GalmeRen.VelbeLia.Core.Api
         /// vai para um temporário no mesmo diretório e só substitui o destino
         /// ao final.
         /// </summary>
-        public async Task<string> BaixarAsync(Job job, string destino, CancellationToken ct)
+        public async Task<string> BaixarAsync(Job job, string destino, CancellationToken ct = default,
+            Action<long, long> progresso = null)
         {
             var url = job.UrlDownload;
             if (string.IsNullOrEmpty(url))
@@ -272,7 +384,21 @@ namespace GalmeRen.VelbeLia.Core.Api
                     {
                         // The response was requested with ResponseHeadersRead, so the body streams
                         // straight to disk instead of being buffered in memory first.
-                        await resp.Content.CopyToAsync(fs).ConfigureAwait(false);
+                        if (progresso == null) await resp.Content.CopyToAsync(fs).ConfigureAwait(false);
+                        else
+                        {
+                            // Com quem acompanhe: copia em blocos e conta (total -1 sem Content-Length).
+                            long total = resp.Content.Headers.ContentLength ?? -1, feito = 0;
+                            var buf = new byte[1024 * 1024];
+                            int n;
+                            using (var origem = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
+                                while ((n = await origem.ReadAsync(buf, 0, buf.Length, ct).ConfigureAwait(false)) > 0)
+                                {
+                                    await fs.WriteAsync(buf, 0, n, ct).ConfigureAwait(false);
+                                    feito += n;
+                                    progresso(feito, total);
+                                }
+                        }
                     }
                     await MoverComRetentativaAsync(tmp, destino).ConfigureAwait(false);
                 }
@@ -498,6 +624,18 @@ namespace GalmeRen.VelbeLia.Core.Api
         public long   Pontos      { get; set; }
         public long   Tamanho     { get; set; }
 
+        /// <summary>Pasta da nuvem no GMNUVENS: a do município.</summary>
+        public string Pasta => Municipio;
+        /// <summary>Limites da extensão: leste, norte, sul e oeste.</summary>
+        public double E => Extent?.MaxX ?? 0;
+        public double N => Extent?.MaxY ?? 0;
+        public double S => Extent?.MinY ?? 0;
+        public double W => Extent?.MinX ?? 0;
+
+        /// <summary>A área inteira cabe na extensão da nuvem.</summary>
+        public bool Contem(Bbox area) =>
+            Extent != null && area != null && area.MinX >= W && area.MaxX <= E && area.MinY >= S && area.MaxY <= N;
+
         public override string ToString() => Municipio;
     }
 
@@ -513,6 +651,12 @@ namespace GalmeRen.VelbeLia.Core.Api
         public string ThumbnailUrl    { get; set; }
         public Bbox   BboxGeografico  { get; set; }
         public bool   PodeEditar      { get; set; }
+        /// <summary>Arquivo GeoJSON local com as feições do dataset, quando baixado.</summary>
+        public string ArquivoGeoJson  { get; set; }
+
+        /// <summary>Tipo pelo subtipo do GeoNode: raster é ortofoto.</summary>
+        public GeoNodeTipo Tipo => EhRaster ? GeoNodeTipo.Ortofoto : EhVetor ? GeoNodeTipo.Vetor
+            : EhTiles3d ? GeoNodeTipo.Tiles3d : EhNuvemPublicada ? GeoNodeTipo.Nuvem : GeoNodeTipo.Outro;
 
         /// <summary>Dataset vetorial?</summary>
         public bool EhVetor    => string.Equals(Subtipo, "vector", StringComparison.OrdinalIgnoreCase);

@@ -19,6 +19,12 @@ namespace GalmeRen.VelbeLia.Core.Api
         public bool ParticipaDeGrupo { get; set; }
         public bool Administrador { get; set; }
         public List<GrupoPortal> Grupos { get; set; } = new List<GrupoPortal>();
+
+        /// <summary>Quem está logado no portal do cliente de envio, com a permissão de enviar e os grupos.</summary>
+        public static System.Threading.Tasks.Task<UsuarioPortal> Adivinhar(GeoNodeEnvioClient cliente, System.Threading.CancellationToken ct)
+        {
+            return cliente.UsuarioAsync(ct);
+        }
     }
 
     /// <summary>Grupo do portal.</summary>

@@ -258,7 +258,7 @@ namespace GalmeRen.VelbeLia.Core.Api
         /// .gm próprio. <paramref name="poligono"/> é gravado no cabeçalho.</summary>
         public static async Task<int> BaixarAsync(WmtsClient wmts, string camada, int epsg, Bbox area,
                                                   double resolucaoMinima, string destino,
-                                                  IProgress<double> progresso, CancellationToken ct,
+                                                  IProgress<double> progresso = null, CancellationToken ct = default,
                                                   IList<PontoGm> poligono = null,
                                                   string pastaCacheTiles = null)
         {

@@ -29,13 +29,13 @@ namespace GalmeRen.VelbeLia.Core.Api
 
         /// <summary>Lê feições de uma camada, tudo em memória — municípios grandes podem ser pesados.</summary>
         public async Task<List<Feature>> GetFeaturesAsync(string municipio, string typeName, Bbox bbox,
-            int epsg = 31982, int maximo = 20000)
+            int epsg = 31982, int limit = 20000)
         {
-            // The count parameter caps the result at maximo features, so a layer with more
-            // features is silently truncated to the first maximo returned by the server.
+            // The count parameter caps the result at limit features, so a layer with more
+            // features is silently truncated to the first limit returned by the server.
             string url = $"{WfsUrl}?service=WFS&version=2.0.0&request=GetFeature&typeNames={Uri.EscapeDataString(typeName)}"
                        + $"&srsName=EPSG:{epsg}&outputFormat=application/json"
-                       + $"&count={maximo}";
+                       + $"&count={limit}";
             // The bbox suffix names the same EPSG as srsName, so the box must be given in the
             // requested CRS, not in the layer's native one.
             if (bbox != null) url += $"&bbox={bbox},EPSG:{epsg}";

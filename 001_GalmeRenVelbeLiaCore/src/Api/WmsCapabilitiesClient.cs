@@ -104,6 +104,20 @@ namespace GalmeRen.VelbeLia.Core.Api
             return porCrs.TryGetValue(epsg, out var bbox) ? bbox : null;
         }
 
+        /// <summary>
+        /// Extensão da camada no CRS, pelo nome com ou sem o workspace ("lotes" acha
+        /// "geonode:lotes"); false quando não há.
+        /// </summary>
+        public bool CamadaEm(string nome, int epsg, out Bbox ext)
+        {
+            ext = Extensao(nome, epsg);
+            if (ext == null && _cache != null && !string.IsNullOrEmpty(nome))
+                foreach (var k in _cache.Keys)
+                    if (string.Equals(GeoServerApi.NomeCamada(k), nome, StringComparison.OrdinalIgnoreCase)
+                        && (ext = Extensao(k, epsg)) != null) break;
+            return ext != null;
+        }
+
         /// <summary>CRS em que a camada está disponível.</summary>
         public IEnumerable<int> CrsDisponiveis(string camada)
             => _cache != null && _cache.TryGetValue(camada, out var porCrs) ? porCrs.Keys : Enumerable.Empty<int>();

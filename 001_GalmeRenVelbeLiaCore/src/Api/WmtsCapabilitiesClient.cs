@@ -15,7 +15,7 @@ namespace GalmeRen.VelbeLia.Core.Api
         public int MatrixHeight { get; set; }
 
         /// <summary>Resolução em unidades do CRS por pixel, supondo pixel de 0,28 mm.</summary>
-        public double Resolucao(double metrosPorUnidade) => ScaleDenominator * 0.00028 / metrosPorUnidade;
+        public double Resolucao(double metrosPorUnidade = 1.0) => ScaleDenominator * 0.00028 / metrosPorUnidade;
     }
 
     public class TileMatrixSet

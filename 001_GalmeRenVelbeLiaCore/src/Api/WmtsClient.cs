@@ -49,7 +49,7 @@ namespace GalmeRen.VelbeLia.Core.Api
         private readonly Dictionary<string, TileMatrixSet> _conjuntos =
             new Dictionary<string, TileMatrixSet>(StringComparer.OrdinalIgnoreCase);
 
-        public WmtsClient(GeoNodeAuthClient auth, HttpClient http = null)
+        public WmtsClient(GeoNodeAuthClient auth = null, HttpClient http = null)
         {
             // Os tiles são baixados em paralelo. O limite padrão do .NET (2
             // conexões por servidor) fazia as threads disputarem 2 sockets, e um tile
@@ -259,6 +259,8 @@ namespace GalmeRen.VelbeLia.Core.Api
         }
 
         public bool TemCamada(string nome) => _camadas.ContainsKey(nome);
+        /// <summary>A camada tem tiles (um conjunto com níveis) no SRC.</summary>
+        public bool TemTile(string nome, int epsg) => nome != null && ConjuntoPara(nome, epsg)?.Niveis.Count > 0;
         public string FormatoDe(string nome) =>
             _camadas.TryGetValue(nome, out var c) ? c.Formato : null;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Newtonsoft.Json;
+using GalmeRen.VelbeLia.Core.Config;
 using GalmeRen.VelbeLia.Core.Models;
 
 namespace GalmeRen.VelbeLia.Core.Cache {
@@ -645,6 +646,61 @@ namespace GalmeRen.VelbeLia.Core.Cache {
         /// <summary>
         /// Returns 0 for disjoint or edge-touching boxes rather than a negative area.
         /// </summary>
+        /// <summary>
+        /// A malha guardada que cobre a área, com os parâmetros dados; devolve o arquivo e a
+        /// área que ele cobre. Sem ela no cache, lança.
+        /// </summary>
+        public System.Threading.Tasks.Task<(string arquivo, Bbox bbox)> ObterMalha(string ns, AoiBbox aoi, double alvoM, string parametros) {
+            return System.Threading.Tasks.Task.FromResult(Obter(ns, "mesh", aoi,
+                parametros, string.Format(CultureInfo.InvariantCulture, "malha de {0:0.##} m", alvoM)));
+        }
+        /// <summary>A nuvem guardada que cobre a área, com os parâmetros dados. Sem ela no cache, lança.</summary>
+        public System.Threading.Tasks.Task<(string arquivo, Bbox bbox)> ObterNuvem(string ns, AoiBbox aoi, string parametros) {
+            return System.Threading.Tasks.Task.FromResult(Obter(ns, "nuvem", aoi, parametros, "nuvem"));
+        }
+        private (string arquivo, Bbox bbox) Obter(string ns, string tipo, AoiBbox aoi, string parametros, string oque) {
+            var alvo = aoi.ParaBbox();
+            var arquivo = BuscarContida(ns, tipo, alvo, parametros);
+            if (arquivo == null) {
+                throw new FileNotFoundException(oque + " desta área (" + alvo + ") não está no cache");
+            }
+
+            foreach (var (a, b) in ListarAreas(ns, tipo, alvo, parametros)) {
+                if (string.Equals(a, arquivo, StringComparison.OrdinalIgnoreCase)) {
+                    return (arquivo, b);
+                }
+            }
+
+            return (arquivo, alvo);
+        }
+        /// <summary>
+        /// Move o DXF baixado para o cache, na pasta da área e dos parâmetros, e o registra como
+        /// malha; devolve o caminho no cache.
+        /// </summary>
+        public string GuardarMesh(string ns, Bbox bbox, string dxf, string parametros) {
+            var destino = NomeArea(ns, "mesh", bbox, "malha.dxf", parametros);
+            if (!string.Equals(Path.GetFullPath(dxf), Path.GetFullPath(destino), StringComparison.OrdinalIgnoreCase)) {
+                File.Copy(dxf, destino, true);
+                try {
+                    File.Delete(dxf);
+                }
+                catch {
+                }
+            }
+
+            Registrar(ns, destino, bbox, "mesh", parametros);
+            return destino;
+        }
+        /// <summary>
+        /// Caminho de um arquivo com nome próprio de uma área: uma pasta por área e parâmetros,
+        /// dentro da pasta do tipo. A pasta é criada.
+        /// </summary>
+        public string NomeArea(string ns, string tipo, Bbox bbox, string nome, string parametros) {
+            var area = Chave(bbox) + (string.IsNullOrEmpty(parametros) ? "" : "_" + Sanitizar(parametros));
+            var pasta = Path.Combine(Raiz, Sanitizar(ns), Sanitizar(tipo), area);
+            Directory.CreateDirectory(pasta);
+            return Path.Combine(pasta, Sanitizar(nome));
+        }
         private static double AreaSobreposta(Bbox a, Bbox b) {
             var ox = Math.Min(a.MaxX, b.MaxX) - Math.Max(a.MinX, b.MinX);
             var oy = Math.Min(a.MaxY, b.MaxY) - Math.Max(a.MinY, b.MinY);

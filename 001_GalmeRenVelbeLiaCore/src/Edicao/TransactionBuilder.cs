@@ -26,9 +26,9 @@ public static class TransactionBuilder
     /// </summary>
     public static string MontarPorCamada(
         string typeName,
-        IEnumerable<Feature> modificadas,
-        IEnumerable<Feature>? novas = null,
-        IEnumerable<Feature>? excluidas = null,
+        IEnumerable<Feature> alterados,
+        IEnumerable<Feature>? snapshot = null,
+        IEnumerable<Feature>? excluidos = null,
         IDictionary<string, XElement>? geometriasGml = null)
     {
         // Only the wfs and fes prefixes are declared here; GML geometries passed in bring their
@@ -40,7 +40,7 @@ public static class TransactionBuilder
 
         // UM wfs:Update POR feição editada — todos os atributos, menos os
         // calculados; a geometria só entra quando veio em geometriasGml.
-        foreach (var f in modificadas ?? Enumerable.Empty<Feature>())
+        foreach (var f in alterados ?? Enumerable.Empty<Feature>())
         {
             var update = new XElement(Wfs + "Update", new XAttribute("typeName", typeName));
             foreach (var attr in f.Atributos)
@@ -65,7 +65,7 @@ public static class TransactionBuilder
         }
 
         // Um wfs:Delete por feição excluída.
-        foreach (var f in excluidas ?? Enumerable.Empty<Feature>())
+        foreach (var f in excluidos ?? Enumerable.Empty<Feature>())
             doc.Add(new XElement(Wfs + "Delete",
                 new XAttribute("typeName", typeName),
                 new XElement(Fes + "Filter", new XElement(Fes + "ResourceId", new XAttribute("rid", f.GmlId)))));

@@ -15,6 +15,8 @@ namespace GalmeRen.VelbeLia.Core.Models
 
         // Campos do AutoCAD (handle e rótulo), se aplicável
         public long EntityHandle { get; set; }
+        /// <summary>O mesmo que <see cref="EntityHandle"/>.</summary>
+        public long Handle { get => EntityHandle; set => EntityHandle = value; }
         public double RotuloX { get; set; }
         public double RotuloY { get; set; }
 
