@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Net;
 
 namespace GalmeRen.VelbeLia.Core.Auth
 {

@@ -68,7 +68,8 @@ public static class CrsCatalog
                               .Select(Normalizar).ToArray();
             q = q.Where(c =>
             {
-                var alvo = Normalizar($"{c.Codigo} {c.Nome} {c.Area}");
+                // O código entra com o prefixo: tanto "31982" quanto "EPSG:31982" casam.
+                var alvo = Normalizar($"{c.Epsg} {c.Nome} {c.Area}");
                 return termos.All(t => alvo.IndexOf(t, StringComparison.Ordinal) >= 0);
             });
             // When the whole text is a code such as "EPSG:31982", the exact match sorts first and
