@@ -198,7 +198,7 @@ public partial class Comandos
                 // are converted first. Z is irrelevant to the window.
                 var (x1, y1, _) = ctx.georef.MundoParaDesenho(aoi.Bbox.MinX, aoi.Bbox.MinY, 0.0);
                 var (x2, y2, _) = ctx.georef.MundoParaDesenho(aoi.Bbox.MaxX, aoi.Bbox.MaxY, 0.0);
-                ApplicationServices.DocumentManager.MdiActiveDocument.SendStringToExecute("._ZOOM _W " + wn(x1, y1) + " " + wn(x2, y2) + " ", true, false, false);
+                ApplicationServices.DocumentManager.MdiActiveDocument.SendStringToExecute("._ZOOM _W " + XyTexto(x1, y1) + " " + XyTexto(x2, y2) + " ", true, false, false);
                 Ed.WriteMessage($"\n  nuvem densa ({totalMb:F0} MB em {ctx.lass.Count} bloco(s))");
                 progresso.Etapa(4, null);
                 // A failure to set this variable is ignored so the realistic view and the undo

@@ -54,7 +54,7 @@ public partial class Comandos
                 await T3Passos(Ler("passos")!, null, Ler("tela")!, null);
                 T3Fim();
             }
-            else if (modo == "vegcad") { await TesteVegCadRodar(Ler); T3Fim(); }
+            else if (modo == "vegcad") { await T3CovegTestar(Ler); T3Fim(); }
             else if (modo == "tex")
             {
                 // Teste TEX: prepara o atlas de textura, insere a malha no desenho,

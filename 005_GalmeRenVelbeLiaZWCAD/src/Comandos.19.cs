@@ -616,7 +616,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         {
             Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= new EventHandler(TesteMapaIdle);
             Comandos.T3Vigia.Iniciar();
-            new Comandos().TesteMapaRodar();
+            new Comandos().TesteMapa();
         }
 
         private static void Tm(string m)

@@ -50,7 +50,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 }
                 if (modo == "vegcad")
                 {
-                    await TesteVegCadRodar(Cfg);
+                    await T3CovegTestar(Cfg);
                     T3Fim();
                     return;
                 }
@@ -400,9 +400,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         var ham = (area.MaxX - area.MinX) / 4;
                         // The double space ends point input before the cut mode is passed. The
                         // mode defaults to "Buraco".
-                        await T3Cmd("GM3DCORTAR Desenhar " + wj(cx - ham, cy - ham) + " "
-                            + wj(cx + ham, cy - ham) + " " + wj(cx + ham, cy + ham) + " "
-                            + wj(cx - ham, cy + ham) + "  " + (modoCorte ?? "Buraco") + " ");
+                        await T3Cmd("GM3DCORTAR Desenhar " + XyTextoT3(cx - ham, cy - ham) + " "
+                            + XyTextoT3(cx + ham, cy - ham) + " " + XyTextoT3(cx + ham, cy + ham) + " "
+                            + XyTextoT3(cx - ham, cy + ham) + "  " + (modoCorte ?? "Buraco") + " ");
                         // Espera o CAD ficar ocioso antes do passo seguinte.
                         await T3Ocioso(60000);
                         break;

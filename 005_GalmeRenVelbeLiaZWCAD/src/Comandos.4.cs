@@ -245,7 +245,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // Both corners are converted from world to drawing coordinates so the window matches
             // the area as inserted with the same georef.
             Application.DocumentManager.MdiActiveDocument.SendStringToExecute(
-                $"._ZOOM _W {vz(zx1, zy1)} {vz(zx2, zy2)} ", true, false, false);
+                $"._ZOOM _W {XyTexto(zx1, zy1)} {XyTexto(zx2, zy2)} ", true, false, false);
             Ed.WriteMessage($"\n  nuvem densa ({mbLas:F0} MB em {lass.Count} bloco(s))");
             pt.Etapa(4);
             // O Realista entra DEPOIS dos blocos de nuvem.
