@@ -203,11 +203,11 @@ public partial class Comandos
             var porCient = new Dictionary<string, JToken>();
             // The catalog is keyed by normalized scientific name. On duplicates the first entry
             // wins, and entries without a name are ignored.
-            foreach (var t in cat) { var k = Normalizar((string?)t["nome_cientifico"]); if (k.Length > 0 && !porCient.ContainsKey(k)) porCient[k] = t; }
+            foreach (var t in cat) { var k = DuasPrimeirasPalavras((string?)t["nome_cientifico"]); if (k.Length > 0 && !porCient.ContainsKey(k)) porCient[k] = t; }
             var blocos = new Dictionary<string, (string Bloco, string Arq, double Porte, double Copa, string EspId, string Origem)>();
             // One block is fetched per distinct species that the catalog knows. If a fetch fails
             // it is reported, and that species' trees become points.
-            foreach (var k in feats.Select(f => Normalizar(Texto(f.Atributos, "nome_cientifico"))).Where(k => k.Length > 0 && porCient.ContainsKey(k)).Distinct())
+            foreach (var k in feats.Select(f => DuasPrimeirasPalavras(Texto(f.Atributos, "nome_cientifico"))).Where(k => k.Length > 0 && porCient.ContainsKey(k)).Distinct())
             {
                 var t = porCient[k];
                 try
@@ -233,7 +233,7 @@ public partial class Comandos
             {
                 // A tree with no estado counts as "bom", and that value also names its layer.
                 var estado = Texto(a.Atributos, "estado") ?? "bom";
-                var nomeCient = Normalizar(Texto(a.Atributos, "nome_cientifico"));
+                var nomeCient = DuasPrimeirasPalavras(Texto(a.Atributos, "nome_cientifico"));
                 contaEstado[estado] = contaEstado.TryGetValue(estado, out var c0) ? c0 + 1 : 1;
                 var nec = Texto(a.Atributos, "necessidade");
                 var ficha = new FichaPlanta

@@ -263,7 +263,7 @@ public partial class Comandos
                 {
                     await ExecutarComEsperaAsync(
                         "Extraindo bubbles do E57…\n(pode levar alguns minutos na primeira vez; o CAD continua livre)",
-                        token => ExtrairBubbles(e57, data, token));
+                        token => new IndiceE57 { e57 = e57, data = data }.Indexar(token));
                 }
                 catch (System.OperationCanceledException)
                 {

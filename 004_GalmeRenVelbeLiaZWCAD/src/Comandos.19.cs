@@ -88,7 +88,7 @@ public partial class Comandos
             var porCient = new Dictionary<string, JToken>();
             foreach (var especie in catalogo)
             {
-                string chave = NormalizarNome((string?)especie["nome_cientifico"]);
+                string chave = DuasPrimeirasPalavras((string?)especie["nome_cientifico"]);
                 // When catalogue entries share a normalized name, the first one wins. Entries with
                 // no scientific name are skipped.
                 if (chave.Length > 0 && !porCient.ContainsKey(chave)) porCient[chave] = especie;
@@ -97,7 +97,7 @@ public partial class Comandos
             var blocos = new Dictionary<string, (string Arquivo, string Bloco, double Porte, double Copa, string Especie, string Origem)>();
             // Each species is fetched once, and only if it appears in the register and matches the
             // catalogue by normalized scientific name.
-            foreach (var chave in arvores.Select(a => NormalizarNome(Texto(a.Atributos, "nome_cientifico"))).Where(n => porCient.ContainsKey(n)).Distinct())
+            foreach (var chave in arvores.Select(a => DuasPrimeirasPalavras(Texto(a.Atributos, "nome_cientifico"))).Where(n => porCient.ContainsKey(n)).Distinct())
             {
                 var especie = porCient[chave];
                 try
@@ -129,7 +129,7 @@ public partial class Comandos
             {
                 // A tree with no condition is counted and layered as "bom".
                 string estado = Texto(arvore.Atributos, "estado") ?? "bom";
-                string chave = NormalizarNome(Texto(arvore.Atributos, "nome_cientifico"));
+                string chave = DuasPrimeirasPalavras(Texto(arvore.Atributos, "nome_cientifico"));
                 porEstado[estado] = (porEstado.TryGetValue(estado, out int qtdEstado) ? qtdEstado : 0) + 1;
                 string necessidade = Texto(arvore.Atributos, "necessidade");
                 var ficha = new FichaPlanta

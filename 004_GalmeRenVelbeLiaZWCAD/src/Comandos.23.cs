@@ -128,7 +128,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 await Core.Formatos.OgrExterno.ImportarParaGeoJsonAsync(arquivo, epsgDestino, temp, epsgOrigem, ct);
 
                 prog.Etapa(1);
-                features = await Task.Run(() => LerFeicoes(temp));
+                features = await Task.Run(() => LerFeaturesGeoJson(temp, arquivo));
                 // The conversion may finish even when a cancel was requested; checking here keeps
                 // a cancelled import from drawing anything.
                 ct.ThrowIfCancellationRequested();    // se não deu para cancelar o GDAL, aborta a descarga
@@ -153,7 +153,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         // No regen is returned here because the zoom to extents right after it
                         // redraws the full view.
                         return null;  // sem regen — o ZOOM _E dispara o redesenho com a tela cheia
-                    }, apenasDesenho: false);
+                    }, false);
                     ZoomExtensao();
                 }
                 finally { docI.SendStringToExecute("._UNDO _E ", true, false, false); }

@@ -334,12 +334,12 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var dsNuvem = await Escolher3d("Nuvem de Pontos", PluginApp.MunicipioAtual + "  ·  escolha a nuvem de pontos do servidor", true);
                 if (dsNuvem == null) return;
                 var munNuvem = await MunicipioNuvemDoRecurso(dsNuvem)
-                    ?? await MunicipioNuvemNoLocal(Bbox4326Para31982(dsNuvem.BboxGeografico), tentarCriar: true);  // complemento: pasta do município pela área
+                    ?? await MunicipioNuvemNoLocal(Bbox4326Para31982(dsNuvem.BboxGeografico));  // complemento: pasta do município pela área
                 // A missing folder clears the published-cloud cache so the second lookup fetches a
                 // fresh list.
                 if (string.IsNullOrEmpty(munNuvem)) _nuvensPub = null;                 // nuvem publicada agora → refresca e tenta de novo
                 if (string.IsNullOrEmpty(munNuvem)) munNuvem = await MunicipioNuvemDoRecurso(dsNuvem)
-                    ?? await MunicipioNuvemNoLocal(Bbox4326Para31982(dsNuvem.BboxGeografico), tentarCriar: true);
+                    ?? await MunicipioNuvemNoLocal(Bbox4326Para31982(dsNuvem.BboxGeografico));
                 if (string.IsNullOrEmpty(munNuvem))
                 {
                     Mensagem.Mostrar(null,

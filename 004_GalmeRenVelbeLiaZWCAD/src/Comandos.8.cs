@@ -48,7 +48,7 @@ public partial class Comandos
             // MDT só é gerado na área das nuvens publicadas. Verificamos isso antes de subir o job,
             // para o utilizador saber que o problema é a extensão dos dados, não a internet.
             var nuvem = georef.Epsg == 31982
-                ? await MunicipioNuvemNoLocal(aoi.Bbox, precisaMdt: true, precisaClasses: false)
+                ? await MunicipioNuvemNoLocal(aoi.Bbox, true, false)
                 : null;
             // Only drawings in EPSG 31982 are checked against the published point clouds. Any
             // other system leaves nuvem null and stops here with the same coverage message.

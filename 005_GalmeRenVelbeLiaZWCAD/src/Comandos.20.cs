@@ -125,7 +125,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         if (posT < prep.Pecas.Count) return null;
                         FinalizarModelo3D(-1);
                         return true;
-                    }, cancelavel: true);
+                    }, true);
                     // Insertion time is the total minus preparation, so it also includes entering
                     // the realistic style and applying the sysvars.
                     long msIns = swTex.ElapsedMilliseconds - msPrep;
@@ -291,7 +291,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 // "nuvem=nao" mantem o caso so-malha.
                 string munNuvem = Cfg("nuvem", "auto") == "nao"
                     ? null
-                    : await MunicipioNuvemNoLocal(area, true, map: true);
+                    : await MunicipioNuvemNoLocal(area, true, true);
                 T3("caso recurso='" + ds.Titulo + "' pk=" + pk + " area="
                    + T3F(area.MinX) + " " + T3F(area.MinY) + " "
                    + T3F(area.MaxX) + " " + T3F(area.MaxY)
