@@ -38,7 +38,7 @@ public partial class Comandos
         // In photo detail mode with tileset texture enabled, the model comes from the photo path
         // and none of the cache or colour steps below run.
         if (detalhe == "foto" && CadInfo.TexturaDoTileset)
-            return await Modelo3DFotoExecutar(ds, aoi, alvoM, georef);
+            return await Modelo3DFotoAsync(georef, ds, alvoM, aoi);
 
         var ns3d = CacheNs(ds);
         Cronometro.Zerar();

@@ -220,7 +220,7 @@ public partial class Comandos
                 // working set, not this run's.
                 long memIni = Process.GetCurrentProcess().PrivateMemorySize64;
                 var relogio = Stopwatch.StartNew();
-                bool ok = await Modelo3DExecutar(recurso, aoi, nivel, alvo, nuvemCor, geo);
+                bool ok = await Modelo3DCore(geo, nivel, recurso, alvo, nuvemCor, aoi);
                 double tPipeline = relogio.ElapsedMilliseconds;
                 // Waiting for idle after the pipeline gives a second time that includes the
                 // drawing work still pending once the call returns.

@@ -525,7 +525,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     detalhe = q.Detalhe;
                     alvoM = q.AlvoM;
                 }
-                await Modelo3DExecutar(ds, aoi, detalhe, alvoM, munNuvem, georef);
+                await Modelo3DCore(georef, detalhe, ds, alvoM, munNuvem, aoi);
             }
             catch (System.Exception e) { Erro(e); }
         }

@@ -26,7 +26,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // The photo flow runs only when the detail is "foto" and the tileset carries texture;
             // otherwise "foto" falls through to the coloured-mesh flow below.
             if (detalhe == "foto" && CadInfo.TexturaDoTileset)
-                return await Modelo3DFotoExecutar(ds, aoi, alvoM, georef);
+                return await Modelo3DFotoAsync(georef, ds, alvoM, aoi);
             string ns3d = CacheNs(ds);
             Cronometro.Zerar();                                  // cronômetro desta execução
             var pt = ProgressoTarefa.Iniciar("Modelo 3D", $"área de {aoi.Bbox.AreaHa:F2} ha  ·  malha colorida pela nuvem", s => Ed.WriteMessage(s),
@@ -311,7 +311,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                                 // ri continues from the reuse loop, so these trimmed files do not
                                 // overwrite the reuse files of the same AOI.
                                 string tmp = Path.Combine(tmp3d, $"mesh_{chave3d}_L{ri++}.dxf");
-                                dxfEnt = RecortarDxfMesh(dxfMalha, aoi.VerticesMundo, tmp);
+                                dxfEnt = RecorteLocal.RecortarDxfMesh(dxfMalha, aoi.VerticesMundo, tmp);
                             }
 
                             // A piece that fails here is skipped with a warning instead of

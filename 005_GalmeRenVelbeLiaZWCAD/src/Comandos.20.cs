@@ -310,8 +310,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 long mem0 = System.Diagnostics.Process.GetCurrentProcess().PrivateMemorySize64;
                 var swT = new System.Diagnostics.Stopwatch();
                 swT.Restart();
-                bool ok = await Modelo3DExecutar(
-                        ds, aoi, detalhe, alvoM, munNuvem, georef);
+                bool ok = await Modelo3DCore(
+                        georef, detalhe, ds, alvoM, munNuvem, aoi);
                 long msPipeline = swT.ElapsedMilliseconds;
                 // The pipeline time and the time until CAD goes idle are taken separately.
                 // Commands queued by the pipeline can still be running when Modelo3DExecutar

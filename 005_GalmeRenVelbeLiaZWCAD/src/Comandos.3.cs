@@ -23,6 +23,180 @@ namespace GalmeRen.VelbeLia.ZWCAD
 {
     public partial class Comandos
     {
+        /// Baixa o modelo 3D fotorrealista da área em blocos (o bloco seguinte já é
+        /// pedido enquanto o atual é preparado e inserido) e insere os atlas de cada
+        /// bloco no desenho.
+        internal async Task<bool> Modelo3DFotoExecutar(
+            DatasetGeoNode ds, AoiHelper.Aoi aoi, double alvoM, GalmeRen.VelbeLia.Core.Georef.GeorefTransform georef)
+        {
+            var ns3d = CacheNs(ds);
+            string parametros = ParametrosFoto(alvoM);
+            Cronometro.Zerar();
+            List<Bloco> plano = PlanoFoto(ds, aoi.Bbox, alvoM);
+            int novos = plano.Count(b => b.Novo);
+            var pt = ProgressoTarefa.Iniciar("Modelo 3D Fotorrealista",
+                $"área de {aoi.Bbox.AreaHa:F2} ha  ·  {plano.Count} bloco(s) de até 1 ha"
+                + (novos < plano.Count ? $" ({plano.Count - novos} já baixado(s))" : ""),
+                Ed.WriteMessage,
+                ("Preparando a área e a vista",      2),
+                ("Blocos: servidor, fotos e inserção no ZWCAD", 94),
+                ("Agrupando o modelo",               4));
+            pt.PermitirCancelar("termina o bloco atual e mantém o que já entrou");
+            var doc = Application.DocumentManager.MdiActiveDocument;
+            bool undoAberto = false;
+            int feitos = 0, faces = 0, atlas = 0;
+            string pastaAtlas = Path.Combine(OrtofotoFixa.PastaDestino(doc), "modelo3d");
+            try
+            {
+                pt.Etapa(0);
+                if (plano.Count == 0) { pt.Falhar("A área não tem blocos"); return false; }
+                string chave = "r" + ds.Pk + "_" + ChaveAoi(aoi);
+                var poligono = AoiRetangular(aoi.VerticesMundo, aoi.Bbox) ? null
+                    : aoi.VerticesMundo;
+                MalhaTexturizada.AplicarSysvarsMalha();
+                EntrarNoRealista(false);
+                doc.SendStringToExecute("._UNDO _BE ", true, false, false);
+                undoAberto = true;
+                pt.Etapa(1, $"bloco 1 de {plano.Count}");
+                var obter = new Func<Bloco, int, Task<List<(string caminho, Bbox bloco)>>>(Partes3d);
+                var sw = Stopwatch.StartNew();
+                double msNovos = 0, msCache = 0; int nFeitosNovos = 0, nFeitosCache = 0;
+                Exception? falha = null;
+                // The first block is requested before the loop; each pass awaits block i and only
+                // then requests block i+1, so at most one download runs while block i is prepared
+                // and inserted.
+                Task<List<(string caminho, Bbox bloco)>>? proxima = obter(plano[0], 0);
+                for (int i = 0; i < plano.Count; i++)
+                {
+                    var swBloco = Stopwatch.StartNew();
+                    Bloco bloco;
+                    List<(string caminho, Bbox bloco)> partes;
+                    try
+                    {
+                        // A failed download ends the loop but keeps what was already inserted; the
+                        // failure is reported after the loop, with feitos still pointing at the
+                        // block that failed.
+                        partes = await proxima!;                 // o i é pago aqui; o i+1 já rodava
+                    }
+                    catch (Exception ex)
+                    {
+                        falha = ex;
+                        break;
+                    }
+                    // Cleared before the cancel check, so a cancel here leaves no pending request
+                    // for the next block.
+                    proxima = null;
+                    // Checked after the await and before the next request, so cancelling during a
+                    // download starts no further block.
+                    if (pt.Cancelado) break;
+                    if (i + 1 < plano.Count)
+                    {
+                        int prox = i + 1;
+                        proxima = obter(plano[prox], prox);
+                    }
+                    bloco = plano[i];
+                    var preps = await Task.Run(() =>
+                        Montar(partes, ds, aoi, bloco, chave, poligono, ns3d, parametros, georef));
+                    foreach (var prep in preps)
+                    {
+                        // pos is captured by the lambda, which NoComando3d calls once per batch;
+                        // each call draws one atlas and returns null until the last, so every
+                        // atlas goes in its own GM3DINSERIR command.
+                        int pos = 0;
+                        await NoComando3d(() =>
+                        {
+                            var a = prep.Atlas[pos];
+                            MalhaTexturizada.DesenharAtlas(a.png, a.bmp,
+                                PlanoGeo.DuasMalhas(a.poligono, a.aoiXY, a.origemMundo, geoGrupo: a.geoGrupo, geoOrigem: a.geoOrigem),
+                                a.plano, parametros, a.refixV, a.refixU, a.refixL, throttle: MalhaTexturizada.TtNaoEncomprido(a.fonte));
+                            return ++pos < prep.Atlas.Count ? (bool?)null : true;
+                        }, false);
+                        faces += prep.Faces;
+                        atlas += prep.Atlas.Count;
+                    }
+                    feitos++;
+                    if (bloco.Novo) { msNovos += swBloco.Elapsed.TotalMilliseconds; nFeitosNovos++; }
+                    else { msCache += swBloco.Elapsed.TotalMilliseconds; nFeitosCache++; }
+                    // The time estimate uses separate averages for server and cached blocks, with
+                    // 35 s and 5 s as defaults until one of each kind is done. Example: 3 new and
+                    // 2 cached blocks left with no history gives 3×35000 + 2×5000 = 115000 ms.
+                    int novosRestantes = plano.Skip(i + 1).Count(b => b.Novo);
+                    int cachedsRestantes = plano.Count - i - 1 - novosRestantes;
+                    double eta = novosRestantes
+                        * (nFeitosNovos > 0 ? msNovos / nFeitosNovos : 35000)
+                        + cachedsRestantes * (nFeitosCache > 0 ? msCache / nFeitosCache : 5000);
+                    // Integer division: 2 of 3 blocks gives 66.
+                    pt.Pct(100 * feitos / plano.Count);
+                    pt.Detalhe(i + 1 < plano.Count
+                        ? $"bloco {i + 2} de {plano.Count}  ·  {faces:N0} faces no desenho  ·  restam ≈ {ProgressoTarefa.Fmt(eta)}"
+                        : $"{plano.Count} bloco(s)  ·  {faces:N0} faces");
+                    Diag.M($"Modelo3DFoto: bloco {i + 1}/{plano.Count} ({bloco.I},{bloco.J}) "
+                        + $"{(bloco.Novo ? "servidor" : "cache")} {swBloco.ElapsedMilliseconds} ms, {faces} faces ate aqui");
+                    // A test hook that cancels after a fixed number of blocks; it is off when the
+                    // value is zero or less.
+                    if (TesteCancelarAposBlocos > 0 && feitos >= TesteCancelarAposBlocos) pt.Cancelar();
+                    if (pt.Cancelado) break;
+                }
+
+                pt.Etapa(2);
+                if (feitos > 0)
+                {
+                    // Sets bit 1 of PICKSTYLE while keeping the other bits; a failure here is
+                    // ignored, since it only affects selection.
+                    try { Application.SetSystemVariable("PICKSTYLE",
+                        (short)(Convert.ToInt16(Application.GetSystemVariable("PICKSTYLE")) | 1)); }
+                    catch { }
+                }
+                string fim = $"{faces:N0} faces com a foto do modelo em {feitos} de {plano.Count} bloco(s) ({atlas} atlas em {pastaAtlas})";
+                Ed.WriteMessage(Cronometro.Resumo());
+                if (falha != null)
+                {
+                    // feitos is the index of the block that failed; Math.Min keeps it in range.
+                    var blocoQueFalhou = plano[Math.Min(feitos, plano.Count - 1)];
+                    Diag.M($"Modelo3DFoto ERRO no bloco {feitos + 1}/{plano.Count} ({blocoQueFalhou.I},{blocoQueFalhou.J}) "
+                        + $"{(blocoQueFalhou.Novo ? "servidor" : "cache")}, {OrigemFalhaFoto(falha)}, "
+                        + $"{sw.ElapsedMilliseconds} ms desde o inicio, {feitos} bloco(s) e {faces} faces no desenho: {falha}");
+                    Ed.WriteMessage($"\n  ⚠ Modelo 3D FOTORREALISTA parcial: {fim}. "
+                        + $"O bloco {feitos + 1} falhou: {falha.Message}");
+                    pt.Falhar($"Parou no bloco {feitos + 1} de {plano.Count}: {falha.Message} (o que entrou ficou no desenho)");
+                    // A partial result counts as success when at least one block was inserted.
+                    return feitos > 0;
+                }
+                if (pt.Cancelado)
+                {
+                    Diag.M($"Modelo3DFoto: CANCELADO pelo usuario depois do bloco {feitos}/{plano.Count}, "
+                        + $"{sw.ElapsedMilliseconds} ms desde o inicio, {faces} faces no desenho");
+                    Ed.WriteMessage($"\n  ✖ Modelo 3D FOTORREALISTA cancelado: ficou " + fim + ".");
+                    pt.Concluir($"Cancelado: {feitos} de {plano.Count} bloco(s) no desenho");
+                    return feitos > 0;
+                }
+                Ed.WriteMessage($"\n  ✔ Modelo 3D FOTORREALISTA: " + fim + ", em "
+                    + ProgressoTarefa.Fmt(sw.Elapsed.TotalMilliseconds) + ".");
+                pt.Concluir();
+                return true;
+            }
+            catch (AoiForaDoLimiteException ex)
+            {
+                pt.Falhar("Área acima do limite do servidor");
+                Diag.M("Modelo3DFoto ERRO " + ex);
+                if (!SemJanelas) AoiGrande(ex);
+            }
+            catch (Exception ex)
+            {
+                pt.Falhar(ex.Message);
+                Diag.M($"Modelo3DFoto ERRO no bloco {feitos + 1}, {OrigemFalhaFoto(ex)}, {feitos} bloco(s) e {faces} faces no desenho: {ex}");
+                if (!SemJanelas) Erro(ex);
+            }
+            finally
+            {
+                // The undo group is closed in finally only if it was opened, so errors and cancels
+                // still leave it balanced.
+                if (undoAberto) doc.SendStringToExecute("._UNDO _E ", true, false, false);
+                pt.Dispose();
+            }
+            return feitos > 0;
+        }
+
         /// Extrai o zip das fotos ao lado dele (pasta "<zip>.d"), só quando a pasta
         /// falta ou é mais velha que o zip, e devolve o primeiro .obj encontrado.
         static string? ExtrairZipFoto(string zip)
