@@ -46,8 +46,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var idsCatalogo = new HashSet<string>(catalogo.Select(e => e.Id));
                 // Species are matched by exact catalog id; plants whose species the portal lacks
                 // are counted in fora and reported, never sent.
-                var fora = plantas.Where(p => !idsCatalogo.Contains(p.Especie)).ToList();
-                plantas = plantas.Where(p => idsCatalogo.Contains(p.Especie)).ToList();
+                var fora = plantas.Where(p => !idsCatalogo.Contains(p.Ficha.Especie)).ToList();
+                plantas = plantas.Where(p => idsCatalogo.Contains(p.Ficha.Especie)).ToList();
 
                 // o município do desenho (polígono do IBGE) e o mapeamento da Vegetação 3D
                 var municipios = await new VegetacaoClient(PluginApp.Auth).MunicipiosAsync();

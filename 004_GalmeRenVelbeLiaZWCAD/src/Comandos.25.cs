@@ -81,6 +81,7 @@ public partial class Comandos
             // requested from the server.
             try { Directory.CreateDirectory(tmpReuso); } catch { }
             var chaveAoi = ChaveAoi(aoi);
+            var baixar3d = new az { avd = new ay { avb = this, aoi = aoi, ns3d = ns3d }, baixarBloco = baixarBloco, tmpReuso = tmpReuso, chaveAoi = chaveAoi };
             // "Híbrido" cobertura-exata: começa a pedir a AOI INTEIRA ao servidor e vai RETIRANDO os tiles do disco
             // (no grid da malha) — o servidor recorta exatamente e todo byte baixado é da AOI. Só baixa de fora o que faltar.
             var faltam = new List<Bbox> { aoi.Bbox };
@@ -138,7 +139,7 @@ public partial class Comandos
                 // The download is started here but awaited only after the colour step, so the mesh
                 // request and the colour work run concurrently. A copy of faltam is passed because
                 // later code may add to the list.
-                tilesCor = BaixarProgressivo(new List<Bbox>(faltam));
+                tilesCor = baixar3d.BaixarMalhaEmPedacos(new List<Bbox>(faltam));
             }
             // parcialM tells the summary whether anything beyond the disk reuse was requested.
             nHitM = nReuso; parcialM = faltam.Count > 0;
@@ -151,6 +152,7 @@ public partial class Comandos
                 return bc;
             };
             int corSeq = 0;
+            baixar3d.paramNuvem = paramNuvem; baixar3d.baixarNuvemCor = baixarNuvemCor;
             var dirCor = Path.Combine(PluginApp.Cache.Raiz, ns3d, "cor");
             var pathCat = Path.Combine(dirCor, "catalogo.colcat");
             var pathCob = pathCat + ".cov";     // cobertura: o que o catálogo já cobre
@@ -196,7 +198,7 @@ public partial class Comandos
                         : "\n  [cor] montando o catálogo de cor a partir da nuvem...");
                     var dxfsCor = new List<string>();
                     var tarefasCor = new List<Task<List<string>>>();
-                    foreach (var b in faltamCor) tarefasCor.Add(BaixarNuvemProgressivo(b));
+                    foreach (var b in faltamCor) tarefasCor.Add(baixar3d.BaixarNuvemCorEmPedacos(b));
                     // All missing colour pieces are downloaded in parallel; Result below is read
                     // only after WhenAll, so it does not block.
                     await System.Threading.Tasks.Task.WhenAll(tarefasCor);
@@ -234,7 +236,7 @@ public partial class Comandos
             pt.Etapa(2); pt.Detalhe($"{dxfs.Count} peça(s)  ·  colorindo pela nuvem");
             // ✏️ A LEITURA E A PREPARAÇÃO DAS PEÇAS NÃO TOCAM NA INTERFACE (só a escrita abaixo toca) → roda fora do thread do
             //    AutoCAD. Quando termina, volta ao thread do AutoCAD para a inserção.
-            var pecas3d = await System.Threading.Tasks.Task.Run(() => PrepararPecas(dxfs, gradeCor));
+            var pecas3d = await System.Threading.Tasks.Task.Run(() => PrepararPecas3d(dxfs, gradeCor, georef, tmp3d, chave3d));
             foreach (var pc in pecas3d) foreach (var aviso in pc.Avisos) Ed.WriteMessage(aviso);
 
             // ── ajusta a vista ──
@@ -246,7 +248,7 @@ public partial class Comandos
             var fase3d = 0;
             // ok is true only when the cloud colouring was actually applied; in either case the
             // model counts as built and the method returns true.
-            var ok = await NoComando3d(() => ins.Avancar(), true);
+            var ok = await NoComando3d(new au { att = new at { pt = pt }, ins = ins }.AvancarInsercao, true);
             // Resumo: BAIXADA DO SERVIDOR, ou QUANTO veio do disco e se baixou o resto.
             string fonteLink = nHitM > 0
                 ? (parcialM ? $"{nHitM} recorte(s) do disco + baixou o restante" : $"{nHitM} recorte(s) do disco (sem servidor)")

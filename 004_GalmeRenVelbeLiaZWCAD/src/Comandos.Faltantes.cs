@@ -1,0 +1,400 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using GalmeRen.VelbeLia.Core.Api;
+using GalmeRen.VelbeLia.Core.Georef;
+using GalmeRen.VelbeLia.Core.Models;
+using GalmeRen.VelbeLia.ZWCAD.Entidades;
+using GalmeRen.VelbeLia.ZWCAD.Ui;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Bloco = GalmeRen.VelbeLia.Core.Malha.PlanoBlocos.Bloco;
+using Exception = System.Exception;
+
+namespace GalmeRen.VelbeLia.ZWCAD;
+
+public partial class Comandos
+{
+    // ---------- plantio ----------
+
+    // estado de uma sessão de plantio: o bloco da espécie, a escala e o que já foi avisado
+    private struct cf
+    {
+        public PlantioArvore plantio;
+        public string dwg;                                   // arquivo do bloco em uso (completo ou leve)
+        public FichaPlanta ficha;
+        public EspecieVeg esp;
+        public Document doc;
+        public double kxy, kz;                               // escala horizontal e vertical do bloco
+        public bool giroAleatorio;
+        public Random rnd;
+        public int n;                                        // plantas colocadas
+        public Func<Point3d, List<string>> avisosNoPonto;    // avisos do Catálogo do RS no ponto
+        public HashSet<string> avisados;                     // cada aviso aparece uma vez por sessão
+    }
+
+    // ---------- envio ao portal ----------
+
+    // A ordem de argumentos dos comandos de envio; o fluxo é o do Enviar.
+    private static Task EnviarAoPortalAsync(string titulo, string oque, string resumoArquivo, string tituloSugerido, string? aviso,
+        (string?, Func<ProgressoTarefa, CancellationToken, Task<List<ArquivoEnvio>>>) preparo, string? pastaTemp,
+        Func<GeoNodeEnvioClient, CancellationToken, Task<string>>? conferirAntes = null) =>
+        Enviar(conferirAntes, titulo, resumoArquivo, tituloSugerido, aviso, preparo, oque, pastaTemp);
+
+    // ---------- modelo 3D fotorrealista ----------
+
+    // Cada parte do bloco vira uma malha com os seus atlas. A parte só fica com as faces da sua caixa,
+    // para as partes vizinhas não repetirem faces; o polígono, quando há, tira as faces fora da AOI.
+    private static List<MalhaFoto.Preparada> PrepararBlocoFoto(GeorefTransform georef, List<(string, Bbox)> partes, Bloco bloco,
+        string chave, IReadOnlyList<Point2d>? poligono, string pastaAtlas)
+    {
+        var preparadas = new List<MalhaFoto.Preparada>();
+        foreach (var (zip, recorte) in partes)
+        {
+            string obj = ExtrairZipFoto(zip);
+            if (obj == null)
+            {
+                Diag.M($"Modelo3DFoto: bloco ({bloco.I},{bloco.J}) sem .obj em {zip}");
+                continue;
+            }
+            // A chave dá nome aos atlas e aos materiais, então é única por bloco e parte.
+            preparadas.Add(MalhaFoto.Preparar(obj, georef, poligono, recorte, pastaAtlas,
+                $"{chave}_{bloco.I}_{bloco.J}_{preparadas.Count}"));
+        }
+        return preparadas;
+    }
+
+    // Um lote de peças da malha no desenho; null enquanto faltam peças, true na última.
+    private static bool? InserirPecaFoto(Document doc, MalhaFoto.Preparada prep, ref int pos)
+    {
+        MalhaFoto.Inserir(prep, "Modelo 3D Georreferenciado", p => OrtofotoFixa.CaminhoParaDesenho(doc, p), ref pos, OrcamentoLote3dMs);
+        return pos < prep.Pecas.Count ? null : true;
+    }
+
+    // extensão do raster (alternate) no sistema do desenho, pelas capabilities do portal
+    private static Bbox? ToBboxLocalTask(string alternate) => PluginApp.Capabilities?.Extensao(alternate, LerGeoref().Epsg);
+
+    // ---------- testes sem interação ----------
+
+    private static void Tv(string m)
+    {
+        Diag.M("TESTEVETOR " + m);
+    }
+
+    /// <summary>
+    /// Conta as entidades do espaço do modelo por tipo e camada, registra e devolve o total.
+    /// </summary>
+    private static int T3Contar(string rotulo)
+    {
+        var db = Application.DocumentManager.MdiActiveDocument.Database;
+        var contagem = new SortedDictionary<string, int>();
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            foreach (ObjectId id in ms)
+            {
+                var ent = (Entity)tr.GetObject(id, OpenMode.ForRead);
+                string chave = ent.GetType().Name + "@" + ent.Layer;
+                contagem[chave] = (contagem.TryGetValue(chave, out int n) ? n : 0) + 1;
+            }
+            tr.Abort();
+        }
+        int total = contagem.Values.Sum();
+        T3("CONTAGEM " + rotulo + " " + total + " entidades: " + string.Join(", ", contagem.Select(kv => kv.Key + "=" + kv.Value)));
+        return total;
+    }
+
+    /// <summary>
+    /// Confere se as imagens dos materiais do desenho ainda existem (um caminho relativo é o da
+    /// pasta do desenho).
+    /// </summary>
+    private static void T3Texturas(Document doc)
+    {
+        int comImagem = 0, semArquivo = 0;
+        string pasta = Path.GetDirectoryName(doc.Name) ?? "";
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            var materiais = (DBDictionary)tr.GetObject(doc.Database.MaterialDictionaryId, OpenMode.ForRead);
+            foreach (DBDictionaryEntry e in materiais)
+            {
+                if (!(tr.GetObject(e.Value, OpenMode.ForRead) is Material m)) continue;
+                string arq = (m.Diffuse.Map?.Texture as ImageFileTexture)?.SourceFileName;
+                if (string.IsNullOrEmpty(arq)) continue;
+                comImagem++;
+                if (File.Exists(Path.IsPathRooted(arq) ? arq : Path.Combine(pasta, arq))) continue;
+                // Only the first five missing files are named; the total counts them all.
+                if (++semArquivo <= 5) T3("  textura ausente: " + e.Key + " -> " + arq);
+            }
+            tr.Abort();
+        }
+        T3("TEXTURAS " + comImagem + " material(is) com imagem, " + semArquivo + " sem o arquivo");
+    }
+
+    /// <summary>
+    /// Capturas da tela (de cima e isométrica) na área do caso, ou na extensão do desenho sem
+    /// área. Sem pasta de telas não faz nada.
+    /// </summary>
+    private static async Task T3Telas(string tela, string rotulo, Bbox? area = null)
+    {
+        if (tela == null) return;
+        foreach (var (vista, nome) in new[] { ("_TOP", "cima"), ("_SWISO", "iso") })
+        {
+            await T3Cmd("._-VIEW " + vista + " ");
+            if (area == null) await T3Cmd("._ZOOM _E ");
+            else
+            {
+                var g = LerGeoref();
+                var (x1, y1, _) = g.MundoParaDesenho(area.MinX, area.MinY, 0);
+                var (x2, y2, _) = g.MundoParaDesenho(area.MaxX, area.MaxY, 0);
+                await T3Cmd("._ZOOM _W " + XyTextoT3(x1, y1) + " " + XyTextoT3(x2, y2) + " ");
+            }
+            await T3Esperar(2000);
+            TeoTela(tela + "-" + rotulo + "-" + nome + ".png");
+        }
+    }
+
+    /// <summary>
+    /// Gira a vista em volta do modelo, um quadro por passo de 10°, e registra os quadros por
+    /// segundo do redesenho.
+    /// </summary>
+    private static async Task T3Fps()
+    {
+        var ed = Application.DocumentManager.MdiActiveDocument.Editor;
+        const int quadros = 36;
+        var sw = Stopwatch.StartNew();
+        using (var vista = ed.GetCurrentView())
+        {
+            for (int i = 1; i <= quadros; i++)
+            {
+                double ang = i * Math.PI / 18;
+                vista.ViewDirection = new Vector3d(Math.Cos(ang), Math.Sin(ang), 1);
+                ed.SetCurrentView(vista);
+                ed.UpdateScreen();
+            }
+        }
+        long ms = sw.ElapsedMilliseconds;
+        T3("FPS " + quadros + " quadros em " + ms + "ms = " + T3F(quadros * 1000.0 / Math.Max(1, ms)) + " fps " + T3Vigia.Texto());
+        await T3Esperar(500);
+    }
+
+    /// <summary>
+    /// Arrasta com o botão do meio (pan) em vaivem por uns 3 s no meio da janela do CAD e mede até
+    /// o CAD ficar ocioso.
+    /// </summary>
+    private static async Task T3Mouse(string tela)
+    {
+        IntPtr principal = Application.MainWindow.Handle;
+        NvTrazerParaFrente(principal);
+        await T3Esperar(300);
+        NvGetWindowRect(principal, out TeoRet r);
+        int x = (r.L + r.R) / 2, y = r.T + (r.B - r.T) * 45 / 100;
+        T3Vigia.Zerar();
+        var sw = Stopwatch.StartNew();
+        int passos = 0;
+        await Task.Run(() =>
+        {
+            NvMouseAbs(x, y, 0u, 0);
+            Thread.Sleep(150);
+            NvMouseAbs(x, y, MeMeioDesce, 0);
+            // The direction flips every 40 moves, so the drag swings around the start point.
+            for (int dx = 0; sw.ElapsedMilliseconds < 3000; passos++)
+            {
+                dx += passos / 40 % 2 == 0 ? 4 : -4;
+                NvMouseAbs(x + dx, y, 0u, 0);
+                Thread.Sleep(8);
+            }
+            NvMouseAbs(x, y, MeMeioSobe, 0);
+        });
+        long msArrasto = sw.ElapsedMilliseconds;
+        await T3Ocioso(20000);
+        T3("MOUSE " + passos + " movimentos em " + msArrasto + "ms ateOcioso=" + sw.ElapsedMilliseconds + "ms " + T3Vigia.Texto());
+        if (tela != null) TeoTela(tela + "-mouse.png");
+    }
+
+    // grava a janela principal do CAD num PNG
+    private static void TeoTela(string png)
+    {
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(png)));
+            using (var b = FotoJanela(Application.MainWindow.Handle))
+                b.Save(png, ImageFormat.Png);
+            Diag.M("TELA " + png);
+        }
+        catch (Exception ex) { Diag.M("TELA falhou " + png + ": " + ex.Message); }
+    }
+
+    /// <summary>
+    /// A imagem da janela como ela está na tela, pelo PrintWindow (também o que a placa de vídeo
+    /// desenha).
+    /// </summary>
+    internal static Bitmap FotoJanela(IntPtr janela)
+    {
+        TeoGetWindowRect(janela, out TeoRet r);
+        var bmp = new Bitmap(Math.Max(1, r.R - r.L), Math.Max(1, r.B - r.T), PixelFormat.Format32bppArgb);
+        using (var g = Graphics.FromImage(bmp))
+        {
+            IntPtr hdc = g.GetHdc();
+            // 2 = PW_RENDERFULLCONTENT
+            try { TeoPrintWindow(janela, hdc, 2u); }
+            finally { g.ReleaseHdc(hdc); }
+        }
+        return bmp;
+    }
+
+    // tira a seleção do desenho, para grips e destaques não saírem nas capturas
+    private static void Desselecionar()
+    {
+        Application.DocumentManager.MdiActiveDocument.Editor.SetImpliedSelection(new ObjectId[0]);
+    }
+
+    /// <summary>
+    /// Um evento do mouse em coordenada de tela; SendInput quer a posição absoluta de 0 a 65535
+    /// sobre a tela principal.
+    /// </summary>
+    private static void NvMouseAbs(int x, int y, uint flags, int dados)
+    {
+        // GetSystemMetrics 0 and 1 are the primary screen width and height in pixels.
+        int w = Math.Max(1, NvMetrica(0) - 1), h = Math.Max(1, NvMetrica(1) - 1);
+        var e = new NvEntrada
+        {
+            Tipo = 0,
+            U = new NvUniao { M = new NvMouse { Dx = x * 65535 / w, Dy = y * 65535 / h, Dados = dados, Flags = flags | MeMove | MeAbsoluto } }
+        };
+        NvSendInput(1u, new[] { e }, Marshal.SizeOf(typeof(NvEntrada)));
+    }
+
+    // aperta (true) ou solta (false) o Shift; tecla virtual 16
+    private static void NvShift(bool apertar)
+    {
+        var e = new NvEntrada { Tipo = 1, U = new NvUniao { K = new NvTecla { Vk = 16, Flags = apertar ? 0u : TeSobe } } };
+        NvSendInput(1u, new[] { e }, Marshal.SizeOf(typeof(NvEntrada)));
+    }
+
+    /// <summary>
+    /// Põe a janela na frente. O Windows só deixa a thread da janela da frente fazer isso, então a
+    /// entrada desta thread é ligada à dela durante a troca.
+    /// </summary>
+    private static void NvTrazerParaFrente(IntPtr janela)
+    {
+        // GetWindowThreadProcessId returns the thread that owns the window.
+        uint daFrente = NvPid(NvFrente(), out _);
+        uint esta = NvThreadAtual();
+        bool ligou = daFrente != 0 && daFrente != esta && NvAnexarEntrada(esta, daFrente, true);
+        try { NvPorNaFrente(janela); }
+        finally { if (ligou) NvAnexarEntrada(esta, daFrente, false); }
+    }
+
+    // ---------- autoteste de raster e vista (BricsCAD) ----------
+
+    // versão principal do executável do CAD; negativo enquanto não foi lida
+    private static int _bricscadMaior = -1;
+
+    // Vista alvo do teste a frio: a vista de descanso do VtVoltar aproximada quatro vezes no seu centro.
+    private const double VtX = 344.20, VtY = 148.50, VtW = 586 / 4.0, VtH = 297 / 4.0;
+
+    // área, resolução e georreferência do último teste de ortofoto
+    private static Bbox _ultArea;
+    private static double _ultRes;
+    private static GeorefTransform _ultGeoref;
+
+    private static string F(double v, string formato) => v.ToString(formato, CultureInfo.InvariantCulture);
+
+    // número com ponto ou vírgula decimal
+    private static double Num(string s) => double.Parse(s.Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture);
+
+    private static string[] Partes(string arg) => (arg ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+
+    private static string PastaTesteRaster => Path.Combine(AtPasta, "rasters");
+
+    // conexão, catálogo, grade WMTS e extensões carregados antes de consultar camadas
+    private static async Task GarantirServidor()
+    {
+        if (!(PluginApp.Auth is { EstaConectado: true })) AutoConexao.TentarAgora();
+        if (PluginApp.Datasets == null && PluginApp.Catalogo != null)
+            PluginApp.GuardarDatasets(PluginApp.Catalogo, await PluginApp.Catalogo.ListarDatasetsAsync());
+        PluginApp.Wmts ??= new WmtsClient(PluginApp.Auth);
+        await PluginApp.Wmts.CarregarAsync();
+        PluginApp.Capabilities ??= new WmsCapabilitiesClient(PluginApp.Auth);
+        await PluginApp.Capabilities.CarregarAsync();
+    }
+
+    private static IEnumerable<DatasetGeoNode> Rasters() => (PluginApp.Datasets ?? new List<DatasetGeoNode>()).Where(d => d.EhRaster);
+
+    // o raster cujo alternate ou título contém o nome (sem diferenciar maiúsculas)
+    private static DatasetGeoNode? AcharRaster(string nome) => Rasters().FirstOrDefault(d =>
+        (d.Alternate ?? "").IndexOf(nome, StringComparison.OrdinalIgnoreCase) >= 0
+        || (d.Titulo ?? "").IndexOf(nome, StringComparison.OrdinalIgnoreCase) >= 0);
+
+    // Sistema em que a ortofoto sai: o do desenho quando a camada o oferece; senão 31982, se oferecido,
+    // ou o primeiro que a camada declara.
+    private static int EpsgOrto(string alternate)
+    {
+        int doDesenho = LerGeoref().Epsg;
+        var crs = PluginApp.Capabilities?.CrsDisponiveis(alternate).ToList() ?? new List<int>();
+        if (crs.Count == 0 || crs.Contains(doDesenho)) return doDesenho;
+        return crs.Contains(31982) ? 31982 : crs[0];
+    }
+
+    // um item do autoteste de rasters: a resolução nativa da camada e a medida das opções
+    private sealed class dd
+    {
+        public double nativa;
+        public Func<double, Bbox> qd;      // quadrado de lado dado, para medir as opções
+
+        // níveis que a "Máxima" pode baixar: não mais finos que a nativa (ou ~3 cm, sem nativa)
+        internal bool bcy(double resolucao) => resolucao >= (nativa > 0 ? nativa : 0.02997) * 0.999;
+
+        // a opção e o trabalho dela num quadrado de 250 m
+        internal string bcz(QualidadeOrtofoto q) => q.Rotulo + " (" + F(q.MpxTrabalho(qd(250)), "0.0") + " Mpx em 250 m)";
+    }
+
+    // ---------- modelo 3D: estado das etapas ----------
+
+    private sealed class ay
+    {
+        public Comandos avb;
+        public AoiHelper.Aoi aoi;
+        public string ns3d;
+    }
+
+    private sealed partial class az
+    {
+        public ay avd;
+        public Func<Bbox, Task<string>> baixarBloco, baixarNuvemCor;
+        public string tmpReuso, chaveAoi, paramNuvem;
+        public int ri, corSeq;
+    }
+
+    private sealed class at
+    {
+        public Comandos atr;
+        public AoiHelper.Aoi aoi;
+        public string ns3d, detalhe, munNuvem;
+        public GeorefTransform georef;
+        public DatasetGeoNode ds;
+        public double alvoM;
+        public ProgressoTarefa pt;
+    }
+
+    private sealed partial class au
+    {
+        public at att;
+        public Func<Bbox, Task<string>> baixarBloco, baixarNuvemCor;
+        public string parametros, paramNuvem, tmpReuso, chaveAoi, tmp3d, chave3d;
+        public int nTrM, nTrN, ri, corSeq, fase3d;
+        public List<string> dxfs;
+        public ColoracaoNuvem.Grade gradeCor;
+        public Insercao3d ins;
+    }
+}
