@@ -72,7 +72,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 pt.Etapa(1, $"bloco 1 de {plano.Count}");
 
                 Func<BlocoGrade, int, Task<List<(string, Bbox)>>> baixar =
-                    (b, indice) => BaixarBlocoFotoAsync(ds, ns3d, parametros, b, indice);
+                    new BlocosFoto { georef = georef, ds = ds, alvoM = alvoM, pt = pt, plano = plano, ns3d = ns3d, parametros = parametros }.BaixarPartesAsync;
 
                 var total = Stopwatch.StartNew();
                 double msNovos = 0d;
