@@ -397,4 +397,78 @@ public partial class Comandos
         public ColoracaoNuvem.Grade gradeCor;
         public Insercao3d ins;
     }
+
+    // Modelo 3D + Nuvem: malha de apoio e nuvem densa da mesma área, a cor da malha pela nuvem
+    private sealed class dt
+    {
+        public Comandos ayt;
+        public DatasetGeoNode ds;
+        public GeorefTransform georef;
+        public string munNuvem, ns3d, paramMalha, paramNuvem, tmp, chave;
+        public int epsg, nTrM, nTrN, faseNp;
+        public List<string> dxfs, lass;
+        public ColoracaoNuvem.Grade gradeCor;
+        public double num;                  // MB da malha, para as mensagens
+        public Insercao3d ins;
+
+        // malha de apoio (cinza) da área, bloco a bloco; um bloco já em disco não vai ao servidor
+        internal Task<List<string>> ayw(Bbox area) =>
+            ayt.BaixarEmBlocos("malha", area, 4.5, async b =>
+            {
+                string hit = PluginApp.Cache.BuscarCobertura(ns3d, "mesh", b, paramMalha);
+                if (hit != null) return hit;
+                Job j = await PluginApp.Api.RecorteMeshAsync(PluginApp.MunicipioAtual, b, "dxf", "media", false, null, epsg, "padrao", ds.Pk, 1.0, true, false);
+                j = await PluginApp.Api.AguardarJobAsync(j.JobId,
+                    Progresso("Malha de apoio · parte " + Interlocked.Increment(ref nTrM)), CancellationToken.None, 1500, VigiaJobMs);
+                string dest = PluginApp.Cache.CaminhoPara(ns3d, "mesh", b, ".dxf");
+                await PluginApp.Api.BaixarAsync(j, dest, CancellationToken.None);
+                PluginApp.Cache.Registrar(ns3d, dest, b, "mesh", paramMalha);
+                return dest;
+            });
+
+        // nuvem densa da área, bloco a bloco, com o município da nuvem no caminho do cache
+        internal Task<List<string>> ayy(Bbox area) =>
+            ayt.BaixarEmBlocos("nuvem densa", area, 5.0, async b =>
+            {
+                string hit = PluginApp.Cache.BuscarCobertura(ns3d, "nuvem", b, paramNuvem);
+                if (hit != null) return hit;
+                Job j = await PluginApp.Api.RecorteNuvemAsync(munNuvem, b, "laz", null, null, null, false, null);
+                j = await PluginApp.Api.AguardarJobAsync(j.JobId,
+                    Progresso("Nuvem densa · parte " + Interlocked.Increment(ref nTrN)), CancellationToken.None, 1500, VigiaJobMs);
+                string dest = ComNuvem(PluginApp.Cache.CaminhoPara(ns3d, "nuvem", b, ".las"), munNuvem);
+                await BaixarNuvemAsync(j, dest);
+                PluginApp.Cache.Registrar(ns3d, dest, b, "nuvem", paramNuvem);
+                return dest;
+            });
+
+        internal ColoracaoNuvem.Grade aza() => ColoracaoNuvem.MontarGrade(lass, 0.75);
+
+        internal List<Peca3d> azb() => PrepararPecas3d(dxfs, gradeCor, georef, tmp, chave);
+
+        // Um passo no GM3DINSERIR: lotes até inserir tudo, então materiais (ou a malha cinza
+        // reunida); no passo seguinte finaliza e devolve se a malha saiu colorida.
+        internal bool? azc()
+        {
+            if (faseNp == 1)
+            {
+                FinalizarModelo3D(1);
+                return ins.Colorida;
+            }
+            if (!ins.Lote()) return null;
+            faseNp = 1;
+            if (ins.Colorida)
+            {
+                var (nMat, nCor) = MaterialCores.Aplicar("Modelo 3D Georreferenciado");
+                Ed.WriteMessage($"\n  ✔ malha COLORIDA pela nuvem em \"Modelo 3D Georreferenciado\" ({num:F0} MB, {(nCor > 0 ? $"{nCor} cor(es) em {nMat} objeto(s)" : "cor por vértice")}).");
+            }
+            else
+            {
+                int n = MalhaCamada.Consolidar("GEOM_MESH", "Modelo 3D Georreferenciado");
+                int cz = MaterialCores.ForcarCinza("Modelo 3D Georreferenciado", 190);
+                Ed.WriteMessage($"\n  malha cinza reunida em \"Modelo 3D Georreferenciado\" ({num:F0} MB, {n} objeto(s), cinza em {cz})");
+            }
+            FinalizarModelo3D(0);
+            return null;
+        }
+    }
 }
