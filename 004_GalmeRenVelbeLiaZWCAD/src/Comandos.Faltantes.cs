@@ -346,6 +346,350 @@ public partial class Comandos
         return crs.Contains(31982) ? 31982 : crs[0];
     }
 
+    // ---------- GMAUTOTESTE: os passos do roteiro ----------
+
+    // pasta do roteiro (autoteste.txt), das telas e dos pacotes de teste
+    private static string AtPasta => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelbeLia");
+
+    private static Thread _atVigia;        // mede a demora da thread do CAD em atender
+    private static string _atPasso;        // passo em curso, para o aviso de bloqueio
+    private static long _atMaiorMs;
+    private static int _atBloqueios;
+
+    /// <summary>
+    /// Liga a vigia: a cada 50 ms põe um recado na fila da thread do CAD e mede quanto ele
+    /// espera; 200 ms ou mais conta como bloqueio do passo em curso. Roda na thread do CAD.
+    /// </summary>
+    private static void VigiaIniciar()
+    {
+        var cad = SynchronizationContext.Current;
+        if (cad == null) { Diag.M("AUTOTESTE vigia sem a thread do CAD"); return; }
+        _atVigia = new Thread(() =>
+        {
+            while (true)
+            {
+                var sw = Stopwatch.StartNew();
+                using (var atendido = new ManualResetEventSlim())
+                {
+                    cad.Post(_ => atendido.Set(), null);
+                    atendido.Wait();
+                }
+                long ms = sw.ElapsedMilliseconds;
+                if (ms >= 200)
+                {
+                    Interlocked.Increment(ref _atBloqueios);
+                    if (ms > Interlocked.Read(ref _atMaiorMs)) Interlocked.Exchange(ref _atMaiorMs, ms);
+                    Diag.M("AUTOTESTE BLOQUEIO " + ms + " ms no passo '" + _atPasso + "'");
+                }
+                Thread.Sleep(50);
+            }
+        }) { IsBackground = true, Name = "autoteste-vigia" };
+        _atVigia.Start();
+    }
+
+    // resumo do roteiro; o CAD fecha sem salvar, como no fim dos outros testes sem interação
+    private static void AtFim(long ms)
+    {
+        Diag.M("AUTOTESTE FIM " + ms + " ms bloqueios=" + _atBloqueios + " maior=" + _atMaiorMs + " ms");
+        Process.GetCurrentProcess().Kill();
+    }
+
+    // manda um comando ao CAD e espera ele terminar (até 60 s)
+    private static async Task AtComando(string cmd)
+    {
+        var doc = Application.DocumentManager.MdiActiveDocument;
+        doc.SendStringToExecute(cmd.TrimEnd() + " ", true, false, false);
+        var sw = Stopwatch.StartNew();
+        await Task.Delay(200);
+        while (!string.IsNullOrEmpty(doc.CommandInProgress) && sw.ElapsedMilliseconds < 60000) await Task.Delay(50);
+        Diag.M("AUTOTESTE comando '" + cmd + "' " + sw.ElapsedMilliseconds + " ms");
+    }
+
+    /// <summary>
+    /// "cx cy largura [altura]", em coordenadas do desenho. Crua: só troca a vista; senão a tela
+    /// também é redesenhada antes de medir.
+    /// </summary>
+    private static async Task AtVista(string arg, bool cru)
+    {
+        var p = Partes(arg);
+        double largura = Num(p[2]);
+        await AtMostrar(Num(p[0]), Num(p[1]), largura, p.Length > 3 ? Num(p[3]) : largura, cru);
+    }
+
+    private static async Task AtMostrar(double cx, double cy, double largura, double altura, bool cru)
+    {
+        var ed = Application.DocumentManager.MdiActiveDocument.Editor;
+        var sw = Stopwatch.StartNew();
+        using (var v = ed.GetCurrentView())
+        {
+            v.CenterPoint = new Point2d(cx, cy);
+            v.Width = largura;
+            v.Height = altura;
+            ed.SetCurrentView(v);
+        }
+        if (!cru) ed.UpdateScreen();
+        long ms = sw.ElapsedMilliseconds;
+        await Task.Delay(50);
+        Diag.M("AUTOTESTE vista " + F(cx, "0.##") + "," + F(cy, "0.##") + " " + F(largura, "0.##") + "x" + F(altura, "0.##") + " em " + ms + " ms");
+    }
+
+    // aproxima (fator > 1) ou afasta (< 1) a vista no mesmo centro
+    private static async Task AtZoom(double fator)
+    {
+        var ed = Application.DocumentManager.MdiActiveDocument.Editor;
+        double cx, cy, w, h;
+        using (var v = ed.GetCurrentView()) { cx = v.CenterPoint.X; cy = v.CenterPoint.Y; w = v.Width; h = v.Height; }
+        await AtMostrar(cx, cy, w / fator, h / fator, false);
+    }
+
+    // vista na origem do desenho, com o tamanho atual
+    private static async Task AtOrigem()
+    {
+        var ed = Application.DocumentManager.MdiActiveDocument.Editor;
+        double w, h;
+        using (var v = ed.GetCurrentView()) { w = v.Width; h = v.Height; }
+        Diag.M("AUTOTESTE origem EPSG:" + (XDataHelper.LerGeoref()?.Epsg.ToString() ?? "nenhum"));
+        await AtMostrar(0, 0, w, h, false);
+    }
+
+    // a área inteira do último teste de ortofoto
+    private static async Task AtGeral()
+    {
+        if (_ultArea == null) throw new InvalidOperationException("nenhuma ortofoto testada ainda");
+        var g = _ultGeoref ?? LerGeoref();
+        var (x1, y1, _) = g.MundoParaDesenho(_ultArea.MinX, _ultArea.MinY, 0);
+        var (x2, y2, _) = g.MundoParaDesenho(_ultArea.MaxX, _ultArea.MaxY, 0);
+        await AtMostrar((x1 + x2) / 2, (y1 + y2) / 2, Math.Abs(x2 - x1), Math.Abs(y2 - y1), false);
+    }
+
+    // um pixel da última ortofoto por pixel da tela, no centro da área dela
+    private static async Task AtPixel()
+    {
+        if (_ultArea == null) throw new InvalidOperationException("nenhuma ortofoto testada ainda");
+        var g = _ultGeoref ?? LerGeoref();
+        var (cx, cy, _) = g.MundoParaDesenho((_ultArea.MinX + _ultArea.MaxX) / 2, (_ultArea.MinY + _ultArea.MaxY) / 2, 0);
+        // SCREENSIZE is the viewport size in pixels.
+        var tela = (Point2d)Application.GetSystemVariable("SCREENSIZE");
+        await AtMostrar(cx, cy, tela.X * _ultRes, tela.Y * _ultRes, false);
+    }
+
+    private static Task AtOrtofoto(string arg) => ComandoTesteOrto(arg);
+
+    private static Task AtRasters() => AutotesteRaster();
+
+    // o mesmo pelo comando do usuário (GMORTOFOTO)
+    private static Task AtOrtofotoCmd(string arg) => AtComando(("GMORTOFOTO " + arg).Trim());
+
+    /// <summary>
+    /// Põe a camada raster (nome ou alternate) como mapa de fundo em tiles, enquadra a extensão e
+    /// registra o que entrou.
+    /// </summary>
+    private static async Task AtMapaFundo(string arg)
+    {
+        await GarantirServidor();
+        var ds = AcharRaster(arg) ?? throw new InvalidOperationException("raster '" + arg + "' nao encontrado");
+        var georef = LerGeoref();
+        var sw = Stopwatch.StartNew();
+        await MapaTiles.AdicionarAsync(ds, georef, georef.Epsg);
+        var ext = PluginApp.Capabilities?.Extensao(ds.Alternate, georef.Epsg);
+        if (ext != null)
+        {
+            ZoomParaExtensao(ext, georef);
+            await MapaTiles.ForcarAtualizarAsync();
+        }
+        Diag.M("AUTOTESTE MAPAFUNDO '" + ds.Titulo + "' " + sw.ElapsedMilliseconds + " ms colocados=" + MapaTiles.Colocados + " falhas=" + MapaTiles.Falhas);
+    }
+
+    // GMMAPAFUNDO como o usuário o chama; formulario: só abre e fecha a janela de escolha
+    private static async Task AtGmMapaFundo(string arg, bool formulario = false)
+    {
+        if (!formulario) { await AtComando("GMMAPAFUNDO"); return; }
+        var sw = Stopwatch.StartNew();
+        using (var form = new MapaFundoForm(arg.Length > 0 ? arg : null))
+        {
+            form.Show();
+            await Task.Delay(1500);
+            Diag.M("AUTOTESTE formulario '" + form.Text + "' aberto, " + sw.ElapsedMilliseconds + " ms");
+            TeoTela(Path.Combine(AtPasta, "formulario-mapafundo.png"));
+            form.Close();
+        }
+    }
+
+    // anexa a imagem sobre a área do último teste de ortofoto
+    private static void AtAnexar(string arq)
+    {
+        if (_ultArea == null) throw new InvalidOperationException("nenhuma ortofoto testada ainda");
+        using (Application.DocumentManager.MdiActiveDocument.LockDocument())
+            EntityFactory.AnexarRaster(arq, _ultArea, _ultGeoref ?? LerGeoref(), "OrtoImagem Georreferenciada");
+        Diag.M("AUTOTESTE anexada " + arq);
+    }
+
+    /// <summary>
+    /// Anexa a imagem no lugar que o world file ao lado dela diz (.pgw/.jgw/.tfw/.wld: tamanho do
+    /// pixel em X e Y e o centro do pixel do canto de cima à esquerda).
+    /// </summary>
+    private static void AtAnexarMundo(string arq)
+    {
+        string ext = Path.GetExtension(arq).ToLowerInvariant();
+        string mundo = new[] { ext.Length > 2 ? "." + ext[1] + ext[ext.Length - 1] + "w" : ".wld", ".wld" }
+            .Select(e => Path.ChangeExtension(arq, e)).FirstOrDefault(File.Exists)
+            ?? throw new FileNotFoundException("sem world file ao lado de " + arq);
+        var v = File.ReadAllLines(mundo).Where(l => l.Trim().Length > 0).Select(Num).ToArray();
+        int w, h;
+        using (var img = Image.FromFile(arq)) { w = img.Width; h = img.Height; }
+        double x0 = v[4] - v[0] / 2, y1 = v[5] - v[3] / 2;
+        var bb = new Bbox { MinX = x0, MaxX = x0 + w * v[0], MaxY = y1, MinY = y1 + h * v[3] };
+        using (Application.DocumentManager.MdiActiveDocument.LockDocument())
+            EntityFactory.AnexarRaster(arq, bb, LerGeoref(), "OrtoImagem Georreferenciada");
+        Diag.M("AUTOTESTE anexada " + arq + " em " + F(bb.MinX, "0.##") + "," + F(bb.MinY, "0.##") + " " + F(bb.MaxX, "0.##") + "," + F(bb.MaxY, "0.##"));
+    }
+
+    // as imagens raster do espaço do modelo e os arquivos delas
+    private static void AtImagens()
+    {
+        var db = Application.DocumentManager.MdiActiveDocument.Database;
+        var linhas = new List<string>();
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            foreach (ObjectId id in ms)
+            {
+                if (!(tr.GetObject(id, OpenMode.ForRead) is RasterImage img)) continue;
+                var def = tr.GetObject(img.ImageDefId, OpenMode.ForRead) as RasterImageDef;
+                linhas.Add(Path.GetFileName(def?.SourceFileName ?? "?") + (img.ShowImage ? "" : " (oculta)"));
+            }
+            tr.Abort();
+        }
+        Diag.M("AUTOTESTE IMAGENS " + linhas.Count + ": " + string.Join(" | ", linhas));
+    }
+
+    // tamanho do cache do plugin no disco
+    private static void AtCache()
+    {
+        string raiz = PluginApp.Cache.Raiz;
+        var arqs = Directory.Exists(raiz) ? new DirectoryInfo(raiz).GetFiles("*", SearchOption.AllDirectories) : new FileInfo[0];
+        Diag.M("AUTOTESTE CACHE " + raiz + ": " + arqs.Length + " arquivo(s), " + F(arqs.Sum(a => a.Length) / 1048576.0, "0.0") + " MB");
+    }
+
+    private static async Task AtSalvar(string arq)
+    {
+        var doc = Application.DocumentManager.MdiActiveDocument;
+        var sw = Stopwatch.StartNew();
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(arq)));
+        using (doc.LockDocument())
+            doc.Database.SaveAs(arq, DwgVersion.AC1027);
+        await Task.Delay(50);
+        Diag.M("AUTOTESTE salvo " + arq + " em " + sw.ElapsedMilliseconds + " ms (" + new FileInfo(arq).Length / 1024 + " KB)");
+    }
+
+    private static async Task AtAbrir(string arq)
+    {
+        var sw = Stopwatch.StartNew();
+        var doc = Application.DocumentManager.Open(arq, false);
+        Application.DocumentManager.MdiActiveDocument = doc;
+        await Task.Delay(1500);
+        Diag.M("AUTOTESTE aberto " + arq + " em " + sw.ElapsedMilliseconds + " ms");
+    }
+
+    // estado da janela principal pelo código do ShowWindow (3 maximiza, 9 restaura...)
+    private static async Task AtJanela(int estado)
+    {
+        TbShowWindow(Application.MainWindow.Handle, estado);
+        await Task.Delay(1500);
+    }
+
+    // põe o cursor no meio da área de desenho
+    private static async Task AtCursor()
+    {
+        NvGetWindowRect(Application.MainWindow.Handle, out TeoRet r);
+        NvMouseAbs((r.L + r.R) / 2, r.T + (r.B - r.T) * 45 / 100, 0u, 0);
+        await Task.Delay(300);
+    }
+
+    /// <summary>
+    /// Teclas para a janela da frente: "esc", "enter" e "tab" pelo nome, o resto como texto
+    /// (cada caractere como tecla Unicode), separados por espaço.
+    /// </summary>
+    private static async Task AtTeclar(string arg)
+    {
+        NvTrazerParaFrente(Application.MainWindow.Handle);
+        await Task.Delay(150);
+        var nomes = new Dictionary<string, ushort>(StringComparer.OrdinalIgnoreCase) { ["esc"] = 27, ["enter"] = 13, ["tab"] = 9 };
+        var entradas = new List<NvEntrada>();
+        foreach (string t in Partes(arg))
+        {
+            // Flag 4 sends the character itself (KEYEVENTF_UNICODE); TeSobe is the release.
+            var teclas = nomes.TryGetValue(t, out ushort vk) ? new[] { new NvTecla { Vk = vk } }
+                : t.Select(c => new NvTecla { Scan = c, Flags = 4u }).ToArray();
+            foreach (var k in teclas)
+            {
+                entradas.Add(new NvEntrada { Tipo = 1, U = new NvUniao { K = k } });
+                var solta = k;
+                solta.Flags |= TeSobe;
+                entradas.Add(new NvEntrada { Tipo = 1, U = new NvUniao { K = solta } });
+            }
+        }
+        NvSendInput((uint)entradas.Count, entradas.ToArray(), Marshal.SizeOf(typeof(NvEntrada)));
+        await Task.Delay(300);
+    }
+
+    private static void AtTela(string nome) => TeoTela(Path.Combine(AtPasta, nome + ".png"));
+
+    // giros da rodinha no meio da área de desenho: positivo aproxima, negativo afasta
+    private static async Task AtRodinha(string arg)
+    {
+        int n = (int)Num(arg);
+        await AtCursor();
+        NvGetWindowRect(Application.MainWindow.Handle, out TeoRet r);
+        int x = (r.L + r.R) / 2, y = r.T + (r.B - r.T) * 45 / 100;
+        var sw = Stopwatch.StartNew();
+        await Task.Run(() =>
+        {
+            for (int i = 0; i < Math.Abs(n); i++)
+            {
+                NvMouseAbs(x, y, MeRoda, n > 0 ? 120 : -120);
+                Thread.Sleep(90);
+            }
+        });
+        long ms = sw.ElapsedMilliseconds;
+        await Task.Delay(500);
+        Diag.M("AUTOTESTE rodinha " + n + " em " + ms + " ms");
+    }
+
+    /// <summary>
+    /// "dx dy [shift]": arrasto com o botão do meio (com Shift, órbita) medindo os quadros pelas
+    /// mudanças da vista, lidas na thread do CAD a cada 15 ms.
+    /// </summary>
+    private static async Task AtPan(string arg)
+    {
+        var p = Partes(arg);
+        int dx = p.Length > 0 ? (int)Num(p[0]) : 4, dy = p.Length > 1 ? (int)Num(p[1]) : 0;
+        bool shift = p.Any(t => t.Equals("shift", StringComparison.OrdinalIgnoreCase));
+        IntPtr principal = Application.MainWindow.Handle;
+        NvTrazerParaFrente(principal);
+        await Task.Delay(300);
+        NvGetWindowRect(principal, out TeoRet r);
+        var centro = new NvPonto { X = (r.L + r.R) / 2, Y = r.T + (r.B - r.T) * 45 / 100 };
+        var ed = Application.DocumentManager.MdiActiveDocument.Editor;
+        var relogio = Stopwatch.StartNew();
+        var mudancas = new System.Collections.Concurrent.ConcurrentQueue<double>();
+        string Vista() { using (var v = ed.GetCurrentView()) return v.CenterPoint + " " + v.Width + " " + v.ViewDirection; }
+        string ultima = Vista();
+        using (var relogioCad = new System.Windows.Forms.Timer { Interval = 15 })
+        {
+            relogioCad.Tick += (s, e) =>
+            {
+                string atual = Vista();
+                if (atual != ultima) { ultima = atual; mudancas.Enqueue(relogio.Elapsed.TotalMilliseconds); }
+            };
+            relogioCad.Start();
+            string resultado = await Task.Run(() => MedirGesto(centro, shift ? "orbita" : "pan", shift, dx, dy,
+                () => relogio.Elapsed.TotalMilliseconds, () => mudancas.ToArray()));
+            relogioCad.Stop();
+            Diag.M("AUTOTESTE GESTO " + resultado);
+        }
+    }
+
     // um item do autoteste de rasters: a resolução nativa da camada e a medida das opções
     private sealed class dd
     {
