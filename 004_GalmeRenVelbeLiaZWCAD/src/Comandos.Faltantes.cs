@@ -536,7 +536,7 @@ public partial class Comandos
             ?? throw new FileNotFoundException("sem world file ao lado de " + arq);
         var v = File.ReadAllLines(mundo).Where(l => l.Trim().Length > 0).Select(Num).ToArray();
         int w, h;
-        using (var img = Image.FromFile(arq)) { w = img.Width; h = img.Height; }
+        using (var img = System.Drawing.Image.FromFile(arq)) { w = img.Width; h = img.Height; }
         double x0 = v[4] - v[0] / 2, y1 = v[5] - v[3] / 2;
         var bb = new Bbox { MinX = x0, MaxX = x0 + w * v[0], MaxY = y1, MinY = y1 + h * v[3] };
         using (Application.DocumentManager.MdiActiveDocument.LockDocument())
