@@ -50,7 +50,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 }
                 if (modo == "vegcad")
                 {
-                    await TesteVegCadRodar(Cfg);
+                    await T3CovegTestar(Cfg);
                     T3Fim();
                     return;
                 }
@@ -125,7 +125,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         if (posT < prep.Pecas.Count) return null;
                         FinalizarModelo3D(-1);
                         return true;
-                    }, cancelavel: true);
+                    }, true);
                     // Insertion time is the total minus preparation, so it also includes entering
                     // the realistic style and applying the sysvars.
                     long msIns = swTex.ElapsedMilliseconds - msPrep;
@@ -291,7 +291,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 // "nuvem=nao" mantem o caso so-malha.
                 string munNuvem = Cfg("nuvem", "auto") == "nao"
                     ? null
-                    : await MunicipioNuvemNoLocal(area, true, map: true);
+                    : await MunicipioNuvemNoLocal(area, true, true);
                 T3("caso recurso='" + ds.Titulo + "' pk=" + pk + " area="
                    + T3F(area.MinX) + " " + T3F(area.MinY) + " "
                    + T3F(area.MaxX) + " " + T3F(area.MaxY)
@@ -310,8 +310,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 long mem0 = System.Diagnostics.Process.GetCurrentProcess().PrivateMemorySize64;
                 var swT = new System.Diagnostics.Stopwatch();
                 swT.Restart();
-                bool ok = await Modelo3DExecutar(
-                        ds, aoi, detalhe, alvoM, munNuvem, georef);
+                bool ok = await Modelo3DCore(
+                        georef, detalhe, ds, alvoM, munNuvem, aoi);
                 long msPipeline = swT.ElapsedMilliseconds;
                 // The pipeline time and the time until CAD goes idle are taken separately.
                 // Commands queued by the pipeline can still be running when Modelo3DExecutar
@@ -400,9 +400,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         var ham = (area.MaxX - area.MinX) / 4;
                         // The double space ends point input before the cut mode is passed. The
                         // mode defaults to "Buraco".
-                        await T3Cmd("GM3DCORTAR Desenhar " + wj(cx - ham, cy - ham) + " "
-                            + wj(cx + ham, cy - ham) + " " + wj(cx + ham, cy + ham) + " "
-                            + wj(cx - ham, cy + ham) + "  " + (modoCorte ?? "Buraco") + " ");
+                        await T3Cmd("GM3DCORTAR Desenhar " + XyTextoT3(cx - ham, cy - ham) + " "
+                            + XyTextoT3(cx + ham, cy - ham) + " " + XyTextoT3(cx + ham, cy + ham) + " "
+                            + XyTextoT3(cx - ham, cy + ham) + "  " + (modoCorte ?? "Buraco") + " ");
                         // Espera o CAD ficar ocioso antes do passo seguinte.
                         await T3Ocioso(60000);
                         break;
