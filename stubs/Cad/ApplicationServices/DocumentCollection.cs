@@ -50,15 +50,14 @@ namespace Autodesk.AutoCAD.ApplicationServices
         {
             if (!File.Exists(fileName))
                 throw new Runtime.Exception(Runtime.ErrorStatus.FileNotFound, "Arquivo não encontrado: " + fileName);
-            Database db = Ler(fileName);
+            var db = new Database(false, true);
+            if (string.Equals(Path.GetExtension(fileName), ".dxf", StringComparison.OrdinalIgnoreCase))
+                db.DxfIn(fileName, null);
+            else
+                db.ReadDwgFile(fileName, FileShare.Read, true, null);
             Document doc = Adicionar(db, Path.GetFullPath(fileName));
             MdiActiveDocument = doc;
             return doc;
-        }
-
-        private static Database Ler(string fileName)
-        {
-            throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable, "Leitura de desenhos indisponível: " + fileName);
         }
 
         // Runs the callback as a command of the active drawing.
