@@ -7,9 +7,9 @@ namespace GalmeRen.VelbeLia.Core.Models
     public enum EstadoFeature
     {
         Limpo, Modificado, Novo, Excluido, Conflito,
-        Limpa = Limpo, Inalterado = Limpo,
+        Limpa = Limpo, Inalterado = Limpo, Inalterada = Limpo,
         Alterado = Modificado, Alterada = Modificado, Editada = Modificado,
-        Nova = Novo,
+        Nova = Novo, ConflitoServidor = Conflito,
         Deletada = Excluido, Excluida = Excluido
     }
 
