@@ -255,7 +255,7 @@ namespace GalmeRen.VelbeLia.Core.Formatos
                     N(minX), N(minY), N(maxX), N(maxY), N(res), arqPol ?? "-")).GetAwaiter().GetResult();
                 if (!s.Any(l => l.StartsWith("OK")))
                     throw new InvalidOperationException("o conversor terminou sem gravar a ortofoto");
-                progresso?.Invoke(100);
+                if (ultimo != 100) progresso?.Invoke(100);
             }
             finally
             {
