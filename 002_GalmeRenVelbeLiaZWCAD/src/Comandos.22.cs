@@ -12,7 +12,6 @@ using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {

@@ -21,7 +21,7 @@ public partial class Comandos {
    int total=0;
    foreach(var kv in camadas){
      try{
-       var feats=await PluginApp.Wfs.GetFeaturesAsync(kv.Value.municipio??PluginApp.MunicipioAtual,kv.Key,kv.Value.bbox,epsg);
+       var feats=await PluginApp.Wfs.GetFeaturesAsync(kv.Value.descricao??PluginApp.MunicipioAtual,kv.Key,kv.Value.bbox,epsg);
        PluginApp.Sessao.AdicionarSnapshot(feats);
        total+=feats.Count;
        Ed.WriteMessage($"\n  {kv.Key}: {feats.Count} feições.");

@@ -13,7 +13,6 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
 

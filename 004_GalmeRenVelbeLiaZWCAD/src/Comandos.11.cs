@@ -569,7 +569,7 @@ public partial class Comandos
             var img = PedirImagemDoDesenho();
             if (img.arquivo == null) return;
             arquivo = img.arquivo;
-            limites = img.limites;
+            limites = img.janela;
         }
         else return;
 

@@ -102,7 +102,7 @@ public partial class Comandos
         {
             Abrir(dwg);
 
-            if (modo == ModoPlantio.Ponto)
+            if (modo == ModoPlantio.Pontos)
             {
                 Ed.WriteMessage(" Clique onde plantar; Enter/Esc encerra." +
                     "\n  dica: ligue o OSNAP da nuvem ou da malha para a planta pousar no chão.\n");

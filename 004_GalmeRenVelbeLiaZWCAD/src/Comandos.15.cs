@@ -438,7 +438,7 @@ public partial class Comandos
         return dwg;
     }
 
-    static void Coletar(Entity e, Matrix3d m, Color? corBloco, Transaction tr, LayerTable camadas, List<TriCor> tris, ref int semMalha, int nivel)
+    static void Coletar(Entity e, Matrix3d m, Color? corBloco, Transaction tr, LayerTable camadas, List<TriCor> tris, ref int semMalha, int nivel = 0)
     {
         // Recursion cap for nested block references; a nesting deeper than 12 levels adds no
         // triangles, which also stops a block that ends up referencing itself.

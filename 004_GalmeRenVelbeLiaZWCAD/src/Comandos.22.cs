@@ -184,9 +184,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var img = PedirImagemDoDesenho();
                 // A null file means the user cancelled the pick or the chosen image has no file to
                 // read.
-                if (img.Arquivo == null) return;
-                arquivo = img.Arquivo;
-                lim = img.Limite;
+                if (img.arquivo == null) return;
+                arquivo = img.arquivo;
+                lim = img.janela;
             }
             else return;
 

@@ -12,7 +12,6 @@ using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
 
@@ -128,7 +127,7 @@ public partial class Comandos
                 Mensagem.Mostrar(null, "Não há nuvem de pontos publicada cobrindo este modelo 3D.\n\n" +
                     "O \"Modelo 3D + Nuvem\" precisa da nuvem densa do mesmo local. Use \"Modelo 3D\" (a malha " +
                     "vem sem a coloração pela nuvem) ou publique a nuvem desta área.",
-                    "GeoMunicípios — Modelo 3D + Nuvem", Mensagem.Tipo.Aviso, escuro: false);
+                    "GeoMunicípios — Modelo 3D + Nuvem", Mensagem.Tipo.Aviso);
                 return;
             }
             Bbox? bxN = null; try { bxN = await PluginApp.Api.NuvemExtentAsync(munNv); } catch { }

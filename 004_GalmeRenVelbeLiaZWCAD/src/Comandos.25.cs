@@ -21,7 +21,6 @@ using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Arc = Autodesk.AutoCAD.DatabaseServices.Arc;
 using Database = Autodesk.AutoCAD.DatabaseServices.Database;
 using DBPoint = Autodesk.AutoCAD.DatabaseServices.DBPoint;
-using Exception = System.Exception;
 using Matrix3d = Autodesk.AutoCAD.Geometry.Matrix3d;
 using Point3d = Autodesk.AutoCAD.Geometry.Point3d;
 using Vector3d = Autodesk.AutoCAD.Geometry.Vector3d;

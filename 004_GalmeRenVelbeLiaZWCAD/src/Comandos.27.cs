@@ -1,19 +1,17 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Text.Json;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.GraphicsInterface;
-using Autodesk.AutoCAD.GraphicsSystem;
 using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using static PluginApp;
+using static GalmeRen.VelbeLia.ZWCAD.PluginApp;
 using Drawing = System.Drawing;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
@@ -67,7 +65,7 @@ public partial class Comandos
     {
         if (string.IsNullOrEmpty(las) || EhRcs(las)) return las;   // veio direto como .rcs: nada a fazer
         if (!ConversorRcs.Disponivel) return las;                  // sem ReCap instalado: anexa no formato de origem
-        string cache = Path.Combine(Cache.Raiz, "indice_nuvem");
+        string cache = Path.Combine(PluginApp.Cache.Raiz, "indice_nuvem");
         string rcs = ConversorRcs.CaminhoRcs(las, cache);
 
         // já convertida E mais nova que o LAS de origem → pronta; se o LAS for mais novo, converte de novo.

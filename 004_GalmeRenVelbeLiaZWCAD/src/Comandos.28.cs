@@ -18,7 +18,6 @@ using Autodesk.AutoCAD.Geometry;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -383,7 +382,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         // Returning false stops the enumeration once it is found.
                         TbEnumFilhas(caixa, delegate (IntPtr w, IntPtr l)
                         {
-                            if (TbClasse(w) == "Edit")
+                            if (TbClasseJanela(w) == "Edit")
                             {
                                 edFile = w;
                                 return false;
@@ -397,7 +396,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             bool haArvore = false;
                             TbEnumFilhas(caixa, delegate (IntPtr w, IntPtr l)
                             {
-                                if (TbClasse(w).StartsWith("SysTreeView"))
+                                if (TbClasseJanela(w).StartsWith("SysTreeView"))
                                 {
                                     haArvore = true;
                                 }

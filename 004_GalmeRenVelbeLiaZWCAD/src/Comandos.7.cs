@@ -180,7 +180,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 // texture file instead of overwriting the previous one.
                 var img = PluginApp.Cache.CaminhoPara(PluginApp.MunicipioAtual, "textura", bbox, ".png");  // textura por área
                 await PluginApp.Catalogo.BaixarWmsAsync(url, img);
-                MaterialOrto.Criar("GeoMun_Ortofoto", img, bbox, georef, verticalNormal: true, flipV: false);
+                MaterialOrto.Criar("GeoMun_Ortofoto", img, bbox, georef, true, false);
                 // The material is applied only to objects on layer GEOM_MESH; n counts those
                 // objects and is 0 when the layer is empty.
                 int n = MaterialOrto.AplicarNaCamada("GEOM_MESH", "GeoMun_Ortofoto");
@@ -396,7 +396,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 if (e?.Ds == null || string.IsNullOrEmpty(e.Pasta)) { Ed.WriteMessage("\nEscolha a nuvem pelo botão Nuvem de Pontos (GMNUVEM).\n"); return; }
                 var georef = LerGeoref();
                 Ed.WriteMessage("\nVelbeLia - Nuvem de Pontos - delimite a area.");
-                var aoiD = AoiHelper.Pedir(Ed, georef, sempre: true);
+                var aoiD = AoiHelper.Pedir(Ed, georef);
                 if (aoiD == null) return;
                 Ed.WriteMessage($"\nÁrea: {aoiD.Bbox.AreaHa:F2} ha  ({aoiD.Bbox.MaxX - aoiD.Bbox.MinX:F0} × {aoiD.Bbox.MaxY - aoiD.Bbox.MinY:F0} m)");
                 try
@@ -428,7 +428,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var vis = e.Visiveis ?? new List<string>();
                 var georef = LerGeoref();
                 Ed.WriteMessage("\nVelbeLia - Nuvem + Classificacao - delimite a area.");
-                var aoi = AoiHelper.Pedir(Ed, georef, sempre: true);
+                var aoi = AoiHelper.Pedir(Ed, georef);
                 if (aoi == null) return;
                 Ed.WriteMessage($"\nÁrea: {aoi.Bbox.AreaHa:F2} ha  ({aoi.Bbox.MaxX - aoi.Bbox.MinX:F0} × {aoi.Bbox.MaxY - aoi.Bbox.MinY:F0} m · E {aoi.Bbox.MinX:F0}–{aoi.Bbox.MaxX:F0}  N {aoi.Bbox.MinY:F0}–{aoi.Bbox.MaxY:F0})");
                 // The progress task is created only after the area check, so a rejected area shows

@@ -8,7 +8,6 @@ using System.IO.Compression;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.BoundaryRepresentation;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
@@ -38,7 +37,7 @@ public partial class Comandos
         if (!Conferir()) return;
 
         var georef = LerGeoref();
-        var aoi = AoiHelper.Pedir(Ed, georef, recurso: true);
+        var aoi = AoiHelper.Pedir(Ed, georef);
         if (aoi == null) return;
         // The width and height are the bbox sides in drawing metres, printed with no decimals next
         // to the area in hectares.
@@ -194,7 +193,7 @@ public partial class Comandos
         if (string.IsNullOrEmpty(origem))
         {
             Mensagem.Mostrar(null, "Conecte-se a um município antes de abrir o geoportal.",
-                tipo: Mensagem.Tipo.Aviso);
+                "GeoMunicípios", Mensagem.Tipo.Aviso);
             return;
         }
 
@@ -248,7 +247,7 @@ public partial class Comandos
             await PluginApp.Api.BaixarAsync(job, destino);
             PluginApp.Cache.Registrar(PluginApp.MunicipioAtual, destino, aoi.Bbox);
             Passo(2);
-            EntityFactory.AnexarRaster(destino, aoi.Bbox, LerGeoref());
+            EntityFactory.AnexarRaster(destino, aoi.Bbox, LerGeoref(), "OrtoImagem Georreferenciada");
             Ed.WriteMessage("\n✔ Ortofoto anexada.\n");
         }
         catch (AoiForaDoLimiteException aoiGrande) { esc?.Falhar("Área acima do limite do servidor"); AoiGrande(aoiGrande); }

@@ -19,7 +19,6 @@ using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using Bloco = GalmeRen.VelbeLia.Core.Malha.PlanoBlocos.Bloco;
-using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
 
@@ -128,7 +127,7 @@ public partial class Comandos
             foreach (DBDictionaryEntry e in materiais)
             {
                 if (!(tr.GetObject(e.Value, OpenMode.ForRead) is Material m)) continue;
-                string arq = (m.Diffuse.Map?.Texture as ImageFileTexture)?.SourceFileName;
+                string arq = (m.Diffuse.Map?.Texture as Autodesk.AutoCAD.GraphicsInterface.ImageFileTexture)?.SourceFileName;
                 if (string.IsNullOrEmpty(arq)) continue;
                 comImagem++;
                 if (File.Exists(Path.IsPathRooted(arq) ? arq : Path.Combine(pasta, arq))) continue;

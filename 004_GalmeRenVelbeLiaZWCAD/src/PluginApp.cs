@@ -48,6 +48,9 @@ public class PluginApp : IExtensionApplication
 
     public static VelbeLia.Core.Cache.CacheManager Cache { get; } = new();
 
+    // Idioma da interface: 1 = inglês, 0 = português.
+    public static int UiIdioma => System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName == "en" ? 1 : 0;
+
     /// <summary>Abre uma conexão nova e devolve a geração dela.</summary>
     public static int NovaConexao() => Interlocked.Increment(ref _conexao);
 

@@ -18,7 +18,6 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.DatabaseServices;
 using Application = Autodesk.AutoCAD.ApplicationServices.Application;
-using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {

@@ -102,7 +102,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 (string? mSob, string? nSob, Bbox? cob) = (null, null, null);
                 List<Bbox>? resto = null;
                 double cobFr = 0;
-                if (par.mesh == null)
+                if (par.malha == null)
                 {
                     (mSob, nSob, cob) = PluginApp.Cache.BuscarMelhorParSobreposto(ns3d, aoi.Bbox, "mesh", paramMalha, "nuvem", paramNuvem);
                     // cobFr is the share of the user's box already on disk; Math.Max(1, …) keeps a
@@ -114,16 +114,16 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 List<string> dxfs, lass;
                 // Reuse needs both files of the pair; a cached mesh without its cloud falls
                 // through to the other branches.
-                if (par.mesh != null && par.nuvem != null)
+                if (par.malha != null && par.nuvem != null)
                 {
                     Ed.WriteMessage("\n  [reuso] recorte maior já baixado cobre a área — recortando os arquivos à sua geometria...");
-                    string? mCrop = await RecortarDxfMeshFora(par.mesh, aoi.VerticesMundo,
+                    string? mCrop = await RecortarDxfMeshFora(par.malha, aoi.VerticesMundo,
                         Path.Combine(tmp, $"mesh_{chave}.dxf"));
                     string? nCrop = await RecortarLasFora(par.nuvem, aoi.VerticesMundo,
                         ComNuvem(Path.Combine(tmp, $"nuvem_{chave}.las"), munNuvem));
                     // If cropping returns null, the uncropped cached file is used, so the list
                     // always has exactly one entry here.
-                    dxfs = new List<string> { mCrop ?? par.mesh };
+                    dxfs = new List<string> { mCrop ?? par.malha };
                     lass = new List<string> { nCrop ?? par.nuvem };
                     Ed.WriteMessage($"\n  [reuso] malha {new FileInfo(dxfs[0]).Length / 1048576.0:F1} MB, nuvem {new FileInfo(lass[0]).Length / 1048576.0:F1} MB (já recortadas)");
                 }

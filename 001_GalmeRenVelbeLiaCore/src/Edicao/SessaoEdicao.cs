@@ -34,15 +34,15 @@ public class SessaoEdicao
     }
 
     /// <summary>Marca uma feição do snapshot como modificada (UI chama ao editar).</summary>
-    public void MarcarSuja(string gmlId, bool deletada = false)
+    public void MarcarSuja(string gmlId, bool excluida = false)
     {
         // An unknown id is ignored, with no error.
         if (!Features.TryGetValue(gmlId, out var f)) return;
         // A new feature was never on the server, so deleting it drops it from the session instead
         // of queuing a Delete.
-        if (f.Estado == EstadoFeature.Novo && deletada) { Features.Remove(gmlId); return; }
-        // This overwrites any earlier state, including Novo when deletada is false and Conflito.
-        f.Estado = deletada ? EstadoFeature.Excluido : EstadoFeature.Modificado;
+        if (f.Estado == EstadoFeature.Novo && excluida) { Features.Remove(gmlId); return; }
+        // This overwrites any earlier state, including Novo when excluida is false and Conflito.
+        f.Estado = excluida ? EstadoFeature.Excluido : EstadoFeature.Modificado;
     }
 
     public IEnumerable<Feature> Modificadas => Features.Values.Where(f => f.Estado == EstadoFeature.Modificado);

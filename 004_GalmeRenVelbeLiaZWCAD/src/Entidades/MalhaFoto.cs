@@ -54,6 +54,12 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             public int NFaces;
         }
 
+        // Teste TEX (GEODIAG3): o atlas da área do teste, pela poligonal se houver; os deslocamentos
+        // vêm do .txt ao lado do OBJ, lidos por Preparar.
+        public static Preparada PrepararAtlas(string obj, double offX, double offY, double offZ, CoreMod.Bbox area,
+            int limite, string pastaAtlas, int epsg, IReadOnlyList<Point2d> poligono)
+            => Preparar(obj, new CoreGeo.GeorefTransform { Epsg = epsg }, poligono, area, pastaAtlas, "teste");
+
         // poligono/recorte: decidem quais faces saem; vazios, a malha inteira. Os atlas são gravados em pastaAtlas.
         // poligono: as FACES cujo centro está fora da AOI saem; as de dentro ficam inteiras, mesmo que cruzem a borda.
         // recorte: só as faces cujo centro cai dentro da caixa.

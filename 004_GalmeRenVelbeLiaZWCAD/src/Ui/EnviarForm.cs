@@ -41,14 +41,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             : string.IsNullOrWhiteSpace(Resumo) ? _resumoArquivo
             : Resumo + "\n\n" + _resumoArquivo;
 
-        /// <summary>
-        /// Tirar o acesso que o portal dá por tipo de usuário (todos com login, visitantes):
-        /// sempre, menos quando se pede a publicação para todos.
-        /// </summary>
-        public bool LimitarTipo => Quem != Visibilidade.SoFilhas;
+        /// <summary>Até quando o acesso por tipo de usuário fica limitado; a tela não pede prazo (null: sem limite).</summary>
+        public DateTime? LimitarTipo => null;
 
-        /// <summary>Tirar o acesso de outros grupos de quem envia: só quando um grupo foi escolhido.</summary>
-        public bool LimitarGrupos => Quem == Visibilidade.Grupo;
+        /// <summary>Até quando o acesso dos grupos fica limitado; a tela não pede prazo (null: sem limite).</summary>
+        public DateTime? LimitarGrupos => null;
 
         public EnviarForm(string titulo, string resumoArquivo, string tituloSugerido,
                           IList<GrupoPortal> grupos, bool participaDeGrupo, string aviso)

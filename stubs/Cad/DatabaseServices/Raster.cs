@@ -72,7 +72,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public CoordinateSystem3d Orientation { get; set; } = new CoordinateSystem3d(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
 
-        public bool ShowImage { internal get; set; }
+        public bool ShowImage { get; set; }
         public ImageDisplayOptions DisplayOptions { internal get; set; }
         public int Brightness { internal get; set; } = 50;
         public int Contrast { internal get; set; } = 50;
