@@ -178,8 +178,9 @@ public static class CoberturaStreetView
                 }
                 _defs.Add(defId);
 
-                var ri = new RasterImage { Layer = Camada };
+                var ri = new RasterImage();
                 ri.SetDatabaseDefaults();
+                ri.Layer = Camada;   // depois dos padrões, que trazem a camada corrente
                 ri.ImageDefId = defId;
                 ri.Orientation = new CoordinateSystem3d(
                     new Point3d(so.X, so.Y, 0),

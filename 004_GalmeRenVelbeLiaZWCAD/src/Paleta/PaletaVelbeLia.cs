@@ -20,9 +20,10 @@ public static class PaletaVelbeLia
     private static AbaAtributos _atributos;
     private static AbaSincronizacao _sincronizacao;
     private static bool _recolhida;
-    private static readonly Size Cheia = new Size(900, 420);
+    // Na largura cabe a barra de ferramentas inteira da tabela.
+    private static readonly Size Cheia = new Size(1100, 420);
     // Recolhida: sobram as orelhas das abas e a barra de ferramentas da tabela (58 px).
-    private static readonly Size Recolhida = new Size(900, 130);
+    private static readonly Size Recolhida = new Size(1100, 130);
 
     /// <summary>Abre (ou traz de volta) a paleta com as abas recarregadas da sessão.</summary>
     public static void Mostrar()
