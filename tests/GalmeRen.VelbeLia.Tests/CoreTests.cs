@@ -175,16 +175,15 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
-        public void CatalogoRs_LeFiltraEscolheModeloEAvisa()
+        public async Task CatalogoRs_BaixaLeFiltraEscolheModeloEAvisa()
         {
-            string dir = CatalogoRs.DirDe(_pasta);
-            Directory.CreateDirectory(Path.Combine(dir, "rs"));
             JObject Ficha(string slug, string nome, string cient, string tipo, string folhagem, string origem, string[] regioes, double[] alt, double[] altitude, string geada) => new JObject
             {
                 ["slug"] = slug, ["nome_comum"] = nome, ["nome_cientifico"] = cient, ["tipo"] = tipo, ["folhagem"] = folhagem,
                 ["origem"] = origem, ["regioes"] = new JArray(regioes), ["geada"] = geada, ["sinonimos"] = new JArray("Tabebuia " + slug),
                 ["porte_adulto"] = new JObject { ["altura_m"] = new JArray(alt) }, ["altitude_m"] = new JArray(altitude),
-                ["floracao"] = new JObject { ["meses"] = new JArray(8, 9), ["cor"] = "amarela" }
+                ["floracao"] = new JObject { ["meses"] = new JArray(8, 9), ["cor"] = "amarela" },
+                ["fotos"] = new JArray(new JObject { ["arquivo"] = "rs/fotos/" + slug + " 1.jpg" })
             };
             var rs = new JObject
             {
@@ -196,19 +195,32 @@ namespace GalmeRen.VelbeLia.Tests
                     Ficha("corticeira", "Corticeira", "Erythrina crista-galli", "arvore", "decidua", "nativa_rs", new[] { "PAM" }, new[] { 4.0, 6 }, new[] { 0.0, 900 }, "tolerante"),
                     Ficha("pitanga", "Pitangueira", "Eugenia uniflora", "arvoreta", "perene", "nativa_rs", new[] { "FED", "PAM" }, new[] { 3.0, 5 }, new[] { 0.0, 900 }, "tolerante"))
             };
-            File.WriteAllText(Path.Combine(dir, "rs", "catalogo_rs.json"), rs.ToString());
-            File.WriteAllText(Path.Combine(dir, "catalogo.json"), new JObject
+            // O portal, na memória: cada endereço de /vegetacao/ e o que ele devolve.
+            var portal = new Dictionary<string, string>
             {
-                ["especies"] = new JArray(new JObject { ["id"] = "ipe-1", ["glb_cad"] = "ipe.glb", ["ficha_rs"] = "ipe", ["nome_comum"] = "Ipê" })
-            }.ToString());
-            File.WriteAllText(Path.Combine(dir, "provisorios.json"), new JObject
-            {
-                ["especies"] = new JArray(new JObject { ["id"] = "gen-arvore", ["glb_cad"] = "g.glb", ["tipo"] = "arvore", ["folhagem"] = "decidua" })
-            }.ToString());
+                ["https://canoas.exemplo.com.br/vegetacao/rs/catalogo_rs.json"] = rs.ToString(),
+                ["https://canoas.exemplo.com.br/vegetacao/catalogo.json"] = new JObject
+                {
+                    ["especies"] = new JArray(new JObject { ["id"] = "ipe-1", ["glb_cad"] = "ipe.glb", ["ficha_rs"] = "ipe", ["nome_comum"] = "Ipê" })
+                }.ToString(),
+                ["https://canoas.exemplo.com.br/vegetacao/provisorios.json"] = new JObject
+                {
+                    ["especies"] = new JArray(new JObject { ["id"] = "gen-arvore", ["glb_cad"] = "g.glb", ["tipo"] = "arvore", ["folhagem"] = "decidua" })
+                }.ToString(),
+                ["https://canoas.exemplo.com.br/vegetacao/rs/fotos/ipe%201.jpg"] = "jpeg"
+            };
+            Func<string, Task<byte[]>> baixar = url => portal.TryGetValue(url, out var t)
+                ? Task.FromResult(Encoding.UTF8.GetBytes(t)) : throw new HttpRequestException("404 " + url);
 
-            Assert.Null(CatalogoRs.Ler(Path.Combine(_pasta, "vazio")));
+            Assert.Null(CatalogoRs.Ler(_pasta));
+            var baixado = await CatalogoRs.BaixarAsync(baixar, "https://canoas.exemplo.com.br", _pasta, true, null);
+            Assert.Equal(3, baixado.Fichas.Count);
+            Assert.Equal("jpeg", File.ReadAllText(baixado.ArquivoLocal("rs/fotos/ipe 1.jpg?v=2")));
+            // A cópia do PC lida de novo, sem o portal.
             var cat = CatalogoRs.Ler(_pasta);
             Assert.Equal(3, cat.Fichas.Count);
+            Assert.Equal("https://canoas.exemplo.com.br", cat.Portal);
+            Assert.NotNull(cat.Baixado);
             var mu = cat.MunicipioDe("Sao Leopoldo");
             Assert.Equal("sao-leopoldo", mu.Slug);
 
@@ -232,6 +244,46 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.Equal(new[] { "altitude", "geada" }, av.Avisos.Select(a => a.Codigo));
             Assert.True(av.Indicada);
             Assert.True(cat.Avisos(cat.FichaPorSlug("corticeira"), mu).ForaRegiao);
+        }
+
+        /// <summary>A Delivery API na memória: cada consulta do job devolve o próximo estado da lista (o último se repete).</summary>
+        private sealed class JobsNaMemoria : HttpMessageHandler
+        {
+            private readonly Queue<string> _estados;
+            public JobsNaMemoria(params string[] estados) { _estados = new Queue<string>(estados); }
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage req, CancellationToken ct)
+            {
+                string j = _estados.Count > 1 ? _estados.Dequeue() : _estados.Peek();
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(j, Encoding.UTF8, "application/json") });
+            }
+        }
+
+        private sealed class Anotar : IProgress<int>
+        {
+            public readonly List<int> Valores = new List<int>();
+            public void Report(int v) { Valores.Add(v); }
+        }
+
+        [Fact]
+        public async Task DeliveryApi_AguardaJobAteConcluirFalharOuParar()
+        {
+            var auth = new GeoNodeAuthClient("https://canoas.exemplo.com.br");
+            DeliveryApiClient Api(params string[] estados) =>
+                new DeliveryApiClient("https://canoas.exemplo.com.br/geopdg-api", auth, new HttpClient(new JobsNaMemoria(estados)));
+
+            var prog = new Anotar();
+            var job = await Api(@"{""job_id"":""j1"",""estado"":""na_fila""}", @"{""job_id"":""j1"",""estado"":""processando"",""progresso_pct"":40}",
+                @"{""job_id"":""j1"",""estado"":""concluido"",""progresso_pct"":100,""url_download"":""/r/j1.zip""}")
+                .AguardarJobAsync("j1", prog, CancellationToken.None, 10, 5000);
+            Assert.Equal(EstadoJob.Concluido, job.Estado);
+            Assert.Equal("/r/j1.zip", job.UrlDownload);
+            Assert.Equal(new[] { 0, 40, 100 }, prog.Valores.Distinct());
+
+            var erro = await Assert.ThrowsAsync<InvalidOperationException>(() => Api(@"{""job_id"":""j2"",""estado"":""erro"",""erro"":""área sem nuvem""}")
+                .AguardarJobAsync("j2", null, CancellationToken.None, 10, 5000));
+            Assert.Equal("área sem nuvem", erro.Message);
+            await Assert.ThrowsAsync<TrabalhoPerdidoException>(() => Api(@"{""job_id"":""j3"",""estado"":""processando"",""progresso_pct"":10}")
+                .AguardarJobAsync("j3", null, CancellationToken.None, 10, 200));
         }
 
         [Fact]
