@@ -655,8 +655,7 @@ namespace GalmeRen.VelbeLia.Core.Api
         public string ArquivoGeoJson  { get; set; }
 
         /// <summary>Tipo pelo subtipo do GeoNode: raster é ortofoto.</summary>
-        public GeoNodeTipo Tipo => EhRaster ? GeoNodeTipo.Ortofoto : EhVetor ? GeoNodeTipo.Vetor
-            : EhTiles3d ? GeoNodeTipo.Tiles3d : EhNuvemPublicada ? GeoNodeTipo.Nuvem : GeoNodeTipo.Outro;
+        public GeoNodeTipo Tipo => EhRaster ? GeoNodeTipo.Ortofoto : GeoNodeTipo.Outro;
 
         /// <summary>Dataset vetorial?</summary>
         public bool EhVetor    => string.Equals(Subtipo, "vector", StringComparison.OrdinalIgnoreCase);
