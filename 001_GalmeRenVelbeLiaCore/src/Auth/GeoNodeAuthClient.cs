@@ -119,7 +119,7 @@ namespace GalmeRen.VelbeLia.Core.Auth
             {
                 token = _token;
                 // Renova um pouco antes do fim, para o token não vencer no caminho.
-                renovar = token != null && DateTime.UtcNow >= _venceUtc.AddSeconds(-30);
+                renovar = token != null && DateTime.UtcNow.AddSeconds(30) >= _venceUtc;
             }
             if (renovar) token = Renovar();
             if (token != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
