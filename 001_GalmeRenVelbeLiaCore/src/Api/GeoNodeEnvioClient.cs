@@ -41,6 +41,8 @@ namespace GalmeRen.VelbeLia.Core.Api
         private readonly Dictionary<string, int> _pkPorLink = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Grupos pedidos em Visibilidade, por pk: o resto que aparecer é "a mais".</summary>
         private readonly Dictionary<int, HashSet<int>> _gruposPedidos = new Dictionary<int, HashSet<int>>();
+        /// <summary>Pk de quem está logado, lido em UsuarioAsync: o dono nas permissões aplicadas pelo link.</summary>
+        private int _usuarioPk;
 
         /// <param name="enderecoTeste">Quando dado, o upload vai para este endereço em vez do portal (teste sem rede).</param>
         public GeoNodeEnvioClient(GeoNodeAuthClient auth, string enderecoTeste)
@@ -120,6 +122,7 @@ namespace GalmeRen.VelbeLia.Core.Api
                 usr.Grupos.Add(new GrupoPortal { GrupoId = id, Titulo = titulo });
             }
             usr.ParticipaDeGrupo = usr.Grupos.Count > 0;
+            _usuarioPk = usr.Pk;
             Log?.Invoke("envio: usuário " + usr.Nome + " pk=" + usr.Pk + " pode enviar=" + usr.PodeEnviar);
             return usr;
         }
@@ -344,7 +347,8 @@ namespace GalmeRen.VelbeLia.Core.Api
         {
             int pk = PkDe(link);
             var ids = quem == Api.Visibilidade.Grupo && grupos != null ? grupos.Select(g => g.GrupoId).Where(i => i > 0).ToArray() : new int[0];
-            await AplicarPermissoesAsync(pk, 0, ids, limitarTipo, limitarGrupos, CancellationToken.None).ConfigureAwait(false);
+            // As permissões substituem as do recurso: o dono vai junto para não perder o acesso.
+            await AplicarPermissoesAsync(pk, _usuarioPk, ids, limitarTipo, limitarGrupos, CancellationToken.None).ConfigureAwait(false);
         }
 
         private async Task AplicarPermissoesAsync(int pk, int usuarioPk, int[] grupos, DateTime? limitarTipo, DateTime? limitarGrupos, CancellationToken ct)
