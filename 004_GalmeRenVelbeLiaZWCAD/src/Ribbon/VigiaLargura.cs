@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
-using Timer = System.Windows.Forms.Timer;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Ribbon
 {

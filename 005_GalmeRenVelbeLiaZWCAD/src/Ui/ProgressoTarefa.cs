@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using GalmeRen.VelbeLia.Core;
-using Timer = System.Windows.Forms.Timer;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Ui
 {
