@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using GalmeRen.VelbeLia.Core;
+using Timer = System.Windows.Forms.Timer;
 
 namespace GalmeRen.VelbeLia.ZWCAD.Ui
 {
