@@ -3,36 +3,23 @@ using System.Globalization;
 using Newtonsoft.Json.Linq;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Crs;
-using GalmeRen.VelbeLia.Core.Enriquecimento;
-using GalmeRen.VelbeLia.Core.Servicos;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using Bd = global::Bricscad.ApplicationServices.Application;
+using Bd = global::Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
 
 public partial class Comandos
 {
-    [Teigha.Runtime.CommandMethod("GMFOTO")]
-    public void Foto()
-    {
-        if (!Licenciamento.LicencaGuarda.Ok()) return;
-        var doc = Bd.DocumentManager.MdiActiveDocument;
-        // The bubble data and viewer come from GMBUBBLES, so this command depends on it having run
-        // in this session.
-        if (_dataAtual == null || _viewerAtual == null) { doc.Editor.WriteMessage("\nRode GMBUBBLES primeiro (para carregar as bolhas do E57)."); return; }
-        AbrirFotoLoop(doc);
-    }
-
     /// <summary>Pede um clique numa bolha e abre a foto dela.</summary>
-    void AbrirFotoLoop(Bricscad.ApplicationServices.Document doc)
+    void AbrirFotoLoop(Autodesk.AutoCAD.ApplicationServices.Document doc)
     {
         var ed = doc.Editor;
-        var pso = new Bricscad.EditorInput.PromptEntityOptions("\nClique numa bolha para abrir a foto: ");
+        var pso = new Autodesk.AutoCAD.EditorInput.PromptEntityOptions("\nClique numa bolha para abrir a foto: ");
         pso.SetRejectMessage("\nSelecione um marcador de bolha.");
         pso.AllowNone = false;
         var r = ed.GetEntity(pso);
-        if (r.Status != Bricscad.EditorInput.PromptStatus.OK) return;
+        if (r.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
 
         int idx = LerIndiceBolha(doc, r.ObjectId);
         if (idx < 0) { ed.WriteMessage("\nEssa entidade não é uma bolha. Clique num marcador da camada \"Fotos (Bubbles E57)\"."); return; }
@@ -41,12 +28,12 @@ public partial class Comandos
         ed.WriteMessage($"\nAbrindo bolha #{idx}. (rode GMFOTO/\"Abrir Foto\" p/ abrir outra)");
     }
 
-    int LerIndiceBolha(Bricscad.ApplicationServices.Document doc, Teigha.DatabaseServices.ObjectId id)
+    int LerIndiceBolha(Autodesk.AutoCAD.ApplicationServices.Document doc, Autodesk.AutoCAD.DatabaseServices.ObjectId id)
     {
         try
         {
             using var tr = doc.Database.TransactionManager.StartTransaction();
-            var ent = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead) as Teigha.DatabaseServices.Entity;
+            var ent = tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity;
             var xd = ent?.GetXDataForApplication(AppFoto);
             if (xd != null)
             {
@@ -55,7 +42,7 @@ public partial class Comandos
                 {
                     var tv = re.Current;
                     // The first 32-bit integer in the app's xdata is taken as the bubble index.
-                    if (tv.TypeCode == (int)Teigha.DatabaseServices.DxfCode.ExtendedDataInteger32)
+                    if (tv.TypeCode == (int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataInteger32)
                         return Convert.ToInt32(tv.Value);
                 }
             }
@@ -66,7 +53,7 @@ public partial class Comandos
         return -1;
     }
 
-    int PlantarMarcadores(Bricscad.ApplicationServices.Document doc, string manifesto)
+    int PlantarMarcadores(Autodesk.AutoCAD.ApplicationServices.Document doc, string manifesto)
     {
         var man = System.IO.File.ReadAllText(manifesto);
         var arr = JObject.Parse(man)["bubbles"] as JArray;
@@ -77,22 +64,22 @@ public partial class Comandos
         using (doc.LockDocument())
         using (var tr = db.TransactionManager.StartTransaction())
         {
-            var lt = (Teigha.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Teigha.DatabaseServices.OpenMode.ForWrite);
+            var lt = (Autodesk.AutoCAD.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
             if (!lt.Has(CamadaFotos))
-            { var l = new Teigha.DatabaseServices.LayerTableRecord { Name = CamadaFotos, Color = CorFoto }; lt.Add(l); tr.AddNewlyCreatedDBObject(l, true); }
+            { var l = new Autodesk.AutoCAD.DatabaseServices.LayerTableRecord { Name = CamadaFotos, Color = CorFoto }; lt.Add(l); tr.AddNewlyCreatedDBObject(l, true); }
             // The app name has to be registered before any entity takes xdata under it.
-            var rat = (Teigha.DatabaseServices.RegAppTable)tr.GetObject(db.RegAppTableId, Teigha.DatabaseServices.OpenMode.ForWrite);
+            var rat = (Autodesk.AutoCAD.DatabaseServices.RegAppTable)tr.GetObject(db.RegAppTableId, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
             if (!rat.Has(AppFoto))
-            { var a = new Teigha.DatabaseServices.RegAppTableRecord { Name = AppFoto }; rat.Add(a); tr.AddNewlyCreatedDBObject(a, true); }
+            { var a = new Autodesk.AutoCAD.DatabaseServices.RegAppTableRecord { Name = AppFoto }; rat.Add(a); tr.AddNewlyCreatedDBObject(a, true); }
 
-            var btr = (Teigha.DatabaseServices.BlockTableRecord)tr.GetObject(Teigha.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(db), Teigha.DatabaseServices.OpenMode.ForWrite);
+            var btr = (Autodesk.AutoCAD.DatabaseServices.BlockTableRecord)tr.GetObject(Autodesk.AutoCAD.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(db), Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite);
 
             // Ids are collected first and erased afterwards, so nothing is erased while model
             // space is being enumerated. A failed erase skips only that entity.
-            var velhas = new List<Teigha.DatabaseServices.ObjectId>();
+            var velhas = new List<Autodesk.AutoCAD.DatabaseServices.ObjectId>();
             foreach (var id in btr)
-            { var e = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead) as Teigha.DatabaseServices.Entity; if (e != null && e.Layer == CamadaFotos) velhas.Add(id); }
-            foreach (var id in velhas) { try { var e = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForWrite) as Teigha.DatabaseServices.Entity; e!.Erase(); } catch { } }
+            { var e = tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.Entity; if (e != null && e.Layer == CamadaFotos) velhas.Add(id); }
+            foreach (var id in velhas) { try { var e = tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForWrite) as Autodesk.AutoCAD.DatabaseServices.Entity; e!.Erase(); } catch { } }
 
             double s = EscalaMetros(db);
             // The marker radius is 0.30 m in drawing units, so a drawing in millimetres gets a
@@ -105,24 +92,24 @@ public partial class Comandos
                 var o = t["origem"];
                 if (o == null) continue;
                 // Manifest coordinates are in metres and are scaled to drawing units here.
-                var p = new Teigha.Geometry.Point3d((double)o["x"]! * s, (double)o["y"]! * s, (double)o["z"]! * s);
-                Teigha.DatabaseServices.Entity? ent = null;
+                var p = new Autodesk.AutoCAD.Geometry.Point3d((double)o["x"]! * s, (double)o["y"]! * s, (double)o["z"]! * s);
+                Autodesk.AutoCAD.DatabaseServices.Entity? ent = null;
                 try
                 {
-                    var sol = new Teigha.DatabaseServices.Solid3d();
+                    var sol = new Autodesk.AutoCAD.DatabaseServices.Solid3d();
                     sol.CreateSphere(raio);
                     btr.AppendEntity(sol); tr.AddNewlyCreatedDBObject(sol, true);
                     // The sphere is built at the origin and then moved to the bubble position
                     // after it is appended.
-                    sol.TransformBy(Teigha.Geometry.Matrix3d.Displacement(p - Teigha.Geometry.Point3d.Origin));
-                    try { ((Teigha.DatabaseServices.Entity)sol).Transparency = new Teigha.Colors.Transparency(140); } catch { }
+                    sol.TransformBy(Autodesk.AutoCAD.Geometry.Matrix3d.Displacement(p - Autodesk.AutoCAD.Geometry.Point3d.Origin));
+                    try { ((Autodesk.AutoCAD.DatabaseServices.Entity)sol).Transparency = new Autodesk.AutoCAD.Colors.Transparency(140); } catch { }
                     ent = sol;
                 }
                 catch
                 {
                     // If the solid cannot be made, a circle 1.2 times the radius stands in. It
                     // carries the same colour, layer and xdata as the sphere would.
-                    var c = new Teigha.DatabaseServices.Circle(p, Teigha.Geometry.Vector3d.ZAxis, 1.2 * raio);
+                    var c = new Autodesk.AutoCAD.DatabaseServices.Circle(p, Autodesk.AutoCAD.Geometry.Vector3d.ZAxis, 1.2 * raio);
                     btr.AppendEntity(c); tr.AddNewlyCreatedDBObject(c, true); ent = c;
                 }
                 ent.Color = CorFoto;
@@ -131,63 +118,14 @@ public partial class Comandos
                 try { ent.Layer = CamadaFotos; } catch { }
                 // Code 1001 names the registered app, and 1071 is the 32-bit integer that
                 // LerIndiceBolha looks for.
-                ent.XData = new Teigha.DatabaseServices.ResultBuffer(
-                    new Teigha.DatabaseServices.TypedValue(1001, AppFoto),
-                    new Teigha.DatabaseServices.TypedValue(1071, idx));
+                ent.XData = new Autodesk.AutoCAD.DatabaseServices.ResultBuffer(
+                    new Autodesk.AutoCAD.DatabaseServices.TypedValue(1001, AppFoto),
+                    new Autodesk.AutoCAD.DatabaseServices.TypedValue(1071, idx));
                 criadas++;
             }
             tr.Commit();
         }
         return criadas;
-    }
-
-    /// <summary>Une a nuvem E57 ao desenho via _-POINTCLOUDATTACH, numa camada própria.</summary>
-    void AnexarNuvemE57(Bricscad.ApplicationServices.Document doc, string e57)
-    {
-        // Camada dedicada.
-        var db = doc.Database;
-        try
-        {
-            using (doc.LockDocument())
-            using (var tr = db.TransactionManager.StartTransaction())
-            {
-                var lt = (Teigha.DatabaseServices.LayerTable)tr.GetObject(db.LayerTableId, Teigha.DatabaseServices.OpenMode.ForWrite);
-                Teigha.DatabaseServices.ObjectId lid;
-                if (lt.Has(CamadaNuvemE57)) lid = lt[CamadaNuvemE57];
-                else { var l = new Teigha.DatabaseServices.LayerTableRecord { Name = CamadaNuvemE57 }; lid = lt.Add(l); tr.AddNewlyCreatedDBObject(l, true); }
-                // Making the cloud layer current is what puts the attached cloud on it, and the
-                // layer stays current afterwards. If this block throws, the cloud goes on whatever
-                // layer was current.
-                db.Clayer = lid;
-                tr.Commit();
-            }
-        }
-        catch { }
-
-        // The file path is quoted so that paths with spaces reach the prompt as one answer. The
-        // rest of the script answers the attach prompts, then sets realistic shading and zooms to
-        // extents.
-        var cmd = "._-POINTCLOUDATTACH\n\"" + e57 + "\"\n" + RespostasAnexoNuvem(e57)
-                + "._SHADEMODE\n_R\n"
-                + "._ZOOM\n_E\n";
-        // SendStringToExecute runs only after this command returns. The current layer must
-        // therefore already be set, so that the attached cloud lands on the dedicated layer.
-        doc.SendStringToExecute(cmd, true, false, true);
-    }
-
-    /// <summary>Respostas aos prompts do _-POINTCLOUDATTACH depois do caminho. Antes da V26 há uma resposta a mais,
-    /// exceto para .bpc/.rcs/.rcp.</summary>
-    internal static string RespostasAnexoNuvem(string? arquivo)
-    {
-        // Before V26 the answers start with an extra newline and use a different order, except for
-        // .bpc, .rcs and .rcp files. A null or empty path always gets the V26 answers.
-        if (BricscadAntesV26() && !string.IsNullOrEmpty(arquivo))
-        {
-            string ext = (Path.GetExtension(arquivo) ?? "").ToLowerInvariant();
-            if (ext != ".bpc" && ext != ".rcs" && ext != ".rcp")
-                return "\n0,0,0\n0\n1\n";
-        }
-        return "0,0,0\n1\n0\n";
     }
 
     /// <summary>True se o BricsCAD em execução é anterior à V26.</summary>
@@ -204,83 +142,9 @@ public partial class Comandos
         return _bricscadMaior > 0 && _bricscadMaior < 26;
     }
 
-    public static double EscalaMetros(Teigha.DatabaseServices.Database db)
-    {
-        try
-        {
-            // This gives drawing units per metre. For example, Millimeters gives 1000, Feet gives
-            // about 3.2808, and unknown or unset units give 1.
-            return db.Insunits switch
-            {
-                Teigha.DatabaseServices.UnitsValue.Millimeters => 1000,
-                Teigha.DatabaseServices.UnitsValue.Centimeters => 100,
-                Teigha.DatabaseServices.UnitsValue.Decimeters => 10,
-                Teigha.DatabaseServices.UnitsValue.Meters => 1,
-                Teigha.DatabaseServices.UnitsValue.Kilometers => 0.001,
-                Teigha.DatabaseServices.UnitsValue.Inches => 1 / 0.0254,
-                Teigha.DatabaseServices.UnitsValue.Feet => 1 / 0.3048,
-                _ => 1.0
-            };
-        }
-        catch { return 1.0; }
-    }
-
-    static string? EscolherE57()
-    {
-        using var dlg = new OpenFileDialog
-        {
-            Title = "Escolha o arquivo .e57 (fotos + nuvem)",
-            Filter = "Nuvem/panoramas E57 (*.e57)|*.e57|Todos (*.*)|*.*",
-            CheckFileExists = true
-        };
-        // The dialog opens in the first of these folders that exists.
-        foreach (var d in new[] { @"E:\Levantamentos\SLAM X120GOV2", @"E:\", @"C:\" })
-            if (Directory.Exists(d)) { dlg.InitialDirectory = d; break; }
-        return dlg.ShowDialog() == DialogResult.OK ? dlg.FileName : null;
-    }
-
-    /// <summary>
-    /// The cache folder is keyed by the sanitized file name plus the file size. For example, "scan
-    /// 1.e57" of 1234 bytes maps to ...\e57\scan 1_1234. Two files with the same name and size
-    /// share a folder, and an unreadable file gets size 0.
-    /// </summary>
-    static string PastaCache(string e57)
-    {
-        long tamanho = 0;
-        try { tamanho = new FileInfo(e57).Length; } catch { }
-        var nome = Path.GetFileNameWithoutExtension(e57);
-        foreach (var c in Path.GetInvalidFileNameChars()) nome = nome.Replace(c, '_');
-        var assin = tamanho.ToString(CultureInfo.InvariantCulture);
-        return Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-            "GalmeRen", "VelbeLia", "e57", nome + "_" + assin);
-    }
-
-    /// <summary>Roda o trabalho pesado em segundo plano com a barra de progresso e o botão Cancelar (o editor segue livre).</summary>
-    static async Task ExecutarComEsperaAsync(string texto, Action<CancellationToken> trabalho)
-    {
-        // Only the first line becomes the title, with trailing dots and ellipses removed. For
-        // example, "Extraindo...\n(fotos)" gives the title "Extraindo" and the stage text "fotos".
-        var msg = (texto ?? "Processando").Split('\n')[0].TrimEnd('.', '…');
-        using var pt = ProgressoTarefa.Iniciar(msg, "pode levar alguns minutos na primeira vez",
-            m => { try { Bd.DocumentManager.MdiActiveDocument.Editor.WriteMessage(m); } catch { } },
-            (msg, 1));
-        var ct = pt.PermitirCancelar("parando a extração…");
-        try
-        {
-            pt.Etapa(0, texto?.Contains('\n') == true ? texto[(texto.IndexOf('\n') + 1)..].Trim('(', ')') : "");
-            // The work runs on the thread pool and receives the cancel token. Cancellation and
-            // errors mark the progress as failed and are then rethrown to the caller.
-            await Task.Run(() => trabalho(ct));
-            pt.Concluir();
-        }
-        catch (OperationCanceledException) { pt.Falhar("Cancelado."); throw; }
-        catch (Exception e) { pt.Falhar(e.Message); throw; }
-    }
-
     /// <summary>Cadastro de árvores do portal no desenho: bloco 3D da espécie quando o catálogo a conhece, ponto nos
     /// demais; o estado vai na ficha.</summary>
-    [Teigha.Runtime.CommandMethod("GMCADARVORES")]
+    [Autodesk.AutoCAD.Runtime.CommandMethod("GMCADARVORES")]
     public async void CadastroArvoresNoDesenho()
     {
         try
@@ -305,11 +169,11 @@ public partial class Comandos
                 cam = muni != null ? camadas.FirstOrDefault(c => c.Municipio == muni.Slug) : null;
                 if (cam == null)
                 {
-                    var po = new Bricscad.EditorInput.PromptKeywordOptions("\nCadastro de árvores de qual município");
+                    var po = new Autodesk.AutoCAD.EditorInput.PromptKeywordOptions("\nCadastro de árvores de qual município");
                     for (int i = 0; i < camadas.Count; i++) { Ed.WriteMessage($"\n  {i + 1} - {camadas[i].Titulo}"); po.Keywords.Add((i + 1).ToString()); }
                     po.Keywords.Default = "1";
                     var prok = Ed.GetKeywords(po);
-                    if (prok.Status != Bricscad.EditorInput.PromptStatus.OK) return;
+                    if (prok.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK) return;
                     // The keywords are the 1-based list numbers, so the answer maps straight back
                     // to an index.
                     cam = camadas[int.Parse(prok.StringResult) - 1];
@@ -339,11 +203,11 @@ public partial class Comandos
             var porCient = new Dictionary<string, JToken>();
             // The catalog is keyed by normalized scientific name. On duplicates the first entry
             // wins, and entries without a name are ignored.
-            foreach (var t in cat) { var k = Normalizar((string?)t["nome_cientifico"]); if (k.Length > 0 && !porCient.ContainsKey(k)) porCient[k] = t; }
+            foreach (var t in cat) { var k = DuasPrimeirasPalavras((string?)t["nome_cientifico"]); if (k.Length > 0 && !porCient.ContainsKey(k)) porCient[k] = t; }
             var blocos = new Dictionary<string, (string Bloco, string Arq, double Porte, double Copa, string EspId, string Origem)>();
             // One block is fetched per distinct species that the catalog knows. If a fetch fails
             // it is reported, and that species' trees become points.
-            foreach (var k in feats.Select(f => Normalizar(Texto(f.Atributos, "nome_cientifico"))).Where(k => k.Length > 0 && porCient.ContainsKey(k)).Distinct())
+            foreach (var k in feats.Select(f => DuasPrimeirasPalavras(Texto(f.Atributos, "nome_cientifico"))).Where(k => k.Length > 0 && porCient.ContainsKey(k)).Distinct())
             {
                 var t = porCient[k];
                 try
@@ -369,7 +233,7 @@ public partial class Comandos
             {
                 // A tree with no estado counts as "bom", and that value also names its layer.
                 var estado = Texto(a.Atributos, "estado") ?? "bom";
-                var nomeCient = Normalizar(Texto(a.Atributos, "nome_cientifico"));
+                var nomeCient = DuasPrimeirasPalavras(Texto(a.Atributos, "nome_cientifico"));
                 contaEstado[estado] = contaEstado.TryGetValue(estado, out var c0) ? c0 + 1 : 1;
                 var nec = Texto(a.Atributos, "necessidade");
                 var ficha = new FichaPlanta
@@ -401,12 +265,12 @@ public partial class Comandos
                     arv.Ficha = ficha;
                     // The planting object is disposed at the end of each iteration.
                     using var _ = arv;
-                    arv.Plantar(doc, new Teigha.Geometry.Point3d(wx, wy, cotaW), new Teigha.Geometry.Scale3d(sHV, sHV, sZ), 0.0, "GEOM_CADASTRO_ARVORES_" + estado.ToUpperInvariant());
+                    arv.Plantar(doc, new Autodesk.AutoCAD.Geometry.Point3d(wx, wy, cotaW), new Autodesk.AutoCAD.Geometry.Scale3d(sHV, sHV, sZ), 0.0, "GEOM_CADASTRO_ARVORES_" + estado.ToUpperInvariant());
                     com3d++;
                 }
                 else
                 {
-                    PontoCadastro(doc, new Teigha.Geometry.Point3d(wx, wy, cotaW), ficha);
+                    PontoCadastro(doc, new Autodesk.AutoCAD.Geometry.Point3d(wx, wy, cotaW), ficha);
                     var nome = (ficha.NomeComum ?? "?") + (ehMorta ? " (morta)" : "");
                     soPonto[nome] = soPonto.TryGetValue(nome, out var c2) ? c2 + 1 : 1;
                     viraPonto++;
@@ -425,33 +289,5 @@ public partial class Comandos
             doc?.SendStringToExecute("\x1b\x1b" + "._SHADEMODE\n_R\n" + (aplicarPdSize ? "._PDMODE\n3\n" : ""), true, false, true);
         }
         catch (Exception e) { Erro(e); }
-    }
-
-    /// <summary>Apaga do desenho as entidades das camadas GEOM_CADASTRO_ARVORES* (a importação anterior é trocada
-    /// pela do estado atual). Retorna quantas foram apagadas.</summary>
-    static int ApagarCadastroAnterior(Bricscad.ApplicationServices.Document doc)
-    {
-        int n = 0;
-        using (doc.LockDocument())
-        using (var tr = doc.Database.TransactionManager.StartTransaction())
-        {
-            var mid = (Teigha.DatabaseServices.BlockTableRecord)tr.GetObject(Teigha.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), Teigha.DatabaseServices.OpenMode.ForRead);
-            foreach (Teigha.DatabaseServices.ObjectId id in mid)
-            {
-                var e = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead) as Teigha.DatabaseServices.Entity;
-                if (e is null) continue;
-                // Only block references and points are erased. Other entity types on these layers
-                // stay.
-                if (e is not Teigha.DatabaseServices.BlockReference && e is not Teigha.DatabaseServices.DBPoint) continue;
-                // The match is a case-insensitive prefix, so every per-estado layer and the point
-                // layer are all caught.
-                if (!e.Layer.StartsWith(LayerCadastro, StringComparison.OrdinalIgnoreCase)) continue;
-                ((Teigha.DatabaseServices.DBObject)e).UpgradeOpen();
-                ((Teigha.DatabaseServices.DBObject)e).Erase();
-                n++;
-            }
-            tr.Commit();
-        }
-        return n;
     }
 }

@@ -8,10 +8,8 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.EditorInput;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Georef;
-using GalmeRen.VelbeLia.Core.Georeferencing;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
-using GalmeRen.VelbeLia.ZWCAD.Geometria;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 using Entities = Autodesk.AutoCAD.DatabaseServices;
@@ -336,12 +334,12 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var dsNuvem = await Escolher3d("Nuvem de Pontos", PluginApp.MunicipioAtual + "  ·  escolha a nuvem de pontos do servidor", true);
                 if (dsNuvem == null) return;
                 var munNuvem = await MunicipioNuvemDoRecurso(dsNuvem)
-                    ?? await MunicipioNuvemNoLocal(Bbox4326Para31982(dsNuvem.BboxGeografico), tentarCriar: true);  // complemento: pasta do município pela área
+                    ?? await MunicipioNuvemNoLocal(Bbox4326Para31982(dsNuvem.BboxGeografico));  // complemento: pasta do município pela área
                 // A missing folder clears the published-cloud cache so the second lookup fetches a
                 // fresh list.
                 if (string.IsNullOrEmpty(munNuvem)) _nuvensPub = null;                 // nuvem publicada agora → refresca e tenta de novo
                 if (string.IsNullOrEmpty(munNuvem)) munNuvem = await MunicipioNuvemDoRecurso(dsNuvem)
-                    ?? await MunicipioNuvemNoLocal(Bbox4326Para31982(dsNuvem.BboxGeografico), tentarCriar: true);
+                    ?? await MunicipioNuvemNoLocal(Bbox4326Para31982(dsNuvem.BboxGeografico));
                 if (string.IsNullOrEmpty(munNuvem))
                 {
                     Mensagem.Mostrar(null,
@@ -514,5 +512,19 @@ namespace GalmeRen.VelbeLia.ZWCAD
             finally { esc?.Dispose(); }
         }
 
+
+        // Liga o bit de seleção por grupo em PICKSTYLE, preservando os demais.
+        private static void LigarSelecaoPorGrupo()
+        {
+            try
+            {
+                // If PICKSTYLE cannot be read, the default of 1 still switches group selection on.
+                // The OR keeps any other bits, such as associative hatch selection.
+                short pick = 1;
+                try { pick = Convert.ToInt16(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("PICKSTYLE")); } catch { }
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("PICKSTYLE", (short)(pick | 1));
+            }
+            catch { }
+        }
     }
 }

@@ -12,6 +12,7 @@ using Microsoft.Web.WebView2.Core;
 using System.Drawing.Imaging;
 using System.Drawing;
 using System.IO;
+using System.Threading.Tasks;
 using IOPath = System.IO.Path;
 using CadColor = Autodesk.AutoCAD.Colors.Color;
 using CadPoint2d = Autodesk.AutoCAD.Geometry.Point2d;
@@ -524,7 +525,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     detalhe = q.Detalhe;
                     alvoM = q.AlvoM;
                 }
-                await Modelo3DExecutar(ds, aoi, detalhe, alvoM, munNuvem, georef);
+                await Modelo3DCore(georef, detalhe, ds, alvoM, munNuvem, aoi);
             }
             catch (System.Exception e) { Erro(e); }
         }
@@ -546,6 +547,33 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (ex is System.IO.IOException)
                 return "disco/rede";
             return "CAD";
+        }
+
+        private async Task CarregarVetor(DatasetGeoNode ds, GeorefTransform georef, int epsg, bool comEstilos = true)
+        {
+            var bbox = PluginApp.Capabilities?.Extensao(ds.Alternate, epsg);
+            Ed.WriteMessage("\n  baixando " + (ds.Titulo ?? ds.Alternate) + " (WFS)...");
+            List<Feature> features = await PluginApp.Wfs.GetFeaturesAsync(PluginApp.MunicipioAtual, ds.Alternate, bbox, epsg, 20000);
+            // With no features, the method returns before fetching a style or recording a session
+            // snapshot.
+            if (features.Count == 0)
+            {
+                Ed.WriteMessage(" (sem feições)");
+                return;
+            }
+            EstiloCamada estilo = null;
+            if (comEstilos)
+            {
+                // The style client is created once and reused. Any failure to fetch the style is
+                // ignored and the features are drawn without server styling.
+                try { if (PluginApp.Sld == null) PluginApp.Sld = new SldClient(PluginApp.Auth, null); estilo = await PluginApp.Sld.ObterAsync(ds.Alternate); }
+                catch { }
+            }
+            // The snapshot is recorded before the entities are created, from the same feature
+            // list.
+            PluginApp.Sessao.AdicionarSnapshot(features);
+            int n = GeoJsonFactory.CriarVetores(features, georef, estilo);
+            Ed.WriteMessage($" {features.Count} feições, {n} entidades" + (estilo != null ? " (estilo do servidor)" : ""));
         }
     }
 }

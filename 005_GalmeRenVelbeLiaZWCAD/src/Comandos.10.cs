@@ -4,8 +4,8 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using ZwSoft.ZwCAD.Runtime;
-using ZwSoft.ZwCAD.ApplicationServices;
+using Autodesk.AutoCAD.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Formatos;
 using GalmeRen.VelbeLia.Core.Georef;
@@ -14,174 +14,16 @@ using GalmeRen.VelbeLia.ZWCAD.Ui;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Paleta;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
-using ZwSoft.ZwCAD.DatabaseServices;
-using Application = ZwSoft.ZwCAD.ApplicationServices.Application;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.DatabaseServices;
+using Application = Autodesk.AutoCAD.ApplicationServices.Application;
 using Exception = System.Exception;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
     public partial class Comandos
     {
-        // ORTOFOTO: raster -> [Area/Inteira] AoI -> blocos -> capacidades (extensao WMS de cada
-        // raster) -> formulario com as escolhas -> fixa a imagem nas coordenadas do mundo
-        [CommandMethod("GMORTOFOTO")]
-        public async void Ortofoto()
-        {
-            if (!LicencaGuarda.Ok()) return;
-            if (!Conferir()) return;
-            var georef = Comandos.LerGeoref();
-            int epsg = georef.Epsg;
-
-            try
-            {
-                GarantirCatalogo();
-                // Only raster datasets are offered; a null catalogue is treated like an empty one,
-                // so the user sees the "no rasters" message instead of a null reference.
-                var disponiveis = (PluginApp.Datasets ?? new List<DatasetGeoNode>()).Where(d => d.EhRaster).ToList();
-                if (disponiveis.Count == 0)
-                {
-                    Ed.WriteMessage("\n✖ O município não tem rasters publicados (ou o catálogo ainda não foi lido — reconecte).\n");
-                    return;
-                }
-                DatasetGeoNode rasterEscolhido;
-                using (var fmCat = new RasterCatalogoForm(disponiveis, null, null, "orto", "Selecionar"))
-                {
-                    // The raster form also runs before any download, so cancelling here costs no
-                    // server traffic.
-                    if (Application.ShowModalDialog(fmCat) != DialogResult.OK) return; // cancelar nao gasta o baixar
-                    rasterEscolhido = fmCat.RasterEscolhido;
-                }
-                if (rasterEscolhido == null) return; // defesa: Selecionar so fecha com OK + item marcado
-                Ed.WriteMessage("\nraster: " + (rasterEscolhido.Titulo ?? rasterEscolhido.Alternate));
-                // req 54: mostrar o limite do raster no desenho e pedir ao usuario a area (AoI)
-                // ANTES do Baixar
-                MostrarLimiteRecurso(rasterEscolhido, georef, null, null);
-                Bbox area = null;
-                string descricao = null;
-                List<PacoteGm.PontoGm> poligono = null;
-                var opcoes = new PromptKeywordOptions("\nBaixar o raster de uma [Area/Inteira]: ", "Area Inteira") { AllowNone = true };
-                opcoes.Keywords.Default = "Area";
-                var resposta = Ed.GetKeywords(opcoes);
-                if (resposta.Status != PromptStatus.OK && resposta.Status != PromptStatus.None) return;
-                // Both an OK keyword and a bare Enter (Status None with the "Area" default) fall
-                // here; only an explicit "Inteira" skips the AoI and leaves area, descricao and
-                // poligono null, which the form reads as the whole raster.
-                if (resposta.StringResult != "Inteira")
-                {
-                    var aoi = AoiHelper.Pedir(Ed, georef, false);
-                    if (aoi == null) return;
-                    area = aoi.Bbox;
-                    // Area in km² assuming world units are metres. For example, a 500 × 400 box is
-                    // 0.2 km², shown as "20 ha"; a 2000 × 1500 box is 3 km², shown as "3.00 km²".
-                    double km2 = (area.MaxX - area.MinX) * (area.MaxY - area.MinY) / 1e6;
-                    descricao = km2 < 1
-                        ? $"Área definida no desenho · {km2 * 100:0.##} ha"
-                        : $"Área definida no desenho · {km2:0.00} km²";
-                    // Only a polygonal AoI passes its vertices to the form; a rectangular one is
-                    // described by the bbox alone.
-                    poligono = aoi.EhPoligono
-                        ? aoi.VerticesMundo.Select(v => new PacoteGm.PontoGm { X = v.X, Y = v.Y }).ToList()
-                        : null;
-                }
-                var rasters = new List<DatasetGeoNode> { rasterEscolhido };
-                Ed.WriteMessage("\n[2/4] lendo os blocos do servidor...");
-                // The WMTS and capabilities clients are created lazily and kept on PluginApp, so
-                // later commands reuse them.
-                if (PluginApp.Wmts == null) PluginApp.Wmts = new WmtsClient(PluginApp.Auth);
-                await PluginApp.Wmts.CarregarAsync();
-                Ed.WriteMessage(" ok");
-                Ed.WriteMessage("\n[3/4] lendo as extensões...");
-                // The capabilities step is optional. If it fails the command continues with " (sem
-                // extensões)" and the form gets null extents, whereas a failure loading the tiles
-                // aborts the whole command through the outer catch.
-                try
-                {
-                    if (PluginApp.Capabilities == null) PluginApp.Capabilities = new WmsCapabilitiesClient(PluginApp.Auth);
-                    await PluginApp.Capabilities.CarregarAsync();
-                    Ed.WriteMessage(" ok");
-                }
-                catch { Ed.WriteMessage(" (sem extensões)"); }
-                // Extent lookup never throws into the form: a missing capabilities client, an
-                // unknown layer or a parse failure all yield null, and the form has to cope with a
-                // raster that has no extent.
-                Func<string, Bbox> ext = alt => { try { return PluginApp.Capabilities?.Extensao(alt, epsg); } catch { return null; } };
-                Ed.WriteMessage("\n[4/4] abrindo o formulário...\n");
-                using (var f = new OrtofotoForm(PluginApp.Wmts, rasters, ext, epsg, area, descricao, poligono))
-                {
-                    if (Application.ShowModalDialog(f) != DialogResult.OK) return;
-                    var q = f.Qualidade;
-                    Ed.WriteMessage($"\nGerando a ortofoto ({(q?.Rotulo ?? "?")})...");
-                    var prog = Progresso("Gerando a ortofoto");
-                    // o Report do Progress roda no contexto de sincronizacao (UI): uma falha na
-                    // barra de progresso nao pode derrubar o comando
-                    var actProg = new Progress<int>(p => { try { prog.Report(p); } catch { /* barra de progresso nao fatal */ } });
-                    // f.CaminhoGm: o formulario ja terminou o baixar; o mesmo arquivo e fixado aqui
-                    await OrtofotoFixa.FixarJp2Async(f.CaminhoGm, rasterEscolhido.Alternate, georef, "OrtoImagem Georreferenciada", f.AreaFinal, f.Poligono, q?.ResSaida ?? 0.04, actProg);
-                    return;
-                }
-            }
-            catch (Exception ex) { Erro(ex); }
-        }
-
-        // Finalizacao independente: fixa nas coordenadas do mundo um .gm ja gerado, sem refazer o pipeline
-        [CommandMethod("GMORTOFIXAR")]
-        public void OrtofotoFixar()
-        {
-            try
-            {
-                OrtofotoFixa.InserirPendente();
-            }
-            catch (Exception ex) { Diag.M($"GMORTOFIXAR falhou: {ex}"); Erro(ex); }
-        }
-
-        // Progresso de uma operacao longa do servidor: usa a trilha da tarefa ja viva;
-        // senao, cria a tarefa agora e roda a trilha inteira dentro dela.
-        private static IProgress<int> Progresso(string rotulo = null)
-        {
-            // If a multi-step command already started a live task, the server operation becomes
-            // one more track inside it instead of opening a second progress window.
-            var tarefa = ProgressoTarefa.Atual;
-            if (tarefa != null && !tarefa.Terminou) return tarefa.Trilha(rotulo ?? "Servidor");
-            tarefa = ProgressoTarefa.Iniciar(rotulo ?? "Processando no servidor", "aguardando o servidor do GeoMunicípios", Ed.WriteMessage,
-                                             ("Servidor processando", 1));
-            tarefa.Etapa(0, null);
-            return new ProgressoAuto(tarefa, tarefa.Trilha(rotulo ?? "Servidor"));
-        }
-
-        // comandos que encadeiam varios passos criam UMA tarefa e marcam a etapa em cada passo;
-        // se ja ha uma tarefa viva, devolve null e Passo nao mexe nela
-        private static ProgressoTarefa Tarefa(string titulo, string subtitulo, params (string, int)[] etapas)
-        {
-            try
-            {
-                var tarefa = ProgressoTarefa.Atual;
-                // Returns null when another task is already running. Passo then sees that
-                // _escopoTarefa differs from the current task and leaves the foreign task
-                // untouched.
-                if (tarefa != null && !tarefa.Terminou) return null;
-                return _escopoTarefa = ProgressoTarefa.Iniciar(titulo, subtitulo, Ed.WriteMessage, etapas);
-            }
-            catch { return null; }
-        }
-
-        private static void Passo(int etapa, string detalhe = null)
-        {
-            try
-            {
-                var tarefa = ProgressoTarefa.Atual;
-                // Only the task this command started is advanced. A finished task or one owned by
-                // another command is ignored, and any progress failure is swallowed.
-                if (tarefa != null && tarefa == _escopoTarefa && !tarefa.Terminou) tarefa.Etapa(etapa, detalhe);
-            }
-            catch { /* progresso nao deve travar o comando */ }
-        }
-
-        // georef gravado no desenho (ou o padrao)
-        internal static GeorefTransform LerGeoref()
-            => XDataHelper.LerGeoref() ?? new GeorefTransform();
-
         // Conversao de excecao em mensagem amigavel (o usuario nao ve excecao de .Net — a mensagem
         // orienta o que fazer). 401/403 (sessao expirada ou sem permissao no recurso): pede para
         // conectar de novo. Falha de rede (servidor fora do ar): sugere tentar de novo e conferir a conexao.
@@ -290,7 +132,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             var resultado = new Dictionary<string, (string, Bbox)>();
             var acumulador = new Dictionary<string, double[]>(); // layer -> [minX,minY,maxX,maxY] em coordenadas do desenho
             var descricoes = new Dictionary<string, string>(); // layer -> descricao
-            var doc = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return resultado;
 
             using (doc.LockDocument())
@@ -438,7 +280,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // An existing layer keeps its colour; the ACI value applies only when the layer is
             // created.
             if (lt.Has(nome)) return;
-            var ltr = new LayerTableRecord { Name = nome, Color = ZwSoft.ZwCAD.Colors.Color.FromColorIndex(ZwSoft.ZwCAD.Colors.ColorMethod.ByAci, aci) };
+            var ltr = new LayerTableRecord { Name = nome, Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, aci) };
             lt.Add(ltr);
             tr.AddNewlyCreatedDBObject(ltr, true);
         }

@@ -26,7 +26,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // The photo flow runs only when the detail is "foto" and the tileset carries texture;
             // otherwise "foto" falls through to the coloured-mesh flow below.
             if (detalhe == "foto" && CadInfo.TexturaDoTileset)
-                return await Modelo3DFotoExecutar(ds, aoi, alvoM, georef);
+                return await Modelo3DFotoAsync(georef, ds, alvoM, aoi);
             string ns3d = CacheNs(ds);
             Cronometro.Zerar();                                  // cronômetro desta execução
             var pt = ProgressoTarefa.Iniciar("Modelo 3D", $"área de {aoi.Bbox.AreaHa:F2} ha  ·  malha colorida pela nuvem", s => Ed.WriteMessage(s),
@@ -311,7 +311,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                                 // ri continues from the reuse loop, so these trimmed files do not
                                 // overwrite the reuse files of the same AOI.
                                 string tmp = Path.Combine(tmp3d, $"mesh_{chave3d}_L{ri++}.dxf");
-                                dxfEnt = RecortarDxfMesh(dxfMalha, aoi.VerticesMundo, tmp);
+                                dxfEnt = RecorteLocal.RecortarDxfMesh(dxfMalha, aoi.VerticesMundo, tmp);
                             }
 
                             // A piece that fails here is skipped with a warning instead of
@@ -368,74 +368,5 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // already returned true.
             return false;
         }
-
-        /// <summary>
-        /// Classifica a origem de uma falha do fluxo foto: servidor, rede, disco/rede ou CAD.
-        /// </summary>
-        private static string OrigemFalhaFoto(Exception ex)
-        {
-            // Server causes are tested first, so a server-side job failure is not classified as a
-            // network or disk fault.
-            if (ex is TrabalhoPerdidoException || ex is ApiHttpException || ex is AoiForaDoLimiteException
-                || (ex is InvalidOperationException && ex.Message.StartsWith("Job falhou", StringComparison.Ordinal)))
-                return "servidor";
-            // A wrapped HttpRequestException also counts as a network failure.
-            if (ex is HttpRequestException || ex is TaskCanceledException || ex.InnerException is HttpRequestException)
-                return "rede";
-            if (ex is IOException)
-                return "disco/rede";
-            return "CAD";
-        }
-
-        /// <summary>
-        /// Falha do fluxo foto que vale nova tentativa: trabalho perdido, rede, disco, HTTP 5xx/404/408/410/429
-        /// e jobs que falharam por causa transitória do servidor (fila, conexão, memória, tempo-limite).
-        /// </summary>
-        private static bool FalhaFotoRepetivel(Exception ex)
-        {
-            if (ex is TrabalhoPerdidoException || ex is HttpRequestException || ex is TaskCanceledException || ex is IOException)
-                return true;
-            // Among HTTP errors, only 5xx and the statuses listed here are retried. Other 4xx
-            // responses are final.
-            if (ex is ApiHttpException api)
-                return api.Status >= 500
-                    || api.Status == 404 || api.Status == 408 || api.Status == 410 || api.Status == 429;
-            // Only failed jobs whose message contains one of these markers are retried. Matching
-            // is a case-insensitive substring search.
-            if (ex is InvalidOperationException && ex.Message.StartsWith("Job falhou", StringComparison.Ordinal))
-                foreach (var m in new[] { "redis", "misconf", "workerlost", "connectionerror", "no space left",
-                                          "memoryerror", "killed", "sigkill", "signal 9", "terminated",
-                                          "operationalerror", "brokenpipe", "timelimit" })
-                    if (ex.Message.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0) return true;
-            return false;
-        }
-
-        /// <summary>
-        /// Falha por memória de worker/disco.
-        /// </summary>
-        private static bool FalhaFotoMemoria(Exception ex)
-        {
-            // Matching is a case-insensitive substring search, so a short marker like "oom" also
-            // matches inside longer words.
-            foreach (var m in new[] { "memoryerror", "out of memory", "oom", "killed", "sigkill", "signal 9" })
-                if (ex.Message.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0) return true;
-            return false;
-        }
-
-        /// <summary>
-        /// Parâmetros físicos de um plano/cache foto a um alvo.
-        /// </summary>
-        internal static string ParametrosFoto(double alvoM)
-            => "foto=a" + alvoM.ToString("0.00", CultureInfo.InvariantCulture);
-
-        /// <summary>
-        /// Plano da malha foto a partir das áreas já no cache, sem baixar nada.
-        /// </summary>
-        internal static System.Collections.Generic.List<GalmeRen.VelbeLia.Core.Malha.PlanoBlocos.Bloco> PlanoFoto(
-            GalmeRen.VelbeLia.Core.Api.DatasetGeoNode ds,
-            GalmeRen.VelbeLia.Core.Models.Bbox aoi,
-            double alvoM)
-            => GalmeRen.VelbeLia.Core.Malha.PlanoBlocos.Planejar(aoi,
-                PluginApp.Cache.ListarAreas(CacheNs(ds), "meshfoto", aoi, ParametrosFoto(alvoM)));
     }
 }

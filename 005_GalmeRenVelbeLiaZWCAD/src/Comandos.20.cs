@@ -1,11 +1,11 @@
 using System.Linq;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Runtime;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
-using OemcadApp = ZwSoft.ZwCAD.ApplicationServices.Core.Application;
+using OemcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -50,7 +50,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 }
                 if (modo == "vegcad")
                 {
-                    await TesteVegCadRodar(Cfg);
+                    await T3CovegTestar(Cfg);
                     T3Fim();
                     return;
                 }
@@ -96,7 +96,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     // vertex is about (96.19, 69.13).
                     var polT = Cfg("poligonal", "0") == "1"
                         ? Enumerable.Range(0, 8)
-                              .Select(i => new ZwSoft.ZwCAD.Geometry.Point2d(
+                              .Select(i => new Autodesk.AutoCAD.Geometry.Point2d(
                                   (areaT.MinX + areaT.MaxX) / 2
                                       + (areaT.MaxX - areaT.MinX) / 2
                                           * System.Math.Cos(System.Math.PI * 0.125 + i * System.Math.PI / 4),
@@ -125,7 +125,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         if (posT < prep.Pecas.Count) return null;
                         FinalizarModelo3D(-1);
                         return true;
-                    }, cancelavel: true);
+                    }, true);
                     // Insertion time is the total minus preparation, so it also includes entering
                     // the realistic style and applying the sysvars.
                     long msIns = swTex.ElapsedMilliseconds - msPrep;
@@ -245,7 +245,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     for (int i = 0; i < 8; i++)
                     {
                         double ang = System.Math.PI * 0.125 + i * System.Math.PI / 4;
-                        aoi.VerticesMundo.Add(new ZwSoft.ZwCAD.Geometry.Point2d(
+                        aoi.VerticesMundo.Add(new Autodesk.AutoCAD.Geometry.Point2d(
                             ccx + r * System.Math.Cos(ang), ccy + r * System.Math.Sin(ang)));
                     }
                 }
@@ -253,7 +253,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     foreach (var p in new (double x, double y)[] {
                         (area.MinX, area.MinY), (area.MaxX, area.MinY),
                         (area.MaxX, area.MaxY), (area.MinX, area.MaxY) })
-                        aoi.VerticesMundo.Add(new ZwSoft.ZwCAD.Geometry.Point2d(p.x, p.y));
+                        aoi.VerticesMundo.Add(new Autodesk.AutoCAD.Geometry.Point2d(p.x, p.y));
                 // modelonp = caso da nuvem de pontos.
                 if (modo == "modelonp")
                 {
@@ -291,7 +291,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 // "nuvem=nao" mantem o caso so-malha.
                 string munNuvem = Cfg("nuvem", "auto") == "nao"
                     ? null
-                    : await MunicipioNuvemNoLocal(area, true, map: true);
+                    : await MunicipioNuvemNoLocal(area, true, true);
                 T3("caso recurso='" + ds.Titulo + "' pk=" + pk + " area="
                    + T3F(area.MinX) + " " + T3F(area.MinY) + " "
                    + T3F(area.MaxX) + " " + T3F(area.MaxY)
@@ -310,8 +310,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 long mem0 = System.Diagnostics.Process.GetCurrentProcess().PrivateMemorySize64;
                 var swT = new System.Diagnostics.Stopwatch();
                 swT.Restart();
-                bool ok = await Modelo3DExecutar(
-                        ds, aoi, detalhe, alvoM, munNuvem, georef);
+                bool ok = await Modelo3DCore(
+                        georef, detalhe, ds, alvoM, munNuvem, aoi);
                 long msPipeline = swT.ElapsedMilliseconds;
                 // The pipeline time and the time until CAD goes idle are taken separately.
                 // Commands queued by the pipeline can still be running when Modelo3DExecutar
@@ -362,7 +362,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 // later steps work on the run's own .dwg.
                 using (var lk = docSalvar.LockDocument())
                     docSalvar.Database.SaveAs(dwg,
-                        ZwSoft.ZwCAD.DatabaseServices.DwgVersion.AC1027);
+                        Autodesk.AutoCAD.DatabaseServices.DwgVersion.AC1027);
                 var docAberto = OemcadApp.DocumentManager.Open(dwg, false);
                 OemcadApp.DocumentManager.MdiActiveDocument = docAberto;
                 await T3Esperar(1500);
@@ -400,9 +400,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         var ham = (area.MaxX - area.MinX) / 4;
                         // The double space ends point input before the cut mode is passed. The
                         // mode defaults to "Buraco".
-                        await T3Cmd("GM3DCORTAR Desenhar " + wj(cx - ham, cy - ham) + " "
-                            + wj(cx + ham, cy - ham) + " " + wj(cx + ham, cy + ham) + " "
-                            + wj(cx - ham, cy + ham) + "  " + (modoCorte ?? "Buraco") + " ");
+                        await T3Cmd("GM3DCORTAR Desenhar " + XyTextoT3(cx - ham, cy - ham) + " "
+                            + XyTextoT3(cx + ham, cy - ham) + " " + XyTextoT3(cx + ham, cy + ham) + " "
+                            + XyTextoT3(cx - ham, cy + ham) + "  " + (modoCorte ?? "Buraco") + " ");
                         // Espera o CAD ficar ocioso antes do passo seguinte.
                         await T3Ocioso(60000);
                         break;

@@ -12,55 +12,16 @@ using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using ZwSoft.ZwCAD.ApplicationServices;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
-using ZwSoft.ZwCAD.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
     public partial class Comandos
     {
-        [CommandMethod("GMPLANTA")]
-        public void PlantarVegetacao()
-        {
-            if (!Licenciamento.LicencaGuarda.Ok()) return;
-            // PNGs (fundo transparente) do usuário — padrão "nome__hAltura.png".
-            string pastaPlantas = PastaPlantas();
-            string[] pngs = Directory.GetFiles(pastaPlantas, "*.png");
-            if (pngs.Length == 0)
-            {
-                Ed.WriteMessage($"\nGeoMunicípios · vegetação: coloque fotos de plantas (PNG com fundo transparente) em:\n  {pastaPlantas}\n  Nome no padrão  nome__hAltura.png  (ex.: ipe__h8.png).\n");
-                return;
-            }
-            // Only the first PNG found is used; its order depends on the file system.
-            string png = pngs[0];
-            // Files without a valid positive height in the name fall back to 6 m.
-            double h = AlturaDoNome(png, 6.0);
-            Ed.WriteMessage($"\nVegetação: \"{Path.GetFileName(png)}\" (~{h:F1} m). Clique onde plantar; Enter/Esc encerra.");
-            Ed.WriteMessage("\n  dica: deixe o OSNAP de nuvem de pontos ligado para a planta pousar no chão.\n");
-
-            int inseridas = 0;
-            while (true)
-            {
-                var pr = Ed.GetPoint("\nPonto para plantar (Enter/Esc encerra): ");
-                if (pr.Status != PromptStatus.OK) break;
-                try
-                {
-                    // An insertion failure is reported and the loop continues, so one bad point
-                    // does not end the command.
-                    EntityFactory.InserirBillboard(png, pr.Value, h, "GEOM_VEGETACAO");
-                    inseridas++;
-                }
-                catch (Exception ex) { Ed.WriteMessage($"\n  ⚠ {ex.Message}"); }
-            }
-            if (inseridas > 0) Ed.WriteMessage($"\n✔ {inseridas} planta(s) inserida(s) na camada GEOM_VEGETACAO.\n");
-            // As plantas aparecem no modo Realista: o desenho ativo entra nele direto.
-            if (inseridas > 0)
-                Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("._SHADEMODE\n_R\n", true, false, true);
-        }
-
         // Modelo 3D com nuvem: baixa malha de apoio e nuvem densa da área (reaproveitando o
         // cache), colore a malha pela nuvem e insere tudo no desenho.
         internal async Task<bool> Modelo3DNuvemExecutar(
@@ -284,7 +245,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // Both corners are converted from world to drawing coordinates so the window matches
             // the area as inserted with the same georef.
             Application.DocumentManager.MdiActiveDocument.SendStringToExecute(
-                $"._ZOOM _W {vz(zx1, zy1)} {vz(zx2, zy2)} ", true, false, false);
+                $"._ZOOM _W {XyTexto(zx1, zy1)} {XyTexto(zx2, zy2)} ", true, false, false);
             Ed.WriteMessage($"\n  nuvem densa ({mbLas:F0} MB em {lass.Count} bloco(s))");
             pt.Etapa(4);
             // O Realista entra DEPOIS dos blocos de nuvem.
@@ -326,142 +287,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // Reached only through one of the catch blocks; the success path returns true inside
             // try.
             return false;
-        }
-
-        // Motivo curto para mensagens diagnósticas (a exceção pode trazer stack inteira).
-        private static string Resumo1(string? msg)
-        {
-            if (string.IsNullOrEmpty(msg)) return "(sem detalhe)";
-            // Keeps only the first line, at most 120 characters plus an ellipsis; null or empty
-            // gives a fixed placeholder.
-            string s = msg.Split('\n')[0].Trim();
-            return s.Length <= 120 ? s : s.Substring(0, 120) + "…";
-        }
-
-        // ---------- reuso de cobertura (cache 3D) ----------
-        // Área de um bbox em coordenadas de mundo.
-        private static double AreaBbox(Bbox b) =>
-            Math.Max(0, b.MaxX - b.MinX) * Math.Max(0, b.MaxY - b.MinY);
-
-        private static double AreaSobreposta(Bbox a, Bbox b)
-        {
-            double w = Math.Min(a.MaxX, b.MaxX) - Math.Max(a.MinX, b.MinX);
-            double h = Math.Min(a.MaxY, b.MaxY) - Math.Max(a.MinY, b.MinY);
-            // Disjoint or edge-touching boxes give 0 instead of a negative area.
-            return (w <= 0 || h <= 0) ? 0 : w * h;
-        }
-
-        private static List<Bbox> LerCobertura(string path)
-        {
-            var lista = new List<Bbox>();
-            try
-            {
-                if (!File.Exists(path)) return lista;
-                var c = CultureInfo.InvariantCulture;
-                foreach (var l in File.ReadAllLines(path))
-                {
-                    var p = l.Split(';');
-                    // Lines with fewer than four fields or a value that does not parse are
-                    // skipped; any I/O error yields whatever was read so far.
-                    if (p.Length >= 4 && double.TryParse(p[0], NumberStyles.Float, c, out double a)
-                        && double.TryParse(p[1], NumberStyles.Float, c, out double b)
-                        && double.TryParse(p[2], NumberStyles.Float, c, out double d)
-                        && double.TryParse(p[3], NumberStyles.Float, c, out double e))
-                        lista.Add(new Bbox { MinX = a, MinY = b, MaxX = d, MaxY = e });
-                }
-            }
-            catch { }
-            return lista;
-        }
-
-        private static void GravarCobertura(string path, List<Bbox> lista)
-        {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-                var c = CultureInfo.InvariantCulture;
-                var sb = new System.Text.StringBuilder();
-                foreach (var b in lista)
-                    sb.AppendLine($"{b.MinX.ToString(c)};{b.MinY.ToString(c)};{b.MaxX.ToString(c)};{b.MaxY.ToString(c)}");
-                // Numbers are written in invariant culture so LerCobertura can parse them back
-                // regardless of the system's decimal separator.
-                File.WriteAllText(path, sb.ToString());
-            }
-            catch { }
-        }
-
-        private static Bbox? InterBbox(Bbox a, Bbox b)
-        {
-            double x1 = Math.Max(a.MinX, b.MinX), y1 = Math.Max(a.MinY, b.MinY);
-            double x2 = Math.Min(a.MaxX, b.MaxX), y2 = Math.Min(a.MaxY, b.MaxY);
-            // Boxes that only touch return null, not a box of zero area.
-            return x1 < x2 && y1 < y2 ? new Bbox { MinX = x1, MinY = y1, MaxX = x2, MaxY = y2 } : null;
-        }
-
-        // outer \ inner = retângulos eixo-alinhados sem sobreposição (o que falta baixar do novo
-        // polígono, contado o que já está em disco).
-        private static List<Bbox> SubtrairRetangulo(Bbox outer, Bbox inner)
-        {
-            var lista = new List<Bbox>();
-            double x1 = Math.Max(outer.MinX, inner.MinX), y1 = Math.Max(outer.MinY, inner.MinY);
-            double x2 = Math.Min(outer.MaxX, inner.MaxX), y2 = Math.Min(outer.MaxY, inner.MaxY);
-            // If the overlap is thinner than 0.5 in either axis, the whole outer box is returned
-            // as one piece to download. Example: outer 0..100, inner 99.8..150 on X gives a 0.2
-            // strip, so the full outer box is fetched again.
-            if (x2 - x1 < 0.5 || y2 - y1 < 0.5) { lista.Add(outer); return lista; }
-            // The left and right strips take the full outer height; the bottom and top strips then
-            // only span x1..x2, so the pieces never overlap. Example: outer 0..100 × 0..100, inner
-            // 20..60 × 30..70 gives left 0..20 full height, right 60..100 full height, bottom
-            // 20..60 × 0..30 and top 20..60 × 70..100, at most four pieces.
-            if (x1 - outer.MinX > 0.5) lista.Add(new Bbox { MinX = outer.MinX, MinY = outer.MinY, MaxX = x1, MaxY = outer.MaxY });
-            if (outer.MaxX - x2 > 0.5) lista.Add(new Bbox { MinX = x2, MinY = outer.MinY, MaxX = outer.MaxX, MaxY = outer.MaxY });
-            if (y1 - outer.MinY > 0.5) lista.Add(new Bbox { MinX = x1, MinY = outer.MinY, MaxX = x2, MaxY = y1 });
-            if (outer.MaxY - y2 > 0.5) lista.Add(new Bbox { MinX = x1, MinY = y2, MaxX = x2, MaxY = outer.MaxY });
-            return lista;
-        }
-
-        // Chave do recorte nos arquivos temporários: bbox + assinatura dos vértices. Sem a
-        // assinatura, duas áreas diferentes com o mesmo bbox recortariam no MESMO arquivo de saída.
-        private static string ChaveAoi(AoiHelper.Aoi aoi)
-        {
-            var b = aoi.Bbox;
-            long sig = 17L;
-            foreach (var pt in aoi.VerticesMundo)
-            {
-                // Vertices are rounded to centimetres before hashing, so sub-centimetre jitter in
-                // the drawn polygon keeps the same key. Overflow wraps silently since the code is
-                // not in a checked context.
-                sig = sig * 31 + (long)Math.Round(pt.X * 100);
-                sig = sig * 31 + (long)Math.Round(pt.Y * 100);
-            }
-            // Only the low 32 bits of the signature go into the key, printed as hex; the bbox is
-            // truncated to whole units and the vertex count is included to separate areas whose
-            // signatures collide.
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture,
-                "{0}_{1}_{2}_{3}_{4}_{5:X}",
-                (long)b.MinX, (long)b.MinY, (long)b.MaxX, (long)b.MaxY,
-                aoi.VerticesMundo.Count, sig & 0xFFFFFFFFL);
-        }
-
-        // Pasta das plantas do usuário ("plantas", dentro da raiz do cache).
-        private static string PastaPlantas()
-        {
-            string p = Path.Combine(PluginApp.Cache.Raiz, "plantas");
-            try { Directory.CreateDirectory(p); } catch { }
-            return p;
-        }
-
-        // Extrai a altura do padrão  nome__hAltura.png  (ex.: ipe__h8.png → 8 m); padrão se ausente.
-        private static double AlturaDoNome(string caminho, double padrao)
-        {
-            string n = Path.GetFileNameWithoutExtension(caminho);
-            int i = n.LastIndexOf("__h", StringComparison.OrdinalIgnoreCase);
-            // The comma is replaced so that names like ipe__h7,5 also read as 7.5; a non-positive
-            // height falls back to the default.
-            if (i >= 0 && double.TryParse(n.Substring(i + 3).Replace(',', '.'),
-                System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double h) && h > 0)
-                return h;
-            return padrao;
         }
     }
 }

@@ -11,12 +11,12 @@ using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using ZwSoft.ZwCAD.ApplicationServices;
-using ZwSoft.ZwCAD.Colors;
-using ZwSoft.ZwCAD.DatabaseServices;
-using ZwSoft.ZwCAD.EditorInput;
-using ZwSoft.ZwCAD.Geometry;
-using ZwSoft.ZwCAD.Runtime;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.Runtime;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -24,152 +24,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
     public partial class Comandos
     {
         // ---------- Nova Superfície do Município ----------
-
-        /// <summary>Superfície construída a partir do solo da nuvem de pontos anexada: grade mínima
-        /// (cota mais baixa por célula) e triangulação. Usa o solo já classificado em disco quando
-        /// houver; senão, pede ao servidor os pontos de solo em grade.</summary>
-        private async Task SuperficieDaNuvemSolo(Document doc, string nome, double grade, double arestaMax)
-        {
-            Database db = doc.Database;
-            GalmeRen.VelbeLia.Core.Georef.GeorefTransform gr = LerGeoref();
-
-            int nSolo, nTotal;
-            Bbox area = ExtensaoNuvensAnexadas(db, out nSolo, out nTotal);
-            if (area == null)
-            { Ed.WriteMessage("\n⚠ Nenhuma nuvem de pontos anexada no desenho. " +
-                "Use \"Nuvem de Pontos\" (anexar ou classificar) antes de gerar a superfície.\n"); return; }
-            // Cell sizes below 0.25 m are raised to 0.25 m before anything, so the reported grid,
-            // the cache key and the server request all use the clamped value.
-            if (grade < 0.25) grade = 0.25;
-            Ed.WriteMessage(nSolo > 0
-                ? string.Format("\n[Superfície] área da nuvem de SOLO classificada ({0} recorte(s)): {1:F2} ha", nSolo, area.AreaHa)
-                : string.Format("\n[Superfície] área das nuvens anexadas ({0}): {1:F2} ha — o servidor separa o solo.", nTotal, area.AreaHa));
-            Ed.WriteMessage(string.Format("\n  grade {0:F2} m (cota mais baixa por célula) · aresta máx. {1:F1} m", grade, arestaMax));
-
-            ProgressoTarefa esc = null;
-            try
-            {
-                // The parameter string keys the cache entry; the grid is formatted with the
-                // invariant culture so "0.50" matches across machine locales, e.g. grade 0.5 gives
-                // "solo=v1;g=0.50".
-                string par = "solo=v1;g=" + grade.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-
-                // (1) solo da classificação já em disco: a grade é feita localmente, sem servidor.
-                if (grade >= 0.5)
-                {
-                    string soloLocal = SoloGradeDaClassificacao(area);
-                    if (soloLocal != null)
-                    {
-                        List<double[]> pts = RecorteLocal.LerLasXyz(soloLocal);
-                        // Points outside the cloud box are dropped before gridding because the
-                        // classified file may cover a larger extent than the attached clouds.
-                        pts.RemoveAll(p => p[0] < area.MinX || p[0] > area.MaxX || p[1] < area.MinY || p[1] > area.MaxY);
-                        List<double[]> gradeL = SuperficieTin.GradeMinima(pts, grade);
-                        // Fewer than three grid cells cannot form a triangle, so the local path is
-                        // abandoned and the server path runs instead of reporting failure.
-                        if (gradeL.Count >= 3)
-                        {
-                            Ed.WriteMessage(string.Format("\n  ♻ solo da classificação já em disco: {0} pontos → {1} na grade de {2:F2} m — sem servidor.", pts.Count, gradeL.Count, grade));
-                            Ed.WriteMessage("\n  triangulando...");
-                            SuperficieTin malhaL = SuperficieTin.Construir(gradeL, arestaMax);
-                            SuperficieBuilder.Resultado rL = SuperficieBuilder.Desenhar(doc, malhaL, "GEOM_SUPERFICIE");
-                            MaterialCores.ForcarRenderizacao();
-                            Ed.WriteMessage(string.Format("\n✔ Superfície \"{0}\" (nuvem de solo, local): {1} pontos, {2} triângulos — na camada {3}.\n  Edite com \"Apagar Triângulo\"/\"Limpar Borda\" e gere \"Curvas de Nível\".\n",
-                                nome, rL.Pontos, rL.Triangulos, "GEOM_SUPERFICIE"));
-                            return;
-                        }
-                    }
-                }
-
-                // (2) sem grade local: reaproveita do cache ou pede ao servidor.
-                string las = PluginApp.Cache.BuscarContidaEmTodos("solo", area, par);
-                if (las == null)
-                {
-                    if (!Conferir()) return;
-                    // The municipality lookup by location is only attempted when the drawing's
-                    // georeference is EPSG 31982; any other code falls back to the drawing's cloud
-                    // folder and then to the current municipality.
-                    string mSolo = gr.Epsg == 31982 ? await MunicipioNuvemNoLocal(area, true, false) : null;
-                    string municipioSolo = mSolo ?? NuvemDoDesenho(doc)?.Pasta ?? PluginApp.MunicipioAtual;
-                    if (string.IsNullOrEmpty(municipioSolo)) { Ed.WriteMessage("\n⚠ Nenhuma nuvem publicada cobre esta área.\n"); return; }
-                    Ed.WriteMessage("\n  pedindo ao servidor os pontos de solo em grade...");
-                    // The step weights (60, 10, 25, 5) add to 100, and the Passo indexes 0 to 3
-                    // below refer to these steps in this order.
-                    esc = Tarefa("Superfície (TIN)", "pontos de solo no servidor → triangulação",
-                        ("Servidor: pontos de solo", 60), ("Baixando pontos", 10),
-                        ("Triangulando", 25), ("Desenhando superfície", 5));
-                    Passo(0, "classificando e gradeando o solo");
-                    Job job = await PluginApp.Api.DerivadoMdtAsync(municipioSolo, area, grade, 1.0, "las_solo");
-                    job = await PluginApp.Api.AguardarJobAsync(job.JobId, Progresso("Pontos de solo"), CancellationToken.None, 1500, VigiaJobMs);
-                    // The cache path and registration use the current municipality rather than
-                    // municipioSolo, so a file fetched for another municipality is stored under
-                    // the current one.
-                    las = PluginApp.Cache.CaminhoPara(PluginApp.MunicipioAtual, "solo", area, ".las");
-                    Passo(1);
-                    await PluginApp.Api.BaixarAsync(job, las);
-                    PluginApp.Cache.Registrar(PluginApp.MunicipioAtual, las, area, "solo", par);
-                }
-                else { Ed.WriteMessage("\n  ♻ pontos de solo reaproveitados do cache."); }
-
-                List<double[]> pontos = RecorteLocal.LerLasXyz(las);
-                pontos.RemoveAll(p => p[0] < area.MinX || p[0] > area.MaxX || p[1] < area.MinY || p[1] > area.MaxY);
-                // On the server path fewer than three points ends the command with a message,
-                // because a surface needs at least one triangle.
-                if (pontos.Count < 3) { Ed.WriteMessage("\n⚠ O servidor não devolveu pontos de solo suficientes nesta área.\n"); return; }
-                Ed.WriteMessage(string.Format("\n  {0} pontos de solo — triangulando...", pontos.Count));
-                Passo(2, pontos.Count + " pontos de solo");
-                SuperficieTin malha = SuperficieTin.Construir(pontos, arestaMax);
-                Passo(3);
-                SuperficieBuilder.Resultado r = SuperficieBuilder.Desenhar(doc, malha, "GEOM_SUPERFICIE");
-                MaterialCores.ForcarRenderizacao();
-                Ed.WriteMessage(string.Format("\n✔ Superfície \"{0}\" (nuvem de solo): {1} pontos, {2} triângulos — na camada {3}.\n  " +
-                    "Rede de arestas: {4} triângulos desenhados.  SubDMesh criada: {5} vértices, {6} faces.\n" +
-                    "  Edite com \"Apagar Triângulo\"/\"Limpar Borda\" e gere \"Curvas de Nível\".\n",
-                    nome, r.Pontos, r.Triangulos, "GEOM_SUPERFICIE", r.Arestas, r.MeshVertices, r.MeshFaces));
-            }
-            catch (AoiForaDoLimiteException e) { esc?.Falhar("Área acima do limite do servidor"); AoiGrande(e); }
-            catch (System.Exception e) { esc?.Falhar(Resumo1(e.Message)); Ed.WriteMessage("\n⚠ Falha ao construir a superfície: " + Resumo1(e.Message) + "\n"); }
-            finally { esc?.Dispose(); }
-        }
-
-        /// <summary>Grade de solo já em disco: o membro solo_grade.las do derivado classificado
-        /// em cache (extraído para a pasta "_classes" ao lado do zip).</summary>
-        private static string SoloGradeDaClassificacao(Bbox area)
-        {
-            try
-            {
-                // Busca com folga de 2 m nas bordas quando a área é grande o bastante.
-                Bbox folga = area;
-                // The 2 m inset is only applied when both sides exceed 6 m, so the shrunk box
-                // always keeps at least 2 m per side; e.g. a 10 × 8 m area is searched as 6 × 4 m,
-                // which lets a classification zip whose extent stops slightly short of the cloud
-                // edge still count as containing it.
-                if (area.MaxX - area.MinX > 6.0 && area.MaxY - area.MinY > 6.0)
-                    folga = new Bbox { MinX = area.MinX + 2.0, MinY = area.MinY + 2.0,
-                                       MaxX = area.MaxX - 2.0, MaxY = area.MaxY - 2.0 };
-                string zip = PluginApp.Cache.BuscarContidaEmTodos("classif", folga, "classif=v1*");
-                if (zip == null) return null;
-                string pasta = Path.Combine(Path.GetDirectoryName(zip),
-                                            Path.GetFileNameWithoutExtension(zip) + "_classes");
-                string destino = Path.Combine(pasta, "solo_grade.las");
-                // An already extracted member is reused without reopening the zip, so a stale
-                // solo_grade.las in the "_classes" folder wins over a newer zip with the same
-                // name.
-                if (File.Exists(destino)) return destino;
-                if (!File.Exists(zip)) return null;
-                using (System.IO.Compression.ZipArchive za = System.IO.Compression.ZipFile.OpenRead(zip))
-                {
-                    var entry = za.GetEntry("solo_grade.las");
-                    if (entry == null) return null;
-                    Directory.CreateDirectory(pasta);
-                    using (Stream inp = entry.Open())
-                    using (var outp = new FileStream(destino, FileMode.Create, FileAccess.Write))
-                        inp.CopyTo(outp);
-                }
-                return File.Exists(destino) ? destino : null;
-            }
-            catch { return null; }
-        }
 
         /// <summary>Detecta as entidades que já existem no modelo atual e devolve um resumo.</summary>
         private static SuperficieForm.Recursos DetectarRecursosSuperficie(Document doc)
@@ -206,51 +60,6 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 if (sel.Status == PromptStatus.OK && sel.Value != null) rec.PontosSelecionados = sel.Value.Count; }
             catch { }
             return rec;
-        }
-
-        /// <summary>BBox das nuvens de pontos anexadas no desenho: a camada de solo classificada
-        /// com prioridade; senão, a união das extensões de todas. Só inspeciona — nunca altera o desenho.</summary>
-        private static Bbox ExtensaoNuvensAnexadas(Database db, out int nSolo, out int nTotal)
-        {
-            nSolo = 0; nTotal = 0; Bbox bbSolo = null; Bbox bbTodas = null;
-            string camadaSolo = _camadasClasse["solo"];
-            try
-            {
-                using (Transaction tr = db.TransactionManager.StartTransaction())
-                {
-                    var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
-                    foreach (ObjectId id in ms)
-                    {
-                        var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
-                        if (!EhEntidadeNuvem(ent, id)) continue;
-                        Extents3d ex;
-                        // Entities whose extents cannot be computed are skipped rather than
-                        // aborting the scan.
-                        try { ex = ent.GeometricExtents; } catch { continue; }
-                        var bb = new Bbox { MinX = ex.MinPoint.X, MinY = ex.MinPoint.Y, MaxX = ex.MaxPoint.X, MaxY = ex.MaxPoint.Y };
-                        // Clouds whose extent is 0.5 m or less on either axis are skipped, so they
-                        // neither count toward nTotal nor widen the union box.
-                        if (bb.MaxX - bb.MinX <= 0.5 || bb.MaxY - bb.MinY <= 0.5) continue;        // ignora ponto isolado
-                        nTotal++;
-                        bbTodas = UnirBbox(bbTodas, bb);
-                        if (string.Equals(ent.Layer, camadaSolo, StringComparison.OrdinalIgnoreCase)) { nSolo++; bbSolo = UnirBbox(bbSolo, bb); }
-                    }
-                    tr.Commit();
-                }
-            }
-            catch { }
-            // The classified ground layer wins when any cloud sits on it; null means no usable
-            // cloud, and any exception during the scan also ends in the partial or null result.
-            return bbSolo ?? bbTodas;
-        }
-
-        private static Bbox UnirBbox(Bbox a, Bbox b)
-        {
-            // A null side returns the other box unchanged, so a null seed accumulates the first
-            // box without allocation.
-            if (a == null) return b; if (b == null) return a;
-            return new Bbox { MinX = Math.Min(a.MinX, b.MinX), MinY = Math.Min(a.MinY, b.MinY),
-                              MaxX = Math.Max(a.MaxX, b.MaxX), MaxY = Math.Max(a.MaxY, b.MaxY) };
         }
 
         /// <summary>Pontos (X,Y,Z no sistema do desenho): todos os DBPOINT do desenho ou os selecionados.</summary>
@@ -309,7 +118,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             try
             {
                 if (!LicencaGuarda.Ok()) return;
-                Document doc = ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+                Document doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
 
                 // Usa a malha viva, se houver; senão lê os triângulos da camada da superfície.
