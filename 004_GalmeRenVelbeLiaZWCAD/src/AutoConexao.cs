@@ -14,7 +14,6 @@ using GalmeRen.VelbeLia.ZWCAD.Ui;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD;
-using Exception = System.Exception;
 
 
 namespace GalmeRen.VelbeLia.ZWCAD
