@@ -118,6 +118,7 @@ namespace CadHost
                 if (_pendente != null && _pendente.Trim() == LinhaDeComando.Cancelar)
                 {
                     _pendente = null;
+                    Escrever("\n*Cancelar* (" + modal.Text + ")");
                     modal.DialogResult = DialogResult.Cancel;
                 }
                 return;
