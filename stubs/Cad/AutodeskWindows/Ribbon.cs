@@ -85,24 +85,30 @@ namespace Autodesk.Windows
         Large,
     }
 
+    // Images and orientation are WPF types; they are kept as plain objects, so the ribbon's classes
+    // load where WPF is missing.
     public class RibbonItem
     {
+        private object _imagem, _imagemGrande;
+
         public string Id { get; set; }
         public string Text { get; set; }
         public object ToolTip { get; set; }
         public bool ShowText { get; set; }
         public bool ShowImage { get; set; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        public ImageSource Image { set { _imagem = value; } }
+        public ImageSource LargeImage { set { _imagemGrande = value; } }
         public RibbonItemSize Size { get; set; }
         public double MinWidth { get; set; }
     }
 
     public class RibbonButton : RibbonItem
     {
+        private object _orientacao;
+
         public ICommand CommandHandler { get; set; }
         public object CommandParameter { get; set; }
-        public Orientation Orientation { get; set; }
+        public Orientation Orientation { set { _orientacao = value; } }
     }
 
     public class RibbonSplitButton : RibbonButton
