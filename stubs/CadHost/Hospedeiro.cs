@@ -65,7 +65,7 @@ namespace CadHost
             int postado = 0;
             var relogio = new System.Threading.Timer(_ =>
             {
-                if (Interlocked.Exchange(ref postado, 1) == 1 || !_janela.IsHandleCreated) return;
+                if (!_janela.IsHandleCreated || Interlocked.Exchange(ref postado, 1) == 1) return;
                 try { _janela.BeginInvoke(new Action(() => { Volatile.Write(ref postado, 0); Passo(); })); }
                 catch (InvalidOperationException) { }
             }, null, 20, 20);
