@@ -289,8 +289,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                     // next redraw or on Desativar.
                     _defs.Add(defId);
 
-                    var ri = new RasterImage { Layer = Camada };
+                    var ri = new RasterImage();
                     ri.SetDatabaseDefaults();
+                    ri.Layer = Camada;
                     ri.ImageDefId = defId;
                     ri.Orientation = new CoordinateSystem3d(
                         new Point3d(x0p, y0p, 0),
