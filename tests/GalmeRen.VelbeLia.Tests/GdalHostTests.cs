@@ -98,6 +98,14 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.Equal(new[] { "EPSG=31982", "LAYERS=1", "FEATURES=2", "GEOM=Point" }, r.Linhas);
         }
 
+        /// <summary>O caminho do plug-in: Core.Formatos.OgrExterno acha o host ao lado da DLL, roda e lê a saída.</summary>
+        [Fact]
+        public async Task OgrExterno_InfoPeloHost()
+        {
+            var info = await GalmeRen.VelbeLia.Core.Formatos.OgrExterno.InfoAsync(GeoJson31982(), CancellationToken.None);
+            Assert.Equal((31982, 1, 2L, "Point"), (info.Epsg, info.Camadas, info.Feicoes, info.Geometria));
+        }
+
         [Fact]
         public void Info_CsvComColunasXY()
         {
