@@ -24,6 +24,39 @@ namespace GalmeRen.VelbeLia.ZWCAD;
 
 public partial class Comandos
 {
+    static Comandos()
+    {
+        _nuvemPorDesenho = new System.Runtime.CompilerServices.ConditionalWeakTable<Document, EstadoNuvem>();
+        // classes da classificação da nuvem (as da ClassesForm; o arquivo de cada uma começa pelo código)
+        _camadasClasse = new Dictionary<string, string>
+        {
+            ["solo"] = "Nuvem de Pontos - Solo",
+            ["ruas"] = "Nuvem de Pontos - Ruas",
+            ["vegetacao"] = "Nuvem de Pontos - Vegetação",
+            ["edificacoes"] = "Nuvem de Pontos - Edificações",
+            ["ruido"] = "Nuvem de Pontos - Ruído",
+            ["outros"] = "Nuvem de Pontos - Outros",
+        };
+        _coresClasse = new Dictionary<string, int[]>
+        {
+            ["solo"] = new[] { 150, 100, 60 },
+            ["ruas"] = new[] { 128, 128, 128 },
+            ["vegetacao"] = new[] { 40, 160, 40 },
+            ["edificacoes"] = new[] { 230, 120, 40 },
+            ["ruido"] = new[] { 255, 0, 255 },
+            ["outros"] = new[] { 80, 160, 160 },
+        };
+        CorFoto = Autodesk.AutoCAD.Colors.Color.FromRgb(0, 0x7A, 0xFF);         // o azul da paleta das bolhas
+        FilaMedicoes = new Queue<Tuple<string, Point3d[]>>();
+        _fidsPendentes = new List<KeyValuePair<ObjectId, FichaPlanta>>();
+        CamadasTourAntigas = new string[0];
+        CorBolhaTour = Autodesk.AutoCAD.Colors.Color.FromRgb(232, 130, 30);     // bolhas laranja, a cor da camada das fotos
+        HttpVeg = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(60) };
+        _tbAlternate = new Dictionary<string, string>();
+        _tbRelogio = Stopwatch.StartNew();
+        T3Ci = CultureInfo.InvariantCulture;
+    }
+
     // ---------- plantio ----------
 
     // estado de uma sessão de plantio: o bloco da espécie, a escala e o que já foi avisado
