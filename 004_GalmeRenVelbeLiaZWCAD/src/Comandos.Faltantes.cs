@@ -352,7 +352,8 @@ public partial class Comandos
     // conexão, catálogo, grade WMTS e extensões carregados antes de consultar camadas
     private static async Task GarantirServidor()
     {
-        if (!(PluginApp.Auth is { EstaConectado: true })) AutoConexao.TentarAgora();
+        if (!(PluginApp.Auth is { EstaConectado: true }) && !AutoConexao.TentarAgora())
+            throw new InvalidOperationException("não conectado ao GeoMunicípios (conecte-se antes do teste)");
         if (PluginApp.Datasets == null && PluginApp.Catalogo != null)
             PluginApp.GuardarDatasets(PluginApp.Catalogo, await PluginApp.Catalogo.ListarDatasetsAsync());
         PluginApp.Wmts ??= new WmtsClient(PluginApp.Auth);
