@@ -112,6 +112,8 @@ namespace CadHost
             if (_fim || LinhaDeComando.EsperandoResposta) return;
             Form modal;
             lock (Sessao.Modais) modal = Sessao.Modais.LastOrDefault();
+            // Dialogs the plug-in opens with a plain ShowDialog are modal too.
+            if (modal == null) modal = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
             if (modal != null)
             {
                 if (_pendente == null && LinhaDeComando.TentarLer(out string l)) _pendente = l;
