@@ -6,6 +6,8 @@ using Autodesk.AutoCAD.Geometry;
 
 // The host program drives the stand-in: it opens drawings, types on the command line and runs the idle loop.
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("CadHost")]
+// The tests open their drawings the same way the host program does.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("GalmeRen.VelbeLia.Tests")]
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {

@@ -1,0 +1,196 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using GalmeRen.VelbeLia.Core.Api;
+using GalmeRen.VelbeLia.Core.Georef;
+using GalmeRen.VelbeLia.Core.Models;
+using GalmeRen.VelbeLia.ZWCAD.Entidades;
+using GalmeRen.VelbeLia.ZWCAD.Ui;
+using Xunit;
+
+namespace GalmeRen.VelbeLia.Tests
+{
+    public class PluginClassesTests : IDisposable
+    {
+        private readonly string _pasta = Path.Combine(Path.GetTempPath(), "velbelia_plugin_" + Guid.NewGuid().ToString("N"));
+
+        public PluginClassesTests() { Directory.CreateDirectory(_pasta); }
+
+        public void Dispose() { try { Directory.Delete(_pasta, true); } catch { } }
+
+        // A new empty drawing made the active document, opened as the host program opens its drawing.
+        private static Document AbrirDesenho()
+        {
+            DocumentCollection docs = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager;
+            Document doc = docs.Adicionar(new Database(true, false), "Desenho" + Guid.NewGuid().ToString("N") + ".dwg");
+            docs.MdiActiveDocument = doc;
+            return doc;
+        }
+
+        private static List<Entity> ModelSpace(Database db, Transaction tr)
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
+        }
+
+        [Fact]
+        public void ConversorVegetacao_ObjComMtl_AgrupaPorCorDeFolhaCascaEFlor()
+        {
+            // Y para cima: tronco (casca) de 0 a 2, copa (folha) de 2 a 4, uma flor vermelha no topo.
+            File.WriteAllText(Path.Combine(_pasta, "arbusto.mtl"),
+                "newmtl Bark\nKd 0.5 0.5 0.5\nnewmtl Leaf\nKd 0.5 0.5 0.5\nnewmtl FlowerRed\nKd 0.5 0.5 0.5\n");
+            string obj = Path.Combine(_pasta, "arbusto.obj");
+            File.WriteAllText(obj, string.Join("\n",
+                "mtllib arbusto.mtl",
+                "v -0.2 0 0", "v 0.2 0 0", "v 0.2 2 0", "v -0.2 2 0",
+                "v -1 2 -1", "v 1 2 -1", "v 0 4 0", "v 1 2 1", "v -1 2 1",
+                "v 0 4 0.3", "v 0.3 4 0", "v 0 4.5 0",
+                "usemtl Bark", "f 1 2 3", "f 1 3 4",
+                "usemtl Leaf", "f 5 6 7", "f 6 8 7", "f 8 9 7", "f 9 5 7",
+                "usemtl FlowerRed", "f 10 11 12", ""));
+
+            var m = ConversorVegetacao.Ler(obj, 'Y');
+
+            Assert.Equal(7, m.Faces);
+            Assert.Equal(7, m.Grupos.Sum(g => g.F.Count));
+            Assert.Equal(4.5, m.AlturaModelo, 6);
+            Assert.Equal(0, m.Grupos.SelectMany(g => g.V).Min(v => v[2]), 6);
+            Assert.All(m.Grupos, g => Assert.All(g.F, f => Assert.All(f, i => Assert.InRange(i, 0, g.V.Count - 1))));
+            // Faces de cada material com a sua cor: folha verde, casca marrom, flor vermelha.
+            int Faces(Func<ConversorVegetacao.Grupo, bool> cor) => m.Grupos.Where(cor).Sum(g => g.F.Count);
+            Assert.Equal(4, Faces(g => g.G > g.R && g.R > g.B));
+            Assert.Equal(2, Faces(g => g.R > g.G && g.G > g.B && g.R < 2 * g.G));
+            Assert.Equal(1, Faces(g => g.R > 2 * g.G));
+            Assert.Equal("arbusto", m.CategoriaSugerida);
+        }
+
+        [Fact]
+        public void GeoJsonFactory_FeicoesViramEntidadesNaCamadaDoTema()
+        {
+            Document doc = AbrirDesenho();
+            var georef = new GeorefTransform { OffsetX = 480000, OffsetY = 6670000 };
+            var rio = new Feature
+            {
+                Camada = "a:rios", GmlId = "rios.1",
+                // Anel externo 10×10 com um furo; o último vértice repete o primeiro.
+                GeometriaGeoJson = "{\"type\":\"Polygon\",\"coordinates\":[" +
+                    "[[480000,6670000],[480010,6670000],[480010,6670010],[480000,6670010],[480000,6670000]]," +
+                    "[[480002,6670002],[480004,6670002],[480004,6670004],[480002,6670004],[480002,6670002]]]}",
+                Atributos = new Dictionary<string, object> { ["tema"] = "curso", ["classe"] = "margem", ["nome"] = "Arroio" }
+            };
+            var poco = new Feature
+            {
+                Camada = "a:pocos", GmlId = "pocos.1",
+                GeometriaGeoJson = "{\"type\":\"Point\",\"coordinates\":[480010,6670020,5]}"
+            };
+
+            int n = GeoJsonFactory.CriarVetores(new[] { rio, poco }, georef,
+                new EstiloCamada { CorTraco = 0x00FF80, CampoRotulo = "nome" });
+
+            Assert.Equal(3, n);
+            Database db = doc.Database;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var ents = ModelSpace(db, tr);
+                var aneis = ents.OfType<Polyline>().ToList();
+                Assert.Equal(2, aneis.Count);
+                Assert.All(aneis, p => { Assert.True(p.Closed); Assert.Equal(4, p.NumberOfVertices); Assert.Equal("GEOM_VET_RIOS_CURSO_MARGEM", p.Layer); });
+                Assert.Equal(10, aneis[0].GetPoint2dAt(2).X, 9);
+                Assert.Equal(10, aneis[0].GetPoint2dAt(2).Y, 9);
+                Assert.Equal(2, aneis[1].GetPoint2dAt(0).X, 9);
+
+                var ponto = ents.OfType<DBPoint>().Single();
+                Assert.Equal("GEOM_VET_POCOS", ponto.Layer);
+                Assert.Equal(10, ponto.Position.X, 9);
+                Assert.Equal(20, ponto.Position.Y, 9);
+                Assert.Equal(5, ponto.Position.Z, 9);
+                Assert.Equal(ponto.Handle.Value, poco.EntityHandle);
+
+                // Rótulo no centro médio das caixas dos dois anéis: ((5,5) + (3,3)) / 2.
+                var rotulo = ents.OfType<DBText>().Single();
+                Assert.Equal("Arroio", rotulo.TextString);
+                Assert.Equal("GEOM_VET_RIOS_CURSO_MARGEM_ROTULOS", rotulo.Layer);
+                Assert.Equal(4, rotulo.AlignmentPoint.X, 9);
+                Assert.Equal(4, rotulo.AlignmentPoint.Y, 9);
+
+                var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+                var camada = (LayerTableRecord)tr.GetObject(lt["GEOM_VET_RIOS_CURSO_MARGEM"], OpenMode.ForRead);
+                Assert.Equal(System.Drawing.Color.FromArgb(0, 255, 128).ToArgb(), camada.Color.ColorValue.ToArgb());
+            }
+        }
+
+        [Fact]
+        public void XDataHelper_EtiquetaGravadaNaEntidadeVoltaNaLeitura()
+        {
+            Document doc = AbrirDesenho();
+            Database db = doc.Database;
+            var f = new Feature
+            {
+                Municipio = "porto-alegre", Camada = "a:lotes", GmlId = "lotes.42",
+                TimestampDownload = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc), HashSnapshot = "abc"
+            };
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+                var p = new DBPoint(new Autodesk.AutoCAD.Geometry.Point3d(1, 2, 0));
+                ms.AppendEntity(p);
+                tr.AddNewlyCreatedDBObject(p, true);
+                XDataHelper.AplicarXData(tr, p, f);
+                tr.Commit();
+            }
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                Entity e = ModelSpace(db, tr).Single();
+                Assert.Equal(("porto-alegre", "a:lotes", "lotes.42"), XDataHelper.LerEtiqueta(e));
+                Assert.Equal("lotes.42", XDataHelper.LerGmlId(e));
+            }
+        }
+
+        [Fact]
+        public void XDataHelper_GeorefGravadaNoDesenhoSubstituiAAnterior()
+        {
+            AbrirDesenho();
+            Assert.Null(XDataHelper.LerGeoref());
+
+            XDataHelper.GravarGeoref(new GeorefTransform { OffsetX = 1, Epsg = 4326 });
+            XDataHelper.GravarGeoref(new GeorefTransform { OffsetX = 480000, OffsetY = 6670000, OffsetZ = 3, Rotacao = 0.25, Escala = 2, Epsg = 31982 });
+            GeorefTransform g = XDataHelper.LerGeoref();
+
+            Assert.Equal(480000, g.OffsetX);
+            Assert.Equal(6670000, g.OffsetY);
+            Assert.Equal(3, g.OffsetZ);
+            Assert.Equal(0.25, g.Rotacao);
+            Assert.Equal(2, g.Escala);
+            Assert.Equal(31982, g.Epsg);
+        }
+
+        [Fact]
+        public void EnviarForm_RecusaTituloVazioEConfirmaComTitulo()
+        {
+            using (var f = new EnviarForm("Enviar ao portal", "2 camadas", "", null, false, null))
+            {
+                f.Show();
+                var titulo = f.Controls.OfType<CampoTexto>().First();
+                var palavras = f.Controls.OfType<CampoTexto>().Last();
+                var enviar = f.Controls.OfType<BotaoMetalico>().Single(b => b.Text == "Enviar");
+
+                enviar.PerformClick();
+                Assert.NotEqual(DialogResult.OK, f.DialogResult);
+                Assert.Equal("", f.Titulo);
+                Assert.Contains(f.Controls.OfType<Label>(), l => l.Text == "Dê um título ao que vai para o portal.");
+
+                titulo.Caixa.Text = "  Rios  ";
+                palavras.Caixa.Text = "rios, Rios; margem,,";
+                enviar.PerformClick();
+                Assert.Equal(DialogResult.OK, f.DialogResult);
+                Assert.Equal("Rios", f.Titulo);
+                Assert.Equal(new[] { "rios", "margem" }, f.Palavras);
+                Assert.Equal(Visibilidade.SoEu, f.Quem);
+            }
+        }
+    }
+}
