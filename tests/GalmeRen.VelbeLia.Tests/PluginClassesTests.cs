@@ -69,6 +69,106 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
+        public void BlocoVegBuilder_ModeloViraDwgNaAlturaDoPorteEMiniatura()
+        {
+            var m = new ConversorVegetacao.Modelo { AlturaModelo = 2, Faces = 2 };
+            m.Grupos.Add(new ConversorVegetacao.Grupo { R = 74, G = 120, B = 52,
+                V = { new[] { 0.0, 0, 0 }, new[] { 1.0, 0, 0 }, new[] { 0.0, 0, 2 } }, F = { new[] { 0, 1, 2 } } });
+            m.Grupos.Add(new ConversorVegetacao.Grupo { R = 300, G = 84, B = -4,
+                V = { new[] { 0.0, 0, 0 }, new[] { 0.0, 1, 0 }, new[] { 0.0, 0, 1 } }, F = { new[] { 0, 1, 2 } } });
+            m.Grupos.Add(new ConversorVegetacao.Grupo { R = 1, G = 2, B = 3 });
+            string dwg = Path.Combine(_pasta, "bloco", "ipe.dwg");
+            string png = Path.Combine(_pasta, "thumbs", "ipe.png");
+
+            BlocoVegBuilder.Construir(m, 8, dwg, png);
+
+            using (var db = new Database(false, true))
+            {
+                db.ReadDwgFile(dwg, FileShare.Read, true, null);
+                using (Transaction tr = db.TransactionManager.StartTransaction())
+                {
+                    var malhas = ModelSpace(db, tr).Cast<SubDMesh>().ToList();
+                    Assert.Equal(2, malhas.Count);
+                    Assert.Equal(8, malhas[0].Vertices.Cast<Autodesk.AutoCAD.Geometry.Point3d>().Max(p => p.Z), 9);
+                    Assert.Equal(System.Drawing.Color.FromArgb(255, 84, 0).ToArgb(), malhas[1].Color.ColorValue.ToArgb());
+                }
+            }
+            using (var b = new System.Drawing.Bitmap(png))
+                Assert.Equal(256, b.Width);
+        }
+
+        [Fact]
+        public void VegBiblioteca_PastaSemCatalogoRecusadaECatalogoEscritoVoltaNaLeitura()
+        {
+            Assert.Null(VegBiblioteca.Carregar(_pasta, out string erro));
+            Assert.Contains("catalogo.json", erro);
+
+            VegBiblioteca.EscreverCatalogo(_pasta, new List<EspecieVeg>
+            {
+                new EspecieVeg { Id = "ipe-roxo", NomeComum = "Ipê-roxo", PorteM = 12, Arquivo = "dxf/ipe.dxf" },
+                new EspecieVeg { NomeComum = "sem id" }
+            });
+            VegBiblioteca bib = VegBiblioteca.Carregar(_pasta, out erro);
+
+            Assert.Null(erro);
+            EspecieVeg e = Assert.Single(bib.Especies);
+            Assert.Equal(12, e.PorteM);
+            Assert.Equal(Path.Combine(_pasta, "dxf", "ipe.dxf"), bib.CaminhoDxf(e));
+            Assert.Equal("GeoMun_Veg_ipe_roxo", VegBiblioteca.BlocoDe(e));
+        }
+
+        [Fact]
+        public void SuperficieTin_PontosViramTriangulacaoQueCobreOContorno()
+        {
+            // Quatro cantos, cinco pontos internos e um ponto repetido mais baixo num canto.
+            var pts = new List<double[]>
+            {
+                new[] { 0.0, 0, 0 }, new[] { 10.0, 0, 1 }, new[] { 10.0, 10, 2 }, new[] { 0.0, 10, 3 },
+                new[] { 2.1, 3.3, 4 }, new[] { 7.4, 2.2, 5 }, new[] { 5.2, 5.1, 6 }, new[] { 3.1, 7.7, 7 }, new[] { 8.3, 7.9, 8 },
+                new[] { 0.0, 0, -1 }
+            };
+
+            SuperficieTin tin = SuperficieTin.Construir(pts, 0);
+
+            Assert.Equal(9, tin.Pontos.Count);
+            Assert.Equal(-1, tin.Zmin);
+            Assert.Equal(8, tin.Zmax);
+            // n pontos com h no contorno: 2n - 2 - h triângulos, somando a área do quadrado.
+            Assert.Equal(12, tin.Triangulos.Count);
+            double area = tin.Triangulos.Sum(t =>
+            {
+                double[] a = tin.Pontos[t[0]], b = tin.Pontos[t[1]], c = tin.Pontos[t[2]];
+                return Math.Abs((b[0] - a[0]) * (c[1] - a[1]) - (c[0] - a[0]) * (b[1] - a[1])) / 2;
+            });
+            Assert.Equal(100, area, 6);
+        }
+
+        [Fact]
+        public void SuperficieContornos_PlanoInclinadoDaCurvasMaioresEMenores()
+        {
+            // Plano z = x + 0,5 sobre um quadrado 10×10 (dois triângulos).
+            double[] P(double x, double y) => new[] { x, y, x + 0.5 };
+            var tris = new List<double[][]>
+            {
+                new[] { P(0, 0), P(10, 0), P(10, 10) },
+                new[] { P(0, 0), P(10, 10), P(0, 10) }
+            };
+
+            var r = SuperficieContornos.Gerar(tris, 1, 5);
+
+            Assert.Equal(new[] { 5.0, 10.0 }, r.Maiores.Select(c => c.Nivel).ToArray());
+            Assert.Equal(new[] { 1.0, 2, 3, 4, 6, 7, 8, 9 }, r.Menores.Select(c => Math.Round(c.Nivel, 9)).ToArray());
+            Curva5(r.Maiores[0]);
+
+            void Curva5(SuperficieContornos.Curva c)
+            {
+                Assert.All(c.Pontos, p => { Assert.Equal(4.5, p[0], 9); Assert.Equal(5, p[2], 9); });
+                Assert.Equal(0, c.Pontos.Min(p => p[1]), 9);
+                Assert.Equal(10, c.Pontos.Max(p => p[1]), 9);
+            }
+        }
+
+        [Fact]
         public void GeoJsonFactory_FeicoesViramEntidadesNaCamadaDoTema()
         {
             Document doc = AbrirDesenho();
