@@ -169,6 +169,57 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
+        public void ArvoreObj_ObjViraMalhasColoridasNoPontoDeBase()
+        {
+            Document doc = AbrirDesenho();
+            File.WriteAllText(Path.Combine(_pasta, "arvore.mtl"), "newmtl Bark_1\nmap_Kd Texture\\casca.png\nnewmtl Leaves\nmap_Kd folha.png\n");
+            string obj = Path.Combine(_pasta, "arvore.obj");
+            // Y para cima: tronco (um quadrado) de 0 a 1, copa (um triângulo) de 1 a 2.
+            File.WriteAllText(obj, "v -0.1 0 0\nv 0.1 0 0\nv 0.1 1 0\nv -0.1 1 0\nv -1 1 0\nv 1 1 0\nv 0 2 0\n" +
+                "usemtl Bark_1\nf 1/1 2/2 3/3 4/4\nusemtl Leaves\nf 5 6 7\n");
+            string dxf = Path.Combine(_pasta, "arvore.dxf");
+
+            Assert.NotNull(ArvoreObj.GerarDxf(obj, dxf, 2, 100, 200, 5, out string info));
+            EntityFactory.InserirDxf(dxf, new GeorefTransform(), "GEOM_ARVORE", true);
+
+            Assert.StartsWith("3 faces, 2 cores", info);
+            Database db = doc.Database;
+            using (Transaction tr = db.TransactionManager.StartTransaction())
+            {
+                var malhas = ModelSpace(db, tr).Cast<SubDMesh>().ToList();
+                Assert.Equal(2, malhas.Count);
+                Assert.All(malhas, m => Assert.Equal("GEOM_ARVORE", m.Layer));
+                var pts = malhas.SelectMany(m => m.Vertices.Cast<Autodesk.AutoCAD.Geometry.Point3d>()).ToList();
+                Assert.Equal(5, pts.Min(p => p.Z), 9);
+                Assert.Equal(9, pts.Max(p => p.Z), 9);
+                Assert.Equal(100, (pts.Min(p => p.X) + pts.Max(p => p.X)) / 2, 9);
+                // Tronco sem textura legível: o marrom de reserva, exato.
+                Assert.Contains(malhas, m => m.Color.ColorValue.ToArgb() == System.Drawing.Color.FromArgb(104, 80, 58).ToArgb());
+            }
+        }
+
+        [Fact]
+        public void EntityFactory_PontosDoProjetoNaCamadaDaNuvemPulandoCabecalho()
+        {
+            Document doc = AbrirDesenho();
+            string txt = Path.Combine(_pasta, "pontos.txt");
+            File.WriteAllText(txt, "x y z\n480001 6670002 10.5\n480003;6670004;11\n1 2\n");
+
+            int n = EntityFactory.CriarPontosProjeto(txt, new GeorefTransform { OffsetX = 480000, OffsetY = 6670000 });
+
+            Assert.Equal(2, n);
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var pontos = ModelSpace(doc.Database, tr).Cast<DBPoint>().ToList();
+                Assert.Equal(2, pontos.Count);
+                Assert.All(pontos, p => Assert.Equal("GEOM_NUVEM_PONTOS", p.Layer));
+                Assert.Equal(3, pontos[1].Position.X, 9);
+                Assert.Equal(4, pontos[1].Position.Y, 9);
+                Assert.Equal(11, pontos[1].Position.Z, 9);
+            }
+        }
+
+        [Fact]
         public void GeoJsonFactory_FeicoesViramEntidadesNaCamadaDoTema()
         {
             Document doc = AbrirDesenho();
