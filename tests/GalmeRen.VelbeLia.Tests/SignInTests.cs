@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Windows.Forms;
 using GalmeRen.VelbeLia.ZWCAD;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
@@ -18,41 +16,13 @@ namespace GalmeRen.VelbeLia.Tests
         public SignInTests(PortalTests.PortalLocal portal) { _portal = portal; }
 
         /// <summary>
-        /// Uma só thread de tela para os testes: no Mono os async das janelas voltam sempre à
-        /// primeira thread que abriu uma.
-        /// </summary>
-        private static readonly BlockingCollection<Action> Tela = IniciarTela();
-
-        private static BlockingCollection<Action> IniciarTela()
-        {
-            var fila = new BlockingCollection<Action>();
-            var t = new Thread(() => { foreach (var a in fila.GetConsumingEnumerable()) a(); }) { IsBackground = true };
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            return fila;
-        }
-
-        private static IEnumerable<Control> Todos(Control c) =>
-            c.Controls.Cast<Control>().SelectMany(f => new[] { f }.Concat(Todos(f)));
-
-        /// <summary>
         /// Abre o LoginForm, preenche URL, usuário e senha, aperta Conectar e responde cada janela
         /// que ele abrir pelo botão dela (anotando os textos); se ele seguir aberto, Cancelar.
         /// </summary>
         private static (DialogResult Resultado, List<string> Janelas) Conectar(string url, string usuario, string senha)
         {
             var janelas = new List<string>();
-            var resultado = DialogResult.None;
-            Exception erro = null;
-            var fim = new ManualResetEventSlim();
-            Tela.Add(() =>
-            {
-                try { resultado = Abrir(url, usuario, senha, janelas); }
-                catch (Exception e) { erro = e; }
-                finally { fim.Set(); }
-            });
-            Assert.True(fim.Wait(TimeSpan.FromSeconds(60)), "o login não terminou");
-            if (erro != null) throw erro;
+            var resultado = TelaTeste.Rodar(() => Abrir(url, usuario, senha, janelas), "o login");
             return (resultado, janelas);
         }
 
@@ -61,23 +31,17 @@ namespace GalmeRen.VelbeLia.Tests
             using (var form = new LoginForm())
             using (var relogio = new System.Windows.Forms.Timer { Interval = 100 })
             {
-                var botoes = Todos(form).OfType<Button>().ToList();
+                var botoes = TelaTeste.Todos(form).OfType<Button>().ToList();
                 var conectar = botoes.Single(b => b.Text == "Conectar");
                 var limite = DateTime.UtcNow.AddSeconds(30);
                 relogio.Tick += (s, e) =>
                 {
-                    var outra = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
-                    if (outra != null)
-                    {
-                        janelas.Add(outra.Text + ": " + string.Join(" | ", Todos(outra).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
-                        Todos(outra).OfType<Button>().First().PerformClick();
-                    }
-                    else if (form.DialogResult == DialogResult.None && conectar.Enabled && (janelas.Count > 0 || DateTime.UtcNow > limite))
+                    if (!TelaTeste.ResponderJanela(form, janelas) && form.DialogResult == DialogResult.None && conectar.Enabled && (janelas.Count > 0 || DateTime.UtcNow > limite))
                         botoes.Single(b => b.Text == "Cancelar").PerformClick();
                 };
                 form.Shown += (s, e) =>
                 {
-                    var campos = Todos(form).OfType<CampoTexto>().ToList();
+                    var campos = TelaTeste.Todos(form).OfType<CampoTexto>().ToList();
                     campos[0].Caixa.Text = url;
                     campos[1].Caixa.Text = usuario;
                     campos[2].Caixa.Text = senha;

@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+
+namespace GalmeRen.VelbeLia.Tests
+{
+    /// <summary>
+    /// Uma só thread de tela para os testes que abrem janelas do plug-in: no Mono os async das
+    /// janelas voltam sempre à primeira thread que abriu uma.
+    /// </summary>
+    internal static class TelaTeste
+    {
+        private static readonly BlockingCollection<Action> Fila = IniciarTela();
+
+        private static BlockingCollection<Action> IniciarTela()
+        {
+            var fila = new BlockingCollection<Action>();
+            var t = new Thread(() => { foreach (var a in fila.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            return fila;
+        }
+
+        /// <summary>Roda na thread de tela e espera o fim; um erro lá volta a quem chamou.</summary>
+        public static T Rodar<T>(Func<T> acao, string oQue)
+        {
+            T resultado = default(T);
+            Exception erro = null;
+            var fim = new ManualResetEventSlim();
+            Fila.Add(() =>
+            {
+                try { resultado = acao(); }
+                catch (Exception e) { erro = e; }
+                finally { fim.Set(); }
+            });
+            Assert.True(fim.Wait(TimeSpan.FromSeconds(60)), oQue + " não terminou");
+            if (erro != null) throw erro;
+            return resultado;
+        }
+
+        public static IEnumerable<Control> Todos(Control c) =>
+            c.Controls.Cast<Control>().SelectMany(f => new[] { f }.Concat(Todos(f)));
+
+        /// <summary>
+        /// Responde pelo primeiro botão uma janela aberta que não seja <paramref name="alem"/>,
+        /// anotando "título: textos". False quando não há outra aberta.
+        /// </summary>
+        public static bool ResponderJanela(Form alem, List<string> janelas)
+        {
+            var outra = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != alem);
+            if (outra == null) return false;
+            janelas.Add(outra.Text + ": " + string.Join(" | ", Todos(outra).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
+            Todos(outra).OfType<Button>().First().PerformClick();
+            return true;
+        }
+    }
+}
