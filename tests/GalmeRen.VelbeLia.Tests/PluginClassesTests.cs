@@ -322,26 +322,31 @@ namespace GalmeRen.VelbeLia.Tests
         [Fact]
         public void EnviarForm_RecusaTituloVazioEConfirmaComTitulo()
         {
-            using (var f = new EnviarForm("Enviar ao portal", "2 camadas", "", null, false, null))
+            // Na thread de tela dos testes: no Mono os async das janelas voltam à primeira que abriu uma.
+            TelaTeste.Rodar(() =>
             {
-                f.Show();
-                var titulo = f.Controls.OfType<CampoTexto>().First();
-                var palavras = f.Controls.OfType<CampoTexto>().Last();
-                var enviar = f.Controls.OfType<BotaoMetalico>().Single(b => b.Text == "Enviar");
+                using (var f = new EnviarForm("Enviar ao portal", "2 camadas", "", null, false, null))
+                {
+                    f.Show();
+                    var titulo = f.Controls.OfType<CampoTexto>().First();
+                    var palavras = f.Controls.OfType<CampoTexto>().Last();
+                    var enviar = f.Controls.OfType<BotaoMetalico>().Single(b => b.Text == "Enviar");
 
-                enviar.PerformClick();
-                Assert.NotEqual(DialogResult.OK, f.DialogResult);
-                Assert.Equal("", f.Titulo);
-                Assert.Contains(f.Controls.OfType<Label>(), l => l.Text == "Dê um título ao que vai para o portal.");
+                    enviar.PerformClick();
+                    Assert.NotEqual(DialogResult.OK, f.DialogResult);
+                    Assert.Equal("", f.Titulo);
+                    Assert.Contains(f.Controls.OfType<Label>(), l => l.Text == "Dê um título ao que vai para o portal.");
 
-                titulo.Caixa.Text = "  Rios  ";
-                palavras.Caixa.Text = "rios, Rios; margem,,";
-                enviar.PerformClick();
-                Assert.Equal(DialogResult.OK, f.DialogResult);
-                Assert.Equal("Rios", f.Titulo);
-                Assert.Equal(new[] { "rios", "margem" }, f.Palavras);
-                Assert.Equal(Visibilidade.SoEu, f.Quem);
-            }
+                    titulo.Caixa.Text = "  Rios  ";
+                    palavras.Caixa.Text = "rios, Rios; margem,,";
+                    enviar.PerformClick();
+                    Assert.Equal(DialogResult.OK, f.DialogResult);
+                    Assert.Equal("Rios", f.Titulo);
+                    Assert.Equal(new[] { "rios", "margem" }, f.Palavras);
+                    Assert.Equal(Visibilidade.SoEu, f.Quem);
+                }
+                return 0;
+            }, "EnviarForm");
         }
     }
 }
