@@ -71,6 +71,9 @@ namespace CadHost
             }, null, 20, 20);
             System.Windows.Forms.Application.Run(_janela);
             relogio.Dispose();
+            // Lets Mono's timer thread settle after the clock is gone: ended at exit in the middle of a
+            // turn, it takes the process down with exit code 1.
+            Thread.Sleep(200);
             return 0;
         }
 
