@@ -106,6 +106,16 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.Equal((31982, 1, 2L, "Point"), (info.Epsg, info.Camadas, info.Feicoes, info.Geometria));
         }
 
+        /// <summary>Transformação de pontos pelo plug-in: OgrExterno escreve, roda "transform" e lê a saída.</summary>
+        [Fact]
+        public void OgrExterno_TransformarPeloHost()
+        {
+            var r = GalmeRen.VelbeLia.Core.Formatos.OgrExterno.Transformar(4674, 31982, new System.Collections.Generic.List<(double x, double y)> { (-25.43, -49.27) });
+            Assert.Single(r);
+            Assert.Equal(673978.13, r[0].x, 2);
+            Assert.Equal(7186309.49, r[0].y, 2);
+        }
+
         [Fact]
         public void Info_CsvComColunasXY()
         {
