@@ -12,6 +12,7 @@ using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Auth;
 using GalmeRen.VelbeLia.Core.Edicao;
 using GalmeRen.VelbeLia.Core.Models;
+using GalmeRen.VelbeLia.Core.Vegetacao;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -181,6 +182,29 @@ namespace GalmeRen.VelbeLia.Tests
             var fc = await veg.ArvoresAsync(mun.Slug);
             Assert.Contains(fc["features"], f => (long)f["properties"]["fid"] == fid);
             Assert.Contains(await new ArvoreFotoClient(auth).CatalogoAsync(), e => e.Id == "ipe-amarelo");
+        }
+
+        [Fact]
+        public async Task CatalogoRs_BaixadoDoPortalIndicaEspeciesDoMunicipioEMontaAFicha()
+        {
+            var cli = new ArvoreFotoClient(await Entrar());
+            string pasta = Path.Combine(Path.GetTempPath(), "catrs-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                await CatalogoRs.BaixarAsync(cli.BaixarSemCacheAsync, _portal.Url, pasta, true, null);
+                var cat = CatalogoRs.Ler(pasta);
+                var mu = cat.MunicipioDe("vila-verde");
+
+                // A araucária (só Floresta Ombrófila Mista) não é indicada para Vila Verde.
+                Assert.Equal(new[] { "pitangueira", "ipe-amarelo", "corticeira-do-banhado" },
+                    cat.Filtrar(new FiltroRs(), mu).Select(x => x.f.Slug));
+                var ipe = cat.FichaPorSlug("ipe-amarelo");
+                Assert.Equal("ipe-amarelo", (string)cat.ModeloPara(ipe).Especie["id"]);
+                string html = FichaRsHtml.Html(cat, ipe, mu, false, rel => rel);
+                Assert.Contains("Aderência à região de <b>Vila Verde</b>: 60%", html);
+                Assert.Contains(WebUtility.HtmlEncode("Floresta Estacional Decidual; Floresta Ombrófila Mista"), html);
+            }
+            finally { if (Directory.Exists(pasta)) Directory.Delete(pasta, true); }
         }
 
         [Fact]
