@@ -148,8 +148,9 @@ public static class EntityFactory
                 var def2 = (RasterImageDef)tr.GetObject(defId, OpenMode.ForWrite);
                 foreach (var ori in orientacoes)
                 {
-                    var raster = new RasterImage { ImageDefId = defId, Layer = camada };
+                    var raster = new RasterImage { ImageDefId = defId };
                     raster.SetDatabaseDefaults();
+                    raster.Layer = camada;
                     raster.ShowImage = true;
                     raster.DisplayOptions = ImageDisplayOptions.Show | ImageDisplayOptions.Transparent;
                     raster.Orientation = ori;

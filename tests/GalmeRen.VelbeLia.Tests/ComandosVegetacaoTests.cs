@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
+using GalmeRen.VelbeLia.Core.Georef;
+using GalmeRen.VelbeLia.ZWCAD;
+using GalmeRen.VelbeLia.ZWCAD.Entidades;
+using GalmeRen.VelbeLia.ZWCAD.Ui;
+using Xunit;
+
+namespace GalmeRen.VelbeLia.Tests
+{
+    /// <summary>Os comandos de vegetação, árvores, sistema de coordenadas e cache, do ponto logo depois da guarda.</summary>
+    public class ComandosVegetacaoTests : IDisposable
+    {
+        private readonly string _pasta = Path.Combine(Path.GetTempPath(), "velbelia_veg_" + Guid.NewGuid().ToString("N"));
+
+        public ComandosVegetacaoTests() { Directory.CreateDirectory(_pasta); }
+
+        public void Dispose() { try { Directory.Delete(_pasta, true); } catch { } }
+
+        private static Document AbrirDesenho()
+        {
+            DocumentCollection docs = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager;
+            Document doc = docs.Adicionar(new Database(true, false), "Desenho" + Guid.NewGuid().ToString("N") + ".dwg");
+            docs.MdiActiveDocument = doc;
+            return doc;
+        }
+
+        private static List<Entity> ModelSpace(Database db, Transaction tr)
+        {
+            var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+            return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
+        }
+
+        // Um DXF de árvore (tronco e copa) gerado pelo próprio plug-in a partir de um OBJ.
+        private string DxfArvore(string nome)
+        {
+            string obj = Path.Combine(_pasta, nome + ".obj");
+            File.WriteAllText(obj, "v -0.1 0 0\nv 0.1 0 0\nv 0.1 1 0\nv -0.1 1 0\nv -1 1 0\nv 1 1 0\nv 0 2 0\n" +
+                "usemtl Bark\nf 1 2 3 4\nusemtl Leaves\nf 5 6 7\n");
+            string dxf = Path.Combine(_pasta, nome + ".dxf");
+            Assert.NotNull(ArvoreObj.GerarDxf(obj, dxf, 1, 0, 0, 0, out _));
+            return dxf;
+        }
+
+        [Fact]
+        public void GmPlanta_FotoViraDuasFacesCruzadasNaCamadaDaVegetacao()
+        {
+            Document doc = AbrirDesenho();
+            string png = Path.Combine(_pasta, "ipe__h8.png");
+            using (var bmp = new Bitmap(200, 100)) bmp.Save(png, ImageFormat.Png);
+
+            EntityFactory.InserirBillboard(png, new Point3d(10, 20, 5), 3, "GEOM_VEGETACAO");
+
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var faces = ModelSpace(doc.Database, tr).Cast<RasterImage>().ToList();
+                Assert.Equal(2, faces.Count);
+                Assert.All(faces, f => Assert.Equal("GEOM_VEGETACAO", f.Layer));
+                Assert.Equal(faces[0].ImageDefId, faces[1].ImageDefId);
+                Assert.Equal(new Point3d(7, 20, 5), faces[0].Orientation.Origin);
+                Assert.Equal(new Vector3d(0, 6, 0), faces[1].Orientation.Xaxis);
+                Assert.Equal(new Vector3d(0, 0, 3), faces[1].Orientation.Yaxis);
+            }
+        }
+
+        [Fact]
+        public void GmVeg_EspecieEscolhidaNaPaletaEPlantadaComFicha()
+        {
+            Document doc = AbrirDesenho();
+            string dxf = DxfArvore("ipe");
+            Directory.CreateDirectory(Path.Combine(_pasta, "dxf"));
+            File.Move(dxf, Path.Combine(_pasta, "dxf", "ipe.dxf"));
+            VegBiblioteca.EscreverCatalogo(_pasta, new List<EspecieVeg>
+            {
+                new EspecieVeg { Id = "ipe-roxo", NomeComum = "Ipê-roxo", PorteM = 12, Arquivo = "dxf/ipe.dxf" }
+            });
+            VegBiblioteca bib = VegBiblioteca.Carregar(_pasta, out _);
+
+            TelaTeste.Rodar(() =>
+            {
+                PaletaVegetacao.Mostrar(bib);
+                Form paleta = System.Windows.Forms.Application.OpenForms.Cast<Form>().Single(f => f is PaletaVegetacao);
+                try
+                {
+                    Control cartao = TelaTeste.Todos(paleta).Single(c => c.GetType().Name == "CartaoVeg");
+                    typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(cartao, new object[] { EventArgs.Empty });
+                }
+                finally { paleta.Close(); }
+                return 0;
+            }, "a paleta");
+
+            Assert.True(PaletaVegetacao.TemSelecao);
+            Assert.Equal("GeoMun_Veg_ipe_roxo", PaletaVegetacao.BlocoSelecionado);
+            using (var plantio = new PlantioArvore(PaletaVegetacao.DxfSelecionado, PaletaVegetacao.BlocoSelecionado))
+            {
+                plantio.Ficha = new FichaPlanta { Especie = "ipe-roxo", NomeComum = "Ipê-roxo", Fid = 42 };
+                plantio.Plantar(doc, new Point3d(100, 200, 0), 1.1, 90, "GEOM_VEGETACAO");
+                plantio.Ficha = null;
+                plantio.Plantar(doc, new Point3d(110, 200, 0), new Scale3d(1, 1, 2), 0, "GEOM_VEGETACAO");
+            }
+
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var refs = ModelSpace(doc.Database, tr).Cast<BlockReference>().ToList();
+                Assert.Equal(2, refs.Count);
+                Assert.Single(refs.Select(r => r.BlockTableRecord).Distinct());
+                Assert.All(refs, r => Assert.Equal("GEOM_VEGETACAO", r.Layer));
+                Assert.Equal(Math.PI / 2, refs[0].Rotation, 9);
+                Assert.Equal(1.1, refs[0].ScaleFactors.Z, 9);
+                Assert.Equal(42, FichaPlanta.Ler(refs[0]).Fid);
+                Assert.Null(FichaPlanta.Ler(refs[1]));
+                var bloco = (BlockTableRecord)tr.GetObject(refs[0].BlockTableRecord, OpenMode.ForRead);
+                Assert.Equal("GeoMun_Veg_ipe_roxo", bloco.Name);
+                Assert.NotEmpty(bloco.Cast<ObjectId>());
+            }
+        }
+
+        [Fact]
+        public void GmSc_CrsFormBuscaPeloCodigoESelecionaOSistema()
+        {
+            var codigo = TelaTeste.Rodar(() =>
+            {
+                using (var form = new CrsForm(31982))
+                {
+                    form.Shown += (s, e) =>
+                    {
+                        TelaTeste.Todos(form).OfType<CampoTexto>().Single().Caixa.Text = "31984";
+                        var relogio = new Timer { Interval = 400 };
+                        relogio.Tick += (s2, e2) =>
+                        {
+                            relogio.Stop();
+                            TelaTeste.Todos(form).OfType<BotaoMetalico>().Single(b => b.Text == "Selecionar").PerformClick();
+                        };
+                        relogio.Start();
+                    };
+                    form.ShowDialog();
+                    return form.Selecionado?.Codigo;
+                }
+            }, "o formulário de sistemas");
+            Assert.Equal(31984, codigo);
+        }
+
+        [Fact]
+        public void GmCache_SalvarTrocaAPastaDoCache()
+        {
+            string antes = PluginApp.Cache.Raiz;
+            string nova = Path.Combine(_pasta, "cache");
+            try
+            {
+                var r = TelaTeste.Rodar(() =>
+                {
+                    using (var form = new CacheForm())
+                    {
+                        form.Shown += (s, e) =>
+                        {
+                            TelaTeste.Todos(form).OfType<CampoTexto>().First().Caixa.Text = nova;
+                            TelaTeste.Todos(form).OfType<BotaoMetalico>().Single(b => b.Text == "Salvar").PerformClick();
+                        };
+                        return form.ShowDialog();
+                    }
+                }, "o gerenciador de cache");
+                Assert.Equal(DialogResult.OK, r);
+                Assert.Equal(nova, PluginApp.Cache.Raiz);
+                Assert.True(Directory.Exists(nova));
+            }
+            finally { PluginApp.Cache.DefinirRaiz(antes); }
+        }
+
+        [Fact]
+        public void GmVegImportar_ImportadorDevolveOsModelosLidosComIdsUnicos()
+        {
+            string a = Path.Combine(_pasta, "ipe.obj"), b = Path.Combine(_pasta, "Ipe.obj"), ruim = Path.Combine(_pasta, "c.obj");
+            string tri = "v 0 0 0\nv 1 0 0\nv 0 3 0\nusemtl Leaf\nf 1 2 3\n";
+            File.WriteAllText(a, tri);
+            File.WriteAllText(b, tri);
+            File.WriteAllText(ruim, "isto não é um obj\n");
+
+            var sel = TelaTeste.Rodar(() =>
+            {
+                using (var form = new ImportadorVegetacaoForm(new[] { a, b, ruim }))
+                {
+                    form.Shown += (s, e) =>
+                    {
+                                                TelaTeste.Todos(form).OfType<BotaoMetalico>().First(x => x.Text.StartsWith("Converter")).PerformClick();
+                    };
+                    form.ShowDialog();
+                    return form.Selecionados.ToList();
+                }
+            }, "o importador");
+
+            Assert.Equal(new[] { "ipe", "ipe_2" }, sel.Select(s => s.Id));
+            Assert.All(sel, s => Assert.Equal(3, s.Modelo.AlturaModelo, 6));
+        }
+    }
+}
