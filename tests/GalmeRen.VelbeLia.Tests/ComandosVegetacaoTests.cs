@@ -9,7 +9,13 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
+using System.Net.Http;
+using System.Threading.Tasks;
+using GalmeRen.VelbeLia.Core.Api;
+using GalmeRen.VelbeLia.Core.Auth;
+using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.Core.Georef;
+using Newtonsoft.Json.Linq;
 using GalmeRen.VelbeLia.ZWCAD;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
@@ -18,11 +24,19 @@ using Xunit;
 namespace GalmeRen.VelbeLia.Tests
 {
     /// <summary>Os comandos de vegetação, árvores, sistema de coordenadas e cache, do ponto logo depois da guarda.</summary>
-    public class ComandosVegetacaoTests : IDisposable
+    public class ComandosVegetacaoTests : IDisposable, IClassFixture<PortalTests.PortalLocal>
     {
         private readonly string _pasta = Path.Combine(Path.GetTempPath(), "velbelia_veg_" + Guid.NewGuid().ToString("N"));
+        private readonly PortalTests.PortalLocal _portal;
 
-        public ComandosVegetacaoTests() { Directory.CreateDirectory(_pasta); }
+        public ComandosVegetacaoTests(PortalTests.PortalLocal portal) { _portal = portal; Directory.CreateDirectory(_pasta); }
+
+        private async Task<GeoNodeAuthClient> Entrar()
+        {
+            var auth = new GeoNodeAuthClient(UrlHelper.Normalizar(_portal.Url));
+            await auth.LoginAsync("velbelia-cad-plugin", "ana", "segredo");
+            return auth;
+        }
 
         public void Dispose() { try { Directory.Delete(_pasta, true); } catch { } }
 
@@ -199,6 +213,51 @@ namespace GalmeRen.VelbeLia.Tests
 
             Assert.Equal(new[] { "ipe", "ipe_2" }, sel.Select(s => s.Id));
             Assert.All(sel, s => Assert.Equal(3, s.Modelo.AlturaModelo, 6));
+        }
+
+        [Fact]
+        public async Task GmVegWeb_ArvoreDoPortalViraOBlocoDaEspecieNaAlturaEComFid()
+        {
+            Document doc = AbrirDesenho();
+            var auth = await Entrar();
+            var veg = new VegetacaoClient(auth);
+            var mun = (await veg.MunicipiosAsync()).Single();
+            double lon = (mun.Bbox[0] + mun.Bbox[2]) / 2, lat = (mun.Bbox[1] + mun.Bbox[3]) / 2;
+            var arvore = new JObject
+            {
+                ["type"] = "Feature",
+                ["geometry"] = new JObject { ["type"] = "Point", ["coordinates"] = new JArray(lon, lat) },
+                ["properties"] = new JObject { ["especie"] = "ipe-amarelo", ["altura"] = 12, ["copa"] = 3 },
+            };
+            long fid = (long)(await new ArvoreFotoClient(auth).PublicarArvoresAsync(mun.Slug, new JArray(arvore), null))["inseridos"][0];
+
+            var f = (await veg.ArvoresAsync(mun.Slug))["features"].Single(x => (long)x["properties"]["fid"] == fid);
+            Assert.True(ProjecaoUtm.TentarProjetar(31982, (double)f["geometry"]["coordinates"][0], (double)f["geometry"]["coordinates"][1], out double e, out double n));
+            JToken esp;
+            string glb = Path.Combine(_pasta, "modelo_cad.glb"), dwg = Path.Combine(_pasta, "bloco.dwg");
+            using (var http = new HttpClient())
+            {
+                esp = JObject.Parse(await http.GetStringAsync(_portal.Url + "/vegetacao/catalogo.json"))["especies"].Single(x => (string)x["id"] == "ipe-amarelo");
+                File.WriteAllBytes(glb, await http.GetByteArrayAsync(_portal.Url + "/vegetacao/" + Uri.EscapeDataString((string)esp["glb_cad"])));
+            }
+            BlocoVegBuilder.Construir(ConversorVegetacao.Ler(glb, 'Y'), (double)esp["porte_m"], dwg, Path.Combine(_pasta, "thumb.png"));
+            using (var plantio = new PlantioArvore(dwg, VegBiblioteca.BlocoDe(new EspecieVeg { Id = "ipe-amarelo" })))
+            {
+                plantio.Ficha = new FichaPlanta { Especie = "ipe-amarelo", Fid = (long)f["properties"]["fid"], Municipio = mun.Slug };
+                plantio.Plantar(doc, new Point3d(e, n, 0), new Scale3d(0.5, 0.5, (double)f["properties"]["altura"] / (double)esp["porte_m"]), 0, "GEOM_VEGETACAO_PORTAL");
+            }
+
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var br = ModelSpace(doc.Database, tr).Cast<BlockReference>().Single();
+                Assert.Equal(fid, FichaPlanta.Ler(br).Fid);
+                var bloco = (BlockTableRecord)tr.GetObject(br.BlockTableRecord, OpenMode.ForRead);
+                var malhas = bloco.Cast<ObjectId>().Select(id => tr.GetObject(id, OpenMode.ForRead)).OfType<SubDMesh>().ToList();
+                Assert.NotEmpty(malhas);
+                // O bloco tem o porte do catálogo (8 m); a árvore de 12 m sobe 1,5×.
+                Assert.Equal(8, malhas.SelectMany(m => m.Vertices.Cast<Point3d>()).Max(p => p.Z), 6);
+                Assert.Equal(1.5, br.ScaleFactors.Z, 9);
+            }
         }
     }
 }
