@@ -244,7 +244,7 @@ namespace GalmeRen.VelbeLia.Tests
             using (var plantio = new PlantioArvore(dwg, VegBiblioteca.BlocoDe(new EspecieVeg { Id = "ipe-amarelo" })))
             {
                 plantio.Ficha = new FichaPlanta { Especie = "ipe-amarelo", Fid = (long)f["properties"]["fid"], Municipio = mun.Slug };
-                plantio.Plantar(doc, new Point3d(e, n, 0), new Scale3d(0.5, 0.5, (double)f["properties"]["altura"] / (double)esp["porte_m"]), 0, "GEOM_VEGETACAO_PORTAL");
+                plantio.Plantar(doc, new Point3d(e, n, 0), new Scale3d(0.5, 0.5, (double)f["properties"]["altura"] / (double)esp["porte_m"]), 0, "GEOM_VEG_PORTAL");
             }
 
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
@@ -258,6 +258,24 @@ namespace GalmeRen.VelbeLia.Tests
                 Assert.Equal(8, malhas.SelectMany(m => m.Vertices.Cast<Point3d>()).Max(p => p.Z), 6);
                 Assert.Equal(1.5, br.ScaleFactors.Z, 9);
             }
+        }
+
+        [Fact]
+        public async Task GmCadArvores_CadastroDoPortalVoltaAosPontosDoDesenho()
+        {
+            var veg = new VegetacaoClient(await Entrar());
+
+            var cam = Assert.Single(await veg.CadastroCamadasAsync());
+            var gj = await veg.CadastroArvoresAsync(cam.Camada);
+
+            Assert.Equal("vila-verde", cam.Municipio);
+            var pontos = ((JArray)gj["features"]).Select(f =>
+            {
+                var c = (JArray)f["geometry"]["coordinates"];
+                Assert.True(ProjecaoUtm.TentarProjetar(31982, (double)c[0], (double)c[1], out double e, out double n));
+                return ((string)f["properties"]["nome_cientifico"], Math.Round(e, 2), Math.Round(n, 2));
+            }).ToList();
+            Assert.Equal(new[] { ("Handroanthus albus", 480032.0, 6670030.0), ("Schinus terebinthifolia", 480012.0, 6670034.0) }, pontos);
         }
     }
 }
