@@ -277,5 +277,42 @@ namespace GalmeRen.VelbeLia.Tests
             }).ToList();
             Assert.Equal(new[] { ("Handroanthus albus", 480032.0, 6670030.0), ("Schinus terebinthifolia", 480012.0, 6670034.0) }, pontos);
         }
+
+        [Fact]
+        public async Task GmPlantas_EspecieDoServidorInseridaTrazOBlocoNoPorte()
+        {
+            var cli = new ArvoreFotoClient(await Entrar(), null);
+            string pasta = Path.Combine(_pasta, "vegetacao-portal");
+            Directory.CreateDirectory(pasta);
+
+            var (r, esp, dwg, status) = TelaTeste.Rodar(() =>
+            {
+                using (var frm = new CatalogoVegetacaoForm(cli, pasta, _portal.Url) { AbaInicial = 0 })
+                {
+                    var lista = TelaTeste.Todos(frm).OfType<ListView>().First(l => l.Columns.Count > 0 && l.Columns[0].Text == "Nome comum");
+                    var limite = DateTime.UtcNow.AddSeconds(20);
+                    var relogio = new Timer { Interval = 100 };
+                    relogio.Tick += (s, e) =>
+                    {
+                        if (lista.Items.Count == 0 && DateTime.UtcNow < limite) return;
+                        relogio.Stop();
+                        if (lista.Items.Count > 0) lista.Items[0].Selected = true;
+                        lista.Parent.Controls.OfType<BotaoMetalico>().Single(b => b.Text == "Inserir no desenho").PerformClick();
+                    };
+                    frm.Shown += (s, e) => relogio.Start();
+                    var fechar = new Timer { Interval = 20000 };
+                    fechar.Tick += (s, e) => { fechar.Stop(); frm.Close(); };
+                    fechar.Start();
+                    var dr = frm.ShowDialog();
+                    relogio.Dispose(); fechar.Dispose();
+                    return (dr, frm.Escolhida, frm.DwgEscolhido, string.Join(" | ", TelaTeste.Todos(frm).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
+                }
+            }, "o gerenciador de plantas");
+
+            Assert.True(r == DialogResult.OK, status);
+            Assert.Equal("ipe-amarelo", esp.Id);
+            Assert.Equal(8, esp.PorteM);
+            Assert.True(File.Exists(dwg), dwg);
+        }
     }
 }

@@ -27,7 +27,7 @@ public partial class CatalogoVegetacaoForm : FormularioMetalico
         {
             _local.Items.Add(e);
             if (_fFav.Checked && e.Favorita != true) continue; // filtro Favoritas
-            var foto = Path.Combine(_pasta, (e.Thumbnail ?? "").Replace('/', '\\'));
+            var foto = Path.Combine(_pasta, (e.Thumbnail ?? "").Replace('/', Path.DirectorySeparatorChar));
             var chave = "local:" + e.Id;
             // The image key is "local:" plus the Id. A key that already exists is never replaced
             // here, so each thumbnail is loaded once. An unreadable file is ignored and the row
@@ -98,7 +98,7 @@ public partial class CatalogoVegetacaoForm : FormularioMetalico
     void Inserir()
     {
         if (Sel(_lvLocal) is not EspecieVeg esp) { _stLocal.Text = "Escolha uma espécie na lista."; return; }
-        var dwg = Path.Combine(_pasta, esp.Arquivo.Replace('/', '\\'));
+        var dwg = Path.Combine(_pasta, esp.Arquivo.Replace('/', Path.DirectorySeparatorChar));
         if (!File.Exists(dwg)) { _stLocal.Text = "O bloco desta espécie não está na pasta: baixe de novo."; return; }
         Modo = (ModoPlantio)_modo.SelectedIndex;
         if (Modo != ModoPlantio.Pontos)

@@ -58,7 +58,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         private async Task<EspecieVeg> ModeloNoPc(EspecieServidor e)
         {
             var local = LerLocal().FirstOrDefault(x => x.Id == e.Id);
-            string? dwg = local == null ? null : Path.Combine(_pasta, local.Arquivo.Replace('/', '\\'));
+            string? dwg = local == null ? null : Path.Combine(_pasta, local.Arquivo.Replace('/', Path.DirectorySeparatorChar));
             // O glb_kb gravado na ficha em disco, pra saber se o portal trocou o modelo.
             string? kb = null;
             try { string f = Path.Combine(PastaDaEspecie(_pasta, e.Id), "ficha.json");
@@ -187,7 +187,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             // The form may have closed during the download; setting results on a disposed form
             // would fail.
             if (IsDisposed) return;
-            string dwg = Path.Combine(_pasta, ch.Arquivo.Replace('/', '\\'));
+            string dwg = Path.Combine(_pasta, ch.Arquivo.Replace('/', Path.DirectorySeparatorChar));
             if (!File.Exists(dwg)) { _stRs.Text = "O bloco do modelo não está na pasta: clique em Atualizar e tente de novo."; return; }
             Modo = modo;
             Espacamento = esp;

@@ -156,7 +156,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             }
             catch (Exception ex) { _stServ.Text = "Não baixou o modelo 3D: " + ex.Message; return; }
             if (IsDisposed) return;
-            string dwg = Path.Combine(_pasta, ch.Arquivo.Replace('/', '\\'));
+            string dwg = Path.Combine(_pasta, ch.Arquivo.Replace('/', Path.DirectorySeparatorChar));
             if (!File.Exists(dwg)) { _stServ.Text = "O bloco do modelo não está na pasta: clique em Atualizar lista e tente de novo."; return; }
             Modo = Comandos.ModoPlantio.Pontos;
             Escolhida = ch;
