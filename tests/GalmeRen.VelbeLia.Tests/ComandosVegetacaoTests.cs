@@ -15,6 +15,8 @@ using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Auth;
 using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.Core.Georef;
+using GalmeRen.VelbeLia.Core.Models;
+using GalmeRen.VelbeLia.Core.Vegetacao;
 using Newtonsoft.Json.Linq;
 using GalmeRen.VelbeLia.ZWCAD;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
@@ -278,41 +280,59 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.Equal(new[] { ("Handroanthus albus", 480032.0, 6670030.0), ("Schinus terebinthifolia", 480012.0, 6670034.0) }, pontos);
         }
 
-        [Fact]
-        public async Task GmPlantas_EspecieDoServidorInseridaTrazOBlocoNoPorte()
+        // O gerenciador de plantas aberto na aba dada: espera a espécie aparecer numa lista, escolhe-a e clica
+        // "Inserir no desenho" ao lado dela, como o usuário faz; devolve o formulário já fechado e os textos dele.
+        private async Task<(CatalogoVegetacaoForm frm, DialogResult r, string textos)> InserirPeloGerenciador(int aba, Func<object, bool> especie)
         {
             var cli = new ArvoreFotoClient(await Entrar(), null);
             string pasta = Path.Combine(_pasta, "vegetacao-portal");
             Directory.CreateDirectory(pasta);
-
-            var (r, esp, dwg, status) = TelaTeste.Rodar(() =>
+            return TelaTeste.Rodar(() =>
             {
-                using (var frm = new CatalogoVegetacaoForm(cli, pasta, _portal.Url) { AbaInicial = 0 })
+                var frm = new CatalogoVegetacaoForm(cli, pasta, _portal.Url) { AbaInicial = aba, MunicipioInicial = "vila-verde" };
+                var limite = DateTime.UtcNow.AddSeconds(20);
+                var relogio = new Timer { Interval = 100 };
+                relogio.Tick += (s, e) =>
                 {
-                    var lista = TelaTeste.Todos(frm).OfType<ListView>().First(l => l.Columns.Count > 0 && l.Columns[0].Text == "Nome comum");
-                    var limite = DateTime.UtcNow.AddSeconds(20);
-                    var relogio = new Timer { Interval = 100 };
-                    relogio.Tick += (s, e) =>
-                    {
-                        if (lista.Items.Count == 0 && DateTime.UtcNow < limite) return;
-                        relogio.Stop();
-                        if (lista.Items.Count > 0) lista.Items[0].Selected = true;
-                        lista.Parent.Controls.OfType<BotaoMetalico>().Single(b => b.Text == "Inserir no desenho").PerformClick();
-                    };
-                    frm.Shown += (s, e) => relogio.Start();
-                    var fechar = new Timer { Interval = 20000 };
-                    fechar.Tick += (s, e) => { fechar.Stop(); frm.Close(); };
-                    fechar.Start();
-                    var dr = frm.ShowDialog();
-                    relogio.Dispose(); fechar.Dispose();
-                    return (dr, frm.Escolhida, frm.DwgEscolhido, string.Join(" | ", TelaTeste.Todos(frm).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
-                }
+                    var item = TelaTeste.Todos(frm).OfType<ListView>().SelectMany(l => l.Items.Cast<ListViewItem>()).FirstOrDefault(i => especie(i.Tag));
+                    if (item == null && DateTime.UtcNow < limite) return;
+                    relogio.Stop();
+                    if (item == null) { frm.Close(); return; }
+                    item.Selected = true;
+                    TelaTeste.Todos(item.ListView.Parent).OfType<BotaoMetalico>().First(b => b.Text == "Inserir no desenho").PerformClick();
+                };
+                frm.Shown += (s, e) => relogio.Start();
+                var fechar = new Timer { Interval = 20000 };
+                fechar.Tick += (s, e) => { fechar.Stop(); frm.Close(); };
+                fechar.Start();
+                var dr = frm.ShowDialog();
+                relogio.Dispose(); fechar.Dispose(); frm.Dispose();
+                return (frm, dr, string.Join(" | ", TelaTeste.Todos(frm).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
             }, "o gerenciador de plantas");
+        }
 
-            Assert.True(r == DialogResult.OK, status);
-            Assert.Equal("ipe-amarelo", esp.Id);
-            Assert.Equal(8, esp.PorteM);
-            Assert.True(File.Exists(dwg), dwg);
+        [Fact]
+        public async Task GmPlantas_EspecieDoServidorInseridaTrazOBlocoNoPorte()
+        {
+            var (frm, r, textos) = await InserirPeloGerenciador(0, t => (t as EspecieServidor)?.Id == "ipe-amarelo");
+
+            Assert.True(r == DialogResult.OK, textos);
+            Assert.Equal("ipe-amarelo", frm.Escolhida.Id);
+            Assert.Equal(8, frm.AlturaEscolhida);
+            Assert.True(File.Exists(frm.DwgEscolhido), frm.DwgEscolhido);
+        }
+
+        [Fact]
+        public async Task GmEspeciesRs_FichaDoRsInseridaComOModeloDoPortalEAMediaDaFicha()
+        {
+            var (frm, r, textos) = await InserirPeloGerenciador(4, t => (t as FichaRs)?.Slug == "ipe-amarelo");
+
+            Assert.True(r == DialogResult.OK, textos);
+            Assert.Equal("ipe-amarelo", frm.FichaEscolhida.Slug);
+            Assert.NotNull(frm.CatalogoRs);
+            Assert.Equal("ipe-amarelo", frm.Escolhida.Id);
+            Assert.Equal(frm.FichaEscolhida.AlturaMedia ?? 8, frm.AlturaEscolhida);
+            Assert.True(File.Exists(frm.DwgEscolhido), frm.DwgEscolhido);
         }
     }
 }
