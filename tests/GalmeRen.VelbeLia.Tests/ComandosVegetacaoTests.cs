@@ -56,14 +56,20 @@ namespace GalmeRen.VelbeLia.Tests
             return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
         }
 
-        // Um DXF de árvore (tronco e copa) gerado pelo próprio plug-in a partir de um OBJ.
-        private string DxfArvore(string nome)
+        // Uma árvore em OBJ: tronco e copa, Y para cima.
+        private string ObjArvore(string nome)
         {
             string obj = Path.Combine(_pasta, nome + ".obj");
             File.WriteAllText(obj, "v -0.1 0 0\nv 0.1 0 0\nv 0.1 1 0\nv -0.1 1 0\nv -1 1 0\nv 1 1 0\nv 0 2 0\n" +
                 "usemtl Bark\nf 1 2 3 4\nusemtl Leaves\nf 5 6 7\n");
+            return obj;
+        }
+
+        // Um DXF de árvore gerado pelo próprio plug-in a partir do OBJ.
+        private string DxfArvore(string nome)
+        {
             string dxf = Path.Combine(_pasta, nome + ".dxf");
-            Assert.NotNull(ArvoreObj.GerarDxf(obj, dxf, 1, 0, 0, 0, out _));
+            Assert.NotNull(ArvoreObj.GerarDxf(ObjArvore(nome), dxf, 1, 0, 0, 0, out _));
             return dxf;
         }
 
@@ -333,6 +339,65 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.Equal("ipe-amarelo", frm.Escolhida.Id);
             Assert.Equal(frm.FichaEscolhida.AlturaMedia ?? 8, frm.AlturaEscolhida);
             Assert.True(File.Exists(frm.DwgEscolhido), frm.DwgEscolhido);
+        }
+
+        [Fact]
+        public void GmArvore_MalhasDaArvoreGanhamUmMaterialPorCorUmaVezSo()
+        {
+            Document doc = AbrirDesenho();
+            string dxf = Path.Combine(_pasta, "geomun_arvore.dxf");
+            Assert.NotNull(ArvoreObj.GerarDxf(ObjArvore("arvore"), dxf, 1, 50, 60, 0, out _));
+            EntityFactory.InserirDxf(dxf, new GeorefTransform(), "GEOM_ARVORE", true);
+
+            var (entidades, materiais) = MaterialCores.Aplicar("GEOM_ARVORE");
+
+            Assert.Equal((0, 0), MaterialCores.Aplicar("GEOM_ARVORE"));
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var malhas = ModelSpace(doc.Database, tr).Where(e => e.Layer.StartsWith("GEOM_ARVORE")).ToList();
+                Assert.Equal(malhas.Count, entidades);
+                Assert.Equal(malhas.Select(m => m.Color.ColorValue.ToArgb()).Distinct().Count(), materiais);
+                var dic = (DBDictionary)tr.GetObject(doc.Database.MaterialDictionaryId, OpenMode.ForRead);
+                Assert.All(malhas, m =>
+                {
+                    var c = m.Color.ColorValue;
+                    Assert.Equal(MaterialCores.Prefixo + ((c.R << 16) | (c.G << 8) | c.B).ToString("X6"), m.Material);
+                    Assert.True(dic.Contains(m.Material));
+                });
+            }
+        }
+
+        [Fact]
+        public void GmPlantasInv_InventarioMostraOTotalEExportaNoArquivoDoDesenho()
+        {
+            var gravados = new List<string>();
+            var textos = TelaTeste.Rodar(() =>
+            {
+                using (var dlg = new InventarioPlantasForm(new List<(string, string, string, int, double, double)>
+                {
+                    ("ipê-amarelo", "Handroanthus albus", "nativa", 3, 10, 6),
+                    ("aroeira", "Schinus terebinthifolia", "nativa", 2, 5, 4)
+                }))
+                {
+                    dlg.BaseArquivo = Path.Combine(_pasta, "praca");
+                    dlg.ExportarCsv = a => gravados.Add(a);
+                    dlg.ExportarGeoJson = a => { gravados.Add(a); return "1 planta(s) sem coordenada geográfica"; };
+                    dlg.Shown += (s, e) =>
+                    {
+                        var botoes = TelaTeste.Todos(dlg).OfType<BotaoMetalico>().ToList();
+                        botoes.Single(b => b.Text == "Exportar CSV").PerformClick();
+                        botoes.Single(b => b.Text == "Exportar GeoJSON").PerformClick();
+                        dlg.Close();
+                    };
+                    dlg.ShowDialog();
+                    var total = TelaTeste.Todos(dlg).OfType<ListView>().Single().Items.Cast<ListViewItem>().Last();
+                    return (total.SubItems[0].Text + " " + total.SubItems[3].Text, TelaTeste.Todos(dlg).OfType<Label>().Last(l => l.Text.StartsWith("Gravado")).Text);
+                }
+            }, "o inventário");
+
+            Assert.Equal("TOTAL 5", textos.Item1);
+            Assert.Equal(new[] { Path.Combine(_pasta, "praca-inventario.csv"), Path.Combine(_pasta, "praca-plantas.geojson") }, gravados);
+            Assert.Equal("Gravado: " + Path.Combine(_pasta, "praca-plantas.geojson") + " · 1 planta(s) sem coordenada geográfica", textos.Item2);
         }
     }
 }
