@@ -399,5 +399,30 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.Equal(new[] { Path.Combine(_pasta, "praca-inventario.csv"), Path.Combine(_pasta, "praca-plantas.geojson") }, gravados);
             Assert.Equal("Gravado: " + Path.Combine(_pasta, "praca-plantas.geojson") + " · 1 planta(s) sem coordenada geográfica", textos.Item2);
         }
+
+        [Fact]
+        public async Task GmPlantasPublicar_PlantaJaPublicadaAtualizaPeloFidSemDuplicar()
+        {
+            var auth = await Entrar();
+            var cli = new ArvoreFotoClient(auth);
+            var veg = new VegetacaoClient(auth);
+            var mun = (await veg.MunicipiosAsync()).Single();
+            JObject Planta(double altura) => new JObject
+            {
+                ["type"] = "Feature",
+                ["geometry"] = new JObject { ["type"] = "Point", ["coordinates"] = new JArray(mun.Bbox[0] + 0.001, mun.Bbox[1] + 0.001) },
+                ["properties"] = new JObject { ["especie"] = "ipe-amarelo", ["altura"] = altura, ["situacao"] = "existente" },
+            };
+            long fid = (long)(await cli.PublicarArvoresAsync(mun.Slug, new JArray(Planta(6)), null))["inseridos"][0];
+            var atualizada = Planta(9);
+            atualizada["id"] = fid;
+
+            var r = await cli.PublicarArvoresAsync(mun.Slug, new JArray(), new JArray(atualizada));
+
+            Assert.Empty((JArray)r["inseridos"]);
+            Assert.Equal(1, (int)r["alterados"]);
+            var f = Assert.Single((await veg.ArvoresAsync(mun.Slug))["features"], x => (long)x["properties"]["fid"] == fid);
+            Assert.Equal(9, (double)f["properties"]["altura"]);
+        }
     }
 }
