@@ -4,23 +4,23 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using System.Net.Http;
-using System.Threading.Tasks;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Auth;
 using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.Core.Vegetacao;
-using Newtonsoft.Json.Linq;
 using GalmeRen.VelbeLia.ZWCAD;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace GalmeRen.VelbeLia.Tests
@@ -312,8 +312,10 @@ namespace GalmeRen.VelbeLia.Tests
                 fechar.Tick += (s, e) => { fechar.Stop(); frm.Close(); };
                 fechar.Start();
                 var dr = frm.ShowDialog();
-                relogio.Dispose(); fechar.Dispose(); frm.Dispose();
-                return (frm, dr, string.Join(" | ", TelaTeste.Todos(frm).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
+                relogio.Dispose(); fechar.Dispose();
+                string textos = string.Join(" | ", TelaTeste.Todos(frm).OfType<Label>().Select(l => l.Text).Where(t => t != ""));
+                frm.Dispose();
+                return (frm, dr, textos);
             }, "o gerenciador de plantas");
         }
 
