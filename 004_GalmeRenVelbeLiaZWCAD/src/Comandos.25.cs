@@ -65,6 +65,9 @@ public partial class Comandos
             int nTrM = 0, nTrN = 0;
             Func<Bbox, Task<string>> baixarBloco = async b =>
             {
+                // ObterMalha only reads the cache: a block it lacks is cut on the server and kept there.
+                if (PluginApp.Cache.BuscarContida(ns3d, "mesh", b, parametros) == null)
+                    return PluginApp.Cache.GuardarMesh(ns3d, b, await PluginApp.Api.ObterMalhaAsync(ds, b, detalhe, alvoM, null, null), parametros);
                 var (bc, _) = await PluginApp.Cache.ObterMalha(ns3d, new AoiBbox(b.MinX, b.MinY, b.MaxX, b.MaxY), alvoM, parametros);
                 return bc;
             };
@@ -147,6 +150,15 @@ public partial class Comandos
             var paramNuvem = ParamNuvem(munNuvem);
             Func<Bbox, Task<string>> baixarNuvemCor = async b =>
             {
+                // Same for the colour cloud: a block the cache lacks is cut on the server and kept there.
+                if (PluginApp.Cache.BuscarContida(ns3d, "nuvem", b, paramNuvem) == null)
+                {
+                    Job j = await PluginApp.Api.RecorteNuvemAsync(munNuvem, b, "laz");
+                    j = await PluginApp.Api.AguardarJobAsync(j.JobId, null, System.Threading.CancellationToken.None, 1500, VigiaJobMs);
+                    string dest = ComNuvem(PluginApp.Cache.CaminhoPara(ns3d, "nuvem", b, ".las"), munNuvem);
+                    await BaixarNuvemAsync(j, dest);
+                    PluginApp.Cache.Registrar(ns3d, dest, b, "nuvem", paramNuvem);
+                }
                 var (bc, _) = await PluginApp.Cache.ObterNuvem(ns3d, new AoiBbox(b.MinX, b.MinY, b.MaxX, b.MaxY), paramNuvem);
                 return bc;
             };

@@ -1,5 +1,5 @@
 // Stand-in for the Delivery API's output writers: GeoTIFF (uncompressed RGBA with GeoKeys),
-// LAS 1.2 point clouds, R12 DXF (3DFACE meshes, contour LINEs) and zip packages.
+// LAS 1.2 point clouds, DXF (MESH meshes, contour LINEs) and zip packages.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -146,22 +146,31 @@ namespace GalmeRen.VelbeLia.Stubs.Portal
 
         private static string N(double v) => v.ToString("0.####", Inv);
 
-        /// <summary>DXF R12 só com ENTITIES: um 3DFACE por triângulo (o 4º vértice repete o 3º).</summary>
-        public static byte[] Dxf3dFaces(List<double[][]> triangulos, string camada)
+        /// <summary>DXF só com ENTITIES: uma MESH com os triângulos (vértices em comum uma vez só), como o plug-in lê a malha.</summary>
+        public static byte[] DxfMesh(List<double[][]> triangulos, string camada)
         {
-            var sb = new StringBuilder("0\nSECTION\n2\nENTITIES\n");
+            var indice = new Dictionary<string, int>();
+            var vertices = new StringBuilder();
+            var faces = new List<int>();
             foreach (var t in triangulos)
             {
-                sb.Append("0\n3DFACE\n8\n").Append(camada).Append('\n');
-                for (int k = 0; k < 4; k++)
+                faces.Add(3);
+                foreach (var v in t)
                 {
-                    var v = t[Math.Min(k, 2)];
-                    sb.Append(10 + k).Append('\n').Append(N(v[0])).Append('\n')
-                      .Append(20 + k).Append('\n').Append(N(v[1])).Append('\n')
-                      .Append(30 + k).Append('\n').Append(N(v[2])).Append('\n');
+                    string chave = N(v[0]) + "\n20\n" + N(v[1]) + "\n30\n" + N(v[2]);
+                    if (!indice.TryGetValue(chave, out int k))
+                    {
+                        indice[chave] = k = indice.Count;
+                        vertices.Append("10\n").Append(chave).Append('\n');
+                    }
+                    faces.Add(k);
                 }
             }
-            sb.Append("0\nENDSEC\n0\nEOF\n");
+            var sb = new StringBuilder("0\nSECTION\n2\nENTITIES\n");
+            sb.Append("0\nMESH\n8\n").Append(camada).Append("\n71\n2\n72\n0\n91\n0\n92\n").Append(indice.Count).Append('\n').Append(vertices);
+            sb.Append("93\n").Append(faces.Count).Append('\n');
+            foreach (int f in faces) sb.Append("90\n").Append(f).Append('\n');
+            sb.Append("94\n0\n95\n0\n0\nENDSEC\n0\nEOF\n");
             return Encoding.ASCII.GetBytes(sb.ToString());
         }
 

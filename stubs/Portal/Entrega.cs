@@ -393,7 +393,7 @@ namespace GalmeRen.VelbeLia.Stubs.Portal
                 }
             if (triangulos.Count == 0) throw new FalhaTrabalho("nenhuma geometria no recorte (pontos esparsos demais para o detalhe pedido)");
             progresso(70);
-            if (formato == "dxf") return (Arquivos.Dxf3dFaces(triangulos, "MALHA"), "malha_" + r.Municipio + ".dxf");
+            if (formato == "dxf") return (Arquivos.DxfMesh(triangulos, "MALHA"), "malha_" + r.Municipio + ".dxf");
 
             bool semCor = (bool?)r.Corpo["sem_cor"] == true, cinza = (bool?)r.Corpo["cinza"] == true;
             var rasters = _dados.Camadas.Where(c => c.Raster != null).ToList();

@@ -15,9 +15,10 @@ using Xunit;
 
 namespace GalmeRen.VelbeLia.Tests
 {
-    /// <summary>Modelo 3D, nuvem, MDT e superfície: o que os comandos fazem depois da licença.</summary>
+    /// <summary>Modelo 3D, nuvem, MDT e superfície: o que os comandos fazem depois da licença, contra o portal de stubs/Portal.</summary>
     public class Comandos3dTests : IClassFixture<PortalTests.PortalLocal>
     {
+        private const string Camada3d = "Modelo 3D Georreferenciado";
         private readonly PortalTests.PortalLocal _portal;
         public Comandos3dTests(PortalTests.PortalLocal portal) { _portal = portal; }
 
@@ -40,19 +41,31 @@ namespace GalmeRen.VelbeLia.Tests
             }
         }
 
-        private async Task<DeliveryApiClient> Api()
+        private async Task<GeoNodeAuthClient> Entrar()
         {
             var auth = new GeoNodeAuthClient(UrlHelper.Normalizar(_portal.Url));
             await auth.LoginAsync("velbelia-cad-plugin", "ana", "segredo");
-            return new DeliveryApiClient(auth.BaseUrl + "/geopdg-api", auth);
+            return auth;
+        }
+
+        private static DeliveryApiClient Api(GeoNodeAuthClient auth) => new DeliveryApiClient(auth.BaseUrl + "/geopdg-api", auth);
+
+        /// <summary>Malha regular de 10 m com um morro no meio.</summary>
+        private static SuperficieTin Morro(int lado, double pico)
+        {
+            var pts = new List<double[]>();
+            for (int i = 0; i <= lado; i++)
+                for (int j = 0; j <= lado; j++)
+                    pts.Add(new[] { i * 10.0, j * 10.0, (i == lado / 2 && j == lado / 2) ? pico : 5.0 });
+            return SuperficieTin.Construir(pts, 0);
         }
 
         [Fact]
         public async Task GmMdtArea_CurvasGeradasNoServidorEntramNoDesenho()
         {
-            var api = await Api();
+            var api = Api(await Entrar());
             var area = new Bbox { MinX = 480000, MinY = 6670000, MaxX = 480062, MaxY = 6670062 };
-            var job = await api.DerivadoMdtAsync("local", area, 0.5, 0.5, "dxf_curvas");
+            var job = await api.DerivadoMdtAsync("centro", area, 0.5, 0.5, "dxf_curvas");
             job = await api.AguardarJobAsync(job.JobId, null, CancellationToken.None, 100, 30000);
             string destino = Path.Combine(Path.GetTempPath(), "mdt-" + Guid.NewGuid().ToString("N"), "curvas.dxf");
             try
@@ -60,40 +73,131 @@ namespace GalmeRen.VelbeLia.Tests
                 await api.BaixarAsync(job, destino, CancellationToken.None);
                 var doc = AbrirDesenho();
                 EntityFactory.InserirDxf(destino, new GeorefTransform(), "GEOM_MDT_CURVAS_MESTRA", false);
-                var ents = ModelSpace(doc.Database);
-                Assert.NotEmpty(ents);
-                foreach (var e in ents) Console.WriteLine(e.GetType().Name + " " + e.Layer);
+
+                var linhas = ModelSpace(doc.Database).Cast<Line>().ToList();
+                Assert.NotEmpty(linhas);
+                // cada curva na sua cota, e as mestras a cada 5 intervalos
+                Assert.All(linhas, l => Assert.Equal(l.StartPoint.Z, l.EndPoint.Z, 6));
+                Assert.All(linhas, l => Assert.Equal(l.Layer == "CURVAS_MESTRAS", Math.Round(l.StartPoint.Z / 0.5) % 5 == 0));
+                Assert.Contains(linhas, l => l.Layer == "CURVAS");
             }
             finally { if (Directory.Exists(Path.GetDirectoryName(destino))) Directory.Delete(Path.GetDirectoryName(destino), true); }
         }
 
         [Fact]
-        public void Gm3dAgrupar_MalhasDaCamadaViramUmGrupo()
+        public async Task Gm3dArea_MalhaDoServidorColoridaPelaNuvemEntraNoDesenho()
         {
-            var doc = AbrirDesenho();
-            var tin = SuperficieTin.Construir(new List<double[]> { new[] { 0.0, 0, 0 }, new[] { 10.0, 0, 1 }, new[] { 0.0, 10, 2 }, new[] { 10.0, 10, 3 } }, 0);
-            SuperficieBuilder.Desenhar(doc, tin, "Modelo 3D Georreferenciado");
-            SuperficieBuilder.Desenhar(doc, tin, "outra");
-            var r = MalhaEdicao.Agrupar(doc, "Modelo 3D Georreferenciado");
-            Console.WriteLine(r.Mensagem + " " + r.MalhasEntrada);
-            Assert.Equal(1, r.MalhasEntrada);
+            var auth = await Entrar();
+            var api = Api(auth);
+            var ds = (await new GeoNodeCatalogClient(auth).ListarTiles3dAsync()).Single();
+            var area = new Bbox { MinX = 480010, MinY = 6670010, MaxX = 480040, MaxY = 6670040 };
+            string pasta = Path.Combine(Path.GetTempPath(), "m3d-" + Guid.NewGuid().ToString("N"));
+            string dxf = await api.ObterMalhaAsync(ds, area, "alto", 5, null, null);
+            try
+            {
+                var job = await api.RecorteNuvemAsync("centro", area, "laz");
+                job = await api.AguardarJobAsync(job.JobId, null, CancellationToken.None, 100, 30000);
+                string las = await api.BaixarAsync(job, Path.Combine(pasta, "cor.las"), CancellationToken.None);
+                var prep = MalhaVertice.Preparar(dxf, ColoracaoNuvem.MontarGrade(new[] { las }, 0.75), new GeorefTransform());
+                var doc = AbrirDesenho();
+
+                Assert.Equal(1, MalhaVertice.Inserir(prep, Camada3d));
+                var malha = (SubDMesh)Assert.Single(ModelSpace(doc.Database));
+                Assert.Equal(Camada3d, malha.Layer);
+                Assert.True(malha.NumberOfFaces > 0);
+                // a cor vem da nuvem (solo e vegetação), não um cinza único
+                Assert.True(malha.VertexColorArray.Select(c => (c.Red, c.Green, c.Blue)).Distinct().Count() > 1);
+                Assert.All(malha.Vertices.Cast<Autodesk.AutoCAD.Geometry.Point3d>(), p => Assert.InRange(p.X, area.MinX - 5, area.MaxX + 5));
+            }
+            finally { File.Delete(dxf); if (Directory.Exists(pasta)) Directory.Delete(pasta, true); }
         }
 
         [Fact]
-        public void GmSupRecortar_MorroSaiEOBuracoFecha()
+        public async Task GmNuvens_ListaANuvemPublicadaComExtensaoECor()
+        {
+            var nuvens = await Api(await Entrar()).NuvensAsync("local");
+
+            var n = Assert.Single(nuvens);
+            Assert.Equal("centro", n.Municipio);
+            Assert.Equal(100, n.Pontos);
+            Assert.True(n.TemRgb);
+            Assert.True(n.Contem(new Bbox { MinX = 480010, MinY = 6670010, MaxX = 480040, MaxY = 6670040 }));
+            Assert.False(n.Contem(new Bbox { MinX = 480010, MinY = 6670010, MaxX = 480070, MaxY = 6670040 }));
+        }
+
+        [Fact]
+        public void Gm3dAgrupar_MalhasDaCamadaViramUmGrupoSo()
         {
             var doc = AbrirDesenho();
-            var pts = new List<double[]>();
-            for (int i = 0; i <= 6; i++) for (int j = 0; j <= 6; j++) pts.Add(new[] { i * 10.0, j * 10.0, (i == 3 && j == 3) ? 30.0 : 5.0 });
-            var tin = SuperficieTin.Construir(pts, 0);
-            SuperficieBuilder.Desenhar(doc, tin);
-            int antes = tin.Triangulos.Count;
+            var tin = Morro(2, 9);
+            SuperficieBuilder.Desenhar(doc, tin, Camada3d);
+            SuperficieBuilder.Desenhar(doc, tin, "outra");
+            MalhaEdicao.Agrupar(doc, Camada3d);
+
+            var r = MalhaEdicao.Agrupar(doc, Camada3d);
+
+            Assert.Equal(1, r.MalhasEntrada);
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var gd = (DBDictionary)tr.GetObject(doc.Database.GroupDictionaryId, OpenMode.ForRead);
+                var g = (Group)tr.GetObject(gd.GetAt("MODELO3D"), OpenMode.ForRead);
+                var id = Assert.Single(g.GetAllEntityIds());
+                Assert.Equal(Camada3d, ((Entity)tr.GetObject(id, OpenMode.ForRead)).Layer);
+                // o grupo velho saiu: um só MODELO3D
+                Assert.Single(gd.Cast<DBDictionaryEntry>(), e => e.Key.StartsWith("MODELO3D"));
+                tr.Commit();
+            }
+        }
+
+        [Fact]
+        public void GmSupRecortar_MorroSaiEOBuracoFechaNoDesenho()
+        {
+            var doc = AbrirDesenho();
+            SuperficieBuilder.Desenhar(doc, Morro(6, 30));
+            int antes = SuperficieBuilder.Atual.Triangulos.Count;
+
             var r = SuperficieBuilder.Atual.RecortarEUnir(new List<double[]> { new[] { 25.0, 25 }, new[] { 35.0, 25 }, new[] { 35.0, 35 }, new[] { 25.0, 35 } });
-            Console.WriteLine($"{antes} rem {r.TriRemovidos} novos {r.TriNovos} pts {r.PontosRemovidos} fech {r.BuracosFechados} ab {r.BuracosAbertos}");
-            var res = SuperficieBuilder.Redesenhar(doc);
+            var d = SuperficieBuilder.Redesenhar(doc);
+
+            Assert.Equal(1, r.PontosRemovidos);
+            Assert.Equal(1, r.BuracosFechados);
+            Assert.Equal(antes - r.TriRemovidos + r.TriNovos, d.Triangulos);
+            Assert.DoesNotContain(SuperficieBuilder.Atual.Pontos, p => p[2] > 5);
             var ents = ModelSpace(doc.Database);
-            Console.WriteLine(string.Join(",", ents.GroupBy(e => e.GetType().Name).Select(g => g.Key + g.Count())));
-            Assert.DoesNotContain(SuperficieBuilder.Atual.Pontos, p => p[2] > 10);
+            var malha = (SubDMesh)Assert.Single(ents, e => e is SubDMesh);
+            Assert.Equal(d.Triangulos, malha.NumberOfFaces);
+            Assert.Equal(d.Triangulos, ents.Count(e => e is Polyline3d));
+        }
+
+        [Fact]
+        public void GmSupTroca_ArestaInternaTrocaPelaOutraDiagonal()
+        {
+            var tin = SuperficieTin.Construir(new List<double[]> { new[] { 0.0, 0, 0 }, new[] { 10.0, 0, 1 }, new[] { 0.0, 10, 2 }, new[] { 10.0, 10, 3 } }, 0);
+            var diagonal = tin.Triangulos[0].Intersect(tin.Triangulos[1]).OrderBy(i => i).ToArray();
+
+            Assert.True(tin.TrocarAresta(5, 5));
+            Assert.Equal(2, tin.Triangulos.Count);
+            var nova = tin.Triangulos[0].Intersect(tin.Triangulos[1]).OrderBy(i => i).ToArray();
+            Assert.Equal(new[] { 0, 1, 2, 3 }, diagonal.Concat(nova).OrderBy(i => i));
+
+            // quadrilátero côncavo: a troca poria um triângulo sobre o outro
+            var concavo = SuperficieTin.Construir(new List<double[]> { new[] { 0.0, 0, 0 }, new[] { 10.0, 0, 0 }, new[] { 0.0, 10, 0 }, new[] { 2.0, 2, 0 } }, 0);
+            var tris = concavo.Triangulos.Select(t => string.Join(",", t)).ToList();
+            foreach (var t in concavo.Triangulos.ToList())
+                concavo.TrocarAresta(concavo.Pontos[t[0]][0], concavo.Pontos[t[0]][1]);
+            Assert.Equal(tris, concavo.Triangulos.Select(t => string.Join(",", t)));
+        }
+
+        [Fact]
+        public void GmSupSuavizar_PicoInternoBaixaEBordaFica()
+        {
+            var tin = Morro(4, 20);
+
+            int n = tin.Suavizar(2, 0.5);
+
+            Assert.Equal(9, n);
+            Assert.InRange(tin.Zmax, 5.01, 19.99);
+            Assert.All(tin.Pontos.Where(p => p[0] == 0 || p[1] == 0 || p[0] == 40 || p[1] == 40), p => Assert.Equal(5.0, p[2]));
         }
     }
 }
