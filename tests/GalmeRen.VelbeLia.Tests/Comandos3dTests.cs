@@ -150,6 +150,31 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
+        public void Gm3dCortar_ExtrairLevaODeDentroParaACamadaDoRecorte()
+        {
+            var doc = AbrirDesenho();
+            SuperficieBuilder.Desenhar(doc, Morro(6, 30), Camada3d);
+            int faces = ModelSpace(doc.Database).OfType<SubDMesh>().Single().NumberOfFaces;
+            var contorno = new List<Autodesk.AutoCAD.Geometry.Point2d>
+            {
+                new Autodesk.AutoCAD.Geometry.Point2d(20, 20), new Autodesk.AutoCAD.Geometry.Point2d(40, 20),
+                new Autodesk.AutoCAD.Geometry.Point2d(40, 40), new Autodesk.AutoCAD.Geometry.Point2d(20, 40),
+            };
+
+            var r = MalhaEdicao.Cortar(doc, Camada3d, contorno, MalhaEdicao.ModoCorte.Extrair);
+
+            Assert.Equal(8, r.FacesDentro);
+            Assert.Equal(faces - 8, r.FacesFora);
+            var malhas = ModelSpace(doc.Database).OfType<SubDMesh>().ToList();
+            Assert.Equal(faces - 8, malhas.Single(m => m.Layer == Camada3d).NumberOfFaces);
+            var recorte = malhas.Single(m => m.Layer == "Modelo 3D Recorte");
+            Assert.Equal(8, recorte.NumberOfFaces);
+            // o recorte leva o material e a cor da malha de origem
+            Assert.StartsWith("GeoMun_Cor_", recorte.Material);
+            Assert.Equal(malhas.Single(m => m.Layer == Camada3d).Material, recorte.Material);
+        }
+
+        [Fact]
         public void GmSupRecortar_MorroSaiEOBuracoFechaNoDesenho()
         {
             var doc = AbrirDesenho();
