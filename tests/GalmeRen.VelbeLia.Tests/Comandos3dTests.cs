@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using GalmeRen.VelbeLia.Core.Api;
@@ -172,6 +173,36 @@ namespace GalmeRen.VelbeLia.Tests
             // o recorte leva o material e a cor da malha de origem
             Assert.StartsWith("GeoMun_Cor_", recorte.Material);
             Assert.Equal(malhas.Single(m => m.Layer == Camada3d).Material, recorte.Material);
+        }
+
+        [Fact]
+        public void GmSuperficie_TelaComNuvemJaEscolheOSoloEConfirmaOsCampos()
+        {
+            var (resultado, fonte, nome, celula, aresta, celulaLigada) = TelaTeste.Rodar(() =>
+            {
+                using (var f = new GalmeRen.VelbeLia.ZWCAD.Ui.SuperficieForm(new GalmeRen.VelbeLia.ZWCAD.Ui.SuperficieForm.Recursos { TemNuvem = true }))
+                {
+                    bool ligada = false;
+                    f.Shown += (s, e) =>
+                    {
+                        var campos = TelaTeste.Todos(f).OfType<GalmeRen.VelbeLia.ZWCAD.Ui.CampoTexto>().ToList();
+                        campos[0].Caixa.Text = "  Morro  ";
+                        campos[1].Caixa.Text = "2,5";
+                        ligada = campos[1].Enabled;
+                        TelaTeste.Todos(f).OfType<Button>().Single(b => b.Text == "Construir superfície").PerformClick();
+                    };
+                    var r = f.ShowDialog();
+                    return (r, f.FonteEscolhida, f.NomeSuperficie, f.CelulaGrade, f.ArestaMax, ligada);
+                }
+            }, "a tela da superfície");
+
+            Assert.Equal(DialogResult.OK, resultado);
+            Assert.Equal(GalmeRen.VelbeLia.ZWCAD.Ui.SuperficieForm.Fonte.NuvemSolo, fonte);
+            Assert.Equal("Morro", nome);
+            Assert.Equal(2.5, celula);
+            Assert.True(celulaLigada);
+            // na nuvem a limpeza de borda começa desligada (0)
+            Assert.Equal(0, aresta);
         }
 
         [Fact]
