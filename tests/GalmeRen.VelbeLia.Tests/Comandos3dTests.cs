@@ -114,6 +114,36 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
+        public async Task Gm3d_ModeloDoCatalogoMostraOLimiteRealDaMalha()
+        {
+            var auth = await Entrar();
+            var api = Api(auth);
+            var ds = (await new GeoNodeCatalogClient(auth).ListarTiles3dAsync()).Single();
+
+            var utm = await api.MeshExtentAsync("local", ds.Pk, 31982);
+            var geo = await api.MeshExtentAsync("local", ds.Pk, 4326);
+
+            Assert.Equal(480002, utm.MinX, 3);
+            Assert.Equal(6670060.5, utm.MaxY, 3);
+            Assert.InRange(geo.MinX, -52, -51);
+            Assert.InRange(geo.MinY, -31, -29);
+            Assert.Null(await api.MeshExtentAsync("local", ds.Pk + 1000, 31982));
+            Assert.True((await api.MeshNativaAsync("local", ds.Pk)) > 0);
+        }
+
+        [Fact]
+        public async Task Gm3dNp_ContornoDaNuvemQueCobreOModelo()
+        {
+            var api = Api(await Entrar());
+            var publicada = (await api.NuvensAsync("local")).Single();
+
+            var ext = await api.NuvemExtentAsync(publicada.Municipio);
+
+            Assert.Equal(publicada.Extent.MinX, ext.MinX, 6);
+            Assert.Equal(publicada.Extent.MaxY, ext.MaxY, 6);
+        }
+
+        [Fact]
         public async Task GmNuvens_ListaANuvemPublicadaComExtensaoECor()
         {
             var nuvens = await Api(await Entrar()).NuvensAsync("local");
