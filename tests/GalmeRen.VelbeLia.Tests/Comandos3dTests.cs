@@ -285,5 +285,34 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.InRange(tin.Zmax, 5.01, 19.99);
             Assert.All(tin.Pontos.Where(p => p[0] == 0 || p[1] == 0 || p[0] == 40 || p[1] == 40), p => Assert.Equal(5.0, p[2]));
         }
+
+        [Fact]
+        public void GmSupElevar_SuperficieInteiraSobeERedesenha()
+        {
+            var doc = AbrirDesenho();
+            SuperficieBuilder.Desenhar(doc, Morro(2, 9));
+
+            SuperficieBuilder.Atual.Deslocar(-2.5);
+            SuperficieBuilder.Redesenhar(doc);
+
+            Assert.Equal(2.5, SuperficieBuilder.Atual.Zmin, 9);
+            Assert.Equal(6.5, SuperficieBuilder.Atual.Zmax, 9);
+            var malha = ModelSpace(doc.Database).OfType<SubDMesh>().Single();
+            Assert.Equal(6.5, malha.Vertices.Cast<Autodesk.AutoCAD.Geometry.Point3d>().Max(p => p.Z), 9);
+        }
+
+        [Fact]
+        public void GmSupCota_VerticeMaisPertoDoCliqueGanhaANovaCota()
+        {
+            var tin = Morro(2, 9);
+
+            int i = tin.VerticeMaisProximo(11, 12);
+            tin.Pontos[i][2] = 1;
+            tin.RecalcularZ();
+
+            Assert.Equal(new[] { 10.0, 10.0 }, tin.Pontos[i].Take(2));
+            Assert.Equal(1, tin.Zmin);
+            Assert.Equal(5, tin.Zmax);
+        }
     }
 }
