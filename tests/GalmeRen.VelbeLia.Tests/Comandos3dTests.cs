@@ -157,6 +157,29 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
+        public async Task GmNuvemClassificar_ZipTrazUmaNuvemPorClasseLegivel()
+        {
+            var api = Api(await Entrar());
+            var area = new Bbox { MinX = 480000, MinY = 6670000, MaxX = 480062, MaxY = 6670062 };
+            var job = await api.RecorteNuvemAsync("centro", area, "laz", null, null, null, true);
+            job = await api.AguardarJobAsync(job.JobId, null, CancellationToken.None, 100, 30000);
+            string pasta = Path.Combine(Path.GetTempPath(), "classif-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                string zip = await api.BaixarAsync(job, Path.Combine(pasta, "classes.zip"), CancellationToken.None);
+                System.IO.Compression.ZipFile.ExtractToDirectory(zip, Path.Combine(pasta, "classes"));
+                var classes = Directory.GetFiles(Path.Combine(pasta, "classes"), "*.laz")
+                    .ToDictionary(f => Path.GetFileNameWithoutExtension(f), f => RecorteLocal.LerLasXyz(f));
+
+                Assert.Equal(new[] { "edificacoes", "solo", "vegetacao" }, classes.Keys.OrderBy(k => k));
+                Assert.Equal(77, classes["solo"].Count);
+                Assert.Equal(100, classes.Values.Sum(l => l.Count));
+                Assert.All(classes.Values.SelectMany(l => l), p => Assert.InRange(p[0], area.MinX, area.MaxX));
+            }
+            finally { if (Directory.Exists(pasta)) Directory.Delete(pasta, true); }
+        }
+
+        [Fact]
         public void Gm3dAgrupar_MalhasDaCamadaViramUmGrupoSo()
         {
             var doc = AbrirDesenho();
