@@ -55,8 +55,9 @@ public static class EntityFactory
                 var p3 = c3.X;
                 var p3y = c3.Y;
 
-                var raster = new RasterImage { ImageDefId = defId, Layer = camada };
+                var raster = new RasterImage { ImageDefId = defId };
                 raster.SetDatabaseDefaults();
+                raster.Layer = camada;
                 raster.ShowImage = true;
                 // Transparent must be set here as well, or the pixels cleared by
                 // TornarFundoTransparente would still be drawn.
@@ -148,8 +149,9 @@ public static class EntityFactory
                 var def2 = (RasterImageDef)tr.GetObject(defId, OpenMode.ForWrite);
                 foreach (var ori in orientacoes)
                 {
-                    var raster = new RasterImage { ImageDefId = defId, Layer = camada };
+                    var raster = new RasterImage { ImageDefId = defId };
                     raster.SetDatabaseDefaults();
+                    raster.Layer = camada;
                     raster.ShowImage = true;
                     raster.DisplayOptions = ImageDisplayOptions.Show | ImageDisplayOptions.Transparent;
                     raster.Orientation = ori;

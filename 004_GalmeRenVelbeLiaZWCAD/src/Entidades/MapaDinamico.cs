@@ -569,8 +569,9 @@ public static class MapaDinamico
             if (img == null)
             {
                 // Primeira vez: cria a RasterImage na tela.
-                img = new RasterImage { Layer = camada.NomeCamada };
+                img = new RasterImage();
                 img.SetDatabaseDefaults();
+                img.Layer = camada.NomeCamada;
                 img.ImageDefId = idNovaDef;
                 img.Orientation = orient;
                 img.ShowImage = true;

@@ -712,8 +712,9 @@ public static class MapaTiles
                         var (ux, uy, _) = _georef.MundoParaDesenho(t.Mundo.MaxX, t.Mundo.MinY);
                         var (vx, vy, _) = _georef.MundoParaDesenho(t.Mundo.MinX, t.Mundo.MaxY);
                         var ucs = new CoordinateSystem3d(new Point3d(ox, oy, 0), new Vector3d(ux - ox, uy - oy, 0), new Vector3d(vx - ox, vy - oy, 0));
-                        var img = new RasterImage { Layer = _camadaCad! };
+                        var img = new RasterImage();
                         img.SetDatabaseDefaults();
+                        img.Layer = _camadaCad!;
                         img.ImageDefId = defId;
                         img.Orientation = ucs;
                         img.ShowImage = true;
@@ -779,8 +780,9 @@ public static class MapaTiles
                     new Point3d(ox, oy, 0),
                     new Vector3d(ux - ox, uy - oy, 0),
                     new Vector3d(vx - ox, vy - oy, 0));
-                var img = new RasterImage { Layer = _camadaCad! };
+                var img = new RasterImage();
                 img.SetDatabaseDefaults();
+                img.Layer = _camadaCad!;
                 img.ImageDefId = defId;
                 img.Orientation = ucs;
                 img.ShowImage = true;

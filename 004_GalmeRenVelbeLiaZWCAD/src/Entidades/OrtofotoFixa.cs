@@ -85,8 +85,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         (double sx, double sy, _) = georef.MundoParaDesenho(t0.MinX, t0.MinY, 0);
                         (double bx, double by, _) = georef.MundoParaDesenho(t0.MaxX, t0.MinY, 0);
                         (double ux, double vy, _) = georef.MundoParaDesenho(t0.MinX, t0.MaxY, 0);
-                        RasterImage img = new RasterImage { Layer = nomeCamada };
+                        RasterImage img = new RasterImage();
                         img.SetDatabaseDefaults();
+                        img.Layer = nomeCamada;
                         img.ImageDefId = defId;
                         img.Orientation = new CoordinateSystem3d(
                             new Point3d(sx, sy, 0),
@@ -303,8 +304,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 (double sx, double sy, _) = p.Georef.MundoParaDesenho(p.Area.MinX, p.Area.MinY, 0);
                 (double bx, double by, _) = p.Georef.MundoParaDesenho(p.Area.MaxX, p.Area.MinY, 0);
                 (double ux, double vy, _) = p.Georef.MundoParaDesenho(p.Area.MinX, p.Area.MaxY, 0);
-                RasterImage img = new RasterImage { Layer = p.Camada };
+                RasterImage img = new RasterImage();
                 img.SetDatabaseDefaults();
+                img.Layer = p.Camada;
                 img.ImageDefId = defId;
                 img.Orientation = new CoordinateSystem3d(new Point3d(sx, sy, 0), new Vector3d(bx - sx, by - sy, 0), new Vector3d(ux - sx, vy - sy, 0));
                 img.ShowImage = true;
