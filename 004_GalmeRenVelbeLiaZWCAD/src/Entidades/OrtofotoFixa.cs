@@ -191,6 +191,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             if (pts == null) using (var pgdt = PacoteGm.Abrir(caminhoGm)) { if (pgdt.Poligono.Count > 2) pts = pgdt.Poligono; }
             string chave = ChaveArea(camada, resSaida, area, pts);
             string jp2 = Path.Combine(PastaDestino(doc0), chave + ".tif");
+            Directory.CreateDirectory(Path.GetDirectoryName(jp2));
             // An existing .tif is reused only when its write time is not older than the package. A
             // rebuilt package therefore forces regeneration.
             bool gerar = !(File.Exists(jp2) && File.GetLastWriteTimeUtc(jp2) >= File.GetLastWriteTimeUtc(caminhoGm));
