@@ -356,7 +356,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
                 // Only orthophotos with tiles in the drawing's EPSG are offered.
                 var lista = (PluginApp.Datasets ?? new List<Core.Api.DatasetGeoNode>())
-                    .Where(d => d.Tipo == Core.Api.GeoNodeTipo.Ortofoto && PluginApp.Wmts.TemTile(d.ArquivoGeoJson, g.Epsg))
+                    .Where(d => d.Tipo == Core.Api.GeoNodeTipo.Ortofoto && PluginApp.Wmts.TemTile(d.Alternate, g.Epsg))
                     .ToList();
                 if (lista.Count == 0)
                 {

@@ -121,5 +121,290 @@ namespace GalmeRen.VelbeLia.Tests
             OrtofotoFixa.InserirPendente();
             Assert.Single(NoModelo<RasterImage>(doc));
         }
+
+        // Roda na thread de tela esperando a tarefa sem travar as janelas e os relógios dela.
+        private static void NaTela(Func<Task> acao, string oQue)
+        {
+            TelaTeste.Rodar(() =>
+            {
+                Task t = acao();
+                var limite = DateTime.UtcNow.AddSeconds(30);
+                while (!t.IsCompleted && DateTime.UtcNow < limite) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }
+                Assert.True(t.IsCompleted, oQue + " não terminou");
+                t.GetAwaiter().GetResult();
+                return 0;
+            }, oQue);
+        }
+
+        [Fact]
+        public async Task GmMapadin_PacoteLocalViraMapaDinamicoQueDesligaERemove()
+        {
+            Document doc = AbrirDesenho();
+            string gm = await PacoteDoPortal(await Entrar());
+
+            NaTela(() => MapaDinamico.AdicionarLocalAsync(gm, "Ortofoto 2024", Georef), "o mapa dinâmico");
+            try
+            {
+                Assert.True(MapaDinamico.Ativo);
+                Assert.Equal(1, MapaDinamico.Quantidade);
+                var img = Assert.Single(NoModelo<RasterImage>(doc));
+                Assert.Equal("GEOM_WMS_ORTOFOTO", img.Layer);
+
+                // Desligar pausa e a imagem fica; Remover apaga a imagem e a camada dinâmica.
+                TelaTeste.Rodar(() => { MapaDinamico.Desligar(); return 0; }, "desligar");
+                Assert.False(MapaDinamico.Ativo);
+                Assert.Single(NoModelo<RasterImage>(doc));
+                TelaTeste.Rodar(() => { MapaDinamico.Limpar(); return 0; }, "remover");
+                Assert.Equal(0, MapaDinamico.Quantidade);
+                Assert.Empty(NoModelo<RasterImage>(doc));
+            }
+            finally { TelaTeste.Rodar(() => { MapaDinamico.Limpar(); return 0; }, "remover"); }
+        }
+
+        // Uma imagem de 64 × 64 px com world file: sem sistema próprio, como uma foto posicionada.
+        private string ImagemComWorldFile()
+        {
+            string raiz = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(raiz, "GalmeRen.VelbeLia.sln"))) raiz = Path.GetDirectoryName(raiz.TrimEnd(Path.DirectorySeparatorChar));
+            string camadas = Path.Combine(raiz, "tests", "GalmeRen.VelbeLia.Tests", "data", "portal", "camadas");
+            string png = Path.Combine(_pasta, "foto.png");
+            File.Copy(Path.Combine(camadas, "orto.png"), png);
+            File.Copy(Path.Combine(camadas, "orto.pgw"), Path.Combine(_pasta, "foto.pgw"));
+            return png;
+        }
+
+        [Fact]
+        public async Task GmEnviarorto_ImagemDoDesenhoSemSistemaViraGeoTiffNoSistemaEscolhido()
+        {
+            string png = ImagemComWorldFile();
+
+            var info = await OgrExterno.InfoRasterAsync(png, CancellationToken.None);
+            Assert.True(info.Georreferenciado);
+            Assert.Equal(0, info.Epsg);
+            Assert.Equal(64, info.Largura);
+
+            // Imagem inserida no desenho: os cantos vêm do desenho e o sistema do usuário.
+            string tif = Path.Combine(_pasta, "foto.tif");
+            var pct = new List<int>();
+            await OgrExterno.GeoTiffAsync(png, tif, 31982, new double[] { 480000, 6670032, 480032, 6670064 }, new SincronoProgresso(pct), CancellationToken.None);
+            var saida = await OgrExterno.InfoRasterAsync(tif, CancellationToken.None);
+            Assert.Equal("GTiff", saida.Driver);
+            Assert.Equal(31982, saida.Epsg);
+            Assert.Equal(64, saida.Largura);
+            Assert.Equal(100, pct.Last());
+        }
+
+        private sealed class SincronoProgresso : IProgress<int>
+        {
+            private readonly List<int> _valores;
+            public SincronoProgresso(List<int> valores) { _valores = valores; }
+            public void Report(int v) { _valores.Add(v); }
+        }
+
+        [Fact]
+        public async Task GmRaster_ImagemSemSistemaDoDiscoRecebeOSistemaPadrao()
+        {
+            string png = ImagemComWorldFile();
+
+            var info = await OgrExterno.LerRasterAsync(png, null, 31982, CancellationToken.None);
+            Assert.Equal(31982, info.Epsg);
+            string tif = Path.Combine(_pasta, "foto.tif");
+            await OgrExterno.ExportarRasterAsync(png, tif, info.Epsg, null, CancellationToken.None);
+            var saida = await OgrExterno.InfoRasterAsync(tif, CancellationToken.None);
+            Assert.Equal(31982, saida.Epsg);
+            Assert.Equal(64, saida.Largura);
+        }
+
+        [Fact]
+        public async Task GmMapafundo_TilesDoPortalEntramNoDesenhoESaemNoLimpar()
+        {
+            Document doc = AbrirDesenho();
+            var auth = await Entrar();
+            var orto = (await new GeoNodeCatalogClient(auth).ListarDatasetsAsync()).Single(d => d.Alternate == "geonode:orto");
+            var sessao = (PluginApp.Auth, PluginApp.Wmts, PluginApp.Capabilities, PluginApp.MunicipioAtual);
+            string municipio = "teste-" + Guid.NewGuid().ToString("N");
+            PluginApp.Auth = auth; PluginApp.Wmts = null; PluginApp.MunicipioAtual = municipio;
+            PluginApp.Capabilities = new WmsCapabilitiesClient(auth);
+            try
+            {
+                await PluginApp.Capabilities.CarregarAsync();
+                NaTela(() => MapaTiles.AdicionarAsync(orto, Georef, 31982), "o mapa de fundo");
+
+                Assert.True(MapaTiles.Ativo);
+                Assert.Equal("GeoMunicípios · Ortofoto 2024", MapaTiles.ChaveAtual);
+                var tiles = NoModelo<RasterImage>(doc);
+                Assert.NotEmpty(tiles);
+                Assert.All(tiles, t => Assert.Equal("GEOM_WMS_" + GeoJsonFactory.NomeCurto("geonode:orto"), t.Layer));
+                TelaTeste.Rodar(() => { MapaTiles.Limpar(); return 0; }, "remover");
+                Assert.Empty(NoModelo<RasterImage>(doc));
+                Assert.False(MapaTiles.Ativo);
+            }
+            finally
+            {
+                TelaTeste.Rodar(() => { MapaTiles.Limpar(); return 0; }, "remover");
+                (PluginApp.Auth, PluginApp.Wmts, PluginApp.Capabilities, PluginApp.MunicipioAtual) = sessao;
+                try { Directory.Delete(Path.Combine(PluginApp.Cache.Raiz, municipio), true); } catch { }
+            }
+        }
+
+        [Fact]
+        public async Task GmTextura_OrtoDoWmsViraMaterialNaMalha()
+        {
+            Document doc = AbrirDesenho();
+            var auth = await Entrar();
+            var catalogo = new GeoNodeCatalogClient(auth);
+            using (doc.LockDocument())
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var camadas = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForWrite);
+                var camada = new LayerTableRecord { Name = "GEOM_MESH" };
+                camadas.Add(camada);
+                tr.AddNewlyCreatedDBObject(camada, true);
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                var face = new Face(new Autodesk.AutoCAD.Geometry.Point3d(0, 0, 0), new Autodesk.AutoCAD.Geometry.Point3d(32, 0, 0),
+                    new Autodesk.AutoCAD.Geometry.Point3d(32, 32, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 32, 0), true, true, true, true);
+                face.SetDatabaseDefaults();
+                face.Layer = "GEOM_MESH";
+                ms.AppendEntity(face);
+                tr.AddNewlyCreatedDBObject(face, true);
+                tr.Commit();
+            }
+
+            string png = Path.Combine(_pasta, "textura.png");
+            await catalogo.BaixarWmsAsync(catalogo.UrlWms("geonode:orto", Area, 31982, 64, 64), png);
+            MaterialOrto.Criar("GeoMun_Ortofoto", png, Area, Georef, true, false);
+            int n = MaterialOrto.AplicarNaCamada("GEOM_MESH", "GeoMun_Ortofoto");
+
+            Assert.Equal(1, n);
+            Assert.Equal("GeoMun_Ortofoto", Assert.Single(NoModelo<Face>(doc)).Material);
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var mats = (DBDictionary)tr.GetObject(doc.Database.MaterialDictionaryId, OpenMode.ForRead);
+                var mat = (Material)tr.GetObject(mats.GetAt("GeoMun_Ortofoto"), OpenMode.ForRead);
+                Assert.Equal(png, ((Autodesk.AutoCAD.GraphicsInterface.ImageFileTexture)mat.Diffuse.Map.Texture).SourceFileName);
+            }
+            // O realista é refeito para mostrar o material: 2D e de volta ao realista.
+            Assert.Equal(new[] { "._SHADEMODE", "_2", "._SHADEMODE", "_R" },
+                Enumerable.Range(0, 4).Select(_ => doc.Editor.GetString("").StringResult));
+        }
+
+        [Fact]
+        public async Task GmOrtooffline_JanelaBaixaAOrtoDoMunicipioParaUsoOffline()
+        {
+            var auth = await Entrar();
+            var wmts = new WmtsClient(auth);
+            await wmts.CarregarAsync();
+            var caps = new WmsCapabilitiesClient(auth);
+            await caps.CarregarAsync();
+            var rasters = (await new GeoNodeCatalogClient(auth).ListarDatasetsAsync()).Where(d => d.Tipo == GeoNodeTipo.Ortofoto).ToList();
+            Func<string, Bbox> extDe = nm => caps.CamadaEm(GeoServerApi.NomeCamada(nm), 31982, out var e) ? e : null;
+            string pasta = OrtofotoOffline.Pasta(PluginApp.Cache.Raiz, auth.BaseUrl);
+            bool havia = Directory.Exists(pasta);
+            try
+            {
+                var janelas = new List<string>();
+                var baixada = TelaTeste.Rodar(() =>
+                {
+                    using (var form = new GalmeRen.VelbeLia.ZWCAD.Ui.OrtoOfflineForm(wmts, rasters, extDe, 31982, auth.BaseUrl))
+                    using (var relogio = new System.Windows.Forms.Timer { Interval = 100 })
+                    {
+                        var baixar = TelaTeste.Todos(form).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Baixar");
+                        var limite = DateTime.UtcNow.AddSeconds(20);
+                        bool clicou = false;
+                        relogio.Tick += (o, e) =>
+                        {
+                            // Um aviso aberto por cima é anotado e encerra a janela.
+                            var aviso = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f != form && f.Visible && f.Modal);
+                            if (aviso != null) { janelas.Add(aviso.Text); aviso.Close(); form.Close(); }
+                            else if (!clicou && baixar.Enabled) { clicou = true; baixar.PerformClick(); }
+                            else if (DateTime.UtcNow > limite) form.Close();
+                        };
+                        form.Shown += (o, e) => relogio.Start();
+                        form.ShowDialog();
+                        return form.Baixada;
+                    }
+                }, "a ortofoto offline");
+
+                Assert.Empty(janelas);
+                Assert.NotNull(baixada);
+                Assert.Equal("geonode:orto", baixada.Alternate);
+                Assert.True(baixada.Tiles > 0);
+                var achada = OrtofotoOffline.Achar(PluginApp.Cache.Raiz, "geonode:orto", auth.BaseUrl);
+                Assert.Equal(baixada.CaminhoGm, achada.CaminhoGm);
+                using (var p = PacoteGm.Abrir(achada.CaminhoGm))
+                    Assert.Equal(31982, p.Epsg);
+            }
+            finally { if (!havia) try { Directory.Delete(pasta, true); } catch { } }
+        }
+
+        [Fact]
+        public void GmPainel_PaletaMostraAsFerramentasDaLicencaEOBotaoDigitaOComando()
+        {
+            Document doc = AbrirDesenho();
+            var textos = TelaTeste.Rodar(() =>
+            {
+                GalmeRen.VelbeLia.ZWCAD.Paleta.PaletaFerramentas.Mostrar();
+                var janela = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>()
+                    .Single(f => TelaTeste.Todos(f).OfType<GalmeRen.VelbeLia.ZWCAD.Paleta.PainelFerramentas>().Any());
+                var botoes = TelaTeste.Todos(janela).OfType<System.Windows.Forms.Button>().ToList();
+                botoes[0].PerformClick();
+                janela.Hide();
+                return botoes.Select(b => b.Text).ToList();
+            }, "a paleta");
+
+            // Sem licença a paleta segue a faixa bloqueada: só licença e atualizações.
+            Assert.Equal(new[] { "Licença (bloqueado)", "Atualizações" }, textos);
+            Assert.Equal("GMLICENCA", doc.Editor.GetString("").StringResult);
+        }
+
+        [Fact]
+        public void GmGeoportal_AbreUmaJanelaSoEAvisaQuandoONavegadorNaoSobe()
+        {
+            var (abertas, aviso) = TelaTeste.Rodar(() =>
+            {
+                GalmeRen.VelbeLia.ZWCAD.Ui.GeoportalPalette.Mostrar(_portal.Url);
+                GalmeRen.VelbeLia.ZWCAD.Ui.GeoportalPalette.Mostrar(_portal.Url);
+                var janelas = System.Windows.Forms.Application.OpenForms.OfType<GalmeRen.VelbeLia.ZWCAD.Ui.GeoportalPalette>().ToList();
+                var rotulo = TelaTeste.Todos(janelas[0]).OfType<System.Windows.Forms.Label>().Single();
+                var limite = DateTime.UtcNow.AddSeconds(4);
+                while (rotulo.Text.StartsWith("Abrindo") && DateTime.UtcNow < limite) { System.Windows.Forms.Application.DoEvents(); Thread.Sleep(10); }
+                string texto = rotulo.Text;
+                janelas[0].Close();
+                return (janelas.Count, texto);
+            }, "o geoportal");
+
+            Assert.Equal(1, abertas);
+            Assert.StartsWith("Não consegui abrir o visualizador aqui dentro.", aviso);
+        }
+
+        [Fact]
+        public void GmTexteste_QuatroMapeamentosViramMateriaisComAFolhaEATransparencia()
+        {
+            Document doc = AbrirDesenho();
+            string folha = ImagemComWorldFile();
+            string alfa = Path.Combine(_pasta, "alfa.png");
+            File.Copy(folha, alfa);
+            var nomes = new List<string>();
+            using (doc.LockDocument())
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var p1 = new Autodesk.AutoCAD.Geometry.Point3d(-1.5, 0, 0);
+                var p2 = new Autodesk.AutoCAD.Geometry.Point3d(1.5, 0, 0);
+                var p4 = new Autodesk.AutoCAD.Geometry.Point3d(-1.5, 0, 5);
+                for (int modo = 1; modo <= 4; modo++)
+                    nomes.Add(TexturaTeste.CriarMaterialTexturado(doc.Database, tr, "GeoMun_Folha_v" + modo, folha, alfa,
+                        TexturaTeste.MapperPorModo(p1, p2, p4, modo), out string _));
+                tr.Commit();
+            }
+
+            Assert.Equal(new[] { "GeoMun_Folha_v1", "GeoMun_Folha_v2", "GeoMun_Folha_v3", "GeoMun_Folha_v4" }, nomes);
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var mats = (DBDictionary)tr.GetObject(doc.Database.MaterialDictionaryId, OpenMode.ForRead);
+                var mat = (Material)tr.GetObject(mats.GetAt("GeoMun_Folha_v1"), OpenMode.ForRead);
+                Assert.Equal(folha, ((Autodesk.AutoCAD.GraphicsInterface.ImageFileTexture)mat.Diffuse.Map.Texture).SourceFileName);
+                Assert.Equal(alfa, ((Autodesk.AutoCAD.GraphicsInterface.ImageFileTexture)mat.Opacity.Map.Texture).SourceFileName);
+            }
+        }
     }
 }

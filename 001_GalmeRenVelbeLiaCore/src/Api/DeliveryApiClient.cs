@@ -651,8 +651,6 @@ namespace GalmeRen.VelbeLia.Core.Api
         public string ThumbnailUrl    { get; set; }
         public Bbox   BboxGeografico  { get; set; }
         public bool   PodeEditar      { get; set; }
-        /// <summary>Arquivo GeoJSON local com as feições do dataset, quando baixado.</summary>
-        public string ArquivoGeoJson  { get; set; }
 
         /// <summary>Tipo pelo subtipo do GeoNode: raster é ortofoto.</summary>
         public GeoNodeTipo Tipo => EhRaster ? GeoNodeTipo.Ortofoto : GeoNodeTipo.Outro;
