@@ -104,22 +104,62 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
-        public async Task GmOrtofoto_PacoteViraTifEGmOrtofixarInsereNaPastaDoDesenho()
+        public async Task GmOrtofoto_JanelaBaixaOPacoteQueViraTifEGmOrtofixarInsere()
         {
             Document doc = AbrirDesenho();
-            string gm = await PacoteDoPortal(await Entrar());
+            var auth = await Entrar();
+            var wmts = new WmtsClient(auth);
+            await wmts.CarregarAsync();
+            var orto = (await new GeoNodeCatalogClient(auth).ListarDatasetsAsync()).Single(d => d.Alternate == "geonode:orto");
+            // O pacote e os tiles vão para pastas do município: um nome só deste teste.
+            string municipio = "teste-" + Guid.NewGuid().ToString("N");
+            string antes = PluginApp.MunicipioAtual;
+            PluginApp.MunicipioAtual = municipio;
+            try
+            {
+                var janelas = new List<string>();
+                var (gm, area, qualidade) = TelaTeste.Rodar(() =>
+                {
+                    using (var form = new GalmeRen.VelbeLia.ZWCAD.Ui.OrtofotoForm(wmts, new List<DatasetGeoNode> { orto }, nm => null, 31982, Area, "Área definida no desenho", null))
+                    using (var relogio = new System.Windows.Forms.Timer { Interval = 100 })
+                    {
+                        var baixar = TelaTeste.Todos(form).OfType<System.Windows.Forms.Button>().Single(b => b.Text == "Baixar");
+                        var limite = DateTime.UtcNow.AddSeconds(20);
+                        bool clicou = false;
+                        relogio.Tick += (o, e) =>
+                        {
+                            var aviso = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f != form && f.Visible && f.Modal);
+                            if (aviso != null) { janelas.Add(aviso.Text); aviso.Close(); form.Close(); }
+                            else if (!clicou && baixar.Enabled) { clicou = true; baixar.PerformClick(); }
+                            else if (DateTime.UtcNow > limite) form.Close();
+                        };
+                        form.Shown += (o, e) => relogio.Start();
+                        form.ShowDialog();
+                        return (form.CaminhoGm, form.AreaFinal, form.Qualidade);
+                    }
+                }, "a janela da ortofoto");
+                Assert.Empty(janelas);
+                Assert.True(File.Exists(gm));
 
-            string tif = await OrtofotoFixa.FixarJp2Async(gm, "geonode:orto", Georef, "OrtoImagem Georreferenciada", Area, null, 1.0, null);
+                string tif = await OrtofotoFixa.FixarJp2Async(gm, orto.Alternate, Georef, "OrtoImagem Georreferenciada", area, null, qualidade.ResSaida, null);
 
-            Assert.Equal(Path.Combine(_pasta, "obra_VelbeLia"), Path.GetDirectoryName(tif));
-            Assert.Equal("_GMORTOFIXAR", doc.Editor.GetString("").StringResult);
-            OrtofotoFixa.InserirPendente();
-            var img = Assert.Single(NoModelo<RasterImage>(doc));
-            Assert.Equal("OrtoImagem Georreferenciada", img.Layer);
-            CantoELados(img, 0, 0, 32, 32);
-            // Sem pedido novo, o GMORTOFIXAR seguinte não insere nada.
-            OrtofotoFixa.InserirPendente();
-            Assert.Single(NoModelo<RasterImage>(doc));
+                Assert.Equal(Path.Combine(_pasta, "obra_VelbeLia"), Path.GetDirectoryName(tif));
+                Assert.Equal("_GMORTOFIXAR", doc.Editor.GetString("").StringResult);
+                OrtofotoFixa.InserirPendente();
+                var img = Assert.Single(NoModelo<RasterImage>(doc));
+                Assert.Equal("OrtoImagem Georreferenciada", img.Layer);
+                CantoELados(img, 0, 0, 32, 32);
+                // Sem pedido novo, o GMORTOFIXAR seguinte não insere nada.
+                OrtofotoFixa.InserirPendente();
+                Assert.Single(NoModelo<RasterImage>(doc));
+                File.Delete(gm);
+                try { Directory.Delete(Path.GetDirectoryName(gm)); } catch { }
+            }
+            finally
+            {
+                PluginApp.MunicipioAtual = antes;
+                try { Directory.Delete(Path.Combine(PluginApp.Cache.Raiz, municipio), true); } catch { }
+            }
         }
 
         // Roda na thread de tela esperando a tarefa sem travar as janelas e os relógios dela.
