@@ -85,8 +85,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         (double sx, double sy, _) = georef.MundoParaDesenho(t0.MinX, t0.MinY, 0);
                         (double bx, double by, _) = georef.MundoParaDesenho(t0.MaxX, t0.MinY, 0);
                         (double ux, double vy, _) = georef.MundoParaDesenho(t0.MinX, t0.MaxY, 0);
-                        RasterImage img = new RasterImage { Layer = nomeCamada };
+                        RasterImage img = new RasterImage();
                         img.SetDatabaseDefaults();
+                        img.Layer = nomeCamada;
                         img.ImageDefId = defId;
                         img.Orientation = new CoordinateSystem3d(
                             new Point3d(sx, sy, 0),
@@ -190,6 +191,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             if (pts == null) using (var pgdt = PacoteGm.Abrir(caminhoGm)) { if (pgdt.Poligono.Count > 2) pts = pgdt.Poligono; }
             string chave = ChaveArea(camada, resSaida, area, pts);
             string jp2 = Path.Combine(PastaDestino(doc0), chave + ".tif");
+            Directory.CreateDirectory(Path.GetDirectoryName(jp2));
             // An existing .tif is reused only when its write time is not older than the package. A
             // rebuilt package therefore forces regeneration.
             bool gerar = !(File.Exists(jp2) && File.GetLastWriteTimeUtc(jp2) >= File.GetLastWriteTimeUtc(caminhoGm));
@@ -303,8 +305,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 (double sx, double sy, _) = p.Georef.MundoParaDesenho(p.Area.MinX, p.Area.MinY, 0);
                 (double bx, double by, _) = p.Georef.MundoParaDesenho(p.Area.MaxX, p.Area.MinY, 0);
                 (double ux, double vy, _) = p.Georef.MundoParaDesenho(p.Area.MinX, p.Area.MaxY, 0);
-                RasterImage img = new RasterImage { Layer = p.Camada };
+                RasterImage img = new RasterImage();
                 img.SetDatabaseDefaults();
+                img.Layer = p.Camada;
                 img.ImageDefId = defId;
                 img.Orientation = new CoordinateSystem3d(new Point3d(sx, sy, 0), new Vector3d(bx - sx, by - sy, 0), new Vector3d(ux - sx, vy - sy, 0));
                 img.ShowImage = true;
