@@ -1,0 +1,236 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using GalmeRen.VelbeLia.Core.Api;
+using GalmeRen.VelbeLia.Core.Auth;
+using GalmeRen.VelbeLia.Core.Georef;
+using GalmeRen.VelbeLia.ZWCAD;
+using Comandos = GalmeRen.VelbeLia.ZWCAD.Comandos;
+using GalmeRen.VelbeLia.ZWCAD.Entidades;
+using GalmeRen.VelbeLia.ZWCAD.Paleta;
+using GalmeRen.VelbeLia.ZWCAD.Ui;
+using GalmeRen.VelbeLia.Core.Formatos;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.Geometry;
+using System.Windows.Forms;
+using Xunit;
+
+namespace GalmeRen.VelbeLia.Tests
+{
+    /// <summary>Os comandos de dados vetoriais e camadas do portal, do ponto logo depois da licença.</summary>
+    public class ComandosVetoresTests : IClassFixture<PortalTests.PortalLocal>
+    {
+        private readonly PortalTests.PortalLocal _portal;
+        public ComandosVetoresTests(PortalTests.PortalLocal portal) { _portal = portal; }
+
+        // Entra no portal e publica a sessão como o login do plug-in faz (LoginForm / AutoConexao).
+        private async Task Entrar()
+        {
+            int geracao = PluginApp.NovaConexao();
+            string urlBase = UrlHelper.Normalizar(_portal.Url);
+            var auth = new GeoNodeAuthClient(urlBase);
+            await auth.LoginAsync("velbelia-cad-plugin", "ana", "segredo");
+            string nome = await auth.TestarConexaoAsync();
+            var catalogo = new GeoNodeCatalogClient(auth);
+            var datasets = await catalogo.ListarDatasetsAsync();
+            Assert.True(PluginApp.AplicarSessao(geracao, auth, urlBase, UrlHelper.NomeMunicipio(urlBase), catalogo, datasets,
+                PerfilAcesso.Calcular(auth, nome, datasets)));
+        }
+
+        private static Document AbrirDesenho()
+        {
+            DocumentCollection docs = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager;
+            Document doc = docs.Adicionar(new Database(true, false), "Desenho" + Guid.NewGuid().ToString("N") + ".dwg");
+            docs.MdiActiveDocument = doc;
+            // O desenho no sistema do portal, como o GMSC deixa gravado.
+            using (doc.LockDocument()) XDataHelper.GravarGeoref(new GeorefTransform { Epsg = 31982 });
+            return doc;
+        }
+
+        private static List<Entity> ModelSpace(Database db)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
+                return ms.Cast<ObjectId>().Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToList();
+            }
+        }
+
+        private static Task Rodar(Comandos c, string metodo, params object[] args) =>
+            (Task)typeof(Comandos).GetMethod(metodo, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, args);
+
+        [Fact]
+        public async Task GmVetores_AreaMarcadaTrazOsLotesParaODesenhoEASessao()
+        {
+            await Entrar();
+            var doc = AbrirDesenho();
+            // Retângulo (Enter) e os dois cantos, como o usuário digitaria: pega os dois lotes do sul,
+            // o comercial fica fora.
+            doc.SendStringToExecute("\n480000,6670000\n480070,6670030\n", false, false, false);
+            await Rodar(new Comandos(), "BaixarVetores", "geonode:lotes");
+
+            var lotes = ModelSpace(doc.Database).Where(e => e.Layer.StartsWith("GEOM_VET_LOTES")).ToList();
+            Assert.Equal(2, lotes.Count);
+            Assert.All(lotes, e => Assert.Equal("GEOM_VET_LOTES_R_RESIDENCIAL", e.Layer));
+            Assert.Equal(new[] { "0101", "0102" }, PluginApp.Sessao.Features.Values.Select(f => (string)f.Atributos["inscricao"]).OrderBy(i => i));
+            Assert.All(PluginApp.Sessao.Features.Values, f => Assert.Equal("geonode:lotes", f.Camada));
+        }
+
+        [Fact]
+        public async Task GmCatalogo_CamadaMarcadaNoCatalogoChegaComOEstiloDoServidor()
+        {
+            await Entrar();
+            var doc = AbrirDesenho();
+            // O catálogo na tela: espera a lista, marca os lotes e aperta Selecionar.
+            var (resultado, escolhidas, estilos) = TelaTeste.Rodar(() =>
+            {
+                using (var f = new CatalogoForm())
+                using (var relogio = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    var limite = DateTime.UtcNow.AddSeconds(20);
+                    relogio.Tick += (s, e) =>
+                    {
+                        var grade = TelaTeste.Todos(f).OfType<ListView>().Single();
+                        var lotes = grade.Items.Cast<ListViewItem>().FirstOrDefault(it => ((DatasetGeoNode)it.Tag).Alternate == "geonode:lotes");
+                        if (lotes != null) { relogio.Stop(); lotes.Checked = true; TelaTeste.Todos(f).OfType<Button>().Single(b => b.Text == "Selecionar").PerformClick(); }
+                        else if (DateTime.UtcNow > limite) { relogio.Stop(); f.Close(); }
+                    };
+                    f.Shown += (s, e) => relogio.Start();
+                    var r = f.ShowDialog();
+                    return (r, f.Selecionados, f.TrazerEstilos);
+                }
+            }, "o catálogo");
+
+            Assert.Equal(DialogResult.OK, resultado);
+            var lote = Assert.Single(escolhidas);
+            Assert.True(lote.EhVetor);
+            await PluginApp.Capabilities.CarregarAsync();
+            await Rodar(new Comandos(), "CarregarVetor", lote, new GeorefTransform { Epsg = 31982 }, 31982, estilos);
+
+            var ents = ModelSpace(doc.Database).Where(e => e.Layer.StartsWith("GEOM_VET_LOTES")).ToList();
+            Assert.Equal(3, ents.Count);
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
+                System.Drawing.Color Cor(string n) => ((LayerTableRecord)tr.GetObject(lt[n], OpenMode.ForRead)).Color.ColorValue;
+                // Uma camada por regra do .sld, na cor de preenchimento dela.
+                Assert.Equal(System.Drawing.Color.FromArgb(240, 192, 128).ToArgb(), Cor("GEOM_VET_LOTES_R_RESIDENCIAL").ToArgb());
+                Assert.Equal(System.Drawing.Color.FromArgb(192, 192, 240).ToArgb(), Cor("GEOM_VET_LOTES_C_COMERCIAL").ToArgb());
+            }
+        }
+
+        [Fact]
+        public void GmCores_CorDeCadaMalhaViraMaterialUmaVezSo()
+        {
+            var doc = AbrirDesenho();
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                void Face(string camada, byte r, byte g, byte b)
+                {
+                    var f = new Face(new Point3d(0, 0, 0), new Point3d(1, 0, 0), new Point3d(0, 1, 0), new Point3d(0, 1, 0), true, true, true, true)
+                    { Layer = camada, Color = Color.FromRgb(r, g, b) };
+                    ms.AppendEntity(f); tr.AddNewlyCreatedDBObject(f, true);
+                }
+                foreach (var c in new[] { "GEOM_MESH", "GEOM_MESH_TELHADO", "0" })
+                    if (!((LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead)).Has(c))
+                    {
+                        var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForWrite);
+                        var cam = new LayerTableRecord { Name = c };
+                        lt.Add(cam); tr.AddNewlyCreatedDBObject(cam, true);
+                    }
+                Face("GEOM_MESH", 200, 10, 10);
+                Face("GEOM_MESH_TELHADO", 200, 10, 10);
+                Face("GEOM_MESH_TELHADO", 10, 200, 10);
+                Face("0", 10, 10, 200);
+                tr.Commit();
+            }
+
+            Assert.Equal((3, 2), MaterialCores.Aplicar("GEOM_MESH"));
+            var ents = ModelSpace(doc.Database);
+            Assert.Equal(new[] { "GeoMun_Cor_C80A0A", "GeoMun_Cor_C80A0A", "GeoMun_Cor_0AC80A" }, ents.Where(e => e.Layer != "0").Select(e => e.Material));
+            Assert.NotEqual("GeoMun_Cor_0A0AC8", ents.Single(e => e.Layer == "0").Material);
+            // Rodar de novo não mexe no que já tem o material da sua cor.
+            Assert.Equal(0, MaterialCores.Aplicar("GEOM_MESH").objetos);
+        }
+
+        [Fact]
+        public void GmOcultar_CamadaDesmarcadaDesligaEAsOutrasFicam()
+        {
+            var doc = AbrirDesenho();
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForWrite);
+                foreach (var c in new[] { "GEOM_VET_LOTES", "GEOM_MESH", "PROJETO" })
+                {
+                    var cam = new LayerTableRecord { Name = c, IsFrozen = c == "GEOM_VET_LOTES" };
+                    lt.Add(cam); tr.AddNewlyCreatedDBObject(cam, true);
+                }
+                tr.Commit();
+            }
+
+            var rotulos = TelaTeste.Rodar(() =>
+            {
+                using (var f = new OcultarForm())
+                {
+                    var caixas = TelaTeste.Todos(f).OfType<CaixaMarcar>().ToList();
+                    var textos = TelaTeste.Todos(f).OfType<Label>().Select(l => l.Text).ToList();
+                    f.Shown += (s, e) =>
+                    {
+                        // Só as camadas do plug-in aparecem, por nome, marcadas se visíveis: desliga
+                        // a malha e liga os lotes congelados.
+                        Assert.Equal(new[] { true, false }, caixas.Select(c => c.Checked));
+                        caixas[0].Checked = false;
+                        caixas[1].Checked = true;
+                        TelaTeste.Todos(f).OfType<Button>().Single(b => b.Text == "Aplicar").PerformClick();
+                    };
+                    f.ShowDialog();
+                    return textos;
+                }
+            }, "a escolha de camadas");
+
+            Assert.Contains("2 camada(s) do GeoMunicípios no desenho", rotulos);
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
+                LayerTableRecord Camada(string n) => (LayerTableRecord)tr.GetObject(lt[n], OpenMode.ForRead);
+                Assert.True(Camada("GEOM_MESH").IsOff);
+                Assert.False(Camada("GEOM_VET_LOTES").IsOff || Camada("GEOM_VET_LOTES").IsFrozen);
+                Assert.False(Camada("PROJETO").IsOff);
+            }
+        }
+
+        [Fact]
+        public void GmGdalTeste_MotorDeFormatosContaENomeiaOsDrivers()
+        {
+            int n = OgrExterno.ContarDrivers();
+            string alguns = OgrExterno.ListarAlgunsDrivers();
+            Assert.True(n > 10);
+            Assert.Equal(8, alguns.Split(new[] { ", " }, StringSplitOptions.None).Count(d => d != "…"));
+        }
+
+        [Fact]
+        public async Task GmMostrarTab_PaletaAbreNaTabelaComAsFeicoesDaSessao()
+        {
+            await Entrar();
+            AbrirDesenho();
+            var feicoes = await PluginApp.Wfs.GetFeaturesAsync(PluginApp.MunicipioAtual, "geonode:lotes", null, 31982);
+            PluginApp.Sessao.AdicionarSnapshot(feicoes);
+
+            int linhas = TelaTeste.Rodar(() =>
+            {
+                PaletaVelbeLia.MostrarAtributos();
+                var grades = System.Windows.Forms.Application.OpenForms.Cast<Form>().SelectMany(TelaTeste.Todos).OfType<DataGridView>().ToList();
+                return grades.Sum(g => g.Rows.Count);
+            }, "a paleta");
+            Assert.Equal(feicoes.Count, linhas);
+        }
+    }
+}
