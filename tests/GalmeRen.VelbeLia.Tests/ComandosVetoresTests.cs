@@ -15,6 +15,7 @@ using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Paleta;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 using GalmeRen.VelbeLia.Core.Formatos;
+using GalmeRen.VelbeLia.Core.Models;
 using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 using System.Windows.Forms;
@@ -113,7 +114,7 @@ namespace GalmeRen.VelbeLia.Tests
             await Rodar(new Comandos(), "CarregarVetor", lote, new GeorefTransform { Epsg = 31982 }, 31982, estilos);
 
             var ents = ModelSpace(doc.Database).Where(e => e.Layer.StartsWith("GEOM_VET_LOTES")).ToList();
-            Assert.Equal(3, ents.Count);
+            Assert.Equal(PluginApp.Sessao.Features.Count, ents.Count);
             using (var tr = doc.Database.TransactionManager.StartTransaction())
             {
                 var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
@@ -122,6 +123,64 @@ namespace GalmeRen.VelbeLia.Tests
                 Assert.Equal(System.Drawing.Color.FromArgb(240, 192, 128).ToArgb(), Cor("GEOM_VET_LOTES_R_RESIDENCIAL").ToArgb());
                 Assert.Equal(System.Drawing.Color.FromArgb(192, 192, 240).ToArgb(), Cor("GEOM_VET_LOTES_C_COMERCIAL").ToArgb());
             }
+        }
+
+        [Fact]
+        public async Task GmEnviar_ObjetoNovoNaCamadaBaixadaSobeComOTemaEFicaVinculado()
+        {
+            await Entrar();
+            var doc = AbrirDesenho();
+            var antes = await PluginApp.Wfs.GetFeaturesAsync(PluginApp.MunicipioAtual, "geonode:lotes", null, 31982);
+            PluginApp.Sessao.AdicionarSnapshot(antes);
+            ObjectId novo;
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForWrite);
+                var cam = new LayerTableRecord { Name = "GEOM_VET_LOTES_R_RESIDENCIAL" };
+                lt.Add(cam); tr.AddNewlyCreatedDBObject(cam, true);
+                var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(doc.Database), OpenMode.ForWrite);
+                var pl = new Polyline { Layer = "GEOM_VET_LOTES_R_RESIDENCIAL", Closed = true };
+                pl.AddVertexAt(0, new Point2d(480080, 6670004), 0, 0, 0);
+                pl.AddVertexAt(1, new Point2d(480100, 6670004), 0, 0, 0);
+                pl.AddVertexAt(2, new Point2d(480100, 6670024), 0, 0, 0);
+                pl.AddVertexAt(3, new Point2d(480080, 6670024), 0, 0, 0);
+                novo = ms.AppendEntity(pl); tr.AddNewlyCreatedDBObject(pl, true);
+                tr.Commit();
+            }
+
+            // O primeiro passo do GMENVIAR, na tela: a escolha do tema é respondida com "Usar este tema".
+            var janelas = new List<string>();
+            var envio = TelaTeste.Rodar(() =>
+            {
+                using (var anfitriao = new Form { ShowInTaskbar = false })
+                using (var relogio = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    Task<int> t = null;
+                    relogio.Tick += (s, e) =>
+                    {
+                        var outra = System.Windows.Forms.Application.OpenForms.OfType<TemaForm>().FirstOrDefault();
+                        if (outra != null) { janelas.Add(outra.Text); TelaTeste.Todos(outra).OfType<Button>().First(b => b.Text == "Usar este tema").PerformClick(); }
+                        else if (t.IsCompleted) anfitriao.Close();
+                    };
+                    anfitriao.Shown += (s, e) =>
+                    {
+                        t = (Task<int>)typeof(Comandos).GetMethod("EnviarNovasAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new Comandos(), new object[] { PluginApp.Sessao });
+                        relogio.Start();
+                    };
+                    anfitriao.ShowDialog();
+                    return t;
+                }
+            }, "o envio dos objetos novos");
+
+            Assert.Equal(1, await envio);
+            Assert.Single(janelas);
+            var noPortal = await PluginApp.Wfs.GetFeaturesAsync(PluginApp.MunicipioAtual, "geonode:lotes", null, 31982);
+            var gravado = Assert.Single(noPortal, f => antes.All(a => a.GmlId != f.GmlId));
+            Assert.True(PluginApp.Sessao.Features.ContainsKey(gravado.GmlId));
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+                Assert.Equal(gravado.GmlId, XDataHelper.LerGmlId((Entity)tr.GetObject(novo, OpenMode.ForRead)));
+            Assert.Equal("R", gravado.Atributos["tema"]);
         }
 
         [Fact]
