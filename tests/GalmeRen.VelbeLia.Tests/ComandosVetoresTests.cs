@@ -65,6 +65,29 @@ namespace GalmeRen.VelbeLia.Tests
         private static Task Rodar(Comandos c, string metodo, params object[] args) =>
             (Task)typeof(Comandos).GetMethod(metodo, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, args);
 
+        /// <summary>
+        /// Roda o trabalho do comando na thread de tela, como o CAD roda os comandos, chamando
+        /// <paramref name="aCadaTique"/> enquanto ele não termina; no fim fecha a paleta, como o usuário.
+        /// </summary>
+        private static T NaTela<T>(Func<Task<T>> trabalho, Action aCadaTique, string oQue)
+        {
+            var t = TelaTeste.Rodar(() =>
+            {
+                using (var anfitriao = new Form { ShowInTaskbar = false })
+                using (var relogio = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    Task<T> tarefa = null;
+                    relogio.Tick += (s, e) => { if (tarefa.IsCompleted) anfitriao.Close(); else aCadaTique(); };
+                    anfitriao.Shown += (s, e) => { tarefa = trabalho(); relogio.Start(); };
+                    anfitriao.ShowDialog();
+                    foreach (var paleta in System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Text.StartsWith("GeoMunicípios")).ToList())
+                        paleta.Close();
+                    return tarefa;
+                }
+            }, oQue);
+            return t.GetAwaiter().GetResult();
+        }
+
         [Fact]
         public async Task GmVetores_AreaMarcadaTrazOsLotesParaODesenhoEASessao()
         {
@@ -73,7 +96,7 @@ namespace GalmeRen.VelbeLia.Tests
             // Retângulo (Enter) e os dois cantos, como o usuário digitaria: pega os dois lotes do sul,
             // o comercial fica fora.
             doc.SendStringToExecute("\n480000,6670000\n480070,6670030\n", false, false, false);
-            await Rodar(new Comandos(), "BaixarVetores", "geonode:lotes");
+            NaTela(async () => { await Rodar(new Comandos(), "BaixarVetores", "geonode:lotes"); return 0; }, () => { }, "a busca dos lotes");
 
             var lotes = ModelSpace(doc.Database).Where(e => e.Layer.StartsWith("GEOM_VET_LOTES")).ToList();
             Assert.Equal(2, lotes.Count);
@@ -151,29 +174,14 @@ namespace GalmeRen.VelbeLia.Tests
 
             // O primeiro passo do GMENVIAR, na tela: a escolha do tema é respondida com "Usar este tema".
             var janelas = new List<string>();
-            var envio = TelaTeste.Rodar(() =>
-            {
-                using (var anfitriao = new Form { ShowInTaskbar = false })
-                using (var relogio = new System.Windows.Forms.Timer { Interval = 100 })
+            int enviados = NaTela(() => (Task<int>)typeof(Comandos).GetMethod("EnviarNovasAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new Comandos(), new object[] { PluginApp.Sessao }),
+                () =>
                 {
-                    Task<int> t = null;
-                    relogio.Tick += (s, e) =>
-                    {
-                        var outra = System.Windows.Forms.Application.OpenForms.OfType<TemaForm>().FirstOrDefault();
-                        if (outra != null) { janelas.Add(outra.Text); TelaTeste.Todos(outra).OfType<Button>().First(b => b.Text == "Usar este tema").PerformClick(); }
-                        else if (t.IsCompleted) anfitriao.Close();
-                    };
-                    anfitriao.Shown += (s, e) =>
-                    {
-                        t = (Task<int>)typeof(Comandos).GetMethod("EnviarNovasAsync", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(new Comandos(), new object[] { PluginApp.Sessao });
-                        relogio.Start();
-                    };
-                    anfitriao.ShowDialog();
-                    return t;
-                }
-            }, "o envio dos objetos novos");
+                    var tema = System.Windows.Forms.Application.OpenForms.OfType<TemaForm>().FirstOrDefault();
+                    if (tema != null) { janelas.Add(tema.Text); TelaTeste.Todos(tema).OfType<Button>().First(b => b.Text == "Usar este tema").PerformClick(); }
+                }, "o envio dos objetos novos");
 
-            Assert.Equal(1, await envio);
+            Assert.Equal(1, enviados);
             Assert.Single(janelas);
             var noPortal = await PluginApp.Wfs.GetFeaturesAsync(PluginApp.MunicipioAtual, "geonode:lotes", null, 31982);
             var gravado = Assert.Single(noPortal, f => antes.All(a => a.GmlId != f.GmlId));
@@ -283,12 +291,12 @@ namespace GalmeRen.VelbeLia.Tests
             var feicoes = await PluginApp.Wfs.GetFeaturesAsync(PluginApp.MunicipioAtual, "geonode:lotes", null, 31982);
             PluginApp.Sessao.AdicionarSnapshot(feicoes);
 
-            int linhas = TelaTeste.Rodar(() =>
+            int linhas = NaTela(() =>
             {
                 PaletaVelbeLia.MostrarAtributos();
-                var grades = System.Windows.Forms.Application.OpenForms.Cast<Form>().SelectMany(TelaTeste.Todos).OfType<DataGridView>().ToList();
-                return grades.Sum(g => g.Rows.Count);
-            }, "a paleta");
+                var grades = System.Windows.Forms.Application.OpenForms.Cast<Form>().Where(f => f.Visible).SelectMany(TelaTeste.Todos).OfType<DataGridView>();
+                return Task.FromResult(grades.Sum(g => g.Rows.Count));
+            }, () => { }, "a paleta");
             Assert.Equal(feicoes.Count, linhas);
         }
     }

@@ -6,6 +6,10 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
+// Uma thread de tela, um desenho ativo e uma sessão do plug-in para o processo: os testes rodam
+// um de cada vez.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GalmeRen.VelbeLia.Tests
 {
     /// <summary>
@@ -46,12 +50,12 @@ namespace GalmeRen.VelbeLia.Tests
             c.Controls.Cast<Control>().SelectMany(f => new[] { f }.Concat(Todos(f)));
 
         /// <summary>
-        /// Responde pelo primeiro botão uma janela aberta que não seja <paramref name="alem"/>,
+        /// Responde pelo primeiro botão uma janela visível que não seja <paramref name="alem"/>,
         /// anotando "título: textos". False quando não há outra aberta.
         /// </summary>
         public static bool ResponderJanela(Form alem, List<string> janelas)
         {
-            var outra = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != alem);
+            var outra = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != alem && f.Visible);
             if (outra == null) return false;
             janelas.Add(outra.Text + ": " + string.Join(" | ", Todos(outra).OfType<Label>().Select(l => l.Text).Where(t => t != "")));
             Todos(outra).OfType<Button>().First().PerformClick();
