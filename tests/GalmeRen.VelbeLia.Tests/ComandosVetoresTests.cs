@@ -1,25 +1,23 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Auth;
+using GalmeRen.VelbeLia.Core.Formatos;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.ZWCAD;
-using Comandos = GalmeRen.VelbeLia.ZWCAD.Comandos;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Paleta;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using GalmeRen.VelbeLia.Core.Formatos;
-using GalmeRen.VelbeLia.Core.Models;
-using Autodesk.AutoCAD.Colors;
-using Autodesk.AutoCAD.Geometry;
-using System.Windows.Forms;
 using Xunit;
+using Comandos = GalmeRen.VelbeLia.ZWCAD.Comandos;
 
 namespace GalmeRen.VelbeLia.Tests
 {
