@@ -36,6 +36,8 @@ namespace GalmeRen.VelbeLia.Tests
         {
             _portal = portal;
             Directory.CreateDirectory(_pasta);
+            // Commands other tests left on the command line would be read as this test's.
+            while (Autodesk.AutoCAD.ApplicationServices.LinhaDeComando.TentarLer(out _)) { }
         }
 
         public void Dispose() { try { Directory.Delete(_pasta, true); } catch { } }
