@@ -170,6 +170,15 @@ namespace GalmeRen.VelbeLia.ZWCAD
             catch (Exception ex) { Tv("ERRO print " + ex.Message); }
         }
 
+        internal static string FormatarXy(double x, double y) => x.ToString("0.###", CultureInfo.InvariantCulture) + "," + y.ToString("0.###", CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// Null becomes empty. Runs of spaces are collapsed, and only the first two lowercase words
+        /// are kept: "  Ipê  Roxo Anão" gives "ipê roxo".
+        /// </summary>
+        internal static string DuasPalavras(string s) =>
+            string.Join(" ", (s ?? "").Trim().ToLowerInvariant().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Take(2));
+
         static double GiroDaPlanta(ref EstadoPlantio estado)
         {
             // Without random rotation every plant is inserted at 0°; otherwise the angle is
@@ -177,6 +186,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (!estado.giroAleatorio) return 0;
             return estado.rnd.NextDouble() * 360;
         }
+
+        internal static bool EhBlocoLeve(string arq) =>
+            string.Equals(Path.GetFileName(arq ?? ""), "bloco-leve.dwg", StringComparison.OrdinalIgnoreCase);
 
         static void UsarDwg(string arq, ref EstadoPlantio estado)
         {
@@ -188,6 +200,63 @@ namespace GalmeRen.VelbeLia.ZWCAD
             estado.plantio = new PlantioArvore(arq, VegBiblioteca.BlocoDe(estado.esp) + (EhBlocoLeve(arq) ? "__leve" : "")) { Ficha = estado.ficha };
             estado.dwg = arq;
         }
+
+        static void SugerirLeve(int nPlantas, ref EstadoPlantio estado)
+        {
+            // The offer applies only above 30 plants and only when the light block is not already
+            // in use.
+            if (nPlantas <= 30 || EhBlocoLeve(estado.dwg)) return;
+            string leve = CatalogoVegetacaoForm.DwgLeve(estado.dwg);
+            if (!File.Exists(leve))
+            {
+                Ed.WriteMessage($"\n  ⚠ São {nPlantas} plantas na qualidade Fotorrealista (~20 mil faces cada): o desenho pode ficar pesado para girar. " +
+                    "A qualidade Leve desta espécie ainda não está no portal.");
+                return;
+            }
+            var opc = new PromptKeywordOptions($"\nSão {nPlantas} plantas: usar a qualidade Leve (~4 mil faces cada, gira mais leve)?") { AllowNone = true };
+            opc.Keywords.Add("Sim");
+            opc.Keywords.Add("Nao");
+            opc.Keywords.Default = "Sim";
+            var res = Ed.GetKeywords(opc);
+            // An explicit "Nao" keeps the current block.
+            if (res.Status == PromptStatus.OK && res.StringResult == "Nao")
+            {
+                Ed.WriteMessage("\n  Fica a Fotorrealista.");
+                return;
+            }
+            // A cancel or error keeps the current block. OK with "Sim", or None because AllowNone
+            // takes Enter, switches to the light one.
+            if (res.Status != PromptStatus.OK && res.Status != PromptStatus.None) return;
+            UsarDwg(leve, ref estado);
+            Ed.WriteMessage("\n  Qualidade Leve.");
+        }
+
+        static void PlantarEm(Point3d p, ref EstadoPlantio estado)
+        {
+            try
+            {
+                if (estado.avisosNoPonto != null)
+                {
+                    List<string> avisos = null;
+                    // A failure in the notice lookup is only logged, and planting carries on with
+                    // no notices.
+                    try { avisos = estado.avisosNoPonto.Invoke(p); }
+                    catch (Exception ex) { Diag.M("avisos do Catálogo do RS: " + ex.Message); }
+                    // The record's notices are rewritten on every plant, so an empty result clears
+                    // those left by the previous point.
+                    estado.ficha.Avisos = avisos == null || avisos.Count == 0 ? null : string.Join(" ", avisos);
+                    foreach (var aviso in avisos ?? new List<string>())
+                        if (estado.avisados.Add(aviso)) Ed.WriteMessage("\n  ⚠ " + aviso);
+                }
+                estado.plantio.Plantar(estado.doc, p, new Scale3d(estado.kxy, estado.kxy, estado.kz), GiroDaPlanta(ref estado), "GEOM_VEGETACAO");
+                // The count grows only when Plantar returns without an exception; errors are
+                // printed and the loop goes on.
+                estado.n++;
+            }
+            catch (Exception ex) { Ed.WriteMessage("\n  ⚠ " + ex.Message); }
+        }
+
+        internal static string T3Xy(double x, double y) => x.ToString("0.###", T3Ci) + "," + y.ToString("0.###", T3Ci);
 
         /// <summary>Uma peça do modelo: DXF com a geometria e, se colorida por vértice, a malha preparada.</summary>
         class Peca3d

@@ -512,19 +512,5 @@ namespace GalmeRen.VelbeLia.ZWCAD
             finally { esc?.Dispose(); }
         }
 
-
-        // Liga o bit de seleção por grupo em PICKSTYLE, preservando os demais.
-        private static void LigarSelecaoPorGrupo()
-        {
-            try
-            {
-                // If PICKSTYLE cannot be read, the default of 1 still switches group selection on.
-                // The OR keeps any other bits, such as associative hatch selection.
-                short pick = 1;
-                try { pick = Convert.ToInt16(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("PICKSTYLE")); } catch { }
-                Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("PICKSTYLE", (short)(pick | 1));
-            }
-            catch { }
-        }
     }
 }

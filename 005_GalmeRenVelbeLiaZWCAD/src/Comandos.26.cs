@@ -193,5 +193,33 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 if (pastaTemp != null) LimparPasta(pastaTemp);
             }
         }
+
+        private async void Gerar3d()
+        {
+            try
+            {
+                // License and connection are checked before any server query.
+                if (!LicencaGuarda.Ok()) return;
+                if (!Conferir()) return;
+                var modelo = await Escolher3d("Modelo 3D", PluginApp.MunicipioAtual + "  ·  escolha o modelo 3D do servidor", false);
+                if (modelo == null) return;
+                CacheNs(modelo);
+                Ed.WriteMessage("\nGeoMunicípios · Modelo 3D — delimite a área do recorte.");
+                var r = LerGeoref(); Bbox destino = null;
+                // A failed extent query leaves destino null and the boundary is still drawn
+                // without it.
+                try { destino = await PluginApp.Api.MeshExtentAsync(PluginApp.MunicipioAtual, modelo.Pk, r.Epsg); } catch { }
+                MostrarLimiteRecurso(modelo, r, destino, null);
+                // The chosen model is kept in a field for the GM3DAREA command, which runs later
+                // through the command queue.
+                _g3dDs = modelo;
+                // Does nothing when there is no active document.
+                ZwSoft.ZwCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("GM3DAREA ", true, false, true);
+            }
+            catch (Exception ex)
+            {
+                Erro(ex);
+            }
+        }
     }
 }

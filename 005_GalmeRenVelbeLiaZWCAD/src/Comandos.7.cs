@@ -168,6 +168,20 @@ namespace GalmeRen.VelbeLia.ZWCAD
             }
         }
 
+        // Liga o bit de seleção por grupo em PICKSTYLE, preservando os demais.
+        private static void LigarSelecaoPorGrupo()
+        {
+            try
+            {
+                // If PICKSTYLE cannot be read, the default of 1 still switches group selection on.
+                // The OR keeps any other bits, such as associative hatch selection.
+                short pick = 1;
+                try { pick = Convert.ToInt16(Application.GetSystemVariable("PICKSTYLE")); } catch { }
+                Application.SetSystemVariable("PICKSTYLE", (short)(pick | 1));
+            }
+            catch { }
+        }
+
         private static void EntrarNoRealista(bool alternarAntes = false)
         {
             try

@@ -232,22 +232,5 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ribbon
                     .MdiActiveDocument?.SendStringToExecute(_cmd + "\n", true, false, true);
             }
         }
-
-        private static System.Windows.Media.ImageSource Icone(string arquivo)
-        {
-            var s = System.Reflection.Assembly.GetExecutingAssembly()
-                .GetManifestResourceStream("GalmeRen.VelbeLia.ZWCAD.Resources." + arquivo);
-            // A missing resource gives a button with no image instead of an exception.
-            if (s == null) return null;
-            var bmp = new System.Windows.Media.Imaging.BitmapImage();
-            bmp.BeginInit();
-            bmp.StreamSource = s;
-            // OnLoad reads the whole stream during EndInit, and Freeze then lets the image be used
-            // from any thread.
-            bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-            bmp.EndInit();
-            bmp.Freeze();
-            return bmp;
-        }
     }
 }
