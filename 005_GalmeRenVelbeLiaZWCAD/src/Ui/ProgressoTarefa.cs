@@ -707,6 +707,15 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 }
                 if (f.LogNovo != null && f.LogNovo.Count > 0)
                 {
+                    // Under Mono, scrolling the box from this window's own thread can freeze the
+                    // process: its X11 driver waits for an event that the main thread's loop takes
+                    // (mono/mono#20598). There the box gets the newest lines that fit, with no scroll.
+                    if (Type.GetType("Mono.Runtime") != null)
+                    {
+                        var linhas = _log.Text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Concat(f.LogNovo).ToList();
+                        _log.Text = string.Join("\n", linhas.Skip(Math.Max(0, linhas.Count - _log.Height / _log.Font.Height + 1)));
+                        return;
+                    }
                     _log.AppendText(string.Join("\n", f.LogNovo) + "\n");
                     _log.SelectionStart = _log.TextLength; _log.ScrollToCaret();
                 }
