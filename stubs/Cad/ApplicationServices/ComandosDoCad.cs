@@ -1,5 +1,5 @@
 // Stands in for the host CAD's own commands that the plug-in queues with SendStringToExecute, each as far
-// as the plug-in reads its effect back: ZOOM and -VIEW set the editor's view, UNDO takes its marks,
+// as the plug-in reads its effect back: ZOOM, -VIEW and -PAN set the editor's view, UNDO takes its marks,
 // SHADEMODE sets the current visual style, -PURGE _LA removes unused layers, -POINTCLOUDATTACH and
 // POINTCLOUDCROP attach and crop a point cloud, and a system variable typed as a command asks its value.
 // Each reads its answers from the command line, as the lines that follow it.
@@ -24,6 +24,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
             {
                 case "ZOOM": return Zoom;
                 case "-VIEW": return Vista;
+                case "-PAN": return Pan;
                 case "UNDO": return d => Opcao(d.Editor, "Desfazer", null, "BEgin", "End");
                 case "SHADEMODE": return EstiloVisual;
                 case "-PURGE": return Limpar;
@@ -48,7 +49,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
             ViewTableRecord v = ed.GetCurrentView();
             double aspecto = v.Width / v.Height;
             largura = Math.Max(Math.Max(largura, altura * aspecto), 1e-6);
-            ed.SetCurrentView(new ViewTableRecord { CenterPoint = centro, Width = largura, Height = largura / aspecto });
+            v.CenterPoint = centro;
+            v.Width = largura;
+            v.Height = largura / aspecto;
+            ed.SetCurrentView(v);
         }
 
         // ZOOM: a window (two corners, or _W), the drawing's extents (_E) or a factor of the view (nX, or _S then nX).
@@ -92,12 +96,27 @@ namespace Autodesk.AutoCAD.ApplicationServices
             else if (fator != null) ed.WriteMessage("\nFator de escala inválido.");
         }
 
-        // -VIEW: saves, restores or deletes a named view; _O _Top and _Top are the plan view this editor always shows.
+        // The preset views (-VIEW _SWISO, or _O _Front...) by the direction they look from.
+        private static readonly Dictionary<string, Vector3d> Direcoes = new Dictionary<string, Vector3d>
+        {
+            { "Top", new Vector3d(0, 0, 1) }, { "Bottom", new Vector3d(0, 0, -1) }, { "Front", new Vector3d(0, -1, 0) },
+            { "BAck", new Vector3d(0, 1, 0) }, { "Left", new Vector3d(-1, 0, 0) }, { "Right", new Vector3d(1, 0, 0) },
+            { "SWiso", new Vector3d(-1, -1, 1) }, { "SEiso", new Vector3d(1, -1, 1) },
+            { "NEiso", new Vector3d(1, 1, 1) }, { "NWiso", new Vector3d(-1, 1, 1) },
+        };
+
+        // -VIEW: saves, restores or deletes a named view, or turns the view to a preset direction.
         private static void Vista(Document doc)
         {
             Editor ed = doc.Editor;
-            string k = Opcao(ed, "Vista", null, "Delete", "Orthographic", "Restore", "Save", "Top");
-            if (k == "Orthographic") Opcao(ed, "Vista ortográfica", "Top", "Top");
+            string k = Opcao(ed, "Vista", null, new[] { "Delete", "Orthographic", "Restore", "Save" }.Concat(Direcoes.Keys).ToArray());
+            if (k == "Orthographic") k = Opcao(ed, "Vista ortográfica", "Top", "Top", "Bottom", "Front", "BAck", "Left", "Right");
+            if (k != null && Direcoes.TryGetValue(k, out Vector3d direcao))
+            {
+                ViewTableRecord atual = ed.GetCurrentView();
+                atual.ViewDirection = direcao;
+                ed.SetCurrentView(atual);
+            }
             if (k != "Save" && k != "Restore" && k != "Delete") return;
             PromptResult r = ed.GetString("\nNome da vista");
             if (r.Status != PromptStatus.OK || r.StringResult.Length == 0) return;
@@ -105,6 +124,19 @@ namespace Autodesk.AutoCAD.ApplicationServices
             else if (!ed.Vistas.TryGetValue(r.StringResult, out ViewTableRecord v)) ed.WriteMessage("\nVista não encontrada: " + r.StringResult);
             else if (k == "Restore") ed.SetCurrentView(v);
             else ed.Vistas.Remove(r.StringResult);
+        }
+
+        // -PAN <base point> <second point>: the drawing moves by the displacement, so the view's centre moves against it.
+        private static void Pan(Document doc)
+        {
+            Editor ed = doc.Editor;
+            PromptPointResult a = ed.GetPoint("\nPonto base");
+            if (a.Status != PromptStatus.OK) return;
+            PromptPointResult b = ed.GetPoint(new PromptPointOptions("\nSegundo ponto") { BasePoint = a.Value, UseBasePoint = true });
+            if (b.Status != PromptStatus.OK) return;
+            ViewTableRecord v = ed.GetCurrentView();
+            v.CenterPoint = new Point2d(v.CenterPoint.X - (b.Value.X - a.Value.X), v.CenterPoint.Y - (b.Value.Y - a.Value.Y));
+            ed.SetCurrentView(v);
         }
 
         // SHADEMODE: the current visual style, by the drawing's style names.

@@ -1,7 +1,8 @@
 // Stands in for the host CAD's .NET API (Autodesk.AutoCAD.EditorInput): the command line of a drawing.
 // Messages and prompts are printed on the CAD's text output; answers are the lines typed next:
-// a point "x,y[,z]" (or "@dx,dy[,dz]" from the base point), a number, a text, a keyword,
-// an entity handle, a list of handles or "todos" for a selection; an empty line is Enter and *cancel* is Esc.
+// a point "x,y[,z]" (or "@dx,dy[,dz]" from the base point; "*x,y" is x,y, the UCS being the WCS), a number,
+// a text, a keyword, an entity handle, a list of handles or "todos" for a selection; an empty line is Enter
+// and *cancel* is Esc.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,6 +17,7 @@ namespace Autodesk.AutoCAD.EditorInput
         private ObjectId[] _implicita = new ObjectId[0];
         private double _altura = 10;
         private double _largura = 16;
+        private Vector3d _direcao = Vector3d.ZAxis;
 
         internal Editor(Document document)
         {
@@ -51,7 +53,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public ViewTableRecord GetCurrentView()
         {
-            return new ViewTableRecord { CenterPoint = Centro, Width = _largura, Height = _altura, VisualStyleId = EstiloVisual };
+            return new ViewTableRecord { CenterPoint = Centro, Width = _largura, Height = _altura, ViewDirection = _direcao, VisualStyleId = EstiloVisual };
         }
 
         public void SetCurrentView(ViewTableRecord value)
@@ -60,6 +62,7 @@ namespace Autodesk.AutoCAD.EditorInput
             Centro = value.CenterPoint;
             if (value.Width > 0) _largura = value.Width;
             if (value.Height > 0) _altura = value.Height;
+            _direcao = value.ViewDirection;
         }
 
         // ---- prompts ----
@@ -86,6 +89,7 @@ namespace Autodesk.AutoCAD.EditorInput
         internal static bool LerPonto(string s, Point3d? base_, out Point3d p)
         {
             p = default;
+            s = s.TrimStart('*');
             bool relativo = s.StartsWith("@");
             if (relativo) s = s.Substring(1);
             string[] partes = s.Split(',');
