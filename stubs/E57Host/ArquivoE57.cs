@@ -44,16 +44,15 @@ namespace GalmeRen.VelbeLia.Stubs.E57Host
         /// <summary>Lê <paramref name="n"/> bytes lógicos a partir do deslocamento físico, pulando o CRC de cada página.</summary>
         void Ler(long fisico, byte[] destino, int ini, int n)
         {
-            lock (_f)
-                while (n > 0)
-                {
-                    int k = (int)Math.Min(n, Util - fisico % Pagina);
-                    _f.Position = fisico;
-                    for (int lidos = 0, r; lidos < k; lidos += r)
-                        if ((r = _f.Read(destino, ini + lidos, k - lidos)) == 0) throw new EndOfStreamException("o E57 acaba antes do que o XML diz");
-                    ini += k; n -= k;
-                    fisico = Fisico(Logico(fisico) + k);
-                }
+            while (n > 0)
+            {
+                int k = (int)Math.Min(n, Util - fisico % Pagina);
+                _f.Position = fisico;
+                for (int lidos = 0, r; lidos < k; lidos += r)
+                    if ((r = _f.Read(destino, ini + lidos, k - lidos)) == 0) throw new EndOfStreamException("o E57 acaba antes do que o XML diz");
+                ini += k; n -= k;
+                fisico = Fisico(Logico(fisico) + k);
+            }
         }
 
         public IEnumerable<XElement> Filhos(string vetor) =>

@@ -1,9 +1,9 @@
 // Stand-in for the E57 reader program (e57host) that Core.Formatos.E57Externo starts beside the
 // plug-in, with the two calls it makes:
-//   index <file.e57> <data folder> [n]   each image of images2D with a spherical or pinhole JPEG/PNG
-//       is a bubble: its image goes to bubble_<i>.jpg|png and manifest.json lists them (index, name,
-//       image, projection, size, origin and rotation), written last, as the mark of a whole index;
-//       n images are written at a time.
+//   index <file.e57> <data folder>   each image of images2D with a spherical JPEG/PNG is a bubble:
+//       its image goes to bubble_<i>.jpg|png and manifest.json lists them (index, name, image,
+//       projection, pixel size, origin, rotation and point count, what bubble.html and the plug-in
+//       read), written last, as the mark of a whole index.
 //   cloud <file.e57> <i> <out.bin> <max>   the points of bubble i's scan (the data3D its image names
 //       in associatedData3DGuid, or the one at the same place), at most max of them, as
 //       int32 count, float64 origin x y z (the bubble's), then count × float32 x y z less that origin.
@@ -12,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 
@@ -25,12 +24,12 @@ namespace GalmeRen.VelbeLia.Stubs.E57Host
             try
             {
                 if (args.Length >= 3 && args[0] == "index")
-                    Indexar(args[1], args[2], args.Length > 3 ? int.Parse(args[3]) : 1);
+                    Indexar(args[1], args[2]);
                 else if (args.Length >= 5 && args[0] == "cloud")
                     Nuvem(args[1], int.Parse(args[2]), args[3], int.Parse(args[4]));
                 else
                 {
-                    Console.Error.WriteLine("uso: VelbeLia.E57Host.exe index <e57> <pasta> [n] | cloud <e57> <indice> <saida.bin> <max pontos>");
+                    Console.Error.WriteLine("uso: VelbeLia.E57Host.exe index <e57> <pasta> | cloud <e57> <indice> <saida.bin> <max pontos>");
                     return 2;
                 }
                 return 0;
@@ -42,25 +41,23 @@ namespace GalmeRen.VelbeLia.Stubs.E57Host
             }
         }
 
-        /// <summary>Uma imagem do images2D que vira bubble: o nó, a representação e o blob da imagem.</summary>
+        /// <summary>Uma imagem do images2D que vira bubble: o nó, a representação esférica e o blob da imagem.</summary>
         sealed class Bolha
         {
             public XElement No, Repr, Blob;
-            public string Projecao, Extensao;
+            public string Extensao;
         }
 
         static List<Bolha> Bolhas(ArquivoE57 e57)
         {
             var r = new List<Bolha>();
             foreach (XElement img in e57.Filhos("images2D"))
-                foreach (var (repr, proj) in new[] { ("sphericalRepresentation", "esferica"), ("pinholeRepresentation", "pinhole") })
-                {
-                    XElement rep = ArquivoE57.Filho(img, repr);
-                    XElement blob = ArquivoE57.Filho(rep, "jpegImage") ?? ArquivoE57.Filho(rep, "pngImage");
-                    if (blob == null) continue;
-                    r.Add(new Bolha { No = img, Repr = rep, Blob = blob, Projecao = proj, Extensao = blob.Name.LocalName == "pngImage" ? ".png" : ".jpg" });
-                    break;
-                }
+            {
+                XElement rep = ArquivoE57.Filho(img, "sphericalRepresentation");
+                XElement blob = ArquivoE57.Filho(rep, "jpegImage") ?? ArquivoE57.Filho(rep, "pngImage");
+                if (blob != null)
+                    r.Add(new Bolha { No = img, Repr = rep, Blob = blob, Extensao = blob.Name.LocalName == "pngImage" ? ".png" : ".jpg" });
+            }
             return r;
         }
 
@@ -75,7 +72,7 @@ namespace GalmeRen.VelbeLia.Stubs.E57Host
             return i < scans.Count ? scans[i] : null;
         }
 
-        static void Indexar(string arquivo, string pasta, int n)
+        static void Indexar(string arquivo, string pasta)
         {
             Directory.CreateDirectory(pasta);
             string manifesto = Path.Combine(pasta, "manifest.json");
@@ -86,7 +83,7 @@ namespace GalmeRen.VelbeLia.Stubs.E57Host
                 Console.WriteLine(bolhas.Count + " imagem(ns) panorâmica(s) em " + Path.GetFileName(arquivo));
                 if (bolhas.Count == 0) return;
                 var itens = new JObject[bolhas.Count];
-                Parallel.For(0, bolhas.Count, new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, n) }, i =>
+                for (int i = 0; i < bolhas.Count; i++)
                 {
                     Bolha b = bolhas[i];
                     string nome = "bubble_" + i + b.Extensao;
@@ -98,24 +95,17 @@ namespace GalmeRen.VelbeLia.Stubs.E57Host
                         ["indice"] = i,
                         ["nome"] = Texto(b.No, "name") ?? nome,
                         ["imagem"] = nome,
-                        ["projecao"] = b.Projecao,
-                        ["largura"] = ArquivoE57.Num(b.Repr, "imageWidth"),
-                        ["altura"] = ArquivoE57.Num(b.Repr, "imageHeight"),
+                        ["projecao"] = "esferica",
                         ["pixelLargura"] = ArquivoE57.Num(b.Repr, "pixelWidth"),
                         ["pixelAltura"] = ArquivoE57.Num(b.Repr, "pixelHeight"),
                         ["origem"] = new JObject { ["x"] = pose[4], ["y"] = pose[5], ["z"] = pose[6] },
                         ["rotacao"] = new JObject { ["w"] = pose[0], ["x"] = pose[1], ["y"] = pose[2], ["z"] = pose[3] },
                         ["pontos"] = (long?)(double?)ArquivoE57.Filho(scan, "points")?.Attribute("recordCount") ?? 0,
                     };
-                    if (b.Projecao == "pinhole")
-                    {
-                        item["focal"] = ArquivoE57.Num(b.Repr, "focalLength");
-                        item["pontoPrincipal"] = new JArray(ArquivoE57.Num(b.Repr, "principalPointX"), ArquivoE57.Num(b.Repr, "principalPointY"));
-                    }
                     itens[i] = item;
                     Console.WriteLine("bubble " + i + ": " + item["nome"]);
-                });
-                File.WriteAllText(manifesto, new JObject { ["arquivo"] = Path.GetFileName(arquivo), ["bubbles"] = new JArray(itens) }.ToString());
+                }
+                File.WriteAllText(manifesto, new JObject { ["bubbles"] = new JArray(itens) }.ToString());
             }
         }
 

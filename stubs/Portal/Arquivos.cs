@@ -1,5 +1,6 @@
-// Stand-in for the Delivery API's output writers: GeoTIFF (uncompressed RGBA with GeoKeys),
-// LAS 1.2 point clouds, DXF (MESH meshes, contour LINEs) and zip packages.
+// Stand-in for the portal's file formats: the Delivery API's output writers (GeoTIFF, uncompressed
+// RGBA with GeoKeys; LAS 1.2 point clouds; DXF, MESH meshes and contour LINEs from the grid; zip
+// packages) and the reader of the LAS point clouds uploaded to GeoNode.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -16,7 +16,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Formatos;
 
 namespace GalmeRen.VelbeLia.Stubs.Portal
@@ -100,15 +99,16 @@ namespace GalmeRen.VelbeLia.Stubs.Portal
         private Recurso Importar(string arquivo, byte[] dados, byte[] rcs)
         {
             string ext = Path.GetExtension(arquivo).ToLowerInvariant();
+            // O nome (e a pasta de uma nuvem) vem do arquivo enviado: sem extensão, em minúsculas, só letras, números e "_".
+            string nome = Regex.Replace(Path.GetFileNameWithoutExtension(arquivo).ToLowerInvariant(), "[^a-z0-9_]", "_");
             if (ext == ".las" || ext == ".laz")
             {
                 var n = Arquivos.LerLas(dados, _dados.Epsg);
                 if (n.Pontos.Count == 0) throw new InvalidDataException("a nuvem não tem pontos");
-                n.Nome = GeoNodeEnvioClient.PastaDaNuvem(arquivo);
+                n.Nome = nome;
                 n.Rcs = rcs;
                 return n;
             }
-            string nome = Regex.Replace(Path.GetFileNameWithoutExtension(arquivo).ToLowerInvariant(), "[^a-z0-9_]", "_");
             if (ext == ".zip") return Modelo(nome, dados);
 
             string pasta = Path.Combine(Path.GetTempPath(), "portal-envio-" + Guid.NewGuid().ToString("N"));

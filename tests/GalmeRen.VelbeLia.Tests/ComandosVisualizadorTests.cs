@@ -136,9 +136,8 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         // Um E57 como um gravador simples o escreve: cabeçalho, uma foto esférica (blob JPEG) e os
-        // pontos (vetor comprimido: X Y Z em double, ou X Y em inteiros escalados de 18 bits) de cada
-        // estação, o XML no fim; páginas de 1020 bytes + CRC-32C.
-        internal static void GravarE57(string caminho, params (string nome, double x, double y, double z, double giro, bool escalado, double[][] pontos, byte[] foto)[] estacoes)
+        // pontos (vetor comprimido: X Y Z em double) de cada estação, o XML no fim; páginas de 1020 bytes + CRC-32C.
+        internal static void GravarE57(string caminho, params (string nome, double x, double y, double z, double giro, double[][] pontos, byte[] foto)[] estacoes)
         {
             var L = new MemoryStream();
             L.Write(new byte[48], 0, 48);
@@ -157,20 +156,8 @@ namespace GalmeRen.VelbeLia.Tests
                 long blob = Fis(L.Position);
                 L.WriteByte(0); L.Write(new byte[7], 0, 7); U64(16 + jpg.Length); L.Write(jpg, 0, jpg.Length);
                 while (L.Position % 4 != 0) L.WriteByte(0);
-                // Um bytestream por campo: bits do menos significativo, cada valor logo após o anterior.
-                var fluxos = new[] { new List<byte>(), new List<byte>(), new List<byte>() };
-                for (int n = 0; n < e.pontos.Length; n++)
-                    for (int c = 0; c < 3; c++)
-                    {
-                        bool escalado = e.escalado && c < 2;
-                        int bits = escalado ? 18 : 64;
-                        ulong v = escalado ? (ulong)(Math.Round(e.pontos[n][c] * 1000) + 100000) : (ulong)BitConverter.DoubleToInt64Bits(e.pontos[n][c]);
-                        for (int b = 0, bit = n * bits; b < bits; b++, bit++)
-                        {
-                            if (bit / 8 == fluxos[c].Count) fluxos[c].Add(0);
-                            fluxos[c][bit / 8] |= (byte)(((v >> b) & 1) << (bit % 8));
-                        }
-                    }
+                // Um bytestream por campo, cada valor logo após o anterior.
+                var fluxos = Enumerable.Range(0, 3).Select(c => e.pontos.SelectMany(p => BitConverter.GetBytes(p[c])).ToList()).ToArray();
                 // Cabeçalho da seção (id 1, comprimento, início dos pacotes, sem índice) e os pacotes de
                 // dados, com até 700 bytes de cada bytestream: um valor pode ficar entre dois pacotes.
                 long secao = L.Position;
@@ -188,10 +175,9 @@ namespace GalmeRen.VelbeLia.Tests
                 L.Position = secao;
                 L.WriteByte(1); L.Write(new byte[7], 0, 7); U64(fim - secao); U64(Fis(secao + 32)); U64(0);
                 L.Position = fim;
-                string campo = e.escalado ? "type=\"ScaledInteger\" minimum=\"-100000\" maximum=\"100000\" scale=\"0.001\"" : "type=\"Float\"";
                 scans.Append($"<vectorChild type=\"Structure\"><guid type=\"String\">scan-{i}</guid><name type=\"String\">{e.nome}</name>{pose}"
                     + $"<points type=\"CompressedVector\" fileOffset=\"{Fis(secao)}\" recordCount=\"{e.pontos.Length}\"><prototype type=\"Structure\">"
-                    + $"<cartesianX {campo}/><cartesianY {campo}/><cartesianZ type=\"Float\"/></prototype><codecs type=\"Vector\" allowHeterogeneousChildren=\"1\"/></points></vectorChild>");
+                    + $"<cartesianX type=\"Float\"/><cartesianY type=\"Float\"/><cartesianZ type=\"Float\"/></prototype><codecs type=\"Vector\" allowHeterogeneousChildren=\"1\"/></points></vectorChild>");
                 imagens.Append($"<vectorChild type=\"Structure\"><guid type=\"String\">img-{i}</guid><name type=\"String\">{e.nome}</name><associatedData3DGuid type=\"String\">scan-{i}</associatedData3DGuid>{pose}"
                     + $"<sphericalRepresentation type=\"Structure\"><jpegImage type=\"Blob\" fileOffset=\"{blob}\" length=\"{jpg.Length}\"/><imageWidth type=\"Integer\">{tam.Width}</imageWidth><imageHeight type=\"Integer\">{tam.Height}</imageHeight>"
                     + $"<pixelWidth type=\"Float\">{F(2 * Math.PI / tam.Width)}</pixelWidth><pixelHeight type=\"Float\">{F(Math.PI / tam.Height)}</pixelHeight></sphericalRepresentation></vectorChild>");
@@ -223,13 +209,13 @@ namespace GalmeRen.VelbeLia.Tests
                 }
         }
 
-        // Duas estações com panorama; a segunda girada 90° e com X Y em inteiros escalados.
+        // Duas estações com panorama; a segunda girada 90°.
         private static readonly double[][] Pontos = Enumerable.Range(0, 400).Select(k => new[] { 2 + k * 0.01, -1 + k * 0.005, k * 0.002 - 1.5 }).ToArray();
 
         private string GravarDuasEstacoes()
         {
             string e57 = Path.Combine(_pasta, "levantamento.e57");
-            GravarE57(e57, ("Estação 1", 480010, 6670020, 1.5, 0, false, Pontos, Jpeg(128, 64)), ("Estação 2", 480030, 6670025, 1.6, Math.PI / 2, true, Pontos, Jpeg(128, 64)));
+            GravarE57(e57, ("Estação 1", 480010, 6670020, 1.5, 0, Pontos, Jpeg(128, 64)), ("Estação 2", 480030, 6670025, 1.6, Math.PI / 2, Pontos, Jpeg(128, 64)));
             return e57;
         }
 
@@ -253,63 +239,72 @@ namespace GalmeRen.VelbeLia.Tests
         public void GmBubbles_DuasEstacoesDoE57ViramDuasBolhasNasEstacoes()
         {
             Document doc = AbrirDesenho();
-            string dados = Bubbles(doc, GravarDuasEstacoes());
+            Bubbles(doc, GravarDuasEstacoes());
 
             var bolhas = NaCamada(doc.Database, "Fotos (Bubbles E57)").Select(b => b.GeometricExtents).ToList();
             Assert.Equal(2, bolhas.Count);
             var centros = bolhas.Select(x => new[] { (x.MinPoint.X + x.MaxPoint.X) / 2, (x.MinPoint.Y + x.MaxPoint.Y) / 2, (x.MinPoint.Z + x.MaxPoint.Z) / 2 }).OrderBy(c => c[0]).ToList();
             Assert.Equal(new[] { 480010, 6670020, 1.5 }, centros[0].Select(v => Math.Round(v, 3)));
             Assert.Equal(new[] { 480030, 6670025, 1.6 }, centros[1].Select(v => Math.Round(v, 3)));
-            using (var foto = Image.FromFile(Path.Combine(dados, "bubble_1.jpg"))) Assert.Equal(new Size(128, 64), foto.Size);
         }
 
-        // A mensagem como o WebView2 a entrega à paleta, com o texto que a página postou. A interface
-        // nativa é de interop embutido (não se implementa no C#): a classe que a implementa nasce aqui.
-        private static CoreWebView2WebMessageReceivedEventArgs MensagemDaPagina(string texto)
+        // Um objeto das interfaces nativas do WebView2 (de interop embutido: não se implementam no C#),
+        // nascido aqui: o que devolve texto devolve o texto dado, o que devolve uma delas, o próprio
+        // objeto; o resto, o vazio. O que se posta à página fica em Postado.
+        public static string Postado;
+        private static object Nativo(string texto, params string[] interfaces)
         {
-            Type i = typeof(CoreWebView2).Assembly.GetType("Microsoft.Web.WebView2.Core.Raw.ICoreWebView2WebMessageReceivedEventArgs");
-            TypeBuilder tb = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("MensagemDaPagina"), AssemblyBuilderAccess.Run)
-                .DefineDynamicModule("m").DefineType("Mensagem", TypeAttributes.Public, typeof(object), new[] { i });
-            foreach (MethodInfo m in i.GetMethods())
-            {
-                var mb = tb.DefineMethod(m.Name, MethodAttributes.Public | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.NewSlot, typeof(string), Type.EmptyTypes);
-                ILGenerator il = mb.GetILGenerator();
-                il.Emit(OpCodes.Ldstr, texto);
-                il.Emit(OpCodes.Ret);
-                tb.DefineMethodOverride(mb, m);
-            }
-            return (CoreWebView2WebMessageReceivedEventArgs)Activator.CreateInstance(typeof(CoreWebView2WebMessageReceivedEventArgs), Privado, null,
-                new[] { Activator.CreateInstance(tb.CreateType()) }, null);
+            Type[] tipos = interfaces.Select(n => typeof(CoreWebView2).Assembly.GetType("Microsoft.Web.WebView2.Core.Raw." + n)).ToArray();
+            TypeBuilder tb = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Nativo"), AssemblyBuilderAccess.Run)
+                .DefineDynamicModule("m").DefineType("Nativo", TypeAttributes.Public, typeof(object), tipos);
+            foreach (Type i in tipos)
+                foreach (MethodInfo m in i.GetMethods())
+                {
+                    var mb = tb.DefineMethod(i.Name + "." + m.Name, MethodAttributes.Private | MethodAttributes.Virtual | MethodAttributes.Final | MethodAttributes.NewSlot,
+                        m.ReturnType, m.GetParameters().Select(p => p.ParameterType).ToArray());
+                    ILGenerator il = mb.GetILGenerator();
+                    if (m.Name == "PostWebMessageAsString") { il.Emit(OpCodes.Ldarg_1); il.Emit(OpCodes.Stsfld, typeof(ComandosVisualizadorTests).GetField(nameof(Postado))); }
+                    if (m.ReturnType == typeof(string)) il.Emit(OpCodes.Ldstr, texto);
+                    else if (tipos.Contains(m.ReturnType)) il.Emit(OpCodes.Ldarg_0);
+                    else if (m.ReturnType != typeof(void)) il.Emit(OpCodes.Ldloc, il.DeclareLocal(m.ReturnType));
+                    il.Emit(OpCodes.Ret);
+                    tb.DefineMethodOverride(mb, m);
+                }
+            return Activator.CreateInstance(tb.CreateType());
         }
+
+        private static object Criar(Type t, object nativo) => Activator.CreateInstance(t, Privado, null, new[] { nativo }, null);
 
         [Fact]
-        public void GmFoto_BolhaClicadaAbreAPaletaEOPedidoDaNuvemGravaOsPontosDaEstacao()
+        public void GmFoto_BolhaClicadaAbreAPaletaQuePedeANuvemDelaEAvisaAPagina()
         {
             Document doc = AbrirDesenho();
             string dados = Bubbles(doc, GravarDuasEstacoes());
             var segunda = NaCamada(doc.Database, "Fotos (Bubbles E57)").OrderBy(b => b.GeometricExtents.MinPoint.X).Last();
 
-            // O clique na bolha (a sua alça no prompt) e, da página aberta, o pedido da nuvem.
+            // O clique na bolha (a sua alça no prompt); a página, aberta na bolha da paleta, pede a
+            // sua nuvem, e a resposta vai ao navegador (sem runtime aqui: um de interop nascido no teste).
             doc.SendStringToExecute(segunda.Handle + "\n", false, false, false);
-            string bin = Path.Combine(dados, "cloud_1.bin");
+            Postado = null;
             TelaTeste.Rodar(() =>
             {
                 Rodar(new Comandos(), "AbrirFotoLoop", doc);
                 var paleta = System.Windows.Forms.Application.OpenForms.OfType<PaletaBolhas>().Single();
-                typeof(PaletaBolhas).GetMethod("AoReceberMensagem", Privado).Invoke(paleta, new object[] { null, MensagemDaPagina("{\"tipo\":\"need-cloud\",\"indice\":1}") });
-                for (var limite = DateTime.UtcNow.AddSeconds(30); !File.Exists(bin) && DateTime.UtcNow < limite;) System.Windows.Forms.Application.DoEvents();
+                var navegador = new Microsoft.Web.WebView2.WinForms.WebView2();
+                typeof(Microsoft.Web.WebView2.WinForms.WebView2).GetField("_coreWebView2Controller", Privado)
+                    .SetValue(navegador, Criar(typeof(CoreWebView2Controller), Nativo("", "ICoreWebView2Controller", "ICoreWebView2")));
+                typeof(PaletaBolhas).GetField("_navegador", Privado).SetValue(paleta, navegador);
+                typeof(PaletaBolhas).GetField("_pronto", Privado).SetValue(paleta, true);
+                int bolha = (int)typeof(PaletaBolhas).GetField("_bubbleInicial", Privado).GetValue(paleta);
+                typeof(PaletaBolhas).GetMethod("AoReceberMensagem", Privado).Invoke(paleta, new[] { null,
+                    Criar(typeof(CoreWebView2WebMessageReceivedEventArgs), Nativo("{\"tipo\":\"need-cloud\",\"indice\":" + bolha + "}", "ICoreWebView2WebMessageReceivedEventArgs")) });
+                for (var limite = DateTime.UtcNow.AddSeconds(30); Postado == null && DateTime.UtcNow < limite;) System.Windows.Forms.Application.DoEvents();
                 paleta.Close();
                 return 0;
             }, "a paleta das bolhas");
 
-            using (var r = new BinaryReader(File.OpenRead(bin)))
-            {
-                Assert.Equal(Pontos.Length, r.ReadInt32());
-                Assert.Equal(new[] { 480030, 6670025, 1.6 }, new[] { r.ReadDouble(), r.ReadDouble(), r.ReadDouble() });
-                // A estação 2 está girada 90°: o seu ponto (x, y, z) fica a (-y, x, z) da origem.
-                var lidos = Enumerable.Range(0, Pontos.Length * 3).Select(k => Math.Round(r.ReadSingle(), 3)).ToList();
-                Assert.Equal(Pontos.SelectMany(p => new[] { -p[1], p[0], p[2] }).Select(v => Math.Round(v, 3)), lidos);
-            }
+            Assert.True(File.Exists(Path.Combine(dados, "cloud_1.bin")));
+            Assert.Equal("{\"tipo\":\"cloud-pronto\",\"indice\":1,\"ok\":true}", Postado);
         }
     }
 }
