@@ -100,13 +100,13 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.DoesNotContain("bloqueado", saida);
         }
 
-        private static string CadHost(params string[] linhas) => CadHost(null, linhas);
+        internal static string CadHost(params string[] linhas) => CadHost(null, linhas);
 
         /// <summary>Roda o CadHost.exe com o plug-in ao lado, digita as linhas e devolve o que ele escreveu.
         /// Uma pasta pessoal vazia: nenhuma licença nem configuração da máquina entra no teste. Dado,
         /// <paramref name="antes"/> arruma a pasta e o ambiente e diz que arquivo dela ler no fim, depois da
         /// saída; o host pode então acabar morto (os comandos de teste fecham o CAD).</summary>
-        private static string CadHost(Func<string, ProcessStartInfo, string> antes, params string[] linhas)
+        internal static string CadHost(Func<string, ProcessStartInfo, string> antes, params string[] linhas)
         {
             string pasta = AppDomain.CurrentDomain.BaseDirectory;
             string exe = Path.Combine(pasta, "CadHost.exe");

@@ -231,8 +231,9 @@ namespace GalmeRen.VelbeLia.Tests
         [Fact]
         public void GmBrilho_ValorGuardadoVaiParaOsMateriaisDoProximoGmCores()
         {
-            string guardado = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GalmeRen", "VelbeLia", "bricscad-brilho.txt");
-            string antes = File.Exists(guardado) ? File.ReadAllText(guardado) : null;
+            // O valor guardado vai para uma pasta de configuração vazia, não para a do usuário.
+            string xdg = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"), casa = Path.Combine(Path.GetTempPath(), "brilho-" + Guid.NewGuid().ToString("N"));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", casa);
             var doc = AbrirDesenho();
             try
             {
@@ -260,7 +261,7 @@ namespace GalmeRen.VelbeLia.Tests
                     Assert.Equal("100,50,20", m.Diffuse.Color.Color.ToString());
                 }
             }
-            finally { if (antes != null) File.WriteAllText(guardado, antes); else File.Delete(guardado); }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", xdg); Directory.Delete(casa, true); }
         }
 
         [Fact]
