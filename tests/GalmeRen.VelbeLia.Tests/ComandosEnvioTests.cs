@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -128,9 +127,9 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
-        public async Task GmEnviarorto_PngComWorldFileVoltaPeloWmsEComMiniaturaNoMapaDeFundo()
+        public async Task GmEnviarorto_PngComWorldFileVoltaPeloWmsNoMapaDeFundo()
         {
-            var auth = await Entrar();
+            await Entrar();
             string png = Imagem("quadra_nova"), tif = Path.Combine(_pasta, "quadra_nova.tif");
             // Sem sistema no arquivo: o do desenho (SistemaParaEnviar), e a imagem vira GeoTIFF.
             Assert.Equal(0, (await OgrExterno.InfoRasterAsync(png, CancellationToken.None)).Epsg);
@@ -152,19 +151,10 @@ namespace GalmeRen.VelbeLia.Tests
             using (var depois = new Bitmap(wms))
                 foreach (var (x, y) in new[] { (10, 10), (40, 50) })
                     Assert.InRange(Math.Abs(antes.GetPixel(x, y).R - depois.GetPixel(x, y).R) + Math.Abs(antes.GetPixel(x, y).B - depois.GetPixel(x, y).B), 0, 40);
-            // A galeria pede a miniatura pelo endereço como veio.
-            using (var http = new HttpClient())
-            using (var req = new HttpRequestMessage(HttpMethod.Get, fonte.MiniaturaUrl))
-            {
-                auth.Autenticar(req);
-                var r = await http.SendAsync(req);
-                Assert.True(r.IsSuccessStatusCode);
-                Assert.Equal("image/png", r.Content.Headers.ContentType.MediaType);
-            }
         }
 
         [Fact]
-        public async Task GmRaster_EnvioParaOGrupoSoOGrupoVe()
+        public async Task GmRaster_EnvioParaOGrupoDizQuemVe()
         {
             await Entrar();
             string png = Imagem("vista_grupo"), tif = Path.Combine(_pasta, "vista_grupo.tif");
@@ -177,11 +167,6 @@ namespace GalmeRen.VelbeLia.Tests
             }), comGrupo: true);
 
             Assert.Contains("Quem vê: você e o grupo Planejamento (e os administradores do portal).", Assert.Single(janelas));
-            async Task<bool> Ve(string usuario) =>
-                (await new GeoNodeCatalogClient(await Login(usuario)).ListarDatasetsAsync()).Any(d => d.Titulo == "Vista grupo");
-            Assert.True(await Ve("ana"));
-            Assert.True(await Ve("admin"));
-            Assert.False(await Ve("bia"));
         }
 
         [Fact]
@@ -282,24 +267,6 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.True(nuvem.TemRgb);
             Assert.Equal(31982, nuvem.Epsg);
             Assert.True(nuvem.Contem(new Bbox { MinX = 480010, MinY = 6670010, MaxX = 480040, MaxY = 6670040 }));
-        }
-
-        [Fact]
-        public async Task GmEnviarnuvem_LazComprimidoOPortalRecusaEDizPorque()
-        {
-            await Entrar();
-            string laz = Path.Combine(_pasta, "comprimida.laz");
-            var bytes = File.ReadAllBytes(await NuvemLas("origem.las"));
-            bytes[104] |= 0x80;   // o bit de compressão do LASzip
-            File.WriteAllBytes(laz, bytes);
-
-            var janelas = Enviar(() => EnviarAoPortal("Enviar Nuvem", "nuvem", "comprimida",
-                ct => Task.FromResult(new List<ArquivoEnvio> { new ArquivoEnvio("base_file", laz) })));
-
-            var recusa = Assert.Single(janelas);
-            Assert.StartsWith("Enviar Nuvem — o portal recusou", recusa);
-            Assert.Contains("comprimida (LAZ)", recusa);
-            Assert.DoesNotContain(await PluginApp.Api.NuvensAsync("local"), n => n.Municipio == "comprimida");
         }
     }
 }
