@@ -181,9 +181,10 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var img = PluginApp.Cache.CaminhoPara(PluginApp.MunicipioAtual, "textura", bbox, ".png");  // textura por área
                 await PluginApp.Catalogo.BaixarWmsAsync(url, img);
                 MaterialOrto.Criar("GeoMun_Ortofoto", img, bbox, georef, true, false);
-                // The material is applied only to objects on layer GEOM_MESH; n counts those
-                // objects and is 0 when the layer is empty.
+                // The material is applied to objects on the GEOM_MESH layers and on the 3D model's
+                // layers; n counts those objects and is 0 when they are empty.
                 int n = MaterialOrto.AplicarNaCamada("GEOM_MESH", "GeoMun_Ortofoto");
+                n += MaterialOrto.AplicarNaCamada(BlocoMalha.Camada, "GeoMun_Ortofoto") + MaterialOrto.AplicarNaCamada(MalhaEdicao.CamadaRecorte, "GeoMun_Ortofoto");
                 Ed.WriteMessage($"\n  ✓ ortofoto projetada sobre {n} objeto(s)");
             }
             catch (Exception e) { Ed.WriteMessage("\n  aviso: não consegui aplicar a textura (" + e.Message + ")"); }
@@ -248,6 +249,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 await PluginApp.Catalogo.BaixarWmsAsync(url, img);
                 MaterialOrto.Criar("GeoMun_Ortofoto", img, aoiT.Bbox, georef, r.StringResult == "Normal", false);
                 int n = MaterialOrto.AplicarNaCamada("GEOM_MESH", "GeoMun_Ortofoto");
+                n += MaterialOrto.AplicarNaCamada(BlocoMalha.Camada, "GeoMun_Ortofoto") + MaterialOrto.AplicarNaCamada(MalhaEdicao.CamadaRecorte, "GeoMun_Ortofoto");
                 Ed.WriteMessage($"\n✓ textura reaplicada em {n} objeto(s).\n");
             }
             catch (Exception e) { Erro(e); }

@@ -381,9 +381,14 @@ namespace GalmeRen.VelbeLia.ZWCAD
         {
             if (!LicencaGuarda.Ok()) return;
             var (objetos, cores) = MaterialCores.Aplicar("GEOM_MESH");
+            foreach (var camada in new[] { BlocoMalha.Camada, MalhaEdicao.CamadaRecorte })
+            {
+                var (noModelo, coresModelo) = MaterialCores.Aplicar(camada);
+                objetos += noModelo; cores += coresModelo;
+            }
             // With no objects there is nothing to colour, and the forced render is skipped.
             if (objetos == 0) {
-                Ed.WriteMessage("\nNenhum objeto em GEOM_MESH*.\n");
+                Ed.WriteMessage($"\nNenhum objeto em GEOM_MESH*, \"{BlocoMalha.Camada}\" ou \"{MalhaEdicao.CamadaRecorte}\".\n");
                 return;
             }
             Ed.WriteMessage($"\n✔ {cores} cores aplicadas como material em {objetos} objetos.\n");

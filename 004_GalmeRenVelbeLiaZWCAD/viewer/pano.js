@@ -46,6 +46,8 @@ Pano.prototype.carregar = function (url, esfericaPixel, pronto) {
     if (pronto) pronto(true);
   };
   img.onerror = function () { p.img = null; p.desenhar(); if (pronto) pronto(false); };
+  // As fotos vêm de outra origem que a página: sem CORS, getImageData recusa a imagem.
+  img.crossOrigin = 'anonymous';
   img.src = url;
 };
 
