@@ -435,9 +435,10 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (semExt.EndsWith(".copc", StringComparison.OrdinalIgnoreCase)) semExt = semExt[..^5];
             var resumo = Path.GetFileName(laz) + (rcs != null ? " + " + Path.GetFileName(rcs) + " (para AutoCAD)" : "")
                        + " · " + Tamanho(total);
+            var envio = new EnvioNuvem { arquivos = arquivos, laz = laz };
             await EnviarAoPortalAsync("Enviar Nuvem", "nuvem", resumo, semExt,
                 rcs == null ? "Sem .rcs com o mesmo nome na pasta: a nuvem vai sem a versão para AutoCAD (o AutoCAD sem ReCap não abre a nuvem)." : null,
-                preparo: (null, (pt, ct) => Task.FromResult(arquivos)), pastaTemp: null);
+                preparo: (null, envio.PrepararAsync), pastaTemp: null, conferirAntes: envio.ConferirAsync);
         }
 
         /// <summary>Nuvem em .laz ou .las.</summary>

@@ -99,13 +99,15 @@ namespace GalmeRen.VelbeLia.Stubs.Portal
         private Recurso Importar(string arquivo, byte[] dados, byte[] rcs)
         {
             string ext = Path.GetExtension(arquivo).ToLowerInvariant();
-            // O nome (e a pasta de uma nuvem) vem do arquivo enviado: sem extensão, em minúsculas, só letras, números e "_".
+            // O nome vem do arquivo enviado: sem extensão, em minúsculas, só letras, números e "_".
             string nome = Regex.Replace(Path.GetFileNameWithoutExtension(arquivo).ToLowerInvariant(), "[^a-z0-9_]", "_");
             if (ext == ".las" || ext == ".laz")
             {
                 var n = Arquivos.LerLas(dados, _dados.Epsg);
                 if (n.Pontos.Count == 0) throw new InvalidDataException("a nuvem não tem pontos");
-                n.Nome = nome;
+                // A pasta de uma nuvem segue a regra do portal: o nome do arquivo sem extensão, com letras,
+                // números, "_", "-" e "." mantidos e o resto trocado por "_".
+                n.Nome = Regex.Replace(Path.GetFileNameWithoutExtension(arquivo).Trim(), @"[^A-Za-z0-9_.\-]", "_");
                 n.Rcs = rcs;
                 return n;
             }

@@ -253,13 +253,26 @@ namespace GalmeRen.VelbeLia.Tests
             return await PluginApp.Api.BaixarAsync(job, Path.Combine(_pasta, nome), CancellationToken.None);
         }
 
+        // O envio de nuvem como o comando o monta (Comandos.EnvioNuvem): confere o portal antes e manda o LAS.
+        private static Task EnviarNuvem(string las)
+        {
+            Type tipo = typeof(Comandos).GetNestedType("EnvioNuvem", BindingFlags.NonPublic);
+            object envio = Activator.CreateInstance(tipo, true);
+            tipo.GetField("arquivos").SetValue(envio, new List<ArquivoEnvio> { new ArquivoEnvio("base_file", las) });
+            tipo.GetField("laz").SetValue(envio, las);
+            T Metodo<T>(string nome) where T : Delegate =>
+                (T)Delegate.CreateDelegate(typeof(T), envio, tipo.GetMethod(nome, BindingFlags.NonPublic | BindingFlags.Instance));
+            return Chamar<Task>(null, "EnviarAoPortalAsync", "Enviar Nuvem", "nuvem", "arquivo do teste", "levantamento", null,
+                ((string)null, Metodo<Func<ProgressoTarefa, CancellationToken, Task<List<ArquivoEnvio>>>>("PrepararAsync")), null,
+                Metodo<Func<GeoNodeEnvioClient, CancellationToken, Task<string>>>("ConferirAsync"));
+        }
+
         [Fact]
-        public async Task GmEnviarnuvem_LasEnviadoApareceNoGmNuvens()
+        public async Task GmEnviarnuvem_LasEnviadoApareceNoGmNuvensEOMesmoArquivoNaoSobeDeNovo()
         {
             await Entrar();
             string las = await NuvemLas("levantamento.las");
-            var janelas = Enviar(() => EnviarAoPortal("Enviar Nuvem", "nuvem", "levantamento",
-                ct => Task.FromResult(new List<ArquivoEnvio> { new ArquivoEnvio("base_file", las) })));
+            var janelas = Enviar(() => EnviarNuvem(las));
 
             Assert.Contains("\"Levantamento\" está no portal.", Assert.Single(janelas));
             var nuvem = (await PluginApp.Api.NuvensAsync("local")).Single(n => n.Municipio == "levantamento");
@@ -267,6 +280,10 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.True(nuvem.TemRgb);
             Assert.Equal(31982, nuvem.Epsg);
             Assert.True(nuvem.Contem(new Bbox { MinX = 480010, MinY = 6670010, MaxX = 480040, MaxY = 6670040 }));
+
+            // O mesmo arquivo de novo: o portal já tem a nuvem nessa pasta, e nada mais sobe.
+            Assert.Contains("Já existe no portal uma nuvem com o nome de arquivo \"levantamento\"", Assert.Single(Enviar(() => EnviarNuvem(las))));
+            Assert.Single((await PluginApp.Api.NuvensAsync("local")).Where(n => n.Municipio.StartsWith("levantamento")));
         }
     }
 }
