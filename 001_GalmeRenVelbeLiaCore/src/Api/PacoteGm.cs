@@ -272,9 +272,12 @@ namespace GalmeRen.VelbeLia.Core.Api
 
             // cabeçalho: origem e tamanho do tile do primeiro nível, área, níveis e polígono
             var niveisGravados = tiles.Select(t => t.Key).Distinct().ToList();
-            // FileMode.Create truncates any existing package at the destination. A cancellation or
-            // failure leaves a partial file with no index.
-            using (var fs = new FileStream(destino, FileMode.Create, FileAccess.Write, FileShare.None))
+            // The package is written to a temporary file and only replaces the destination once
+            // complete. A cancellation or failure leaves any existing package untouched.
+            string temporario = destino + ".tmp";
+            try
+            {
+            using (var fs = new FileStream(temporario, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 var bw = new BinaryWriter(fs);
                 bw.Write((Magia).ToCharArray());
@@ -366,8 +369,17 @@ namespace GalmeRen.VelbeLia.Core.Api
                 }
                 bw.Write(offInd);
                 bw.Flush();
+                fs.Dispose();
+                if (File.Exists(destino)) File.Replace(temporario, destino, null);
+                else File.Move(temporario, destino);
                 // Returns the number of tiles actually stored, which can be less than tiles.Count.
                 return gravados;
+            }
+            }
+            catch
+            {
+                try { if (File.Exists(temporario)) File.Delete(temporario); } catch { }
+                throw;
             }
         }
     }
