@@ -113,7 +113,8 @@ namespace GalmeRen.VelbeLia.Core.Api
             }
             var point = Primeiro(doc, "PointSymbolizer");
             // With no polygon or line stroke, the point fill becomes the stroke color.
-            if (point != null) e.CorTraco = e.CorTraco ?? Cor(Parametro(point, "Fill", "fill"));
+            if (point != null) e.CorTraco = e.CorTraco ?? Cor(Parametro(
+                point.Descendants().FirstOrDefault(x => x.Name.LocalName == "Mark") ?? point, "Fill", "fill"));
 
             var texto = Primeiro(doc, "TextSymbolizer");
             if (texto != null)
