@@ -117,7 +117,9 @@ namespace GalmeRen.VelbeLia.Core.Api
                 // login page.
                 if (xml.IndexOf("Capabilities", StringComparison.OrdinalIgnoreCase) < 0)
                 { tentativas.AppendLine("  resposta inesperada em " + capabilities); continue; }
-                Analisar(xml);
+                try { Analisar(xml); }
+                catch (System.Xml.XmlException ex)
+                { tentativas.AppendLine("  resposta inesperada em " + capabilities + "\n      " + ex.Message); continue; }
                 // A valid document with no layers moves on to the next endpoint; layers parsed
                 // from it remain in the dictionaries.
                 if (_camadas.Count > 0)
