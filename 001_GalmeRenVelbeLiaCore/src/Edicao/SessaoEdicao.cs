@@ -41,7 +41,9 @@ public class SessaoEdicao
         // A new feature was never on the server, so deleting it drops it from the session instead
         // of queuing a Delete.
         if (f.Estado == EstadoFeature.Novo && excluida) { Features.Remove(gmlId); return; }
-        // This overwrites any earlier state, including Novo when excluida is false and Conflito.
+        // A new feature stays Novo when edited, so it is still inserted.
+        if (f.Estado == EstadoFeature.Novo) return;
+        // This overwrites any other earlier state, including Conflito.
         f.Estado = excluida ? EstadoFeature.Excluido : EstadoFeature.Modificado;
     }
 
