@@ -50,7 +50,9 @@ public static class TransactionBuilder
                     continue;
                 update.Add(new XElement(Wfs + "Property",
                     new XElement(Wfs + "ValueReference", attr.Key),
-                    new XElement(Wfs + "Value", attr.Value?.ToString() ?? string.Empty)));
+                    new XElement(Wfs + "Value", attr.Value is DateTime d
+                        ? System.Xml.XmlConvert.ToString(d, System.Xml.XmlDateTimeSerializationMode.RoundtripKind)
+                        : Convert.ToString(attr.Value, CultureInfo.InvariantCulture) ?? string.Empty)));
             }
             // The geometry property name is fixed as the_geom here, unlike insertion, which uses
             // CampoGeometria.
