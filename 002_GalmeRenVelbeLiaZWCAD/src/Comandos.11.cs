@@ -215,7 +215,7 @@ public partial class Comandos
                 "Lendo a imagem (GDAL)", c => OgrExterno.InfoRasterAsync(arquivo, c));
         }
         catch (OperationCanceledException) { return; }
-        catch (Exception ex)
+        catch (System.Exception ex)
         {
             Mensagem.Mostrar(null, "Não consegui ler a imagem:\n" + ex.Message,
                 "Enviar Ortofoto", Mensagem.Tipo.Erro);
@@ -390,7 +390,7 @@ public partial class Comandos
                 ? $"O tileset.json está dentro da pasta \"{Path.GetDirectoryName(aninhado.FullName)}\" do .zip, e o portal procura na raiz.\n\nCompacte o CONTEÚDO da pasta (não a pasta) num Tiled Model (.zip)."
                 : "Este .zip não é um Tiled Model (falta o tileset.json).\n\nEscolha o Tiled Model (.zip) do modelo 3D.";
         }
-        catch (Exception ex)
+        catch (System.Exception ex)
         {
             return "Não consegui abrir o arquivo (" + ex.Message + "). Ele precisa ser um Tiled Model (.zip).";
         }
