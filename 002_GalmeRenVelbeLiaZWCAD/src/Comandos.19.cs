@@ -41,7 +41,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
             // above turns any I/O error into this prompt.
             if (png == null)
             {
-                PromptResult pr = ed.GetString("\nCaminho de uma imagem PNG/JPG para o teste: ");
+                PromptStringOptions pso = new PromptStringOptions("\nCaminho de uma imagem PNG/JPG para o teste: ");
+                pso.AllowSpaces = true;
+                PromptResult pr = ed.GetString(pso);
                 if (pr.Status != PromptStatus.OK) return;
                 // Quotes are stripped because paths pasted from Explorer usually come quoted.
                 png = pr.StringResult.Trim('"');

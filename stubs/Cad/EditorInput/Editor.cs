@@ -162,9 +162,11 @@ namespace Autodesk.AutoCAD.EditorInput
             }
         }
 
-        public PromptResult GetString(string message)
+        public PromptResult GetString(string message) => GetString(new PromptStringOptions(message));
+
+        public PromptResult GetString(PromptStringOptions options)
         {
-            string r = Perguntar(new PromptOptions(message).Texto());
+            string r = Perguntar(options.Texto());
             return r == null ? new PromptResult(PromptStatus.Cancel, "") : new PromptResult(PromptStatus.OK, r);
         }
 

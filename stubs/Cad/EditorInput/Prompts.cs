@@ -90,6 +90,14 @@ namespace Autodesk.AutoCAD.EditorInput
         public bool UseBasePoint { internal get; set; }
     }
 
+    public sealed class PromptStringOptions : PromptOptions
+    {
+        public PromptStringOptions(string message) : base(message) { }
+
+        // The command line here reads whole lines, so an answer may hold spaces either way.
+        public bool AllowSpaces { internal get; set; }
+    }
+
     public sealed class PromptDoubleOptions : PromptOptions
     {
         public PromptDoubleOptions(string message) : base(message) { }
