@@ -24,13 +24,17 @@ namespace GalmeRen.VelbeLia.ZWCAD;
 public partial class Comandos
 {
     /// <summary>
-    /// Decides whether a failed block fetch may be retried: lost server jobs, transport errors,
-    /// timeouts and IO always qualify; any other exception qualifies only under the HTTP or
-    /// job-message rules below.
+    /// Decides whether a failed block fetch may be retried: lost server jobs never qualify;
+    /// transport errors, timeouts and IO always qualify; any other exception qualifies only under
+    /// the HTTP or job-message rules below.
     /// </summary>
     private static bool FalhaFotoRepetivel(Exception ex)
     {
-        if (ex is TrabalhoPerdidoException or HttpRequestException or TaskCanceledException or IOException)
+        if (ex is TrabalhoPerdidoException)
+        {
+            return false;
+        }
+        if (ex is HttpRequestException or TaskCanceledException or IOException)
         {
             return true;
         }
