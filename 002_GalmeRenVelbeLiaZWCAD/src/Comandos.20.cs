@@ -50,6 +50,7 @@ public partial class Comandos
             // Quotes are trimmed so a path pasted with surrounding quotes still works.
             dir = pasta.StringResult.Trim('"');
         }
+        if (!Directory.Exists(dir)) { ed.WriteMessage("\nPasta nao encontrada: " + dir + "\n"); return; }
 
         List<string> pngs = Directory.GetFiles(dir, "*.png").OrderBy(f => f).ToList();
         if (pngs.Count == 0) { ed.WriteMessage("\nSem PNG em " + dir + "\n"); return; }
