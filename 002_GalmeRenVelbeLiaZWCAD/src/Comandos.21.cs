@@ -448,6 +448,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
             // Only the first nine files are used, so the test stays small.
             var arqs = Directory.GetFiles(pasta, "*.png").OrderBy(f => f).Take(9).ToList();
+            if (arqs.Count == 0) { ed.WriteMessage("\nSem arquivos PNG na pasta *.blocos.\n"); return; }
             Match mEnv = Regex.Match(
                 System.IO.Path.GetFileNameWithoutExtension(arqs[0]),
                 @"_(\d+)cm_(\d+)_(\d+)_(\d+)_(\d+)_(\d+)_(\d+)$");
