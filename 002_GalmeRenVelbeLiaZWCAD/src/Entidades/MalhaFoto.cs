@@ -208,8 +208,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // height is set by its first cut.
             foreach (var r in recortes)
             {
-                // Only the packing step is clamped: the drawing and the UV mapping still use the
-                // full Px.Width, so a cut wider than 4096 runs past the right edge of the sheet.
+                // A cut wider than 4096 is squeezed horizontally to the atlas width, both when
+                // drawing and in the UV mapping, so it stays inside the sheet.
                 int w = Math.Min(r.Px.Width, LarguraAtlas), h = r.Px.Height; // Recorte mais largo que o atlas ocupa só a largura do atlas
                 if (px + w > LarguraAtlas) { py += alturaLinha; px = 0; alturaLinha = 0; }
                 if (py + h > LarguraAtlas) { ultimo++; alturas.Add(0); px = 0; py = 0; alturaLinha = 0; }
@@ -252,7 +252,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                             foreach (var r in recortes.Where(x => x.Atlas == a))
                             {
                                 if (!fontes.TryGetValue(r.Imagem, out var f)) fontes[r.Imagem] = f = new Bitmap(r.Imagem);
-                                g.DrawImage(f, new Rectangle(r.Destino.X, r.Destino.Y, r.Px.Width, r.Px.Height), r.Px.X, r.Px.Y, r.Px.Width, r.Px.Height, GraphicsUnit.Pixel, ia);
+                                g.DrawImage(f, new Rectangle(r.Destino.X, r.Destino.Y, Math.Min(r.Px.Width, LarguraAtlas), r.Px.Height), r.Px.X, r.Px.Y, r.Px.Width, r.Px.Height, GraphicsUnit.Pixel, ia);
                             }
                         }
                         // DestinoLivre picks the file name, so the saved path can differ from the
@@ -332,7 +332,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                                 // Example: UV u = 0.25 on a 2048 px image gives uo = 512. If the
                                 // cut starts at Px.X = 496 and sits at Destino.X = 1000, then ua =
                                 // 1000 + 16 = 1016, stored as 1016 / 4096.
-                                double ua = r.Destino.X + (uo - r.Px.X), va = r.Destino.Y + (vo - r.Px.Y);
+                                double ua = r.Destino.X + (uo - r.Px.X) * Math.Min(1.0, (double)LarguraAtlas / r.Px.Width), va = r.Destino.Y + (vo - r.Px.Y);
                                 uv.Add(new Point3d(ua / LarguraAtlas, va / altura, 0));
                             }
                             fl.Add(novo);
