@@ -45,6 +45,7 @@ public static class MapaFundo
     private static string? _pastaCache;
     private static readonly System.Collections.Generic.List<Teigha.DatabaseServices.ObjectId> _imagens = new();
     private static readonly System.Collections.Generic.List<Teigha.DatabaseServices.ObjectId> _defs = new();
+    private static Document? _docRasters;
 
     private static bool _ligado, _ocupado, _pendente;
     private static double _ultimaLargura;
@@ -204,6 +205,7 @@ public static class MapaFundo
         for (int tx = tx0; tx <= tx1; tx++)
             tiles.Add((tx, ty));
         var pastas = await Task.WhenAll(tiles.Select(t => BaixarTile(z, t.tx, t.ty)));
+        if (!Ativo) return;
 
         // grade de cantos dos blocos no mundo 3857 → mundo no EPSG do desenho
         var ptsMundo = new System.Collections.Generic.List<(double x, double y)>();
@@ -217,6 +219,7 @@ public static class MapaFundo
 
         // 4. Entidades: os rasters antigos saem antes de desenhar os novos.
         RemoverRasters();
+        _docRasters = doc;
         var database = doc.Database;
         using (doc.LockDocument())
         using (var tr = database.TransactionManager.StartTransaction())
@@ -351,8 +354,8 @@ public static class MapaFundo
 
     private static void RemoverRasters()
     {
-        var doc = Application.DocumentManager.MdiActiveDocument;
-        // Without an active document the ids cannot be opened, so the lists are only forgotten.
+        var doc = _docRasters ?? Application.DocumentManager.MdiActiveDocument;
+        // Without a document the ids cannot be opened, so the lists are only forgotten.
         if (doc == null) { _imagens.Clear(); _defs.Clear(); return; }
         try
         {
