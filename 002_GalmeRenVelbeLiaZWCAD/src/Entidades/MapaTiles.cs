@@ -101,6 +101,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
         static CancellationTokenSource _preCts;
 
+        // Cliente sem autenticacao montado do XML salvo (uso sem conexao)
+        static WmtsClient _wmtsOffline;
+
         public static string Formato
         {
             // Reflete o formato publicado pelo servidor, tambem no offline
@@ -146,8 +149,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
             if (Online)
             {
-                if (PluginApp.Wmts == null)
+                if (PluginApp.Wmts == null || PluginApp.Wmts == _wmtsOffline)
+                {
                     PluginApp.Wmts = new WmtsClient(PluginApp.Auth);
+                    _wmtsOffline = null;
+                }
                 await PluginApp.Wmts.CarregarAsync().ConfigureAwait(true);
             }
             else
@@ -155,7 +161,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 if (off == null)
                     throw new InvalidOperationException("sem conexão, e esta ortofoto não foi baixada para uso offline.");
                 // WmtsClient.UrlTile funciona lendo a tabela montada do XML salvo
-                PluginApp.Wmts = new WmtsClient(null);
+                PluginApp.Wmts = _wmtsOffline = new WmtsClient(null);
                 // Without a connection, a client with no authentication is built from the saved
                 // XML so that tile URLs and gridsets work the same way as online.
                 PluginApp.Wmts.CarregarDeXml(File.ReadAllText(off.CaminhoCapabilities), off.BaseUrlTiles);
