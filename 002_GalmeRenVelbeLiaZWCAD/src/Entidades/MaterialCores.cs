@@ -149,11 +149,12 @@ public static class MaterialCores
                 Teigha.DatabaseServices.OpenMode.ForRead);
             foreach (Teigha.DatabaseServices.ObjectId id in btr)
             {
-                var ent = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForWrite)
+                var ent = tr.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead)
                           as Teigha.DatabaseServices.Entity;
                 if (ent == null || !ent.Layer.StartsWith(prefixoCamada, StringComparison.OrdinalIgnoreCase)) continue;
                 try
                 {
+                    ent.UpgradeOpen();
                     // tom is cast to byte, so values outside 0..255 wrap rather than clamp.
                     ent.Color = Teigha.Colors.Color.FromRgb((byte)tom, (byte)tom, (byte)tom);
                     ent.Material = "GeoMun_Cor_Cinza";
