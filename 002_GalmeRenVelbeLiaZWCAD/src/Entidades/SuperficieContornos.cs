@@ -79,10 +79,10 @@ public static class SuperficieContornos
                 var za = a[2];
                 var zb = b[2];
 
-                // The strict product test skips edges where a vertex lies exactly on the level; a
-                // triangle with one vertex on the level and the other two on opposite sides gives
-                // only one point and adds no segment.
-                if ((za - lv) * (zb - lv) < 0.0)
+                // A vertex lying exactly on the level is counted as above it, so a triangle with
+                // one vertex on the level and the other two on opposite sides still gives two
+                // points and adds a segment.
+                if ((za >= lv) != (zb >= lv))
                 {
                     // Linear interpolation along the edge, e.g. za=10, zb=12, lv=11 gives t=0.5,
                     // the midpoint.
