@@ -206,11 +206,11 @@ internal static class TabelaInterop
                     }
                 }
                 // If anything throws before Commit, the transaction is disposed without commit and
-                // no entity is erased, yet ids already added to removidos are still returned.
+                // no entity is erased, so removidos is cleared and returned empty.
                 tr.Commit();
             }
         }
-        catch { }
+        catch { removidos.Clear(); }
         return removidos;
     }
 
