@@ -223,7 +223,7 @@ public partial class Comandos
                     if (gradeLocal == null) gradeCor = novaGrade;
                     else { ColoracaoNuvem.Mesclar(gradeLocal, novaGrade); gradeCor = gradeLocal; }
                     // SALVA O QUE JÁ TEMOS (antes da inserção).
-                    if (gradeCor != null)
+                    if (novaGrade != null && gradeCor != null)
                         try { ColoracaoNuvem.SalvarCatalogo(gradeCor, pathCat); foreach (var b in faltamCor) cobertoTiles.Add(b); GravarCobertura(pathCob, cobertoTiles); Ed.WriteMessage($"\n  [cor] catálogo de cor atualizado no cache."); } catch { }
                     // The lists are dropped here, but the cloud clips stay on disk for the next
                     // run.
