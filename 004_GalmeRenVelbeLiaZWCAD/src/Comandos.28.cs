@@ -195,11 +195,12 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             Point pr = form.PointToClient(rotulo.Parent.PointToScreen(rotulo.Location));
                             // Picks the visible input nearest the label by Manhattan distance.
                             // Controls 40 px wide or less are left out. Left and Top are relative
-                            // to each control's own parent, so nested fields are compared in their
-                            // parent's coordinates.
+                            // to each control's own parent, so each field's position is also
+                            // converted into form client coordinates.
                             campo = (from c in TbTodos(form)
                                      where c.Visible && c.Width > 40 && (c is NumericUpDown || c is TextBox || c is ComboBox)
-                                     orderby Math.Abs(c.Left - pr.X) + Math.Abs(c.Top - pr.Y)
+                                     let pc = form.PointToClient(c.Parent.PointToScreen(c.Location))
+                                     orderby Math.Abs(pc.X - pr.X) + Math.Abs(pc.Y - pr.Y)
                                      select c).FirstOrDefault();
                         }
                         if (campo is NumericUpDown num)
