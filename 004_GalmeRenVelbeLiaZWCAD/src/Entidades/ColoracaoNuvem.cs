@@ -1370,8 +1370,15 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                             }
                         }
 
-                        foreach (string linha in m.Cauda)
-                            w.WriteLine(linha);
+                        for (int i = 0, pular = 0; i + 1 < m.Cauda.Count; i += 2)
+                        {
+                            if (pular > 0) { pular--; continue; }
+                            bool lista = m.Cauda[i] == "94" || m.Cauda[i] == "95";
+                            if (lista && int.TryParse(m.Cauda[i + 1].Trim(), NumberStyles.Integer, inv, out int qtd))
+                                pular = m.Cauda[i] == "94" ? 2 * qtd : qtd;
+                            w.WriteLine(m.Cauda[i]);
+                            w.WriteLine(lista ? "0" : m.Cauda[i + 1]);
+                        }
                     }
 
                     foreach (string linha in m.Rodape)
@@ -1491,8 +1498,20 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         saida.IntL(mapa[fo[k]]);
                     }
                 }
+                // Edge (94) and crease (95) lists use the original vertex numbering, so they are
+                // written empty and their entries are left out.
+                int pular = 0;
                 for (int i = 0; i + 1 < m.Cauda.Count; i += 2)
                 {
+                    if (pular > 0) { pular--; continue; }
+                    if (m.Cauda[i] == "94" || m.Cauda[i] == "95")
+                    {
+                        int.TryParse(m.Cauda[i + 1].Trim(), NumberStyles.Integer, inv, out int qtd);
+                        pular = m.Cauda[i] == "94" ? 2 * qtd : qtd;
+                        saida.Linha(m.Cauda[i]);
+                        saida.Linha("0");
+                        continue;
+                    }
                     saida.Linha(m.Cauda[i]);
                     saida.Linha(m.Cauda[i + 1]);
                 }
