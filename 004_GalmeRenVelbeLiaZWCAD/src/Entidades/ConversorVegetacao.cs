@@ -569,7 +569,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 }
                 if (string.IsNullOrWhiteSpace(nomeTex))
                     return null;
-                arq = nomeTex;
+                arq = Path.Combine(Path.GetDirectoryName(caminho) ?? "", nomeTex);
                 if (!File.Exists(arq))
                     arq = Path.Combine(Path.GetDirectoryName(caminho) ?? "",
                                         Path.GetFileName(nomeTex));
