@@ -360,10 +360,12 @@ public static class EntityFactory
                 {
                     // Tokens may be separated by space, comma, semicolon or tab. Lines with fewer
                     // than three numbers are skipped, and so is any line whose first three tokens
-                    // do not parse with invariant culture, which includes headers and decimal
-                    // commas.
+                    // do not parse with invariant culture, which includes headers. Lines that use
+                    // decimal commas alongside another separator are skipped as well.
                     var t = linha.Split(new[] { ' ', ',', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     if (t.Length < 3) continue;
+                    if (linha.Split(new[] { ' ', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries).Take(3)
+                        .Any(c => System.Text.RegularExpressions.Regex.IsMatch(c, @"^[-+]?\d+,\d+$"))) continue;
                     if (!double.TryParse(t[0], NumberStyles.Float, CultureInfo.InvariantCulture, out var x)) continue;
                     if (!double.TryParse(t[1], NumberStyles.Float, CultureInfo.InvariantCulture, out var y)) continue;
                     if (!double.TryParse(t[2], NumberStyles.Float, CultureInfo.InvariantCulture, out var z)) continue;
