@@ -132,8 +132,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             alts.Add(0);
             foreach (var s in recortes)
             {
-                // A crop wider than the atlas is placed with width 4096 but drawn at its full
-                // width, so its right side falls off the bitmap.
+                // A crop wider than the atlas is placed and drawn with width 4096, squeezed
+                // horizontally, and its U is scaled to match.
                 int w = Math.Min(s.Px.Width, LarguraAtlas), h = s.Px.Height;
                 if (ax + w > LarguraAtlas) { ay += h2; ax = 0; h2 = 0; }
                 // A crop taller than 4096 opens a new atlas every time and still overflows it.
@@ -182,8 +182,10 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                                 // share one texture. They are disposed in the finally block even
                                 // if saving fails.
                                 if (!cache.TryGetValue(s.Imagem, out var src)) cache[s.Imagem] = src = new Bitmap(s.Imagem);
-                                gr.DrawImage(src, new Rectangle(s.Destino.X, s.Destino.Y, s.Px.Width, s.Px.Height),
-                                             s.Px.X, s.Px.Y, s.Px.Width, s.Px.Height, GraphicsUnit.Pixel, atributos);
+                                // Three corner points, not a rectangle: libgdiplus (Mono) ignores a scale on one
+                                // axis only when given a destination rectangle.
+                                gr.DrawImage(src, new[] { s.Destino, new Point(s.Destino.X + Math.Min(s.Px.Width, LarguraAtlas), s.Destino.Y), new Point(s.Destino.X, s.Destino.Y + s.Px.Height) },
+                                             s.Px, GraphicsUnit.Pixel, atributos);
                             }
                         }
 
@@ -239,7 +241,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                                 // The UV in texture pixels is moved from the crop origin to its
                                 // position in the atlas. Example: u=300 px, crop X=234,
                                 // destination X=1000, gives lx=1066.
-                                double lx = rec.Destino.X + (u - rec.Px.X), ly = rec.Destino.Y + (v - rec.Px.Y);
+                                double lx = rec.Destino.X + (u - rec.Px.X) * Math.Min(rec.Px.Width, LarguraAtlas) / rec.Px.Width, ly = rec.Destino.Y + (v - rec.Px.Y);
                                 // V is not flipped here. It keeps the same orientation as the OBJ
                                 // file and the bitmap rows.
                                 uv.Add(new Point3d(lx / W, ly / H, 0));
