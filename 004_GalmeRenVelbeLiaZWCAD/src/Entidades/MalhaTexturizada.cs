@@ -121,7 +121,10 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
             // Só esconde as arestas do fio de malha quando as faces estão
             // ligadas — senão a malha inteira desaparece.
-            if (Convert.ToInt32(App2.GetSystemVariable("VSFACESTYLE")) != 0)
+            object estiloFaces = null;
+            try { estiloFaces = App2.GetSystemVariable("VSFACESTYLE"); }
+            catch { /* variável inexistente nesta versão */ }
+            if (estiloFaces != null && Convert.ToInt32(estiloFaces) != 0)
             {
                 Definir("VSEDGES", 0, aplicadas);            // sem fio de malha
             }
@@ -380,9 +383,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         if (!string.IsNullOrEmpty(grupo.Textura) && File.Exists(grupo.Textura))
                         {
                             // The name has the form prefix_NNNN, for example GEOM_TEX_0003.
-                            // Inserting again reuses these names, and CriarMaterial then rebuilds
-                            // the material that held the name before.
-                            string nomeMaterial = $"{prefixoMaterial}_{indiceMaterial:0000}";
+                            // Inserting again skips names already in the dictionary, so materials
+                            // used by earlier models are kept.
+                            int sufixo = indiceMaterial;
+                            while (materiais.Contains($"{prefixoMaterial}_{sufixo:0000}")) sufixo++;
+                            string nomeMaterial = $"{prefixoMaterial}_{sufixo:0000}";
                             CriarMaterial(tr, materiais, nomeMaterial, grupo.Textura);
                             sub.Material = nomeMaterial;
                             res.ComTextura++;
