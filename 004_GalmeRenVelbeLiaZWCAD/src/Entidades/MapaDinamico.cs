@@ -526,7 +526,7 @@ public static class MapaDinamico
     /// <summary>Troca a RasterImage na tela por uma com a imagem nova.</summary>
     private static void TrocarImagem(CamadaDinamica camada, string arquivo, Bbox bbox, GeorefTransform georef)
     {
-        var doc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+        var doc = camada.Doc;
         var db = doc.Database;
 
         using (doc.LockDocument())
