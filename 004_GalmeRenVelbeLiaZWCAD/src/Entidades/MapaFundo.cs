@@ -198,6 +198,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 }
             }
             var caminhos = await Task.WhenAll(tiles.Select(t => BaixarTile(z, t.x, t.y)));
+            if (!Ativo) { return; }
 
             // Grava cada tile como RasterImage georreferenciada
             // Grade de vertices: (tiles+1)^2 em EPSG:3857, transformada para o sistema do georef
