@@ -216,8 +216,22 @@ public static class MapaTiles
         var doc = Acapp.DocumentManager.MdiActiveDocument;
         // With no active document, the map is emptied without touching any DWG.
         if (doc is null) { _tiles.Clear(); return; }
-        // Only the tiles of the active document are erased. Entries from other documents stay in
-        // _tiles.
+        // Tiles of other drawings are erased there and leave the map: the keys carry no drawing.
+        foreach (var g in _tiles.Values.Where(t => !ReferenceEquals(t.Doc, doc)).GroupBy(t => t.Doc).ToList())
+        {
+            try
+            {
+                using (g.Key!.LockDocument())
+                using (var tr = g.Key.Database.TransactionManager.StartTransaction())
+                {
+                    var dictOutro = AbrirDicionario(tr, g.Key.Database, false);
+                    foreach (var t in g) ApagarNaTransacao(tr, dictOutro, t);
+                    tr.Commit();
+                }
+            }
+            catch { }
+            foreach (var t in g) _tiles.Remove(t.Chave);
+        }
         var lista = _tiles.Values.Where(t => ReferenceEquals(t.Doc, doc)).ToList();
         if (lista.Count > 0)
         {
@@ -337,7 +351,7 @@ public static class MapaTiles
 
         UltimoNivel = nivel.Id;
         var todos = bbox is null ? new List<Tile>() : ListarTiles(doc, conjunto, nivel, nivelIdx, bbox, usarWmts);
-        var lista = todos.Where(t => !_tiles.ContainsKey(t.Chave)).ToList();
+        var lista = todos.Where(t => !NoMapa(t)).ToList();
         Diag.M("MapaTiles: nivel " + nivel.Id + " (alvo " + alvo.ToString("0.###", CultureInfo.InvariantCulture)
             + " m/px, tela " + telaPx.ToString("0", CultureInfo.InvariantCulture) + " px): "
             + todos.Count + " tiles, faltam " + lista.Count
@@ -384,7 +398,7 @@ public static class MapaTiles
                 var sem = new List<Tile>();
                 foreach (var t in previa)
                 {
-                    if (_tiles.ContainsKey(t.Chave)) continue;
+                    if (NoMapa(t)) continue;
                     var no = NoDiscoOuPacote(pasta, t);
                     if (no is not null) { t.Arquivo = no; prontos.Add(t); }
                     else sem.Add(t);
@@ -425,7 +439,7 @@ public static class MapaTiles
         else _falhasSeguidas = 0;
 
         // a vista so esta coberta com todos os tiles no DWG ou sabidamente vazios
-        bool cobre = todos.All(t => _tiles.ContainsKey(t.Chave) || EstaVazio(t.Chave));
+        bool cobre = todos.All(t => NoMapa(t) || EstaVazio(t.Chave));
         VistaCompleta = cobre && !_pendente;
         // With the current level covered, tiles from other levels under the view are removed.
         // Without coverage they stay as a fallback underneath.
@@ -576,6 +590,23 @@ public static class MapaTiles
         try { ed.Regen(); } catch { }
     }
 
+    private static bool NoMapa(Tile t) => _tiles.TryGetValue(t.Chave, out var x) && ReferenceEquals(x.Doc, t.Doc);
+
+    private static void ApagarDefAntiga(Transaction tr, DBDictionary dict, BlockTableRecord ms, string nomeDef)
+    {
+        var defId = dict.GetAt(nomeDef);
+        var cls = Autodesk.AutoCAD.Runtime.RXObject.GetClass(typeof(RasterImage));
+        var imagens = new List<ObjectId>();
+        foreach (ObjectId id in ms)
+            if (id.ObjectClass.IsDerivedFrom(cls) && ((RasterImage)tr.GetObject(id, OpenMode.ForRead)).ImageDefId == defId)
+                imagens.Add(id);
+        foreach (var id in imagens) tr.GetObject(id, OpenMode.ForWrite).Erase();
+        var def = (RasterImageDef)tr.GetObject(defId, OpenMode.ForWrite);
+        def.Unload(true);
+        dict.Remove(nomeDef);
+        def.Erase();
+    }
+
     private static bool EstaVazio(string chave)
     {
         lock (_vazios) return _vazios.Contains(chave);
@@ -693,14 +724,13 @@ public static class MapaTiles
                 {
                     // A tile already in _tiles only updates the map, without creating another
                     // image.
-                    if (t.Colocado || _tiles.ContainsKey(t.Chave)) { _tiles[t.Chave] = t; continue; }
+                    if (t.Colocado || NoMapa(t)) { _tiles[t.Chave] = t; continue; }
                     try
                     {
                         var nomeDef = "GMTILE_" + t.Chave.Replace(':', '_');
-                        // Finding a definition with this name in the dictionary means an image for
-                        // the tile already exists in the DWG. Skipping it avoids SetAt overwriting
-                        // the entry.
-                        if (dict.Contains(nomeDef)) { continue; }
+                        // A definition with this name left in the DWG (earlier session or an erase
+                        // that failed) is erased with its images before SetAt creates it again.
+                        if (dict!.Contains(nomeDef)) ApagarDefAntiga(tr, dict, ms, nomeDef);
                         var def = new RasterImageDef { SourceFileName = t.Arquivo };
                         def.Load();
                         var defId = dict.SetAt(nomeDef, def);

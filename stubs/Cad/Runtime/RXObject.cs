@@ -72,6 +72,8 @@ namespace Autodesk.AutoCAD.Runtime
 
         public string DxfName { get; }
 
+        public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
+
         public override string ToString() => Name;
     }
 
