@@ -31,18 +31,16 @@ public static class MaterialOrto
 
         var mats = (DBDictionary)tr.GetObject(db.MaterialDictionaryId, OpenMode.ForWrite);
 
-        // Remove versão antiga do mesmo material, se existir
+        // Reaproveita versão antiga do mesmo material, se existir
+        Material? velho = null;
         if (mats.Contains(nome))
         {
-            // The old material is erased and its dictionary entry dropped before SetAt, so the
-            // name is free for the new object and entities already pointing at it by name pick up
-            // the new texture.
-            var velho = (Material)tr.GetObject(mats.GetAt(nome), OpenMode.ForWrite);
-            velho.Erase();
-            mats.Remove(nome);
+            // The existing material object is updated in place, so entities already pointing at
+            // it pick up the new texture.
+            velho = (Material)tr.GetObject(mats.GetAt(nome), OpenMode.ForWrite);
         }
 
-        var material = new Material { Name = nome };
+        var material = velho ?? new Material { Name = nome };
 
         // Textura: ImageFileTexture com a ortofoto
         var textura = new ImageFileTexture { SourceFileName = caminhoImagem };
@@ -74,8 +72,8 @@ public static class MaterialOrto
         // Two-sided so faces whose normal points away from the view still show the photo.
         material.TwoSided = true;
 
-        ObjectId id = mats.SetAt(nome, material);
-        tr.AddNewlyCreatedDBObject(material, true);
+        ObjectId id = velho?.ObjectId ?? mats.SetAt(nome, material);
+        if (velho == null) tr.AddNewlyCreatedDBObject(material, true);
         tr.Commit();
         return id;
     }
