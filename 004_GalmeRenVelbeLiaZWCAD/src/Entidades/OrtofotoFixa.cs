@@ -261,8 +261,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         if (ri.ImageDefId != defId) continue;
                         ri.UpgradeOpen(); ri.Erase(); removidas++;
                     }
-                    // def já carregada não é recarregada
-                    if (!def.IsLoaded)
+                    // def já carregada é descarregada e recarregada com o arquivo atual
+                    if (def.IsLoaded) def.Unload(true);
                     {
                         def.SourceFileName = p.Jp2;
                         def.Load();
