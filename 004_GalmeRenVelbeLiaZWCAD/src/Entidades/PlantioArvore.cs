@@ -130,7 +130,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 // lifetime of the instance.
                 _origem.WblockCloneObjects(
                     _ids, btrId, map,
-                    DuplicateRecordCloning.Replace, false);
+                    DuplicateRecordCloning.Ignore, false);
             }
             // Runs only when the block is newly created. A reused block keeps the materials it
             // already had.
