@@ -215,7 +215,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Paleta
                 {
                     using (Stream s = asm.GetManifestResourceStream(
                         "GalmeRen.VelbeLia.ZWCAD.Resources." + nome + suf))
-                        if (s != null) return new Bitmap(s);
+                        if (s != null) using (Bitmap tmp = new Bitmap(s)) return new Bitmap(tmp);
                 }
             }
             catch { }
