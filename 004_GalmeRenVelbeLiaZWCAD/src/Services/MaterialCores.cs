@@ -138,12 +138,13 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 var ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
                 foreach (ObjectId id in ms)
                 {
-                    // Every model-space entity is opened for write, even those on other layers
-                    // that are skipped.
-                    var ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
+                    // Every model-space entity is opened for read; only those on matching layers
+                    // are upgraded to write.
+                    var ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                     if (ent == null || !ent.Layer.StartsWith(prefixoCamada, StringComparison.OrdinalIgnoreCase)) continue;
                     try
                     {
+                        ent.UpgradeOpen();
                         // Setting the entity colour to the same grey keeps display consistent with
                         // the material; tom is cast to byte, so it must be 0–255.
                         ent.Color = Autodesk.AutoCAD.Colors.Color.FromRgb((byte)tom, (byte)tom, (byte)tom);
