@@ -123,7 +123,7 @@ public partial class CatalogoVegetacaoForm : FormularioMetalico
     {
         // The server list is fetched only when nothing has been loaded yet.
         if (_servidor.Count == 0) await CarregarServidor();
-        var n = 0;
+        var n = 0; string? erro = null;
         foreach (var e in LerLocal())
         {
             var s = _servidor.FirstOrDefault(x => x.Id == e.Id);
@@ -134,13 +134,14 @@ public partial class CatalogoVegetacaoForm : FormularioMetalico
             // size and the status matches. The size comes from BytesCad, or else from
             // TamanhoAsync. If neither gives a size, the species is always downloaded again.
             if (File.Exists(glb) && tam != null && new FileInfo(glb).Length == tam.Value && e.Status == s.Status) continue;
-            // A failure on one species shows its message and the loop goes on. The summary on line
-            // 124 then replaces that message.
+            // A failure on one species shows its message and the loop goes on. The summary at the
+            // end keeps the last failure message.
             try { await BaixarEspecie(_cli, _pasta, _portal, s); n++; }
-            catch (Exception ex) { _stLocal.Text = e.NomeComum + ": " + ex.Message; }
+            catch (Exception ex) { erro = e.NomeComum + ": " + ex.Message; _stLocal.Text = erro; }
         }
         CarregarLocal();
-        _stLocal.Text = n == 0 ? "Tudo em dia com o servidor." : n + " espécie(s) atualizada(s) do servidor.";
+        _stLocal.Text = erro != null ? n + " espécie(s) atualizada(s); não atualizou " + erro
+            : n == 0 ? "Tudo em dia com o servidor." : n + " espécie(s) atualizada(s) do servidor.";
     }
 
     // ----------------------------------------------------- Meus envios
