@@ -49,6 +49,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 // disposal would throw.
                 if (IsDisposed) return;
                 _lvMeus.BeginUpdate(); _lvMeus.Items.Clear();
+                try
+                {
                 foreach (JObject x in _meus)
                 {
                     string id = (string)x["id"];
@@ -65,7 +67,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                         (string)x["tipo"] == "modelo3d" ? "modelo 3D" : "foto", Situacao(x) })
                     { Tag = x, ImageKey = "envio-" + id });
                 }
-                _lvMeus.EndUpdate();
+                }
+                finally { if (!_lvMeus.IsDisposed) _lvMeus.EndUpdate(); }
                 _stMeus.Text = _meus.Count == 0 ? "Você ainda não enviou nada (aba Enviar ao servidor)." : "" + _meus.Count + " envio(s).";
             }
             catch (Exception ex) { _stMeus.Text = "Não consegui ler os seus envios: " + ex.Message; }
