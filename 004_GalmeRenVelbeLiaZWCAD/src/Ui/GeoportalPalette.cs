@@ -22,7 +22,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         /// </summary>
         private static GeoportalPalette _aberta;
         private WebView2 _navegador;
-        private readonly string _url;
+        private string _url;
         private readonly Label _aviso = new Label();
         private bool _pronto;
 
@@ -30,8 +30,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         {
             if (_aberta != null && !_aberta.IsDisposed)
             {
-                // Navegar is ignored until initialization succeeds, so a URL passed while the
-                // engine is still starting or has failed is dropped; the form keeps its first URL.
+                // Navegar stores the URL even before initialization succeeds, so a URL passed while
+                // the engine is still starting or has failed is used on load or by the browser fallback.
                 _aberta.Navegar(url); _aberta.BringToFront(); _aberta.Activate();
                 return;
             }
@@ -161,9 +161,10 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             try { Process.Start(new ProcessStartInfo(_url) { UseShellExecute = true }); } catch { }
         }
 
-        /// <summary>Navega para uma nova URL (reuso entre seleções). Sem efeito se não estiver pronto.</summary>
+        /// <summary>Navega para uma nova URL (reuso entre seleções). Se não estiver pronto, guarda a URL para depois.</summary>
         public void Navegar(string url)
         {
+            _url = url;
             try { if (_pronto && _navegador?.CoreWebView2 != null) _navegador.CoreWebView2.Navigate(url); } catch { }
         }
 
