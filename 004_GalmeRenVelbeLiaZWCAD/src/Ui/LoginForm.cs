@@ -22,6 +22,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         private readonly BotaoMetalico _cancelar = new BotaoMetalico();
         private readonly Label _status = new Label();
         private readonly Label _urlResolvida = new Label();
+        private bool _cancelado;
 
         public LoginForm() : base("GeoMunicípios", "conecte o AutoCAD ao geoportal do município", 96)
         {
@@ -86,7 +87,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             _cancelar.Size = new Size(130, 50);
             _cancelar.UsarPrata();
             _cancelar.Margin = new Padding(14, 0, 0, 0);
-            _cancelar.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
+            _cancelar.Click += (s, e) => { _cancelado = true; DialogResult = DialogResult.Cancel; Close(); };
             _conectar.Text = "Conectar";
             _conectar.Size = new Size(180, 50);
             _conectar.Click += AoConectar;
@@ -107,6 +108,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
 
             AcceptButton = _conectar;
             CancelButton = _cancelar;
+            FormClosed += (s, e) => _cancelado = true;
             CarregarUltimaConexao();
         }
 
@@ -202,6 +204,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             _conectar.Enabled = false;
             _status.ForeColor = Estilo.TextoFraco;
             _status.Text = "Conectando a " + urlBase + "...";
+            _cancelado = false;
             try
             {
                 // Uma geração NOVA por tentativa, antes de qualquer coisa: se o usuário clicar
@@ -227,6 +230,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 try { publicados = await catalogo.ListarDatasetsAsync(); }
                 catch { /* sem catálogo, o perfil é calculado sem a lista */ }
                 var perfil = PerfilAcesso.Calcular(cliente, nomeUsuario, publicados);
+                if (_cancelado) return;
 
                 // Só agora a sessão inteira vira verdade — com guarda de geração: se o usuário
                 // clicou outra vez, esta tentativa já não pode gravar por cima da mais nova.
@@ -255,6 +259,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             }
             catch (Exception ex)
             {
+                if (_cancelado) return;
                 // The status line keeps a short failure marker, and the full cause goes in the
                 // error box.
                 _status.ForeColor = Color.FromArgb(240, 130, 120);
