@@ -314,10 +314,14 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         {
             if (File.Exists(destino))
             {
-                // When the exact target name already exists, only its resolution is checked. Its
-                // name already encodes the area and the resolution in cm. If the header cannot be
-                // read, the file is left for the download to overwrite.
-                try { if (PacoteGm.LerCabecalho(destino).ResMaisFina <= res * 1.001) return destino; }
+                // When the exact target name already exists, its EPSG, polygon cut and resolution
+                // are checked. Its name already encodes the area and the resolution in cm. If the
+                // header cannot be read, the file is left for the download to overwrite.
+                try
+                {
+                    var cabDestino = PacoteGm.LerCabecalho(destino);
+                    if (cabDestino.Epsg == _epsg && !cabDestino.Recorte && cabDestino.ResMaisFina <= res * 1.001) return destino;
+                }
                 catch { /* deixa o download reescrever */ }
             }
             try
