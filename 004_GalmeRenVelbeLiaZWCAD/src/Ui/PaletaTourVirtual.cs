@@ -112,6 +112,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         private void Ir(int indice, double rumo)
         {
             _inicial = indice;
+            _rumoInicial = rumo;
             var inv = System.Globalization.CultureInfo.InvariantCulture;
             // The rumo field is left out when it is NaN, so the viewer keeps its current heading.
             var r = double.IsNaN(rumo) ? "" : ",\"rumo\":" + rumo.ToString("F2", inv);
@@ -133,7 +134,12 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         {
             // The index is sent only after the page reports "pronto"; a message sent before the
             // page script runs would be lost.
-            if (tipo == "pronto") { Enviar(MontarIndice()); return; }
+            if (tipo == "pronto")
+            {
+                Enviar(MontarIndice());
+                if (!double.IsNaN(_rumoInicial)) { Ir(_inicial, _rumoInicial); _rumoInicial = double.NaN; }
+                return;
+            }
             if (tipo == "tour")
             {
                 // A missing id becomes -1 and is rejected by the range check, as is any index
