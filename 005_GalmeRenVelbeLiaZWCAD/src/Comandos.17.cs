@@ -55,7 +55,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     GalmeRen.VelbeLia.ZWCAD.Ui.PaletaTourVirtual.Fechada += () => { try { _mkTv?.Limpar(); } catch { } };
                 }
                 // recarrega as fotos do desenho (sobrevive a fechar/reabrir o CAD)
-                if (_tourFotos == null || _tourFotos.Count == 0) LerTourDoDesenho(doc, g);
+                _tourFotos = null; LerTourDoDesenho(doc, g);
 
                 if (!FormularioTour(doc, g, viewer)) return;
 
