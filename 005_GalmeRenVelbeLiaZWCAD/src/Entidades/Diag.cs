@@ -30,6 +30,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         /// </summary>
         private static bool _ini;
         private static int _n;
+        [ThreadStatic] private static bool _dentro;
         private static readonly object _lk = new object();
 
         /// <summary>
@@ -70,8 +71,10 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 // First-chance: só exceções que passam pelo código do GalmeRen.
                 AppDomain.CurrentDomain.FirstChanceException += (s, e) =>
                 {
+                    if (_dentro) return;
                     try
                     {
+                        _dentro = true;
                         // The stack trace is taken with file information, and it is built before
                         // the filter because the same text is reused in the message.
                         var st = new System.Diagnostics.StackTrace(e.Exception, true).ToString();
@@ -86,6 +89,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                           + Environment.NewLine + st);
                     }
                     catch { }
+                    finally { _dentro = false; }
                 };
             }
             catch { }
