@@ -72,6 +72,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 // Defaults are applied first, because they would overwrite visibility and display
                 // options set earlier.
                 ri.SetDatabaseDefaults();
+                ri.Layer = camada;
                 ri.ShowImage = true;
                 ri.DisplayOptions =
                     zm.DatabaseServices.ImageDisplayOptions.Show |
@@ -186,6 +187,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         Layer = camada,
                     };
                     ri.SetDatabaseDefaults();
+                    ri.Layer = camada;
                     ri.ShowImage = true;
                     ri.DisplayOptions =
                         zm.DatabaseServices.ImageDisplayOptions.Show |
