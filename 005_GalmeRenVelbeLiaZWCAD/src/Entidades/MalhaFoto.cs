@@ -145,10 +145,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             int pag = 0, fx = 0, fy = 0, fh = 0;
             foreach (var r in recortes)
             {
-                // A crop wider than the sheet only reserves 4096 columns here, but the draw
-                // further down still uses the full Px.Width, so the extra part falls outside the
-                // bitmap.
-                int w = Math.Min(r.Px.Width, LarguraAtlas), h = r.Px.Height;
+                // A crop wider than the sheet is scaled down to 4096 columns; Escala keeps the
+                // factor for the draw and the UV pass.
+                int w = Math.Min(r.Px.Width, LarguraAtlas);
+                r.Escala = (double)w / r.Px.Width;
+                int h = (int)Math.Ceiling(r.Px.Height * r.Escala);
                 // Shelf packing. When a crop does not fit across the current row, a new row opens
                 // below the tallest crop in that row. Sorting by descending height beforehand
                 // keeps rows tight.
@@ -203,7 +204,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                             foreach (var r in recortes.Where(x => x.Atlas == p))
                             {
                                 if (!fontes.TryGetValue(r.Imagem, out var src)) fontes[r.Imagem] = src = new Bitmap(r.Imagem);
-                                g.DrawImage(src, new Rectangle(r.Destino.X, r.Destino.Y, r.Px.Width, r.Px.Height),
+                                g.DrawImage(src, new Rectangle(r.Destino.X, r.Destino.Y, Math.Min(r.Px.Width, LarguraAtlas), (int)Math.Ceiling(r.Px.Height * r.Escala)),
                                     r.Px.X, r.Px.Y, r.Px.Width, r.Px.Height, GraphicsUnit.Pixel, ia);
                             }
                         }
@@ -273,8 +274,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                                 // divides by the sheet size. Example: u=0.5 on a 2048-wide image,
                                 // crop X=900, Destino X=100 gives 100+(1024-900)=224, then
                                 // 224/4096.
-                                double px = item.r.Destino.X + (u * tam.Width - item.r.Px.X);
-                                double py = item.r.Destino.Y + (w * tam.Height - item.r.Px.Y);
+                                double px = item.r.Destino.X + (u * tam.Width - item.r.Px.X) * item.r.Escala;
+                                double py = item.r.Destino.Y + (w * tam.Height - item.r.Px.Y) * item.r.Escala;
                                 uv.Add(new Point3d(px / W, py / H, 0));
                             }
                             fl.Add(idx);
@@ -306,6 +307,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         {
             public string Imagem; public Rectangle Px;
             public int Atlas; public Point Destino;
+            public double Escala = 1;
         }
 
         static ZwSoft.ZwCAD.GraphicsInterface.Mapper Mapeador() =>
