@@ -158,6 +158,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         if (!string.IsNullOrEmpty(grupo.Textura) && File.Exists(grupo.Textura))
                         {
                             string nome = $"{prefixoMaterial}_{indiceMat:0000}";
+                            for (int n = indiceMat + 1; dicMat.Contains(nome); n++)
+                                nome = $"{prefixoMaterial}_{n:0000}";
                             CriarMaterial(tr, dicMat, nome, grupo.Textura);
                             mesh.Material = nome;
                             res.ComTextura++;
