@@ -51,6 +51,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         /// <summary>Liga/troca o mapa de fundo (fonte nula = baseline).</summary>
         public static void Ativar(Core.Basemaps.FonteBasemap fonte, Core.Georef.GeorefTransform georef)
         {
+            if (fonte == null) { Desativar(); return; }
             _fonte = fonte;
             _georef = georef ?? new Core.Georef.GeorefTransform();
             _epsg = _georef.Epsg;
@@ -180,6 +181,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // ConfigureAwait(true) returns to the UI thread, where the document may be locked and
             // the database edited; slots for failed downloads stay null and are skipped below.
             var arquivos = await Task.WhenAll(tiles.Select(t => BaixarTile(z, t.x, t.y))).ConfigureAwait(true);
+            if (!_ligado || _fonte == null) return;
 
             // 4) Grade de pontos nas bordas dos tiles, projetada para o sistema do desenho.
             var malhaMundo = new List<(double, double)>();
