@@ -294,6 +294,22 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             var doc = DbApp.DocumentManager.MdiActiveDocument;
             if (doc == null) { _tiles.Clear(); return; }
             var mine = _tiles.Values.Where(t => t.Doc == doc).ToList();
+            // Tiles of other drawings are erased there and leave the map, since keys carry no drawing.
+            foreach (var g in _tiles.Values.Where(t => t.Doc != doc).GroupBy(t => t.Doc).ToList())
+            {
+                try
+                {
+                    using (g.Key.LockDocument())
+                    using (var tr = g.Key.Database.TransactionManager.StartTransaction())
+                    {
+                        var dictOutro = AbrirDicionario(tr, g.Key.Database, false);
+                        foreach (var t in g) ApagarNaTransacao(tr, dictOutro, t);
+                        tr.Commit();
+                    }
+                }
+                catch { }
+                foreach (var t in g) _tiles.Remove(t.Chave);
+            }
             if (mine.Count == 0) { return; }
             using (doc.LockDocument())
             using (var tr = doc.Database.TransactionManager.StartTransaction())
