@@ -147,12 +147,12 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 BlockTableRecord ms = (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead);
                 foreach (ObjectId id in ms)
                 {
-                    Entity ent = tr.GetObject(id, OpenMode.ForWrite) as Entity;
+                    Entity ent = tr.GetObject(id, OpenMode.ForRead) as Entity;
                     if (ent == null) continue;
                     if (!ent.Layer.StartsWith(prefixoCamada, System.StringComparison.OrdinalIgnoreCase)) continue;
                     // The entity's own colour is also set to grey, so it looks grey in every
                     // visual style, not just when the material is shown.
-                    try { ent.Color = ZwSoft.ZwCAD.Colors.Color.FromRgb((byte)tom, (byte)tom, (byte)tom); ent.Material = "GeoMun_Cor_Cinza"; n++; } catch { }
+                    try { ent.UpgradeOpen(); ent.Color = ZwSoft.ZwCAD.Colors.Color.FromRgb((byte)tom, (byte)tom, (byte)tom); ent.Material = "GeoMun_Cor_Cinza"; n++; } catch { }
                 }
                 tr.Commit();
             }
