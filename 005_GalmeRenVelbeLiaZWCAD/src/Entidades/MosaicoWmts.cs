@@ -125,7 +125,15 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                     }
                     catch
                     {
-                        // Bytes que não formam uma imagem válida são tratados como indisponíveis.
+                        // Bytes que não formam uma imagem válida são tratados como indisponíveis
+                        // e saem do cache, para que uma execução posterior baixe o tile de novo.
+                        try
+                        {
+                            File.Delete(Path.Combine(pasta, Chave(plano.Tiles[i].Url) + ".tile"));
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
 
