@@ -435,9 +435,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 {
                     var a = tri[k]; var b = tri[(k + 1) % 3];
                     double za = a[2], zb = b[2];
-                    // Only edges strictly crossing the level are cut. A vertex lying exactly on
-                    // the level yields no point on either adjacent edge.
-                    if ((za - lv) * (zb - lv) < 0)
+                    // Edges whose ends fall on opposite sides of the level are cut. A vertex lying
+                    // exactly on the level counts as above it.
+                    if ((za >= lv) != (zb >= lv))
                     {
                         // t is the linear fraction along the edge. With za 10, zb 12 and lv 11, t
                         // is 0.5, the midpoint.
