@@ -618,8 +618,10 @@ namespace GalmeRen.VelbeLia.ZWCAD.Paleta
         void DefinirColunas()
         {
             var s = PluginApp.Sessao;
-            // The column list comes from the first feature in the session, whatever its layer.
-            var modelo = s?.Features.Values.FirstOrDefault();
+            // The column list comes from the first feature of the current layer, as in Recarregar.
+            var modelo = s?.Features.Values.FirstOrDefault(x => (x.Camada ?? "(sem camada)") == _camadaAtual
+                                                                 && x.Estado != EstadoFeature.Apagada)
+                         ?? s?.Features.Values.FirstOrDefault();
             if (modelo == null) return;
 
             using (var f = new Form())
@@ -637,9 +639,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Paleta
 
                 var bt = new Ui.BotaoMetalico { Text = "Aplicar", Dock = DockStyle.Bottom, Height = 40 };
                 bt.Click += (s2, e2) => {
-                    // The hidden set is rebuilt from scratch, so any field not shown in this
-                    // dialog is never hidden.
-                    _ocultas.Clear();
+                    // Only the fields listed in this dialog are updated, so columns hidden for
+                    // other layers stay hidden.
+                    foreach (object item in clb.Items) _ocultas.Remove(item.ToString());
                     for (int i = 0; i < clb.Items.Count; i++)
                         if (!clb.GetItemChecked(i)) _ocultas.Add(clb.Items[i].ToString());
                     f.DialogResult = DialogResult.OK;
