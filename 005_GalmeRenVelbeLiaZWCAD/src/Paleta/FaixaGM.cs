@@ -204,7 +204,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Paleta
                 {
                     using (var st = asm.GetManifestResourceStream(
                         "GalmeRen.VelbeLia.ZWCAD.Resources." + nome + suf))
-                        if (st != null) return new Bitmap(st);
+                        if (st != null) using (var tmp = new Bitmap(st)) return new Bitmap(tmp);
                 }
             }
             catch { }
