@@ -208,11 +208,13 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 // The model is read again from the file, so any simplification or suggested values
                 // follow the new axis. Category and height already in the grid are kept.
                 esp.Modelo = ConversorVegetacao.Ler(esp.Caminho, eixo);
-                // The old bitmap is disposed only after the new read succeeds. If thumbnail
-                // creation then fails, the cell still points to the disposed image.
-                esp.Thumb?.Dispose();
-                esp.Thumb = ConversorVegetacao.Miniatura(esp.Modelo, 128, 35);
+                // The old bitmap is disposed only after the new thumbnail is in the cell. If
+                // thumbnail creation fails, the cell keeps the previous image.
+                var novaThumb = ConversorVegetacao.Miniatura(esp.Modelo, 128, 35);
+                var antigaThumb = esp.Thumb;
+                esp.Thumb = novaThumb;
                 _grade.Rows[rowIndex].Cells["thumb"].Value = esp.Thumb;
+                antigaThumb?.Dispose();
             }
             catch { /* mantém a miniatura anterior se gerar erro */ }
             finally { Cursor = Cursors.Default; }
