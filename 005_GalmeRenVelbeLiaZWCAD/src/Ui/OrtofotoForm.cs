@@ -191,7 +191,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             CancelButton = _fechar;
 
             // Eventos depois de o resto existir.
-            _camada.SelectedIndex = Math.Max(0, ortofoto);
+            if (_camada.Items.Count > 0) _camada.SelectedIndex = Math.Max(0, ortofoto);
             _camada.SelectedIndexChanged += async (s, e) => await CarregarResolucoesAsync();
             _resolucao.SelectedIndexChanged += (s, e) => { AtualizarDestino(); AtualizarEstimativa(); };
             // Any edit to the path marks it as chosen by the user, including the form's own writes
