@@ -262,7 +262,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 {
                     erro = ex.Message;
                     Entidades.Diag.M("GMFOTO: falha na nuvem do bubble " + idx + ": " + E57Externo.Diag);
-                    try { Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n[Bubbles] " + erro); }
+                    string aviso = erro;
+                    try { if (!IsDisposed) BeginInvoke(new Action(() => { try { Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n[Bubbles] " + aviso); } catch { } })); }
                     catch { }
                 }
 
