@@ -9,6 +9,7 @@ public static class Diag
     private static readonly object _lk = new();
     private static bool _ini;
     private static int _n;
+    [ThreadStatic] private static bool _dentro;
 
     public static void M(string msg)
     {
@@ -47,8 +48,10 @@ public static class Diag
             // senão o log vira ruído de XmlSerializer/COM.
             AppDomain.CurrentDomain.FirstChanceException += (_, e) =>
             {
+                if (_dentro) return;
                 try
                 {
+                    _dentro = true;
                     var pilha = new System.Diagnostics.StackTrace(e.Exception, true).ToString();
                     // An exception is logged only if the "GalmeRen." namespace appears in the
                     // captured trace or in its own StackTrace. This keeps out the noise of
@@ -60,6 +63,7 @@ public static class Diag
                 catch
                 {
                 }
+                finally { _dentro = false; }
             };
         }
         catch
