@@ -77,9 +77,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 {
                     double[] a = tri[i], b = tri[(i + 1) % 3];
                     double za = a[2], zb = b[2];
-                    // A strict sign test: a vertex lying exactly on the level adds no crossing, so
-                    // such a triangle can yield no segment or one that misses that vertex.
-                    if ((za - lv) * (zb - lv) < 0)
+                    // A vertex lying exactly on the level counts as above it.
+                    if ((za >= lv) != (zb >= lv))
                     {
                         // Linear ratio along the edge. With za 10, zb 12 and lv 11, s is 0.5, the
                         // midpoint.
