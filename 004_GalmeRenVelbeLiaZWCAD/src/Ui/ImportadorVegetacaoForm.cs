@@ -202,10 +202,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 // the old Modelo and thumbnail.
                 esp.EixoUp = eixoModelo;
                 esp.Modelo = GalmeRen.VelbeLia.ZWCAD.Entidades.ConversorVegetacao.Ler(esp.Caminho, eixoModelo);
-                // The previous thumbnail is disposed before it is replaced so GDI bitmaps do not
-                // pile up on repeated axis changes.
+                // The previous thumbnail is disposed only once the new one exists, so a failure
+                // leaves the cell on a live image; GDI bitmaps do not pile up on repeated changes.
+                var nova = GalmeRen.VelbeLia.ZWCAD.Entidades.ConversorVegetacao.Miniatura(esp.Modelo, 128, 35d);
                 esp.Thumb?.Dispose();
-                esp.Thumb = GalmeRen.VelbeLia.ZWCAD.Entidades.ConversorVegetacao.Miniatura(esp.Modelo, 128, 35d);
+                esp.Thumb = nova;
                 _grade.Rows[rowIndex].Cells["thumb"].Value = esp.Thumb;
             }
             catch { }
