@@ -421,9 +421,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 try
                 {
                     var h = PacoteGm.LerCabecalho(destino);
-                    // The relative slack of 0.1% absorbs floating-point noise. A package at the
-                    // same or a finer resolution is accepted.
-                    if (h.ResMaisFina <= res * 1.001) return destino;
+                    // The relative slack of 0.1% absorbs floating-point noise. An unclipped package
+                    // in the same EPSG at the same or a finer resolution is accepted.
+                    if (h.Epsg == _epsg && !h.Recorte && h.ResMaisFina <= res * 1.001) return destino;
                 }
                 catch { /* corrompido: baixa de novo */ }
             }
@@ -552,14 +552,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             }
             catch (OperationCanceledException)
             {
-                // A partial package is deleted so that a later Reaproveitar does not pick up an
-                // incomplete file.
-                try { File.Delete(destino); } catch { }
+                // BaixarAsync leaves any earlier package untouched on cancel or failure.
                 _status.Text = "download cancelado";
             }
             catch (Exception ex)
             {
-                try { File.Delete(destino); } catch { }
                 _status.Text = "✖ falha no download";
                 Mensagem.Mostrar(this, ex.Message, "Ortofoto", Mensagem.Tipo.Erro);
             }
