@@ -26,7 +26,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         private static GeoportalPalette? _aberta;
 
         private WebView2? _navegador;
-        private readonly string _url;
+        private string _url;
         private bool _pronto;
         private readonly Label _aviso = new Label();
         private readonly System.Windows.Forms.Timer _vigia = new System.Windows.Forms.Timer { Interval = 20000 };
@@ -38,8 +38,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             // or activating a disposed form would throw.
             if (_aberta != null && !_aberta.IsDisposed)
             {
-                // Navegar does nothing until WebView2 has finished initializing, so a URL passed
-                // while the first page is still loading is discarded, not queued.
+                // Navegar stores the URL, so one passed while WebView2 is still initializing is
+                // the one loaded when it is ready (and the one the fallback link opens).
                 _aberta.Navegar(url);
                 _aberta.BringToFront();
                 _aberta.Activate();
@@ -166,7 +166,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
 
         private void AbrirNoNavegador(object? sender, EventArgs e)
         {
-            // Opens the URL this window was created with, not the last one passed to Navegar.
+            // Opens the last URL passed to Navegar (or the one this window was created with).
             // UseShellExecute hands the URL to the default browser.
             try { Process.Start(new ProcessStartInfo(_url) { UseShellExecute = true }); }
             catch { }
@@ -175,6 +175,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         /// <summary>Carrega uma outra página na mesma janela.</summary>
         public void Navegar(string url)
         {
+            _url = url;
             try { if (_pronto) _navegador?.CoreWebView2?.Navigate(url); }
             catch { }
         }
