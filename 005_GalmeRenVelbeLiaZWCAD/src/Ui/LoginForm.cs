@@ -21,6 +21,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         private readonly BotaoMetalico _cancelar = new BotaoMetalico();
         private readonly Label _status = new Label();
         private readonly Label _urlResolvida = new Label();
+        private bool _cancelado;
 
         /// <summary>
         /// The body is a two-column table. Labels go in column 0 and inputs in column 1. Every row
@@ -90,7 +91,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             _cancelar.Size = new Size(130, 50);
             _cancelar.UsarPrata();
             _cancelar.Margin = new Padding(14, 0, 0, 0);
-            _cancelar.Click += (s, e) => { DialogResult = DialogResult.Cancel; Close(); };
+            _cancelar.Click += (s, e) => { _cancelado = true; DialogResult = DialogResult.Cancel; Close(); };
             _conectar.Text = "Conectar";
             _conectar.Size = new Size(180, 50);
             _conectar.Click += AoConectar;
@@ -109,6 +110,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
 
             AcceptButton = _conectar;
             CancelButton = _cancelar;
+            FormClosed += (s, e) => _cancelado = true;
             CarregarUltimaConexao();
         }
 
@@ -200,6 +202,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             _conectar.Enabled = false;
             _status.ForeColor = Estilo.TextoFraco;
             _status.Text = "Conectando a " + urlBase + "...";
+            _cancelado = false;
             try
             {
                 // Entrar em outro município abre uma nova conexão.
@@ -220,6 +223,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 }
                 catch { }
                 var perfil = PerfilAcesso.Calcular(authCliente, nome, datasets);
+                if (_cancelado) return;
 
                 PluginApp.AplicarSessao(geracao, authCliente, urlBase, municipio, catalogoCliente, datasets, perfil);
 
@@ -242,6 +246,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             }
             catch (Exception ex)
             {
+                if (_cancelado) return;
                 _status.ForeColor = Color.FromArgb(240, 130, 120);
                 _status.Text = "✖ Falha na conexão";
                 Mensagem.Mostrar(this, ex.Message, "Erro de conexão", Mensagem.Tipo.Erro);
