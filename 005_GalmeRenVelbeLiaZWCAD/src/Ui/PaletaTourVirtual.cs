@@ -87,9 +87,10 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         /// NaN) só é enviado quando existe.</summary>
         private void Ir(int indice, double rumo)
         {
-            // Keeps _inicial current so that a later "pronto" from a reloaded page reopens at this
-            // photo.
+            // Keeps _inicial and _rumoInicial current so that a later "pronto" from a reloaded page
+            // reopens at this photo and heading.
             _inicial = indice;
+            _rumoInicial = rumo;
             var inv = CultureInfo.InvariantCulture;
             // Invariant culture keeps the decimal point, because a pt-BR comma would break the
             // JSON; 45.5 becomes ,"rumo":45.50.
@@ -108,7 +109,12 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         {
             // The index is sent only when the page says it is ready; a message posted before its
             // listener exists would be lost.
-            if (tipo == "pronto") { Enviar(MontarIndice()); return; }
+            if (tipo == "pronto")
+            {
+                Enviar(MontarIndice());
+                if (!double.IsNaN(_rumoInicial)) { Ir(_inicial, _rumoInicial); _rumoInicial = double.NaN; }
+                return;
+            }
             if (tipo == "tour")
             {
                 int id = (int?)j["id"] ?? -1;
