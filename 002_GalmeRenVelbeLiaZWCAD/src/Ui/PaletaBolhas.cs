@@ -220,8 +220,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 {
                     erro = ex.Message;
                     Diag.M("GMFOTO: falha na nuvem do bubble " + idx + ": " + E57Externo.Diag);
-                    try { Application.DocumentManager.MdiActiveDocument?.Editor
-                        .WriteMessage("\n[Bubbles] " + erro); } catch { }
+                    string aviso = erro;
+                    try { if (!IsDisposed) BeginInvoke(new Action(() => { try { Application.DocumentManager.MdiActiveDocument?.Editor
+                        .WriteMessage("\n[Bubbles] " + aviso); } catch { } })); } catch { }
                 }
                 try
                 {
