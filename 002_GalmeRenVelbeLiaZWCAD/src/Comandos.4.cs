@@ -25,7 +25,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             string obj = @"C:\GeoPDG\Arvore\trees9.obj";
             if (!System.IO.File.Exists(obj))
             {
-                var pr0 = Ed.GetString("\nNão achei C:\\GeoPDG\\Arvore\\trees9.obj. Caminho do .obj: ");
+                var pr0 = Ed.GetString(new PromptStringOptions("\nNão achei C:\\GeoPDG\\Arvore\\trees9.obj. Caminho do .obj: ") { AllowSpaces = true });
                 if (pr0.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(pr0.StringResult)) return;
                 obj = pr0.StringResult.Trim().Trim('"');
                 if (!System.IO.File.Exists(obj)) { Ed.WriteMessage("\n⚠ Arquivo não encontrado."); return; }
@@ -73,7 +73,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (!System.IO.File.Exists(difusa))
             {
                 // sem a textura padrão, pede a textura ao usuário (sem alfa)
-                var pr = Ed.GetString("\nCaminho da textura da folha (.jpg/.png): ");
+                var pr = Ed.GetString(new PromptStringOptions("\nCaminho da textura da folha (.jpg/.png): ") { AllowSpaces = true });
                 if (pr.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(pr.StringResult)) return;
                 difusa = pr.StringResult.Trim().Trim('"');
                 if (!System.IO.File.Exists(difusa)) { Ed.WriteMessage("\n⚠ Textura não encontrada."); return; }

@@ -33,7 +33,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             string arvore = @"C:\GeoPDG\Arvore\trees9.obj";
             if (!File.Exists(arvore))
             {
-                var r = Ed.GetString("\nNão achei C:\\GeoPDG\\Arvore\\trees9.obj. Caminho do .obj: ");
+                var r = Ed.GetString(new PromptStringOptions("\nNão achei C:\\GeoPDG\\Arvore\\trees9.obj. Caminho do .obj: ") { AllowSpaces = true });
                 if (r.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(r.StringResult)) return;
                 // Quotes are trimmed so a path pasted with surrounding quotes still resolves.
                 arvore = r.StringResult.Trim().Trim('"');
@@ -85,7 +85,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             string alpha   = @"C:\GeoPDG\Arvore2\tex_zwcad\leaf_alpha.png";
             if (!File.Exists(diffuse))
             {
-                var r = Ed.GetString("\nCaminho da textura da folha (.jpg/.png): ");
+                var r = Ed.GetString(new PromptStringOptions("\nCaminho da textura da folha (.jpg/.png): ") { AllowSpaces = true });
                 if (r.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(r.StringResult)) return;
                 diffuse = r.StringResult.Trim().Trim('"');
                 if (!File.Exists(diffuse)) { Ed.WriteMessage("\n⚠ Textura não encontrada."); return; }
