@@ -255,7 +255,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     // The coverage file is written only after the catalogue save succeeds. This
                     // keeps coverage from listing areas whose colour was not stored. Save errors
                     // are ignored and the colour still applies to this run.
-                    if (gradeCor != null) try
+                    if (novaGrade != null && gradeCor != null) try
                     {
                         Entidades.ColoracaoNuvem.SalvarCatalogo(gradeCor, catPath);
                         foreach (var f in falta) cobertura.Add(f);
