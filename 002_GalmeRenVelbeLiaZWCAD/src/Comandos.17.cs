@@ -225,9 +225,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     };
                 }
 
-                // mapeadas numa execução anterior (são guardadas no desenho)
-                if (_tourFotos == null || _tourFotos.Count == 0)
-                    LerTourDoDesenho(doc, g);
+                // relê sempre do desenho ativo as bolhas mapeadas numa execução anterior (são guardadas no desenho)
+                _tourFotos = null; LerTourDoDesenho(doc, g);
 
                 if (!FormularioTour(doc, g, viewer)) return;
 
