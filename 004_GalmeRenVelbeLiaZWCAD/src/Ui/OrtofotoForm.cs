@@ -129,7 +129,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             // Math.Max turns "not found" (-1) into the first raster. Setting SelectedIndex here,
             // before the handler is attached, keeps the initial selection from starting a
             // resolution load. Shown does that load instead.
-            _camada.SelectedIndex = Math.Max(0, indiceUltimo);
+            if (_camada.Items.Count > 0) _camada.SelectedIndex = Math.Max(0, indiceUltimo);
             _camada.SelectedIndexChanged += async (s, e) => await CarregarResolucoesAsync();
             _resolucao.SelectedIndexChanged += (s, e) => { AtualizarDestino(); AtualizarEstimativa(); };
             // Any edit, including the program's own assignment in AtualizarDestino, sets this
@@ -433,14 +433,12 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             }
             catch (OperationCanceledException)
             {
-                // A cancelled or failed download deletes the partial package. A truncated file
-                // would otherwise be picked up later by Reaproveitar.
-                try { File.Delete(destino); } catch { }
+                // BaixarAsync writes to a temporary file, so a cancelled or failed download leaves
+                // any earlier package untouched.
                 _status.Text = "download cancelado";
             }
             catch (Exception ex)
             {
-                try { File.Delete(destino); } catch { }
                 _status.Text = "✖ falha no download"; Mensagem.Mostrar(this, ex.Message, "Ortofoto", Mensagem.Tipo.Erro, false);
             }
             finally
