@@ -516,9 +516,9 @@ public class AbaAtributos : UserControl
     /// Checkboxes reais (CheckedListBox com CheckOnClick) para mostrar/ocultar colunas.
     private void DefinirColunas()
     {
-        // The checkbox list uses the keys of the first feature in the session, from any layer, not
-        // only the current one.
-        var referencia = PluginApp.Sessao?.Features.Values.FirstOrDefault();
+        // The checkbox list uses the keys of the first feature of the current layer, as in Recarregar.
+        var referencia = PluginApp.Sessao?.Features.Values.FirstOrDefault(x => (x.Camada ?? "(sem camada)") == _camadaAtual && x.Estado != EstadoFeature.Deletada)
+                         ?? PluginApp.Sessao?.Features.Values.FirstOrDefault();
         if (referencia == null) return;
         using var f = new Form { BackColor = Cor.Fundo, Text = "Definir tabela — colunas", StartPosition = FormStartPosition.CenterParent, Size = new Size(300, 420) };
         var clb = new CheckedListBox { Dock = DockStyle.Fill, BackColor = Cor.Aco2, ForeColor = Cor.Texto, CheckOnClick = true, BorderStyle = BorderStyle.None };
@@ -526,7 +526,7 @@ public class AbaAtributos : UserControl
         var ok = new BotaoMetalico { Text = "Aplicar", Dock = DockStyle.Bottom, Height = 40 };
         ok.Click += (s2, e2) =>
         {
-            _ocultas.Clear();
+            foreach (object item in clb.Items) _ocultas.Remove(item.ToString());
             // Hidden columns are stored by name. The setting therefore lasts across reloads and
             // layer changes for any layer that has a field with the same name.
             for (int i = 0; i < clb.Items.Count; i++) if (!clb.GetItemChecked(i)) _ocultas.Add(clb.Items[i].ToString());
