@@ -238,8 +238,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                     erro = ex.Message;
                     Diag.M("GMFOTO: falha na nuvem do bubble " + idx + ": "
                         + GalmeRen.VelbeLia.Core.Formatos.E57Externo.Diag);
-                    try { Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager
-                            .MdiActiveDocument?.Editor.WriteMessage("\n[Bubbles] " + erro); }
+                    string aviso = erro;
+                    try { if (!IsDisposed) BeginInvoke(new Action(() => { try { Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager
+                            .MdiActiveDocument?.Editor.WriteMessage("\n[Bubbles] " + aviso); } catch { } })); }
                     catch { }
                 }
 
