@@ -43,6 +43,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         private static DateTime _mudouEm;
         private static System.Windows.Forms.Timer _relogio;
         private static string _pastaCache;
+        private static Document _docRasters;
 
         private static HttpClient CriarHttp()
         {
@@ -221,6 +222,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // The previous rasters are removed only after the downloads finish, so the old basemap
             // stays visible while tiles arrive.
             RemoverRasters();
+            _docRasters = doc;
             Database db = doc.Database;
             using (doc.LockDocument())
             using (Transaction tr = db.TransactionManager.StartTransaction())
@@ -349,8 +351,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
         private static void RemoverRasters()
         {
-            Document doc = AcadApp.DocumentManager.MdiActiveDocument;
-            // With no active document the tracked ids are dropped without erasing anything.
+            Document doc = _docRasters ?? AcadApp.DocumentManager.MdiActiveDocument;
+            // With no document the tracked ids are dropped without erasing anything.
             if (doc == null)
             {
                 _imagens.Clear();
