@@ -93,7 +93,11 @@ public static class MosaicoWmts
                         plano.TileWidth, plano.TileHeight);
                     colados++;
                 }
-                catch { /* tile corrompido: deixa o trecho vazio */ }
+                catch
+                {
+                    // tile corrompido: deixa o trecho vazio e sai do cache, para ser baixado de novo
+                    try { File.Delete(Path.Combine(pasta, Chave(plano.Tiles[i].Url) + ".tile")); } catch { }
+                }
             }
 
             if (colados > 0)
