@@ -45,7 +45,7 @@ public partial class Comandos
         }
         if (dir == null)
         {
-            PromptResult pasta = ed.GetString("\nPasta *.gm.blocos com os PNG: ");
+            PromptResult pasta = ed.GetString(new PromptStringOptions("\nPasta *.gm.blocos com os PNG: ") { AllowSpaces = true });
             if (pasta.Status != PromptStatus.OK) return;
             // Quotes are trimmed so a path pasted with surrounding quotes still works.
             dir = pasta.StringResult.Trim('"');

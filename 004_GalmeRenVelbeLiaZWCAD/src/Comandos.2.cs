@@ -500,7 +500,7 @@ public partial class Comandos
         var obj = "C:\\GeoPDG\\Arvore\\trees9.obj";
         if (!File.Exists(obj))
         {
-            var caminho = Ed.GetString("\nNão achei C:\\GeoPDG\\Arvore\\trees9.obj. Caminho do .obj: ");
+            var caminho = Ed.GetString(new PromptStringOptions("\nNão achei C:\\GeoPDG\\Arvore\\trees9.obj. Caminho do .obj: ") { AllowSpaces = true });
             if (caminho.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(caminho.StringResult)) return;
             obj = caminho.StringResult.Trim().Trim('"');
             if (!File.Exists(obj))
@@ -549,7 +549,7 @@ public partial class Comandos
         var alfa = "C:\\GeoPDG\\Arvore2\\tex_zwcad\\leaf_alpha.png";
         if (!File.Exists(difusa))
         {
-            var caminho = Ed.GetString("\nCaminho da textura da folha (.jpg/.png): ");
+            var caminho = Ed.GetString(new PromptStringOptions("\nCaminho da textura da folha (.jpg/.png): ") { AllowSpaces = true });
             if (caminho.Status != PromptStatus.OK || string.IsNullOrWhiteSpace(caminho.StringResult)) return;
             difusa = caminho.StringResult.Trim().Trim('"');
             if (!File.Exists(difusa))
