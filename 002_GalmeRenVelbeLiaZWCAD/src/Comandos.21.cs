@@ -43,6 +43,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (pasta == null) { ed.WriteMessage("\nSem pasta *.blocos em Downloads.\n"); return; }
 
             var todos = Directory.GetFiles(pasta, "*.png").OrderBy(f => f).ToList();
+            if (todos.Count == 0) { ed.WriteMessage("\nSem arquivos PNG na pasta *.blocos.\n"); return; }
             Match mEnv = Regex.Match(
                 System.IO.Path.GetFileNameWithoutExtension(todos[0]),
                 @"_(\d+)cm_(\d+)_(\d+)_(\d+)_(\d+)_(\d+)_(\d+)$");
@@ -267,6 +268,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (pasta == null) { ed.WriteMessage("\nSem pasta *.blocos em Downloads.\n"); return; }
 
             var todos = Directory.GetFiles(pasta, "*.png").OrderBy(f => f).ToList();
+            if (todos.Count == 0) { ed.WriteMessage("\nSem arquivos PNG na pasta *.blocos.\n"); return; }
             Match mEnv = Regex.Match(
                 System.IO.Path.GetFileNameWithoutExtension(todos[0]),
                 @"_(\d+)cm_(\d+)_(\d+)_(\d+)_(\d+)_(\d+)_(\d+)$");
