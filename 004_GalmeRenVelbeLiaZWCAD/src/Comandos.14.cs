@@ -307,8 +307,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     // o marcador SÓ some ao fechar a janela
                     PaletaTourVirtual.Fechada += () => { try { _mkTv?.Limpar(); } catch { } };
                 }
-                // sem tour na memória: lê o que já foi mapeado neste desenho
-                if (_tourFotos == null || _tourFotos.Count == 0) LerTourDoDesenho(doc, g);
+                // o tour da memória pode ser de outro desenho: lê sempre o que foi mapeado neste
+                _tourFotos = null; LerTourDoDesenho(doc, g);
 
                 if (!FormularioTour(doc, g, viewer)) return; // cancelou ou falhou
 
