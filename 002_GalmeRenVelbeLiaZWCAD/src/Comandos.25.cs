@@ -81,8 +81,7 @@ public partial class Comandos {
   int tiles=-1; bool reaprov=File.Exists(gm)&&PacoteGm.LerCabecalho(gm).ResMaisFina<=q.ResDownload*1.001;
   // pacote ja baixado nessa resolucao: so vai ladrilhar, nao rebaixa
   if(!reaprov)
-    try{ tiles=await PacoteGm.BaixarAsync(PluginApp.Wmts,ras.Alternate,epsg,bb,q.ResDownload,gm,null,CancellationToken.None,null,Path.Combine(PluginApp.Cache.Raiz,PluginApp.MunicipioAtual??"geopdg","tiles"));}
-    catch{ try{File.Delete(gm);}catch{} throw; }
+    tiles=await PacoteGm.BaixarAsync(PluginApp.Wmts,ras.Alternate,epsg,bb,q.ResDownload,gm,null,CancellationToken.None,null,Path.Combine(PluginApp.Cache.Raiz,PluginApp.MunicipioAtual??"geopdg","tiles"));
   long tDown=cron.ElapsedMilliseconds; double gmMB=new FileInfo(gm).Length/1048576.0;
   // insere o .jp2 e espera a imagem aparecer
   int visAntes=OrtofotoFixa.Fixadas;
