@@ -162,8 +162,9 @@ public static class MalhaTexturizada
                     if (temTex)
                     {
                         // Names use the running index, e.g. GEOM_TEX_0003; a later import with the
-                        // same prefix replaces materials with the same name.
+                        // same prefix skips names already used, so earlier meshes keep their materials.
                         var nomeMat = $"{prefixoMaterial}_{idx:0000}";
+                        for (int k = idx + 1; dic.Contains(nomeMat); k++) nomeMat = $"{prefixoMaterial}_{k:0000}";
                         CriarMaterial(tr, dic, nomeMat, g.Textura);
                         mesh.Material = nomeMat;
                         res.ComTextura++;
