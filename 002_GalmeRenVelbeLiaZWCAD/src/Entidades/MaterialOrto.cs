@@ -25,15 +25,12 @@ public static class MaterialOrto
         using (var tr = bd.TransactionManager.StartTransaction())
         {
             var mats = (DBDictionary)tr.GetObject(bd.MaterialDictionaryId, OpenMode.ForWrite);
-            // An existing material is erased and removed so the new one can take the same name
-            // with updated image and mapping.
-            if (mats.Contains(nome))                        // recria atualizado
-            {
-                var velho = (Material)tr.GetObject(mats.GetAt(nome), OpenMode.ForWrite);
-                velho.Erase();
-                mats.Remove(nome);
-            }
-            var mat = new Material { Name = nome };
+            // An existing material is updated in place with the new image and mapping, so
+            // entities already pointing at it pick up the new texture.
+            Material velho = null;
+            if (mats.Contains(nome))                        // reaproveita o existente
+                velho = (Material)tr.GetObject(mats.GetAt(nome), OpenMode.ForWrite);
+            var mat = velho ?? new Material { Name = nome };
             var textura = new ImageFileTexture { SourceFileName = caminhoImagem };
             var mapper = new Mapper(Projection.Planar,
                                     Tiling.Clamp, Tiling.Clamp,
@@ -47,8 +44,8 @@ public static class MaterialOrto
             mat.Reflectivity = 0.0;
             mat.SelfIllumination = 0.0;
             mat.TwoSided = true;
-            var id = mats.SetAt(nome, mat);
-            tr.AddNewlyCreatedDBObject(mat, true);
+            var id = velho?.ObjectId ?? mats.SetAt(nome, mat);
+            if (velho == null) tr.AddNewlyCreatedDBObject(mat, true);
             tr.Commit();
             return id;
         }

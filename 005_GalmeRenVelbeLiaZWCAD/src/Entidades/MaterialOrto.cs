@@ -28,16 +28,13 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 DBDictionary mats = (DBDictionary)tr.GetObject(db.MaterialDictionaryId, OpenMode.ForWrite);
-                // An existing material with the same name is erased and removed first, so that
-                // SetAt can register the new one under that name.
+                // An existing material with the same name is updated in place, so entities
+                // already pointing at it pick up the new texture.
+                Material velho = null;
                 if (mats.Contains(nome))
-                {
-                    Material velho = (Material)tr.GetObject(mats.GetAt(nome), OpenMode.ForWrite);
-                    velho.Erase();
-                    mats.Remove(nome);
-                }
+                    velho = (Material)tr.GetObject(mats.GetAt(nome), OpenMode.ForWrite);
 
-                Material material = new Material { Name = nome };
+                Material material = velho ?? new Material { Name = nome };
 
                 ImageFileTexture textura = new ImageFileTexture { SourceFileName = caminhoImagem };
 
@@ -66,8 +63,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 // Two-sided, so the texture shows from either face.
                 material.TwoSided = true;
 
-                ObjectId idMat = mats.SetAt(nome, material);
-                tr.AddNewlyCreatedDBObject(material, true);
+                ObjectId idMat = velho?.ObjectId ?? mats.SetAt(nome, material);
+                if (velho == null) tr.AddNewlyCreatedDBObject(material, true);
                 tr.Commit();
                 return idMat;
             }
