@@ -447,9 +447,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                     }
 
                     // JAMAIS a apaga/recria (custaria os 40 s e o desenho aberto ficaria
-                    // sem a imagem); se a definição perdeu a leitura, religa pelo
-                    // SourceFileName e recarrega.
-                    if (!def.IsLoaded)
+                    // sem a imagem); se já carregada, descarrega, e sempre religa pelo
+                    // SourceFileName e recarrega com o arquivo atual.
+                    if (def.IsLoaded) def.Unload(true);
                     {
                         def.SourceFileName = pend.Jp2;
                         def.Load();

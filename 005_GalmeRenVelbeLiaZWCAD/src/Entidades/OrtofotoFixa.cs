@@ -477,10 +477,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                             removidas++;
                         }
                     }
-                    // The jp2 path is only changed on a reused definition when it is not loaded. A
-                    // loaded definition keeps its current source until the relative-path step
-                    // below.
-                    if (!imgDef.IsLoaded)
+                    // A reused definition that is loaded is unloaded first, then always takes the
+                    // current jp2 path and is loaded again, so a rebuilt file is read anew.
+                    if (imgDef.IsLoaded) imgDef.Unload(true);
                     {
                         imgDef.SourceFileName = pedido.Jp2;
                         imgDef.Load();
