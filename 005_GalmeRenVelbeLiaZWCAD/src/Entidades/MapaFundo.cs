@@ -20,6 +20,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
     {
         static readonly List<ObjectId> _imagens = new List<ObjectId>();
         static readonly List<ObjectId> _defs = new List<ObjectId>();
+        static Document _docRasters;
         static readonly System.Net.Http.HttpClient _http = CriarHttp();
         static System.Net.Http.HttpClient CriarHttp()
         {
@@ -199,6 +200,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // Old tiles are erased only after the downloads finish, so the previous map stays
             // visible while the new one loads.
             RemoverRasters();
+            _docRasters = doc;
             var dbLocal = doc.Database;
             using (doc.LockDocument())
             using (var tr = dbLocal.TransactionManager.StartTransaction())
@@ -319,8 +321,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
         static void RemoverRasters()
         {
-            var doc = Application.DocumentManager.MdiActiveDocument;
-            // Without an active document the ids cannot be opened, so the lists are only cleared.
+            var doc = _docRasters ?? Application.DocumentManager.MdiActiveDocument;
+            // Without a document the ids cannot be opened, so the lists are only cleared.
             if (doc == null) { _imagens.Clear(); _defs.Clear(); return; }
             try
             {
