@@ -321,7 +321,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             _relogio?.Stop();
         }
 
-        /// <summary>Apaga os tiles colocados no desenho ativo.</summary>
+        /// <summary>Apaga os tiles colocados no desenho ativo e os que ficaram em outros desenhos.</summary>
         public static void Limpar()
         {
             Desligar();
@@ -340,8 +340,24 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 return;
             }
 
-            // Only tiles from the active drawing are deleted and removed from memory. Tiles from
-            // other drawings stay in _tiles.
+            // Tiles of other drawings are erased there and leave the map, since keys carry no drawing.
+            foreach (var g in _tiles.Values.Where(t => t.Doc != doc).GroupBy(t => t.Doc).ToList())
+            {
+                try
+                {
+                    using (g.Key.LockDocument())
+                    using (Transaction tr = g.Key.Database.TransactionManager.StartTransaction())
+                    {
+                        DBDictionary dictOutro = AbrirDicionario(tr, g.Key.Database, false);
+                        foreach (Tile t in g) ApagarNaTransacao(tr, dictOutro, t);
+                        tr.Commit();
+                    }
+                }
+                catch { }
+                foreach (Tile t in g) _tiles.Remove(t.Chave);
+            }
+
+            // Then the tiles of the active drawing are deleted and removed from memory.
             var lista = _tiles.Values.Where(t => t.Doc == doc).ToList();
             if (lista.Count > 0)
             {
