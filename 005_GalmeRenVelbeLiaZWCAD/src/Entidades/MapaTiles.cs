@@ -671,6 +671,21 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             catch { }
         }
 
+        private static void ApagarDefAntiga(Transaction tr, DBDictionary dict, BlockTableRecord ms, string nomeDef)
+        {
+            var defId = dict.GetAt(nomeDef);
+            var cls = ZwSoft.ZwCAD.Runtime.RXObject.GetClass(typeof(RasterImage));
+            var imagens = new List<ObjectId>();
+            foreach (ObjectId id in ms)
+                if (id.ObjectClass.IsDerivedFrom(cls) && ((RasterImage)tr.GetObject(id, OpenMode.ForRead)).ImageDefId == defId)
+                    imagens.Add(id);
+            foreach (var id in imagens) tr.GetObject(id, OpenMode.ForWrite).Erase();
+            var def = (RasterImageDef)tr.GetObject(defId, OpenMode.ForWrite);
+            def.Unload(true);
+            dict.Remove(nomeDef);
+            def.Erase();
+        }
+
         private static bool EstaVazio(string chave)
         {
             lock (_vazios) { return _vazios.Contains(chave); }
@@ -821,10 +836,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         try
                         {
                             string nomeDef = "GMTILE_" + t.Chave.Replace(':', '_');
-                            // An image definition with this name already exists, possibly from an
-                            // earlier session in the drawing, so the tile is skipped rather than
-                            // duplicated. The map then holds no entry for it.
-                            if (dict.Contains(nomeDef)) continue;
+                            // A definition with this name left in the DWG (earlier session or an erase
+                            // that failed) is erased with its images before SetAt creates it again.
+                            if (dict.Contains(nomeDef)) ApagarDefAntiga(tr, dict, bt, nomeDef);
 
                             var def = new RasterImageDef { SourceFileName = t.Arquivo };
                             def.Load();
