@@ -503,7 +503,7 @@ public static class MapaDinamico
     /// </summary>
     private static void TrocarImagem(CamadaDinamica camada, string arquivo, Bbox bbox, GeorefTransform georef)
     {
-        var doc = BCAD.DocumentManager.MdiActiveDocument;
+        var doc = camada.Doc;
         var db = doc.Database;
 
         using (doc.LockDocument())

@@ -495,7 +495,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         /// vez; a definição anterior é descarregada e apagada.</summary>
         static void TrocarImagem(CamadaDinamica camada, string arquivo, Bbox bbox, GeorefTransform georef)
         {
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            Document doc = camada.Doc;
             Database db = doc.Database;
 
             using (doc.LockDocument())
