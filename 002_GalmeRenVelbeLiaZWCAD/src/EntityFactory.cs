@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using Bricscad.ApplicationServices;
 using Teigha.DatabaseServices;
 using Teigha.Geometry;
@@ -60,6 +61,7 @@ public static class EntityFactory
 
             var img = new RasterImage { ImageDefId = defId, Layer = camada };
             img.SetDatabaseDefaults();
+            img.Layer = camada;
             img.ShowImage = true;
             img.DisplayOptions = ImageDisplayOptions.Show | ImageDisplayOptions.Transparent;
             img.Orientation = new CoordinateSystem3d(
@@ -147,6 +149,7 @@ public static class EntityFactory
             {
                 var img = new RasterImage { ImageDefId = defId, Layer = camada };
                 img.SetDatabaseDefaults();
+                img.Layer = camada;
                 img.ShowImage = true;
                 img.DisplayOptions = ImageDisplayOptions.Show | ImageDisplayOptions.Transparent;
                 img.Orientation = plano;
@@ -263,8 +266,10 @@ public static class EntityFactory
                     try
                     {
                         var swCopiar = Stopwatch.StartNew();
+                        // Ignore keeps records with the same name, such as layers and blocks, that are
+                        // already in the drawing.
                         origem.WblockCloneObjects(ids, SymbolUtilityServices.GetBlockModelSpaceId(db), mapa,
-                            DuplicateRecordCloning.Replace, false);
+                            DuplicateRecordCloning.Ignore, false);
                         // This total runs for the whole process and is only used for the timing
                         // note.
                         _objs += ids.Count;
@@ -332,6 +337,9 @@ public static class EntityFactory
             foreach (var linha in File.ReadLines(caminhoTxt))
             {
                 var partes = linha.Split(new[] { ' ', ',', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                // A line whose first numbers use a decimal comma (1,5;2,5;3,5) is skipped.
+                if (linha.Split(new[] { ' ', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries).Take(3)
+                    .Any(c => System.Text.RegularExpressions.Regex.IsMatch(c, @"^[-+]?\d+,\d+$"))) continue;
                 // Lines with fewer than three fields or a non-numeric X, Y or Z are skipped
                 // silently. Fields after the third are ignored.
                 if (partes.Length < 3

@@ -330,11 +330,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         try
                         {
                             var swCopiar = Stopwatch.StartNew();
-                            // Replace mode means records with the same name, such as layers and
-                            // blocks, overwrite the ones already in the drawing.
+                            // Ignore mode keeps records with the same name, such as layers and
+                            // blocks, that are already in the drawing.
                             dbDxf.WblockCloneObjects(ids,
                                 zm.DatabaseServices.SymbolUtilityServices.GetBlockModelSpaceId(db),
-                                mapa, zm.DatabaseServices.DuplicateRecordCloning.Replace, false);
+                                mapa, zm.DatabaseServices.DuplicateRecordCloning.Ignore, false);
                             double ms = swCopiar.Elapsed.TotalMilliseconds;
                             _objs += ids.Count;
                             Cronometro.Add("ZWCAD: copiar p/ o desenho (WblockClone)", ms,
@@ -419,8 +419,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 foreach (string linha in File.ReadLines(caminhoTxt))
                 {
                     // Extra columns after the third are ignored. With InvariantCulture, only a dot
-                    // is a decimal separator, and a comma always separates fields.
+                    // is a decimal separator, and a comma always separates fields, except a decimal
+                    // comma among the first three numbers (1,5;2,5;3,5), whose line is skipped.
                     string[] partes = linha.Split(separadores, StringSplitOptions.RemoveEmptyEntries);
+                    if (linha.Split(new[] { ' ', ';', '\t' }, StringSplitOptions.RemoveEmptyEntries).Take(3)
+                        .Any(c => System.Text.RegularExpressions.Regex.IsMatch(c, @"^[-+]?\d+,\d+$"))) continue;
                     if (partes.Length < 3
                         || !double.TryParse(partes[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double x)
                         || !double.TryParse(partes[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double y)
