@@ -130,11 +130,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
             using (IdMapping map = new IdMapping())
             {
-                // Replace makes symbol-table records with the same name, such as layers, take the
-                // source version. The final false means the source database keeps its objects.
+                // Ignore keeps symbol-table records with the same name, such as layers, as the
+                // target has them. The final false means the source database keeps its objects.
                 _origem.WblockCloneObjects(
                     _ids, novoBtr, map,
-                    DuplicateRecordCloning.Replace, false);
+                    DuplicateRecordCloning.Ignore, false);
             }
             // Fase 24: as entidades de cor explícita são clonadas SEM o campo
             // Material — por isso as árvores saíam cinza. Aplica um Material por

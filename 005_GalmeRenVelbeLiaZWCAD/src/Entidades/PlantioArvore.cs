@@ -128,11 +128,10 @@ public class PlantioArvore : IDisposable
 
         using (var map = new ZwDb.IdMapping())
         {
-            // Replace overwrites records with the same name (layers, linetypes) in the target with
-            // those from the source file.
+            // Ignore keeps records with the same name (layers, linetypes) that the target already has.
             _origem.WblockCloneObjects(
                 _ids, btrId, map,
-                ZwDb.DuplicateRecordCloning.Replace, false);
+                ZwDb.DuplicateRecordCloning.Ignore, false);
         }
 
         // Materiais por cor das entidades do bloco.
