@@ -18,6 +18,7 @@ public static class Diag
     private static readonly object _lk = new();
     private static bool _ini;
     private static int _n;
+    [ThreadStatic] private static bool _dentro;
 
     // No teste automatizado (GM_AUTOTESTE=1) o teto é maior.
     private static readonly int Teto = System.Environment.GetEnvironmentVariable("GM_AUTOTESTE") == "1"
@@ -66,8 +67,10 @@ public static class Diag
                 M("TASK NAO OBSERVADA: " + e.Exception);
             AppDomain.CurrentDomain.FirstChanceException += (_, e) =>
             {
+                if (_dentro) return;
                 try
                 {
+                    _dentro = true;
                     var st = new System.Diagnostics.StackTrace(e.Exception, true).ToString();
                     // Keeps only exceptions that pass through a GalmeRen frame, judged by both the
                     // captured trace and the exception's own trace. Without this filter,
@@ -79,6 +82,7 @@ public static class Diag
                       + System.Environment.NewLine + st);
                 }
                 catch { }
+                finally { _dentro = false; }
             };
         }
         catch { }
