@@ -186,6 +186,31 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
+        public void Gm3d_TexturaMaisLargaQueOAtlasCabeNele()
+        {
+            // Uma foto de 6000 px de largura, vermelha com a borda direita azul, num atlas de 4096.
+            string pasta = Path.Combine(Path.GetTempPath(), "velbelia_atlas_" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(pasta);
+            try
+            {
+                using (var bmp = new System.Drawing.Bitmap(6000, 8))
+                {
+                    using (var g = System.Drawing.Graphics.FromImage(bmp)) { g.Clear(System.Drawing.Color.Red); g.FillRectangle(System.Drawing.Brushes.Blue, 5900, 0, 100, 8); }
+                    bmp.Save(Path.Combine(pasta, "tex.png"), System.Drawing.Imaging.ImageFormat.Png);
+                }
+                File.WriteAllText(Path.Combine(pasta, "m.mtl"), "newmtl a\nmap_Kd tex.png\n");
+                File.WriteAllText(Path.Combine(pasta, "m.obj"), "mtllib m.mtl\nv 0 0 0\nv 1 0 0\nv 1 1 0\nvt 0 0\nvt 1 0\nvt 1 1\nusemtl a\nf 1/1 2/2 3/3\n");
+
+                var prep = MalhaFoto.Preparar(Path.Combine(pasta, "m.obj"), new GeorefTransform { Epsg = 31982 }, null, null, Path.Combine(pasta, "atlas"), "t");
+
+                Assert.All(prep.Pecas.SelectMany(p => p.Uv), uv => Assert.InRange(uv.X, 0.0, 1.0));
+                using (var atlas = new System.Drawing.Bitmap(prep.Atlas[0]))
+                    Assert.True(atlas.GetPixel(4090, 4).B > 200, "a borda direita da foto ficou fora do atlas");
+            }
+            finally { try { Directory.Delete(pasta, true); } catch { } }
+        }
+
+        [Fact]
         public void GmNuvemAnexar_RcsEmCentimetrosEntraEmMetrosEEnquadrado()
         {
             var doc = AbrirDesenho();

@@ -152,6 +152,51 @@ namespace GalmeRen.VelbeLia.Tests
             }
         }
 
+        [Fact]
+        public async Task GmOrtofoto_PacoteRecortadoNaoServeParaAMesmaAreaSemPoligono()
+        {
+            var auth = await Entrar();
+            var wmts = new WmtsClient(auth);
+            await wmts.CarregarAsync();
+            var orto = (await new GeoNodeCatalogClient(auth).ListarDatasetsAsync()).Single(d => d.Alternate == "geonode:orto");
+            string municipio = "teste-" + Guid.NewGuid().ToString("N");
+            string antes = PluginApp.MunicipioAtual;
+            PluginApp.MunicipioAtual = municipio;
+            var tri = new List<PacoteGm.PontoGm> { new PacoteGm.PontoGm { X = 480000, Y = 6670000 },
+                new PacoteGm.PontoGm { X = 480032, Y = 6670000 }, new PacoteGm.PontoGm { X = 480000, Y = 6670032 } };
+            string gm = null;
+            try
+            {
+                var janelas = new List<string>();
+                string Baixar(List<PacoteGm.PontoGm> poligono) => TelaTeste.Rodar(() =>
+                {
+                    using (var form = new GalmeRen.VelbeLia.ZWCAD.Ui.OrtofotoForm(wmts, new List<DatasetGeoNode> { orto }, nm => null, 31982, Area, "Área definida no desenho", poligono))
+                    { TelaTeste.Baixar(form, janelas); return form.CaminhoGm; }
+                }, "a janela da ortofoto");
+                Assert.True(PacoteGm.LerCabecalho(Baixar(tri)).Recorte);
+                gm = Baixar(null);
+                Assert.Empty(janelas);
+                Assert.False(PacoteGm.LerCabecalho(gm).Recorte);
+            }
+            finally
+            {
+                PluginApp.MunicipioAtual = antes;
+                if (gm != null) try { Directory.Delete(Path.GetDirectoryName(gm), true); } catch { }
+                try { Directory.Delete(Path.Combine(PluginApp.Cache.Raiz, municipio), true); } catch { }
+            }
+        }
+
+        [Fact]
+        public void GmOrtofoto_JanelaAbreComAListaVazia()
+        {
+            int controles = TelaTeste.Rodar(() =>
+            {
+                using (var form = new GalmeRen.VelbeLia.ZWCAD.Ui.OrtofotoForm(new WmtsClient(null), new List<DatasetGeoNode>(), nm => null, 31982, Area, "Área definida no desenho", null))
+                    return form.Controls.Count;
+            }, "a janela da ortofoto");
+            Assert.True(controles > 0);
+        }
+
         // Roda na thread de tela esperando a tarefa sem travar as janelas e os relógios dela.
         private static void NaTela(Func<Task> acao, string oQue)
         {
@@ -302,6 +347,17 @@ namespace GalmeRen.VelbeLia.Tests
             // O realista é refeito para mostrar o material: 2D e de volta ao realista.
             Assert.Equal(new[] { "._SHADEMODE", "_2", "._SHADEMODE", "_R" },
                 Enumerable.Range(0, 4).Select(_ => doc.Editor.GetString("").StringResult));
+
+            // Outra textura com o mesmo nome muda o material que a malha já tem.
+            string outra = Path.Combine(_pasta, "textura2.png");
+            File.Copy(png, outra);
+            MaterialOrto.Criar("GeoMun_Ortofoto", outra, Area, Georef, true, false);
+            while (LinhaDeComando.TentarLer(out _)) { }
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var mat = (Material)tr.GetObject(Assert.Single(NoModelo<Face>(doc)).MaterialId, OpenMode.ForRead);
+                Assert.Equal(outra, ((Autodesk.AutoCAD.GraphicsInterface.ImageFileTexture)mat.Diffuse.Map.Texture).SourceFileName);
+            }
         }
 
         [Fact]
@@ -408,6 +464,60 @@ namespace GalmeRen.VelbeLia.Tests
                 Assert.Equal(folha, ((Autodesk.AutoCAD.GraphicsInterface.ImageFileTexture)mat.Diffuse.Map.Texture).SourceFileName);
                 Assert.Equal(alfa, ((Autodesk.AutoCAD.GraphicsInterface.ImageFileTexture)mat.Opacity.Map.Texture).SourceFileName);
             }
+        }
+
+        private Document OutroDesenho(string nome)
+        {
+            string dwg = Path.Combine(_pasta, nome + ".dwg");
+            File.WriteAllBytes(dwg, new byte[0]);
+            return Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.Adicionar(new Database(true, false), dwg);
+        }
+
+        [Fact]
+        public async Task GmMapafundo_MontadoNoutroDesenhoTambemColocaOsTiles()
+        {
+            Document a = AbrirDesenho();
+            var auth = await Entrar();
+            var orto = (await new GeoNodeCatalogClient(auth).ListarDatasetsAsync()).Single(d => d.Alternate == "geonode:orto");
+            var sessao = (PluginApp.Auth, PluginApp.Wmts, PluginApp.Capabilities, PluginApp.MunicipioAtual);
+            string municipio = "teste-" + Guid.NewGuid().ToString("N");
+            PluginApp.Auth = auth; PluginApp.Wmts = null; PluginApp.MunicipioAtual = municipio;
+            PluginApp.Capabilities = new WmsCapabilitiesClient(auth);
+            var docs = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager;
+            Document b = OutroDesenho("outra");
+            try
+            {
+                await PluginApp.Capabilities.CarregarAsync();
+                NaTela(() => MapaTiles.AdicionarAsync(orto, Georef, 31982), "o mapa em A");
+                Assert.NotEmpty(NoModelo<RasterImage>(a));
+                TelaTeste.Rodar(() => { docs.MdiActiveDocument = b; return 0; }, "trocar para B");
+                NaTela(() => MapaTiles.AdicionarAsync(orto, Georef, 31982), "o mapa em B");
+                Assert.NotEmpty(NoModelo<RasterImage>(b));
+                TelaTeste.Rodar(() => { docs.MdiActiveDocument = a; MapaTiles.Limpar(); return 0; }, "remover em A");
+                Assert.Empty(NoModelo<RasterImage>(a));
+            }
+            finally
+            {
+                TelaTeste.Rodar(() => { docs.MdiActiveDocument = b; MapaTiles.Limpar(); docs.MdiActiveDocument = a; MapaTiles.Limpar(); return 0; }, "remover");
+                (PluginApp.Auth, PluginApp.Wmts, PluginApp.Capabilities, PluginApp.MunicipioAtual) = sessao;
+                try { Directory.Delete(Path.Combine(PluginApp.Cache.Raiz, municipio), true); } catch { }
+            }
+        }
+
+        [Fact]
+        public async Task GmMapadin_ImagemVaiParaODesenhoDaCamadaMesmoTrocandoNoMeio()
+        {
+            Document a = AbrirDesenho();
+            string gm = await PacoteDoPortal(await Entrar());
+            var docs = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager;
+            Document b = OutroDesenho("outra");
+            try
+            {
+                NaTela(() => { var t = MapaDinamico.AdicionarLocalAsync(gm, "Ortofoto 2024", Georef); docs.MdiActiveDocument = b; return t; }, "o mapa dinâmico");
+                Assert.Empty(NoModelo<RasterImage>(b));
+                Assert.Single(NoModelo<RasterImage>(a));
+            }
+            finally { TelaTeste.Rodar(() => { docs.MdiActiveDocument = a; MapaDinamico.Limpar(); docs.MdiActiveDocument = b; MapaDinamico.Limpar(); return 0; }, "remover"); }
         }
     }
 }

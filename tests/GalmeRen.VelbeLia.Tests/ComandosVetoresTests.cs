@@ -226,6 +226,16 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.NotEqual("GeoMun_Cor_0A0AC8", ents.Single(e => e.Layer == "0").Material);
             // Rodar de novo não mexe no que já tem o material da sua cor.
             Assert.Equal(0, MaterialCores.Aplicar("GEOM_MESH").objetos);
+
+            // O cinza só abre as entidades das camadas do prefixo: uma camada travada fora dele não impede.
+            using (doc.LockDocument())
+            using (var tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
+                ((LayerTableRecord)tr.GetObject(lt["0"], OpenMode.ForWrite)).IsLocked = true;
+                tr.Commit();
+            }
+            Assert.Equal(3, MaterialCores.ForcarCinza("GEOM_MESH", 190));
         }
 
         [Fact]

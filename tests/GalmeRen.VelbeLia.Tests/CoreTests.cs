@@ -13,6 +13,7 @@ using GalmeRen.VelbeLia.Core.Auth;
 using GalmeRen.VelbeLia.Core.Cache;
 using GalmeRen.VelbeLia.Core.Config;
 using GalmeRen.VelbeLia.Core.Crs;
+using GalmeRen.VelbeLia.Core.Edicao;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Malha;
 using GalmeRen.VelbeLia.Core.Models;
@@ -172,6 +173,35 @@ namespace GalmeRen.VelbeLia.Tests
                 Assert.Equal("1", plano.Nivel);
                 Assert.Equal(6, plano.Tiles.Count);
             }
+
+            // A download cancelled over the package leaves it whole.
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+                PacoteGm.BaixarAsync(wmts, "ws:orto", 31982, area, 0.5, gm, null, new CancellationToken(true), pol));
+            using (var p = PacoteGm.Abrir(gm))
+                Assert.Equal("PNG 1 1 2", Encoding.ASCII.GetString(p.LerTile(PacoteGm.ChaveTile("1", 1, 2))));
+        }
+
+        [Fact]
+        public void SessaoEdicao_NovaEditadaSegueNovaEOUpdateSaiSemACulturaLocal()
+        {
+            var sessao = new SessaoEdicao("local", null);
+            sessao.AdicionarSnapshot(new[] { new Feature { GmlId = "lotes.n1", Estado = EstadoFeature.Novo } });
+            sessao.MarcarSuja("lotes.n1");
+            Assert.Single(sessao.Novas);
+            Assert.Empty(sessao.Modificadas);
+
+            var cultura = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("pt-BR");
+            try
+            {
+                var f = new Feature { GmlId = "lotes.1" };
+                f.Atributos["testada"] = 12.5;
+                f.Atributos["vistoria"] = new DateTime(2024, 5, 1);
+                string xml = TransactionBuilder.MontarPorCamada("geonode:lotes", new[] { f });
+                Assert.Contains(">12.5<", xml);
+                Assert.Contains(">2024-05-01T00:00:00<", xml);
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = cultura; }
         }
 
         [Fact]

@@ -69,6 +69,96 @@ namespace GalmeRen.VelbeLia.Tests
         }
 
         [Fact]
+        public void ConversorVegetacao_TexturaNaSubpastaDoModeloPintaACasca()
+        {
+            // A casca usa tex/casca.png (azul), caminho relativo à pasta do modelo.
+            Directory.CreateDirectory(Path.Combine(_pasta, "tex"));
+            using (var bmp = new System.Drawing.Bitmap(4, 4))
+            {
+                using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.Blue);
+                bmp.Save(Path.Combine(_pasta, "tex", "casca.png"), System.Drawing.Imaging.ImageFormat.Png);
+            }
+            File.WriteAllText(Path.Combine(_pasta, "tronco.mtl"), "newmtl Bark\nKd 0.5 0.5 0.5\nmap_Kd tex/casca.png\n");
+            string obj = Path.Combine(_pasta, "tronco.obj");
+            File.WriteAllText(obj, string.Join("\n",
+                "mtllib tronco.mtl",
+                "v -0.2 0 0", "v 0.2 0 0", "v 0.2 2 0", "v -0.2 2 0",
+                "vt 0 0", "vt 1 0", "vt 1 1", "vt 0 1",
+                "usemtl Bark", "f 1/1 2/2 3/3", "f 1/1 3/3 4/4", ""));
+
+            var m = ConversorVegetacao.Ler(obj, 'Y');
+
+            Assert.All(m.Grupos, g => Assert.True(g.B > g.R, "casca sem a textura azul"));
+        }
+
+        [Fact]
+        public void ColoracaoNuvem_ArestasDoMeshOriginalNaoVaoParaAsMalhasRenumeradas()
+        {
+            // Dois triângulos (0,1,2) e (1,3,2), com a lista de arestas (94) e vincos (95) que o CAD grava.
+            string dxf = Path.Combine(_pasta, "malha.dxf");
+            File.WriteAllText(dxf, string.Join("\n",
+                "0", "SECTION", "2", "ENTITIES", "0", "MESH", "5", "100", "330", "1F", "100", "AcDbEntity", "8", "0",
+                "100", "AcDbSubDMesh", "71", "2", "72", "0", "91", "0", "92", "4",
+                "10", "0", "20", "0", "30", "0", "10", "3", "20", "0", "30", "0",
+                "10", "0", "20", "3", "30", "0", "10", "3", "20", "3", "30", "0",
+                "93", "8", "90", "3", "90", "0", "90", "1", "90", "2", "90", "3", "90", "1", "90", "3", "90", "2",
+                "94", "2", "90", "1", "90", "3", "90", "3", "90", "2", "95", "2", "140", "0", "140", "0",
+                "90", "0", "0", "ENDSEC", "0", "EOF", ""));
+            var grade = new ColoracaoNuvem.Grade();
+            grade.Add(1, 1, 0, 255, 0, 0);
+            grade.Add(2, 2, 0, 0, 0, 255);
+
+            string saida = ColoracaoNuvem.Colorir(dxf, grade, Path.Combine(_pasta, "cor.dxf"));
+
+            var l = File.ReadAllLines(saida).Select(x => x.Trim()).ToList();
+            int malhas = 0;
+            for (int i = 0; i < l.Count; i += 2)
+            {
+                if (l[i] == "92") { malhas++; int nV = int.Parse(l[i + 1]); int j = l.IndexOf("94", i);
+                    for (int k = 0, n = 2 * int.Parse(l[j + 1]); k < n; k++) Assert.InRange(int.Parse(l[j + 3 + 2 * k]), 0, nV - 1); }
+            }
+            Assert.Equal(2, malhas);
+        }
+
+        [Fact]
+        public void PlantioArvore_CamadaDeMesmoNomeDoDesenhoFicaComoEstava()
+        {
+            // A árvore está na camada FOLHAS vermelha; o desenho já tem uma FOLHAS verde.
+            string dxf = Path.Combine(_pasta, "arvore.dxf");
+            using (var origem = new Database(true, true))
+            using (Transaction tr = origem.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(origem.LayerTableId, OpenMode.ForWrite);
+                var folhas = new LayerTableRecord { Name = "FOLHAS", Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 1) };
+                lt.Add(folhas); tr.AddNewlyCreatedDBObject(folhas, true);
+                var ln = new Line(new Autodesk.AutoCAD.Geometry.Point3d(0, 0, 0), new Autodesk.AutoCAD.Geometry.Point3d(0, 0, 5)) { Layer = "FOLHAS" };
+                ModelSpaceW(origem, tr).AppendEntity(ln); tr.AddNewlyCreatedDBObject(ln, true);
+                tr.Commit();
+                origem.SaveAs(dxf, DwgVersion.Current);
+            }
+            Document doc = AbrirDesenho();
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForWrite);
+                var folhas = new LayerTableRecord { Name = "FOLHAS", Color = Autodesk.AutoCAD.Colors.Color.FromColorIndex(Autodesk.AutoCAD.Colors.ColorMethod.ByAci, 3) };
+                lt.Add(folhas); tr.AddNewlyCreatedDBObject(folhas, true);
+                tr.Commit();
+            }
+
+            using (var plantio = new PlantioArvore(dxf, "GeoMun_Teste"))
+                plantio.Plantar(doc, new Autodesk.AutoCAD.Geometry.Point3d(10, 10, 0), 1, 0, "GEOM_VEGETACAO");
+
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var lt = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
+                Assert.Equal(3, ((LayerTableRecord)tr.GetObject(lt["FOLHAS"], OpenMode.ForRead)).Color.ColorIndex);
+            }
+        }
+
+        private static BlockTableRecord ModelSpaceW(Database db, Transaction tr) =>
+            (BlockTableRecord)tr.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForWrite);
+
+        [Fact]
         public void BlocoVegBuilder_ModeloViraDwgNaAlturaDoPorteEMiniatura()
         {
             var m = new ConversorVegetacao.Modelo { AlturaModelo = 2, Faces = 2 };
@@ -217,6 +307,37 @@ namespace GalmeRen.VelbeLia.Tests
                 Assert.Equal(4, pontos[1].Position.Y, 9);
                 Assert.Equal(11, pontos[1].Position.Z, 9);
             }
+        }
+
+        [Fact]
+        public void EntityFactory_PontosComVirgulaDecimalSaoPulados()
+        {
+            Document doc = AbrirDesenho();
+            string txt = Path.Combine(_pasta, "pontos.txt");
+            File.WriteAllText(txt, "480001,5;6670002,5;10,5\n480003,6670004,11,marco de divisa\n480005, 6670006, 12\n");
+
+            int n = EntityFactory.CriarPontosProjeto(txt, new GeorefTransform { OffsetX = 480000, OffsetY = 6670000 });
+
+            Assert.Equal(2, n);
+            using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
+            {
+                var pontos = ModelSpace(doc.Database, tr).Cast<DBPoint>().ToList();
+                Assert.Equal(new[] { 3.0, 5.0 }, pontos.Select(p => Math.Round(p.Position.X, 9)).ToArray());
+            }
+        }
+
+        [Fact]
+        public void SuperficieContornos_VerticeNaCotaNaoQuebraACurva()
+        {
+            // Quadrado 10×10 com o centro (5,5) exatamente na cota 5: a curva 5 cruza de x=0 a x=10.
+            double[] A = { 0, 0, 0 }, B = { 10, 0, 0 }, C = { 10, 10, 10 }, D = { 0, 10, 10 }, E = { 5, 5, 5 };
+            var tris = new List<double[][]> { new[] { A, B, E }, new[] { B, C, E }, new[] { C, D, E }, new[] { D, A, E } };
+
+            var r = SuperficieContornos.Gerar(tris, 1, 5);
+
+            var c5 = Assert.Single(r.Maiores, c => c.Nivel == 5);
+            Assert.Equal(0, c5.Pontos.Min(p => p[0]), 9);
+            Assert.Equal(10, c5.Pontos.Max(p => p[0]), 9);
         }
 
         [Fact]

@@ -89,5 +89,40 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.Equal("Erro de conexão: usuário ou senha inválidos", Assert.Single(janelas));
             Assert.Same(sessao, PluginApp.Auth);
         }
+
+        [Fact]
+        public void LoginForm_CancelarDuranteAConexaoNaoPublicaASessao()
+        {
+            var sessao = PluginApp.Auth;
+            var janelas = new List<string>();
+            var resultado = TelaTeste.Rodar(() =>
+            {
+                using (var form = new LoginForm())
+                using (var relogio = new System.Windows.Forms.Timer { Interval = 100 })
+                {
+                    var botoes = TelaTeste.Todos(form).OfType<Button>().ToList();
+                    var conectar = botoes.Single(b => b.Text == "Conectar");
+                    relogio.Tick += (s, e) => TelaTeste.ResponderJanela(form, janelas);
+                    form.Shown += (s, e) =>
+                    {
+                        var campos = TelaTeste.Todos(form).OfType<CampoTexto>().ToList();
+                        campos[0].Caixa.Text = _portal.Url;
+                        campos[1].Caixa.Text = "ana";
+                        campos[2].Caixa.Text = "segredo";
+                        conectar.PerformClick();
+                        relogio.Start();
+                        botoes.Single(b => b.Text == "Cancelar").PerformClick();
+                    };
+                    var r = form.ShowDialog();
+                    for (var limite = DateTime.UtcNow.AddSeconds(30); !conectar.Enabled && DateTime.UtcNow < limite;)
+                    { Application.DoEvents(); System.Threading.Thread.Sleep(10); }
+                    return r;
+                }
+            }, "o login");
+
+            Assert.Equal(DialogResult.Cancel, resultado);
+            Assert.Empty(janelas);
+            Assert.Same(sessao, PluginApp.Auth);
+        }
     }
 }
