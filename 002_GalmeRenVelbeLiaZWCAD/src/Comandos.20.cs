@@ -45,11 +45,12 @@ public partial class Comandos
         }
         if (dir == null)
         {
-            PromptResult pasta = ed.GetString("\nPasta *.gm.blocos com os PNG: ");
+            PromptResult pasta = ed.GetString(new PromptStringOptions("\nPasta *.gm.blocos com os PNG: ") { AllowSpaces = true });
             if (pasta.Status != PromptStatus.OK) return;
             // Quotes are trimmed so a path pasted with surrounding quotes still works.
             dir = pasta.StringResult.Trim('"');
         }
+        if (!Directory.Exists(dir)) { ed.WriteMessage("\nPasta nao encontrada: " + dir + "\n"); return; }
 
         List<string> pngs = Directory.GetFiles(dir, "*.png").OrderBy(f => f).ToList();
         if (pngs.Count == 0) { ed.WriteMessage("\nSem PNG em " + dir + "\n"); return; }

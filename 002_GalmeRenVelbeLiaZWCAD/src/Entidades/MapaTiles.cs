@@ -101,6 +101,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
         static CancellationTokenSource _preCts;
 
+        // Cliente sem autenticacao montado do XML salvo (uso sem conexao)
+        static WmtsClient _wmtsOffline;
+
         public static string Formato
         {
             // Reflete o formato publicado pelo servidor, tambem no offline
@@ -146,8 +149,11 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
             if (Online)
             {
-                if (PluginApp.Wmts == null)
+                if (PluginApp.Wmts == null || PluginApp.Wmts == _wmtsOffline)
+                {
                     PluginApp.Wmts = new WmtsClient(PluginApp.Auth);
+                    _wmtsOffline = null;
+                }
                 await PluginApp.Wmts.CarregarAsync().ConfigureAwait(true);
             }
             else
@@ -155,7 +161,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 if (off == null)
                     throw new InvalidOperationException("sem conexão, e esta ortofoto não foi baixada para uso offline.");
                 // WmtsClient.UrlTile funciona lendo a tabela montada do XML salvo
-                PluginApp.Wmts = new WmtsClient(null);
+                PluginApp.Wmts = _wmtsOffline = new WmtsClient(null);
                 // Without a connection, a client with no authentication is built from the saved
                 // XML so that tile URLs and gridsets work the same way as online.
                 PluginApp.Wmts.CarregarDeXml(File.ReadAllText(off.CaminhoCapabilities), off.BaseUrlTiles);
@@ -315,7 +321,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             _relogio?.Stop();
         }
 
-        /// <summary>Apaga os tiles colocados no desenho ativo.</summary>
+        /// <summary>Apaga os tiles colocados no desenho ativo e os que ficaram em outros desenhos.</summary>
         public static void Limpar()
         {
             Desligar();
@@ -334,8 +340,24 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 return;
             }
 
-            // Only tiles from the active drawing are deleted and removed from memory. Tiles from
-            // other drawings stay in _tiles.
+            // Tiles of other drawings are erased there and leave the map, since keys carry no drawing.
+            foreach (var g in _tiles.Values.Where(t => t.Doc != doc).GroupBy(t => t.Doc).ToList())
+            {
+                try
+                {
+                    using (g.Key.LockDocument())
+                    using (Transaction tr = g.Key.Database.TransactionManager.StartTransaction())
+                    {
+                        DBDictionary dictOutro = AbrirDicionario(tr, g.Key.Database, false);
+                        foreach (Tile t in g) ApagarNaTransacao(tr, dictOutro, t);
+                        tr.Commit();
+                    }
+                }
+                catch { }
+                foreach (Tile t in g) _tiles.Remove(t.Chave);
+            }
+
+            // Then the tiles of the active drawing are deleted and removed from memory.
             var lista = _tiles.Values.Where(t => t.Doc == doc).ToList();
             if (lista.Count > 0)
             {

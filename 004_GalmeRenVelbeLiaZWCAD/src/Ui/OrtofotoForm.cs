@@ -129,7 +129,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             // Math.Max turns "not found" (-1) into the first raster. Setting SelectedIndex here,
             // before the handler is attached, keeps the initial selection from starting a
             // resolution load. Shown does that load instead.
-            _camada.SelectedIndex = Math.Max(0, indiceUltimo);
+            if (_camada.Items.Count > 0) _camada.SelectedIndex = Math.Max(0, indiceUltimo);
             _camada.SelectedIndexChanged += async (s, e) => await CarregarResolucoesAsync();
             _resolucao.SelectedIndexChanged += (s, e) => { AtualizarDestino(); AtualizarEstimativa(); };
             // Any edit, including the program's own assignment in AtualizarDestino, sets this
@@ -314,10 +314,14 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         {
             if (File.Exists(destino))
             {
-                // When the exact target name already exists, only its resolution is checked. Its
-                // name already encodes the area and the resolution in cm. If the header cannot be
-                // read, the file is left for the download to overwrite.
-                try { if (PacoteGm.LerCabecalho(destino).ResMaisFina <= res * 1.001) return destino; }
+                // When the exact target name already exists, its EPSG, polygon cut and resolution
+                // are checked. Its name already encodes the area and the resolution in cm. If the
+                // header cannot be read, the file is left for the download to overwrite.
+                try
+                {
+                    var cabDestino = PacoteGm.LerCabecalho(destino);
+                    if (cabDestino.Epsg == _epsg && !cabDestino.Recorte && cabDestino.ResMaisFina <= res * 1.001) return destino;
+                }
                 catch { /* deixa o download reescrever */ }
             }
             try
@@ -429,14 +433,12 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             }
             catch (OperationCanceledException)
             {
-                // A cancelled or failed download deletes the partial package. A truncated file
-                // would otherwise be picked up later by Reaproveitar.
-                try { File.Delete(destino); } catch { }
+                // BaixarAsync writes to a temporary file, so a cancelled or failed download leaves
+                // any earlier package untouched.
                 _status.Text = "download cancelado";
             }
             catch (Exception ex)
             {
-                try { File.Delete(destino); } catch { }
                 _status.Text = "✖ falha no download"; Mensagem.Mostrar(this, ex.Message, "Ortofoto", Mensagem.Tipo.Erro, false);
             }
             finally

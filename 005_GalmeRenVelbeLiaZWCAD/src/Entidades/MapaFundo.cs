@@ -20,6 +20,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
     {
         static readonly List<ObjectId> _imagens = new List<ObjectId>();
         static readonly List<ObjectId> _defs = new List<ObjectId>();
+        static Document _docRasters;
         static readonly System.Net.Http.HttpClient _http = CriarHttp();
         static System.Net.Http.HttpClient CriarHttp()
         {
@@ -51,6 +52,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         /// <summary>Liga/troca o mapa de fundo (fonte nula = baseline).</summary>
         public static void Ativar(Core.Basemaps.FonteBasemap fonte, Core.Georef.GeorefTransform georef)
         {
+            if (fonte == null) { Desativar(); return; }
             _fonte = fonte;
             _georef = georef ?? new Core.Georef.GeorefTransform();
             _epsg = _georef.Epsg;
@@ -180,6 +182,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // ConfigureAwait(true) returns to the UI thread, where the document may be locked and
             // the database edited; slots for failed downloads stay null and are skipped below.
             var arquivos = await Task.WhenAll(tiles.Select(t => BaixarTile(z, t.x, t.y))).ConfigureAwait(true);
+            if (!_ligado || _fonte == null) return;
 
             // 4) Grade de pontos nas bordas dos tiles, projetada para o sistema do desenho.
             var malhaMundo = new List<(double, double)>();
@@ -197,6 +200,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // Old tiles are erased only after the downloads finish, so the previous map stays
             // visible while the new one loads.
             RemoverRasters();
+            _docRasters = doc;
             var dbLocal = doc.Database;
             using (doc.LockDocument())
             using (var tr = dbLocal.TransactionManager.StartTransaction())
@@ -317,8 +321,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
         static void RemoverRasters()
         {
-            var doc = Application.DocumentManager.MdiActiveDocument;
-            // Without an active document the ids cannot be opened, so the lists are only cleared.
+            var doc = _docRasters ?? Application.DocumentManager.MdiActiveDocument;
+            // Without a document the ids cannot be opened, so the lists are only cleared.
             if (doc == null) { _imagens.Clear(); _defs.Clear(); return; }
             try
             {

@@ -294,6 +294,22 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             var doc = DbApp.DocumentManager.MdiActiveDocument;
             if (doc == null) { _tiles.Clear(); return; }
             var mine = _tiles.Values.Where(t => t.Doc == doc).ToList();
+            // Tiles of other drawings are erased there and leave the map, since keys carry no drawing.
+            foreach (var g in _tiles.Values.Where(t => t.Doc != doc).GroupBy(t => t.Doc).ToList())
+            {
+                try
+                {
+                    using (g.Key.LockDocument())
+                    using (var tr = g.Key.Database.TransactionManager.StartTransaction())
+                    {
+                        var dictOutro = AbrirDicionario(tr, g.Key.Database, false);
+                        foreach (var t in g) ApagarNaTransacao(tr, dictOutro, t);
+                        tr.Commit();
+                    }
+                }
+                catch { }
+                foreach (var t in g) _tiles.Remove(t.Chave);
+            }
             if (mine.Count == 0) { return; }
             using (doc.LockDocument())
             using (var tr = doc.Database.TransactionManager.StartTransaction())
@@ -655,6 +671,21 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             catch { }
         }
 
+        private static void ApagarDefAntiga(Transaction tr, DBDictionary dict, BlockTableRecord ms, string nomeDef)
+        {
+            var defId = dict.GetAt(nomeDef);
+            var cls = ZwSoft.ZwCAD.Runtime.RXObject.GetClass(typeof(RasterImage));
+            var imagens = new List<ObjectId>();
+            foreach (ObjectId id in ms)
+                if (id.ObjectClass.IsDerivedFrom(cls) && ((RasterImage)tr.GetObject(id, OpenMode.ForRead)).ImageDefId == defId)
+                    imagens.Add(id);
+            foreach (var id in imagens) tr.GetObject(id, OpenMode.ForWrite).Erase();
+            var def = (RasterImageDef)tr.GetObject(defId, OpenMode.ForWrite);
+            def.Unload(true);
+            dict.Remove(nomeDef);
+            def.Erase();
+        }
+
         private static bool EstaVazio(string chave)
         {
             lock (_vazios) { return _vazios.Contains(chave); }
@@ -805,10 +836,9 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         try
                         {
                             string nomeDef = "GMTILE_" + t.Chave.Replace(':', '_');
-                            // An image definition with this name already exists, possibly from an
-                            // earlier session in the drawing, so the tile is skipped rather than
-                            // duplicated. The map then holds no entry for it.
-                            if (dict.Contains(nomeDef)) continue;
+                            // A definition with this name left in the DWG (earlier session or an erase
+                            // that failed) is erased with its images before SetAt creates it again.
+                            if (dict.Contains(nomeDef)) ApagarDefAntiga(tr, dict, bt, nomeDef);
 
                             var def = new RasterImageDef { SourceFileName = t.Arquivo };
                             def.Load();
