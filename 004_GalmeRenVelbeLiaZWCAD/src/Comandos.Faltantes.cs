@@ -60,7 +60,7 @@ public partial class Comandos
     // ---------- plantio ----------
 
     // estado de uma sessão de plantio: o bloco da espécie, a escala e o que já foi avisado
-    private struct cf
+    private struct SessaoPlantio
     {
         public PlantioArvore plantio;
         public string dwg;                                   // arquivo do bloco em uso (completo ou leve)

@@ -201,7 +201,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
     // ---------- plantio ----------
 
-    static double GiroDaPlanta(ref cf estado)
+    static double GiroDaPlanta(ref SessaoPlantio estado)
     {
       // The turn is in degrees, from 0 up to but not including 360. It is 0 when random turning is
       // off.
@@ -214,7 +214,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
       return string.Equals(Path.GetFileName(arq ?? ""), "bloco-leve.dwg", StringComparison.OrdinalIgnoreCase);
     }
 
-    static void UsarDwg(string arq, ref cf estado)
+    static void UsarDwg(string arq, ref SessaoPlantio estado)
     {
       // The previous planting object is disposed before being replaced. The light file gets
       // "__leve" appended to its block name, so its block does not share a name with the full one.
@@ -224,7 +224,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
     }
 
     // muitas plantas na qualidade Fotorrealista: oferecer a Leve, se o portal tiver
-    static void OferecerQualidadeLeve(int nPlantas, ref cf estado)
+    static void OferecerQualidadeLeve(int nPlantas, ref SessaoPlantio estado)
     {
       // Asks only above 30 plants, and only when the light file is not already in use.
       if (nPlantas <= 30 || EhDwgLeve(estado.dwg)) return;
@@ -252,7 +252,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
       Ed.WriteMessage("\n  Qualidade Leve.");
     }
 
-    static void PlantarNoPonto(Point3d p, ref cf estado)
+    static void PlantarNoPonto(Point3d p, ref SessaoPlantio estado)
     {
       try
       {
