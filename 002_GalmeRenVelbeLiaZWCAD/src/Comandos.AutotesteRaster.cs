@@ -22,7 +22,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             int lote = 0;
             foreach (var item in Rasters())
             {
-                var d = new dd();
+                var d = new ItemAutotesteRaster();
                 int epsg = EpsgOrto(item.Alternate);
                 d.nativa = 0;
                 // A failed native-resolution lookup must not abort the sweep of remaining layers;
@@ -39,9 +39,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 if (cj != null)
                 {
                     var niveis = cj.Niveis.Select(n => n.Resolucao(1.0)).ToList();
-                    // If no level passes d.bcy, DefaultIfEmpty falls back to the first level so
+                    // If no level passes d.NivelPermitido, DefaultIfEmpty falls back to the first level so
                     // Min never throws on an empty sequence.
-                    double maxBaixa = (niveis.Where(d.bcy).DefaultIfEmpty(niveis.First()).Min());
+                    double maxBaixa = (niveis.Where(d.NivelPermitido).DefaultIfEmpty(niveis.First()).Min());
                     aviso = "grade " + (cj.Id) + " niveis=" + (niveis.Count) + " mais fino=" + (F(niveis.Min() * 100, "0.##")) + "cm; nivel que a 'Maxima' baixa=" + (F(maxBaixa * 100, "0.##")) + "cm";
                 }
                 // Capabilities may be null, so ext can be null and the diagnostic shows "sem
@@ -52,8 +52,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 Diag.M("AUTOTESTE RASTER [" + (lote++) + "] '" + (item.Titulo) + "' (" + (item.Alternate) + ") EPSG:" + (epsg) + " nativa=" + (F(d.nativa * 100, "0.##")) + "cm | " + (aviso) + " | " + (extTxt));
                 // With no grid, cj is null and Montar receives a null level list.
                 List<QualidadeOrtofoto> opcoes = QualidadeOrtofoto.Montar(cj?.Niveis.Select(nv => nv.Resolucao(1.0)).ToList(), d.nativa);
-                d.qd = lado => new Bbox {MinX = 0, MinY = 0, MaxX = lado, MaxY = lado};
-                Diag.M("AUTOTESTE   opcoes: " + (string.Join(" | ", opcoes.Select(d.bcz))));
+                d.quadrado = lado => new Bbox {MinX = 0, MinY = 0, MaxX = lado, MaxY = lado};
+                Diag.M("AUTOTESTE   opcoes: " + (string.Join(" | ", opcoes.Select(d.RotuloOpcao))));
             }
         }
     }

@@ -724,16 +724,16 @@ public partial class Comandos
     }
 
     // um item do autoteste de rasters: a resolução nativa da camada e a medida das opções
-    private sealed class dd
+    private sealed class ItemAutotesteRaster
     {
         public double nativa;
-        public Func<double, Bbox> qd;      // quadrado de lado dado, para medir as opções
+        public Func<double, Bbox> quadrado;      // quadrado de lado dado, para medir as opções
 
         // níveis que a "Máxima" pode baixar: não mais finos que a nativa (ou ~3 cm, sem nativa)
-        internal bool bcy(double resolucao) => resolucao >= (nativa > 0 ? nativa : 0.02997) * 0.999;
+        internal bool NivelPermitido(double resolucao) => resolucao >= (nativa > 0 ? nativa : 0.02997) * 0.999;
 
         // a opção e o trabalho dela num quadrado de 250 m
-        internal string bcz(QualidadeOrtofoto q) => q.Rotulo + " (" + F(q.MpxTrabalho(qd(250)), "0.0") + " Mpx em 250 m)";
+        internal string RotuloOpcao(QualidadeOrtofoto q) => q.Rotulo + " (" + F(q.MpxTrabalho(quadrado(250)), "0.0") + " Mpx em 250 m)";
     }
 
     // ---------- modelo 3D: estado das etapas ----------
