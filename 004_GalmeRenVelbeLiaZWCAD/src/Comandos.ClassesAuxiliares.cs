@@ -28,7 +28,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var lista = new List<string>();
                 var tarefas = new List<Task<List<string>>>();
                 foreach (var pedaco in pedacos)
-                    tarefas.Add(avd.avb.BaixarEmBlocos("modelo 3D", pedaco, 4.5, baixarBloco));
+                    tarefas.Add(avd.comandos.BaixarEmBlocos("modelo 3D", pedaco, 4.5, baixarBloco));
                 // All pieces download concurrently. Results are read afterwards in the original
                 // piece order, so the list order follows the input order.
                 await Task.WhenAll(tarefas);
@@ -101,7 +101,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 }
                 foreach (var pedaco in pedacos)
                 {
-                    var blocos = await avd.avb.BaixarEmBlocos("nuvem (cor)", pedaco, 5.0, baixarNuvemCor);
+                    var blocos = await avd.comandos.BaixarEmBlocos("nuvem (cor)", pedaco, 5.0, baixarNuvemCor);
                     foreach (var caminho in blocos)
                     {
                         // A null result from clipping keeps the whole downloaded file, the same as

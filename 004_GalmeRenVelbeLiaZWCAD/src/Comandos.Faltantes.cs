@@ -738,16 +738,16 @@ public partial class Comandos
 
     // ---------- modelo 3D: estado das etapas ----------
 
-    private sealed class ay
+    private sealed class ContextoBaixar3D
     {
-        public Comandos avb;
+        public Comandos comandos;
         public AoiHelper.Aoi aoi;
         public string ns3d;
     }
 
     private sealed partial class az
     {
-        public ay avd;
+        public ContextoBaixar3D avd;
         public Func<Bbox, Task<string>> baixarBloco, baixarNuvemCor;
         public string tmpReuso, chaveAoi, paramNuvem;
         public int ri, corSeq;
