@@ -21,14 +21,14 @@ namespace GalmeRen.VelbeLia.ZWCAD
 {
     public partial class Comandos
     {
-        private sealed partial class az
+        private sealed partial class Baixar3D
         {
             internal async Task<List<string>> BaixarMalhaEmPedacos(List<Bbox> pedacos)
             {
                 var lista = new List<string>();
                 var tarefas = new List<Task<List<string>>>();
                 foreach (var pedaco in pedacos)
-                    tarefas.Add(avd.comandos.BaixarEmBlocos("modelo 3D", pedaco, 4.5, baixarBloco));
+                    tarefas.Add(contexto.comandos.BaixarEmBlocos("modelo 3D", pedaco, 4.5, baixarBloco));
                 // All pieces download concurrently. Results are read afterwards in the original
                 // piece order, so the list order follows the input order.
                 await Task.WhenAll(tarefas);
@@ -40,10 +40,10 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         {
                             // A rectangular AOI equal to its bbox is already covered by the
                             // blocks, so clipping would only copy the file.
-                            if (AoiRetangular(avd.aoi.VerticesMundo, avd.aoi.Bbox))
+                            if (AoiRetangular(contexto.aoi.VerticesMundo, contexto.aoi.Bbox))
                                 aBase = bloco;                                  // área retangular: sem recorte
                             else
-                                aBase = await RecortarDxfMeshFora(bloco, avd.aoi.VerticesMundo,
+                                aBase = await RecortarDxfMeshFora(bloco, contexto.aoi.VerticesMundo,
                                     Path.Combine(tmpReuso, $"mesh_{chaveAoi}_R{ri++}.dxf"));
                         }
                         catch (Exception ex) { Ed.WriteMessage("\n  ⚠ [malha] não recortei o bloco à AOI (" + Resumo1(ex.Message) + "); usando o bloco inteiro."); aBase = null; }
@@ -55,7 +55,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             internal async Task<List<string>> BaixarNuvemCorEmPedacos(Bbox area)
             {
                 var lista = new List<string>();
-                var sobrepostos = PluginApp.Cache.TilesSobrepostos(avd.ns3d, "nuvem", area, paramNuvem, null);
+                var sobrepostos = PluginApp.Cache.TilesSobrepostos(contexto.ns3d, "nuvem", area, paramNuvem, null);
                 var pedacos = new List<Bbox> { area };
                 var gravadas = new List<KeyValuePair<string, Bbox>>();
                 // tiles já gravados da nuvem que atravessam a área: o que eles cobrem não é baixado de novo
@@ -85,7 +85,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         try { tamanho = new FileInfo(kvp.Key).Length; } catch { }
                         // arquivo vazio ou acima de 400 MiB: a parte dele é baixada de novo
                         if (tamanho > 0 && tamanho <= 419430400L)
-                            recCor = await RecortarLasFora(kvp.Key, avd.aoi.VerticesMundo, Path.Combine(tmpReuso, $"cornu_{chaveAoi}_{Interlocked.Increment(ref corSeq)}.las"));
+                            recCor = await RecortarLasFora(kvp.Key, contexto.aoi.VerticesMundo, Path.Combine(tmpReuso, $"cornu_{chaveAoi}_{Interlocked.Increment(ref corSeq)}.las"));
                     }
                     catch { recCor = null; }
                     if (recCor != null)
@@ -101,12 +101,12 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 }
                 foreach (var pedaco in pedacos)
                 {
-                    var blocos = await avd.comandos.BaixarEmBlocos("nuvem (cor)", pedaco, 5.0, baixarNuvemCor);
+                    var blocos = await contexto.comandos.BaixarEmBlocos("nuvem (cor)", pedaco, 5.0, baixarNuvemCor);
                     foreach (var caminho in blocos)
                     {
                         // A null result from clipping keeps the whole downloaded file, the same as
                         // the mesh fallback.
-                        string recCor = await RecortarLasFora(caminho, avd.aoi.VerticesMundo, Path.Combine(tmpReuso, $"cornu_{chaveAoi}_{Interlocked.Increment(ref corSeq)}.las"));
+                        string recCor = await RecortarLasFora(caminho, contexto.aoi.VerticesMundo, Path.Combine(tmpReuso, $"cornu_{chaveAoi}_{Interlocked.Increment(ref corSeq)}.las"));
                         lista.Add(recCor ?? caminho);
                     }
                 }

@@ -745,9 +745,9 @@ public partial class Comandos
         public string ns3d;
     }
 
-    private sealed partial class az
+    private sealed partial class Baixar3D
     {
-        public ContextoBaixar3D avd;
+        public ContextoBaixar3D contexto;
         public Func<Bbox, Task<string>> baixarBloco, baixarNuvemCor;
         public string tmpReuso, chaveAoi, paramNuvem;
         public int ri, corSeq;

@@ -83,7 +83,7 @@ public partial class Comandos
             // requested from the server.
             try { Directory.CreateDirectory(tmpReuso); } catch { }
             var chaveAoi = ChaveAoi(aoi);
-            var baixar3d = new az { avd = new ContextoBaixar3D { comandos = this, aoi = aoi, ns3d = ns3d }, baixarBloco = baixarBloco, tmpReuso = tmpReuso, chaveAoi = chaveAoi };
+            var baixar3d = new Baixar3D { contexto = new ContextoBaixar3D { comandos = this, aoi = aoi, ns3d = ns3d }, baixarBloco = baixarBloco, tmpReuso = tmpReuso, chaveAoi = chaveAoi };
             // "Híbrido" cobertura-exata: começa a pedir a AOI INTEIRA ao servidor e vai RETIRANDO os tiles do disco
             // (no grid da malha) — o servidor recorta exatamente e todo byte baixado é da AOI. Só baixa de fora o que faltar.
             var faltam = new List<Bbox> { aoi.Bbox };
