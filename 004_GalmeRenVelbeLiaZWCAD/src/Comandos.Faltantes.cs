@@ -753,9 +753,9 @@ public partial class Comandos
         public int ri, corSeq;
     }
 
-    private sealed class at
+    private sealed class ContextoModelo3D
     {
-        public Comandos atr;
+        public Comandos comandos;
         public AoiHelper.Aoi aoi;
         public string ns3d, detalhe, munNuvem;
         public GeorefTransform georef;
@@ -766,7 +766,7 @@ public partial class Comandos
 
     private sealed partial class au
     {
-        public at att;
+        public ContextoModelo3D att;
         public Func<Bbox, Task<string>> baixarBloco, baixarNuvemCor;
         public string parametros, paramNuvem, tmpReuso, chaveAoi, tmp3d, chave3d;
         public int nTrM, nTrN, ri, corSeq, fase3d;

@@ -54,7 +54,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var saida = new List<string>();
                 var tarefas = new List<Task<List<string>>>();
                 foreach (Bbox pedaco in pedacos)
-                    tarefas.Add(att.atr.BaixarEmBlocos("modelo 3D", pedaco, 4.5, baixarBloco));
+                    tarefas.Add(att.comandos.BaixarEmBlocos("modelo 3D", pedaco, 4.5, baixarBloco));
                 await Task.WhenAll(tarefas);
                 foreach (Task<List<string>> tarefa in tarefas)
                 {
@@ -179,7 +179,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
                 foreach (Bbox f in faltando)
                 {
-                    List<string> baixados = await att.atr.BaixarEmBlocos("nuvem (cor)", f, 5d, baixarNuvemCor);
+                    List<string> baixados = await att.comandos.BaixarEmBlocos("nuvem (cor)", f, 5d, baixarNuvemCor);
                     foreach (string las in baixados)
                     {
                         string r = await RecortarLasFora(las, att.aoi.VerticesMundo,
