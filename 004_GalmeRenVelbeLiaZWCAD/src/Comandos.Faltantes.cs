@@ -764,9 +764,9 @@ public partial class Comandos
         public ProgressoTarefa pt;
     }
 
-    private sealed partial class au
+    private sealed partial class EtapasModelo3D
     {
-        public ContextoModelo3D att;
+        public ContextoModelo3D contexto;
         public Func<Bbox, Task<string>> baixarBloco, baixarNuvemCor;
         public string parametros, paramNuvem, tmpReuso, chaveAoi, tmp3d, chave3d;
         public int nTrM, nTrN, ri, corSeq, fase3d;

@@ -259,7 +259,7 @@ public partial class Comandos
             var fase3d = 0;
             // ok is true only when the cloud colouring was actually applied; in either case the
             // model counts as built and the method returns true.
-            var ok = await NoComando3d(new au { att = new ContextoModelo3D { pt = pt }, ins = ins }.AvancarInsercao, true);
+            var ok = await NoComando3d(new EtapasModelo3D { contexto = new ContextoModelo3D { pt = pt }, ins = ins }.AvancarInsercao, true);
             // Resumo: BAIXADA DO SERVIDOR, ou QUANTO veio do disco e se baixou o resto.
             string fonteLink = nHitM > 0
                 ? (parcialM ? $"{nHitM} recorte(s) do disco + baixou o restante" : $"{nHitM} recorte(s) do disco (sem servidor)")

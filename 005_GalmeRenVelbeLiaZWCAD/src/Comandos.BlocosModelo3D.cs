@@ -18,7 +18,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 {
     public partial class Comandos
     {
-        private sealed partial class au
+        private sealed partial class EtapasModelo3D
         {
             /// <summary>
             /// Reuses a cached mesh tile when the cache already covers this box with the same
@@ -26,22 +26,22 @@ namespace GalmeRen.VelbeLia.ZWCAD
             /// </summary>
             internal async Task<string> BaixarBlocoMalha(Bbox b)
             {
-                string c = PluginApp.Cache.BuscarCobertura(att.ns3d, "mesh", b, parametros);
+                string c = PluginApp.Cache.BuscarCobertura(contexto.ns3d, "mesh", b, parametros);
                 if (c != null)
                     return c;
                 Job job = await PluginApp.Api.RecorteMeshAsync(PluginApp.MunicipioAtual, b, "dxf", "media", false, null,
-                    att.georef.Epsg, att.detalhe, att.ds.Pk, att.alvoM, false, att.munNuvem != null);
+                    contexto.georef.Epsg, contexto.detalhe, contexto.ds.Pk, contexto.alvoM, false, contexto.munNuvem != null);
                 // Interlocked keeps part numbers distinct when several blocks are fetched at the
                 // same time. The wait and the download use CancellationToken.None, so nothing here
                 // can cancel them.
                 job = await PluginApp.Api.AguardarJobAsync(job.JobId,
                     Progresso("Malha 3D · parte " + Interlocked.Increment(ref nTrM)),
                     CancellationToken.None, 1500, VigiaJobMs);
-                string dest = PluginApp.Cache.CaminhoPara(att.ns3d, "mesh", b, ".dxf");
+                string dest = PluginApp.Cache.CaminhoPara(contexto.ns3d, "mesh", b, ".dxf");
                 await PluginApp.Api.BaixarAsync(job, dest, CancellationToken.None);
                 // Registration comes after the download finishes. If BaixarAsync throws, no cache
                 // entry is left pointing at a partial file.
-                PluginApp.Cache.Registrar(att.ns3d, dest, b, "mesh", parametros);
+                PluginApp.Cache.Registrar(contexto.ns3d, dest, b, "mesh", parametros);
                 return dest;
             }
 
@@ -54,7 +54,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var saida = new List<string>();
                 var tarefas = new List<Task<List<string>>>();
                 foreach (Bbox pedaco in pedacos)
-                    tarefas.Add(att.comandos.BaixarEmBlocos("modelo 3D", pedaco, 4.5, baixarBloco));
+                    tarefas.Add(contexto.comandos.BaixarEmBlocos("modelo 3D", pedaco, 4.5, baixarBloco));
                 await Task.WhenAll(tarefas);
                 foreach (Task<List<string>> tarefa in tarefas)
                 {
@@ -66,8 +66,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         try
                         {
                             // AOI não retangular: recorta o bloco ao polígono
-                            if (!AoiRetangular(att.aoi.VerticesMundo, att.aoi.Bbox))
-                                recortado = await RecortarDxfMeshFora(dxf, att.aoi.VerticesMundo,
+                            if (!AoiRetangular(contexto.aoi.VerticesMundo, contexto.aoi.Bbox))
+                                recortado = await RecortarDxfMeshFora(dxf, contexto.aoi.VerticesMundo,
                                     Path.Combine(tmpReuso, string.Format("mesh_{0}_R{1}.dxf", chaveAoi, ri++)));
                         }
                         catch (Exception ex)
@@ -84,16 +84,16 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
             internal async Task<string> BaixarBlocoNuvemCor(Bbox b)
             {
-                string c = PluginApp.Cache.BuscarCobertura(att.ns3d, "nuvem", b, paramNuvem);
+                string c = PluginApp.Cache.BuscarCobertura(contexto.ns3d, "nuvem", b, paramNuvem);
                 if (c != null)
                     return c;
-                Job job = await PluginApp.Api.RecorteNuvemAsync(att.munNuvem, b, "laz", null, null, null, false, null);
+                Job job = await PluginApp.Api.RecorteNuvemAsync(contexto.munNuvem, b, "laz", null, null, null, false, null);
                 job = await PluginApp.Api.AguardarJobAsync(job.JobId,
                     Progresso("Nuvem de cor · parte " + Interlocked.Increment(ref nTrN)),
                     CancellationToken.None, 1500, VigiaJobMs);
-                string dest = ComNuvem(PluginApp.Cache.CaminhoPara(att.ns3d, "nuvem", b, ".las"), att.munNuvem);
+                string dest = ComNuvem(PluginApp.Cache.CaminhoPara(contexto.ns3d, "nuvem", b, ".las"), contexto.munNuvem);
                 await BaixarNuvemAsync(job, dest);
-                PluginApp.Cache.Registrar(att.ns3d, dest, b, "nuvem", paramNuvem);
+                PluginApp.Cache.Registrar(contexto.ns3d, dest, b, "nuvem", paramNuvem);
                 return dest;
             }
 
@@ -105,7 +105,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             internal async Task<List<string>> BaixarNuvemCor(Bbox area)
             {
                 var saida = new List<string>();
-                List<KeyValuePair<string, Bbox>> emCache = PluginApp.Cache.TilesSobrepostos(att.ns3d, "nuvem", area, paramNuvem, null);
+                List<KeyValuePair<string, Bbox>> emCache = PluginApp.Cache.TilesSobrepostos(contexto.ns3d, "nuvem", area, paramNuvem, null);
                 var faltando = new List<Bbox> { area };
                 var usados = new List<KeyValuePair<string, Bbox>>();
                 // Aproveita os tiles em cache que cobrem a área e guarda só o que ainda falta
@@ -154,7 +154,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         // Clips only non-empty files up to 400 MB (419,430,400 bytes). Anything
                         // larger is treated as not clipped.
                         if (tamanho > 0L && tamanho <= 400L * 1024 * 1024)
-                            recortado = await RecortarLasFora(tile.Key, att.aoi.VerticesMundo,
+                            recortado = await RecortarLasFora(tile.Key, contexto.aoi.VerticesMundo,
                                 Path.Combine(tmpReuso, string.Format("cornu_{0}_{1}.las", chaveAoi, Interlocked.Increment(ref corSeq))));
                     }
                     catch
@@ -179,10 +179,10 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
                 foreach (Bbox f in faltando)
                 {
-                    List<string> baixados = await att.comandos.BaixarEmBlocos("nuvem (cor)", f, 5d, baixarNuvemCor);
+                    List<string> baixados = await contexto.comandos.BaixarEmBlocos("nuvem (cor)", f, 5d, baixarNuvemCor);
                     foreach (string las in baixados)
                     {
-                        string r = await RecortarLasFora(las, att.aoi.VerticesMundo,
+                        string r = await RecortarLasFora(las, contexto.aoi.VerticesMundo,
                             Path.Combine(tmpReuso, string.Format("cornu_{0}_{1}.las", chaveAoi, Interlocked.Increment(ref corSeq))));
                         // Downloaded tiles are clipped to the AOI polygon. If clipping returns
                         // null, the unclipped file is kept.
@@ -194,7 +194,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 
             internal List<Peca3d> PrepararPecas()
             {
-                return PrepararPecas3d(dxfs, gradeCor, att.georef, tmp3d, chave3d);
+                return PrepararPecas3d(dxfs, gradeCor, contexto.georef, tmp3d, chave3d);
             }
 
             /// <summary>
@@ -207,7 +207,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 if (fase3d == 1)
                 {
                     FinalizarModelo3D(1);
-                    att.pt.Etapa(4, null);
+                    contexto.pt.Etapa(4, null);
                     return ins.Colorida;
                 }
                 // While Lote returns false, fase3d is unchanged and the next call tries again.
@@ -216,7 +216,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 // fase3d is set before finalizing so that the next call takes the final branch.
                 fase3d = 1;
                 bool colorida = ins.Colorida;
-                att.pt.Etapa(3, null);
+                contexto.pt.Etapa(3, null);
                 // A colour count of 0 means the colours stay per vertex instead of becoming
                 // materials, and the message changes to match.
                 var (objetos, cores) = MaterialCores.Aplicar("Modelo 3D Georreferenciado");
