@@ -776,21 +776,21 @@ public partial class Comandos
     }
 
     // Modelo 3D + Nuvem: malha de apoio e nuvem densa da mesma área, a cor da malha pela nuvem
-    private sealed class dt
+    private sealed class EtapasModelo3DNuvem
     {
-        public Comandos ayt;
+        public Comandos comandos;
         public DatasetGeoNode ds;
         public GeorefTransform georef;
         public string munNuvem, ns3d, paramMalha, paramNuvem, tmp, chave;
         public int epsg, nTrM, nTrN, faseNp;
         public List<string> dxfs, lass;
         public ColoracaoNuvem.Grade gradeCor;
-        public double num;                  // MB da malha, para as mensagens
+        public double mbMalha;              // MB da malha, para as mensagens
         public Insercao3d ins;
 
         // malha de apoio (cinza) da área, bloco a bloco; um bloco já em disco não vai ao servidor
-        internal Task<List<string>> ayw(Bbox area) =>
-            ayt.BaixarEmBlocos("malha", area, 4.5, async b =>
+        internal Task<List<string>> BaixarMalhaApoio(Bbox area) =>
+            comandos.BaixarEmBlocos("malha", area, 4.5, async b =>
             {
                 string hit = PluginApp.Cache.BuscarCobertura(ns3d, "mesh", b, paramMalha);
                 if (hit != null) return hit;
@@ -804,8 +804,8 @@ public partial class Comandos
             });
 
         // nuvem densa da área, bloco a bloco, com o município da nuvem no caminho do cache
-        internal Task<List<string>> ayy(Bbox area) =>
-            ayt.BaixarEmBlocos("nuvem densa", area, 5.0, async b =>
+        internal Task<List<string>> BaixarNuvemDensa(Bbox area) =>
+            comandos.BaixarEmBlocos("nuvem densa", area, 5.0, async b =>
             {
                 string hit = PluginApp.Cache.BuscarCobertura(ns3d, "nuvem", b, paramNuvem);
                 if (hit != null) return hit;
@@ -818,13 +818,13 @@ public partial class Comandos
                 return dest;
             });
 
-        internal ColoracaoNuvem.Grade aza() => ColoracaoNuvem.MontarGrade(lass, 0.75);
+        internal ColoracaoNuvem.Grade MontarGradeCor() => ColoracaoNuvem.MontarGrade(lass, 0.75);
 
-        internal List<Peca3d> azb() => PrepararPecas3d(dxfs, gradeCor, georef, tmp, chave);
+        internal List<Peca3d> PrepararPecas() => PrepararPecas3d(dxfs, gradeCor, georef, tmp, chave);
 
         // Um passo no GM3DINSERIR: lotes até inserir tudo, então materiais (ou a malha cinza
         // reunida); no passo seguinte finaliza e devolve se a malha saiu colorida.
-        internal bool? azc()
+        internal bool? AvancarInsercao()
         {
             if (faseNp == 1)
             {
@@ -836,13 +836,13 @@ public partial class Comandos
             if (ins.Colorida)
             {
                 var (nMat, nCor) = MaterialCores.Aplicar("Modelo 3D Georreferenciado");
-                Ed.WriteMessage($"\n  ✔ malha COLORIDA pela nuvem em \"Modelo 3D Georreferenciado\" ({num:F0} MB, {(nCor > 0 ? $"{nCor} cor(es) em {nMat} objeto(s)" : "cor por vértice")}).");
+                Ed.WriteMessage($"\n  ✔ malha COLORIDA pela nuvem em \"Modelo 3D Georreferenciado\" ({mbMalha:F0} MB, {(nCor > 0 ? $"{nCor} cor(es) em {nMat} objeto(s)" : "cor por vértice")}).");
             }
             else
             {
                 int n = MalhaCamada.Consolidar("GEOM_MESH", "Modelo 3D Georreferenciado");
                 int cz = MaterialCores.ForcarCinza("Modelo 3D Georreferenciado", 190);
-                Ed.WriteMessage($"\n  malha cinza reunida em \"Modelo 3D Georreferenciado\" ({num:F0} MB, {n} objeto(s), cinza em {cz})");
+                Ed.WriteMessage($"\n  malha cinza reunida em \"Modelo 3D Georreferenciado\" ({mbMalha:F0} MB, {n} objeto(s), cinza em {cz})");
             }
             FinalizarModelo3D(0);
             return null;

@@ -15,8 +15,8 @@ public partial class Comandos
 {
     private async Task<bool> Modelo3DNuvemAsync(DatasetGeoNode ds, string munNuvem, GeorefTransform georef, AoiHelper.Aoi aoi)
     {
-        dt ctx = new dt();
-        ctx.ayt = this;
+        EtapasModelo3DNuvem ctx = new EtapasModelo3DNuvem();
+        ctx.comandos = this;
         ctx.ds = ds;
         ctx.munNuvem = munNuvem;
         ctx.georef = georef;
@@ -45,8 +45,8 @@ public partial class Comandos
                 ctx.paramNuvem = ParamNuvem(ctx.munNuvem);
                 ctx.tmp = System.IO.Path.Combine(PluginApp.Cache.Raiz, "_recorte");
                 ctx.chave = ChaveAoi(aoi);
-                Func<Bbox, Task<List<string>>> baixarMalha = ctx.ayw;
-                Func<Bbox, Task<List<string>>> baixarNuvem = ctx.ayy;
+                Func<Bbox, Task<List<string>>> baixarMalha = ctx.BaixarMalhaApoio;
+                Func<Bbox, Task<List<string>>> baixarNuvem = ctx.BaixarNuvemDensa;
                 // This looks for a cached mesh/cloud pair, with matching parameters, whose extent
                 // fully contains the area's box.
                 var (meshContida, nuvemContida) = PluginApp.Cache.BuscarParContida(ctx.ns3d, aoi.Bbox, "mesh", ctx.paramMalha, "nuvem", ctx.paramNuvem);
@@ -148,17 +148,17 @@ public partial class Comandos
                 Ed.WriteMessage("\n  [cor] montando a cor a partir da nuvem...");
                 // The colour grid is built on a worker thread so the CAD UI stays responsive
                 // during the cloud read.
-                ctx.gradeCor = await Task.Run<ColoracaoNuvem.Grade>(ctx.aza);
+                ctx.gradeCor = await Task.Run<ColoracaoNuvem.Grade>(ctx.MontarGradeCor);
                 Ed.WriteMessage($"\n  [etapa] inserindo {ctx.dxfs.Count} DXF(s) da malha...");
-                ctx.num = 0.0;
+                ctx.mbMalha = 0.0;
                 foreach (string dxf in ctx.dxfs)
                 {
-                    ctx.num += new System.IO.FileInfo(dxf).Length / 1048576.0;
+                    ctx.mbMalha += new System.IO.FileInfo(dxf).Length / 1048576.0;
                 }
 
                 // Mesh pieces are prepared off the UI thread. Insertion into the drawing happens
                 // later through NoComando3d.
-                List<Peca3d> pecas = await Task.Run<List<Peca3d>>(ctx.azb);
+                List<Peca3d> pecas = await Task.Run<List<Peca3d>>(ctx.PrepararPecas);
                 foreach (Peca3d peca in pecas)
                 {
                     foreach (string aviso in peca.Avisos)
@@ -174,7 +174,7 @@ public partial class Comandos
                 undoAberto = true;
                 ctx.ins = new Insercao3d(pecas, ctx.georef, progresso);
                 ctx.faseNp = 0;
-                await NoComando3d(ctx.azc, false);
+                await NoComando3d(ctx.AvancarInsercao, false);
                 progresso.Etapa(3, ctx.lass.Count + " bloco(s) de nuvem");
                 Ed.WriteMessage($"\n  [etapa] anexando {ctx.lass.Count} bloco(s) de nuvem (.las)...");
                 double totalMb = 0.0;
