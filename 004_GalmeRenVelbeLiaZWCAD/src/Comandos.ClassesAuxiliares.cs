@@ -293,7 +293,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             public List<Point2d> poligono; public string chave; public Comandos.BlocosFoto blocos;
         }
 
-        private sealed partial class bu
+        private sealed partial class PartesBlocoFoto
         {
             public List<(string zip, Bbox recorte)> partes; public Bloco bloco; public Comandos.PoligonoBloco poligonoBloco;
         }

@@ -342,7 +342,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             public Modelo3dFoto foto;
         }
 
-        private sealed partial class bu
+        private sealed partial class PartesBlocoFoto
         {
             public Modelo3dFotoPoligono contexto;
         }
