@@ -114,7 +114,7 @@ public partial class Comandos
     }
 
     // extensão do raster (alternate) no sistema do desenho, pelas capabilities do portal
-    private static Bbox? ToBboxLocalTask(string alternate) => PluginApp.Capabilities?.Extensao(alternate, LerGeoref().Epsg);
+    private static Bbox? ExtensaoRasterLocal(string alternate) => PluginApp.Capabilities?.Extensao(alternate, LerGeoref().Epsg);
 
     // ---------- testes sem interação ----------
 

@@ -315,7 +315,7 @@ public partial class Comandos
             // command goes on.
             try { PluginApp.Capabilities ??= new(PluginApp.Auth); await PluginApp.Capabilities.CarregarAsync(); Ed.WriteMessage(" ok"); }
             catch { Ed.WriteMessage(" (sem extensões)"); }
-            Func<string, Bbox?> bboxRasterLocal = ToBboxLocalTask;
+            Func<string, Bbox?> bboxRasterLocal = ExtensaoRasterLocal;
 
             Ed.WriteMessage("\n[4/4] abrindo o formulário...\n");
             using var form2 = new OrtofotoForm(PluginApp.Wmts, rasters, bboxRasterLocal, epsgAlvo, area, descricao, poligono);
