@@ -524,13 +524,13 @@ public partial class Comandos
         {
             // Matched by name and parameter count only, so any two-argument overload named
             // GetObjectMesh is taken.
-            var gomId = typeof(SubDMesh).GetMethods().FirstOrDefault(x => x.Name == "GetObjectMesh" && x.GetParameters().Length == 2);
-            var mftId = typeof(SubDMesh).Assembly.GetTypes().FirstOrDefault(x => x.Name == "MeshFaceterData");
-            if (gomId == null || mftId == null) return null;
-            var data = Activator.CreateInstance(mftId);
+            var getObjectMesh = typeof(SubDMesh).GetMethods().FirstOrDefault(x => x.Name == "GetObjectMesh" && x.GetParameters().Length == 2);
+            var tipoFaceterData = typeof(SubDMesh).Assembly.GetTypes().FirstOrDefault(x => x.Name == "MeshFaceterData");
+            if (getObjectMesh == null || tipoFaceterData == null) return null;
+            var data = Activator.CreateInstance(tipoFaceterData);
             // Invoked as a static method with a default-constructed MeshFaceterData; any
             // exception here, or in the loop below, ends in the catch and returns null.
-            var resp = gomId.Invoke(null, new object[] { so, data });
+            var resp = getObjectMesh.Invoke(null, new object[] { so, data });
             var vertices = (resp.GetType().GetProperty("VertexArray")?.GetValue(resp)) as Point3dCollection;
             var faces = (resp.GetType().GetProperty("FaceArray")?.GetValue(resp)) as Int32Collection;
             if (vertices == null || faces == null) return null;
