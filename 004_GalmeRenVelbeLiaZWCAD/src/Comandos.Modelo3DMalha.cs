@@ -230,7 +230,7 @@ public partial class Comandos
                     dxfsCor = null; tarefasCor = null; // libera o que sobrou; os recortes ficam no disco para a próxima vez
                 }
             }
-            catch (Exception CVx) { gradeCor = null; fonteCor = "FALHOU: " + Resumo1(CVx.Message); Ed.WriteMessage($"\n  ⚠ [cor] falha ao montar a cor pela nuvem: {CVx.Message}"); Ed.WriteMessage("\n  ⚠ [cor] a malha vem com a cor da textura (sem a coloração pela nuvem)."); }
+            catch (Exception ex) { gradeCor = null; fonteCor = "FALHOU: " + Resumo1(ex.Message); Ed.WriteMessage($"\n  ⚠ [cor] falha ao montar a cor pela nuvem: {ex.Message}"); Ed.WriteMessage("\n  ⚠ [cor] a malha vem com a cor da textura (sem a coloração pela nuvem)."); }
             // Waits for the mesh download started in step 1 and appends the server pieces after
             // the locally clipped ones.
             dxfs.AddRange(await tilesCor);
