@@ -60,7 +60,7 @@ public partial class Comandos
     // ---------- plantio ----------
 
     // estado de uma sessão de plantio: o bloco da espécie, a escala e o que já foi avisado
-    private struct cf
+    private struct SessaoPlantio
     {
         public PlantioArvore plantio;
         public string dwg;                                   // arquivo do bloco em uso (completo ou leve)
@@ -114,7 +114,7 @@ public partial class Comandos
     }
 
     // extensão do raster (alternate) no sistema do desenho, pelas capabilities do portal
-    private static Bbox? ToBboxLocalTask(string alternate) => PluginApp.Capabilities?.Extensao(alternate, LerGeoref().Epsg);
+    private static Bbox? ExtensaoRasterLocal(string alternate) => PluginApp.Capabilities?.Extensao(alternate, LerGeoref().Epsg);
 
     // ---------- testes sem interação ----------
 
@@ -724,38 +724,38 @@ public partial class Comandos
     }
 
     // um item do autoteste de rasters: a resolução nativa da camada e a medida das opções
-    private sealed class dd
+    private sealed class ItemAutotesteRaster
     {
         public double nativa;
-        public Func<double, Bbox> qd;      // quadrado de lado dado, para medir as opções
+        public Func<double, Bbox> quadrado;      // quadrado de lado dado, para medir as opções
 
         // níveis que a "Máxima" pode baixar: não mais finos que a nativa (ou ~3 cm, sem nativa)
-        internal bool bcy(double resolucao) => resolucao >= (nativa > 0 ? nativa : 0.02997) * 0.999;
+        internal bool NivelPermitido(double resolucao) => resolucao >= (nativa > 0 ? nativa : 0.02997) * 0.999;
 
         // a opção e o trabalho dela num quadrado de 250 m
-        internal string bcz(QualidadeOrtofoto q) => q.Rotulo + " (" + F(q.MpxTrabalho(qd(250)), "0.0") + " Mpx em 250 m)";
+        internal string RotuloOpcao(QualidadeOrtofoto q) => q.Rotulo + " (" + F(q.MpxTrabalho(quadrado(250)), "0.0") + " Mpx em 250 m)";
     }
 
     // ---------- modelo 3D: estado das etapas ----------
 
-    private sealed class ay
+    private sealed class ContextoBaixar3D
     {
-        public Comandos avb;
+        public Comandos comandos;
         public AoiHelper.Aoi aoi;
         public string ns3d;
     }
 
-    private sealed partial class az
+    private sealed partial class Baixar3D
     {
-        public ay avd;
+        public ContextoBaixar3D contexto;
         public Func<Bbox, Task<string>> baixarBloco, baixarNuvemCor;
         public string tmpReuso, chaveAoi, paramNuvem;
         public int ri, corSeq;
     }
 
-    private sealed class at
+    private sealed class ContextoModelo3D
     {
-        public Comandos atr;
+        public Comandos comandos;
         public AoiHelper.Aoi aoi;
         public string ns3d, detalhe, munNuvem;
         public GeorefTransform georef;
@@ -764,9 +764,9 @@ public partial class Comandos
         public ProgressoTarefa pt;
     }
 
-    private sealed partial class au
+    private sealed partial class EtapasModelo3D
     {
-        public at att;
+        public ContextoModelo3D contexto;
         public Func<Bbox, Task<string>> baixarBloco, baixarNuvemCor;
         public string parametros, paramNuvem, tmpReuso, chaveAoi, tmp3d, chave3d;
         public int nTrM, nTrN, ri, corSeq, fase3d;
@@ -776,21 +776,21 @@ public partial class Comandos
     }
 
     // Modelo 3D + Nuvem: malha de apoio e nuvem densa da mesma área, a cor da malha pela nuvem
-    private sealed class dt
+    private sealed class EtapasModelo3DNuvem
     {
-        public Comandos ayt;
+        public Comandos comandos;
         public DatasetGeoNode ds;
         public GeorefTransform georef;
         public string munNuvem, ns3d, paramMalha, paramNuvem, tmp, chave;
         public int epsg, nTrM, nTrN, faseNp;
         public List<string> dxfs, lass;
         public ColoracaoNuvem.Grade gradeCor;
-        public double num;                  // MB da malha, para as mensagens
+        public double mbMalha;              // MB da malha, para as mensagens
         public Insercao3d ins;
 
         // malha de apoio (cinza) da área, bloco a bloco; um bloco já em disco não vai ao servidor
-        internal Task<List<string>> ayw(Bbox area) =>
-            ayt.BaixarEmBlocos("malha", area, 4.5, async b =>
+        internal Task<List<string>> BaixarMalhaApoio(Bbox area) =>
+            comandos.BaixarEmBlocos("malha", area, 4.5, async b =>
             {
                 string hit = PluginApp.Cache.BuscarCobertura(ns3d, "mesh", b, paramMalha);
                 if (hit != null) return hit;
@@ -804,8 +804,8 @@ public partial class Comandos
             });
 
         // nuvem densa da área, bloco a bloco, com o município da nuvem no caminho do cache
-        internal Task<List<string>> ayy(Bbox area) =>
-            ayt.BaixarEmBlocos("nuvem densa", area, 5.0, async b =>
+        internal Task<List<string>> BaixarNuvemDensa(Bbox area) =>
+            comandos.BaixarEmBlocos("nuvem densa", area, 5.0, async b =>
             {
                 string hit = PluginApp.Cache.BuscarCobertura(ns3d, "nuvem", b, paramNuvem);
                 if (hit != null) return hit;
@@ -818,13 +818,13 @@ public partial class Comandos
                 return dest;
             });
 
-        internal ColoracaoNuvem.Grade aza() => ColoracaoNuvem.MontarGrade(lass, 0.75);
+        internal ColoracaoNuvem.Grade MontarGradeCor() => ColoracaoNuvem.MontarGrade(lass, 0.75);
 
-        internal List<Peca3d> azb() => PrepararPecas3d(dxfs, gradeCor, georef, tmp, chave);
+        internal List<Peca3d> PrepararPecas() => PrepararPecas3d(dxfs, gradeCor, georef, tmp, chave);
 
         // Um passo no GM3DINSERIR: lotes até inserir tudo, então materiais (ou a malha cinza
         // reunida); no passo seguinte finaliza e devolve se a malha saiu colorida.
-        internal bool? azc()
+        internal bool? AvancarInsercao()
         {
             if (faseNp == 1)
             {
@@ -836,13 +836,13 @@ public partial class Comandos
             if (ins.Colorida)
             {
                 var (nMat, nCor) = MaterialCores.Aplicar("Modelo 3D Georreferenciado");
-                Ed.WriteMessage($"\n  ✔ malha COLORIDA pela nuvem em \"Modelo 3D Georreferenciado\" ({num:F0} MB, {(nCor > 0 ? $"{nCor} cor(es) em {nMat} objeto(s)" : "cor por vértice")}).");
+                Ed.WriteMessage($"\n  ✔ malha COLORIDA pela nuvem em \"Modelo 3D Georreferenciado\" ({mbMalha:F0} MB, {(nCor > 0 ? $"{nCor} cor(es) em {nMat} objeto(s)" : "cor por vértice")}).");
             }
             else
             {
                 int n = MalhaCamada.Consolidar("GEOM_MESH", "Modelo 3D Georreferenciado");
                 int cz = MaterialCores.ForcarCinza("Modelo 3D Georreferenciado", 190);
-                Ed.WriteMessage($"\n  malha cinza reunida em \"Modelo 3D Georreferenciado\" ({num:F0} MB, {n} objeto(s), cinza em {cz})");
+                Ed.WriteMessage($"\n  malha cinza reunida em \"Modelo 3D Georreferenciado\" ({mbMalha:F0} MB, {n} objeto(s), cinza em {cz})");
             }
             FinalizarModelo3D(0);
             return null;

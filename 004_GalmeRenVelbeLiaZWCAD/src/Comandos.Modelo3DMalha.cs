@@ -83,7 +83,7 @@ public partial class Comandos
             // requested from the server.
             try { Directory.CreateDirectory(tmpReuso); } catch { }
             var chaveAoi = ChaveAoi(aoi);
-            var baixar3d = new az { avd = new ay { avb = this, aoi = aoi, ns3d = ns3d }, baixarBloco = baixarBloco, tmpReuso = tmpReuso, chaveAoi = chaveAoi };
+            var baixar3d = new Baixar3D { contexto = new ContextoBaixar3D { comandos = this, aoi = aoi, ns3d = ns3d }, baixarBloco = baixarBloco, tmpReuso = tmpReuso, chaveAoi = chaveAoi };
             // "Híbrido" cobertura-exata: começa a pedir a AOI INTEIRA ao servidor e vai RETIRANDO os tiles do disco
             // (no grid da malha) — o servidor recorta exatamente e todo byte baixado é da AOI. Só baixa de fora o que faltar.
             var faltam = new List<Bbox> { aoi.Bbox };
@@ -230,7 +230,7 @@ public partial class Comandos
                     dxfsCor = null; tarefasCor = null; // libera o que sobrou; os recortes ficam no disco para a próxima vez
                 }
             }
-            catch (Exception CVx) { gradeCor = null; fonteCor = "FALHOU: " + Resumo1(CVx.Message); Ed.WriteMessage($"\n  ⚠ [cor] falha ao montar a cor pela nuvem: {CVx.Message}"); Ed.WriteMessage("\n  ⚠ [cor] a malha vem com a cor da textura (sem a coloração pela nuvem)."); }
+            catch (Exception ex) { gradeCor = null; fonteCor = "FALHOU: " + Resumo1(ex.Message); Ed.WriteMessage($"\n  ⚠ [cor] falha ao montar a cor pela nuvem: {ex.Message}"); Ed.WriteMessage("\n  ⚠ [cor] a malha vem com a cor da textura (sem a coloração pela nuvem)."); }
             // Waits for the mesh download started in step 1 and appends the server pieces after
             // the locally clipped ones.
             dxfs.AddRange(await tilesCor);
@@ -259,7 +259,7 @@ public partial class Comandos
             var fase3d = 0;
             // ok is true only when the cloud colouring was actually applied; in either case the
             // model counts as built and the method returns true.
-            var ok = await NoComando3d(new au { att = new at { pt = pt }, ins = ins }.AvancarInsercao, true);
+            var ok = await NoComando3d(new EtapasModelo3D { contexto = new ContextoModelo3D { pt = pt }, ins = ins }.AvancarInsercao, true);
             // Resumo: BAIXADA DO SERVIDOR, ou QUANTO veio do disco e se baixou o resto.
             string fonteLink = nHitM > 0
                 ? (parcialM ? $"{nHitM} recorte(s) do disco + baixou o restante" : $"{nHitM} recorte(s) do disco (sem servidor)")
