@@ -29,7 +29,7 @@ namespace GalmeRen.VelbeLia.ZWCAD;
 
 public partial class Comandos
 {
-    // ─────────────────── Modelo 3D (malha) — Passo 1: encomendar (assíncrono) ───────────────────
+    // ─────────────────── Modelo 3D (malha) — encomendar (assíncrono) ────────────────────────────
 
     private async Task<bool> Modelo3DCore(GeorefTransform georef, string detalhe, DatasetGeoNode ds, double alvoM,
         string? munNuvem, AoiHelper.Aoi aoi)
@@ -231,7 +231,7 @@ public partial class Comandos
                 }
             }
             catch (Exception CVx) { gradeCor = null; fonteCor = "FALHOU: " + Resumo1(CVx.Message); Ed.WriteMessage($"\n  ⚠ [cor] falha ao montar a cor pela nuvem: {CVx.Message}"); Ed.WriteMessage("\n  ⚠ [cor] a malha vem com a cor da textura (sem a coloração pela nuvem)."); }
-            // Waits for the mesh download started in step 1 and appends the server pieces after
+            // Waits for the mesh download started above and appends the server pieces after
             // the locally clipped ones.
             dxfs.AddRange(await tilesCor);
             // Returns false with nothing inserted when neither disk nor server produced a mesh

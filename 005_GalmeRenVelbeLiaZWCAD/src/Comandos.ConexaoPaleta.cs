@@ -80,7 +80,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             } catch (Exception uiEx) { Diag.M("Erro: falhou ao mostrar: " + uiEx); }
         }
 
-        // req 18: a AoI ultrapassa o teto operacional do servidor — explica o limite
+        // A AoI ultrapassa o teto operacional do servidor — explica o limite
         // e pede para escolher uma area menor
         private static void AoiGrande(AoiForaDoLimiteException ex)
         {

@@ -1,4 +1,4 @@
-/* FichaRsHtml.cs · Fase 2.ix
+/* FichaRsHtml.cs
    Ficha da espécie a partir da própria ficha JSON (todos os campos do schema). Sem internet. */
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-/* MunicipioIbge.cs · Fase 2.ix
+/* MunicipioIbge.cs
    Município do catálogo: código IBGE, slug e nome. */
 namespace GalmeRen.VelbeLia.Core.Vegetacao
 {

@@ -7,7 +7,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {
     /// <summary>
     /// Planta de localização como imagem raster no BricsCAD.
-    /// Fase 25 — diagnóstico das transições (JPG↔PNG e overview↔local):
+    /// Diagnóstico das transições (JPG↔PNG e overview↔local):
     /// cada passo da sequência Def.Load→AssociateRasterDef→Clip é gravado no
     /// log %LOCALAPPDATA%\VelbeLia\raster-diag.log com o estado antes/depois.
     /// </summary>

@@ -66,7 +66,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             tr.AddNewlyCreatedDBObject(rec, true);
         }
 
-        // Numérico INVARIANTE (regra XDATA v9.3) — X-Data
+        // Numérico INVARIANTE — X-Data
         // jamais nasce com vírgula decimal ("0,8").
         private static string Num(double x)
             => x.ToString("0.###",
@@ -88,7 +88,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             };
             // Invariant formatting keeps group separators and culture digits out of the stored id,
             // so Ler's long.TryParse reads it back.
-            if (Fid.HasValue) linhas.Add("fid=" + Fid.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));  // regra XDATA v9.3
+            if (Fid.HasValue) linhas.Add("fid=" + Fid.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
             // Optional keys are written only when they have a value. Ler leaves an absent key as
             // null, so an empty value and a missing one read the same.
             if (!string.IsNullOrEmpty(Municipio))
@@ -128,7 +128,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         {
             ResultBuffer rb = null;
             try { rb = e.GetXDataForApplication(App); }
-            catch { rb = null; }   // GetXDataForApplication LANÇA em vez de null (regra XDATA v9.13)
+            catch { rb = null; }   // GetXDataForApplication LANÇA em vez de null
             if (rb == null) return null;
             FichaPlanta f = new FichaPlanta();
             using (rb)

@@ -709,7 +709,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
                 {
                     // Under Mono, scrolling the box from this window's own thread can freeze the
                     // process: its X11 driver waits for an event that the main thread's loop takes
-                    // (mono/mono#20598). There the box gets the newest lines that fit, with no scroll.
+                    // There the box gets the newest lines that fit, with no scroll.
                     if (Type.GetType("Mono.Runtime") != null)
                     {
                         var linhas = _log.Text.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Concat(f.LogNovo).ToList();
