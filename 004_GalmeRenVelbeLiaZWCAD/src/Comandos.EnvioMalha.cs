@@ -131,7 +131,7 @@ public partial class Comandos
                $"corUnica={malhas.CorUnica} fotoFaltando={malhas.FotosFaltando} area={malhas.AreaHa:F2} ha");
 
         var avisos = new List<string>();
-        if (malhas.AreaHa > 5)
+        if (malhas.AreaHa > AreaGrandeHa)
             avisos.Add($"Área grande ({malhas.AreaHa:F1} ha): o visualizador do portal carrega tudo de uma vez e pode ficar lento.");
         if (malhas.FotosFaltando > 0)
             avisos.Add($"{malhas.FotosFaltando} malha(s) com foto vão sem a foto (a imagem não foi encontrada no disco): vão em cinza.");

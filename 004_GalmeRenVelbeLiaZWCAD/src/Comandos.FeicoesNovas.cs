@@ -389,7 +389,7 @@ public partial class Comandos
         {
             // Without a georeference the drawing is treated as EPSG:31982, which is projected, so
             // the units are still set to metres.
-            int epsg = georef?.Epsg ?? 31982;
+            int epsg = georef?.Epsg ?? CrsCatalog.CodigoPadrao;
             // These codes are handled as degree-based CRSs, where metres would be meaningless. The
             // user is only warned and the units are left alone.
             bool emGraus = epsg == 4326 || epsg == 4674 || epsg == 4618 || epsg == 4989;

@@ -496,7 +496,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                                     K = new NvTecla
                                     {
                                         Vk = 27,
-                                        Flags = 2u
+                                        Flags = TeSobe
                                     }
                                 }
                             };
@@ -1257,8 +1257,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         await TbEsperar(150);
                         if (k4.Length < 3)
                         {
-                            NvMouseAbs(cx, cy, 2u, 0);
-                            NvMouseAbs(cx, cy, 4u, 0);
+                            NvMouseAbs(cx, cy, MeEsqDesce, 0);
+                            NvMouseAbs(cx, cy, MeEsqSobe, 0);
                         }
                         Tb(((k4.Length >= 3) ? "mouse em " : "clique ") + cx + "," + cy);
                         await TbEsperar(800);

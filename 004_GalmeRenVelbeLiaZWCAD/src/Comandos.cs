@@ -254,7 +254,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 var atual = XDataHelper.LerGeoref();
                 Crs crs;
                 // With no georeference yet stored, the form opens on EPSG:31982.
-                using (var form = new CrsForm(atual?.Epsg ?? 31982))
+                using (var form = new CrsForm(atual?.Epsg ?? CrsCatalog.CodigoPadrao))
                     if (Autodesk.AutoCAD.ApplicationServices.Application.ShowModalDialog(form) != System.Windows.Forms.DialogResult.OK) return;
                     else crs = form.Selecionado;
 

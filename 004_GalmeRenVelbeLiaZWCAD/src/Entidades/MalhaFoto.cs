@@ -205,7 +205,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             {
                 // W must equal LarguraAtlas and H must match the height of the saved bitmap at
                 // line 143. Both divide the pixel UV to get 0..1 over the atlas.
-                double W = 4096, H = Math.Max(4, (alts[doAtlas.Key] + 3) / 4 * 4);
+                double W = LarguraAtlas, H = Math.Max(4, (alts[doAtlas.Key] + 3) / 4 * 4);
                 // The key is the group's position in the selection (high 32 bits) plus the vertex
                 // index (low 32 bits). Vertices are shared only inside one group and one piece,
                 // because Fechar clears the map.

@@ -179,7 +179,7 @@ public class CrsForm : FormularioMetalico
         // primeiro uso: sugestões padrão (EPSG 31982 e 4326)
         if (recentes.Count == 0)
         {
-            var sirgas = CrsCatalog.Buscar(31982);
+            var sirgas = CrsCatalog.Buscar(CrsCatalog.CodigoPadrao);
             if (sirgas != null) recentes.Add(sirgas);
             var wgs = CrsCatalog.Buscar(4326);
             if (wgs != null) recentes.Add(wgs);
