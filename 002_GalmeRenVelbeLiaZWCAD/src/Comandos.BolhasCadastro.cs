@@ -102,7 +102,7 @@ public partial class Comandos
                     // The sphere is built at the origin and then moved to the bubble position
                     // after it is appended.
                     sol.TransformBy(Autodesk.AutoCAD.Geometry.Matrix3d.Displacement(p - Autodesk.AutoCAD.Geometry.Point3d.Origin));
-                    try { ((Autodesk.AutoCAD.DatabaseServices.Entity)sol).Transparency = new Autodesk.AutoCAD.Colors.Transparency(140); } catch { }
+                    try { sol.Transparency = new Autodesk.AutoCAD.Colors.Transparency(140); } catch { }
                     ent = sol;
                 }
                 catch

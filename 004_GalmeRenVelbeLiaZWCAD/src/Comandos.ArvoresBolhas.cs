@@ -36,7 +36,7 @@ public partial class Comandos
             string pasta = PastaVegPortal();
             JArray catalogo = await BaixarCatalogoVegAsync(url, pasta);
 
-            var cliente = new VegetacaoClient(PluginApp.Auth, (System.Net.Http.HttpClient?)null);
+            var cliente = new VegetacaoClient(PluginApp.Auth, null);
             List<MunicipioVeg> municipios = await cliente.MunicipiosAsync();
             // When the drawing lies in no known municipality the user picks one; keywords 1..n
             // index the list sorted by name, so the parse at 64 always lands in range.

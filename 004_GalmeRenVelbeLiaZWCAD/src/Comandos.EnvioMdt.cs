@@ -859,7 +859,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     {
                         // Anything present before the attach stays untouched, including earlier
                         // clouds.
-                        if (antes.Contains((long)id.Handle.Value)) continue;
+                        if (antes.Contains(id.Handle.Value)) continue;
                         var ent = tr.GetObject(id, Bd.OpenMode.ForRead) as Bd.Entity;
                         if (!EhEntidadeNuvem(ent, id)) continue;
                         if (string.Equals(ent.Layer, camada, System.StringComparison.OrdinalIgnoreCase)) continue;

@@ -209,7 +209,7 @@ public partial class Comandos
                 // An explicit "alvo" takes precedence over the value derived from the level; with
                 // nativa left at 0 after a failed call, the level alone decides.
                 var alvo = Ler("alvo") is { } txtAlvo ? double.Parse(txtAlvo, T3Ci) : QualidadeForm.Nivel(nivel, nativa);
-                var nuvemCor = Ler("nuvem", "auto") == "nao" ? (string?)null : await MunicipioNuvemNoLocal(area, true, true);
+                var nuvemCor = Ler("nuvem", "auto") == "nao" ? null : await MunicipioNuvemNoLocal(area, true, true);
                 T3($"caso recurso='{recurso.Titulo}' pk={pk} area={T3F(area.MinX)} {T3F(area.MinY)} {T3F(area.MaxX)} {T3F(area.MaxY)} ({T3F(area.AreaHa)} ha) poligonal={Ler("poligonal", "0")} nivel={nivel} nativa={T3F(nativa)} alvo={T3F(alvo)} nuvemCor={nuvemCor ?? "nenhuma"}");
                 await T3PrepararDesenho(Ler("dwg")!, geo);
                 GalmeRen.VelbeLia.Core.Cronometro.AoAdicionar += T3Etapa;

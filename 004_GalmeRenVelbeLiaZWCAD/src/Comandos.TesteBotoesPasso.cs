@@ -51,12 +51,12 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         // wait, so a form that refuses to close cannot loop forever.
                         while ((topo = TbTopo(true)) != null)
                         {
-                            Tb("SOBRA do caso anterior: '" + ((Control)topo).Text + "' (" + ((object)topo).GetType().Name + ") fechado");
+                            Tb("SOBRA do caso anterior: '" + topo.Text + "' (" + topo.GetType().Name + ") fechado");
                             // A form owned by another UI thread must be closed through Invoke;
                             // calling Close directly from here would be a cross-thread call.
-                            if (((Control)topo).InvokeRequired)
+                            if (topo.InvokeRequired)
                             {
-                                ((Control)topo).Invoke((System.Windows.Forms.MethodInvoker)delegate
+                                topo.Invoke((System.Windows.Forms.MethodInvoker)delegate
                                 {
                                     topo.Close();
                                 });
@@ -121,7 +121,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         {
                             await TbEsperar(100);
                         }
-                        Tb((form == null) ? ("form '" + titulo + "' NAO apareceu em " + timeout + " ms") : ("form '" + ((Control)form).Text + "' em " + sw.ElapsedMilliseconds + " ms"));
+                        Tb((form == null) ? ("form '" + titulo + "' NAO apareceu em " + timeout + " ms") : ("form '" + form.Text + "' em " + sw.ElapsedMilliseconds + " ms"));
                         // Extra settle time so the form can finish loading its controls before the
                         // next step touches them.
                         await TbEsperar(600);
@@ -141,7 +141,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         {
                             await TbEsperar(250);
                         }
-                        Tb((alvo != null) ? ("clicar '" + arg + "' (" + ((object)alvo).GetType().Name + ((!alvo.Enabled) ? ", DESABILITADO" : "") + ")") : ("clicar '" + arg + "': controle NAO achado" + ((form != null) ? (" em '" + ((Control)form).Text + "'") : " (sem formulario)")));
+                        Tb((alvo != null) ? ("clicar '" + arg + "' (" + alvo.GetType().Name + ((!alvo.Enabled) ? ", DESABILITADO" : "") + ")") : ("clicar '" + arg + "': controle NAO achado" + ((form != null) ? (" em '" + form.Text + "'") : " (sem formulario)")));
                         if (alvo != null && alvo.Enabled)
                         {
                             if (alvo is Button b)
@@ -229,7 +229,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         {
                             campo.Text = valor;
                         }
-                        Tb("valor '" + rot + "' = '" + valor + "': " + ((campo != null) ? (((object)campo).GetType().Name + " ok") : "campo NAO achado"));
+                        Tb("valor '" + rot + "' = '" + valor + "': " + ((campo != null) ? (campo.GetType().Name + " ok") : "campo NAO achado"));
                         await TbEsperar(300);
                         break;
                     }
@@ -260,7 +260,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             // cell as CurrentCell throws.
                             gv.CurrentCell = gv.Rows[i].Cells.Cast<DataGridViewCell>().First((DataGridViewCell c) => c.Visible);
                         }
-                        Tb("lista " + i + ": " + ((alvo != null) ? ((object)alvo).GetType().Name : "NAO achada"));
+                        Tb("lista " + i + ": " + ((alvo != null) ? alvo.GetType().Name : "NAO achada"));
                         await TbEsperar(500);
                         break;
                     }
@@ -331,7 +331,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             // logged.
                             IEnumerable<string> textos = ((lista is ListView lv) ? lv.Items.Cast<ListViewItem>().Select((ListViewItem v) => v.Text) : ((ListBox)lista).Items.Cast<object>().Select((object v) => v?.ToString()));
                             List<string> itens = textos.Select((string s2) => s2 ?? "").ToList();
-                            Tb("ITENS " + ((object)lista).GetType().Name + " " + itens.Count + ": " + string.Join(" || ", itens));
+                            Tb("ITENS " + lista.GetType().Name + " " + itens.Count + ": " + string.Join(" || ", itens));
                         }
                         if (listas.Count == 0)
                         {
@@ -452,7 +452,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 case "fechar":
                     {
                         Form f = TbTopo(false);
-                        Tb("fechar '" + (((f != null) ? ((Control)f).Text : null) ?? "(nenhum)") + "'");
+                        Tb("fechar '" + (((f != null) ? f.Text : null) ?? "(nenhum)") + "'");
                         f?.Close();
                         await TbEsperar(800);
                         break;
@@ -503,7 +503,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             // The size passed must be the marshalled size of one entry, or
                             // SendInput rejects the whole batch.
                             NvSendInput(2u, new NvEntrada[2] { tecla, soltar }, Marshal.SizeOf(typeof(NvEntrada)));
-                            Tb("esc" + ((alvo != null) ? (" (no formulario '" + ((Control)alvo).Text + "')") : ""));
+                            Tb("esc" + ((alvo != null) ? (" (no formulario '" + alvo.Text + "')") : ""));
                             await TbEsperar(800);
                         }
                         break;
@@ -523,7 +523,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         // Checked again after the loop, so a timeout logs "NAO" with the command,
                         // form or dialog still holding things up.
                         bool livre = string.IsNullOrEmpty(doc.CommandInProgress) && aberto == null && nativa == IntPtr.Zero;
-                        Tb("LIVRE " + (livre ? "ok" : "NAO") + " em " + swLivre.ElapsedMilliseconds + " ms cmd='" + doc.CommandInProgress + "'" + ((aberto == null) ? "" : (" form='" + ((Control)aberto).Text + "'")) + ((nativa == IntPtr.Zero) ? "" : (" nativa='" + TbTituloJanela(nativa) + "'")) + " " + T3Vigia.Texto());
+                        Tb("LIVRE " + (livre ? "ok" : "NAO") + " em " + swLivre.ElapsedMilliseconds + " ms cmd='" + doc.CommandInProgress + "'" + ((aberto == null) ? "" : (" form='" + aberto.Text + "'")) + ((nativa == IntPtr.Zero) ? "" : (" nativa='" + TbTituloJanela(nativa) + "'")) + " " + T3Vigia.Texto());
                         break;
                     }
                 case "desenho":
@@ -582,7 +582,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         PaletaBolhas.Mostrar(Comandos._e57Atual, Comandos._dataAtual, Comandos._viewerAtual, no);
                         Stopwatch fotoSw = Stopwatch.StartNew();
                         string estado = null;
-                        while (fotoSw.ElapsedMilliseconds < (long)timeoutFoto)
+                        while (fotoSw.ElapsedMilliseconds < timeoutFoto)
                         {
                             await TbEsperar(1000);
                             estado = await PaletaBolhas.TesteJs("window.__gm ? window.__gm.estado() : null");
@@ -648,9 +648,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                                     // Only visible, modeless forms count. A form disposed while
                                     // the list is being read can throw, which the catch treats as
                                     // not found.
-                                    if (!((Control)tela).IsDisposed && ((Control)tela).Visible && !tela.Modal && ((Control)tela).Text.IndexOf(tTit, StringComparison.OrdinalIgnoreCase) >= 0)
+                                    if (!tela.IsDisposed && tela.Visible && !tela.Modal && tela.Text.IndexOf(tTit, StringComparison.OrdinalIgnoreCase) >= 0)
                                     {
-                                        achado = ((Control)tela).Text;
+                                        achado = tela.Text;
                                         break;
                                     }
                                 }
@@ -761,9 +761,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         string caminho = Path.Combine(_tbPasta, _tbCaso + "-" + arg + ".png");
                         try
                         {
-                            using Bitmap b = FotoJanela(((Control)f).Handle);
+                            using Bitmap b = FotoJanela(f.Handle);
                             b.Save(caminho, ImageFormat.Png);
-                            Tb("telaform '" + ((Control)f).Text + "' " + caminho);
+                            Tb("telaform '" + f.Text + "' " + caminho);
                         }
                         catch (Exception ex)
                         {
@@ -786,7 +786,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             Form msg = TbForm("Inserir a nuvem");
                             // Answers the "Inserir a nuvem" question with its "Usar" button so the
                             // import is not blocked waiting for input.
-                            if (msg != null && ((Control)msg).Visible)
+                            if (msg != null && msg.Visible)
                             {
                                 Tb("PERGUNTA 'Inserir a nuvem' apareceu em " + swn.ElapsedMilliseconds + " ms");
                                 (TbAchar(msg, (Control c) => c is Button && c.Text.Contains("Usar")) as Button)?.PerformClick();
@@ -797,9 +797,9 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             {
                                 // Logs and dismisses modal JanelaMensagem boxes with their first
                                 // visible button, so an error message cannot stall the wait.
-                                if (((Control)tela).Visible && tela.Modal && ((object)tela).GetType().Name == "JanelaMensagem")
+                                if (tela.Visible && tela.Modal && tela.GetType().Name == "JanelaMensagem")
                                 {
-                                    Tb("MENSAGEM '" + ((Control)tela).Text + "': " + string.Join(" | ", from c in TbTodos(tela)
+                                    Tb("MENSAGEM '" + tela.Text + "': " + string.Join(" | ", from c in TbTodos(tela)
                                                                                                          where c.Visible && !string.IsNullOrEmpty(c.Text)
                                                                                                          select c.Text));
                                     Button fechar = TbTodos(tela).OfType<Button>().FirstOrDefault((Button b) => b.Visible);
@@ -828,7 +828,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         // Reported seconds subtract the quiet window. For example, a break at 20 s
                         // with new clouds logs (20000-8000)/1000 = 12 s, roughly when the last
                         // cloud arrived.
-                        Tb("NUVENS " + (aAtual - qtd) + " nova(s) em " + Math.Max(0L, (swn.ElapsedMilliseconds - ((aAtual > qtd) ? 8000 : 60000)) / 1000) + " s" + ((swn.ElapsedMilliseconds < tn) ? "" : " (TEMPO ESGOTADO)") + ((TbTopo(true) == null) ? "" : (" — formulario aberto: '" + ((Control)TbTopo(true)).Text + "'")));
+                        Tb("NUVENS " + (aAtual - qtd) + " nova(s) em " + Math.Max(0L, (swn.ElapsedMilliseconds - ((aAtual > qtd) ? 8000 : 60000)) / 1000) + " s" + ((swn.ElapsedMilliseconds < tn) ? "" : " (TEMPO ESGOTADO)") + ((TbTopo(true) == null) ? "" : (" — formulario aberto: '" + TbTopo(true).Text + "'")));
                         // Moves the baseline forward so a later "nuvens" step in the same case
                         // counts only its own clouds.
                         _tbNuvensNoCaso = aAtual;
@@ -847,7 +847,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                                 Entity ent = (Entity)tr.GetObject(objectId, OpenMode.ForRead);
                                 // The key is type@layer. SortedDictionary keeps the log in a
                                 // stable order, so runs can be compared.
-                                string chave = ((object)ent).GetType().Name + "@" + ent.Layer;
+                                string chave = ent.GetType().Name + "@" + ent.Layer;
                                 cont[chave] = (cont.TryGetValue(chave, out var n) ? n : 0) + 1;
                             }
                             tr.Abort();
@@ -887,7 +887,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 case "texto":
                     {
                         Form f = TbTopo(false);
-                        List<string> campos = ((f != null) ? TbTodos(f).Where((Control c) => !string.IsNullOrEmpty(c.Text) && c.Text.Contains(arg)).Select((Control c) => ((object)c).GetType().Name + ": " + c.Text).ToList() : new List<string>());
+                        List<string> campos = ((f != null) ? TbTodos(f).Where((Control c) => !string.IsNullOrEmpty(c.Text) && c.Text.Contains(arg)).Select((Control c) => c.GetType().Name + ": " + c.Text).ToList() : new List<string>());
                         Tb("TEXTO '" + arg + "': " + ((campos.Count != 0) ? string.Join(" || ", campos) : "NAO achado"));
                         break;
                     }

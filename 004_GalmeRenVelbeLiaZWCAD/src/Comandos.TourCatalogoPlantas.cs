@@ -393,7 +393,7 @@ public partial class Comandos
             { var ibge = MunicipiosIbgeRs.NoPonto(lon, lat); if (ibge != null) mun = cat.MunicipioDe(ibge.Slug); }
             // A Z of exactly zero is treated as no field height, so the height alert is not
             // evaluated against a flat drawing.
-            double? campoZ = Math.Abs(pz) > 1e-6 ? pz : (double?)null;
+            double? campoZ = Math.Abs(pz) > 1e-6 ? pz : null;
             var r = cat.Avisos(f, mun ?? munPadrao, campoZ);
             var txt = new List<string>();
             foreach (var a in r.Avisos) txt.Add(a.Texto);
@@ -466,11 +466,11 @@ public partial class Comandos
                 // FaceArray is a flat list in which each face is its vertex count followed by
                 // that many indices; a face [4, 0, 1, 2, 3] becomes the fan (0,1,2) and
                 // (0,2,3).
-                int n = (int)faces[i++];
+                int n = faces[i++];
                 // Fan triangulation around the face's first vertex yields n-2 triangles and
                 // assumes the face is convex; a face with fewer than 3 vertices yields none.
                 for (int k = 1; k + 1 < n; k++)
-                    tris.Add(new TriCor { A = v[(int)faces[i]].TransformBy(m), B = v[(int)faces[i + k]].TransformBy(m), C = v[(int)faces[i + k + 1]].TransformBy(m), Cor = cor });
+                    tris.Add(new TriCor { A = v[faces[i]].TransformBy(m), B = v[faces[i + k]].TransformBy(m), C = v[faces[i + k + 1]].TransformBy(m), Cor = cor });
                 // Skips past the indices read above, so i lands on the next face's count.
                 i += n;
             }

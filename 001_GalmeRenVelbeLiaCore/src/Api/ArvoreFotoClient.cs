@@ -202,7 +202,7 @@ namespace GalmeRen.VelbeLia.Core.Api
             s.Origem = (string)e["origem"]; s.Categoria = (string)e["categoria"] ?? "arvore";
             s.Categorias = ((e["categorias"] as JArray) ?? new JArray()).Select(x => (string)x).Where(x => !string.IsNullOrEmpty(x)).ToArray();
             // A species counts as potted whenever "afundar_m" is present, whatever its value.
-            s.EmVaso = (object)e["afundar_m"] != null;
+            s.EmVaso = e["afundar_m"] != null;
         }
         public async Task<JObject> CriarModelo3dAsync(string nomeComum, string nomeCientifico, string familia,
             double? altura, string origemPlanta, bool terceiros, string autorLicenca)

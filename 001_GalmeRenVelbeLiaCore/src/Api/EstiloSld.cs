@@ -160,7 +160,7 @@ namespace GalmeRen.VelbeLia.Core.Api
       if (Rotacao == null) return null;
       double? r = SldFiltro.ComoNumero(Rotacao(a));
       // The sign is negated because the CAD's rotation direction is opposite to the style's.
-      return r.HasValue ? (double?)(-r.Value) : null;
+      return r.HasValue ? -r.Value : null;
     }
   }
 }

@@ -182,8 +182,8 @@ namespace GalmeRen.VelbeLia.Core.Api
                     r.Simbolos.Add(new SimboloSld
                     {
                         Tipo = "Point",
-                        CorPreenchimento = mark == null ? (int?)null : Cor(Parametro(mark, "Fill", "fill")),
-                        CorTraco = mark == null ? (int?)null : Cor(Parametro(mark, "Stroke", "stroke"))
+                        CorPreenchimento = mark == null ? null : Cor(Parametro(mark, "Fill", "fill")),
+                        CorTraco = mark == null ? null : Cor(Parametro(mark, "Stroke", "stroke"))
                     });
                 }
                 else if (nome == "TextSymbolizer" && r.Rotulo == null)
@@ -288,7 +288,7 @@ namespace GalmeRen.VelbeLia.Core.Api
             // default.
             if (h.Length != 6) return null; // 'none', rgba(), nomes CSS…
             return int.TryParse(h, NumberStyles.HexNumber,
-                CultureInfo.InvariantCulture, out var rgb) ? rgb : (int?)null;
+                CultureInfo.InvariantCulture, out var rgb) ? rgb : null;
         }
 
         /// <summary>

@@ -38,12 +38,12 @@ namespace GalmeRen.VelbeLia.Core.Api
                 case "Not":
                 {
                     // An empty Not negates a false predicate, so it accepts everything.
-                    var p = kids.Count > 0 ? Predicado(kids[0]) : (Func<IDictionary<string, object>, bool>)(a => false);
+                    var p = kids.Count > 0 ? Predicado(kids[0]) : a => false;
                     return a => !p(a);
                 }
                 case "PropertyIsNull":
                 {
-                    var e = kids.Count > 0 ? Expressao(kids[0]) : (Func<IDictionary<string, object>, object>)(a => null);
+                    var e = kids.Count > 0 ? Expressao(kids[0]) : a => null;
                     return a => e(a) == null;
                 }
                 case "PropertyIsEqualTo":
@@ -171,7 +171,7 @@ namespace GalmeRen.VelbeLia.Core.Api
                             case "Sub": return dx - dy;
                             case "Mul": return dx * dy;
                             // Division by zero gives null rather than infinity.
-                            default: return dy != 0 ? dx / dy : (double?)null;
+                            default: return dy != 0 ? dx / dy : null;
                         }
                     };
                 }
@@ -229,7 +229,7 @@ namespace GalmeRen.VelbeLia.Core.Api
             if (v is bool) return null;
             // Strings and other types are parsed with the invariant culture, so "1,5" is not read
             // as 1.5.
-            return double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture)?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var p) ? p : (double?)null;
+            return double.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture)?.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var p) ? p : null;
         }
 
         public static string? ComoTexto(object? v)

@@ -121,7 +121,7 @@ namespace GalmeRen.VelbeLia.Core.Malha
             if (iv < 0) return -1;
             // Key packs the vertex and texture indices together. it + 1 maps "no UV" (-1) to 0.
             // Texture indices of 4,000,000 or more would collide with the next vertex.
-            long chave = (long)iv * 4000000L + (it + 1);
+            long chave = iv * 4000000L + (it + 1);
             if (remapeado.TryGetValue(chave, out int novo)) return novo;
 
             // The new index is the count of vertices already in the group, before this vertex is

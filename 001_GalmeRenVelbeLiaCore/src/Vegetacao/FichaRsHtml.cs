@@ -97,7 +97,7 @@ table{border-collapse:collapse;width:100%}td{border-top:1px solid #E8EDF4;paddin
             // An empty object stands in for a missing size block, so the size lookups below never
             // dereference null.
             var j = f.J; var porte = j["porte_adulto"] as JObject ?? new JObject();
-            double? pct = mu == null ? (double?)null : cat.Aderencia(f, mu);
+            double? pct = mu == null ? null : cat.Aderencia(f, mu);
             var fotos = (j["fotos"] as JArray ?? new JArray()).OfType<JObject>().ToList();
             var foto0 = fotos.FirstOrDefault(); var ameacas = Ameacas(j);
             var b = new StringBuilder("<!doctype html><html><head><meta charset=\"utf-8\"><style>"+Css+"</style></head><body>");

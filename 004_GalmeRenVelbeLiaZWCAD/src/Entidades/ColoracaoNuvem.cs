@@ -61,8 +61,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
             /// <summary>Índice numa chave de 64 bits, calculado uma vez por grade.</summary>
             private static long Chave(int ix, int iy, int iz) =>
-                (((long)(ix + (1 << 21)) & ((1L << 22) - 1)) << 42) | (((long)(iy + (1 << 25)) & ((1L << 26) - 1)) << 16)
-                | ((long)(iz + (1 << 15)) & ((1L << 16) - 1));
+                (((ix + (1 << 21)) & ((1L << 22) - 1)) << 42) | (((iy + (1 << 25)) & ((1L << 26) - 1)) << 16)
+                | ((iz + (1 << 15)) & ((1L << 16) - 1));
 
             /// <summary>
             /// This is a double-checked build. The fast path reads _idx without the lock. The lock

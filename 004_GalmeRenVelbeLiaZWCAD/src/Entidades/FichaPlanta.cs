@@ -170,7 +170,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                         f.Fid = long.TryParse(v,
                             System.Globalization.NumberStyles.Integer,
                             System.Globalization.CultureInfo.InvariantCulture,
-                            out long fid) ? fid : (long?)null;
+                            out long fid) ? fid : null;
                 }
             }
             // A record with no species is treated as no plant record at all, even when its other

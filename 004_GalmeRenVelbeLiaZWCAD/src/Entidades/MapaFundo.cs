@@ -184,7 +184,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 // Each pass halves the tile count on each axis; the loop always ends because z = 1
                 // forces a break even above MaxTiles. The long cast keeps the product from
                 // overflowing.
-                if ((long)(tx1 - tx0 + 1) * (long)(ty1 - ty0 + 1) <= MaxTiles || z <= 1) { break; }
+                if ((long)(tx1 - tx0 + 1) * (ty1 - ty0 + 1) <= MaxTiles || z <= 1) { break; }
                 z -= 1;
             }
             double tamTile = (2 * WORLD) / Math.Pow(2, z);

@@ -56,7 +56,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 if ((h[104] & 0x80) != 0)
                     throw new InvalidOperationException("Arquivo comprimido (.laz) — esperava .las: " + caminho);
                 ushort pdr = BitConverter.ToUInt16(h, 105);
-                long count = (long)BitConverter.ToUInt32(h, 107);
+                long count = BitConverter.ToUInt32(h, 107);
                 double xs = BitConverter.ToDouble(h, 131), ys = BitConverter.ToDouble(h, 139), zs = BitConverter.ToDouble(h, 147);
                 double xo = BitConverter.ToDouble(h, 155), yo = BitConverter.ToDouble(h, 163), zo = BitConverter.ToDouble(h, 171);
                 // For version 4 and later, a non-zero 64-bit count at offset 247 overrides the
@@ -121,7 +121,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 uint offs = BitConverter.ToUInt32(hdr, 96);
                 byte pref = hdr[104];
                 ushort pdr = BitConverter.ToUInt16(hdr, 105);
-                long count = (long)BitConverter.ToUInt32(hdr, 107);
+                long count = BitConverter.ToUInt32(hdr, 107);
                 double xs = BitConverter.ToDouble(hdr, 131), ys = BitConverter.ToDouble(hdr, 139), zs = BitConverter.ToDouble(hdr, 147);
                 double xo = BitConverter.ToDouble(hdr, 155), yo = BitConverter.ToDouble(hdr, 163), zo = BitConverter.ToDouble(hdr, 171);
 

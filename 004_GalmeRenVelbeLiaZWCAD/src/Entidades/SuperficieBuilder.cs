@@ -87,7 +87,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                             toErase.Add(id);
                     }
                     foreach (ObjectId id in toErase)
-                        ((DBObject)tr.GetObject(id, OpenMode.ForWrite)).Erase();
+                        tr.GetObject(id, OpenMode.ForWrite).Erase();
 
                     // With no triangles the old surface is still erased and the commit leaves the
                     // layer empty.

@@ -114,7 +114,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 return (a * 92821L) ^ (b * 68917L);
             };
             // Order-free key for an undirected edge, so (a,b) and (b,a) match.
-            long Ekey(int a, int b) { int x = Math.Min(a, b), y = Math.Max(a, b); return ((long)x) * 2000003L + y; }
+            long Ekey(int a, int b) { int x = Math.Min(a, b), y = Math.Max(a, b); return x * 2000003L + y; }
 
             var idDe = new Dictionary<long, int>();
             var pts = new List<double[]>();

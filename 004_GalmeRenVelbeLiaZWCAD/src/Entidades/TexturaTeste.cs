@@ -137,7 +137,7 @@ public static class TexturaTeste
             Type pt = p.ParameterType;
             // Mapper is checked before the other types, so a Mapper parameter never falls through
             // to the value-type default.
-            if (typeof(Mapper).IsAssignableFrom(pt)) return (object)mapper;
+            if (typeof(Mapper).IsAssignableFrom(pt)) return mapper;
             if (typeof(MaterialTexture).IsAssignableFrom(pt)) return tex;
             if (pt == typeof(double)) return 1.0;
             if (pt == typeof(float)) return 1f;

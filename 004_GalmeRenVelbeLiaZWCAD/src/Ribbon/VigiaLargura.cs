@@ -113,7 +113,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ribbon
                 FolgaTitulo = m.FolgaTitulo * k, Fator = m.Fator, FatorTexto = m.FatorTexto
             };
             int niv = RibbonModelo.NivelPara(larg, liberada, motivo,
-                (Func<string, double>)TextoPx, em);
+                TextoPx, em);
             // Logs the estimate for every level only when the level changes, to avoid flooding the
             // diagnostics on every tick.
             if (niv != NivelAtual)
@@ -122,7 +122,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ribbon
                 for (int i = 0; i <= RibbonModelo.NivelMaximo; i++)
                     sb.Append(" " + i + "=" + RibbonModelo.LarguraEstimada(
                         RibbonModelo.Montar(liberada, motivo, i),
-                        (Func<string, double>)TextoPx, em).ToString("F0"));
+                        TextoPx, em).ToString("F0"));
                 Entidades.Diag.M(sb.ToString());
             }
             return niv;

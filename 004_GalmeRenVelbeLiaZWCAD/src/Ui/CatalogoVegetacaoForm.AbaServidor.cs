@@ -248,7 +248,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
         /// </summary>
         private static double? Ler(CampoTexto c) =>
             double.TryParse((c.Caixa.Text ?? "").Trim().Replace(',', '.'), NumberStyles.Float,
-                CultureInfo.InvariantCulture, out var v) && v > 0 ? v : (double?)null;
+                CultureInfo.InvariantCulture, out var v) && v > 0 ? v : null;
 
         private static string OrigemTexto(string origem) =>
             origem == "nativa" ? "nativa" : origem == "exotica" ? "exótica" : origem ?? "";

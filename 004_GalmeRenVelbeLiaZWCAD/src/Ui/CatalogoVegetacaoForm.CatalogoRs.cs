@@ -48,7 +48,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             // BeginInvoke defers the change until the combo box has finished committing its
             // selection. MudarMunicipio and PintarRs set SelectedItem again, and doing that inside
             // this event would disturb the commit.
-            _rsMun.SelectionChangeCommitted += (s, e) => BeginInvoke((Action)(() => MudarMunicipio(_rsMun.SelectedItem as MunicipioRs)));
+            _rsMun.SelectionChangeCommitted += (s, e) => BeginInvoke(() => MudarMunicipio(_rsMun.SelectedItem as MunicipioRs));
             _rsMun.KeyDown += RsMunTecla;
             _rsMun.Leave += RsMunMudou;
 
@@ -109,8 +109,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             Ponha(p, _stRs, 8, altura - 56, largura - 16, 52, AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right);
 
             inserir.Click += async (s, e) => await InserirRs();
-            ficha.Click += (s, e) => BeginInvoke((Action)AbrirFichaSelecionadaRs);
-            _lvRs.DoubleClick += (s, e) => BeginInvoke((Action)AbrirFichaSelecionadaRs); // duplo clique, como num catálogo
+            ficha.Click += (s, e) => BeginInvoke(AbrirFichaSelecionadaRs);
+            _lvRs.DoubleClick += (s, e) => BeginInvoke(AbrirFichaSelecionadaRs); // duplo clique, como num catálogo
             atualizar.Click += async (s, e) => await AtualizarRs(true);
             // The folder is created first so that Explorer opens even on first use.
             abrirPasta.Click += (s, e) => { try { string d = CatalogoRs.DirDe(_pasta); Directory.CreateDirectory(d); System.Diagnostics.Process.Start("explorer.exe", d); } catch { } };
@@ -210,7 +210,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             _rsInd.Invalidate(); _rsTodas.Invalidate();
             // The combo box is resynced only when _rsMu is one of its items. Otherwise, setting
             // SelectedItem would have no effect.
-            if (_rsMu != null && _rsMun.SelectedItem != (object)_rsMu && _rsMun.Items.Contains(_rsMu)) _rsMun.SelectedItem = _rsMu;
+            if (_rsMu != null && _rsMun.SelectedItem != _rsMu && _rsMun.Items.Contains(_rsMu)) _rsMun.SelectedItem = _rsMu;
             // The selected slug is read before Items.Clear so the same species can be reselected
             // after the list is rebuilt.
             string sel = SelRs()?.Slug;

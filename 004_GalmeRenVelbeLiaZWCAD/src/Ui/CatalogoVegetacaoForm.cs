@@ -259,7 +259,7 @@ public partial class CatalogoVegetacaoForm : FormularioMetalico
         // LParam packs screen coordinates as two signed 16-bit halves; the (short) casts keep
         // negative values on monitors left of or above the primary one, e.g. x = -200 would
         // otherwise read as 65336.
-        var p = PointToClient(new Point((int)(short)m.LParam.ToInt64(), (int)(short)(m.LParam.ToInt64() >> 16)));
+        var p = PointToClient(new Point((short)m.LParam.ToInt64(), (short)(m.LParam.ToInt64() >> 16)));
         // An 8-pixel band inside each client edge acts as a resize grip, since the window draws
         // its own frame.
         bool esq = p.X < 8, dir = p.X >= ClientSize.Width - 8, cima = p.Y < 8, bai = p.Y >= ClientSize.Height - 8;

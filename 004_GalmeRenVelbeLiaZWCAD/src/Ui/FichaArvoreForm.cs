@@ -166,7 +166,7 @@ public class FichaArvoreForm : FormularioMetalico
     /// </summary>
     static double? Ler(CampoTexto c) =>
         double.TryParse((c.Caixa.Text ?? "").Trim().Replace(',', '.'), NumberStyles.Float,
-            CultureInfo.InvariantCulture, out var v) && v > 0 ? v : (double?)null;
+            CultureInfo.InvariantCulture, out var v) && v > 0 ? v : null;
 
     string Org() => _orgN.Checked ? "nativa" : _orgE.Checked ? "exotica" : null;
 
