@@ -87,7 +87,7 @@ namespace GalmeRen.VelbeLia.Core.Api
         public async Task<List<EspecieServidor>> CatalogoAsync(string pastaCache = null)
         {
             List<EspecieServidor> lista = new List<EspecieServidor>();
-            JToken cat = null, prov = null;
+            JToken cat, prov;
             bool online = true;
             try
             {
@@ -168,7 +168,7 @@ namespace GalmeRen.VelbeLia.Core.Api
             // Offline, the review central is not queried at all, so only portal species (approved
             // and provisional) are returned.
             if (!online) return lista;
-            JToken envio = null;
+            JToken envio;
             // Any failure of the central, including login errors, is swallowed so the portal
             // catalogue still comes back.
             try { envio = await Pedir(HttpMethod.Get, Central + "/arvores-catalogo").ConfigureAwait(false); }

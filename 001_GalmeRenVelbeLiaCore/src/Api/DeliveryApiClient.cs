@@ -205,7 +205,7 @@ namespace GalmeRen.VelbeLia.Core.Api
             var ultimaMudanca = System.Diagnostics.Stopwatch.StartNew();
             int ultimoPct = -1;
             EstadoJob? ultimoEstado = null;
-            Exception ultimaFalha = null;
+            Exception ultimaFalha;
             while (true)
             {
                 ct.ThrowIfCancellationRequested();

@@ -140,8 +140,7 @@ namespace GalmeRen.VelbeLia.Core.Crs {
         }
         public static double MeridianoCentral(int epsg) {
             int fuso;
-            bool sul;
-            if (!FusoEHemisferio(epsg, double.NaN, 0, out fuso, out sul) || fuso <= 0) {
+            if (!FusoEHemisferio(epsg, double.NaN, 0, out fuso, out _) || fuso <= 0) {
                 return double.NaN;
             }
 

@@ -87,7 +87,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // The grid is restored only if its value could be read.
             try { gridAnt = Application.GetSystemVariable("GRIDMODE"); } catch { }
             try { if (gridAnt != null) Application.SetSystemVariable("GRIDMODE", 0); } catch { }
-            string diagDoc = "";
+            string diagDoc;
             try
             {
                 var doc = ed.Document;

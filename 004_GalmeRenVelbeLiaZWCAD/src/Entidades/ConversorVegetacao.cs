@@ -1007,8 +1007,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                     JToken img = imgs[(int)src];
                     if (img["bufferView"] != null)
                     {
-                        int stride;
-                        byte[] d = BufferView((int)img["bufferView"], out stride);
+                        byte[] d = BufferView((int)img["bufferView"], out _);
                         using (MemoryStream ms = new MemoryStream(d))
                         using (Bitmap b = new Bitmap(ms))
                             return new Bitmap(b);   // cópia independente do stream

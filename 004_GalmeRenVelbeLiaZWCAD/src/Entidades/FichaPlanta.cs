@@ -126,7 +126,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 
         public static FichaPlanta Ler(Entity e)
         {
-            ResultBuffer rb = null;
+            ResultBuffer rb;
             try { rb = e.GetXDataForApplication(App); }
             catch { rb = null; }   // GetXDataForApplication LANÇA em vez de null
             if (rb == null) return null;

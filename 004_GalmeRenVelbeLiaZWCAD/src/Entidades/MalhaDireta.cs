@@ -26,8 +26,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         /// DxfIn.</summary>
         public static bool Preenchido(Database db)
         {
-            object ignora;
-            return db != null && _preenchidos.TryGetValue(db, out ignora);
+            return db != null && _preenchidos.TryGetValue(db, out _);
         }
 
         /// <summary>

@@ -228,7 +228,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Ui
             _resolucao.Enabled = false;
             // If the native resolution lookup fails, 0 is passed on to QualidadeOrtofoto.Montar
             // instead of stopping the load.
-            double nativa = 0;
+            double nativa;
             try { nativa = await _wmts.ResolucaoNativaAsync(ds.Alternate); }
             catch { nativa = 0; }
             _resNativa = nativa;
