@@ -87,7 +87,7 @@ namespace GalmeRen.VelbeLia.Core.Api
         public async Task<List<EspecieServidor>> CatalogoAsync(string pastaCache = null)
         {
             List<EspecieServidor> lista = new List<EspecieServidor>();
-            JToken cat = null, prov = null;
+            JToken cat, prov;
             bool online = true;
             try
             {
@@ -168,7 +168,7 @@ namespace GalmeRen.VelbeLia.Core.Api
             // Offline, the review central is not queried at all, so only portal species (approved
             // and provisional) are returned.
             if (!online) return lista;
-            JToken envio = null;
+            JToken envio;
             // Any failure of the central, including login errors, is swallowed so the portal
             // catalogue still comes back.
             try { envio = await Pedir(HttpMethod.Get, Central + "/arvores-catalogo").ConfigureAwait(false); }
@@ -202,7 +202,7 @@ namespace GalmeRen.VelbeLia.Core.Api
             s.Origem = (string)e["origem"]; s.Categoria = (string)e["categoria"] ?? "arvore";
             s.Categorias = ((e["categorias"] as JArray) ?? new JArray()).Select(x => (string)x).Where(x => !string.IsNullOrEmpty(x)).ToArray();
             // A species counts as potted whenever "afundar_m" is present, whatever its value.
-            s.EmVaso = (object)e["afundar_m"] != null;
+            s.EmVaso = e["afundar_m"] != null;
         }
         public async Task<JObject> CriarModelo3dAsync(string nomeComum, string nomeCientifico, string familia,
             double? altura, string origemPlanta, bool terceiros, string autorLicenca)
