@@ -5,7 +5,7 @@ using Autodesk.AutoCAD.Runtime;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
-using OemcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -37,8 +37,8 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 {
                     // Mede o tempo de reabrir o desenho.
                     var swAb = System.Diagnostics.Stopwatch.StartNew();
-                    var docAb = OemcadApp.DocumentManager.Open(Cfg("dwg", null), false);
-                    OemcadApp.DocumentManager.MdiActiveDocument = docAb;
+                    var docAb = Application.DocumentManager.Open(Cfg("dwg", null), false);
+                    Application.DocumentManager.MdiActiveDocument = docAb;
                     T3("aberto em " + swAb.ElapsedMilliseconds + "ms");
                     await T3Esperar(3000);
                     T3Contar("reaberto");
@@ -88,7 +88,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         Cfg("dwg", null), geoT);
                     Comandos.T3Vigia.Zerar();
                     var swTex = System.Diagnostics.Stopwatch.StartNew();
-                    var docT = OemcadApp.DocumentManager.MdiActiveDocument;
+                    var docT = Application.DocumentManager.MdiActiveDocument;
                     string pastaAtlasT = System.IO.Path.Combine(
                         OrtofotoFixa.PastaDestino(docT), "modelo3d");
                     // Vertices start at 22.5° and step 45°, using half the width and half the
@@ -357,19 +357,19 @@ namespace GalmeRen.VelbeLia.ZWCAD
             if (dwg != null)
             {
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(dwg));
-                var docSalvar = OemcadApp.DocumentManager.MdiActiveDocument;
+                var docSalvar = Application.DocumentManager.MdiActiveDocument;
                 // SaveAs runs under the document lock. The saved file is then reopened so that
                 // later steps work on the run's own .dwg.
                 using (var lk = docSalvar.LockDocument())
                     docSalvar.Database.SaveAs(dwg,
                         Autodesk.AutoCAD.DatabaseServices.DwgVersion.AC1027);
-                var docAberto = OemcadApp.DocumentManager.Open(dwg, false);
-                OemcadApp.DocumentManager.MdiActiveDocument = docAberto;
+                var docAberto = Application.DocumentManager.Open(dwg, false);
+                Application.DocumentManager.MdiActiveDocument = docAberto;
                 await T3Esperar(1500);
             }
             // The georeference is written to whatever document is active, including the current
             // one when no dwg is given.
-            using (var lk = OemcadApp.DocumentManager.MdiActiveDocument.LockDocument())
+            using (var lk = Application.DocumentManager.MdiActiveDocument.LockDocument())
                 GalmeRen.VelbeLia.ZWCAD.Entidades.XDataHelper.GravarGeoref(georef);
         }
 
@@ -468,7 +468,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         /// maximo 20 s).</summary>
         private static async System.Threading.Tasks.Task T3Cmd(string s)
         {
-            var doc = OemcadApp.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             // SendStringToExecute only queues the command. The first 200 ms gives it time to
             // start, so CommandInProgress is not read as empty before that.
             doc.SendStringToExecute(s, true, false, false);
@@ -497,7 +497,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         }
         private static async System.Threading.Tasks.Task T3Ocioso(int limiteMs)
         {
-            var doc = OemcadApp.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             var swO = System.Diagnostics.Stopwatch.StartNew();
             await T3Esperar(300);
             // This uses the same polling as T3Cmd but with the caller's limit, plus a final 500 ms
