@@ -228,7 +228,7 @@ public partial class Comandos
         IntPtr principal = Application.MainWindow.Handle;
         NvTrazerParaFrente(principal);
         await T3Esperar(300);
-        NvGetWindowRect(principal, out TeoRet r);
+        NvGetWindowRect(principal, out RECT r);
         int x = (r.L + r.R) / 2, y = r.T + (r.B - r.T) * 45 / 100;
         T3Vigia.Zerar();
         var sw = Stopwatch.StartNew();
@@ -272,7 +272,7 @@ public partial class Comandos
     /// </summary>
     internal static Bitmap FotoJanela(IntPtr janela)
     {
-        TeoGetWindowRect(janela, out TeoRet r);
+        TeoGetWindowRect(janela, out RECT r);
         var bmp = new Bitmap(Math.Max(1, r.R - r.L), Math.Max(1, r.B - r.T), PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(bmp))
         {
@@ -634,7 +634,7 @@ public partial class Comandos
     // põe o cursor no meio da área de desenho
     private static async Task AtCursor()
     {
-        NvGetWindowRect(Application.MainWindow.Handle, out TeoRet r);
+        NvGetWindowRect(Application.MainWindow.Handle, out RECT r);
         NvMouseAbs((r.L + r.R) / 2, r.T + (r.B - r.T) * 45 / 100, 0u, 0);
         await Task.Delay(300);
     }
@@ -673,7 +673,7 @@ public partial class Comandos
     {
         int n = (int)Num(arg);
         await AtCursor();
-        NvGetWindowRect(Application.MainWindow.Handle, out TeoRet r);
+        NvGetWindowRect(Application.MainWindow.Handle, out RECT r);
         int x = (r.L + r.R) / 2, y = r.T + (r.B - r.T) * 45 / 100;
         var sw = Stopwatch.StartNew();
         await Task.Run(() =>
@@ -701,7 +701,7 @@ public partial class Comandos
         IntPtr principal = Application.MainWindow.Handle;
         NvTrazerParaFrente(principal);
         await Task.Delay(300);
-        NvGetWindowRect(principal, out TeoRet r);
+        NvGetWindowRect(principal, out RECT r);
         var centro = new NvPonto { X = (r.L + r.R) / 2, Y = r.T + (r.B - r.T) * 45 / 100 };
         var ed = Application.DocumentManager.MdiActiveDocument.Editor;
         var relogio = Stopwatch.StartNew();

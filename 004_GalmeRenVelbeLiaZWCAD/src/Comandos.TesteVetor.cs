@@ -211,7 +211,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             public int B;
         }
 
-        private struct TeoRet
+        private struct RECT
         {
             public int L;
             public int T;

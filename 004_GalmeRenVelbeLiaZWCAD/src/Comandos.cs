@@ -202,7 +202,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         /// them call the same function.
         /// </summary>
         [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-        private static extern bool NvGetWindowRect(nint h, out TeoRet r);
+        private static extern bool NvGetWindowRect(nint h, out RECT r);
 
         [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
         private static extern uint NvPid(nint h, out uint pid);
@@ -230,7 +230,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         private static extern uint NvThreadAtual();
 
         [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-        private static extern bool TeoGetWindowRect(nint h, out TeoRet r);
+        private static extern bool TeoGetWindowRect(nint h, out RECT r);
 
         [DllImport("user32.dll", EntryPoint = "PrintWindow")]
         private static extern bool TeoPrintWindow(nint h, nint hdc, uint flags);

@@ -629,7 +629,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             IntPtr principal = Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle;
             NvTrazerParaFrente(principal);
             await T3Esperar(300);
-            TeoRet r = new TeoRet();
+            RECT r = new RECT();
             NvGetWindowRect(principal, out r);
             // The cursor is placed horizontally centred and at 45% of the main window's height,
             // over the drawing area.

@@ -149,7 +149,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         /// struct type.
         /// </summary>
         [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-        private static extern bool NvGetWindowRect(IntPtr h, out TeoRet r);
+        private static extern bool NvGetWindowRect(IntPtr h, out RECT r);
 
         [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
         private static extern uint NvPid(IntPtr h, out uint pid);
@@ -173,7 +173,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         private static extern uint NvThreadAtual();
 
         [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-        private static extern bool TeoGetWindowRect(IntPtr h, out TeoRet r);
+        private static extern bool TeoGetWindowRect(IntPtr h, out RECT r);
 
         [DllImport("user32.dll", EntryPoint = "PrintWindow")]
         private static extern bool TeoPrintWindow(IntPtr h, IntPtr hdc, uint flags);
