@@ -272,7 +272,7 @@ public partial class Comandos
     /// </summary>
     internal static Bitmap FotoJanela(IntPtr janela)
     {
-        TeoGetWindowRect(janela, out RECT r);
+        GetWindowRect(janela, out RECT r);
         var bmp = new Bitmap(Math.Max(1, r.R - r.L), Math.Max(1, r.B - r.T), PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(bmp))
         {

@@ -230,7 +230,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         private static extern uint NvThreadAtual();
 
         [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-        private static extern bool TeoGetWindowRect(nint h, out RECT r);
+        private static extern bool GetWindowRect(nint h, out RECT r);
 
         [DllImport("user32.dll", EntryPoint = "PrintWindow")]
         private static extern bool TeoPrintWindow(nint h, nint hdc, uint flags);

@@ -173,7 +173,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         private static extern uint NvThreadAtual();
 
         [DllImport("user32.dll", EntryPoint = "GetWindowRect")]
-        private static extern bool TeoGetWindowRect(IntPtr h, out RECT r);
+        private static extern bool GetWindowRect(IntPtr h, out RECT r);
 
         [DllImport("user32.dll", EntryPoint = "PrintWindow")]
         private static extern bool TeoPrintWindow(IntPtr h, IntPtr hdc, uint flags);
