@@ -278,7 +278,7 @@ public partial class Comandos
         {
             IntPtr hdc = g.GetHdc();
             // 2 = PW_RENDERFULLCONTENT
-            try { TeoPrintWindow(janela, hdc, 2u); }
+            try { PrintWindow(janela, hdc, 2u); }
             finally { g.ReleaseHdc(hdc); }
         }
         return bmp;

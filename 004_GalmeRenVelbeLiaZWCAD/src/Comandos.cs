@@ -233,7 +233,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         private static extern bool GetWindowRect(nint h, out RECT r);
 
         [DllImport("user32.dll", EntryPoint = "PrintWindow")]
-        private static extern bool TeoPrintWindow(nint h, nint hdc, uint flags);
+        private static extern bool PrintWindow(nint h, nint hdc, uint flags);
 
         [CommandMethod("GMATUALIZAR")]
         public void AtualizarPlugin()

@@ -176,7 +176,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         private static extern bool GetWindowRect(IntPtr h, out RECT r);
 
         [DllImport("user32.dll", EntryPoint = "PrintWindow")]
-        private static extern bool TeoPrintWindow(IntPtr h, IntPtr hdc, uint flags);
+        private static extern bool PrintWindow(IntPtr h, IntPtr hdc, uint flags);
 
         [CommandMethod("GMATUALIZAR")]
         public void AtualizarPlugin()
