@@ -13,7 +13,6 @@ using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
 using Entities = Autodesk.AutoCAD.DatabaseServices;
-using Grx = Autodesk.AutoCAD.Geometry;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
