@@ -932,7 +932,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                 {
                     // Screenshots are named "<case>-<arg>.png" inside _tbPasta, so a repeated name
                     // within a case overwrites the file.
-                    TeoTela(Path.Combine(_tbPasta, _tbCaso + "-" + arg + ".png"));
+                    GravarTela(Path.Combine(_tbPasta, _tbCaso + "-" + arg + ".png"));
                     break;
                 }
                 case "telanativa":

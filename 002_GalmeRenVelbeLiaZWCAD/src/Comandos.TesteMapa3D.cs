@@ -198,7 +198,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     // above.
                     await T3Cmd($"._ZOOM _W {T3F(cx - 12)},{T3F(cy - 12)} {T3F(cx + 12)},{T3F(cy + 12)} ");
                     await T3Esperar(3000);
-                    TeoTela(Cfg("tela") + "-tex-perto.png");
+                    GravarTela(Cfg("tela") + "-tex-perto.png");
                     await T3Passos(Cfg("passos"), Cfg("cortar"), Cfg("tela"), areaT);
                     T3Fim(); return;
                 }

@@ -85,7 +85,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             await T3Cmd("\x03\x03");
                             Desselecionar();
                             await T3Cmd("GMVEGDESSELECIONA "); await T3Esperar(800);
-                            if (html != null) TeoTela(html + "-" + nome + "-" + tag + ".png");
+                            if (html != null) GravarTela(html + "-" + nome + "-" + tag + ".png");
                         }
                         T3Vigia.Zerar();
                         var rb = Stopwatch.StartNew();
@@ -107,7 +107,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         await T3Cmd("\x03\x03");
                         Desselecionar();
                         await T3Cmd("GMVEGDESSELECIONA "); await T3Esperar(800);
-                        if (html != null) TeoTela(html + "-" + nome + "-cem.png");
+                        if (html != null) GravarTela(html + "-" + nome + "-cem.png");
                         // This equals the target height whenever the model height is at least
                         // 1e-9.
                         double zcim = assimp.AlturaModelo * altura / Math.Max(1e-9, assimp.AlturaModelo);

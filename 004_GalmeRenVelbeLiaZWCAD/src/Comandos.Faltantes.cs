@@ -191,7 +191,7 @@ public partial class Comandos
                 await T3Cmd("._ZOOM _W " + XyTextoT3(x1, y1) + " " + XyTextoT3(x2, y2) + " ");
             }
             await T3Esperar(2000);
-            TeoTela(tela + "-" + rotulo + "-" + nome + ".png");
+            GravarTela(tela + "-" + rotulo + "-" + nome + ".png");
         }
     }
 
@@ -250,11 +250,11 @@ public partial class Comandos
         long msArrasto = sw.ElapsedMilliseconds;
         await T3Ocioso(20000);
         T3("MOUSE " + passos + " movimentos em " + msArrasto + "ms ateOcioso=" + sw.ElapsedMilliseconds + "ms " + T3Vigia.Texto());
-        if (tela != null) TeoTela(tela + "-mouse.png");
+        if (tela != null) GravarTela(tela + "-mouse.png");
     }
 
     // grava a janela principal do CAD num PNG
-    private static void TeoTela(string png)
+    private static void GravarTela(string png)
     {
         try
         {
@@ -543,7 +543,7 @@ public partial class Comandos
             form.Show();
             await Task.Delay(1500);
             Diag.M("AUTOTESTE formulario '" + form.Text + "' aberto, " + sw.ElapsedMilliseconds + " ms");
-            TeoTela(Path.Combine(AtPasta, "formulario-mapafundo.png"));
+            GravarTela(Path.Combine(AtPasta, "formulario-mapafundo.png"));
             form.Close();
         }
     }
@@ -666,7 +666,7 @@ public partial class Comandos
         await Task.Delay(300);
     }
 
-    private static void AtTela(string nome) => TeoTela(Path.Combine(AtPasta, nome + ".png"));
+    private static void AtTela(string nome) => GravarTela(Path.Combine(AtPasta, nome + ".png"));
 
     // giros da rodinha no meio da área de desenho: positivo aproxima, negativo afasta
     private static async Task AtRodinha(string arg)

@@ -107,7 +107,7 @@ public partial class Comandos
                 await T3Cmd("._-VIEW _TOP ");
                 await T3Cmd($"._ZOOM _W {T3F(cx - 12)},{T3F(cy - 12)} {T3F(cx + 12)},{T3F(cy + 12)} ");
                 await T3Esperar(3000);
-                TeoTela(Ler("tela")! + "-tex-perto.png");
+                GravarTela(Ler("tela")! + "-tex-perto.png");
                 await T3Passos(Ler("passos")!, Ler("cortar"), Ler("tela")!, area);
                 T3Fim();
             }

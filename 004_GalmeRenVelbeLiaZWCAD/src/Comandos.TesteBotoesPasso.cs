@@ -1038,7 +1038,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     await TbEsperar(1500);
                     break;
                 case "tela":
-                    TeoTela(Path.Combine(_tbPasta, _tbCaso + "-" + arg + ".png"));
+                    GravarTela(Path.Combine(_tbPasta, _tbCaso + "-" + arg + ".png"));
                     break;
                 case "abrirdwg":
                     // Opening a document swaps the active document. The CAD context is installed

@@ -96,7 +96,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             Desselecionar();
                             await T3Cmd("GMVEGDESSELECIONA ");
                             await T3Esperar(800);
-                            if (tela != null) TeoTela(tela + "-" + Path.GetFileNameWithoutExtension(glb) + "-" + nomeVis + ".png");
+                            if (tela != null) GravarTela(tela + "-" + Path.GetFileNameWithoutExtension(glb) + "-" + nomeVis + ".png");
                         }
                         T3Vigia.Zerar();
                         // cem inserções para ver se arrasta; cada inserção a seu passo, a altura do bloco
@@ -125,7 +125,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         Desselecionar();
                         await T3Cmd("GMVEGDESSELECIONA ");
                         await T3Esperar(800);
-                        if (tela != null) TeoTela(tela + "-" + Path.GetFileNameWithoutExtension(glb) + "-cem.png");
+                        if (tela != null) GravarTela(tela + "-" + Path.GetFileNameWithoutExtension(glb) + "-cem.png");
                         // e a vista gira ao redor do centro destas cem inserções
                         double altura = modelo.AlturaModelo * porte / Math.Max(1e-9, modelo.AlturaModelo);
                         // 4.5 steps is the middle of the 0..9 grid. The Z value is half the

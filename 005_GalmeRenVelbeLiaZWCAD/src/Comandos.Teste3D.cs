@@ -149,7 +149,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     await T3Cmd("._ZOOM _W " + T3F(cxT - 12) + "," + T3F(cyT - 12)
                                 + " " + T3F(cxT + 12) + "," + T3F(cyT + 12) + " ");
                     await T3Esperar(3000);
-                    TeoTela(Cfg("tela", null) + "-tex-perto.png");
+                    GravarTela(Cfg("tela", null) + "-tex-perto.png");
                     await T3Passos(Cfg("passos", null), Cfg("cortar", null),
                                    Cfg("tela", null), areaT);
                     T3Fim();

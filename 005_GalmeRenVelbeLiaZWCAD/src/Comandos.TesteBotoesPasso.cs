@@ -969,7 +969,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         return true;
                     }
                 case "tela":
-                    TeoTela(Path.Combine(_tbPasta, _tbCaso + "-" + arg + ".png"));
+                    GravarTela(Path.Combine(_tbPasta, _tbCaso + "-" + arg + ".png"));
                     return true;
                 case "telanativa":
                     {

@@ -92,7 +92,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             await T3Esperar(800);
                             if (tela != null)
                             {
-                                TeoTela(tela + "-" + nome + "-" + nv + ".png");
+                                GravarTela(tela + "-" + nome + "-" + nv + ".png");
                             }
                         }
                         T3Vigia.Zerar();
@@ -127,7 +127,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         await T3Esperar(800);
                         if (tela != null)
                         {
-                            TeoTela(tela + "-" + nome + "-cem.png");
+                            GravarTela(tela + "-" + nome + "-cem.png");
                         }
                         double altU = mod.AlturaModelo * porte / Math.Max(1e-9, mod.AlturaModelo);
                         // Grid indices run 0..9, so 4.5 steps is the middle of the 10x10 planting.
