@@ -21,7 +21,6 @@ using GalmeRen.VelbeLia.ZWCAD.Ui;
 using GalmeRen.VelbeLia.ZWCAD.Licenciamento;
 using Ms = GalmeRen.VelbeLia.ZWCAD.Ui.Mensagem;
 using Bd = Autodesk.AutoCAD.DatabaseServices;
-using Gs = Autodesk.AutoCAD.ApplicationServices;
 
 namespace GalmeRen.VelbeLia.ZWCAD
 {
@@ -755,7 +754,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             _docNuvem.SendStringToExecute($"._-POINTCLOUDATTACH\n\"{par.Key}\"\n{RespostasAnexoNuvem(par.Key)}", true, false, false);
         }
 
-        private static void NuvemCommandEnded(object sender, Gs.CommandEventArgs e)
+        private static void NuvemCommandEnded(object sender, CommandEventArgs e)
         {
             // Matches by substring and ignores case, so both the dashed and undashed command forms
             // count. Other commands ending while the queue runs are ignored.
@@ -803,7 +802,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         {
             int n = 0;
             // Locks the active document, which is assumed to be the one that owns db.
-            var doc = Gs.Application.DocumentManager.MdiActiveDocument;
+            var doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             if (doc == null) return 0;
             try
             {
