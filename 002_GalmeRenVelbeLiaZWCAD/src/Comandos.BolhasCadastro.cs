@@ -5,7 +5,7 @@ using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Crs;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using Bd = global::Autodesk.AutoCAD.ApplicationServices.Application;
+using Application = global::Autodesk.AutoCAD.ApplicationServices.Application;
 
 namespace GalmeRen.VelbeLia.ZWCAD;
 
@@ -222,7 +222,7 @@ public partial class Comandos
                 catch (Exception e) { Ed.WriteMessage("\n  ⚠ " + (string?)t["nome_comum"] + ": " + e.Message); }
             }
             EscreverCatalogoLocal(pasta, cat);
-            var doc = Bd.DocumentManager.MdiActiveDocument;
+            var doc = Application.DocumentManager.MdiActiveDocument;
             // The previous import is erased only after the downloads have succeeded. A failure
             // earlier in the command returns and leaves the old trees in place.
             var apagadas = ApagarCadastroAnterior(doc);
@@ -283,7 +283,7 @@ public partial class Comandos
                 Ed.WriteMessage("\n  Sem modelo 3D (ponto em GEOM_CADASTRO_ARVORES_SEM_MODELO): " + string.Join(", ", soPonto.OrderByDescending(x => x.Value).Select(x => $"{x.Key} {x.Value}")) + ".");
             Ed.WriteMessage("\n  O cadastro não tem cota: as árvores ficam na cota 0. A ficha completa está no portal; o inventário (GMPLANTASINV) conta as de bloco.\n");
             // Pontos visíveis: PDMODE 3 quando houver árvores como ponto e o desenho ainda usar o ponto simples
-            bool aplicarPdSize = viraPonto > 0 && Convert.ToInt32(Bd.GetSystemVariable("PDMODE"), CultureInfo.InvariantCulture) == 0;
+            bool aplicarPdSize = viraPonto > 0 && Convert.ToInt32(Application.GetSystemVariable("PDMODE"), CultureInfo.InvariantCulture) == 0;
             // The two escapes cancel any pending command before the shading and point style
             // changes run.
             doc?.SendStringToExecute("\x1b\x1b" + "._SHADEMODE\n_R\n" + (aplicarPdSize ? "._PDMODE\n3\n" : ""), true, false, true);
