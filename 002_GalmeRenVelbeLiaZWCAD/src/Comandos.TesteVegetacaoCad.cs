@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.Runtime;
-using OdDbObject = Autodesk.AutoCAD.DatabaseServices.Entity;
 using Autodesk.AutoCAD.ApplicationServices;
 using GalmeRen.VelbeLia.Core.Georef;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -45,7 +44,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     {
                         var ms = (BlockTableRecord)t.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(b.Database), OpenMode.ForRead);
                         // Only entities are erased; any other object in model space is left alone.
-                        foreach (ObjectId id in ms) { var e = t.GetObject(id, OpenMode.ForWrite) as OdDbObject; e?.Erase(); }
+                        foreach (ObjectId id in ms) { var e = t.GetObject(id, OpenMode.ForWrite) as Entity; e?.Erase(); }
                         t.Commit();
                     }
                     await T3Ocioso(20000);
