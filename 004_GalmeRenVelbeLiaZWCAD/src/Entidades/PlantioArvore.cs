@@ -6,7 +6,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 
-using ADocumentManager = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {
     /// <summary>Bloco geometrico de uma arvore 3D (.dxf/.dwg) plantado em INSERCAO FIXA.
@@ -263,7 +263,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         {
             try
             {
-                Document doc = ADocumentManager.DocumentManager.MdiActiveDocument;
+                Document doc = Application.DocumentManager.MdiActiveDocument;
                 if (doc == null) return;
                 Database db = doc.Database;
                 using (DocumentLock dl = doc.LockDocument())
@@ -295,10 +295,10 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                 {
                     // The session variable is changed in its own try block, so a failure here does
                     // not undo the stored setting already committed above.
-                    if (Convert.ToInt32(ADocumentManager.GetSystemVariable("IMAGEFRAME")) != 0)
+                    if (Convert.ToInt32(Application.GetSystemVariable("IMAGEFRAME")) != 0)
                     {
                         using (DocumentLock dl = doc.LockDocument())
-                            ADocumentManager.SetSystemVariable("IMAGEFRAME", (short)0);
+                            Application.SetSystemVariable("IMAGEFRAME", (short)0);
                     }
                 }
                 catch { /* variavel indisponivel: ignorar */ }
