@@ -8,7 +8,7 @@ using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
 using GalmeRen.VelbeLia.ZWCAD.Entidades;
 using GalmeRen.VelbeLia.ZWCAD.Ui;
-using ApplicationServices = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 namespace GalmeRen.VelbeLia.ZWCAD;
 
 public partial class Comandos
@@ -170,7 +170,7 @@ public partial class Comandos
                 // The undo group is opened by a queued command, so undoAberto records that it is
                 // open. If anything below throws, the finally block can then close it and leave
                 // the drawing's undo history balanced.
-                ApplicationServices.DocumentManager.MdiActiveDocument.SendStringToExecute("._UNDO _BE ", true, false, false);
+                Application.DocumentManager.MdiActiveDocument.SendStringToExecute("._UNDO _BE ", true, false, false);
                 undoAberto = true;
                 ctx.ins = new Insercao3d(pecas, ctx.georef, progresso);
                 ctx.faseNp = 0;
@@ -197,21 +197,21 @@ public partial class Comandos
                 // are converted first. Z is irrelevant to the window.
                 var (x1, y1, _) = ctx.georef.MundoParaDesenho(aoi.Bbox.MinX, aoi.Bbox.MinY, 0.0);
                 var (x2, y2, _) = ctx.georef.MundoParaDesenho(aoi.Bbox.MaxX, aoi.Bbox.MaxY, 0.0);
-                ApplicationServices.DocumentManager.MdiActiveDocument.SendStringToExecute("._ZOOM _W " + XyTexto(x1, y1) + " " + XyTexto(x2, y2) + " ", true, false, false);
+                Application.DocumentManager.MdiActiveDocument.SendStringToExecute("._ZOOM _W " + XyTexto(x1, y1) + " " + XyTexto(x2, y2) + " ", true, false, false);
                 Ed.WriteMessage($"\n  nuvem densa ({totalMb:F0} MB em {ctx.lass.Count} bloco(s))");
                 progresso.Etapa(4, null);
                 // A failure to set this variable is ignored so the realistic view and the undo
                 // close still run.
                 try
                 {
-                    ApplicationServices.SetSystemVariable("VSMATERIALMODE", (short)2);
+                    Application.SetSystemVariable("VSMATERIALMODE", (short)2);
                 }
                 catch
                 {
                 }
 
                 EntrarNoRealista(true);
-                ApplicationServices.DocumentManager.MdiActiveDocument.SendStringToExecute("._UNDO _E ", true, false, false);
+                Application.DocumentManager.MdiActiveDocument.SendStringToExecute("._UNDO _E ", true, false, false);
                 // Cleared right after the queued _UNDO _E so the finally block does not send a
                 // second end for the same group.
                 undoAberto = false;
@@ -259,7 +259,7 @@ public partial class Comandos
             if (undoAberto)
             {
                 // The document may already be gone here, hence the null-conditional access.
-                ApplicationServices.DocumentManager.MdiActiveDocument?.SendStringToExecute("._UNDO _E ", true, false, false);
+                Application.DocumentManager.MdiActiveDocument?.SendStringToExecute("._UNDO _E ", true, false, false);
             }
         }
 
