@@ -6,7 +6,6 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Malha;
-using App2 = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -122,7 +121,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // Só esconde as arestas do fio de malha quando as faces estão
             // ligadas — senão a malha inteira desaparece.
             object estiloFaces = null;
-            try { estiloFaces = App2.GetSystemVariable("VSFACESTYLE"); }
+            try { estiloFaces = App.GetSystemVariable("VSFACESTYLE"); }
             catch { /* variável inexistente nesta versão */ }
             if (estiloFaces != null && Convert.ToInt32(estiloFaces) != 0)
             {
