@@ -10,7 +10,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Colors;
-using AcRender = Autodesk.AutoCAD.GraphicsInterface;
+using GraphicsInterface = Autodesk.AutoCAD.GraphicsInterface;
 using CoreGeo = GalmeRen.VelbeLia.Core.Georef;
 using CoreMod = GalmeRen.VelbeLia.Core.Models;
 
@@ -257,8 +257,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             return pr;
         }
 
-        static AcRender.Mapper Mapeador() => new AcRender.Mapper(AcRender.Projection.Planar, AcRender.Tiling.Clamp,
-            AcRender.Tiling.Clamp, AcRender.AutoTransform.InheritAutoTransform, Matrix3d.Identity);
+        static GraphicsInterface.Mapper Mapeador() => new GraphicsInterface.Mapper(GraphicsInterface.Projection.Planar, GraphicsInterface.Tiling.Clamp,
+            GraphicsInterface.Tiling.Clamp, GraphicsInterface.AutoTransform.InheritAutoTransform, Matrix3d.Identity);
 
         // Material com a imagem do atlas no difuso, sem autoiluminação nem reflexo, nas duas faces.
         static ObjectId Material(Transaction tr, Database db, string nome, string caminhoImagem)
@@ -274,16 +274,16 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             // diffuse map is filled in.
             tr.AddNewlyCreatedDBObject(m, true);
             var mapa = TexturaTeste.ConstruirMap(
-                new AcRender.ImageFileTexture { SourceFileName = caminhoImagem }, caminhoImagem, Mapeador());
-            m.Diffuse = new AcRender.MaterialDiffuseComponent(
-                new AcRender.MaterialColor(AcRender.Method.Override, 1.0, new EntityColor(255, 255, 255)), mapa);
+                new GraphicsInterface.ImageFileTexture { SourceFileName = caminhoImagem }, caminhoImagem, Mapeador());
+            m.Diffuse = new GraphicsInterface.MaterialDiffuseComponent(
+                new GraphicsInterface.MaterialColor(GraphicsInterface.Method.Override, 1.0, new EntityColor(255, 255, 255)), mapa);
             m.SelfIllumination = 0.0;
             m.Reflectivity = 0.0;
             // especular zerado
             try
             {
-                m.Specular = new AcRender.MaterialSpecularComponent(
-                    new AcRender.MaterialColor(AcRender.Method.Override, 0.0, new EntityColor(0, 0, 0)), new AcRender.MaterialMap(), 0);
+                m.Specular = new GraphicsInterface.MaterialSpecularComponent(
+                    new GraphicsInterface.MaterialColor(GraphicsInterface.Method.Override, 0.0, new EntityColor(0, 0, 0)), new GraphicsInterface.MaterialMap(), 0);
             }
             catch { /* versões sem o campo */ }
             m.TwoSided = true;
