@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using Autodesk.AutoCAD.Runtime;
-using OdDbObject = Autodesk.AutoCAD.DatabaseServices.Entity;
 using Autodesk.AutoCAD.ApplicationServices;
 using GalmeRen.VelbeLia.Core.Georef;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -45,7 +44,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                     {
                         var ms = (BlockTableRecord)t.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(b.Database), OpenMode.ForRead);
                         // Only entities are erased; any other object in model space is left alone.
-                        foreach (ObjectId id in ms) { var e = t.GetObject(id, OpenMode.ForWrite) as OdDbObject; e?.Erase(); }
+                        foreach (ObjectId id in ms) { var e = t.GetObject(id, OpenMode.ForWrite) as Entity; e?.Erase(); }
                         t.Commit();
                     }
                     await T3Ocioso(20000);
@@ -85,7 +84,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                             await T3Cmd("\x03\x03");
                             Desselecionar();
                             await T3Cmd("GMVEGDESSELECIONA "); await T3Esperar(800);
-                            if (html != null) TeoTela(html + "-" + nome + "-" + tag + ".png");
+                            if (html != null) GravarTela(html + "-" + nome + "-" + tag + ".png");
                         }
                         T3Vigia.Zerar();
                         var rb = Stopwatch.StartNew();
@@ -107,7 +106,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
                         await T3Cmd("\x03\x03");
                         Desselecionar();
                         await T3Cmd("GMVEGDESSELECIONA "); await T3Esperar(800);
-                        if (html != null) TeoTela(html + "-" + nome + "-cem.png");
+                        if (html != null) GravarTela(html + "-" + nome + "-cem.png");
                         // This equals the target height whenever the model height is at least
                         // 1e-9.
                         double zcim = assimp.AlturaModelo * altura / Math.Max(1e-9, assimp.AlturaModelo);

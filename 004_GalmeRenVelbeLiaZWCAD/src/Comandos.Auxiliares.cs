@@ -191,7 +191,7 @@ public partial class Comandos
                 await T3Cmd("._ZOOM _W " + XyTextoT3(x1, y1) + " " + XyTextoT3(x2, y2) + " ");
             }
             await T3Esperar(2000);
-            TeoTela(tela + "-" + rotulo + "-" + nome + ".png");
+            GravarTela(tela + "-" + rotulo + "-" + nome + ".png");
         }
     }
 
@@ -228,7 +228,7 @@ public partial class Comandos
         IntPtr principal = Application.MainWindow.Handle;
         NvTrazerParaFrente(principal);
         await T3Esperar(300);
-        NvGetWindowRect(principal, out TeoRet r);
+        NvGetWindowRect(principal, out RECT r);
         int x = (r.L + r.R) / 2, y = r.T + (r.B - r.T) * 45 / 100;
         T3Vigia.Zerar();
         var sw = Stopwatch.StartNew();
@@ -250,11 +250,11 @@ public partial class Comandos
         long msArrasto = sw.ElapsedMilliseconds;
         await T3Ocioso(20000);
         T3("MOUSE " + passos + " movimentos em " + msArrasto + "ms ateOcioso=" + sw.ElapsedMilliseconds + "ms " + T3Vigia.Texto());
-        if (tela != null) TeoTela(tela + "-mouse.png");
+        if (tela != null) GravarTela(tela + "-mouse.png");
     }
 
     // grava a janela principal do CAD num PNG
-    private static void TeoTela(string png)
+    private static void GravarTela(string png)
     {
         try
         {
@@ -272,13 +272,13 @@ public partial class Comandos
     /// </summary>
     internal static Bitmap FotoJanela(IntPtr janela)
     {
-        TeoGetWindowRect(janela, out TeoRet r);
+        GetWindowRect(janela, out RECT r);
         var bmp = new Bitmap(Math.Max(1, r.R - r.L), Math.Max(1, r.B - r.T), PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(bmp))
         {
             IntPtr hdc = g.GetHdc();
             // 2 = PW_RENDERFULLCONTENT
-            try { TeoPrintWindow(janela, hdc, 2u); }
+            try { PrintWindow(janela, hdc, 2u); }
             finally { g.ReleaseHdc(hdc); }
         }
         return bmp;
@@ -543,7 +543,7 @@ public partial class Comandos
             form.Show();
             await Task.Delay(1500);
             Diag.M("AUTOTESTE formulario '" + form.Text + "' aberto, " + sw.ElapsedMilliseconds + " ms");
-            TeoTela(Path.Combine(AtPasta, "formulario-mapafundo.png"));
+            GravarTela(Path.Combine(AtPasta, "formulario-mapafundo.png"));
             form.Close();
         }
     }
@@ -634,7 +634,7 @@ public partial class Comandos
     // põe o cursor no meio da área de desenho
     private static async Task AtCursor()
     {
-        NvGetWindowRect(Application.MainWindow.Handle, out TeoRet r);
+        NvGetWindowRect(Application.MainWindow.Handle, out RECT r);
         NvMouseAbs((r.L + r.R) / 2, r.T + (r.B - r.T) * 45 / 100, 0u, 0);
         await Task.Delay(300);
     }
@@ -666,14 +666,14 @@ public partial class Comandos
         await Task.Delay(300);
     }
 
-    private static void AtTela(string nome) => TeoTela(Path.Combine(AtPasta, nome + ".png"));
+    private static void AtTela(string nome) => GravarTela(Path.Combine(AtPasta, nome + ".png"));
 
     // giros da rodinha no meio da área de desenho: positivo aproxima, negativo afasta
     private static async Task AtRodinha(string arg)
     {
         int n = (int)Num(arg);
         await AtCursor();
-        NvGetWindowRect(Application.MainWindow.Handle, out TeoRet r);
+        NvGetWindowRect(Application.MainWindow.Handle, out RECT r);
         int x = (r.L + r.R) / 2, y = r.T + (r.B - r.T) * 45 / 100;
         var sw = Stopwatch.StartNew();
         await Task.Run(() =>
@@ -701,7 +701,7 @@ public partial class Comandos
         IntPtr principal = Application.MainWindow.Handle;
         NvTrazerParaFrente(principal);
         await Task.Delay(300);
-        NvGetWindowRect(principal, out TeoRet r);
+        NvGetWindowRect(principal, out RECT r);
         var centro = new NvPonto { X = (r.L + r.R) / 2, Y = r.T + (r.B - r.T) * 45 / 100 };
         var ed = Application.DocumentManager.MdiActiveDocument.Editor;
         var relogio = Stopwatch.StartNew();
