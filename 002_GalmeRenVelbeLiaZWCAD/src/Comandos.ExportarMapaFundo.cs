@@ -24,7 +24,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
 {
     public partial class Comandos
     {
-        #region Exportar dados do desenho — Fase 6.7
+        #region Exportar dados do desenho
         // Exporta entidades do desenho para o formato escolhido, reprojetado se pedido. A escrita
         // passa pelo processo externo do GDAL a partir de um GeoJSON temporário.
         private async System.Threading.Tasks.Task Exportar()
@@ -158,7 +158,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         }
         #endregion
 
-        #region Mapa de fundo (Fase 6.8)
+        #region Mapa de fundo
         // Escolhe o mapa de fundo: camada WMS (on-line em tiles ou ortofoto offline) ou uma base
         // que acompanha o zoom; também remove o mapa atual.
         [CommandMethod("GMMAPAFUNDO")]
@@ -415,7 +415,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
         }
         #endregion
 
-        #region Mapa on-line (tiles) — Fase 6.10
+        #region Mapa on-line (tiles)
         // Diagnóstico: estado do mapa de tiles e a última falha.
         [CommandMethod("GMTILEDIAG")]
         public void TileDiag()

@@ -167,7 +167,7 @@ public partial class Comandos
                         }
                         return partes;
                     }
-                    // #171: trabalho perdido no servidor (fila reiniciada/limpa/cheia…) nunca retenta ·
+                    // trabalho perdido no servidor (fila reiniciada/limpa/cheia…) nunca retenta ·
                     // memória/OOM no servidor NEM re-enfileira: o MESMO bloco+alvoM dado de novo dá o MESMO
                     // OOM → o cliente martelava o servidor indefinidamente (loop dos logs) · para de primeira.
                     catch (Exception ex) when (FalhaFotoRepetivel(ex) && !FalhaFotoMemoria(ex) && ++tent < 3)

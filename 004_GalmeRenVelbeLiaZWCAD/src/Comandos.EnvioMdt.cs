@@ -790,7 +790,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             {
                 using var tr = db.TransactionManager.StartTransaction();
                 var msp = (Bd.BlockTableRecord)tr.GetObject(Bd.SymbolUtilityServices.GetBlockModelSpaceId(db), Bd.OpenMode.ForRead);
-                foreach (Bd.ObjectId id in msp) hs.Add((long)id.Handle.Value);
+                foreach (Bd.ObjectId id in msp) hs.Add(id.Handle.Value);
                 tr.Commit();
             }
             catch { }

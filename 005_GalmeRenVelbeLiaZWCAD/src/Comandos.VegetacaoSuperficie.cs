@@ -185,7 +185,7 @@ namespace GalmeRen.VelbeLia.ZWCAD
             }
         }
 
-        // ------- biblioteca de vegetação (patch da árvore) -------
+        // ------- biblioteca de vegetação -------
 
         // Define a pasta onde está a biblioteca de vegetação (com o catalogo.json).
         [CommandMethod("GMVEGPASTA")]

@@ -216,8 +216,8 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         /// pedida. Inclui o LOCAL (MinX/MinY em metros) e o POLÍGONO da
         /// poligonal: sem isso, duas poligonais de igual tamanho porém em
         /// lugares diferentes compartilhavam os mesmos arquivos .png de
-        /// bloco, e uma delas reaproveitava o mosaico da outra (bug #4c
-        /// "poligonal 2 sai da ortoimagem 1").
+        /// bloco, e uma delas reaproveitava o mosaico da outra ("poligonal 2
+        /// sai da ortoimagem 1").
         /// Reaproveitar esse conjunto evita pagar o catálogo do serviço + o
         /// download de todos os blocos a cada ampliação do mesmo terreno —
         /// replica exatamente como o cache da ortofoto de visualização nuvem
@@ -426,7 +426,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                     defId = dict2.GetAt(defKey);
                     def = (RasterImageDef)tr.GetObject(defId, OpenMode.ForWrite);
 
-                    // REGRA DA FIXAÇÃO QUE REAPROVEITA (pedido A3): NUNCA fica
+                    // REGRA DA FIXAÇÃO QUE REAPROVEITA: NUNCA fica
                     // mais de uma ortofoto fixada no desenho — se esta área já
                     // tinha entidades penduradas na definição (ex.: era a em
                     // vigor ou recorte antigo), elas saem antes da nova entrar.

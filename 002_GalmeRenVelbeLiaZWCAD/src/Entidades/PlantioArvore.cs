@@ -10,7 +10,7 @@ using Teigha.GraphicsInterface;
 namespace GalmeRen.VelbeLia.ZWCAD.Entidades
 {
     /// <summary>
-    /// Fase 23 — duplicação eficiente: o DXF da árvore é lido UMA vez para um
+    /// Duplicação eficiente: o DXF da árvore é lido UMA vez para um
     /// Database temporário; ao plantar, a geometria é clonada para a definição
     /// de bloco do desenho de destino (IdMapping) e cada plantio é apenas um
     /// BlockReference — sem reabrir o DXF a cada cópia.
@@ -136,7 +136,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                     _ids, novoBtr, map,
                     DuplicateRecordCloning.Ignore, false);
             }
-            // Fase 24: as entidades de cor explícita são clonadas SEM o campo
+            // As entidades de cor explícita são clonadas SEM o campo
             // Material — por isso as árvores saíam cinza. Aplica um Material por
             // cor (prefixo GeoMun_Cor_), entidade por entidade, só neste bloco
             // (BYLAYER/BYBLOCK ficam como estão).

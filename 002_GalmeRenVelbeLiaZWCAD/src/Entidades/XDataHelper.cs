@@ -44,7 +44,7 @@ public static class XDataHelper
         return null;
     }
 
-    /// <summary>Q4.3 — lê a etiqueta canônica (Municipio, Camada, GmlId) de um XData GEOMUN.</summary>
+    /// <summary>Lê a etiqueta canônica (Municipio, Camada, GmlId) de um XData GEOMUN.</summary>
     public static (string? Municipio, string? Camada, string? GmlId) LerEtiqueta(Entity ent)
     {
         var rb = ent.GetXDataForApplication("GEOMUN");
