@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using GalmeRen.VelbeLia.Core.Api;
 using GalmeRen.VelbeLia.Core.Georef;
 using GalmeRen.VelbeLia.Core.Models;
@@ -91,19 +92,21 @@ namespace GalmeRen.VelbeLia.Tests
             Assert.All(m.Grupos, g => Assert.True(g.B > g.R, "casca sem a textura azul"));
         }
 
+        // Dois triângulos (0,1,2) e (1,3,2), com a lista de arestas (94) e vincos (95) que o CAD grava.
+        private static readonly string MalhaComArestas = string.Join("\n",
+            "0", "SECTION", "2", "ENTITIES", "0", "MESH", "5", "100", "330", "1F", "100", "AcDbEntity", "8", "0",
+            "100", "AcDbSubDMesh", "71", "2", "72", "0", "91", "0", "92", "4",
+            "10", "0", "20", "0", "30", "0", "10", "3", "20", "0", "30", "0",
+            "10", "0", "20", "3", "30", "0", "10", "3", "20", "3", "30", "0",
+            "93", "8", "90", "3", "90", "0", "90", "1", "90", "2", "90", "3", "90", "1", "90", "3", "90", "2",
+            "94", "2", "90", "1", "90", "3", "90", "3", "90", "2", "95", "2", "140", "0", "140", "0",
+            "90", "0", "0", "ENDSEC", "0", "EOF", "");
+
         [Fact]
         public void ColoracaoNuvem_ArestasDoMeshOriginalNaoVaoParaAsMalhasRenumeradas()
         {
-            // Dois triângulos (0,1,2) e (1,3,2), com a lista de arestas (94) e vincos (95) que o CAD grava.
             string dxf = Path.Combine(_pasta, "malha.dxf");
-            File.WriteAllText(dxf, string.Join("\n",
-                "0", "SECTION", "2", "ENTITIES", "0", "MESH", "5", "100", "330", "1F", "100", "AcDbEntity", "8", "0",
-                "100", "AcDbSubDMesh", "71", "2", "72", "0", "91", "0", "92", "4",
-                "10", "0", "20", "0", "30", "0", "10", "3", "20", "0", "30", "0",
-                "10", "0", "20", "3", "30", "0", "10", "3", "20", "3", "30", "0",
-                "93", "8", "90", "3", "90", "0", "90", "1", "90", "2", "90", "3", "90", "1", "90", "3", "90", "2",
-                "94", "2", "90", "1", "90", "3", "90", "3", "90", "2", "95", "2", "140", "0", "140", "0",
-                "90", "0", "0", "ENDSEC", "0", "EOF", ""));
+            File.WriteAllText(dxf, MalhaComArestas);
             var grade = new ColoracaoNuvem.Grade();
             grade.Add(1, 1, 0, 255, 0, 0);
             grade.Add(2, 2, 0, 0, 0, 255);
@@ -118,6 +121,48 @@ namespace GalmeRen.VelbeLia.Tests
                     for (int k = 0, n = 2 * int.Parse(l[j + 1]); k < n; k++) Assert.InRange(int.Parse(l[j + 3 + 2 * k]), 0, nV - 1); }
             }
             Assert.Equal(2, malhas);
+        }
+
+        [Fact]
+        public void RecorteLocal_ArestasDaMalhaRecortadaSoUsamVerticesQueFicaram()
+        {
+            string dxf = Path.Combine(_pasta, "malha.dxf");
+            File.WriteAllText(dxf, MalhaComArestas);
+            var area = new[] { new Point2d(0, 0), new Point2d(1.5, 0), new Point2d(1.5, 1.5), new Point2d(0, 1.5) };
+
+            var l = File.ReadAllLines(RecorteLocal.RecortarDxfMesh(dxf, area, Path.Combine(_pasta, "recorte.dxf"))).Select(x => x.Trim()).ToList();
+
+            int nV = int.Parse(l[l.IndexOf("92") + 1]), j = l.IndexOf("94");
+            Assert.Equal(3, nV);
+            for (int k = 0, n = 2 * int.Parse(l[j + 1]); k < n; k++) Assert.InRange(int.Parse(l[j + 3 + 2 * k]), 0, nV - 1);
+        }
+
+        [Fact]
+        public void RecorteLocal_Las14RecortadoLevaOsRegistrosEstendidos()
+        {
+            // LAS 1.4, formato 0, dois pontos em (1,1) e (5,5) e um registro estendido depois deles.
+            var las = new byte[375 + 2 * 20 + 64];
+            "LASF"u8.ToArray().CopyTo(las, 0);
+            las[24] = 1; las[25] = 4;
+            BitConverter.GetBytes((ushort)375).CopyTo(las, 94);
+            BitConverter.GetBytes(375u).CopyTo(las, 96);
+            BitConverter.GetBytes((ushort)20).CopyTo(las, 105);
+            BitConverter.GetBytes(2u).CopyTo(las, 107);
+            for (int e = 0; e < 3; e++) BitConverter.GetBytes(0.01).CopyTo(las, 131 + 8 * e);
+            BitConverter.GetBytes(415UL).CopyTo(las, 235);
+            BitConverter.GetBytes(1u).CopyTo(las, 243);
+            BitConverter.GetBytes(2UL).CopyTo(las, 247);
+            foreach (var (p, c) in new[] { (375, 100), (395, 500) }) { BitConverter.GetBytes(c).CopyTo(las, p); BitConverter.GetBytes(c).CopyTo(las, p + 4); }
+            "LASF_Projection"u8.ToArray().CopyTo(las, 417);
+            BitConverter.GetBytes(4UL).CopyTo(las, 435);
+            string origem = Path.Combine(_pasta, "nuvem.las");
+            File.WriteAllBytes(origem, las);
+
+            var saida = File.ReadAllBytes(RecorteLocal.RecortarLas(origem, new[] { new Point2d(0, 0), new Point2d(2, 0), new Point2d(2, 2), new Point2d(0, 2) }, Path.Combine(_pasta, "recorte.las")));
+
+            Assert.Equal(1UL, BitConverter.ToUInt64(saida, 247));
+            long evlr = (long)BitConverter.ToUInt64(saida, 235);
+            Assert.Equal("LASF_Projection", System.Text.Encoding.ASCII.GetString(saida, (int)evlr + 2, 15));
         }
 
         [Fact]

@@ -106,7 +106,7 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         }
 
         /// <summary>
-        /// Rewrites only the header fields it knows and copies every other byte before the point
+        /// Rewrites only the header fields it knows and copies every other byte around the point
         /// data unchanged, so variable-length records carry over as they are.
         /// </summary>
         private static string RecortarLas_Medido(string origem, IReadOnlyList<Point2d> pol, string destino)
@@ -168,6 +168,17 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                                 if (y > mxy) mxy = y;
                                 if (z > mxz) mxz = z;
                             }
+                        }
+                        // What follows the points (the 1.3 waveform data, the 1.4 extended records)
+                        // follows the kept points, and the header offsets to it (227, 235) move with it.
+                        long fimPontos = offs + count * pdr, novoFim = outFs.Position;
+                        br.CopyTo(outFs);
+                        foreach (int campo in new[] { 227, 235 })
+                        {
+                            if (versao < (campo == 227 ? 3 : 4) || campo + 8 > vlrs.Length) continue;
+                            ulong antigo = BitConverter.ToUInt64(vlrs, campo);
+                            if (antigo < (ulong)fimPontos) continue;
+                            outFs.Seek(campo, SeekOrigin.Begin); outFs.Write(BitConverter.GetBytes(antigo - (ulong)fimPontos + (ulong)novoFim), 0, 8);
                         }
                     }
 
@@ -392,9 +403,17 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
                     resp.Add("90"); resp.Add(f.Length.ToString(ci));
                     foreach (var i in f) { resp.Add("90"); resp.Add(i.ToString(ci)); }
                 }
-                // Pairs after the face list, such as edges or other data, are copied unchanged.
-                // Any of them that refer to old vertex numbers are not renumbered.
-                for (int t = iFim; t < pares; t++) { resp.Add(ent[2 * t]); resp.Add(ent[2 * t + 1]); }
+                // Pairs after the face list are copied unchanged, except the edge (94) and crease
+                // (95) lists: they use the old vertex numbering, so they are written empty and
+                // their entries are left out.
+                for (int t = iFim, pular = 0; t < pares; t++)
+                {
+                    if (pular > 0) { pular--; continue; }
+                    bool arestas = ent[2 * t].Trim() == "94" || ent[2 * t].Trim() == "95";
+                    if (arestas && int.TryParse(ent[2 * t + 1].Trim(), NumberStyles.Integer, ci, out int qtd))
+                        pular = ent[2 * t].Trim() == "94" ? 2 * qtd : qtd;
+                    resp.Add(ent[2 * t]); resp.Add(arestas ? "0" : ent[2 * t + 1]);
+                }
                 return resp;
             }
             catch { return ent; }

@@ -187,6 +187,18 @@ public static class RecorteLocal
                         if (x < mnx) mnx = x; if (y < mny) mny = y; if (z < mnz) mnz = z;
                         if (x > mxx) mxx = x; if (y > mxy) mxy = y; if (z > mxz) mxz = z;
                     }
+                    // What follows the points (the 1.3 waveform data, the 1.4 extended records)
+                    // follows the kept points, and the header offsets to it (227, 235) move with it.
+                    long fimPontos = offpd + n * fmt, novoFim = output.Position;
+                    input.CopyTo(output);
+                    foreach (int campo in new[] { 227, 235 })
+                    {
+                        if (verMin < (campo == 227 ? 3 : 4) || campo + 8 > header.Length) continue;
+                        ulong antigo = BitConverter.ToUInt64(header, campo);
+                        if (antigo < (ulong)fimPontos) continue;
+                        output.Seek(campo, SeekOrigin.Begin);
+                        output.Write(BitConverter.GetBytes(antigo - (ulong)fimPontos + (ulong)novoFim), 0, 8);
+                    }
                 }
 
                 if (manter == 0)
@@ -359,8 +371,8 @@ public static class RecorteLocal
             for (int i = 0; i < nF; i++)
                 conn[i] = int.Parse(ent[2 * (idxF + 1 + i) + 1].Trim(), ci);
 
-            // First pair after the face list; subdivision levels, edges and everything after are
-            // copied unchanged.
+            // First pair after the face list; what follows is copied unchanged, but for the edge
+            // and crease lists.
             int restoInicial = idxF + 1 + nF;
 
             var novoIdx = new Dictionary<int, int>();
@@ -434,7 +446,16 @@ public static class RecorteLocal
                 foreach (int iv in f) { r.Add("90"); r.Add(iv.ToString(ci)); }
             }
 
-            for (int i = restoInicial; i < k; i++) { r.Add(ent[2 * i]); r.Add(ent[2 * i + 1]); }
+            // The edge (94) and crease (95) lists use the old vertex numbering, so they are
+            // written empty and their entries are left out.
+            for (int i = restoInicial, pular = 0; i < k; i++)
+            {
+                if (pular > 0) { pular--; continue; }
+                bool arestas = ent[2 * i].Trim() == "94" || ent[2 * i].Trim() == "95";
+                if (arestas && int.TryParse(ent[2 * i + 1].Trim(), NumberStyles.Integer, ci, out int qtd))
+                    pular = ent[2 * i].Trim() == "94" ? 2 * qtd : qtd;
+                r.Add(ent[2 * i]); r.Add(arestas ? "0" : ent[2 * i + 1]);
+            }
             return r;
         }
         catch
