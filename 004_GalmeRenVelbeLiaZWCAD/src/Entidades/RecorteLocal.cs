@@ -460,8 +460,15 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
             catch { return 2.5; }
         }
 
+        /// <summary>Registers a text at its own position, with 4 characters and no feature size limit.</summary>
         public static void Registrar(Autodesk.AutoCAD.DatabaseServices.ObjectId id)
-            => Registrar(id, 0, 0, 4, 0);
+        {
+            using (var tr = id.Database.TransactionManager.StartOpenCloseTransaction())
+            {
+                var p = (tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead) as Autodesk.AutoCAD.DatabaseServices.DBText)?.Position ?? Point3d.Origin;
+                Registrar(id, p.X, p.Y, 4, 0);
+            }
+        }
 
         public static void Registrar(Autodesk.AutoCAD.DatabaseServices.ObjectId id, double x, double y, int chars, double tamanhoFeicao)
         {

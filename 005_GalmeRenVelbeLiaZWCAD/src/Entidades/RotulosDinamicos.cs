@@ -32,10 +32,16 @@ namespace GalmeRen.VelbeLia.ZWCAD.Entidades
         }
 
         /// <summary>
-        /// Registers a label with no position, 4 characters and no feature size limit.
+        /// Registers a text at its own position, with 4 characters and no feature size limit.
         /// </summary>
         public static void Registrar(ObjectId id)
-        { Registrar(id, 0, 0, 4, 0); }
+        {
+            using (var tr = id.Database.TransactionManager.StartOpenCloseTransaction())
+            {
+                var p = (tr.GetObject(id, OpenMode.ForRead) as DBText)?.Position ?? Point3d.Origin;
+                Registrar(id, p.X, p.Y, 4, 0);
+            }
+        }
 
         public static void Registrar(ObjectId id, double x, double y, int chars, double tamanhoFeicao)
         {
